@@ -1,0 +1,1 @@
+namespace SolvaDor.Modules.Documentos.Models;

@@ -1,0 +1,473 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SolvaDor.Modules.Articulos.Models;
+using SolvaDor.Modules.Articulos.Repositories;
+using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.Repositories;
+using SolvaDor.Modules.Documentos.Services;
+using SolvaDor.Shared.Services;
+using SolvaDor.Shared.ViewModels;
+using System;
+using System.Globalization;
+using System.Linq;
+
+namespace SolvaDor.Modules.Documentos.ViewModels;
+
+public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecera>
+{
+    #region Inicialización
+
+    partial void OnCodClienteChanged(string? value)
+    {
+        // v7.6b: refrescar descuento comercial y datos contables al cambiar cliente
+        _descuentoComercialRecordado = null;
+        // Clearing both remembered values forces them to be reloaded for the new customer before
+        // totals are recalculated.
+        _irpfClienteRecordado = null; // F10/v18: forzar recarga de datos contables del cliente
+        RecalcularTotalesConIvaDocumento();
+
+        // Refrescar condición fiscal por si cambia el origen del cliente
+        RefrescarCondicionFiscal();
+
+        // The tax condition is refreshed before the document origin, both after the totals.
+        RefrescarOrigenDelDocumento();
+    }
+
+    partial void OnNumeroDocumentoChanged(string? value)
+    {
+        // Reloading corrective data itself changes the number, so re-entry during that load is
+        // ignored.
+        if (_cargandoRectificativaV77) return;
+        CargarRectificativaAlbaranDesdeAccessV77();
+    }
+
+    partial void OnComunitarioChanged(bool value) => RefrescarCondicionFiscal();
+
+    partial void OnSujetoPasivoChanged(bool value) => RefrescarCondicionFiscal();
+
+    partial void OnDireccionEnvioSeleccionadaChanged(DireccionDocumento? value)
+    {
+        // A null selection keeps the current address fields instead of clearing them.
+        if (value == null) return;
+        CodDireccionEnvio = value.CodDireccion;
+        Destinatario = value.Destinatario;
+        Direccion = value.Direccion;
+        CodPostal = value.CodPostal;
+        Provincia = value.Provincia;
+        Poblacion = value.Poblacion;
+        CodPais = value.CodPais;
+    }
+
+    partial void OnCodAgenciaTransporteChanged(string? value)
+    {
+        CargarAgencia();
+    }
+
+    partial void OnContactoSeleccionadoChanged(ContactoDocumento? value)
+    {
+        // A null selection leaves CodContacto unchanged.
+        if (value == null) return;
+        CodContacto = value.CodContacto;
+    }
+
+    /// <summary>
+    /// Cambiar de fila en el DataGrid de líneas nunca debe modificar la línea.
+    /// Solo carga los campos del formulario con los datos de la fila.
+    /// </summary>
+    partial void OnLineaSeleccionadaChanged(DocumentoLinea? value)
+    {
+        if (value == null) return;
+
+        // Si la fila nueva estaba reservada y todavia esta vacia, ignorar el evento espurio del DataGrid.
+        // Avalonia puede intentar seleccionar la fila previa al refrescar el grid de un documento ya guardado.
+        if (EditandoLineaPendiente &&
+            _lineaPendienteEsNueva &&
+            _numLineaPendienteOriginal > 0 &&
+            _permitirCorregirSeleccionEspuria &&
+            !EsLineaVacia(value))
+        {
+            // The grid can fire a selection for a filled row while a new, still-empty reserved
+            // line is pending; reselect the last empty row with the reserved number instead of
+            // loading the wrong one.
+            var lineaReservada = Lineas
+                .LastOrDefault(l => l.NumLinea == _numLineaPendienteOriginal && EsLineaVacia(l));
+
+            if (lineaReservada != null && !ReferenceEquals(lineaReservada, value))
+            {
+                // Cleared before reassigning so the nested change event for the reserved row
+                // cannot trigger this correction again and loop.
+                _permitirCorregirSeleccionEspuria = false;
+                LineaSeleccionada = lineaReservada;
+                // Raised explicitly so the grid rebinds to the reserved row even if it kept its
+                // own selection.
+                OnPropertyChanged(nameof(LineaSeleccionada));
+                return;
+            }
+        }
+
+        try
+        {
+            // While this flag is set, the field change handlers must not write back to the line or
+            // mark it pending; the finally block always clears it, even if a lookup throws.
+            _cargandoLinea = true;
+            LineaCodAlmacen = value.CodAlmacen;
+            LineaCodArticulo = value.CodArticulo;
+            LineaLote = value.Lote;
+            LineaCodTalla = value.CodTalla;
+            LineaCodColor = value.CodColor;
+            // Lot visibility depends on the warehouse and article just assigned, so it must run
+            // after them and before the remaining fields.
+            ActualizarVisibilidadLote();
+            LineaDescripcion = value.Descripcion;
+            LineaCantidad = NormalizarCantidadVisible(value.Cantidad);
+            LineaPrecio = NormalizarPrecioVisible(value.Precio);
+            LineaCodIva = value.CodIVA;
+            LineaIva = value.Iva;
+            _lineaRecargoActual = value.Recargo ?? string.Empty;
+            LineaComision = value.Comision;
+            LineaCodDescuento = value.CodDescuento;
+            LineaCodEstado = value.CodEstado;
+            LineaFechaEntrega = value.FechaEntrega;
+            LineaCodCentroCoste = value.CodCentroCoste;
+            CargarDescripcionIvaLinea(value.CodIVA);
+
+            // v24: descripciones de campos auxiliares en la pestaña Auxiliares
+            CargarDescripcionesAuxiliaresLinea();
+
+            // v7.6b: si la línea tiene CodDescuento, los porcentajes se resuelven desde el código.
+            // Si no tiene código, usar los valores guardados en la propia línea.
+            if (string.IsNullOrWhiteSpace(value.CodDescuento))
+            {
+                // With a discount code present, the percentages come from the code and the stored
+                // values are left as they are.
+                LineaDescuento1 = value.Descuento1;
+                LineaDescuento2 = value.Descuento2;
+                LineaDescuento3 = value.Descuento3;
+            }
+
+            // Stock is per article and warehouse, so it is read only after both have been loaded.
+            LineaStock = ObtenerStockArticuloDesdeAccess(value.CodArticulo, value.CodAlmacen);
+
+            // v7.4: apuntar lo que ya tenía la línea al pasar a editarla.
+            ApuntarLoQueHabiaEnLaLinea(value);
+
+            // NormalizarTotalVisible() reinterpreta el Total con los datos recién cargados.
+            LineaTotal = NormalizarTotalVisible(value.Total);
+        }
+        finally
+        {
+            _cargandoLinea = false;
+        }
+    }
+
+    partial void OnLineaCodAlmacenChanged(string? value)
+    {
+        // Every line field handler starts with this guard so that loading a row or browsing
+        // outside edit mode does not mark the line pending or modify it.
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        if (!string.IsNullOrWhiteSpace(LineaCodArticulo))
+        {
+            // Stock is looked up only when an article is set; with an empty article the previous
+            // stock value stays.
+            LineaStock = ObtenerStockArticuloDesdeAccess(LineaCodArticulo, value);
+        }
+        ActualizarLineaSeleccionada();
+
+        // v15.1.5: el stock es por almacén, el lote también.
+        // Al cambiar el almacén hay que volver a mirar si el lote existe en ese almacén.
+        TraerLaCaducidadSiElLoteExiste();
+    }
+
+    partial void OnLineaLoteChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+
+        // v15.1.5: cada vez que se rellena el lote hay que buscarlo y, si existe,
+        // traerse su caducidad.
+        TraerLaCaducidadSiElLoteExiste();
+    }
+
+    partial void OnLineaCaducidadChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+    }
+
+    partial void OnMostrarLoteLineaChanged(bool value)
+        => OnPropertyChanged(nameof(EsCompraConLotes));
+
+    partial void OnLineaCodTallaChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaCodColorChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaCodArticuloChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+        // The article is applied after the line is updated, so the defaults it brings trigger
+        // their own handlers on top of the typed code.
+        AplicarArticuloLinea(value);
+    }
+
+    partial void OnLineaDescripcionChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaCantidadChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        RecalcularTotalLinea();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaPrecioChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        RecalcularTotalLinea();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaCodIvaChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        AplicarIvaLinea(value);
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaIvaChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaComisionChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaTotalChanged(string? value)
+    {
+        // Total has no pending mark of its own; it is only copied to the selected line while
+        // editing and never during a row load.
+        if (_cargandoLinea) return;
+        if (LineaSeleccionada == null || !IsEnEdicion) return;
+        LineaSeleccionada.Total = value;
+    }
+
+    partial void OnLineaCodDescuentoChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        AplicarDescuentoLinea(value);
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaCodEstadoChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    partial void OnLineaFechaEntregaChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+
+        // v8.5.2 error 3.7: avisar si la fecha de entrega es anterior a hoy
+        if (TryConvertirFechaIso(value, out var fechaIso) &&
+            DateTime.TryParse(fechaIso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fechaEntrega) &&
+            fechaEntrega.Date < DateTime.Today)
+        {
+            ArticuloAviso = "Atención: la fecha de entrega de esta línea es anterior a hoy.";
+            ArticuloAvisoColor = "#C08000";
+        }
+    }
+
+    partial void OnLineaCodCentroCosteChanged(string? value)
+    {
+        if (!PuedeModificarDetalleLinea()) return;
+        MarcarLineaPendientePorCambio();
+        ActualizarLineaSeleccionada();
+    }
+
+    /// <summary>
+    /// Refresca la visibilidad de los botones de línea al cambiar la edición pendiente.
+    /// </summary>
+    partial void OnEditandoLineaPendienteChanged(bool value)
+    {
+        // These button properties are computed from the pending edit state and need explicit
+        // notification.
+        OnPropertyChanged(nameof(MostrarBotonesNuevaLinea));
+        OnPropertyChanged(nameof(MostrarBotonAceptarLinea));
+    }
+
+    partial void OnFechaFacturaChanged(string? value)
+    {
+        // Both the invoice date and number feed DocumentoFacturado and the TPV ticket button, so
+        // each change raises the same notifications.
+        OnPropertyChanged(nameof(DocumentoFacturado));
+        OnPropertyChanged(nameof(MostrarBotonCanjearTicketsDesdeTpv));
+        RefrescarVisibilidadAccionesDocumento();
+    }
+
+    partial void OnNumFacturaChanged(string? value)
+    {
+        OnPropertyChanged(nameof(DocumentoFacturado));
+        OnPropertyChanged(nameof(MostrarBotonCanjearTicketsDesdeTpv));
+        RefrescarVisibilidadAccionesDocumento();
+    }
+
+    partial void OnRectificativaChanged(bool value)
+    {
+        // While corrective-invoice data is being loaded, header changes must not be written back
+        // or checked, or loading would persist and validate half-filled data.
+        if (_cargandoRectificativaV77) return;
+        if (_cabeceraActual != null)
+        {
+            _cabeceraActual.Rectificativa = value;
+
+            // v18: igual que Access, si el campo CliProRelacionadoEC está vacío,
+            // al marcar como rectificativo se rellena automáticamente con el
+            // código del cliente actual.
+            if (value && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
+                CliProRelacionadoEC = CodCliente;
+
+            // Persisted on both checking and unchecking; the origin invoice is verified only when
+            // marking as corrective.
+            PersistirRectificativaAlbaranV77();
+            if (value)
+                VerificarFacturaOrigenRectificativaV77();
+        }
+    }
+
+    partial void OnDocRelacionadoECChanged(string? value)
+    {
+        if (_cargandoRectificativaV77) return;
+        if (_cabeceraActual != null)
+        {
+            // Null is stored as an empty string so the header never holds null here.
+            _cabeceraActual.DocRelacionadoEC = value ?? "";
+
+            // v18: igual que Access:
+            // rellena CliProRelacionadoEC con el cliente de la cabecera si queda vacío
+            if (Rectificativa && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
+                CliProRelacionadoEC = CodCliente;
+
+            PersistirRectificativaAlbaranV77();
+            // The origin invoice is only verified once there is a related document number on a
+            // corrective document.
+            if (Rectificativa
+                && !string.IsNullOrWhiteSpace(value))
+            {
+                VerificarFacturaOrigenRectificativaV77();
+            }
+        }
+    }
+
+    partial void OnDocumentoServidoChanged(bool value)
+    {
+        RefrescarVisibilidadAccionesDocumento();
+    }
+
+    /// <summary>
+    /// Sincroniza DescripcionOperacion con la cabecera al cambiar.
+    /// </summary>
+    partial void OnDescripcionOperacionChanged(string? value)
+    {
+        if (_cabeceraActual != null)
+            _cabeceraActual.DescripcionOperacion = value ?? "";
+    }
+
+    partial void OnFechaFacturaRelacionadoECChanged(string? value)
+    {
+        // Also skipped while the date is being autocompleted, so filling it in does not re-persist
+        // and re-verify inside the verification that set it.
+        if (_cargandoRectificativaV77 || _autocompletandoRectificativaV77) return;
+        if (_cabeceraActual != null)
+        {
+            _cabeceraActual.FechaFacturaRelacionadoEC = value ?? "";
+            PersistirRectificativaAlbaranV77();
+            if (Rectificativa
+                && !string.IsNullOrWhiteSpace(DocRelacionadoEC)
+                && !string.IsNullOrWhiteSpace(value)
+                && value.Trim().Length >= 8)
+            {
+                VerificarFacturaOrigenRectificativaV77();
+            }
+        }
+    }
+
+    #endregion
+
+    [ObservableProperty]
+    private string observaciones;
+
+    [ObservableProperty]
+    private string articuloAviso;
+
+    [ObservableProperty]
+    private string fechaFactura;
+
+    [ObservableProperty]
+    private string numFactura;
+
+    [ObservableProperty]
+    private bool rectificativa;
+
+    [ObservableProperty]
+    private string aCuenta;
+
+    [ObservableProperty]
+    private string asientoAC;
+
+    [ObservableProperty]
+    private string fechaAC;
+
+    [ObservableProperty]
+    private string docRelacionadoEC;
+
+    [ObservableProperty]
+    private bool documentoServido;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(MostrarAvisoRiesgoCliente))]
+    private string avisoRiesgoCliente;
+
+    [ObservableProperty]
+    private string descripcionOperacion;
+
+    [ObservableProperty]
+    private string cliProRelacionadoEC;
+
+    [ObservableProperty]
+    private string fechaFacturaRelacionadoEC;
+}

@@ -1,0 +1,7 @@
+namespace SolvaDor.Shared.Datos
+{
+    /// <summary>
+    /// FormaDePagoInicial Record
+    /// </summary>
+    public sealed record FormaDePagoInicial(string Codigo, string Descripcion);
+}
