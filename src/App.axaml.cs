@@ -143,14 +143,14 @@ public class App : Application
         // The catalog and connection checks are passed as lambdas, so the decision makes them only
         // when it needs them; the null-forgiving postgres is read there and needs connection data.
         var (decision, porQue) = ArranqueConPostgres.Decidir(
-            esPostgres: AppConfig.Motor == SolvaDor.Shared.Config.MotorBaseDatos.Postgres,
+            permisosConPostgres: AppConfig.Motor == SolvaDor.Shared.Config.MotorBaseDatos.Postgres,
             esWindows: OperatingSystem.IsWindows(),
-            hayFicheroBbdd: AppConfig.HayFicheroBbdd,
-            datosDeConexion: postgres != null,
-            tieneContrasena: postgres?.TieneContrasenaConfigurada == true,
-            permitidoPorElCatalogo: () => CatalogoPermisosPostgresService.Existe(
+            hayFichero: AppConfig.HayFicheroBbdd,
+            hayServidor: postgres != null,
+            hayContrasena: postgres?.TieneContrasenaConfigurada == true,
+            existeElCatalogo: () => CatalogoPermisosPostgresService.Existe(
                 postgres!.Host, postgres.Puerto, postgres.Usuario, clave, "WELBEVIO_permisos"),
-            probarConectar: () => DbEngineHelper.ProbarConexionPostgres(
+            errorAlEntrarEnElCatalogo: () => DbEngineHelper.ProbarConexionPostgres(
                 postgres!.Host, postgres.Puerto, postgres.Usuario, clave, "WELBEVIO_permisos"));
 
         // Both ask-for-connection outcomes open the same window; only the warning variant gets the

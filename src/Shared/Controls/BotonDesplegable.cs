@@ -15,6 +15,9 @@ namespace SolvaDor.Shared.Controls
 
 	public partial class BotonDesplegable : Button
 	{
+		private readonly TextBlock _texto;
+		private const double MargenConElBorde = 8;
+
 		public static readonly StyledProperty<string> TextoCortoProperty = AvaloniaProperty.Register<BotonDesplegable, string>(nameof(TextoCorto), "");
 		public static readonly StyledProperty<string> TextoLargoProperty = AvaloniaProperty.Register<BotonDesplegable, string>(nameof(TextoLargo), "");
 		public static readonly StyledProperty<double> DespliegueProperty = AvaloniaProperty.Register<BotonDesplegable, double>(nameof(Despliegue));
@@ -66,9 +69,9 @@ namespace SolvaDor.Shared.Controls
 			var presenter = e.NameScope.Find<ContentPresenter>("PART_ContentPresenter");
 			if (presenter != null)
 			{
-				presenter.Bind(ContentPresenter.BackgroundProperty, GetObservable(BackgroundProperty));
-				presenter.Bind(ContentPresenter.BorderBrushProperty, GetObservable(BackgroundProperty));
-				presenter.Bind(ContentPresenter.ForegroundProperty, GetObservable(ForegroundProperty));
+				presenter.Bind(ContentPresenter.BackgroundProperty, this.GetObservable(BackgroundProperty));
+				presenter.Bind(ContentPresenter.BorderBrushProperty, this.GetObservable(BackgroundProperty));
+				presenter.Bind(ContentPresenter.ForegroundProperty, this.GetObservable(ForegroundProperty));
 			}
 		}
 

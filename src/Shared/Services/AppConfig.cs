@@ -75,7 +75,7 @@ namespace SolvaDor.Shared.Services
                     TrazarCarga(ruta, config);
                     if (revision.HayAlgoQueDecir)
                     {
-                        System.Diagnostics.Debug.WriteLine($"[APP CONFIG] {ruta}: " + string.Join(" / ", revision.PalabrasNoEntendidas));
+                        System.Diagnostics.Debug.WriteLine($"[APP CONFIG] {ruta}: " + revision.Aviso);
                     }
                     return config;
                 }

@@ -496,7 +496,7 @@ namespace SolvaDor.Shared.ViewModels
 
         private bool LaPestanaDeja(ReglasPestanasDeFicha.PorQueNo porQue)
         {
-            if (porQue == ReglasPestanasDeFicha.PorQueNo.NoSeBloquea) return true;
+            if (porQue == ReglasPestanasDeFicha.PorQueNo.SePuede) return true;
             string donde = ReglasPestanasDeFicha.LaClaveDelAviso(porQue);
             string diles = porQue == ReglasPestanasDeFicha.PorQueNo.BorrarSoloEnLasDosPrimeras
                 ? LanguageService.T(donde,

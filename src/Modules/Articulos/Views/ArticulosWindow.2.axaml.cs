@@ -204,7 +204,7 @@ vm.EstablecerImagenDesdeArchivoOrigen(sourcePath);
         {
             ArticulosGrid.Columns.Add(new DataGridTextColumn
             {
-                Header = SolvaDor.Shared.Services.TranslationService.T("Field_" + field.Name, field.Caption),
+                Header = SolvaDor.Shared.I18n.LanguageService.T("Field_" + field.Name, field.Caption),
                 Binding = new Avalonia.Data.Binding($"[{field.Name}]"),
                 Width = new DataGridLength(
                     field.Name.Equals(
@@ -242,7 +242,7 @@ vm.EstablecerImagenDesdeArchivoOrigen(sourcePath);
         // The first line repeats the translated column captions, so the paste into a spreadsheet
         // gets a header row in the same order as the data.
         sb.AppendLine(string.Join("\t",
-            vm.ArticuloGridFields.Select(f => EscapeExcel(SolvaDor.Shared.Services.TranslationService.T("Field_" + f.Name, f.Caption)))));
+            vm.ArticuloGridFields.Select(f => EscapeExcel(SolvaDor.Shared.I18n.LanguageService.T("Field_" + f.Name, f.Caption)))));
 
         foreach (var fila in filas)
         {

@@ -783,7 +783,7 @@ namespace SolvaDor.Modules.Tablas.Secciones.Views
 
         private static string T(string key, string fallback)
         {
-            return TranslationService.T(key, fallback);
+            return SolvaDor.Shared.I18n.LanguageService.T(key, fallback);
         }
 
         /// <summary>
