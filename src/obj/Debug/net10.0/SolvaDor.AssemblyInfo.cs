@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5690c566c4043306e4e8123720a81d2d00394cc7")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+21d365ad7610d17bc57ac85d96d90a13c90ace3d")]
 [assembly: System.Reflection.AssemblyProductAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
