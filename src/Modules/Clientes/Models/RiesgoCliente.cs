@@ -3,13 +3,6 @@ using System.Globalization;
 
 namespace SolvaDor.Modules.Clientes.Models
 {
-    public enum OrigenRiesgoUsado
-    {
-        Pedido,
-        Albaran,
-        Recibo
-    }
-
     /// <summary>
     /// One source of a customer's used credit; Importe is the amount it adds to the total.
     /// </summary>

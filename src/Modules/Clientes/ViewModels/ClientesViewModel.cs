@@ -102,6 +102,11 @@ namespace SolvaDor.Modules.Clientes.ViewModels
         [ObservableProperty] private string tipoNif = "";
         [ObservableProperty] private string descripcionTipoNif = "";
         [ObservableProperty] private LookupRow? clienteGridSeleccionado;
+        /// <summary>
+        /// The CommunityToolkit generator turns each field below into a public PascalCase property that
+        /// raises PropertyChanged. Bindings and code must use that property: assigning the field
+        /// directly skips change notification and the generated On...Changed hooks.
+        /// </summary>
         [ObservableProperty] private Cliente? clienteSeleccionado;
         [ObservableProperty] private bool dadoDeBaja;
         [ObservableProperty] private string telefono = "";
@@ -112,6 +117,9 @@ namespace SolvaDor.Modules.Clientes.ViewModels
         [ObservableProperty] private string personaContacto = "";
         [ObservableProperty] private string cargoContacto = "";
         [ObservableProperty] private string observaciones = "";
+        /// <summary>
+        /// FechaBaja is kept as text, so this view model does no date parsing or validation.
+        /// </summary>
         [ObservableProperty] private string fechaBaja = "";
 
         private bool _laFilaTraeMailEnvio;
@@ -129,6 +137,7 @@ namespace SolvaDor.Modules.Clientes.ViewModels
 
         [ObservableProperty] private string codDireccion = "";
 
+        // Identificación y tipo
         [ObservableProperty] private bool modolva;
 
         [ObservableProperty] private bool reEquivalencia;
@@ -145,6 +154,7 @@ namespace SolvaDor.Modules.Clientes.ViewModels
 
         [ObservableProperty] private bool territorioSinIva;
 
+        // Avisos
         [ObservableProperty] private bool criterioCaja;
 
         [ObservableProperty] private bool impresoRiesgo;
@@ -153,6 +163,7 @@ namespace SolvaDor.Modules.Clientes.ViewModels
 
         [ObservableProperty] private bool bloqueoPreventivo;
 
+        // Documentos
         [ObservableProperty] private bool usaIrpf;
 
         [ObservableProperty] private bool retencionGarantia;
@@ -170,10 +181,20 @@ namespace SolvaDor.Modules.Clientes.ViewModels
         [ObservableProperty] private string destinatario = "";
         [ObservableProperty] private string direccion = "";
         [ObservableProperty] private string codPostal = "";
+        //------------------------------------------------------------
+        // 📄 Vista «frmClientes» – Gestión de Clientes
+        // Equivalente en Avalonia/C# :  ClientesView.axaml
+        //------------------------------------------------------------
+        // ──────────────────────────
+        // Datos del Cliente principal
+        // ──────────────────────────
         [ObservableProperty] private string poblacion = "";
+        // Al cambiar el código de provincia, actualiza la descripción
         [ObservableProperty] private string codProvincia = "";
+        // Descripción de la provincia
         [ObservableProperty] private string provincia = "";
         [ObservableProperty] private string codPais = "";
+        // Descripción del país
         [ObservableProperty] private string pais = "";
 
         /// <summary>
@@ -183,34 +204,71 @@ namespace SolvaDor.Modules.Clientes.ViewModels
         public ObservableCollection<string> OpcionesDeTarifa { get; } =
             new(SolvaDor.Shared.Clientes.ReglasTarifaDeCliente.LasCuatro);
 
-        [ObservableProperty] private string descuentoEnLinea = "";
-        [ObservableProperty] private string descuentoComercial = "";
-        [ObservableProperty] private string descuentoPP = "";
+        /// <summary>
+        /// Discounts are held as text, so nothing here rejects a non-numeric value or a comma decimal.
+        /// Turning them into a percentage has to happen where the value is read or saved.
+        /// </summary>
+        [ObservableProperty] private string descuentoEnLinea = ""; // se guarda como %
+        [ObservableProperty] private string descuentoComercial = ""; // se guarda como %
+        [ObservableProperty] private string descuentoPP = ""; // se guarda como %
+        /// <summary>
+        /// The toolkit generates a public CodGrupo property from this field. It raises PropertyChanging
+        /// and PropertyChanged only when the new value differs from the current one.
+        /// </summary>
         [ObservableProperty] private string codGrupo = "";
         [ObservableProperty] private string descripcionGrupo = "";
         [ObservableProperty] private string codRepresentante = "";
+        // Descripción del representante:  se recupera de la tabla Representantes
         [ObservableProperty] private string descripcionRepresentante = "";
+        // ───── CAMPOS TABLA Empresas ─────
         [ObservableProperty] private string codAgenciaTransporte = "";
         [ObservableProperty] private string codZona = "";
+        // ───── CAMPOS TABLA Formas_pago ─────
         [ObservableProperty] private string codFormaPago = "";
         [ObservableProperty] private string descripcionFormaPago = "";
+        // Tipo de pago
         [ObservableProperty] private string codTipoPago = "";
-        [ObservableProperty] private string dia1Pago = "";
-        [ObservableProperty] private string dia2Pago = "";
+        // Días de pago 1 y 2
+        [ObservableProperty] private string dia1Pago = ""; // Día 1 … 31
+        /// <summary>
+        /// Both payment days are plain strings, and the 1 to 31 range noted beside them is not enforced
+        /// by these properties.
+        /// </summary>
+        [ObservableProperty] private string dia2Pago = ""; // Día 1 … 31
+        // ───── CAMPOS TABLA Monedas ─────
+        // Moneda
         [ObservableProperty] private string codMoneda = "";
+        // Descripción moneda
         [ObservableProperty] private string descripcionMoneda = "";
-        [ObservableProperty] private string riesgo = "";
+        // ───── CAMPOS TABLA Empresas ─────
+        // Riesgo (editable)
+        [ObservableProperty] private string riesgo = ""; // en VB6: Text1.Riesgo.Text
+        // Riesgo usado (solo lectura)
         [ObservableProperty] private string riesgoUsado = "";
+        // ───── CAMPOS TABLA Clientes ─────
+        // IVA ( se lee de la tabla IVA )
         [ObservableProperty] private string codIva = "";
+        // Descripción IVA
         [ObservableProperty] private string descripcionIva = "";
         [ObservableProperty] private string contrapartida = "";
+        // ───── CAMPOS TABLA CuentasBNC ─────
         [ObservableProperty] private string codCuentaBancaria = "";
+        /// <summary>
+        /// BIC and IBAN are kept exactly as entered, with no format or checksum check in this class.
+        /// </summary>
         [ObservableProperty] private string bic = "";
         [ObservableProperty] private string iban = "";
+        // Referencia de mandato
         [ObservableProperty] private string refMandato = "";
+        // Información sobre vacaciones del cliente
         [ObservableProperty] private string inicioVacaciones = "";
+        /// <summary>
+        /// Holiday dates are kept as text, so their format and whether the end comes after the start
+        /// are not checked here.
+        /// </summary>
         [ObservableProperty] private string finVacaciones = "";
         [ObservableProperty] private string fechaFirma = "";
+        // Campos de pestaña "Datos"
         [ObservableProperty] private string suProveedor = "";
         [ObservableProperty] private string horario = "";
         [ObservableProperty] private string seccion = "";
@@ -220,11 +278,15 @@ namespace SolvaDor.Modules.Clientes.ViewModels
         [ObservableProperty] private string numCopiasAlbaranSinValor = "";
         [ObservableProperty] private string observaciones1 = "";
         [ObservableProperty] private string desgloseRiesgoUsado = "";
+        /// <summary>
+        /// Kept as text, so an empty string means no percentage is set.
+        /// </summary>
         [ObservableProperty] private string porcentajeIrpf = "";
         [ObservableProperty] private string numDocPresupuesto = "";
         [ObservableProperty] private string numDocPedido = "";
         [ObservableProperty] private string numDocAlbaran = "";
         [ObservableProperty] private string numDocFactura = "";
+        // Valores por defecto
         [ObservableProperty] private string seccionDefecto = "";
         [ObservableProperty] private string almacenDefecto = "";
         [ObservableProperty] private string porcentajeRetenGarantia = "";

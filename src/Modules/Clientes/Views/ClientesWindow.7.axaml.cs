@@ -89,29 +89,6 @@ public partial class ClientesWindow : Window
         return confirmado;
     }
 
-    private async System.Threading.Tasks.Task EjecutarTransformacionDocumentosAsync(string titulo, string mensaje, Func<string?> ejecutar)
-    {
-        if (!await ConfirmarDialogoAsync(titulo, mensaje))
-            return;
-
-        // This runs only after the user confirms. A null or blank result means success, and any
-        // other text is the error message to show.
-        var error = ejecutar();
-
-        if (!string.IsNullOrWhiteSpace(error))
-        {
-            await SolvaDor.Shared.Services.NoticiaFlotanteService.NotificarAsync(error, "Transformación de documentos");
-            return;
-        }
-
-        // The document list is reloaded only on success, so a failed change leaves the grid as the
-        // user saw it. If the DataContext is not a ClientesViewModel, the refresh is skipped.
-        var preparar = DataContext as ClientesViewModel;
-
-        if (preparar != null)
-            await preparar.CargarDocumentosAsync(false);
-    }
-
     private async void TraspasarPedidoSeleccionado_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         await EjecutarTransformacionDocumentosAsync(

@@ -8,27 +8,6 @@ namespace SolvaDor.Modules.Clientes.Views;
 
 public partial class ClientesWindow : Window
 {
-    public ClientesWindow()
-    {
-        InitializeComponent();
-
-        Grid.KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
-
-        // Only acts when a customer row is selected; otherwise the double-tap is left unhandled
-        // and passes on as usual.
-        Grid.DoubleTapped += (_, e) =>
-        {
-            if (VM != null && VM.ClienteSeleccionado != null)
-            {
-                e.Handled = true;
-                // In picker mode the selection goes back to the calling screen; otherwise the same
-                // gesture opens the customer for editing.
-                if (VM.EsBuscador) VM.SeleccionarCliente();
-                else VM.EditarCmd.Execute(null);
-            }
-        };
-    }
-
     private async System.Threading.Tasks.Task Incidencia(string mensaje, string titulo)
     {
         var (texto, cc) = SolvaDor.Shared.Services.IncidenciaHelper.Separar(mensaje);

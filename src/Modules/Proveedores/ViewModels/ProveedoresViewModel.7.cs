@@ -12,17 +12,6 @@ namespace SolvaDor.Modules.Proveedores.ViewModels;
 // Gestor de proveedores.
 public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
 {
-    // ── Documentos del proveedor ─────────────────────────────────────────────────
-    [ObservableProperty] private ProveedorDocumentoFiltro filtroDocumentosProveedor;
-    [ObservableProperty] private DateTimeOffset? documentosFechaDesde;
-    [ObservableProperty] private DateTimeOffset? documentosFechaHasta;
-    [ObservableProperty] private string documentosSeccion = "";
-    [ObservableProperty] private decimal documentosTotalSeleccionado;
-    [ObservableProperty] private decimal documentosTotal;
-    [ObservableProperty] private decimal documentosTotalIva;
-    [ObservableProperty] private decimal documentosTotalConIva;
-    [ObservableProperty] private decimal documentosTotalSeleccionadoIva;
-    [ObservableProperty] private decimal documentosTotalSeleccionadoConIva;
 
     partial void OnProveedorGridSeleccionadoChanged(LookupRow? value)
     {
@@ -223,16 +212,4 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     partial void OnDocumentosFechaDesdeChanged(DateTimeOffset? value) => CargarDocumentosProveedor(null);
     partial void OnDocumentosFechaHastaChanged(DateTimeOffset? value) => CargarDocumentosProveedor(null);
     partial void OnDocumentosSeccionChanged(string value) => CargarDocumentosProveedor(null);
-
-    [RelayCommand] private void TamanoFilaDocumentosPequena() => AlturaFilaDocumentos = MetricasFilaDocumentos.Pequeña;
-    [RelayCommand] private void TamanoFilaDocumentosNormal() => AlturaFilaDocumentos = MetricasFilaDocumentos.Normal;
-    [RelayCommand] private void TamanoFilaDocumentosGrande() => AlturaFilaDocumentos = MetricasFilaDocumentos.Grande;
-
-    [RelayCommand] private void MostrarPresupuestos() => MostrarDocumentosProveedor(ProveedorDocumentoVista.Presupuestos);
-    [RelayCommand] private void MostrarPedidosTodos() => MostrarDocumentosProveedor(ProveedorDocumentoVista.PedidosTodos);
-    [RelayCommand] private void MostrarPedidosPendientes() => MostrarDocumentosProveedor(ProveedorDocumentoVista.PedidosPendientes);
-    [RelayCommand] private void MostrarPedidosServidos() => MostrarDocumentosProveedor(ProveedorDocumentoVista.PedidosServidos);
-    [RelayCommand] private void MostrarAlbaranesTodos() => MostrarDocumentosProveedor(ProveedorDocumentoVista.AlbaranesTodos);
-    [RelayCommand] private void MostrarAlbaranesSinFacturar() => MostrarDocumentosProveedor(ProveedorDocumentoVista.AlbaranesSinFacturar);
-    [RelayCommand] private void MostrarAlbaranesFacturados() => MostrarDocumentosProveedor(ProveedorDocumentoVista.AlbaranesFacturados);
 }

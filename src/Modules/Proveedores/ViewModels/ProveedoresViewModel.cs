@@ -24,6 +24,10 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     [ObservableProperty]
     private Proveedor? proveedorSeleccionado;
 
+    /// <summary>
+    /// Each field here becomes a generated public property, named with an upper-case first
+    /// letter, that raises change notification when set.
+    /// </summary>
     [ObservableProperty]
     private bool modoIva;
     private bool _sincronizarNombreFiscalNuevoProveedor;
@@ -162,6 +166,11 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     private string codProvincia = "";
     [ObservableProperty]
     private string provincia = "";
+    /// <summary>
+    /// Each field becomes a generated public property (CodPais, Pais, …) that raises change
+    /// notifications, which is why the class must stay partial. Every field starts as "" rather
+    /// than null, so bindings and string checks never see null.
+    /// </summary>
     [ObservableProperty]
     private string codPais = "";
     [ObservableProperty]
@@ -170,6 +179,9 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     private string tipoTarifa = "";
     [ObservableProperty]
     private string codGrupo = "";
+    /// <summary>
+    /// Discounts are stored as text, so these fields enforce no numeric format or range.
+    /// </summary>
     [ObservableProperty]
     private string descuentoEnLinea = "";
     [ObservableProperty]
@@ -198,6 +210,9 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     private string codTipoPago = "";
     [ObservableProperty]
     private string descripcionTipoPago = "";
+    /// <summary>
+    /// Payment days and risk are also plain text, with no day-of-month range enforced here.
+    /// </summary>
     [ObservableProperty]
     private string dia1Pago = "";
     [ObservableProperty]
@@ -228,6 +243,9 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     private string bic = "";
     [ObservableProperty]
     private string iban = "";
+    /// <summary>
+    /// The signature date is a string, so this type fixes no date format.
+    /// </summary>
     [ObservableProperty]
     private string fechaFirma = "";
     [ObservableProperty]
@@ -268,6 +286,9 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
 
     public ObservableCollection<ProveedorDocumentoResumen> DocumentosProveedor { get; } = [];
 
+    /// <summary>
+    /// Nullable because no document may be selected, for example when the list is empty.
+    /// </summary>
     [ObservableProperty]
     private ProveedorDocumentoResumen? documentoProveedorSeleccionado;
     [ObservableProperty]
@@ -283,6 +304,9 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     [ObservableProperty]
     private decimal documentosTotalSeleccionadoConIva;
 
+    /// <summary>
+    /// Column filters for the supplier document list all start empty.
+    /// </summary>
     [ObservableProperty]
     private string filtroColTipo = "";
     [ObservableProperty]
@@ -303,14 +327,8 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     [ObservableProperty]
     private double alturaFilaDocumentos = 22.0;
 
-    /// <summary>
-    /// Row heights are in device-independent units: small is 16, normal is 22 (the starting value)
-    /// and large is 34.
-    /// </summary>
-    [RelayCommand] private void TamanoFilaDocumentosPequena() => AlturaFilaDocumentos = 16;
-    [RelayCommand] private void TamanoFilaDocumentosNormal() => AlturaFilaDocumentos = 22;
-    [RelayCommand] private void TamanoFilaDocumentosGrande() => AlturaFilaDocumentos = 34;
 
+    // ── Documentos del proveedor ─────────────────────────────────────────────────
     [ObservableProperty]
     private ProveedorDocumentoFiltro filtroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesSinFacturar;
     /// <summary>
@@ -325,22 +343,6 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     private string documentosSeccion = "";
     public List<ProveedorDocumentoResumen> DocumentosProveedorSeleccionados { get; } = [];
 
-    /// <summary>
-    /// Each of these commands sets the document type filter and then re-applies it at once, so the
-    /// list never shows documents for a filter that is no longer selected.
-    /// </summary>
-    [RelayCommand] private void MostrarPresupuestos()               { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.Presupuestos; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarPedidosTodos()               { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.PedidosTodos; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarPedidosPendientes()          { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.PedidosPendientes; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarPedidosServidos()            { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.PedidosServidos; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarAlbaranesTodos()             { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesTodos; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarAlbaranesSinFacturar()       { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesSinFacturar; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarAlbaranesFacturados()        { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesFacturados; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarFacturasTodas()              { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasTodas; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarFacturasContabilizadas()     { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasContabilizadas; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void MostrarFacturasSinContabilizar()    { FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasSinContabilizar; AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void FiltroAnioActualDocumentos()        { DocumentosFechaDesde = new DateTimeOffset(new DateTime(DateTime.Today.Year, 1, 1)); DocumentosFechaHasta = new DateTimeOffset(new DateTime(DateTime.Today.Year, 12, 31)); AplicarFiltroDocumentosProveedor(); }
-    [RelayCommand] private void FiltroTodoHistoricoDocumentos()     { DocumentosFechaDesde = null; DocumentosFechaHasta = null; AplicarFiltroDocumentosProveedor(); }
 
     /// <summary>
     /// Order matters: search fields first, then the grid rows that filtering reads, and only then
