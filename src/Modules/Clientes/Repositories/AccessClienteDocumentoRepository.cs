@@ -6,7 +6,6 @@ using SolvaDor.Shared.I18n;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Tablas.Configuracion.Repositories;
 using SolvaDor.Shared.Datos;
-using SolvaDor.Shared.Privilegios;
 using SolvaDor.Shared.Services;
 
 namespace SolvaDor.Modules.Clientes.Repositories;

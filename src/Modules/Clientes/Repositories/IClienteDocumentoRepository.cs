@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.OleDb;
 using SolvaDor.Modules.Clientes.Models;
-using SolvaDor.Shared.Infrastructure;
 using Npgsql;
 
 namespace SolvaDor.Modules.Clientes.Repositories;

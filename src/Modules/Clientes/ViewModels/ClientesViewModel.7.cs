@@ -2,26 +2,9 @@ using System;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SolvaDor.Modules.ConfigFormulariosClientes.Models;
-using SolvaDor.Modules.ConfigFormulariosClientes.Services;
 using SolvaDor.Modules.Clientes.Models;
-using SolvaDor.Modules.CorreoElectronico.Models;
-using SolvaDor.Modules.CorreoElectronico.Services;
-using SolvaDor.Modules.CorreoElectronico.ViewModels;
-using SolvaDor.Modules.Shared.ViewModels;
-using SolvaDor.Modules.Facturacion.ViewModels;
-using SolvaDor.Modules.Cajas.Models;
-using SolvaDor.Modules.Cajas.Services;
-using SolvaDor.AppFacturacion.Views.Modals;
-using SolvaDor.Modules.Clientes.Services;
-using SolvaDor.Modules.TiposDocumentos.Models;
 using SolvaDor.Shared.ViewModels;
-using SolvaDor.Shared.Helpers;
-using SolvaDor.Services;
 
-using SolvaDor.Modules.Industrial.Models;
-using SolvaDor.Modules.Industrial.Services;
-using SolvaDor.Modules.Industrial.ViewModels;
 
 namespace SolvaDor.Modules.Clientes.ViewModels
 {

@@ -9,14 +9,11 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.ViewModels;
 using SolvaDor.Modules;
-using SolvaDor.Modules.Documentos.Shared.Services;
 using SolvaDor.Shared.Services;
-using SolvaDor.Shared.Database;
 using SolvaDor.Shared.I18n;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Documentos.ViewModels;
-using SolvaDor.Shared.Documentos.Transformaciones;
 using SolvaDor.Modules.Documentos.Views;
 using SolvaDor.Shared.Controls;
 
@@ -459,7 +456,7 @@ public partial class ClientesWindow : Window
     /// </summary>
     private async void ClientesViewModel_SolicitarAvisoDeTercero(object? sender, string mensaje)
     {
-        await MostrarAvisoAsync(Shared.I18n.LanguageService.T(
+        await MostrarAvisoAsync(SolvaDor.Shared.I18n.LanguageService.T(
             "Clientes.Tercero.Aviso.Titulo", "Clientes"), mensaje);
     }
 

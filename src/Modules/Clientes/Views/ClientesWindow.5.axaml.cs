@@ -31,14 +31,14 @@ public partial class ClientesWindow : Window
 
         var barra = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4,
             Margin = new Thickness(0, 0, 0, 6) };
-        _crmBtnNuevaOportunidad = Shared.Controls.IconosDeCodigo.Boton(
+        _crmBtnNuevaOportunidad = SolvaDor.Shared.Controls.IconosDeCodigo.Boton(
             "M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2Z",
             TCrm("Crm.Ficha.NuevaOportunidad", "Nueva oportunidad"),
             TCrm("Crm.Ficha.NuevaOportunidad", "Nueva oportunidad"));
         // Both buttons and the double tap call async handlers from event lambdas. Each handler
         // catches its own exceptions.
         _crmBtnNuevaOportunidad.Click += async (_, _) => await NuevaOportunidadDelCliente();
-        _crmBtnAbrirOportunidad = Shared.Controls.IconosDeCodigo.Boton(
+        _crmBtnAbrirOportunidad = SolvaDor.Shared.Controls.IconosDeCodigo.Boton(
             "M14 3v2h3.6l-9.8 9.8 1.4 1.4L19 6.4V10h2V3h-7M5 5h5V3H5a2 2 0 0 0-2 2v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2v-5h-2v5H5V5Z",
             TCrm("Crm.Ficha.AbrirEnElCrm", "Abrir en el CRM"),
             TCrm("Crm.Ficha.AbrirEnElCrm", "Abrir en el CRM"));
@@ -444,12 +444,12 @@ public partial class ClientesWindow : Window
 
     private static string DetectarUsuarioActualCrm()
     {
-        return Shared.Services.AppSession.UsuarioActualOElDeWindows();
+        return SolvaDor.Shared.Services.AppSession.UsuarioActualOElDeWindows();
     }
 
     private static string TCrm(string key, string fallback)
     {
-        return Shared.Localization.RuntimeI18n.T(key, fallback);
+        return SolvaDor.Shared.Localization.RuntimeI18n.T(key, fallback);
     }
 
     protected override void OnOpened(EventArgs e)

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.Models;
-using SolvaDor.Modules.Clientes.Services;
 using SolvaDor.Modules.Clientes.ViewModels;
 
 namespace SolvaDor.Modules.Clientes.Views;

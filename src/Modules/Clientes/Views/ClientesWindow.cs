@@ -6,15 +6,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using SolvaDor.Modules.Almacen.Views;
 using SolvaDor.Modules.Clientes.Models;
-using SolvaDor.Modules.Clientes.Services;
 using SolvaDor.Modules.Clientes.ViewModels;
-using SolvaDor.Modules.Configuracion.ViewModels;
-using SolvaDor.Modules.IA.Services;
-using SolvaDor.Services.Data;
-using SolvaDor.Services.Integrations;
-using SolvaDor.Services.Media;
 using SkiaSharp;
 
 namespace SolvaDor.Modules.Clientes.Views;

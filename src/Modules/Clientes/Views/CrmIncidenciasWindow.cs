@@ -11,7 +11,6 @@ using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Shared.Controls;
 using SolvaDor.Shared.Localization;
-using SolvaDor.Shared.Report.Services;
 using SolvaDor.Shared.Styles;
 namespace SolvaDor.Modules.Clientes.Views;
 /// <summary>

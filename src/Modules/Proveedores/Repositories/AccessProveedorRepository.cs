@@ -936,7 +936,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -955,7 +955,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -973,7 +973,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -991,7 +991,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -1010,7 +1010,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -1036,7 +1036,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -1059,7 +1059,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 
@@ -1082,7 +1082,7 @@ public class AccessProveedorRepository : IProveedorRepository
 
         if (string.IsNullOrWhiteSpace(campo))
         {
-            Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
+            SolvaDor.Shared.Data.CamposNoGuardados.Anotar(aliases.Length > 0 ? aliases[0] : "");
             return;
         }
 

@@ -29,7 +29,7 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
             // deactivation state and date; the chosen action comes back to HacerConElProveedor
             // with the code captured here. Any exception while building the question is shown to
             // the user as a notice instead of propagating.
-            try { PedirBajaOBorrado(Shared.ViewModels.BajaOBorradoDeUnTercero.LaPregunta(Shared.Datos.QueEsUnTercero.Proveedor, cod, DadoDeBaja, FechaBaja, _terceroRepository, que => HacerConElProveedor(cod, que))); }
+            try { PedirBajaOBorrado(SolvaDor.Shared.ViewModels.BajaOBorradoDeUnTercero.LaPregunta(SolvaDor.Shared.Datos.QueEsUnTercero.Proveedor, cod, DadoDeBaja, FechaBaja, _terceroRepository, que => HacerConElProveedor(cod, que))); }
             catch (Exception e) { SolicitarAvisoDeTercero?.Invoke(this, e.Message); }
         }
 
@@ -38,15 +38,15 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
         /// record and moves the selection on. Any other option marks or clears the deactivation in
         /// the database and patches the grid rows in place, without reloading them.
         /// </summary>
-        private void HacerConElProveedor(string cod, Shared.Datos.QueSeHaceConLaFicha que)
+        private void HacerConElProveedor(string cod, SolvaDor.Shared.Datos.QueSeHaceConLaFicha que)
         {
-            if (que == Shared.Datos.QueSeHaceConLaFicha.Borrar)
+            if (que == SolvaDor.Shared.Datos.QueSeHaceConLaFicha.Borrar)
             {
                 // A quién apuntar cuando éste ya no esté: al de detrás de él.
                 string? tocaDespues = ElCodigoDeDetras(cod);
                 // The neighbour is computed before deleting, because afterwards the deleted code
                 // no longer appears in Registros and its position cannot be found.
-                _terceroRepository.Borrar(Shared.Datos.QueEsUnTercero.Proveedor, cod);
+                _terceroRepository.Borrar(SolvaDor.Shared.Datos.QueEsUnTercero.Proveedor, cod);
                 RefrescarRegistros();
                 // If the deleted supplier was the only one visible there is no neighbour, and
                 // nothing is selected.
@@ -54,12 +54,12 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
                 return;
             }
 
-            bool daraEnBaja = que == Shared.Datos.QueSeHaceConLaFicha.DarDeBaja;
+            bool daraEnBaja = que == SolvaDor.Shared.Datos.QueSeHaceConLaFicha.DarDeBaja;
             var laFecha = DateTime.Today;
             // Deactivating stamps today's date. Reactivating passes the same date but with the
             // flag off, and the visible date is then left empty.
             _bajaRepository.MarcarBaja("Proveedores", "CodProveedor", cod, daraEnBaja, laFecha);
-            string fechaComoSeVe = daraEnBaja ? Shared.Datos.ReglasBajaYBorrado.ComoSeVeLaFecha(laFecha) : "";
+            string fechaComoSeVe = daraEnBaja ? SolvaDor.Shared.Datos.ReglasBajaYBorrado.ComoSeVeLaFecha(laFecha) : "";
             // The cached rows are updated by hand so the new state shows up without rereading the
             // whole grid. A row is only touched in the columns it actually has.
             foreach (var row in _proveedorGridFilasOriginal.Where(r =>
@@ -455,7 +455,7 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
             IsEnEdicion = true;
             NuevoProveedorIniciado?.Invoke(this, EventArgs.Empty);
 
-            if (Shared.Clientes.ReglasPestanasDeFicha.HayQueSaltarALosDatos(PestanaActual))
+            if (SolvaDor.Shared.Clientes.ReglasPestanasDeFicha.HayQueSaltarALosDatos(PestanaActual))
             {
                 AvisarNuevoRegistroIniciado();
             }
@@ -527,7 +527,7 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
             // With no code there is nothing to check; saving itself rejects it later.
             if (cod.Length == 0) return true;
             // El proveedor de «varios» es el comodín de las facturas con un emisor que no se guarda.
-            var idVarios = (Shared.Context.SolvaDorRuntimeContext.Opciones.CodProVarios ?? "").Trim();
+            var idVarios = (SolvaDor.Shared.Context.SolvaDorRuntimeContext.Opciones.CodProVarios ?? "").Trim();
             if (idVarios.Length > 0 && string.Equals(cod, idVarios, StringComparison.OrdinalIgnoreCase)) return true;
 
             var problemas = new List<string>();
@@ -535,7 +535,7 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
             // el 349: el NIF, el país y las casillas de comunitario y extracomunitario.
             try
             {
-                var f = Shared.Fiscal.Oficial.Espana.Verifactu.DestinatarioFactura.DesdeFicha(new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)
+                var f = SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.DestinatarioFactura.DesdeFicha(new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["NombreFiscal"] = NombreFiscal,
                     ["Nombre"] = NombreProveedor,
@@ -548,8 +548,8 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
                 });
                 // The date and the value 120 are passed to the same check used on invoice
                 // recipients. Only the first list of the result is kept.
-                var sin = Shared.Fiscal.Oficial.Espana.Verifactu.DestinatarioFactura.Problemas(f, DateTime.Today,
-                    120, Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido).Item1;
+                var sin = SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.DestinatarioFactura.Problemas(f, DateTime.Today,
+                    120, SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido).Item1;
                 problemas.AddRange(sin);
             }
             catch (Exception) { }
@@ -572,13 +572,13 @@ namespace SolvaDor.Modules.Proveedores.ViewModels
                 "\n\nEstas comprobaciones son las mismas que se le hacen al destinatario de una factura, así que algunos textos hablan de «el cliente»: aquí hay que leerlos como «este proveedor». El NIF, el país y las casillas son los que se declaran en el 347 y en el 349." +
                 "\n\n¿Lo guardas de todas formas?";
 
-            var padre = Shared.Services.DialogService.VentanaActiva();
+            var padre = SolvaDor.Shared.Services.DialogService.VentanaActiva();
             // With no active window to attach the dialog to, it is saved without asking.
             if (padre is null) return true;
 
             // Returns true only if "Guardar de todas formas" is chosen; otherwise it goes back to
             // the record without saving.
-            return await Shared.Services.DialogService.PreguntarSiNoAsync(padre,
+            return await SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(padre,
                 problemas.Count == 1 ? "Revisa este dato del proveedor" : $"Revisa estos {problemas.Count} datos del proveedor",
                 mensaje, "Guardar de todas formas", "Volver a la ficha");
         }

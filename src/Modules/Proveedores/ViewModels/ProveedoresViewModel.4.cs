@@ -4,7 +4,6 @@ using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Modules.Documentos.ViewModels;
-using SolvaDor.Modules.Empleados.Repositories;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
 using SolvaDor.Shared.Models;
