@@ -1,12 +1,10 @@
 namespace SolvaDor.Shared.Clientes;
 
-/// <summary>
-/// What a ficha tab is, read from the marker on the tab (ReglasPestanasDeFicha.LoQueEs).
-/// </summary>
+/// <summary>Qué es la pestaña que se está viendo en una ficha.</summary>
 public enum QueEsLaPestana
 {
-    Otra,
     Seleccion,
     Datos,
     SoloConsulta,
+    Otra,
 }
