@@ -284,7 +284,7 @@ namespace SolvaDor.Modules.Compras.Services
 
                 // The header is saved first, then the lines. The breakdown is built from the line
                 // list, and the forecast is recorded last, once the order exists.
-                _documentoRepo.GuardarCabecera(config, cabecera, grabarCuadroAutoliquidacion: true);
+                _documentoRepo.GuardarCabecera(config, cabecera, registrarVitacora: true);
                 _documentoRepo.GuardarLineas(config, cabecera, lineasDocumento);
                 _documentoRepo.GrabarDesgloseCabeceraDesdeLineas(config, cabecera, lineasDocumento);
                 // Anota la prevision de compra del pedido recien creado en cada ARTICULOS.

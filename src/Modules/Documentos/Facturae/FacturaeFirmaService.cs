@@ -17,6 +17,7 @@ namespace SolvaDor.Modules.Documentos.Facturae;
 /// <summary>
 /// Lo que el programa ha podido (o no) hacer con el certificado de la empresa al
 /// generar una Facturae.
+/// Facturae signing result, which tells a missing certificate apart from a choice not to sign.
 /// </summary>
 public enum EstadoFirmaFacturae
 {
@@ -39,6 +40,7 @@ public enum EstadoFirmaFacturae
 
 /// <summary>
 /// Resultado de <see cref="FacturaeFirmaService.FirmarSiHayCertificado(string)"/>.
+/// Result of signing a Facturae e-invoice. Xml and Estado must be given.
 /// </summary>
 public sealed class FacturaeFirmada
 {

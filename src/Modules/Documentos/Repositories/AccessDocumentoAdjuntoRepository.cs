@@ -200,7 +200,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             if (string.IsNullOrWhiteSpace(empresa.PathFicheros))
                 throw new InvalidOperationException(
                     "Esta empresa no tiene configurada una carpeta de ficheros (campo \"Path\" en Permisos > Empresas) -- " +
-                    (empresa.Motor == Shared.Config.MotorBaseDatos.Postgres
+                    (empresa.Motor == SolvaDor.Shared.Config.MotorBaseDatos.Postgres
                         ? "esto es normal en una empresa con motor Postgres, donde ese campo no se usa. De momento, adjuntar documentos solo está disponible para empresas con motor Access; dilo si hace falta también para Postgres."
                         : "revisa la ficha de la empresa en Permisos > Empresas."));
             string carpeta = Path.Combine(empresa.PathFicheros, "Documentos");

@@ -6,8 +6,6 @@ using System.Linq;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Documentos.Models;
-using SolvaDor.Modules.Facturacion.Repositories;
-using SolvaDor.Modules.General.Login.Repositories;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Services;
 

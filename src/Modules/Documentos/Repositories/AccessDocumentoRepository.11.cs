@@ -1,10 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
-using SolvaDor.Models;
 using SolvaDor.Modules.Clientes.Models;
-using SolvaDor.Modules.Documentos.Forms;
 using SolvaDor.Modules.Documentos.Models;
-using SolvaDor.Services;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Fiscal;
 using SolvaDor.Shared.Models;

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.ViewModels;
-using SolvaDor.Modules.Productos.Models;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Documentos;
 using SolvaDor.Shared.Models;

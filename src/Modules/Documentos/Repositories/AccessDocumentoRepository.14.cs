@@ -10,7 +10,6 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
-    private const string CampoFechaOperacion = "FechaOperacion";
 
     /// <summary>
     /// Builds one INSERT for the invoice table from the delivery note row, the customer row and the
@@ -139,11 +138,11 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         using var command = connection.CreateCommand();
         // The SQL is written with "?" markers and renumbered here. Parameters are then added
         // strictly in the order of the values list, which must stay aligned with the fields list.
-        command.CommandText = Shared.Data.DbEngineHelper.NumerarPlaceholders(sql);
+        command.CommandText = SolvaDor.Shared.Data.DbEngineHelper.NumerarPlaceholders(sql);
         var index = 1;
         command.Transaction = transaction;
         foreach (var value in valores)
-            Shared.Data.DbEngineHelper.AgregarParametro(command, Shared.Data.DbEngineHelper.NombreParametro(index++), value ?? DBNull.Value);
+            SolvaDor.Shared.Data.DbEngineHelper.AgregarParametro(command, SolvaDor.Shared.Data.DbEngineHelper.NombreParametro(index++), value ?? DBNull.Value);
         try
         {
             command.ExecuteNonQuery();
@@ -205,11 +204,11 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // is left.
         var cuentasContables = LeerCuentasContablesVentasV62i(connection, transaction);
         var codigoClienteContable = albaran.CodCliente?.Trim() ?? string.Empty;
-        var laCuentaDelCliente = Shared.Contabilidad.ReglasCuentasDeLaFactura.DeLaFactura(
+        var laCuentaDelCliente = SolvaDor.Shared.Contabilidad.ReglasCuentasDeLaFactura.DeLaFactura(
             FirstValue(cliente, "Contrapartida"),
             cuentasContables.ContrapartidaVentas,
             cuentasContables.SubCuentaVentas,
-            Shared.Datos.DatosInicialesEmpresa.ValorDeFabrica("SubCuentaVentas"), // el valor de fábrica que se usa si faltan los datos.
+            SolvaDor.Shared.Datos.DatosInicialesEmpresa.ValorDeFabrica("SubCuentaVentas"), // el valor de fábrica que se usa si faltan los datos.
             codigoClienteContable);
 
         // v77.4 — Si la cuenta va mal, ni se abre el asiento y se avisa a quien usa la aplicación.
@@ -229,7 +228,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         // v0.3.07: si la factura tiene IRPF, su cuenta de IRPF de ventas es obligatoria
         // para generar un asiento cuadrado.
-        if (Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfV62i))
+        if (SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfV62i))
         {
             AvisoSinCuentaDeIrpfV0311(numeroFactura, Redondear2(totalIrpf), false);
             PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);

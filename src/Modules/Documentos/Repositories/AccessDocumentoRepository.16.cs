@@ -8,7 +8,6 @@ using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Shared.Contabilidad;
 using SolvaDor.Shared.Fiscal;
-using SolvaDor.Shared.Media;
 
 namespace SolvaDor.Modules.Documentos.Repositories;
 
@@ -469,7 +468,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             }
 
             var articulosServicio = ResolverArticulosServicio(connection, transaction, lineas.Select(l => l.CodArticulo));
-            var predeterminado = Shared.Context.SolvaDorRuntimeContext.ValoresDefecto.ArticulosSonServicios;
+            var predeterminado = SolvaDor.Shared.Context.SolvaDorRuntimeContext.ValoresDefecto.ArticulosSonServicios;
             // Only when no line is a service item and the company default does not treat items as
             // services is the result 0 without a split.
             if (articulosServicio.Count == 0 && !predeterminado)

@@ -4,18 +4,13 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using SolvaDor.Modules.CRM.Models;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Tablas.Configuracion.Repositories;
 using SolvaDor.Modules.Tablas.Configuracion.Services;
-using SolvaDor.Shared.Access;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Documentos;
-using SolvaDor.Shared.Documentos.Pdf;
-using SolvaDor.Shared.Facturae;
 using SolvaDor.Shared.Fiscal.Oficial;
 using SolvaDor.Shared.Fiscal.Oficial.Espana;
-using SolvaDor.Shared.Fiscal.Oficial.Espana.Facturae;
 using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
 
 namespace SolvaDor.Modules.Documentos.Repositories;

@@ -1,9 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
-using SolvaDor.Infrastructure.Data;
-using SolvaDor.Infrastructure.Models;
-using SolvaDor.Infrastructure.Services;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Shared.Data;

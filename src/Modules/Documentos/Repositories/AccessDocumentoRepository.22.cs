@@ -6,8 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using SolvaDor.Modules.Documentos.Models;
-using SolvaDor.Modules.Agencias.Models;
-using SolvaDor.Modules.Cobros.Models;
 using SolvaDor.Modules.Clientes;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Shared.Data;
@@ -21,8 +19,6 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 /// </summary>
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
-    /// <summary>Mensaje que se da cuando se pide deshacer una factura ya emitida: VeriFactu no admite borrarla ni alterarla.</summary>
-    public const string MensajeDeshacerFacturaBloqueado = "Deshacer una factura ya no está permitido: la normativa de facturación (VERI*FACTU) no admite borrar ni alterar una factura emitida. Si la factura es incorrecta, hay que emitir una factura rectificativa.";
 
     public string DeshacerFacturaDeProveedor(DocumentoConfig config, DocumentoCabecera factura)
     {

@@ -8,8 +8,6 @@ using SolvaDor.Shared.Fiscal.Oficial.Espana;
 using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Services;
-using SolvaDor.Modules.Sucursales.Config;
-using SolvaDor.Shared.Backend;
 using SolvaDor.Shared.Contabilidad;
 
 namespace SolvaDor.Modules.Documentos.Repositories
@@ -171,16 +169,6 @@ namespace SolvaDor.Modules.Documentos.Repositories
             /// </summary>
             public HashSet<string> CamposRegistros { get; init; } =
                 new(StringComparer.OrdinalIgnoreCase);
-        }
-
-        private sealed partial record PrevisionFacturaDeAlbaranes(
-            string? Impedimento,
-            SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.FacturaVerifactu? Factura,
-            ResultadoValidacion Validacion,
-            string Descripcion,
-            DateTime Fecha,
-            string TipoFactura)
-        {
         }
     }
 }

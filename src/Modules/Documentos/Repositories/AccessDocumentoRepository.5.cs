@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using SolvaDor.Data.Access;
 using SolvaDor.Shared.Articulos;
 using SolvaDor.Shared.Models;
 using SolvaDor.Modules.Documentos.Models;
@@ -1085,7 +1084,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             // The header VAT breakdown is skipped here and written afterwards from the saved
             // lines.
-            GuardarCabecera(configDestino, cabeceraAlbaran, guardarCabeceraIva: false);
+            GuardarCabecera(configDestino, cabeceraAlbaran, registrarVitacora: false);
             GuardarLineas(configDestino, cabeceraAlbaran, lineasAlbaran);
 
             // v5.6.3b: al servir un albarán de PROVEEDOR también hay que actualizar las compras de la

@@ -1,23 +1,14 @@
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
-using SolvaDor.Core.Services;
 using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.Repositories;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
-using SolvaDor.Modules.Configuracion.Services;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Services;
-using SolvaDor.Modules.Operarios.Models;
-using SolvaDor.Modules.Operarios.Repositories;
-using SolvaDor.Modules.Presupuestos.Models;
-using SolvaDor.Modules.Presupuestos.Repositories;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
-using SolvaDor.Modules.Trabajo.Models;
-using SolvaDor.Modules.Trabajo.Repositories;
-using SolvaDor.Modules.Usuarios.Services;
 using SolvaDor.Shared.Data;
 
 namespace SolvaDor.Modules.Documentos.Repositories;

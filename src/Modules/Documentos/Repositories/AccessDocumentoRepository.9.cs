@@ -292,21 +292,22 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             return new ImportesGuardadosFactura
             {
-                Tramos = Enumerable.Range(1, 3).Select(i => new TramoIvaGuardado
-                {
-                    Base = Convert.ToDecimal(FirstValue(row2, "BaseImponible" + i), CultureInfo.InvariantCulture),
-                    PorcentajeIva = ToDecimalNullable(FirstValue(row2, "Iva" + i)),
-                    TotalIva = Convert.ToDecimal(FirstValue(row2, "TIva" + i), CultureInfo.InvariantCulture)
-                }).ToList(),
-                Descuento1 = ToDecimalNullable(FirstValue(row2, "Descuento1")),
-                Descuento2 = ToDecimalNullable(FirstValue(row2, "Descuento2")),
-                Descuento3 = ToDecimalNullable(FirstValue(row2, "Descuento3")),
-                TotalDescuentoComercial = ToDecimalNullable(FirstValue(row2, "TDesCo")),
-                DescuentoPP = ToDecimalNullable(FirstValue(row2, "DescuentoPP")),
-                TotalDescuentoPP = ToDecimalNullable(FirstValue(row2, "TDesPP")),
-                PorcentajeIrpf = ToDecimalNullable(FirstValue(row2, "PorcentajeIRPF", "IRPF")),
-                TotalIrpf = ToDecimalNullable(FirstValue(row2, "TIRPF", "TotalIRPF")),
-                PorcentajeRetencionGarantia = ToDecimalNullable(FirstValue(row2, "PorCientoRetenGarantia")),
+                // Un tramo sin usar se guarda con NULL (ImporteONulo), así que cuenta como cero.
+                Tramos = Enumerable.Range(1, 3).Select(i => new TramoIvaGuardado(
+                    Iva: ToDecimalNullable(FirstValue(row2, "Iva" + i)) ?? 0m,
+                    Re: ToDecimalNullable(FirstValue(row2, "RE" + i)) ?? 0m,
+                    Base: ToDecimalNullable(FirstValue(row2, "BaseImponible" + i)) ?? 0m,
+                    CuotaIva: ToDecimalNullable(FirstValue(row2, "TIva" + i)) ?? 0m,
+                    CuotaRe: ToDecimalNullable(FirstValue(row2, "TRE" + i)) ?? 0m)).ToList(),
+                Descuento1 = ToDecimalNullable(FirstValue(row2, "Descuento1")) ?? 0m,
+                Descuento2 = ToDecimalNullable(FirstValue(row2, "Descuento2")) ?? 0m,
+                Descuento3 = ToDecimalNullable(FirstValue(row2, "Descuento3")) ?? 0m,
+                TotalDescuentoComercial = ToDecimalNullable(FirstValue(row2, "TDesCo")) ?? 0m,
+                DescuentoPP = ToDecimalNullable(FirstValue(row2, "DescuentoPP")) ?? 0m,
+                TotalDescuentoPP = ToDecimalNullable(FirstValue(row2, "TDesPP")) ?? 0m,
+                PorcentajeIrpf = ToDecimalNullable(FirstValue(row2, "PorcentajeIRPF", "IRPF")) ?? 0m,
+                TotalIrpf = ToDecimalNullable(FirstValue(row2, "TIRPF", "TotalIRPF")) ?? 0m,
+                PorcentajeRetencionGarantia = ToDecimalNullable(FirstValue(row2, "PorCientoRetenGarantia")) ?? 0m,
                 TotalRetencionGarantia = ToBool(FirstValue(row2, "RetencionGarantia")) ? (ToDecimalNullable(FirstValue(row2, "TotalRetenGarantia")) ?? 0m) : 0m,
                 Total = Convert.ToDecimal(FirstValue(row2, "Total"), CultureInfo.InvariantCulture)
             };

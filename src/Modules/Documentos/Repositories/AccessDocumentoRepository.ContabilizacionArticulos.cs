@@ -264,8 +264,6 @@ public partial class AccessDocumentoRepository
         return contrapartidas;
     }
 
-    private sealed record GrupoApunteArticulo(string Cuenta, decimal Peso, string CentroCosteComun, List<SolvaDor.Shared.Contabilidad.TrozoDeLaFactura> Trozos);
-
     /// <summary>
     /// Resuelve, línea a línea, la subcuenta de contrapartida que corresponde: la del artículo
     /// de la línea o, si no tiene, la cuenta por defecto de la contabilización.
@@ -473,13 +471,6 @@ public partial class AccessDocumentoRepository
         return new AlTerminar(() => _fechaAnaliticaDeLaFactura.Value = antes);
     }
 
-    private sealed class AlTerminar : IDisposable
-    {
-        private readonly Action _alTerminar;
-        public AlTerminar(Action alTerminar) => _alTerminar = alTerminar;
-        public void Dispose() => _alTerminar();
-    }
-
     /// <summary>
     /// Escribe la analítica de UN apunte de una factura: solo si su cuenta la lleva, con su
     /// fecha analítica, sus meses de reparto y sus imputaciones en cada eje.
@@ -535,7 +526,7 @@ public partial class AccessDocumentoRepository
             // El aviso sale de ReglasCuentasDeLaFactura y se registra también como incidencia.
             string aviso = SolvaDor.Shared.Contabilidad.ReglasCuentasDeLaFactura.ElAvisoDeLaCuenta(
                 cual.PorQueSeDescarto, cual.Descartada, esCompra);
-            Shared.Services.IncidenciaHelper.Registrar(aviso);
+            SolvaDor.Shared.Services.IncidenciaHelper.Registrar(aviso);
             return aviso;
         }
 
@@ -543,7 +534,7 @@ public partial class AccessDocumentoRepository
         // mensaje lo lleva ReglasCuentasDeLaFactura.
         if (cual.SeHaSaltadoAlguna)
         {
-            Shared.Services.IncidenciaHelper.Registrar(
+            SolvaDor.Shared.Services.IncidenciaHelper.Registrar(
                 SolvaDor.Shared.Contabilidad.ReglasCuentasDeLaFactura.LaIncidenciaDeLaCuentaQueSeSalto(
                     cual, numeroFactura, esCompra));
         }
@@ -567,7 +558,7 @@ public partial class AccessDocumentoRepository
         // account, because only the usable ones are returned.
         foreach (SolvaDor.Shared.Contabilidad.CuentaDeArticuloDescartada descartada in deLosArticulos.LasQueNoSirven)
         {
-            Shared.Services.IncidenciaHelper.Registrar(
+            SolvaDor.Shared.Services.IncidenciaHelper.Registrar(
                 $"Artículo {descartada.CodArticulo}: su cuenta de {(esCompra ? "Compras" : "Ventas")} («{descartada.Cuenta}») no sirve para " +
                 "contabilizar (no es del grupo 6 ni del 7, o es la misma que la del tercero), así que esa línea se ha contabilizado con la cuenta de la factura. " +
                 "Corrige la \"Contrapartida\" en la ficha del artículo.");

@@ -14,10 +14,6 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 
 public partial class AccessDocumentoRepository
 {
-    // Los campos se buscan por su nombre entre las columnas de la tabla.
-    private const string CampoNumSerieFactura = "NumSerieFactura";
-    private const string CampoFechaOperacion = "FechaOperacion";
-    private const string CampoDescripcionOperacionFactura = "DescripcionOperacion";
 
     public string TextoDeLoQueSeVaARegistrar(string codCliente, string numFactura, string seccion)
     {

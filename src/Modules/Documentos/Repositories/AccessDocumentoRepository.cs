@@ -18,6 +18,7 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
+    // Los campos se buscan por su nombre entre las columnas de la tabla.
     private const string CampoNumSerieFactura = "NumSerieFactura";
     private const string CampoNumSerieFacturaRectificada = "NumSerieFacturaRectificada";
     private const string TablaSeriesFacturacion = "SeriesFacturacion";
@@ -27,6 +28,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     private const string CampoNumFacturaSustitutiva = "NumFacturaSustitutiva";
     private const string TablaRegistrosOficiales = "RegistrosOficiales";
 
+    /// <summary>Mensaje que se da cuando se pide deshacer una factura ya emitida: VeriFactu no admite borrarla ni alterarla.</summary>
     public const string MensajeDeshacerFacturaBloqueado =
         "Deshacer una factura ya no está permitido: la normativa de facturación (VERI*FACTU) no admite " +
         "borrar ni alterar una factura emitida. Si la factura es incorrecta, hay que emitir una factura " +

@@ -427,47 +427,4 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     }
 
     #endregion
-
-    [ObservableProperty]
-    private string observaciones;
-
-    [ObservableProperty]
-    private string articuloAviso;
-
-    [ObservableProperty]
-    private string fechaFactura;
-
-    [ObservableProperty]
-    private string numFactura;
-
-    [ObservableProperty]
-    private bool rectificativa;
-
-    [ObservableProperty]
-    private string aCuenta;
-
-    [ObservableProperty]
-    private string asientoAC;
-
-    [ObservableProperty]
-    private string fechaAC;
-
-    [ObservableProperty]
-    private string docRelacionadoEC;
-
-    [ObservableProperty]
-    private bool documentoServido;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(MostrarAvisoRiesgoCliente))]
-    private string avisoRiesgoCliente;
-
-    [ObservableProperty]
-    private string descripcionOperacion;
-
-    [ObservableProperty]
-    private string cliProRelacionadoEC;
-
-    [ObservableProperty]
-    private string fechaFacturaRelacionadoEC;
 }

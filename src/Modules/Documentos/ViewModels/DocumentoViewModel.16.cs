@@ -8,11 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
-using SolvaDor.Modules.Productos.Repositories;
-using SolvaDor.Shared.Legacy;
-using SolvaDor.Modules.Productos.Models;
 using SolvaDor.Shared.Data;
-using SolvaDor.Shared.Pdf;
 using SolvaDor.Shared.Services;
 using SolvaDor.Shared.ViewModels;
 

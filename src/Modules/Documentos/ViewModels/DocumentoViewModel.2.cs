@@ -81,10 +81,19 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [ObservableProperty] private string descuentoComercial = "";
     [ObservableProperty] private string descuentoPP = "";
     [ObservableProperty] private string codFormaPago = "";
+    /// <summary>
+    /// Each field generates a public property that raises PropertyChanged, with partial
+    /// On...Changing/On...Changed hooks. Assign through the property, not the field, or the screen
+    /// gets no notification.
+    /// </summary>
     [ObservableProperty] private string codTipoPago = "";
     [ObservableProperty] private string codMoneda = "";
     [ObservableProperty] private string descripcionMoneda = "";
     [ObservableProperty] private string codIva = "";
+    /// <summary>
+    /// Numeric amounts here are kept as strings, so empty or non-numeric text typed by the user is
+    /// stored as entered.
+    /// </summary>
     [ObservableProperty] private string porcentajeRetencionGarantia = "";
     [ObservableProperty] private string codDireccion = "";
     [ObservableProperty] private string codDireccionEnvio = "";
@@ -106,14 +115,25 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [ObservableProperty] private string codContacto = "";
     [ObservableProperty] private string lineaCodAlmacen = "";
     [ObservableProperty] private string lineaLote = "";
+    /// <summary>
+    /// Expiry is also a string, so any text format is accepted as entered.
+    /// </summary>
     [ObservableProperty] private string lineaCaducidad = "";
     private string _stockLoteOriginal = string.Empty;
     [ObservableProperty] private string lineaCodTalla = "";
+    /// <summary>
+    /// Pending-line fields are strings so they hold raw text as typed; any number in them must
+    /// be parsed before use, and an empty string is their starting state.
+    /// </summary>
     [ObservableProperty] private string lineaCodColor = "";
     private string _stockTallaOriginal = string.Empty;
     private string _stockColorOriginal = string.Empty;
     [ObservableProperty] private string lineaCodArticulo = "";
     [ObservableProperty] private string lineaDescripcion = "";
+    /// <summary>
+    /// Quantity and price stay as text, so partial or invalid input can sit here without
+    /// failing the assignment.
+    /// </summary>
     [ObservableProperty] private string lineaCantidad = "";
     [ObservableProperty] private string lineaPrecio = "";
     [ObservableProperty] private string lineaCodIva = "";
@@ -123,16 +143,27 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [ObservableProperty] private string lineaTotal = "";
     [ObservableProperty] private string lineaCodDescuento = "";
     [ObservableProperty] private string lineaDescripcionDescuento = "";
+    /// <summary>
+    /// The three discount percentages are kept as separate values rather than combined into one
+    /// field.
+    /// </summary>
     [ObservableProperty] private string lineaDescuento1 = "";
     [ObservableProperty] private string lineaDescuento2 = "";
     [ObservableProperty] private string lineaDescuento3 = "";
+    // Campos de modo edición de línea pendiente de guardar
     [ObservableProperty] private string lineaCodEstado = "";
     [ObservableProperty] private string lineaDescripcionEstado = "";
     [ObservableProperty] private string lineaFechaEntrega = "";
     [ObservableProperty] private string lineaCodCentroCoste = "";
+    /// <summary>
+    /// Starts as a hex colour string, so anything assigned later must be a colour text the view
+    /// can read.
+    /// </summary>
     [ObservableProperty] private string articuloAvisoColor = "#000000";
+    // Campos de stock informativo del artículo de la línea pendiente
     [ObservableProperty] private string lineaStock = "";
     private IReadOnlyCollection<string> _columnasDeLaCabecera = Array.Empty<string>();
+    // Totales calculados de toda la cabecera
     [ObservableProperty] private string totalDocumento = "0";
     [ObservableProperty] private string totalBaseImponibleDocumento = "0";
     [ObservableProperty] private string totalCuotaIvaDocumento = "0";
@@ -159,7 +190,6 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
     public ObservableCollection<FacturaOrigenLineaVisual> LineasOrigenFactura { get; } = [];
 
-    private string _avisoOrigenFactura = string.Empty;
     private string _bandaRectificativa = "";
 
     [ObservableProperty] private string descripcionOperacion = "";

@@ -15,7 +15,6 @@ using SolvaDor.Shared.Datos;
 using SolvaDor.Shared.Documentos;
 using SolvaDor.Shared.I18n;
 using SolvaDor.Shared.Services;
-using SolvaDor.Shared.UI;
 using SolvaDor.Shared.ViewModels;
 
 namespace SolvaDor.Modules.Documentos.ViewModels

@@ -447,7 +447,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             if (!_cabeceraGuardadaFisicamente)
             {
                 ReservarNumeroSiEsNuevo();
-                _repository.GuardarCabecera(Config, _cabeceraActual, userTablet: false);
+                _repository.GuardarCabecera(Config, _cabeceraActual, registrarVitacora: false);
                 _cabeceraGuardadaFisicamente = true;
             }
 

@@ -80,7 +80,7 @@ public partial class DocumentoViewModel
     /// Al revisar una línea con el mismo artículo y almacén, lo que ya tenía del lote
     /// original se suma a lo disponible de ese lote.
     /// </summary>
-    private System.Collections.Generic.IReadOnlyList<Shared.Articulos.TrozoDeLote> PartirLaLineaPorLotes(out string aviso)
+    private System.Collections.Generic.IReadOnlyList<SolvaDor.Shared.Articulos.TrozoDeLote> PartirLaLineaPorLotes(out string aviso)
     {
         aviso = string.Empty;
 
@@ -90,7 +90,7 @@ public partial class DocumentoViewModel
         // With no lot column or no warehouse, nothing is split and no notice is given.
         if (!MostrarLoteLinea || codAlmacen.Length == 0)
         {
-            return System.Array.Empty<Shared.Articulos.TrozoDeLote>();
+            return System.Array.Empty<SolvaDor.Shared.Articulos.TrozoDeLote>();
         }
 
         // Purchases bring new lots in, so there is nothing to split. The only check is that a lot
@@ -103,12 +103,12 @@ public partial class DocumentoViewModel
             {
                 aviso = LanguageService.T("Lotes.Aviso.CompraSinLote");
             }
-            return System.Array.Empty<Shared.Articulos.TrozoDeLote>();
+            return System.Array.Empty<SolvaDor.Shared.Articulos.TrozoDeLote>();
         }
 
-        IReadOnlyList<Shared.Articulos.TrozoDeLote> trozos;
+        IReadOnlyList<SolvaDor.Shared.Articulos.TrozoDeLote> trozos;
         List<string> avisos;
-        List<Shared.Articulos.LoteDisponible> lotes;
+        List<SolvaDor.Shared.Articulos.LoteDisponible> lotes;
         using (DbConnection cn = AppSession.CrearConexionEmpresa())
         {
             cn.Open();
@@ -132,7 +132,7 @@ public partial class DocumentoViewModel
         }
         // The lot list is read on its own connection, which is closed before splitting. Repartir
         // works only on this in-memory copy, and nothing is reserved in the database here.
-        trozos = Shared.Articulos.ReglasLotes.Repartir(cantidad, lotes, LineaLote);
+        trozos = SolvaDor.Shared.Articulos.ReglasLotes.Repartir(cantidad, lotes, LineaLote);
 
         // La línea se queda con el primer trozo; el resto se devuelve aparte.
         LineaLote = trozos[0].Lote;
@@ -156,7 +156,7 @@ public partial class DocumentoViewModel
         // Se avisa de todos los lotes caducados que se han cogido.
         List<string> caducados = trozos
             .Select(t => lotes.FirstOrDefault(l => string.Equals(l.Lote, t.Lote, System.StringComparison.OrdinalIgnoreCase)))
-            .Where(l => l != null && Shared.Articulos.ReglasLotes.EstaCaducado(l.Caducidad, System.DateTime.Today))
+            .Where(l => l != null && SolvaDor.Shared.Articulos.ReglasLotes.EstaCaducado(l.Caducidad, System.DateTime.Today))
             .Select(l => l!.Lote)
             .ToList();
         if (caducados.Count > 0)

@@ -8,7 +8,6 @@ using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Articulos.Repositories;
 using SolvaDor.Modules.Cartera.Services;
 using SolvaDor.Modules.Cartera.Repositories;
-using SolvaDor.Shared.Cartera;
 using SolvaDor.Shared.Articulos;
 using SolvaDor.Shared.ViewModels;
 
@@ -37,6 +36,10 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [ObservableProperty] private bool sujetoPasivo;
     [ObservableProperty] private bool retencionGarantia;
     
+    /// <summary>
+    /// Holds the whole address object, while CodDireccionEnvio holds only a code. Each raises its
+    /// own change notification.
+    /// </summary>
     [ObservableProperty] private DireccionDocumento? direccionEnvioSeleccionada;
     [ObservableProperty] private ContactoDocumento? contactoSeleccionado;
     
@@ -50,6 +53,10 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [ObservableProperty] private bool mostrarTallasLinea;
     private HashSet<string>? _articulosConTallas;
 
+    /// <summary>
+    /// Flags whether the pending-line fields are in edit mode; the line-edit fields below only
+    /// matter while this is true.
+    /// </summary>
     [ObservableProperty] private bool editandoLineaPendiente;
     [ObservableProperty] private bool hayIrpfDocumento;
     [ObservableProperty] private bool hayRecargoDocumento;

@@ -388,15 +388,6 @@ public partial class DocumentoWindow : Window
         CabeceraDocumento.IsVisible = e.NewSize.Height >= 860;
     }
 
-    private void DocumentoWindow_KeyDown(object? sender, KeyEventArgs e)
-    {
-        // Key events carry the modifier state, so KeyDown and KeyUp both refresh the Shift flag
-        // from the event itself.
-        _shiftPulsadoActualmente = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-        if (DataContext is DocumentoViewModel vm)
-            vm.ShiftPulsadoParaDescripcionAmpliada = _shiftPulsadoActualmente;
-    }
-
     private void DocumentoWindow_KeyUp(object? sender, KeyEventArgs e)
     {
         _shiftPulsadoActualmente = e.KeyModifiers.HasFlag(KeyModifiers.Shift);

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using SolvaDor.Modules.Documentos.ViewModels;
 using SolvaDor.Shared.I18n;
-using SolvaDor.Shared.Printing;
 using ZXing;
 using ZXing.Common;
 using Avalonia.Media.Imaging;
@@ -13,7 +12,6 @@ using System;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SolvaDor.Shared.Theme;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -21,7 +19,6 @@ namespace SolvaDor.Modules.Documentos.Views;
 
 public partial class DocumentoWindow : Window
 {
-    private sealed record Sitio(int Fila, int Columna, int Ocupa);
 
     /// <summary>
     /// A button counts as a delete button when its name, its content text or its tooltip contains

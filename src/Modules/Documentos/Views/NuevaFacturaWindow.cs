@@ -56,12 +56,12 @@ public sealed class NuevaFacturaWindow : Window
         _numeroFacturaTextBox = CrearTextBox(170, "*", readOnly: false);
         _fechaTextBox = esProveedor
             ? CrearTextBox(170, fechaFactura.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture), readOnly: false)
-            : CrearTextBox(170, Shared.Documentos.FechaDeLaFacturaDeCliente.LaDeHoy().ToString("dd/MM/yyyy", CultureInfo.CurrentCulture), readOnly: true);
+            : CrearTextBox(170, SolvaDor.Shared.Documentos.FechaDeLaFacturaDeCliente.LaDeHoy().ToString("dd/MM/yyyy", CultureInfo.CurrentCulture), readOnly: true);
         if (!esProveedor)
         {
             _fechaTextBox.IsTabStop = false;
             _fechaTextBox.Background = new SolidColorBrush(Color.Parse("#F0F0F0"));
-            ToolTip.SetTip(_fechaTextBox, Shared.Documentos.FechaDeLaFacturaDeCliente.PorQueNoSeCambia());
+            ToolTip.SetTip(_fechaTextBox, SolvaDor.Shared.Documentos.FechaDeLaFacturaDeCliente.PorQueNoSeCambia());
         }
 
         _avisoTextBlock = new TextBlock
@@ -161,13 +161,13 @@ public sealed class NuevaFacturaWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 300
             },
-            IsChecked = Shared.Services.AppSession.RevisarVencimientosAlFacturar,
+            IsChecked = SolvaDor.Shared.Services.AppSession.RevisarVencimientosAlFacturar,
             Margin = new Thickness(12, 0, 12, 0)
         };
         // The setting is written to the session as soon as the box is toggled, so it sticks even
         // if the dialog is cancelled.
         _revisarVencimientosCheck.IsCheckedChanged += (_, _) =>
-            Shared.Services.AppSession.RevisarVencimientosAlFacturar =
+            SolvaDor.Shared.Services.AppSession.RevisarVencimientosAlFacturar =
                 _revisarVencimientosCheck.IsChecked == true;
 
         var buttonsGroup = new GroupBox
@@ -300,28 +300,28 @@ public sealed class NuevaFacturaWindow : Window
             return;
         }
 
-        var estado = Shared.Datos.NumeroDeFactura.Comprobar(
+        var estado = SolvaDor.Shared.Datos.NumeroDeFactura.Comprobar(
             numero, _numeroFacturaSugerido, false);
         // The warning only blocks the first press. A second Aceptar with the same number passes,
         // because the flag is still set.
-        if (Shared.Datos.NumeroDeFactura.HayQueDecirAlgo(estado) && !_avisoDelNumeroYaVisto)
+        if (SolvaDor.Shared.Datos.NumeroDeFactura.HayQueDecirAlgo(estado) && !_avisoDelNumeroYaVisto)
         {
             _avisoDelNumeroYaVisto = true;
             _avisoTextBlock.Foreground = Brushes.DarkOrange;
             // With suggested 120, typing 125 gives DejaUnHueco and typing 115 gives the other
             // message. Either one is shown only when HayQueDecirAlgo says the state deserves it.
-            _avisoTextBlock.Text = estado == Shared.Datos.EstadoNumeroDeFactura.DejaUnHueco
+            _avisoTextBlock.Text = estado == SolvaDor.Shared.Datos.EstadoNumeroDeFactura.DejaUnHueco
                 ? string.Format(
                     CultureInfo.CurrentCulture,
-                    Shared.I18n.LanguageService.T(
+                    SolvaDor.Shared.I18n.LanguageService.T(
                         "Factura.Numero.DejaUnHueco",
                         "El siguiente número era el {0} y has puesto el {1}: se saltan {2} número(s). No pasa nada con Hacienda (el número oficial lo pone el programa aparte), pero compruébalo. Vuelve a pulsar Aceptar para seguir."),
                     _numeroFacturaSugerido,
                     numero,
-                    Shared.Datos.NumeroDeFactura.CuantosSeSaltan(numero, _numeroFacturaSugerido))
+                    SolvaDor.Shared.Datos.NumeroDeFactura.CuantosSeSaltan(numero, _numeroFacturaSugerido))
                 : string.Format(
                     CultureInfo.CurrentCulture,
-                    Shared.I18n.LanguageService.T(
+                    SolvaDor.Shared.I18n.LanguageService.T(
                         "Factura.Numero.VaPorDetras",
                         "El siguiente número era el {0} y has puesto el {1}, que va por detrás. Si ese número ya está usado, no se podrá facturar. Vuelve a pulsar Aceptar para seguir."),
                     _numeroFacturaSugerido,
@@ -335,7 +335,7 @@ public sealed class NuevaFacturaWindow : Window
         // Only the supplier date is parsed, using the current culture.
         if (!_esProveedor)
         {
-            fechaFactura = Shared.Documentos.FechaDeLaFacturaDeCliente.LaDeHoy();
+            fechaFactura = SolvaDor.Shared.Documentos.FechaDeLaFacturaDeCliente.LaDeHoy();
         }
         else if (!DateTime.TryParse(_fechaTextBox.Text?.Trim() ?? string.Empty, CultureInfo.CurrentCulture, DateTimeStyles.None, out fechaFactura))
         {
