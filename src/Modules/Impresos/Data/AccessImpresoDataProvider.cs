@@ -325,7 +325,7 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
 
         PedidoOPresupuestoDelImpreso.Clase queSaca =
             PedidoOPresupuestoDelImpreso.QueSaca(tipoDelDocumento, definition?.Categoria);
-        if (queSaca == PedidoOPresupuestoDelImpreso.Clase.TodoJunto)
+        if (queSaca == PedidoOPresupuestoDelImpreso.Clase.NoSeSabe)
             return sql;
 
         string? tabla = PedidoOPresupuestoDelImpreso.TablaDelFrom(group.FromSql);
@@ -352,7 +352,7 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
             return sql;
         }
 
-        AddDiagnostic($"Grupo '{group.Name}': solo {(queSaca == PedidoOPresupuestoDelImpreso.Clase.Pedido ? "pedidos" : "presupuestos")} ({(tipoDelDocumento.HasValue && PedidoOPresupuestoDelImpreso.DelDocumento(tipoDelDocumento.Value) != PedidoOPresupuestoDelImpreso.Clase.TodoJunto ? "lo es el documento que se imprime" : "lo dice el impreso")}).");
+        AddDiagnostic($"Grupo '{group.Name}': solo {(queSaca == PedidoOPresupuestoDelImpreso.Clase.Pedido ? "pedidos" : "presupuestos")} ({(tipoDelDocumento.HasValue && PedidoOPresupuestoDelImpreso.DelDocumento(tipoDelDocumento.Value) != PedidoOPresupuestoDelImpreso.Clase.NoSeSabe ? "lo es el documento que se imprime" : "lo dice el impreso")}).");
         return InsertWhere(sql, condicion);
     }
 

@@ -133,12 +133,34 @@ public sealed class LegacyCalculation
     public string ResetGroup { get; set; } = string.Empty;      // reinicia si canvia de valor
 }
 
-public enum LegacyFieldKind { Text, Graphic, Image, Qr }
-public enum LegacyGraphicKind { Line, Frame, Cross }
-public enum LegacyTextAlign { Left, Center, Right }
-public enum LegacyGroupType { Root, Normal, Group }
+// Códigos del primer número de cada línea de [CAMPS]; los nombres en castellano y catalán son
+// el mismo código. TextFix/Dades y Formula/BlocDades llevan el grupo en la segunda columna.
+public enum LegacyFieldKind
+{
+    Desconegut = -1,
+    Text = 0, Static = 0, Constante = 0, CampoTexto = 0,
+    Dades = 1, TextFix = 1,
+    BlocDades = 2, Formula = 2,
+    Funcion = 3,
+    Calcul = 4,
+    Evalua = 5,
+    Totals = 6,
+    Comptador = 7,
+    Graphic = 8, Linea = 8,
+    Rectangulo = 9,
+    Ovalo = 10,
+    Image = 11, BitMap = 11,
+    CampOle = 12,
+    Grafico = 13,
+    Qr = 14, CodigoQR = 14
+}
+public enum LegacyGraphicKind { Line = 0, Frame = 1, Rectangle = 1, Caja = 1, Cross = 2 }
+// 1 (Izquierda) y 3 (AlPunto) se ajustan por la derecha; 2 centra.
+public enum LegacyTextAlign { Left = 0, Right = 1, Izquierda = 1, Center = 2, Centrado = 2, AlPunto = 3 }
+// Tipo de grupo: 0 cabecera, 1 grupo de datos con varias filas, 2 bloque de datos de una fila, 3 líneas (Cos).
+public enum LegacyGroupType { Root = 0, Capcalera = 0, Cabecera = 0, Normal = 1, Group = 2, BlocDades = 2, Cos = 3 }
 public enum LegacyPageJump { Center, Top, Bottom, Right, Left, Continue }
-public enum LegacyBlockPosition { Absolute, Relative }
+public enum LegacyBlockPosition { Absolute, Relative, Fin }
 
 public sealed class ListadoTreeNode
 {

@@ -19,7 +19,7 @@ public sealed class RiesgoCliPilotService
     {
         var definition = _parser.ParseFile(riesgoCliPath);
         // Parameters are fixed sample values; the date is today.
-        var executionService = new LegacyImpresoExecutionService(RiesgoCliSampleDataProvider.Create(), maxDetailRows: 2);
+        var executionService = new LegacyImpresoExecutionService(RiesgoCliSampleDataProvider.Create(), 2);
         var page = executionService.ExecuteFirstPage(definition, new Dictionary<string, object?>
         {
             ["CodClienteI"] = "4300000008",

@@ -224,7 +224,7 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
     private void DrawAlbCliCortoHeader(int pageIndex, int pageCount)
     {
         AddRect(5, 5, 110, 27, Brushes.Gray, 0.25);
-        AddText("Impreso: " + Path.GetFileName(_path), 6, 4.8, 4.8, bold: true, foreground: Brushes.DarkSlateGray);
+        AddText("Impreso: " + Path.GetFileName(_path), 6, 4.8, 4.8, bold: true, color: Brushes.DarkSlateGray);
         AddText(Val("NombreEmpresa", "Empresa", "", "Modificar desde Tablas - Empresas"), 10, 32, 6.3);
         AddText("C.I.F./N.I.F.", 69, 32, 6.3);
         AddText(Val("NifEmpresa", "Nif"), 85, 32, 6.3);
@@ -342,9 +342,9 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
         if (!AddImage("Anagrama.BMP", 5, 15, 95, 45, 100))
         {
             AddText("Ponga aquí su LOGO.", 12, 20, 13, bold: true);
-            AddText("LOGO", 58, 20, 13, bold: true, foreground: Brushes.Crimson);
+            AddText("LOGO", 58, 20, 13, bold: true, color: Brushes.Crimson);
             AddText("Modificar desde Tablas - Empresas, pestaña Gestión", 12, 31, 7, bold: true);
-            AddText("Puede doble clic encima del logo, se abrirá el panel donde podrá modificar el logo.", 12, 42, 5.2, foreground: Brushes.Green);
+            AddText("Puede doble clic encima del logo, se abrirá el panel donde podrá modificar el logo.", 12, 42, 5.2, color: Brushes.Green);
         }
 
         // The company block here is fixed sample text, not data from the row.

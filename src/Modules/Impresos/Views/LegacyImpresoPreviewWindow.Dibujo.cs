@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 using ZXing;
-using ZXing.SkiaSharp;
 using SolvaDor.Modules.Impresos.Data;
 using SolvaDor.Modules.Impresos.Engine;
 using SolvaDor.Modules.Impresos.Models;

@@ -394,7 +394,7 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
     /// but is not literally zero, such as a word, is returned unchanged rather than shown as 0. A
     /// literal zero is blanked when blankIfZero is set.
     /// </summary>
-    private static string FormatNum(string value, int decimals, bool blankIfZero = false)
+    private static string FormatNum(string value, int decimals = 2, bool blankIfZero = false)
     {
         decimal d = ParseDecimal(value);
 

@@ -70,9 +70,9 @@ public static class Modelo340CalculoService
             .Texto(13, tipoPresentacion == "Substitutiva" ? numeroComplementaSustituye.PadLeft(13, '0') : "0000000000000")
             .Texto(2, periodoAeat)
             .NumeroEntero(9, resultado.NumRegistros)
-            .Numero(18, resultado.TotalBaseImponible, incluirSigno: true)
-            .Numero(18, resultado.TotalCuotaIva, incluirSigno: true)
-            .Numero(18, resultado.TotalFacturas, incluirSigno: true)
+            .Numero(18, resultado.TotalBaseImponible, conSigno: true)
+            .Numero(18, resultado.TotalCuotaIva, conSigno: true)
+            .Numero(18, resultado.TotalFacturas, conSigno: true)
             .Blancos(190)
             .Texto(9, RegistroAeatBuilder.LimpiarNif(nifRepresentante))
             .Blancos(101)
@@ -182,14 +182,14 @@ public static class Modelo340CalculoService
 
             // The VAT rate is written with its sign, like the amounts, so each band line carries
             // rate, base, quota and total for that band alone.
-            registro.Numero(5, tramo.PorcIva, incluirSigno: true); // D117-D121
+            registro.Numero(5, tramo.PorcIva, conSigno: true); // D117-D121
 
             // The total is per band, not per invoice: base 100 and quota 21 give 121 in this
             // record, and the header total is the sum of these.
             decimal totalFactura = tramo.Base + tramo.CuotaIva;
             // D122-D135 base, D136-D149 cuota, D150-D163 total, D164-D177 a cero
-            registro.Numero(14, tramo.Base, incluirSigno: true).Numero(14, tramo.CuotaIva, incluirSigno: true)
-                .Numero(14, totalFactura, incluirSigno: true).Numero(14, 0, incluirSigno: true);
+            registro.Numero(14, tramo.Base, conSigno: true).Numero(14, tramo.CuotaIva, conSigno: true)
+                .Numero(14, totalFactura, conSigno: true).Numero(14, 0, conSigno: true);
 
             registro.Texto(40, factura.NumFactura) // D178-D217
                     .Texto(18, numeroRegistro.ToString(CultureInfo.InvariantCulture)); // D218-D235
@@ -202,7 +202,7 @@ public static class Modelo340CalculoService
                     .NumeroEntero(2, tramos.Count) // D244-D245 nº registros de detalle por factura
                     .Blancos(120) // D246-D365
                     .Numero(5, tramo.PorcRe) // D366-D370
-                    .Numero(14, tramo.CuotaRe, incluirSigno: true) // D371-D384
+                    .Numero(14, tramo.CuotaRe, conSigno: true) // D371-D384
                     .Blancos(116); // D385-D500
             }
             else

@@ -71,7 +71,7 @@ public static class Modelo347CalculoService
             .Texto(2, tipoPresentacion == "Substitutiva" ? " S" : "  ")
             .Texto(13, tipoPresentacion == "Substitutiva" ? numeroComplementaSustituye.PadLeft(13, '0') : "0000000000000")
             .NumeroEntero(9, lineasClientes.Count + lineasProveedores.Count)
-            .Numero(16, resultado.ImporteTotalAnual, incluirSigno: true)
+            .Numero(16, resultado.ImporteTotalAnual, conSigno: true)
             .Blancos(9)
             .Blancos(1)
             .Blancos(15)
@@ -190,18 +190,18 @@ public static class Modelo347CalculoService
             .Texto(2, codigoPais == "ES" ? "  " : codigoPais) // 79-80
             .Blancos(1) // 81
             .Texto(1, claveOperacion) // 82 - "A": compras, "B": ventas.
-            .Numero(16, linea.ImporteAnual, incluirSigno: true) // 83-98
+            .Numero(16, linea.ImporteAnual, conSigno: true) // 83-98
             .Blancos(1) // 99
             .Blancos(1) // 100
             .Numero(15, linea.ImporteMetalico) // 101-115 - operaciones en efectivo (superior a 6.000 €)
-            .Numero(16, linea.ImporteInmueblesAnual, incluirSigno: true) // 116-131 - importe de inmuebles
+            .Numero(16, linea.ImporteInmueblesAnual, conSigno: true) // 116-131 - importe de inmuebles
             .Texto(4, linea.ImporteMetalico > 0m ? ejercicio : "0000"); // 132-135
 
         // 136-263: importe de cada trimestre y su parte correspondiente a inmuebles.
         for (int t = 0; t < 4; t++)
         {
-            registro.Numero(16, linea.Trimestres[t], incluirSigno: true) // 136-151 / 168-183 / 200-215 / 232-247
-                .Numero(16, linea.TrimestresInmuebles[t], incluirSigno: true); // 152-167 / 184-199 / 216-231 / 248-263
+            registro.Numero(16, linea.Trimestres[t], conSigno: true) // 136-151 / 168-183 / 200-215 / 232-247
+                .Numero(16, linea.TrimestresInmuebles[t], conSigno: true); // 152-167 / 184-199 / 216-231 / 248-263
         }
         registro.Blancos(17) // 264-280
             .Blancos(3) // 281-283

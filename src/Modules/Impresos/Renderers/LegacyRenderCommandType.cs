@@ -1,0 +1,3 @@
+namespace SolvaDor.Modules.Impresos.Renderers;
+
+public enum LegacyRenderCommandType { Text, Line, Rectangle, Image }
