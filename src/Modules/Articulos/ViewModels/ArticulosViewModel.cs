@@ -14,10 +14,8 @@ using SolvaDor.Shared.Services;
 using System.Collections.Generic;
 using SolvaDor.Modules.Articulos.Services;
 using SolvaDor.Modules.Clientes.Repositories;
-using SolvaDor.Modules.Usuarios.Services;
 using SolvaDor.Modules.Seguridad.Models;
 using SolvaDor.Modules.Seguridad.Services;
-using SolvaDor.Modules.Seguridad.Constants;
 
 namespace SolvaDor.Modules.Articulos.ViewModels;
 

@@ -30,16 +30,6 @@ public partial class ArticulosWindow : Window
     internal static FuncDataTemplate<object> PrevisionComprasCellTemplate { get; } = CrearCeldaNumerica("PrevisionCompras");
     internal static FuncDataTemplate<object> PrevisionVentasCellTemplate { get; } = CrearCeldaNumerica("PrevisionVentas");
 
-    public ArticulosWindow()
-    {
-        InitializeComponent();
-        DataContext = VM;
-        // Dg exists only after InitializeComponent, so the helper must be built after it.
-        _helper = new ArticulosGridHelper(Dg, this);
-        // The load result is discarded, so an exception from InitializeAsync is not observed here.
-        Opened += (_, _) => _ = VM.InitializeAsync();
-    }
-
     /// <summary>
     /// The binding path is resolved against each row's data context at run time, so a misspelt
     /// property name only leaves the cell empty instead of failing to compile.

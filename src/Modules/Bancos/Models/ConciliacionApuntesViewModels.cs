@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SolvaDor.Modules.Administracion.Services;
 using SolvaDor.Modules.Bancos.Services;
 using SolvaDor.Modules.Bancos.Views;
-using SolvaDor.Shared.Helpers;
 using SolvaDor.Shared.Models;
-using SolvaDor.Shared.Session;
 
 namespace SolvaDor.Modules.Bancos.Models;
 

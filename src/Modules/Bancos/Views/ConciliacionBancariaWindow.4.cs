@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using SolvaDor.Shared;
 using SolvaDor.Shared.Controls;
-using SolvaDor.Shared.Tablet;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -24,36 +24,6 @@ namespace SolvaDor.Modules.Bancos.Views;
 
 public sealed partial class ConciliacionBancariaWindow : Window
 {
-    private sealed class ReciboFilaCandidata
-    {
-        public ReciboDocumento Recibo { get; }
-        public string Etiqueta { get; }
-        public string Fecha { get; }
-        public string Importe { get; }
-        public string Estado { get; }
-        public string Pagado { get; }
-        public string Cuadre { get; }
-        public string FacturaRaw { get; }
-        public string ReciboRaw { get; }
-        public string NumFacturaRaw { get; }
-        public bool Sugerido { get; }
-
-        public ReciboFilaCandidata(ReciboDocumento recibo, string etiqueta, string fecha, string importe, string estado, string pagado, string cuadre, string facturaRaw, string reciboRaw, string numFacturaRaw, bool sugerido)
-        {
-            Recibo = recibo;
-            Etiqueta = etiqueta;
-            Fecha = fecha;
-            Importe = importe;
-            Estado = estado;
-            Pagado = pagado;
-            Cuadre = cuadre;
-            FacturaRaw = facturaRaw;
-            ReciboRaw = reciboRaw;
-            NumFacturaRaw = numFacturaRaw;
-            Sugerido = sugerido;
-        }
-    }
-
     /// <summary>
     /// async void because it is driven by a button click; every failure must be caught here, since
     /// an exception escaping would not reach any caller.

@@ -15,7 +15,6 @@ using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
-using SolvaDor.Modules.TesoreriaCompras.Models;
 using SolvaDor.Shared.Controls;
 
 namespace SolvaDor.Modules.Bancos.Views;
