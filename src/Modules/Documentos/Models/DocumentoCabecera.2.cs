@@ -20,5 +20,8 @@ public enum TipoDocumento
     AlbaranCliente,
     PresupuestoProveedor,
     PedidoProveedor,
-    AlbaranProveedor
+    AlbaranProveedor,
+    // Solo las pone la configuración de la factura que sale de un albarán (CrearConfigFacturaDesdeAlbaran).
+    FacturaCliente,
+    FacturaProveedor
 }

@@ -296,7 +296,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // and the exception is thrown again.
             tx.Commit();
 
-            _vitacora.Registrar(VitacoraAccion.Guardar, config, $"Alta de Factura Directa Nº {nOrden} ({(esProveedor ? "Proveedor" : "Cliente")} {codTercero}). Total: {totalFinal:0.00}.{(totalIrpf != 0m ? $" (IRPF {porcentajeIrpfAplicado:0.##}%: -{totalIrpf:0.00})" : string.Empty)}{(reT != 0m ? $" (Recargo de equivalencia: {reT:0.00})" : string.Empty)}{(porcentajeIrpfManual.HasValue && porcentajeIrpfManual.Value != aplicado ? $" IRPF puesto a mano en esta factura ({porcentajeIrpfManual.Value:0.##}%); la ficha dice {aplicado:0.##}%." : string.Empty)}");
+            _vitacora.Registrar(VitacoraAccion.Alta, config, $"Alta de Factura Directa Nº {nOrden} ({(esProveedor ? "Proveedor" : "Cliente")} {codTercero}). Total: {totalFinal:0.00}.{(totalIrpf != 0m ? $" (IRPF {porcentajeIrpfAplicado:0.##}%: -{totalIrpf:0.00})" : string.Empty)}{(reT != 0m ? $" (Recargo de equivalencia: {reT:0.00})" : string.Empty)}{(porcentajeIrpfManual.HasValue && porcentajeIrpfManual.Value != aplicado ? $" IRPF puesto a mano en esta factura ({porcentajeIrpfManual.Value:0.##}%); la ficha dice {aplicado:0.##}%." : string.Empty)}");
             SolvaDor.Shared.Services.IncidenciaHelper.Registrar(idAsiento);
             // Si no se ha creado asiento, se aplica el IVA no deducible cuando la empresa lo pide.
             if (esProveedor && idAsiento == null)

@@ -406,7 +406,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 tx.Commit();
                 // The log entry is written only after a successful commit. "siguiente - 1" is the
                 // last number assigned, 102 in the example above.
-                _vitacora.Registrar(VitacoraAccion.Actualizar, DocumentoConfig.FacturaProveedor, $"Renumeradas {orden.Count} Factura(s) de Proveedor entre {desde:dd/MM/yyyy} y {hasta:dd/MM/yyyy} (NOrden {numeroInicial} a {siguiente - 1}, {(soloSinNumero ? "solo sin número" : "todas")}).");
+                _vitacora.Registrar(VitacoraAccion.Modificacion, DocumentoConfig.FacturaProveedor, $"Renumeradas {orden.Count} Factura(s) de Proveedor entre {desde:dd/MM/yyyy} y {hasta:dd/MM/yyyy} (NOrden {numeroInicial} a {siguiente - 1}, {(soloSinNumero ? "solo sin número" : "todas")}).");
                 return orden.Count;
             }
             catch

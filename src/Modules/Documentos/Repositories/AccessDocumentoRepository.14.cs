@@ -329,12 +329,14 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             var contrapartidasArticulos = ResolverContrapartidasArticulos(
                 connection,
                 transaction,
-                lineasFactura.Select(l => l.CodArticulo));
+                lineasFactura.Select(l => l.CodArticulo),
+                esProveedor);
 
             // v77.2 — De las cuentas de ventas del artículo solo se usan las que sirven.
             contrapartidasArticulos = SoloLasCuentasDeArticuloQueSirvenV774(
                 contrapartidasArticulos,
-                codigoClienteContable);
+                codigoClienteContable,
+                esProveedor);
 
             ordenV62i = CrearApuntesPorArticuloV1(
                 connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion,

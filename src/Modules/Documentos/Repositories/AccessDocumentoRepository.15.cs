@@ -36,7 +36,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 FirstValue(proveedor, "Contrapartida"), config.ContrapartidaCompras, config.SubCuentaCompras,
                 SolvaDor.Shared.Datos.DatosInicialesEmpresa.ValorDeFabrica("SubCuentaCompras"), codProveedor);
             // Si la cuenta no sirve, el asiento queda pendiente en vez de errar
-            if (AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura).Length > 0)
+            if (AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true).Length > 0)
             {
                 // The account problem is reported by the warning itself. Here the invoice is only
                 // left pending to be posted by hand.
@@ -147,11 +147,11 @@ namespace SolvaDor.Modules.Documentos.Repositories
             if (lineasCompras != 0)
             {
                 var cuentas = SoloLasCuentasDeArticuloQueSirvenV774(
-                    ResolverContrapartidasArticulos(connection, transaction, lineasCompletas.Select(l => l.CodArticulo)),
+                    ResolverContrapartidasArticulos(connection, transaction, lineasCompletas.Select(l => l.CodArticulo), true),
                     codProveedor, true);
                 var centros = CentrosPorDefectoDeLosArticulos(connection, transaction,
                     lineasCompletas.Select(l => l.CodArticulo));
-                var centroTercero = CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente);
+                var centroTercero = CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente, true);
                 numeroLinea = CrearApuntesPorArticuloV1(
                     connection,
                     transaction,
@@ -175,9 +175,9 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             // =============== IVA de compras y recargo de equivalencia ===============
             var apIva = ResolverApuntesDeIva(connection, transaction,
-                TramosConSuCodigoDeIva(resumen, lineasCompletas), cuentaIvaCompras, ivaContable);
+                TramosConSuCodigoDeIva(resumen, lineasCompletas), cuentaIvaCompras, ivaContable, true);
             numeroLinea = EscribirApuntesDeIva(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, numeroLinea, seccion,
-                textoFactura, apIva, esDebe: true, codMoneda, cambioMoneda);
+                textoFactura, apIva, esCompra: true, codMoneda, cambioMoneda);
 
             // =============== Descuentos comercial y por pronto pago (HABER) ===============
             if (descComercial != 0m && tieneCuentaDescComercial)
@@ -374,7 +374,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // Los centros por defecto de esas cuentas
             var centrosPorSubcuenta = ResolverCentrosCosteDefectoDeSubcuentas(connection, transaction,
                 tramosConCuenta.Select(x => x.Cuenta));
-            var centroTercero = CentroPorDefectoDelTercero(connection, transaction, codProveedor);
+            var centroTercero = CentroPorDefectoDelTercero(connection, transaction, codProveedor, true);
             var reglasJson = SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.LoDeLasReglas(connection, transaction);
             // There is nothing with a base to post. The message tells apart lines whose base was
             // read as 0 from an invoice that has no lines at all.
@@ -390,13 +390,13 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // written.
             if (tramosConCuenta.Any(x => string.IsNullOrWhiteSpace(x.Cuenta)))
             {
-                var avisoCeroV1 = AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura);
+                var avisoCeroV1 = AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true);
                 PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return avisoCeroV1;
             }
             if (cuentasFactura.SePuedeContabilizar)
             {
-                AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura);
+                AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true);
             }
             if (string.IsNullOrWhiteSpace(cuentaIvaCompras))
             {
@@ -455,9 +455,9 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             var apIva = ResolverApuntesDeIva(connection, transaction,
                 tramosConCuenta.Select(x => (x.T.TipoIva, x.T.TipoRecargo, Redondear2(x.T.Base), Redondear2(x.T.Cuota + x.T.CuotaRecargo), x.T.CodIva)),
-                cuentaIvaCompras, ivaContable);
+                cuentaIvaCompras, ivaContable, true);
             numeroLinea = EscribirApuntesDeIva(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, numeroLinea, seccion,
-                textoFactura, apIva, esDebe: true, monedaAsiento, cambioMoneda);
+                textoFactura, apIva, esCompra: true, monedaAsiento, cambioMoneda);
 
             var arancelVal = Redondear2(aranceles);
             if (arancelVal != 0m)

@@ -7,6 +7,7 @@ using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Shared.Contabilidad;
+using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Fiscal;
 
 namespace SolvaDor.Modules.Documentos.Repositories;

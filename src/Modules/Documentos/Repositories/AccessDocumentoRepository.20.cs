@@ -58,7 +58,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // La rectificativa es una factura de venta: su numeración oficial sale
         // del contador de ventas. Se prepara antes de abrir la transacción.
         ContextoNumeracionOficial numeracionOficial =
-            PrepararNumeracionOficial(connection, esCompra: false);
+            PrepararNumeracionOficial(connection, esProveedor: false);
 
         using DbTransaction transaction = connection.BeginTransaction();
         try
@@ -226,14 +226,14 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // notes.
         RegularizarStockOPrevisionDocumento(
             connection, transaction,
-            campoDestino: "StockActual",
+            campo: "StockActual",
             signo: 1,
-            lineasOrigen: lineas,
-            motivoMovimiento: $"Devolución de género por la factura rectificativa Nº {numeroRectificativa}, " +
+            lineas: lineas,
+            origen: $"Devolución de género por la factura rectificativa Nº {numeroRectificativa}, " +
                               $"que anula la factura Nº {original.NumFactura}",
-            numeroDocumentoOrigen: numeroRectificativa,
+            numDocumento: numeroRectificativa,
             seccion: seccion,
-            tablaRelacionada: "Factura rectificativa");
+            tipoDocumento: "Factura rectificativa");
 
         string albaranesTxt = string.Join(", ",
             albaranes.Select(a => a.NumAlbaran.ToString(CultureInfo.InvariantCulture)));

@@ -573,7 +573,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 // engine proposes.
                 var sugerido = ObtenerSiguienteNumeroDocumentoDesdeConexion(connection, config, seccionNueva);
                 throw new InvalidOperationException(ReglasDuplicarDocumento.PorQueNoSePuedeUsarEseNumero(
-                    numeroNuevo, esNumeroAutomatico: false, numeroSugerido: sugerido));
+                    numeroNuevo, estaLibre: false, elQueToca: sugerido));
             }
 
             // Header and lines are built by ReglasDuplicarDocumento with the new third party,
@@ -653,7 +653,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     /// <summary>
     /// AsyncLocal gives each async flow its own copy of this pair.
     /// </summary>
-    private static readonly AsyncLocal<(DateTime?, int)> _fechaAnaliticaDeLaFactura = new();
+    private static readonly AsyncLocal<(DateTime? Fecha, int Meses)> _fechaAnaliticaDeLaFactura = new();
 
     /// <summary>
     /// Un apunte del diario resuelto: su importe y la cuenta con la que se asienta.

@@ -1034,7 +1034,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // v5.6.8h-17: el modo de comisión se calcula una vez, fuera del bucle de líneas,
             // a partir del representante de la cabecera del documento.
             bool comisionSobreTotal = !esProveedor &&
-                ComisionDelRepresentante(pedido.CodRepresentante).sobreTotal;
+                ComisionDelRepresentante(pedido.CodRepresentante).baseComision;
 
             // Lines are renumbered from 1 in the order they come after the batch split, so one
             // order line can become several note lines.

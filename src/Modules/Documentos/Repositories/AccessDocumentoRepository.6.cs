@@ -99,7 +99,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         // La ficha del representante manda para todo el albarán:
         // un albarán entra en el cálculo de la comisión entero o no entra.
-        bool comisionSobreTotal = !esProveedor && ComisionDelRepresentante(cliente0.CodRepresentante).sobreTotal;
+        bool comisionSobreTotal = !esProveedor && ComisionDelRepresentante(cliente0.CodRepresentante).baseComision;
 
         // La cola de lotes se comparte entre todos los pedidos: lo que se lleva uno
         // ya no está disponible para el siguiente.

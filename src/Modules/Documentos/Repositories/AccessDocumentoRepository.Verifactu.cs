@@ -370,7 +370,7 @@ public partial class AccessDocumentoRepository
                 parametros.Add(seccion);
             }
             // Restricts the rows to corrective invoices only.
-            AgregarCondicionRectificativa(camposTabla, condiciones, parametros, verdadera: true);
+            AgregarCondicionRectificativa(camposTabla, condiciones, parametros, rectificativa: true);
 
             using var command = connection.CreateCommand();
             command.CommandText = DbEngineHelper.NumerarPlaceholders($"SELECT * FROM {C(tablaFacturas)} WHERE {string.Join(" AND ", condiciones)}");

@@ -62,7 +62,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             // A null context means the company does not declare to VERI*FACTU. This invoice is
             // refused in that case.
-            var contextoNumeracionOficial = PrepararNumeracionOficial(connection, esAlbaran: false);
+            var contextoNumeracionOficial = PrepararNumeracionOficial(connection, esProveedor: false);
 
             if (contextoNumeracionOficial == null)
                 throw new InvalidOperationException(

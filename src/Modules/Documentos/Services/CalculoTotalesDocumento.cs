@@ -100,7 +100,7 @@ namespace SolvaDor.Modules.Documentos.Services
             // Shipping goes in as a net line at its own VAT rate, and uses the surcharge of the
             // first band already accumulated, so it has to be added after the goods lines.
             if (portes != 0)
-                desglose.Acumular(ivaPortes, desglose.PrimerRecargo, portes, lineaNeta: true);
+                desglose.Acumular(ivaPortes, desglose.PrimerRecargo, portes, neta: true);
 
             // Document discounts are applied by band before the VAT quotas are taken; a VAT-free
             // document cancels those quotas only after this step, so the bases and discounts stay

@@ -38,9 +38,9 @@ namespace SolvaDor.Modules.Documentos.Services
             // This rule is checked here as well as in the buttons, so a call made from code cannot
             // skip it.
             string mal = ReglasRectificativa.PorQueNoSePuedeRectificar(
-                estaFacturada: true,
+                esFacturaDeCliente: true,
                 yaEsRectificativa: yaEsRectificativa,
-                numFactura: numFactura);
+                numeroFactura: numFactura);
             // A non-null message means the invoice cannot be corrected, and that message is thrown
             // as it is.
             if (mal != null) throw new InvalidOperationException(mal);

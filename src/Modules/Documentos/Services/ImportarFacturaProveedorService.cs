@@ -258,7 +258,7 @@ namespace SolvaDor.Modules.Documentos.Services
                         {
                             // Pedido → Albarán: se marcan todas las líneas como recibidas.
                             int numeroAlbaran = _documentoRepository.CrearAlbaranClienteDesdePedido(
-                                cabeceraPedido, lineasPedido, marcarPedidoComoRecibido: true);
+                                cabeceraPedido, lineasPedido, esProveedor: true);
                             numeroAlbaranCreado = numeroAlbaran;
 
                             // A blank section on the order falls back to the section resolved in

@@ -363,9 +363,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
             // Persisted on both checking and unchecking; the origin invoice is verified only when
             // marking as corrective.
-            PersistirRectificativaAlbaranV77();
+            PersistirRectificativaAlbaranV77(silencioso: true);
             if (value)
-                VerificarFacturaOrigenRectificativaV77();
+                VerificarFacturaOrigenRectificativaV77(silencioso: false);
         }
     }
 
@@ -382,13 +382,13 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             if (Rectificativa && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
                 CliProRelacionadoEC = CodCliente;
 
-            PersistirRectificativaAlbaranV77();
+            PersistirRectificativaAlbaranV77(silencioso: true);
             // The origin invoice is only verified once there is a related document number on a
             // corrective document.
             if (Rectificativa
                 && !string.IsNullOrWhiteSpace(value))
             {
-                VerificarFacturaOrigenRectificativaV77();
+                VerificarFacturaOrigenRectificativaV77(silencioso: false);
             }
         }
     }
@@ -415,13 +415,13 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         if (_cabeceraActual != null)
         {
             _cabeceraActual.FechaFacturaRelacionadoEC = value ?? "";
-            PersistirRectificativaAlbaranV77();
+            PersistirRectificativaAlbaranV77(silencioso: true);
             if (Rectificativa
                 && !string.IsNullOrWhiteSpace(DocRelacionadoEC)
                 && !string.IsNullOrWhiteSpace(value)
                 && value.Trim().Length >= 8)
             {
-                VerificarFacturaOrigenRectificativaV77();
+                VerificarFacturaOrigenRectificativaV77(silencioso: false);
             }
         }
     }

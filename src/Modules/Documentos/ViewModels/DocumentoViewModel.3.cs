@@ -381,7 +381,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 numeroFactura,
                 fechaFactura,
                 seccionFactura,
-                actualizarContador: numeroFacturaElegido <= 0); ///////// Si he elegido un número (aceptando una sugerencia de origen externo), no toco el contador: así no se "gasta" ni un número de más si después salta la alerta de duplicado.
+                numeroLoPoneElPrograma: numeroFacturaElegido <= 0); ///////// Si he elegido un número (aceptando una sugerencia de origen externo), no toco el contador: así no se "gasta" ni un número de más si después salta la alerta de duplicado.
 
             NumFactura = numeroFactura.ToString(CultureInfo.InvariantCulture);
             FechaFactura = fechaFactura.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);

@@ -237,9 +237,7 @@ namespace SolvaDor.Modules.Documentos.ViewModels
 
             try
             {
-                // Provisional delivery notes are excluded, so their lines and portes never reach
-                // the Facturae.
-                foreach (DocumentoCabecera albaran in _repository.ObtenerAlbaranesOrigenDeFactura(factura, incluirProvisionales: false))
+                foreach (DocumentoCabecera albaran in _repository.ObtenerAlbaranesOrigenDeFactura(factura))
                 {
                     lineas.AddRange(_repository.ObtenerLineas(DocumentoConfig.AlbaranCliente, albaran));
                     // Portes are added up once per delivery note, so two notes with 10.00 and 5.50

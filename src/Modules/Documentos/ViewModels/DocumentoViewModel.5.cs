@@ -56,7 +56,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
 			foreach (var bloque in bloques)
 			{
-				var linea = CrearLineaVacia();
+				var linea = CrearLineaVacia(posicion + 1);
 				linea.Descripcion = bloque;
 				Lineas.Insert(posicion, linea);
 				// Advancing the insert position keeps the blocks in text order under the active
@@ -520,6 +520,17 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 		return set;
 	}
 
+	// El valor del campo como texto; un campo que la tabla no tiene, o NULL, da "".
+	private static string LeerCampoDescuentoLinea(DbDataReader reader, string? campo)
+	{
+		if (string.IsNullOrWhiteSpace(campo))
+			return string.Empty;
+		int ordinal = reader.GetOrdinal(campo);
+		return reader.IsDBNull(ordinal)
+			? string.Empty
+			: Convert.ToString(reader.GetValue(ordinal), CultureInfo.CurrentCulture)?.Trim() ?? string.Empty;
+	}
+
 	private static string ResolverTablaDescuentoLinea(DbConnection connection, params string[] candidates)
 	{
 		var disponibles = new HashSet<string>(DbEngineHelper.ObtenerNombresTablas(connection), StringComparer.OrdinalIgnoreCase);
@@ -764,7 +775,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 	// IRPF y situación fiscal del IVA del tercero del documento.
 	private decimal PorcentajeIrpfDelTercero() => CondicionesFiscalesDelTercero().Porcentaje;
 
-	private bool OperacionSinIvaDelTercero() => CondicionesFiscalesDelTercero().SinIvaDelTercero;
+	private bool OperacionSinIvaDelTercero() => CondicionesFiscalesDelTercero().Exento;
 
-	private bool PortesSinIvaDelTercero() => CondicionesFiscalesDelTercero().PortesSinIva;
+	private bool PortesSinIvaDelTercero() => CondicionesFiscalesDelTercero().ObligatorioRepercutir;
 }

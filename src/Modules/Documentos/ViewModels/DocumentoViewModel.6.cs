@@ -235,7 +235,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             return;
         }
 
-        var nueva = CrearLineaVacia(Lineas.Count + 1, useInheritedValues: true);
+        var nueva = CrearLineaVacia(Lineas.Count + 1);
         Lineas.Add(nueva);
         RecalcularNumerosLinea();
         ForzarSeleccionLinea(nueva);
@@ -258,7 +258,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         // An IndexOf of -1, meaning the selection is no longer in the list, becomes 0, so the new
         // line goes at the top.
         var index = LineaSeleccionada is null ? Lineas.Count : Math.Max(0, Lineas.IndexOf(LineaSeleccionada));
-        var nueva = CrearLineaVacia(index + 1, useInheritedValues: true);
+        var nueva = CrearLineaVacia(index + 1);
         Lineas.Insert(index, nueva);
         RecalcularNumerosLinea();
         ForzarSeleccionLinea(nueva);
@@ -326,7 +326,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         {
             // With no selection, a blank line without inherited values is created, so the steps
             // below always have a line to work on.
-            var lineaVaciaAceptada = CrearLineaVacia(Lineas.Count + 1, useInheritedValues: false);
+            var lineaVaciaAceptada = CrearLineaVacia(Lineas.Count + 1);
             Lineas.Add(lineaVaciaAceptada);
             ForzarSeleccionLinea(lineaVaciaAceptada);
             RecalcularNumerosLinea();
@@ -479,7 +479,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 // The extra parts were not in the snapshot, so each one takes its own stock out of
                 // its own batch here, without size, colour or expiry date.
                 AplicarMovimientoStock(extra.CodArticulo, extra.CodAlmacen, ParseDecimalLinea(extra.Cantidad),
-                    entrada: false, lote: extra.Lote);
+                    revertir: false, lote: extra.Lote);
             }
 
             _aceptandoLinea = false;
@@ -535,7 +535,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // editing an existing line ends with that line selected.
             if (eraNuevaPendiente)
             {
-                var siguiente = CrearLineaVacia(Lineas.Count + 1, useInheritedValues: true);
+                var siguiente = CrearLineaVacia(Lineas.Count + 1);
                 Lineas.Add(siguiente);
                 RecalcularNumerosLinea();
                 ForzarSeleccionLinea(siguiente);
@@ -801,7 +801,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             AplicarMovimientoStock(_stockCodArticuloOriginal,
                                    _stockCodAlmacenOriginal,
                                    _stockCantidadOriginal,
-                                   entrada: true,
+                                   revertir: true,
                                    lote: _stockLoteOriginal,
                                    talla: _stockTallaOriginal,
                                    color: _stockColorOriginal);
@@ -809,7 +809,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
 
         if (!string.IsNullOrWhiteSpace(codArticuloNuevo) && cantidadNueva != 0m)
-            AplicarMovimientoStock(codArticuloNuevo, codAlmacenNuevo, cantidadNueva, entrada: false,
+            AplicarMovimientoStock(codArticuloNuevo, codAlmacenNuevo, cantidadNueva, revertir: false,
                 lote: LineaLote, talla: LineaCodTalla, color: LineaCodColor);
     }
 
@@ -822,7 +822,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         var cantidad = ParseDecimalLinea(linea.Cantidad);
         if (!string.IsNullOrWhiteSpace(codArticulo) && cantidad != 0m)
         {
-            AplicarMovimientoStock(codArticulo, codAlmacen, cantidad, entrada: true,
+            AplicarMovimientoStock(codArticulo, codAlmacen, cantidad, revertir: true,
                 lote: linea.Lote, talla: linea.CodTalla, color: linea.CodColor);
         }
     }

@@ -143,7 +143,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             if (padres.Count == 0) { BandaRectificativa = ""; return; }
 
             _bandaEsAviso = true;
-            string nums = string.Join(", ", padres.Select(r => "nº " + r.NumRectificativa));
+            string nums = string.Join(", ", padres.Select(r => "nº " + r.Numero));
             // The date is added only when exactly one corrective exists and it has a date. With
             // several, the band lists their numbers and count instead.
             string fecha = padres.Count == 1 && padres[0].Fecha != null

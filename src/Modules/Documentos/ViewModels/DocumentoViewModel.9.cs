@@ -567,7 +567,7 @@ private void ForzarCabeceraExactaDesdeAccess(string tipo, string? codCliente, st
         {
             var tabla = ResolverTablaExistente(
                 connection,
-                esProveedor ? "Proveedores" : "Clientes");
+                new[] { esProveedor ? "Proveedores" : "Clientes" });
 
             if (string.IsNullOrWhiteSpace(tabla))
                 return string.Empty;

@@ -68,9 +68,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     public const string TipoPagoContado = "C";
 
     private bool _aceptandoLinea;
-    private (string, (decimal, decimal, decimal))? _descuentoComercialRecordado;
-    private (string, decimal)? _ivaPortesRecordado;
-    private (string, decimal, bool, bool, bool, bool)? _irpfClienteRecordado;
+    private (string Codigo, (decimal, decimal, decimal) Porcentajes)? _descuentoComercialRecordado;
+    private (string Codigo, decimal Porcentaje)? _ivaPortesRecordado;
+    private (string Cod, decimal Pct, bool Comunitario, bool Extra, bool Obligatorio, bool Sini)? _irpfClienteRecordado;
     private DateTime? _caducidadDeLaLinea;
     private bool _bandaEsAviso;
     private bool _cargandoRectificativaV77;
