@@ -230,6 +230,18 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 		return texto[(separador + 1)..].Trim();
 	}
 
+	/// <summary>El precio de la línea en edición con su IVA, formateado: lo que enseña el desglose del precio (F6).</summary>
+	public string PvpConIvaFormateado
+	{
+		get
+		{
+			var iva = ParseDecimalLinea(LineaIva);
+			if (iva <= 0)
+				iva = ParseDecimalLinea(LineaCodIva);
+			return FormatearPrecioLinea(ParseDecimalLinea(LineaPrecio) * (1m + iva / 100m));
+		}
+	}
+
 	public bool AplicarPvpConIva(string pvpConIvaTexto)
 	{
 		var pvpConIva = ParseDecimalLinea(pvpConIvaTexto);

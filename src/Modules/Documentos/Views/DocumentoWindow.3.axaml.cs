@@ -614,7 +614,7 @@ public partial class DocumentoWindow : Window
                         "Guardar Facturae"),
                     SuggestedFileName =
                         "Facturae_" + vm.NumeroDocumento +
-                        (fichero.Estado == SolvaDor.Modules.Documentos.Facturae.EstadoFirmaFacturae.Firmado
+                        (fichero.Estado == SolvaDor.Modules.Documentos.Facturae.EstadoFirmaFacturae.Firmada
                             ? ""
                             : SolvaDor.Shared.I18n.LanguageService.T("Facturae.Guardar.SufijoSinFirmar",
                                 "_sin_firmar")) +

@@ -108,7 +108,7 @@ public partial class DocumentoWindow : Window
 
     private async Task MostrarDialogoPvpConIvaAsync(DocumentoViewModel vm)
     {
-        var padre = this.GetVisualRoot() as Window ?? this;
+        var padre = TopLevel.GetTopLevel(this) as Window ?? this;
         await new Views.PrecioDesglosadoDialog(vm.PvpConIvaFormateado).ShowDialog(padre);
     }
 

@@ -36,7 +36,7 @@ public partial class DocumentoWindow : Window
     private bool _enfocarArticuloAlAbrir;
     private bool _ventanaAbierta;
     private bool _laAccionEnCursoPoneSuPropioAviso;
-    private Dictionary<Control, (Sitio, Sitio)>? _sitiosDetalle;
+    private Dictionary<Control, (Sitio Estrecho, Sitio Ancho)>? _sitiosDetalle;
     private bool _detalleAncho;
     private bool _repartoPendiente;
     private string _ultimoErrorMostrado = string.Empty;

@@ -257,11 +257,11 @@ public sealed class FacturaDirectaWindow : Window
                 : LanguageService.T("Docs.FacturaDirecta.Subtitulo.Ventas", "Una factura a un cliente sin líneas: por totales y tramos de IVA"),
             PapelConMarcas = true
         };
-        if (TryFindResource("IconoFactura", out var icono))
+        if (this.TryFindResource("IconoFactura", out var icono))
         {
             cabeceraVentana.Icono = icono as Geometry;
         }
-        if (TryFindResource(esProveedor ? "IconoProveedores" : "IconoClientes", out var iconoTercero))
+        if (this.TryFindResource(esProveedor ? "IconoProveedores" : "IconoClientes", out var iconoTercero))
         {
             cabeceraVentana.Insignia = iconoTercero as Geometry;
         }

@@ -95,6 +95,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
 
     private readonly DataGrid _grid;
     private readonly TextBlock _resumenText;
+    private readonly Button _facturarButton;
     private readonly RadioButton _actuarTodosRadio;
     private readonly RadioButton _actuarSeleccionadosRadio;
     private List<FacturarGrupoCliente> _grupos = new();
@@ -654,7 +655,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
                 var unico = gruposAFacturar[0];
                 // The repository builds the detailed text on a background thread, using the first
                 // row's customer and section and all the note numbers of the group.
-                texto = await Task.Run(() => _repository.TextoDeLoQueSeVaARegistrarDeAlbaranes(unico[0].CodCliente, unico.Select(f => f.Numero).ToList(), unico[0].Seccion));
+                texto = await Task.Run(() => _repository.TextoDeLoQueSeVaARegistrarDeAlbaranes(unico[0].CodCliente, unico.Select(f => f.Numero).ToList(), unico[0].Seccion, FechaDeLasFacturas));
             }
             else
             {

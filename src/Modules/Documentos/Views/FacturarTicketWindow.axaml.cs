@@ -71,6 +71,112 @@ public sealed partial class FacturarTicketWindow : Window
     {
     }
 
+    private readonly Button _aceptar;
+
+    /// <summary>
+    /// Con el ticket del borrador en curso (ya marcado), o sin ninguno para elegirlos de la lista.
+    /// </summary>
+    public FacturarTicketWindow(TicketParaSustituir? ticket, string seccion)
+    {
+        _ticket = ticket;
+        _seccion = seccion;
+
+        Title = T("FacturarTicket.Titulo", "Factura a nombre del cliente");
+        Width = 980;
+        Height = 640;
+        MinWidth = 760;
+        MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = Fondo;
+
+        _codCliente = new TextBox { Width = 120 };
+        _nombreCliente = new TextBox { IsReadOnly = true };
+        _mensajeTexto = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        _mensaje = new Border
+        {
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(12, 8),
+            Margin = new Thickness(0, 10, 0, 0),
+            Child = _mensajeTexto,
+            IsVisible = false,
+        };
+        _avisosTexto = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Pincel("#92400E") };
+        _avisos = new Border
+        {
+            Background = Pincel("#FFFBEB"),
+            BorderBrush = Pincel("#FDE68A"),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(12, 8),
+            Margin = new Thickness(0, 10, 0, 0),
+            Child = _avisosTexto,
+            IsVisible = false,
+        };
+        _resumen = new TextBlock { Foreground = TextoSuave };
+        _total = new TextBlock { FontSize = 22, FontWeight = FontWeight.Bold, Foreground = Azul };
+        _listaTickets = new StackPanel { Spacing = 2 };
+
+        _aceptar = new Button { Content = T("FacturarTicket.Emitir", "Emitir la factura"), IsEnabled = false, IsDefault = true };
+        Button cancelar = new() { Content = T("Common.Cancel", "Cancelar"), IsCancel = true };
+        Button lupa = new() { Content = "..." };
+        ToolTip.SetTip(lupa, T("FacturarTicket.Buscar", "Buscar cliente (F2)"));
+
+        _aceptar.Click += async (_, _) => await EmitirAsync(_seccion);
+        cancelar.Click += (_, _) => Close();
+        lupa.Click += async (_, _) => await BuscarClienteAsync();
+        _codCliente.LostFocus += async (_, _) => await RepasarClienteEscritoAsync();
+        KeyDown += async (_, e) =>
+        {
+            if (e.Key == Key.F2)
+            {
+                e.Handled = true;
+                await BuscarClienteAsync();
+            }
+        };
+
+        // El ticket de partida puede no admitir sustitución (anulado, ya sustituido...).
+        _noSePuedeElTicket = ticket is null
+            ? null
+            : FacturaSustitutiva.PorQueNoSePuedeSustituir(new List<TicketParaSustituir> { ticket }, DateTime.Today);
+
+        StackPanel izquierda = new() { Spacing = 8 };
+        izquierda.Children.Add(TituloTarjeta(T("FacturarTicket.Tickets", "Tickets")));
+        izquierda.Children.Add(new ScrollViewer { Content = _listaTickets, MaxHeight = 460 });
+
+        StackPanel cliente = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+        cliente.Children.Add(_codCliente);
+        cliente.Children.Add(lupa);
+
+        StackPanel botones = new() { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+        botones.Children.Add(cancelar);
+        botones.Children.Add(_aceptar);
+
+        StackPanel derecha = new() { Spacing = 6 };
+        derecha.Children.Add(TituloTarjeta(T("FacturarTicket.ANombreDe", "A nombre de")));
+        derecha.Children.Add(cliente);
+        derecha.Children.Add(_nombreCliente);
+        derecha.Children.Add(_resumen);
+        derecha.Children.Add(_total);
+        derecha.Children.Add(Punto(T("FacturarTicket.Punto.Sustituye", "La factura sustituye a los tickets marcados: ellos quedan como están y ella los nombra.")));
+        derecha.Children.Add(_mensaje);
+        derecha.Children.Add(_avisos);
+        derecha.Children.Add(botones);
+
+        Grid cuerpo = new() { ColumnDefinitions = new ColumnDefinitions("*,380") };
+        Border tarjetaIzquierda = Tarjeta(izquierda, new Thickness(16, 16, 8, 16));
+        Border tarjetaDerecha = Tarjeta(derecha, new Thickness(8, 16, 16, 16));
+        Grid.SetColumn(tarjetaDerecha, 1);
+        cuerpo.Children.Add(tarjetaIzquierda);
+        cuerpo.Children.Add(tarjetaDerecha);
+        Content = cuerpo;
+
+        PintarLista();
+        ActualizarSeleccion();
+        if (_noSePuedeElTicket is not null)
+            Avisar(_noSePuedeElTicket, error: true);
+    }
+
     private static string T(string clave, string porDefecto)
         => LanguageService.T(clave, porDefecto);
 
@@ -113,7 +219,7 @@ public sealed partial class FacturarTicketWindow : Window
 
         if (this.TryFindResource("IconoAceptar", out object? recurso) && recurso is Geometry icono)
         {
-            circulo.Child = new Path
+            circulo.Child = new Avalonia.Controls.Shapes.Path
             {
                 Data = icono,
                 Fill = Pincel("#15803D"),
