@@ -92,6 +92,21 @@ public partial class MainMenuWindow : Window
         AlAbrirLicencia();
     }
 
+    /// <summary>El nodo del árbol de permisos con ese id, o null.</summary>
+    internal static NodoPermiso? Nodo(int id)
+    {
+        NodoPermiso? Buscar(IEnumerable<NodoPermiso> nodos)
+        {
+            foreach (var n in nodos)
+            {
+                if (n.Id == id) return n;
+                if (Buscar(n.Hijos) is { } hallado) return hallado;
+            }
+            return null;
+        }
+        return Buscar(CatalogoPermisos.Obtener());
+    }
+
     /// <summary>Botón del asistente: no tiene nodo en el árbol de permisos.</summary>
     internal const int NodoAsistente = -1;
 

@@ -1,0 +1,41 @@
+using SolvaDor.Modules.Crm.Services;
+using SolvaDor.Modules.Crm.Views;
+using SolvaDor.Shared.Services;
+
+namespace SolvaDor.Modules.Shell.Views;
+
+public partial class MainMenuWindow
+{
+    private const int NodoAvisoDelCrm = 1141;
+
+    /// <summary>Menú Ventas › CRM.</summary>
+    partial void AbrirDeCrm(int id, ref Task? tarea)
+    {
+        var usuario = AppSession.CurrentUser?.Usuario ?? "";
+        Avalonia.Controls.Window? ventana = id switch
+        {
+            1064 => new CrmOportunidadesWindow(usuario),
+            1065 => new TableroKanbanWindow(usuario),
+            1131 => new InformesDelCrmWindow(),
+            1068 => new EstadosDelCrmWindow(),
+            NodoAvisoDelCrm => new AvisoDelCrmWindow(AvisoDelCrmAlArrancar.Calcular(usuario, "", DateTime.Now)),
+            _ => null,
+        };
+        if (ventana is null) return;
+        ventana.Show();
+        tarea = Task.CompletedTask;
+    }
+
+    /// <summary>El aviso del CRM sale una vez por empresa, al abrirse el menú, si hay algo que enseñar.</summary>
+    partial void AlAbrirCrm()
+    {
+        Opened += (_, _) =>
+        {
+            if (Nodo(NodoAvisoDelCrm) is { } permiso && !SolvaDor.Modules.Seguridad.Services.PermisosContexto.EsVisible(permiso)) return;
+            var empresa = AppSession.CurrentCompany?.Codigo ?? "";
+            var aviso = AvisoDelCrmAlArrancar.Calcular(AppSession.CurrentUser?.Usuario ?? "", empresa, DateTime.Now);
+            AvisoDelCrmAlArrancar.Apuntar(empresa);
+            if (aviso.HayQueEnsenar) new AvisoDelCrmWindow(aviso).Show(this);
+        };
+    }
+}

@@ -1,0 +1,33 @@
+using Avalonia.Threading;
+using SolvaDor.Modules.Tablas.Configuracion.Services;
+using SolvaDor.Modules.Tablas.Configuracion.Views;
+
+namespace SolvaDor.Modules.Shell.Views;
+
+public partial class MainMenuWindow
+{
+    /// <summary>Menú Utilidades › Revisar NIF y tipo de IVA.</summary>
+    partial void AbrirDeTablas(int id, ref Task? tarea)
+    {
+        if (id != 1103) return;
+        new RevisionNifWindow().Show();
+        tarea = Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// El envío automático a la AEAT arranca con el menú y se para al cerrarlo; su estado es el
+    /// aviso de arriba de la ventana.
+    /// </summary>
+    partial void AlAbrirVerifactu()
+    {
+        var turno = EnvioAutomaticoVerifactu.Iniciar();
+        EventHandler<EstadoAvisoVerifactu> alCambiar = (_, estado) => Dispatcher.UIThread.Post(() => Avisar(estado.TextoCorto()));
+        EnvioAutomaticoVerifactu.EstadoCambiado += alCambiar;
+        Avisar(EnvioAutomaticoVerifactu.Estado.TextoCorto());
+        Closed += (_, _) =>
+        {
+            EnvioAutomaticoVerifactu.EstadoCambiado -= alCambiar;
+            EnvioAutomaticoVerifactu.Detener(turno);
+        };
+    }
+}
