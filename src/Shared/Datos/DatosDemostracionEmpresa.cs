@@ -152,11 +152,11 @@ public static class DatosDemostracionEmpresa
                 CodFormaPago: pago.FormaPago,
                 CodIva: i == 7 ? "10" : i == 19 ? "10" : i == 31 ? "E" : "21", // dos rebajados, uno exento
                 Riesgo: i % 4 == 0 ? 3_000m + i * 250m : 0m,
-                CodComercial: i % 10 == 3 ? "1" : "",
-                Dto1: i % 5 == 0 ? 3m : 0m,
-                Dto2: i % 7 == 0 ? 2m : 0m,
-                DiasVto1: i % 3 == 0 ? 10 : 0,
-                DiasVto2: i % 3 == 0 ? 25 : 0,
+                DescuentoEnLinea: i % 10 == 3 ? "1" : "",
+                DescuentoComercial: i % 5 == 0 ? 3m : 0m,
+                DescuentoPP: i % 7 == 0 ? 2m : 0m,
+                Dia1Pago: i % 3 == 0 ? 10 : 0,
+                Dia2Pago: i % 3 == 0 ? 25 : 0,
                 PorcentajeIrpf: persona && !esCliente ? 15 : 0));
         }
         return lista;

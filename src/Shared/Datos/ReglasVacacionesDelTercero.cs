@@ -50,6 +50,12 @@ public static partial class ReglasVacacionesDelTercero
     }
 
     /// <summary>
+    /// Un extremo vale si está vacío (sin vacaciones) o es un día posible.
+    /// </summary>
+    public static bool EsValida(string? texto) =>
+        string.IsNullOrWhiteSpace(texto) || MesYDia(texto) is not null;
+
+    /// <summary>
     /// El periodo vale si los dos extremos son válidos y están los dos
     /// rellenos o los dos vacíos.
     /// </summary>

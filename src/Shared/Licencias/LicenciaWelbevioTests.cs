@@ -235,17 +235,17 @@ public static class LicenciaWelbevioTests
         SituacionLicencia demo = Evaluar(Licencia("demo", caduca: "2026-11-20"), Activacion(hasta: "2026-12-20"));
 
         // Licencia completa: en los dos entornos.
-        Comprobar(ReglasLicencia.PuedeEmitirFactura(completa, soyOficial: false, hayPruebas: true), "completa en Legacy: factura");
-        Comprobar(ReglasLicencia.PuedeEmitirFactura(completa, soyOficial: true, hayPruebas: false), "completa en Producción: factura");
+        Comprobar(ReglasLicencia.PuedeEmitirFactura(completa, empresaEnModoOficial: false, empresaEnEntornoPruebas: true), "completa en Legacy: factura");
+        Comprobar(ReglasLicencia.PuedeEmitirFactura(completa, empresaEnModoOficial: true, empresaEnEntornoPruebas: false), "completa en Producción: factura");
 
         // Demo: solo en Oficial y solo la de Pruebas.
-        Comprobar(ReglasLicencia.PuedeEmitirFactura(demo, soyOficial: true, hayPruebas: true), "demo en Oficial + Pruebas: factura");
-        Comprobar(!ReglasLicencia.PuedeEmitirFactura(demo, soyOficial: true, hayPruebas: false), "demo en Producción: NO");
+        Comprobar(ReglasLicencia.PuedeEmitirFactura(demo, empresaEnModoOficial: true, empresaEnEntornoPruebas: true), "demo en Oficial + Pruebas: factura");
+        Comprobar(!ReglasLicencia.PuedeEmitirFactura(demo, empresaEnModoOficial: true, empresaEnEntornoPruebas: false), "demo en Producción: NO");
         // A demo in Legacy is refused because those invoices would be real.
-        Comprobar(!ReglasLicencia.PuedeEmitirFactura(demo, soyOficial: false, hayPruebas: true), "demo en Legacy: NO (serían facturas reales)");
+        Comprobar(!ReglasLicencia.PuedeEmitirFactura(demo, empresaEnModoOficial: false, empresaEnEntornoPruebas: true), "demo en Legacy: NO (serían facturas reales)");
 
         // Sin licencia válida, nada.
-        Comprobar(!ReglasLicencia.PuedeEmitirFactura(Evaluar(null, null), soyOficial: true, hayPruebas: true), "sin licencia: NO");
+        Comprobar(!ReglasLicencia.PuedeEmitirFactura(Evaluar(null, null), empresaEnModoOficial: true, empresaEnEntornoPruebas: true), "sin licencia: NO");
     }
 
     // ----------------------------------------------------------------------------------

@@ -29,7 +29,7 @@ public static class ReglasLicencia
     if (!TextoFirmado.TryLeerLicencia(textoLicencia, claves, out DatosLicencia licencia, out string? motivo))
     {
       return new SituacionLicencia(
-          EstadoLicencia.LicenciaNoValida, false, false, null, null,
+          EstadoLicencia.NoValida, false, false, null, null,
           "La licencia guardada no es válida. " + motivo);
     }
 
@@ -59,7 +59,7 @@ public static class ReglasLicencia
         !string.Equals(activacion.Huella, huella, StringComparison.OrdinalIgnoreCase))
     {
       return new SituacionLicencia(
-          EstadoLicencia.SinActivar, false, licencia.EsDemo, licencia, null,
+          EstadoLicencia.PendienteActivar, false, licencia.EsDemo, licencia, null,
           "Hay que activar la licencia en este equipo. Necesita conexión a internet solo un momento.");
     }
 

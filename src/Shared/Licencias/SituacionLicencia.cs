@@ -17,6 +17,6 @@ public sealed record SituacionLicencia(
     /// <summary>Hace falta activar en serio: con licencia y, o no hay activación todavía, o la que hay vence en menos de 30 días.</summary>
     public bool NecesitaActivar(DateOnly hoy) =>
         Licencia is not null
-        && Estado is EstadoLicencia.Valida or EstadoLicencia.Lee or EstadoLicencia.FueraSoporte or EstadoLicencia.ProximaCaducidad or EstadoLicencia.Caducada or EstadoLicencia.Revocada
+        && Estado is EstadoLicencia.Activa or EstadoLicencia.Demo or EstadoLicencia.PendienteActivar or EstadoLicencia.ActivacionCaducada or EstadoLicencia.VersionNoCubierta or EstadoLicencia.DemoCaducada
         && (ActivacionHasta is null || ActivacionHasta.Value.DayNumber - hoy.DayNumber < 30);
 }

@@ -51,6 +51,10 @@ public sealed partial class CopiasSeguridadWindow : Window
     private TextBox _cadaHoras = null!;
     private TextBox _minutosEntre = null!;
 
+    private Button _btnCopiar = null!;
+    private Button _btnVerificar = null!;
+    private Button _btnRestaurar = null!;
+
     private DataGrid _grid = null!;
     private TextBlock _estado = null!;
     private TextBox _detalle = null!;
@@ -305,7 +309,7 @@ public sealed partial class CopiasSeguridadWindow : Window
         }
 
         // Any engine that is not PostgreSQL is shown as Access.
-        var motor = empresa.Motor == Shared.Config.MotorBaseDatos.Postgres
+        var motor = empresa.Motor == SolvaDor.Shared.Config.MotorBaseDatos.Postgres
             ? "PostgreSQL (" + empresa.BaseDatosPostgres + ")"
             : "Access";
         return $"Empresa abierta: {empresa.NombreEmpresa} ({empresa.Codigo}) — {motor} — carpeta: {empresa.PathFicheros}";

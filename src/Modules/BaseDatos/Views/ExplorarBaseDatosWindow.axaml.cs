@@ -90,7 +90,7 @@ public partial class ExplorarBaseDatosWindow : Window
             var preferred = !string.IsNullOrWhiteSpace(selected) ? selected : _preferredExplorerDatabase;
             var options = ExplorerServerOptions() with { PreferredDatabase = preferred };
             options.Validate();
-            var databases = await _explorer.ListDatabasesAsync(options);
+            var databases = await _explorer.ListDatabasesAsync(options, CancellationToken.None);
             if (databases.Count == 0)
             {
                 throw new InvalidOperationException("El usuario no tiene ninguna base de datos disponible para conectar.");

@@ -34,7 +34,7 @@ public partial class MigrarAccessPostgresWindow : Window
     {
         var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
-            Title = Shared.I18n.LanguageService.T("BaseDatos.Field.RutaAccess"),
+            Title = SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Field.RutaAccess"),
             AllowMultiple = false,
             FileTypeFilter = [new Avalonia.Platform.Storage.FilePickerFileType("Access") { Patterns = ["*.accdb", "*.mdb"] }]
         });
@@ -73,7 +73,7 @@ public partial class MigrarAccessPostgresWindow : Window
     private async void Test_Click(object? s, Avalonia.Interactivity.RoutedEventArgs e) => await Run(async o =>
     {
         await _service.TestAsync(o, Log, CancellationToken.None);
-        return Shared.I18n.LanguageService.T("BaseDatos.Migrar.Status.ConexionesOk");
+        return SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Migrar.Status.ConexionesOk");
     });
 
     private async void Migrate_Click(object? s, Avalonia.Interactivity.RoutedEventArgs e)
@@ -85,10 +85,10 @@ public partial class MigrarAccessPostgresWindow : Window
             var target = string.IsNullOrWhiteSpace(TargetDbBox.Text) ? "?" : TargetDbBox.Text.Trim();
             if (!await DialogService.PreguntarSiNoAsync(
                 this,
-                Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearTitulo"),
-                string.Format(Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearMensaje"), target),
-                Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearBoton"),
-                Shared.I18n.LanguageService.T("Common.Cancel")))
+                SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearTitulo"),
+                string.Format(SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearMensaje"), target),
+                SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Migrar.Confirm.RecrearBoton"),
+                SolvaDor.Shared.I18n.LanguageService.T("Common.Cancel")))
                 return;
         }
 
@@ -102,7 +102,7 @@ public partial class MigrarAccessPostgresWindow : Window
                 StatusText.Text = x.Message;
             });
             await _service.MigrateAsync(o, Log, progress, CancellationToken.None);
-            return Shared.I18n.LanguageService.T("BaseDatos.Migrar.Status.MigracionOk");
+            return SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Migrar.Status.MigracionOk");
         });
     }
 
@@ -119,18 +119,18 @@ public partial class MigrarAccessPostgresWindow : Window
             // Validation runs inside the try, so invalid input is reported through the same log
             // and error dialog as a failed migration.
             o.Validate();
-            StatusText.Text = Shared.I18n.LanguageService.T("BaseDatos.Status.Trabajando");
+            StatusText.Text = SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Status.Trabajando");
             StatusText.Text = await action(o);
             Progress.Value = 100;
         }
         catch (Exception ex)
         {
-            StatusText.Text = Shared.I18n.LanguageService.T("BaseDatos.Status.Error");
+            StatusText.Text = SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Status.Error");
             Log("ERROR: " + ex.Message);
             // The message is logged first for a quick read, then the full exception text with its
             // stack trace.
             Log(ex.ToString());
-            await DialogService.MostrarErrorAsync(this, Shared.I18n.LanguageService.T("BaseDatos.Status.Error"), ex.Message);
+            await DialogService.MostrarErrorAsync(this, SolvaDor.Shared.I18n.LanguageService.T("BaseDatos.Status.Error"), ex.Message);
         }
         finally { TestButton.IsEnabled = MigrateButton.IsEnabled = true; }
     }

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using SolvaDor.Modules.BaseDatos.Models;
 using SolvaDor.Shared.Services;
 

@@ -130,8 +130,8 @@ public partial class LoginWindow : Window
                 if (SolvaDor.Shared.Fiscal.Oficial.LimitacionesDelPrograma.HayQuePreguntar(fechaHoraGuardada))
                 {
                     LimitacionesWindow ventanaLimitaciones = new LimitacionesWindow(
-                        mostrarRecibidas: true,
-                        fechaHoraAnterior: fechaHoraGuardada);
+                        hayQueAceptar: true,
+                        acuseGuardado: fechaHoraGuardada);
                     await ventanaLimitaciones.ShowDialog(this);
 
                     if (ventanaLimitaciones.Aceptada)
