@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
 
 namespace SolvaDor.Shared.Verifactu
 {

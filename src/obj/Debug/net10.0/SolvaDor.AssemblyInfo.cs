@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+6033e31d9e81f950a989cb47f59ec53e67a32460")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5690c566c4043306e4e8123720a81d2d00394cc7")]
 [assembly: System.Reflection.AssemblyProductAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -30,6 +30,7 @@ public sealed partial class MigrarCodigosPaisWindow : Window
     private DataGrid _grid = null!;
     private TextBlock _resumen = null!;
     private TextBox _detalle = null!;
+    private Button _botonAplicar = null!;
 
     private readonly Repositories.AccessMigracionPaisRepository _repository = new();
 

@@ -13,6 +13,8 @@ using System.Reflection;
 
 namespace SolvaDor.Modules.Tablas.ValoresPorDefecto.Repositories;
 
+using ValoresPorDefecto = SolvaDor.Modules.Tablas.ValoresPorDefecto.Models.ValoresPorDefecto;
+
 public sealed class AccessValoresPorDefectoRepository
 {
     /// <summary>

@@ -25,45 +25,6 @@ public enum TipoDiferenciaAeat
     VersionMasNueva
 }
 
-/// <summary>Un renglón de la comparación.</summary>
-public sealed class DiferenciaConLaAeat
-{
-    /// <summary>Qué tipo de diferencia es.</summary>
-    public TipoDiferenciaAeat Tipo { get; init; }
-    /// <summary>La factura a la que se refiere (si aplica).</summary>
-    public string NumSerieFactura { get; init; } = "";
-    /// <summary>Su fecha de expedición (si aplica).</summary>
-    public string FechaExpedicion { get; init; } = "";
-    /// <summary>True si la diferencia es grave.</summary>
-    public bool EsGrave { get; init; }
-    /// <summary>Frase que ve quien lo está mirando, en castellano llano.</summary>
-    public string Explicacion { get; init; } = "";
-}
-
-/// <summary>El resultado de cotejar.</summary>
-public sealed class ResultadoCotejoAeat
-{
-    /// <summary>El ejercicio cotejado.</summary>
-    public int Ejercicio { get; init; }
-    /// <summary>Cuántas facturas de «aquí» se cotejaron.</summary>
-    public int FacturasAqui { get; init; }
-    /// <summary>Cuántas facturas tiene la AEAT.</summary>
-    public int FacturasEnLaAeat { get; init; }
-    /// <summary>Lo que no cuadra.</summary>
-    public List<DiferenciaConLaAeat> Diferencias { get; } = [];
-    /// <summary>True si hay el mismo número de facturas en los dos lados y ninguna diferencia grave.</summary>
-    public bool Coinciden => FacturasAqui == FacturasEnLaAeat && !Diferencias.Any(d => d.EsGrave);
-
-    /// <summary>Las versiones del programa que la AEAT ha visto en estos registros, de más antigua a más nueva.</summary>
-    public List<string> VersionesVistas { get; } = [];
-
-    /// <summary>Las instalaciones del programa que han generado estos registros. Si hay más de una, hay más de una base de datos facturando.</summary>
-    public List<string> InstalacionesVistas { get; } = [];
-
-    /// <summary>La versión más antigua del programa que la AEAT ha visto, o vacío si no ha visto ninguna.</summary>
-    public string PrimeraVersion => VersionesVistas.Count > 0 ? VersionesVistas[0] : "";
-}
-
 /// <summary>
 /// Cotejo registro a registro de lo que la AEAT tiene, de esta empresa y de
 /// este ejercicio, contra lo que hay guardado aquí: qué cuadra y qué no.

@@ -7,16 +7,20 @@ namespace SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
 /// </summary>
 public sealed class DiferenciaConLaAeat
 {
+    /// <summary>Qué tipo de diferencia es.</summary>
     public TipoDiferenciaAeat Tipo { get; init; }
 
+    /// <summary>La factura a la que se refiere (si aplica).</summary>
     public string NumSerieFactura { get; init; } = "";
 
+    /// <summary>Su fecha de expedición (si aplica).</summary>
     public string FechaExpedicion { get; init; } = "";
 
+    /// <summary>Frase que ve quien lo está mirando, en castellano llano.</summary>
     public string Explicacion { get; init; } = "";
 
     /// <summary>
-    /// Si invalida el cotejo.
+    /// Si invalida el cotejo: true si la diferencia es grave.
     /// </summary>
     public bool EsGrave { get; init; } = true;
 
@@ -40,11 +44,17 @@ public sealed class ResultadoCotejoAeat
 
     public int Avisos => Diferencias.Count(d => !d.EsGrave);
 
+    /// <summary>Cuántas facturas de «aquí» se cotejaron.</summary>
     public int FacturasAqui { get; init; }
 
+    /// <summary>Cuántas facturas tiene la AEAT.</summary>
     public int FacturasEnLaAeat { get; init; }
 
+    /// <summary>El ejercicio cotejado.</summary>
     public int Ejercicio { get; init; }
+
+    /// <summary>True si hay el mismo número de facturas en los dos lados y ninguna diferencia grave.</summary>
+    public bool Coinciden => FacturasAqui == FacturasEnLaAeat && !Diferencias.Any(d => d.EsGrave);
 
     /// <summary>
     /// Resumen de una línea, para la bandeja o para un aviso.
@@ -113,11 +123,17 @@ public sealed class ResultadoCotejoAeat
         return sb.ToString();
     }
 
+    /// <summary>Lo que no cuadra.</summary>
     public List<DiferenciaConLaAeat> Diferencias { get; } = [];
 
+    /// <summary>Las versiones del programa que la AEAT ha visto en estos registros, de más antigua a más nueva.</summary>
     public List<string> VersionesVistas { get; } = [];
 
+    /// <summary>Las instalaciones del programa que han generado estos registros. Si hay más de una, hay más de una base de datos facturando.</summary>
     public List<string> InstalacionesVistas { get; } = [];
+
+    /// <summary>La versión más antigua del programa que la AEAT ha visto, o vacío si no ha visto ninguna.</summary>
+    public string PrimeraVersion => VersionesVistas.Count > 0 ? VersionesVistas[0] : "";
 
     /// <summary>
     /// Diferencias que apuntan a que se ha facturado desde otra copia de la base de datos: facturas que aquí no

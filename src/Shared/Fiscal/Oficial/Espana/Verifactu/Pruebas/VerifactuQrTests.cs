@@ -29,32 +29,32 @@ public static class VerifactuQrTests
         Comprobar("Apartado 4 - el '&' del nº de serie se codifica como %26",
             urlApartado4,
             VerifactuQr.ConstruirUrl("89890001K", "12345678&G33", new DateTime(2024, 1, 1), 241.4m,
-                verifactu: true, EntornoVerifactu.Pruebas));
+                emiteFacturasVerificables: true, EntornoVerifactu.Pruebas));
 
         // ---- URLs finales de pruebas y de producción (apartado 8) -------------
 
         Comprobar("Apartado 8.1 - pruebas, facturas verificables",
             "https://prewww2.aeat.es/wlpl/TIKE-CONT/ValidarQR?nif=89890001K&numserie=12345678-G33&fecha=01-09-2024&importe=241.40",
             VerifactuQr.ConstruirUrl("89890001K", "12345678-G33", new DateTime(2024, 9, 1), 241.40m,
-                verifactu: true, EntornoVerifactu.Pruebas));
+                emiteFacturasVerificables: true, EntornoVerifactu.Pruebas));
 
         Comprobar("Apartado 8.2 - pruebas, facturas no verificables",
             "https://prewww2.aeat.es/wlpl/TIKE-CONT/ValidarQRNoVerifactu?nif=89890001K&" +
             "numserie=12345678-G33&fecha=01-09-2024&importe=241.40",
             VerifactuQr.ConstruirUrl("89890001K", "12345678-G33", new DateTime(2024, 9, 1), 241.40m,
-                verifactu: false, EntornoVerifactu.Pruebas));
+                emiteFacturasVerificables: false, EntornoVerifactu.Pruebas));
 
         Comprobar("Apartado 8.3 - producción, facturas verificables",
             "https://www2.agenciatributaria.gob.es/wlpl/TIKE-CONT/ValidarQR?nif=89890001K&" +
             "numserie=12345678-G33&fecha=01-09-2024&importe=241.40",
             VerifactuQr.ConstruirUrl("89890001K", "12345678-G33", new DateTime(2024, 9, 1), 241.40m,
-                verifactu: true, EntornoVerifactu.Produccion));
+                emiteFacturasVerificables: true, EntornoVerifactu.Produccion));
 
         Comprobar("Apartado 8.4 - producción, facturas no verificables",
             "https://www2.agenciatributaria.gob.es/wlpl/TIKE-CONT/ValidarQRNoVerifactu?nif=89890001K&" +
             "numserie=12345678-G33&fecha=01-09-2024&importe=241.40",
             VerifactuQr.ConstruirUrl("89890001K", "12345678-G33", new DateTime(2024, 9, 1), 241.40m,
-                verifactu: false, EntornoVerifactu.Produccion));
+                emiteFacturasVerificables: false, EntornoVerifactu.Produccion));
 
         // ---- RFC3986: qué se codifica y qué no --------------------------------
 
@@ -80,7 +80,7 @@ public static class VerifactuQrTests
         // ---- Parámetros opcionales de la URL ----------------------------------
 
         var urlBase = VerifactuQr.ConstruirUrl("89890001K", "12345678-G33", new DateTime(2024, 9, 1), 241.40m,
-            verifactu: true, EntornoVerifactu.Produccion);
+            emiteFacturasVerificables: true, EntornoVerifactu.Produccion);
         // formato=json is always appended after the four required parameters.
         Comprobar("El 5.º parámetro formato=json se añade al final",
             urlBase + "&formato=json",
