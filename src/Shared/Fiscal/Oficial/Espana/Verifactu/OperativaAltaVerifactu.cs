@@ -16,6 +16,9 @@ namespace SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu
         /// <summary>La operación que toca; null si no se puede mandar nada (ver <see cref="PorQueNo"/>).</summary>
         public OperativaAlta? Operativa { get; init; }
 
+        /// <summary>Si hay alguna operación que mandar.</summary>
+        public bool SePuede => Operativa != null;
+
         /// <summary>
         /// The three corrective operations are sent with Subsanacion = S; a plain Alta is not.
         /// </summary>
