@@ -398,7 +398,7 @@ public sealed class BelvaLorOficialRepository
         => ReglasRegistroOficial.GeneraRegistros(
             new BelvaLorOficialRepository().Leer());
 
-    public int ContarRegistros(EntornoAeat? entorno)
+    public int ContarRegistros(EntornoAeat? entorno = null)
     {
         using DbConnection cn = AppSession.CrearConexionEmpresa();
         cn.Open();

@@ -47,6 +47,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
     private readonly AccessVitacoraRepository _vitacora = new();
     private TextBlock _vfEstado = null!;
     private TextBlock _vfAviso = null!;
+    private Button _vfPasarProduccion = null!, _vfVolverPruebas = null!;
     private TextBox _vfNumeroInstalacion = null!;
     private TextBox _vfCertificadoRuta = null!;
     private TextBox _vfCertificadoPassword = null!;
