@@ -22,6 +22,7 @@ public sealed partial class CorregirDatosFiscalesWindow : Window
     private readonly TextBox _nif, _nombre, _pais;
     private readonly CheckBox _comunitario, _extracomunitario, _sujetoPasivo, _territorio;
     private readonly TextBlock _cambios;
+    private readonly Button _aceptar;
     /// <summary>
     /// The reference snapshot for the whole life of the window. It is never overwritten, not even
     /// by Volcar.
