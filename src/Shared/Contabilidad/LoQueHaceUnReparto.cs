@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Npgsql;
-using SolvaDor.Data.ContainerDB;
-using SolvaDor.Shared.Logging.Domain;
 
 namespace SolvaDor.Shared.Contabilidad;
 
@@ -20,7 +18,7 @@ public sealed class LoQueHaceUnReparto
     /// zero pieces still counts as not running.
     /// </summary>
     public bool SeHace { get => (PorQueNoSeHace.Length == 0 && Trozos.Count > 0); }
-    public List<(FilaImputada Fila, List<ImputacionAnalitica> Escritura)> Escrituras { get; init; } = new List<(FilaImputada Fila, List<ImputacionAnalitica> Escritura)>();
+    public List<(FilaImputada Fila, List<ImputacionAnalitica> Imputaciones)> Escrituras { get; init; } = new List<(FilaImputada Fila, List<ImputacionAnalitica> Imputaciones)>();
     public DateTime? Desde { get; init; }
     public DateTime? Hasta { get; init; }
     public bool NoTocaEnEstaPasada { get; init; }

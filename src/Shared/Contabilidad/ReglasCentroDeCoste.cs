@@ -14,7 +14,7 @@ public static class ReglasCentroDeCoste
     {
         // A centre is proposed only when the entry type counts for analytics and the account falls
         // in some range. Otherwise an empty proposal is returned.
-        if (apunte is not null && ReglasAnalitica.ElAsientoCuentaParaLaAnalitica(apunte.TipoDeAsiento, tiposExcluidos) && ReglasAnalitica.QueHaceLaAnaliticaCon(apunte.Cuenta, rangos) != ComoEntraEnLaAnalitica.NoHaceNada)
+        if (apunte is not null && ReglasAnalitica.ElAsientoCuentaParaLaAnalitica(apunte.TipoDeAsiento, tiposExcluidos) && ReglasAnalitica.QueHaceLaAnaliticaCon(apunte.Cuenta, rangos) != UsoDeLaAnalitica.NoSeUsa)
             return ElPrimeroQueHaya(apunte);
         return new CentroPropuesto();
     }
@@ -144,7 +144,7 @@ public static class ReglasCentroDeCoste
     public static bool SeQuedaPendiente(LoQueSeSabeDelApunte apunte, IEnumerable<RangoDeCuentasAnaliticas> rangos, IEnumerable<string> tiposExcluidos)
         => apunte is not null
             && ReglasAnalitica.ElAsientoCuentaParaLaAnalitica(apunte.TipoDeAsiento, tiposExcluidos)
-            && ReglasAnalitica.QueHaceLaAnaliticaCon(apunte.Cuenta, rangos) != ComoEntraEnLaAnalitica.NoHaceNada
+            && ReglasAnalitica.QueHaceLaAnaliticaCon(apunte.Cuenta, rangos) != UsoDeLaAnalitica.NoSeUsa
             && !QueCentroLeToca(apunte, rangos, tiposExcluidos).HayCentro;
 
     /// <summary>De dónde sale un centro propuesto, como se dice en el aviso del alta.</summary>

@@ -284,8 +284,8 @@ namespace SolvaDor.Shared.Contabilidad
                 {
                     // For a distribution that doesn't use a template this stays empty, which is
                     // not null, so the template check below never fires for it.
-                    var codPlantilla = r.Como == ModoDeReparto.Plantilla ? PlantillaOrigen(o, r.IdPlantilla) : "";
-                    if (r.Como == ModoDeReparto.Plantilla && (codPlantilla == null || !plantillas.Contains(codPlantilla)))
+                    var codPlantilla = r.Como == ComoRepartePeriodico.ConUnaPlantilla ? PlantillaOrigen(o, r.IdPlantilla) : "";
+                    if (r.Como == ComoRepartePeriodico.ConUnaPlantilla && (codPlantilla == null || !plantillas.Contains(codPlantilla)))
                         porQueNo = LanguageService.T("Analitica.Regla.CopiarConfiguracion.12", "Reparte con una plantilla que no está en la empresa abierta.");
                     else if (isa != null)
                         porQueNo = string.Format(LanguageService.T("Analitica.Regla.CopiarConfiguracion.13", "Se pisaría con el reparto «{0}» de la empresa abierta."), ReglasRepartosPeriodicos.ComoSeLlama(isa));

@@ -3,7 +3,6 @@ namespace SolvaDor.Shared.Contabilidad;
 using System.Globalization;
 using SolvaDor.Shared.I18n;
 
-using SolvaDor.Shared.Importacion.Normalizacion;
 
 /* El presupuesto dentro del Excel de analítica.
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using System.Linq;
-using SolvaDor.Shared.Dominio;
 using SolvaDor.Shared.I18n;
 
 namespace SolvaDor.Shared.Contabilidad

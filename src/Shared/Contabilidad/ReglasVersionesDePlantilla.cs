@@ -232,6 +232,19 @@ namespace SolvaDor.Shared.Contabilidad
             return ComoSeDiceLaVigencia(version);
         }
 
+        // La vigencia dicha en humano: "siempre", "desde el ...", "hasta el ..." o "del ... al ...".
+        public static string ComoSeDiceLaVigencia(VersionDePlantilla version)
+        {
+            if (version == null) return "";
+            if (version.Desde == null && version.Hasta == null)
+                return LanguageService.T("Analitica.Regla.VersionesDePlantilla.Siempre", "siempre");
+            if (version.Hasta == null)
+                return string.Format(LanguageService.T("Analitica.Regla.VersionesDePlantilla.Desde", "desde el {0}"), ComoSeDiceElDia(version.Desde!.Value));
+            if (version.Desde == null)
+                return string.Format(LanguageService.T("Analitica.Regla.VersionesDePlantilla.Hasta", "hasta el {0}"), ComoSeDiceElDia(version.Hasta.Value));
+            return string.Format(LanguageService.T("Analitica.Regla.VersionesDePlantilla.DelAl", "del {0} al {1}"), ComoSeDiceElDia(version.Desde.Value), ComoSeDiceElDia(version.Hasta.Value));
+        }
+
         // El día entero, sin la hora.
         public static string ComoSeDiceElDia(DateTime dia)
         {

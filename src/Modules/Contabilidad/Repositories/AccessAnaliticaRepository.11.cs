@@ -217,7 +217,7 @@ public sealed partial class AccessAnaliticaRepository
     {
         if (imputaciones == null) return 0;
         if (!ExisteTabla(cn, TablaImputaciones)) return 0;
-        if (EstadoDeLaAnalitica(cn, tx) == EstadoAnalitica.Inactiva) return 0;
+        if (EstadoDeLaAnalitica(cn, tx) == ComoEstaLaAnalitica.Apagada) return 0;
 
         List<ImputacionAnalitica> aEscribir = imputaciones.Where(i => i != null).ToList();
         if (aEscribir.Count == 0) return 0;

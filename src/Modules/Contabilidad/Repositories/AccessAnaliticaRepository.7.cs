@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolvaDor.Shared.Contabilidad;
-using SolvaDor.Models;
-using SolvaDor.Services.Access;
 using SharedContab = SolvaDor.Shared.Contabilidad;
 
 namespace SolvaDor.Modules.Contabilidad.Repositories;
@@ -100,7 +98,7 @@ public sealed partial class AccessAnaliticaRepository
         // A rule with no accounts and a monthly frequency can still be saved in an older table,
         // since nothing would be lost.
         if ((!tieneCuentas && SharedContab.ReglasRepartosPeriodicos.LasCuentasDe(reparto.Cuentas).Count > 0)
-            || (!tieneFrecuencia && reparto.Frecuencia != SharedContab.FrecuenciaDeReparto.Mensual))
+            || (!tieneFrecuencia && reparto.Frecuencia != SharedContab.FrecuenciaDelReparto.Mensual))
         {
             throw new InvalidOperationException(
                 "La tabla de repartos de esta empresa no tiene sitio para las cuentas o la " +
@@ -130,7 +128,7 @@ public sealed partial class AccessAnaliticaRepository
                 (reparto.CodCentroOrigen ?? "").Trim(),
                 reparto.Orden,
                 (int)reparto.Como,
-                reparto.Como == SharedContab.ComoCobraSuParte.ConsumoDeLaPlantilla
+                reparto.Como == SharedContab.ComoRepartePeriodico.ConUnaPlantilla
                     ? reparto.IdPlantilla : 0,
                 reparto.Activo
             };
@@ -156,7 +154,7 @@ public sealed partial class AccessAnaliticaRepository
                 (reparto.CodCentroOrigen ?? "").Trim(),
                 reparto.Orden,
                 (int)reparto.Como,
-                reparto.Como == SharedContab.ComoCobraSuParte.ConsumoDeLaPlantilla
+                reparto.Como == SharedContab.ComoRepartePeriodico.ConUnaPlantilla
                     ? reparto.IdPlantilla : 0,
                 reparto.Activo
             };

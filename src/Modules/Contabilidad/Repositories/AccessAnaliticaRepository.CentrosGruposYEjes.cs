@@ -27,7 +27,7 @@ public sealed partial class AccessAnaliticaRepository
         cn.Open();
         // With analysis switched off, every centre is accepted, including an empty one on an
         // account that would require it.
-        if (EstadoDeLaAnalitica(cn, null) == SolvaDor.Shared.Contabilidad.EstadoDeLaAnalitica.Desconectada) return "";
+        if (EstadoDeLaAnalitica(cn, null) == SolvaDor.Shared.Contabilidad.ComoEstaLaAnalitica.Apagada) return "";
 
         var cod = (centro ?? "").Trim();
         if (cod.Length > 0)

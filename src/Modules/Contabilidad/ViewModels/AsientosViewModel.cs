@@ -146,7 +146,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                 using var conn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
                 conn.Open();
                 var estado = SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.EstadoDeLaAnalitica(conn, null);
-                return (estado != SolvaDor.Shared.Contabilidad.EstadoAnaliticaEmpresa.SinAnalitica,
+                return (estado != SolvaDor.Shared.Contabilidad.ComoEstaLaAnalitica.Apagada,
                         SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.ApuntesConFechaAnalitica(conn),
                         SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.ApuntesConMesesAnalitica(conn));
             }
@@ -764,7 +764,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             // The centre field is shown for any account the company's analytic ranges know how to
             // treat.
             MostrarCentroCosteLinea = SolvaDor.Shared.Contabilidad.ReglasAnalitica.QueHaceLaAnaliticaCon(value, LosTramosDeLaEmpresa())
-                != SolvaDor.Shared.Contabilidad.TratamientoAnalitico.NoSeSabe;
+                != SolvaDor.Shared.Contabilidad.UsoDeLaAnalitica.NoVaEnNingunRango;
             // Como en el referencial, al cambiar de subcuenta el centro de coste sugerido pasa a ser
             // el de esa cuenta (rellena el campo solo si está vacío; no pisa lo que ya se haya escrito).
             if (MostrarCentroCosteLinea && string.IsNullOrWhiteSpace(CentroCosteLinea))

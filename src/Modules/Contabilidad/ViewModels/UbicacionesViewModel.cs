@@ -2,7 +2,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SolvaDor.Shared.ViewModels;
-using SolvaDor.Shared.Views.Controls;
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 

@@ -748,7 +748,7 @@ public class RepartosPeriodicosWindow : Window
 
             _loDeSimular!.Text = ReglasRepartosPeriodicos.LoQueSeVaAHacer(
                 lo,
-                lo.Sum(h => h.Escrituras.Sum(e => e.imputaciones.Count)));
+                lo.Sum(h => h.Escrituras.Sum(e => e.Imputaciones.Count)));
             // Red whenever any common centre keeps money after the simulated run, since those
             // should end at zero.
             _loDeSimular.Foreground = queda.Count > 0 ? Avalonia.Media.Brushes.DarkRed : Avalonia.Media.Brushes.DarkBlue;
