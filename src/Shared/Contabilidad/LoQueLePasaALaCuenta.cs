@@ -1,10 +1,10 @@
 namespace SolvaDor.Shared.Contabilidad;
 
-/// <summary>Lo que le pasa a la cuenta de un artículo al contabilizar la factura.</summary>
+/// <summary>Por qué no sirve una cuenta para contabilizar una factura (el valor por defecto: sirve).</summary>
 public enum LoQueLePasaALaCuenta
 {
-    SeUsa,
-    NoExiste,
-    NoSirve,
-    Vacia,
+    Sirve,
+    NoEsDelGrupo6Ni7,
+    EsLaDelTercero,
+    NoHayNingunaQueSirva,
 }
