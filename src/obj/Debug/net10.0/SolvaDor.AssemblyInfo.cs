@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+6033e31d9e81f950a989cb47f59ec53e67a32460")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+98afe92b784edc129fbe103d838ef927371f23fd")]
 [assembly: System.Reflection.AssemblyProductAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
