@@ -34,6 +34,8 @@ public partial class CrmIncidenciasWindow : Window
     /// </summary>
     private CrmIncidencia _actual = new();
     private DataGrid _grid = null!;
+    private Button _btnTipoLookup = null!;
+    private Button _btnEstadoLookup = null!;
     private TabControl _tabs = null!;
     private RegistroBar _toolbar = null!;
     private TextBox _txtCodCliente = null!;

@@ -29,6 +29,7 @@ public partial class TarifaWindow : Window
     private bool _esNuevo;
     private readonly bool _permitirEditarCliGru;
     private ComboBox? _cmbOrigenCliGru;
+    private Button? _btnLookupCliGru;
 
     // --- Controles de interfaz ---
     private RegistroBar? _toolbar;

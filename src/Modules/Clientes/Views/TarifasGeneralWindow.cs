@@ -28,6 +28,7 @@ public partial class TarifasGeneralWindow : Window
     private readonly ComboBox _origenCombo;
     private readonly TextBox _txtCodigo;
     private readonly TextBox _txtNombre;
+    private readonly Button _btnLookupCliGru;
     private bool _toolbarWired;
 
     public TarifasGeneralWindow()
