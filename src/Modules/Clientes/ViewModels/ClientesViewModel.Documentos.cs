@@ -158,6 +158,12 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
         OnPropertyChanged(nameof(MostrarBotonNuevoAlbaran));
     }
 
+    /// <summary>
+    /// Shows the confirmation window modal over the active window; closing it counts as no.
+    /// </summary>
+    public async Task<bool> ConfirmarEnVentanaAsync(SolvaDor.Modules.Clientes.Dialogs.ConfirmarFacturaWindow ventana)
+        => await ventana.ShowDialog<bool>(SolvaDor.Shared.Services.DialogService.VentanaActiva()!);
+
     public List<(string Seccion, string Numero)> FacturasParaContabilizarCobro()
         => DocumentosClienteSeleccionados
             .Where(d => !d.Cobrado)

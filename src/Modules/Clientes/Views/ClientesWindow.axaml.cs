@@ -186,16 +186,14 @@ public partial class ClientesWindow : Window
             btnTraspasarPedido.Click += async (_, _) => await EjecutarTransformacionDocumentosAsync(
                 SolvaDor.Shared.I18n.LanguageService.T("Documentos.TraspasarPedido", "Traspasar Pedido"),
                 string.Format(SolvaDor.Shared.I18n.LanguageService.T("Documentos.QuiereTraspasarDoc", "Quieres Traspasar {0}?"), DocumentosSeleccionadosPlural()),
-                () => base.DataContext is SolvaDor.Modules.Clientes.ViewModels.ClientesViewModel vm ? vm.TraspasarPedidoSeleccionado() : string.Empty);
+                () => base.DataContext is SolvaDor.Modules.Clientes.ViewModels.ClientesViewModel vm ? vm.TraspasarPresupuestosSeleccionadosAPedido() : string.Empty);
         }
 
         var btnTraspasarAlbaran = this.FindControl<Button>("BtnTraspasarAlbaran");
         if (btnTraspasarAlbaran is not null)
         {
-            btnTraspasarAlbaran.Click += async (_, _) => await EjecutarTransformacionDocumentosAsync(
-                SolvaDor.Shared.I18n.LanguageService.T("Documentos.TraspasarAlbaran", "Traspasar Albarán"),
-                string.Format(SolvaDor.Shared.I18n.LanguageService.T("Documentos.QuiereTraspasarDoc", "Quieres Traspasar {0}?"), DocumentosSeleccionadosPlural()),
-                () => base.DataContext is SolvaDor.Modules.Clientes.ViewModels.ClientesViewModel vm ? vm.TraspasarAlbaranSeleccionado() : string.Empty);
+            // Los pedidos se sirven en AceptarPedidoWindow, que pide las cantidades y avisa ella misma.
+            btnTraspasarAlbaran.Click += async (_, _) => await TraspasarPedidosSeleccionadosAAlbaranAsync();
         }
 
         var btnFacturarAlbaranes = this.FindControl<Button>("BtnFacturarAlbaranes");
@@ -214,14 +212,11 @@ public partial class ClientesWindow : Window
                     var confirmar = base.DataContext is ClientesViewModel cvm2
                         && await cvm2.ConfirmarEnVentanaAsync(new SolvaDor.Modules.Clientes.Dialogs.ConfirmarFacturaWindow(cvm2));
                     if (!confirmar) return string.Empty; // cancelado: no se factura
-                    // An empty or whitespace mode falls back to the session's order section;
-                    // otherwise the mode is trimmed before use, so " A " becomes "A".
-                    var seccionFactura = string.IsNullOrWhiteSpace(vm.SeccionDocumentoModo)
-                        ? SolvaDor.Shared.Services.AppSession.SeccionPedidosCli
-                        : vm.SeccionDocumentoModo.Trim();
-                    return SolvaDor.Shared.Services.AppSession.RevisarVencimientosAlFacturar
-                        ? vm.FacturarAlbaranesSeleccionadosAutomatico(seccionFactura)
-                        : vm.FacturarAlbaranesSeleccionados(seccionFactura);
+                    // With RevisarVencimientosAlFacturar on, receipt generation shows the due-date
+                    // review for each invoice through this reviewer.
+                    vm.GeneracionRecibosService.RevisorVencimientosAsync = async (numFactura, recibos) =>
+                        await MostrarRevisionVencimientosAsync(numFactura, recibos);
+                    return await vm.FacturarAlbaranesSeleccionadosAsync();
                 });
         }
 
@@ -231,7 +226,7 @@ public partial class ClientesWindow : Window
             btnDeshacerFactura.Click += async (_, _) => await EjecutarTransformacionDocumentosAsync(
                 SolvaDor.Shared.I18n.LanguageService.T("Documentos.DeshacerFactura", "Deshacer Factura"),
                 SolvaDor.Shared.I18n.LanguageService.T("Documentos.UnfacturarSeleccion", "¿Quieres Deshacer la factura de los albaranes seleccionados?"),
-                () => base.DataContext is SolvaDor.Modules.Clientes.ViewModels.ClientesViewModel vm ? vm.UnfacturarSeleccionado() : string.Empty);
+                () => base.DataContext is SolvaDor.Modules.Clientes.ViewModels.ClientesViewModel vm ? vm.DeshacerFacturaSeleccionada() : string.Empty);
         }
 
         var btnContabilizarCobro = this.FindControl<Button>("BtnContabilizarCobro");
