@@ -162,7 +162,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                     Descuento1: sdb(reader[4]),
                     Descuento2: sdb(reader[5]),
                     Descuento3: sdb(reader[6]),
-                    EsDeposito: !(reader[7] is DBNull) && System.Convert.ToBoolean(reader[7], System.Globalization.CultureInfo.InvariantCulture)));
+                    DeDeposito: !(reader[7] is DBNull) && System.Convert.ToBoolean(reader[7], System.Globalization.CultureInfo.InvariantCulture)));
             }
             return resultado;
         }

@@ -152,7 +152,7 @@ public sealed class SeguimientoStockWindow : Window
             // The opening balance is the current counter minus every listed movement. For example,
             // stock 50 with movements +30 and -5 gives 25 here; adding both movements in the loop
             // brings it back to 50.
-            decimal saldoStock = totales.Stock - sumStock;
+            decimal saldoStock = totales.StockActual - sumStock;
             decimal saldoCompras = totales.PrevisionCompras - sumCompras;
             decimal saldoVentas = totales.PrevisionVentas - sumVentas;
 
@@ -207,11 +207,11 @@ public sealed class SeguimientoStockWindow : Window
             // The 0.0001 tolerance matches the four decimals shown by Formatear. The check
             // compares the final running balances against the same totals the opening row was
             // derived from.
-            Status(Math.Abs(saldoStock - totales.Stock) < 0.0001m
+            Status(Math.Abs(saldoStock - totales.StockActual) < 0.0001m
                    && Math.Abs(saldoCompras - totales.PrevisionCompras) < 0.0001m
                    && Math.Abs(saldoVentas - totales.PrevisionVentas) < 0.0001m
                 ? $"Registros: {movimientos.Count}. El saldo final coincide con el stock actual " +
-                  $"(Stock={Formatear(totales.Stock)}, Prev.Compra={Formatear(totales.PrevisionCompras)}, " +
+                  $"(Stock={Formatear(totales.StockActual)}, Prev.Compra={Formatear(totales.PrevisionCompras)}, " +
                   $"Prev.Venta={Formatear(totales.PrevisionVentas)})."
                 : $"Registros: {movimientos.Count}. AVISO: el saldo calculado NO coincide exactamente con el " +
                   "stock actual -- revisa si se ha editado el stock a mano fuera de Traspasar/Regularizar/un documento.");

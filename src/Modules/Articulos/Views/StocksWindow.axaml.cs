@@ -34,6 +34,8 @@ public partial class StocksWindow : Window
     private readonly TextBox _stockMinimoText;
     private readonly TextBox _localizacionText;
     private readonly TextBlock _avisoMinimosText;
+    private readonly Button _lookupArticuloButton;
+    private readonly Button _lookupAlmacenButton;
 
     private bool _toolbarWired;
 

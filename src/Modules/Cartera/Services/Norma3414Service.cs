@@ -318,10 +318,10 @@ internal sealed class CampoBuilder
     private readonly StringBuilder _sb = new StringBuilder();
 
     public void Texto(int ancho, string valor) =>
-        _sb.Append(CuadernoTextoService.EscribirValor(alphanumerico: true, ancho, valor ?? "", conDecimales: false, apuntaVentas: false));
+        _sb.Append(CuadernoTextoService.EscribirValor(esTexto: true, ancho, valor ?? "", conDecimales: false, signoConEspacio: false));
 
     public void Numerico(int ancho, decimal valor, bool conDecimales = false) =>
-        _sb.Append(CuadernoTextoService.EscribirValor(alphanumerico: false, ancho, valor.ToString(System.Globalization.CultureInfo.InvariantCulture), conDecimales, apuntaVentas: false));
+        _sb.Append(CuadernoTextoService.EscribirValor(esTexto: false, ancho, valor.ToString(System.Globalization.CultureInfo.InvariantCulture), conDecimales, signoConEspacio: false));
 
     public void Relleno(int ancho) => _sb.Append(' ', ancho);
 

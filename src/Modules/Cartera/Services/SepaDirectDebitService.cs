@@ -205,7 +205,7 @@ public sealed class SepaDirectDebitService
                 c03.Texto(4, "");
                 // The amount is written as an 11-digit numeric field, and the group and file sums
                 // as 17 digits.
-                c03.Numerico(11, recibo.Importe, noCentimos: true);
+                c03.Numerico(11, recibo.Importe, conDecimales: true);
                 c03.Texto(8, fechaFirma.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
                 c03.Texto(11, cuentaCliente?.Bic ?? "");
                 c03.Texto(70, recibo.NombreF);
@@ -287,10 +287,10 @@ public sealed class SepaDirectDebitService
             c04.Texto(2, "04");
             c04.Texto(35, idAcreedorTxt);
             c04.Texto(8, fechaCobro.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
-            c04.Numerico(17, totalGrupo, noCentimos: true);
-            c04.Numerico(8, porCliente.Count, noCentimos: false);
+            c04.Numerico(17, totalGrupo, conDecimales: true);
+            c04.Numerico(8, porCliente.Count, conDecimales: false);
             // Counts the group's 03 records plus its own 02 and 04. Example: 3 receipts give 5.
-            c04.Numerico(10, porCliente.Count + 2, noCentimos: false);
+            c04.Numerico(10, porCliente.Count + 2, conDecimales: false);
             // 80 characters of fields plus 520 of filler make 600.
             c04.Relleno(520);
             txt.AppendLine(c04.Completar(600));
@@ -300,11 +300,11 @@ public sealed class SepaDirectDebitService
         var c05 = new CampoBuilder();
         c05.Texto(2, "05");
         c05.Texto(35, idAcreedorTxt);
-        c05.Numerico(17, totalImporte, noCentimos: true);
-        c05.Numerico(8, numeroRegistro, noCentimos: false);
+        c05.Numerico(17, totalImporte, conDecimales: true);
+        c05.Numerico(8, numeroRegistro, conDecimales: false);
         // Counts all 03 records, one 02 and one 04 per date, and this 05. Example: 5 receipts on 2
         // dates give 5 + 1 + 4 = 10.
-        c05.Numerico(10, numeroRegistro + 1 + fechaPorFecha.Count * 2, noCentimos: false);
+        c05.Numerico(10, numeroRegistro + 1 + fechaPorFecha.Count * 2, conDecimales: false);
         // 72 characters of fields plus 528 of filler make 600.
         c05.Relleno(528);
         txt.AppendLine(c05.Completar(600));
@@ -312,11 +312,11 @@ public sealed class SepaDirectDebitService
         // Registro 99 (fin de fichero).
         var c99 = new CampoBuilder();
         c99.Texto(2, "99");
-        c99.Numerico(17, totalImporte, noCentimos: true);
-        c99.Numerico(8, numeroRegistro, noCentimos: false);
+        c99.Numerico(17, totalImporte, conDecimales: true);
+        c99.Numerico(8, numeroRegistro, conDecimales: false);
         // Adds 01, 05 and 99 to the 03, 02 and 04 records, giving the total line count. Example: 5
         // receipts on 2 dates give 5 + 3 + 4 = 12.
-        c99.Numerico(10, numeroRegistro + 3 + fechaPorFecha.Count * 2, noCentimos: false);
+        c99.Numerico(10, numeroRegistro + 3 + fechaPorFecha.Count * 2, conDecimales: false);
         // 37 characters of fields plus 563 of filler make 600.
         c99.Relleno(563);
         txt.AppendLine(c99.Completar(600));

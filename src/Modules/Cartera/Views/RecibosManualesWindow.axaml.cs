@@ -31,6 +31,18 @@ namespace SolvaDor.Modules.Cartera.Views
         {
         }
 
+        /// <summary>
+        /// <paramref name="esCliente"/>: recibos manuales de clientes (true) o de proveedores (false).
+        /// </summary>
+        public RecibosManualesWindow(bool esCliente)
+        {
+            InitializeComponent();
+            DataContextChanged += RecibosManualesWindow_DataContextChanged;
+            Opened += RecibosManualesWindow_Opened;
+            KeyDown += RecibosManualesWindow_KeyDown;
+            DataContext = new RecibosManualesViewModel(esCliente);
+        }
+
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
