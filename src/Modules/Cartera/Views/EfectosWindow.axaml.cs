@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -19,6 +20,37 @@ public partial class EfectosWindow : Window
 
     public EfectosWindow() : this(true)
     {
+    }
+
+    // Efectos de ventas (true) o de compras (false): busca al abrirse con los filtros por defecto.
+    public EfectosWindow(bool esCliente)
+    {
+        Preparar();
+        DataContext = new EfectosViewModel(esCliente);
+    }
+
+    // Modo "recibo directo": cobrar (porCobrar) o pagar los recibos de unas facturas concretas
+    // de un cliente o proveedor, abierto desde su ficha.
+    public EfectosWindow(string codTercero, string nombreTercero,
+        IReadOnlyList<(string Seccion, string NumFactura)> facturas, bool porCobrar)
+    {
+        Preparar();
+        var vm = new EfectosViewModel(codTercero, nombreTercero, facturas, porCobrar);
+        DataContext = vm;
+        // En modo directo no hay criterios de búsqueda: se abre sobre la pestaña de los recibos.
+        Tabs.SelectedIndex = 1;
+        // El ViewModel en modo directo no busca al crearse: sus recibos se cargan al abrir.
+        Opened += (_, _) => vm.CargarReciboDirecto();
+    }
+
+    private void Preparar()
+    {
+        InitializeComponent();
+        DataContextChanged += EfectosWindow_DataContextChanged;
+        Opened += EfectosWindow_Opened;
+        KeyDown += EfectosWindow_KeyDown;
+        RecordarColumnas();
+        ConfigurarBuscadorCuentaBancaria();
     }
 
     // Recuerda los diseños de las dos rejillas de recibos y los guarda al cerrar.
