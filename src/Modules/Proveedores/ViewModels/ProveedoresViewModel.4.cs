@@ -4,7 +4,6 @@ using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Modules.Documentos.ViewModels;
-using SolvaDor.Modules.Empleados.Repositories;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
 using SolvaDor.Shared.Models;
@@ -287,73 +286,4 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
             // Este saneado automático no debe romper la ficha.
         }
     }
-
-    [ObservableProperty]
-    private LookupRow? proveedorGridSeleccionado;
-
-    [ObservableProperty]
-    private Proveedor? proveedorSeleccionado;
-
-    [ObservableProperty]
-    private string codigoProveedor = string.Empty;
-
-    [ObservableProperty]
-    private string nombreProveedor = string.Empty;
-
-    [ObservableProperty]
-    private string nombreFiscal = string.Empty;
-
-    [ObservableProperty]
-    private string nif = string.Empty;
-
-    [ObservableProperty]
-    private string telefono = string.Empty;
-
-    [ObservableProperty]
-    private string fax = string.Empty;
-
-    [ObservableProperty]
-    private string email = string.Empty;
-
-    [ObservableProperty]
-    private string emailEnvio = string.Empty;
-
-    [ObservableProperty]
-    private string web = string.Empty;
-
-    [ObservableProperty]
-    private string personaContacto = string.Empty;
-
-    [ObservableProperty]
-    private string cargoContacto = string.Empty;
-
-    [ObservableProperty]
-    private string observaciones = string.Empty;
-
-    [ObservableProperty]
-    private string fechaBaja = string.Empty;
-
-    [ObservableProperty]
-    private string codDireccion = string.Empty;
-
-    [ObservableProperty]
-    private string codDireccionEnvio = string.Empty;
-
-    [ObservableProperty]
-    private string destinatario = string.Empty;
-
-    [ObservableProperty]
-    private string direccion = string.Empty;
-
-    [ObservableProperty]
-    private string codPostal = string.Empty;
-
-    [ObservableProperty]
-    private string poblacion = string.Empty;
-
-    [ObservableProperty]
-    private string codProvincia = string.Empty;
-
-    [ObservableProperty]
-    private string provincia = string.Empty;
 }
