@@ -30,6 +30,8 @@ public sealed partial class HistorialImportacionesWindow : Window
     private readonly ObservableCollection<AccessConciliacionBancariaRepository.LoteImportacionResumen> _lotes = [];
     private DataGrid _grid = null!;
     private TextBlock _status = null!;
+    private Button _btnEliminarTalCual = null!;
+    private Button _btnEliminarYDeshacer = null!;
 
     public HistorialImportacionesWindow(CuentaBancoPropia cuenta)
     {

@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SolvaDor.Modules.Bancos.Models;
 using SolvaDor.Modules.Bancos.Repositories;
@@ -37,6 +38,8 @@ public sealed partial class ImportarExtractoWindow : Window
     private ComboBox _comboReferencia = null!;
     private DataGrid _gridPreview = null!;
     private TextBlock _status = null!;
+    private Button _btnSeleccionar = null!;
+    private Button _btnImportar = null!;
 
     private ExtractoImportService.ExtractoLeido? _extracto;
     private bool _actualizandoCombos;
