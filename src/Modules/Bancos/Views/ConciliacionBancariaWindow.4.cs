@@ -48,7 +48,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             else
             {
                 TrazaConciliacion("ReconstruirPanelAccion: _seleccionada era null Y _grid.SelectedItem tampoco tiene una fila real -- se muestra el aviso genérico (\"Esta fila resaltada puede no ser una selección real...\").");
-                _ = _panelAccion.Children.Add(new TextBlock
+                _panelAccion.Children.Add(new TextBlock
                 {
                     Text = LanguageService.T("Bancos.Conciliacion.NingunaSeleccionRealAviso", "Esta fila resaltada puede no ser una selección real (la rejilla a veces resalta una fila por su cuenta al cargar o filtrar). Haz clic directamente sobre la fila que quieras antes de elegir una acción."),
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
@@ -69,7 +69,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         // sobre el movimiento equivocado.
         if (filaResaltada != null && filaResaltada.Mov.CodMovimiento != filaDesalineada.Mov.CodMovimiento)
         {
-            _ = _panelAccion.Children.Add(new TextBlock
+            _panelAccion.Children.Add(new TextBlock
             {
                 Text = string.Format(LanguageService.T("Bancos.Conciliacion.SeleccionDesincronizadaAviso", "La fila resaltada en la rejilla (\"{0}\") no coincide con la fila sobre la que se iba a mostrar la acción (\"{1}\"). Por seguridad no se muestra ninguna acción, para no arriesgarse a aplicarla sobre el movimiento equivocado. Haz clic de nuevo, directamente, sobre la fila que quieras (si hace falta, haz clic antes en otra fila distinta y luego en la que quieras) y vuelve a elegir la acción."), filaResaltada.Concepto, filaDesalineada.Concepto),
                 TextWrapping = Avalonia.Media.TextWrapping.Wrap,
@@ -116,14 +116,14 @@ public sealed partial class ConciliacionBancariaWindow : Window
             && _propuestaActual.Tipo is TipoPropuesta.ReciboCoincidente or TipoPropuesta.ReglaCoincidente;
         if (!hayPropuesta)
         {
-            _ = _panelAccion.Children.Add(new TextBlock { Text = LanguageService.T("Bancos.Conciliacion.SinPropuesta", "No hay ninguna propuesta automática para este movimiento -- elige otra acción."), TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Avalonia.Media.Brushes.Gray });
+            _panelAccion.Children.Add(new TextBlock { Text = LanguageService.T("Bancos.Conciliacion.SinPropuesta", "No hay ninguna propuesta automática para este movimiento -- elige otra acción."), TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Avalonia.Media.Brushes.Gray });
             return;
         }
 
         var boton = new Button { Content = LanguageService.T("Bancos.Conciliacion.BotonConciliar", "Conciliar") };
         boton.Click += (_, _) => EjecutarConciliarConPropuesta(fila);
         Colorear(boton, ColorVerde);
-        _ = _panelAccion.Children.Add(boton);
+        _panelAccion.Children.Add(boton);
     }
 
     private void EjecutarConciliarConPropuesta(MovimientoFila fila)
@@ -197,22 +197,22 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
         RadioButton radioCliente;
         var tipoPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        _ = tipoPanel.Children.Add(radioCliente = new RadioButton { Content = LanguageService.T("Bancos.Conciliacion.Cliente", "Cliente"), GroupName = "TerceroBuscar", IsChecked = esCobro });
+        tipoPanel.Children.Add(radioCliente = new RadioButton { Content = LanguageService.T("Bancos.Conciliacion.Cliente", "Cliente"), GroupName = "TerceroBuscar", IsChecked = esCobro });
         RadioButton radioProveedorPanel = new() { Content = LanguageService.T("Bancos.Conciliacion.Proveedor", "Proveedor"), GroupName = "TerceroBuscar", IsChecked = !esCobro };
-        _ = tipoPanel.Children.Add(radioProveedorPanel);
-        _ = _panelAccion.Children.Add(tipoPanel);
+        tipoPanel.Children.Add(radioProveedorPanel);
+        _panelAccion.Children.Add(tipoPanel);
 
 
         var lookupTercero = new LookupBox { CodeWidth = 90, DescriptionWidth = 200, ForceEditable = true };
         AplicarPlaceholderLookup(lookupTercero);
-        _ = _panelAccion.Children.Add(lookupTercero);
+        _panelAccion.Children.Add(lookupTercero);
 
         DataGrid? gridRecibos = null;
 
         var sugerenciasTexto = new TextBlock { IsVisible = false, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = Avalonia.Media.Brushes.Gray };
         var sugerenciasPanel = new WrapPanel { Margin = new Avalonia.Thickness(0, 0, 0, 4) };
-        _ = _panelAccion.Children.Add(sugerenciasTexto);
-        _ = _panelAccion.Children.Add(sugerenciasPanel);
+        _panelAccion.Children.Add(sugerenciasTexto);
+        _panelAccion.Children.Add(sugerenciasPanel);
 
         // Changing the third-party type clears the chosen code and reloads the suggestions. It
         // also empties the receipt grid, so a receipt belonging to the other kind of party can't
@@ -224,20 +224,20 @@ public sealed partial class ConciliacionBancariaWindow : Window
         CargarSugerenciasCandidatasTercero(fila);
 
         gridRecibos = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, CanUserResizeColumns = true, Height = 140, GridLinesVisibility = DataGridGridLinesVisibility.All, SelectionMode = DataGridSelectionMode.Single };
-        _ = gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Factura", "Factura"), Binding = new Avalonia.Data.Binding("Recibo.NumFactura"), Width = new DataGridLength(AnchoImportePago) });
-        _ = gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Recibo", "Recibo"), Binding = new Avalonia.Data.Binding("Recibo.NumRecibo"), Width = new DataGridLength(72) });
-        _ = gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.ImporteRecibo", "Importe"), Binding = new Avalonia.Data.Binding("Recibo.Importe") { StringFormat = "{0:N2}" }, Width = new DataGridLength(85) });
-        _ = gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Vencimiento", "Vto."), Binding = new Avalonia.Data.Binding("Recibo.FechaVencimiento") { StringFormat = "{0:dd/MM/yyyy}" }, Width = new DataGridLength(100) });
+        gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Factura", "Factura"), Binding = new Avalonia.Data.Binding("Recibo.NumFactura"), Width = new DataGridLength(AnchoImportePago) });
+        gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Recibo", "Recibo"), Binding = new Avalonia.Data.Binding("Recibo.NumRecibo"), Width = new DataGridLength(72) });
+        gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.ImporteRecibo", "Importe"), Binding = new Avalonia.Data.Binding("Recibo.Importe") { StringFormat = "{0:N2}" }, Width = new DataGridLength(85) });
+        gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Vencimiento", "Vto."), Binding = new Avalonia.Data.Binding("Recibo.FechaVencimiento") { StringFormat = "{0:dd/MM/yyyy}" }, Width = new DataGridLength(100) });
 
         // Colorear cada fila al pintarla, leyendo su propiedad calculada
         // ColorFondo, sin importar en qué orden vengan las filas.
         var estiloFila = new Avalonia.Styling.Style(x => x.OfType<DataGridRow>());
-        _ = estiloFila.Setters.Add(new Avalonia.Styling.Setter(
+        estiloFila.Setters.Add(new Avalonia.Styling.Setter(
             Avalonia.Controls.Primitives.TemplatedControl.BackgroundProperty,
             new Avalonia.Data.Binding(nameof(ReciboSugerido.ColorFondo))));
-        _ = gridRecibos.Styles.Add(estiloFila);
+        gridRecibos.Styles.Add(estiloFila);
 
-        _ = _panelAccion.Children.Add(gridRecibos);
+        _panelAccion.Children.Add(gridRecibos);
 
         var botonBuscar = new Button { Content = LanguageService.T("Bancos.Conciliacion.BuscarRecibos", "Buscar recibos pendientes") };
         Colorear(botonBuscar, ColorGris);
@@ -273,7 +273,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             }
             catch (Exception ex) { Status(ex.Message, true); }
         };
-        _ = _panelAccion.Children.Add(botonBuscar);
+        _panelAccion.Children.Add(botonBuscar);
 
         var botonConciliar = new Button { Content = LanguageService.T("Bancos.Conciliacion.ConciliarConEste", "Conciliar con el seleccionado") };
         Colorear(botonConciliar, ColorVerde);
@@ -301,7 +301,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 AvisarAsientoGenerado(fila.Mov.CodMovimiento, LanguageService.T("Bancos.Conciliacion.Conciliado", "Movimiento conciliado."));
             } catch (Exception ex) { Status(ex.Message, true); }
         };
-        _ = _panelAccion.Children.Add(botonConciliar);
+        _panelAccion.Children.Add(botonConciliar);
 
         var botonAdjuntar = new Button { Content = LanguageService.T("Bancos.Conciliacion.AdjuntarFactura", "Adjuntar a esta factura...") };
         Colorear(botonAdjuntar, ColorGris);
@@ -314,7 +314,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 AbrirVentanaFactura(new Documentos.Models.FacturaDirectaListado { CodFactura = codFactura });
             }
         };
-        _ = _panelAccion.Children.Add(botonAdjuntar);
+        _panelAccion.Children.Add(botonAdjuntar);
     }
 
     private void ConstruirPanelPendienteFactura(MovimientoFila fila)
@@ -323,17 +323,17 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
         RadioButton radioCliente;
         var tipoPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        _ = tipoPanel.Children.Add(radioCliente = new RadioButton { Content = LanguageService.T("Bancos.Conciliacion.Cliente", "Cliente"), GroupName = "TerceroPendFactura", IsChecked = esCobro });
+        tipoPanel.Children.Add(radioCliente = new RadioButton { Content = LanguageService.T("Bancos.Conciliacion.Cliente", "Cliente"), GroupName = "TerceroPendFactura", IsChecked = esCobro });
         RadioButton radioProveedorPanel = new() { Content = LanguageService.T("Bancos.Conciliacion.Proveedor", "Proveedor"), GroupName = "TerceroPendFactura", IsChecked = !esCobro };
-        _ = tipoPanel.Children.Add(radioProveedorPanel);
-        _ = _panelAccion.Children.Add(tipoPanel);
+        tipoPanel.Children.Add(radioProveedorPanel);
+        _panelAccion.Children.Add(tipoPanel);
 
         var lookupTercero = new LookupBox { CodeWidth = 90, DescriptionWidth = 200, ForceEditable = true };
         AplicarPlaceholderLookup(lookupTercero);
 
         radioCliente.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); };
         radioProveedorPanel.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); };
-        _ = _panelAccion.Children.Add(lookupTercero);
+        _panelAccion.Children.Add(lookupTercero);
 
         var botonMarcar = new Button { Content = LanguageService.T("Bancos.Conciliacion.MarcarPendFactura", "Marcar pendiente de factura") };
         Colorear(botonMarcar, ColorNaranja);
@@ -354,7 +354,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             }
             catch (Exception ex) { Status(ex.Message, true); }
         };
-        _ = _panelAccion.Children.Add(botonMarcar);
+        _panelAccion.Children.Add(botonMarcar);
 
         // The bulk action applies only while the current row's direction matches this row's. Each
         // movement in the group is marked with this row's direction and the third party chosen
@@ -373,7 +373,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
     private void ConstruirPanelCrearFactura(MovimientoFila fila)
     {
-        _ = _panelAccion.Children.Add(new TextBlock
+        _panelAccion.Children.Add(new TextBlock
         {
             Text = LanguageService.T("Bancos.Conciliacion.CrearFacturaAyuda", "Se abrirá Factura Directa. Cuando la factura exista, vuelve aquí y usa \"Buscar factura existente\" para conciliar este movimiento con ella."),
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
@@ -384,6 +384,6 @@ public sealed partial class ConciliacionBancariaWindow : Window
         // positive or zero amount opens it with the flag set to false.
         boton.Click += (_, _) => new Documentos.Views.FacturaDirectaWindow(fila.Mov.Importe < 0m).Show();
         Colorear(boton, ColorAzul);
-        _ = _panelAccion.Children.Add(boton);
+        _panelAccion.Children.Add(boton);
     }
 }

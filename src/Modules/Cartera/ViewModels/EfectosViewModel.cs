@@ -493,7 +493,7 @@ public partial class EfectosViewModel : ObservableObject
             _asientoRepository.GuardarAsiento(
                 asiento,
                 apuntes,
-                regenerarEstadisticasComprasVentas: true);
+                esNuevo: true);
 
             var noMarcados = new List<string>();
             foreach (var id in plan.Recibos)
