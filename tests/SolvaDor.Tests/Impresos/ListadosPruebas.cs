@@ -1,0 +1,70 @@
+using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Impresos.Data;
+using SolvaDor.Modules.Impresos.Engine;
+using SolvaDor.Modules.Impresos.Models;
+using SolvaDor.Modules.Impresos.Parser;
+using SolvaDor.Modules.Impresos.Renderers;
+using SolvaDor.Modules.Impresos.Services;
+using SolvaDor.Modules.Impresos.Views;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>IMP-01 y IMP-06: el árbol de listados, el motor de impresos y el diseñador, con la carpeta Listados/ que se entrega.</summary>
+public class ListadosPruebas
+{
+    private static string Listados => Path.Combine(AppContext.BaseDirectory, "Listados");
+
+    private static Dictionary<string, object?> Fila(params (string Campo, object? Valor)[] valores)
+        => valores.ToDictionary(v => v.Campo, v => v.Valor, StringComparer.OrdinalIgnoreCase);
+
+    [AvaloniaFact]
+    public void Listado_de_clientes_desde_el_arbol_sale_con_sus_filas()
+    {
+        ListadoTreeNode raiz = new ZNodeListParser().ParseFile(Path.Combine(Listados, "Znodelistmn.txt"));
+        ListadoTreeNode clientes = raiz.Children.First(n => n.Title.Contains("Clientes"));
+        var selector = new ListadoSelectorWindow(clientes);
+
+        Assert.False(selector.Elegir(clientes));               // una carpeta no es un listado
+        Assert.True(selector.Elegir(clientes.Children[0]));
+        Assert.Equal("ListadoClientes.txt", selector.SelectedFileName);
+
+        LegacyImpresoDefinition definicion = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, selector.SelectedFileName));
+        var filas = new InMemoryImpresoDataProvider().AddGroup("CLIENTES", new[]
+        {
+            Fila(("CodCliente", "4300000001"), ("NombreFiscal", "Ferretería Ruiz"), ("Nif", "B12345678")),
+            Fila(("CodCliente", "4300000002"), ("NombreFiscal", "Panadería Sol"), ("Nif", "B87654321")),
+        });
+        IReadOnlyList<LegacyRenderPage> paginas = new LegacyImpresoExecutionService(filas).ExecutePages(definicion);
+
+        var textos = paginas.SelectMany(p => p.Commands).Where(c => c.Type == LegacyRenderCommandType.Text).Select(c => c.Text).ToList();
+        Assert.Contains("Listado de clientes", textos);
+        Assert.Contains("Ferretería Ruiz", textos);
+        Assert.Contains("B87654321", textos);
+        Assert.Contains("Panadería Sol", System.Net.WebUtility.HtmlDecode(new SvgLegacyImpresoRenderer().Render(paginas[0])));
+    }
+
+    [AvaloniaFact]
+    public void El_disenador_no_guarda_un_impreso_que_no_se_puede_leer()
+    {
+        string copia = Path.Combine(Path.GetTempPath(), "impresos_" + Guid.NewGuid().ToString("N") + ".txt");
+        File.Copy(Path.Combine(Listados, "ListadoProveedores.txt"), copia);
+        try
+        {
+            var diseno = new LegacyImpresoDesignerWindow(new LegacyImpresoParser().ParseFile(copia), copia);
+            string original = diseno.Texto;
+
+            diseno.Texto = original.Replace("[DOCUM]", "[DOCUMENTO]");
+            Assert.False(diseno.Guardar());
+            Assert.StartsWith("El impreso no se puede leer", diseno.Estado);
+
+            diseno.Texto = original.Replace("Listado de proveedores", "Proveedores activos");
+            Assert.True(diseno.Guardar());
+            Assert.Equal("Proveedores activos", new LegacyImpresoParser().ParseFile(copia).Descripcion);
+        }
+        finally
+        {
+            File.Delete(copia);
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using SolvaDor.Modules.Impresos.ModelosHacienda.Models;
+using SolvaDor.Modules.Impresos.ModelosHacienda.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>HAC-01..04: las cifras de los modelos a partir de facturas emitidas y recibidas.</summary>
+public class ModelosHaciendaPruebas
+{
+    private static FacturaFiscal Factura(string tercero, string nif, decimal baseImponible, decimal porcIva, decimal irpf = 0m, string fecha = "2026-02-10")
+        => new()
+        {
+            Fecha = DateTime.Parse(fecha), CodTercero = tercero, NombreFiscal = "Tercero " + tercero, Nif = nif,
+            NumFactura = tercero + "-1", CodPais = "ES", CodProvincia = "46", CodigoPostal = "46001",
+            BaseImponible1 = baseImponible, PorcIva1 = porcIva, CuotaIva1 = Math.Round(baseImponible * porcIva / 100m, 2),
+            TotalIrpf = irpf, Total = baseImponible + Math.Round(baseImponible * porcIva / 100m, 2) - irpf
+        };
+
+    [Fact]
+    public void Modelo303_devengado_menos_deducible()
+    {
+        var ventas = new[] { Factura("C1", "B11111111", 1000m, 21m), Factura("C2", "B22222222", 200m, 10m) };
+        var compras = new[] { Factura("P1", "B33333333", 500m, 21m) };
+
+        ResultadoCalculoModelo303 r = Modelo303CalculoService.Calcular(ventas, compras, null, "2026", "1T");
+
+        Assert.Equal(230m, r.CuotaDevengada);       // 210 + 20
+        Assert.Equal(105m, r.TotalADeducir);
+        Assert.Equal(125m, r.Resultado);
+        Assert.Equal(r.CuotaDevengada, r.Importe("27"));
+    }
+
+    [Fact]
+    public void Modelo111_suma_las_retenciones_y_avisa_del_nif_que_falta()
+    {
+        var compras = new[] { Factura("P1", "", 1000m, 21m, irpf: 150m), Factura("P2", "B44444444", 300m, 21m) };
+
+        ResultadoCalculoModelo111 r = Modelo111CalculoService.Calcular(compras);
+
+        Assert.Single(r.Perceptores);
+        Assert.Equal(150m, r.Perceptores[0].TotalRetenido);
+        Assert.Contains(r.Incidencias, i => i.Mensaje.Contains("sin NIF"));
+    }
+
+    [Fact]
+    public void Modelo347_solo_los_terceros_por_encima_del_umbral_y_el_fichero_a_500_posiciones()
+    {
+        var ventas = new[] { Factura("C1", "B11111111", 4000m, 21m), Factura("C2", "B22222222", 1000m, 21m) };
+        var sinEfectivo = new Dictionary<string, decimal>();
+
+        ResultadoCalculoModelo347 r = Modelo347CalculoService.Calcular(ventas, Array.Empty<FacturaFiscal>(), sinEfectivo, sinEfectivo,
+            "2026", "B99999999", "Empresa de prueba", "Ana", "600000000", "", "Principal", "3472026000001", "");
+
+        Assert.Equal("C1", Assert.Single(r.Clientes).CodTercero);
+        Assert.Equal(4840m, r.ImporteTotalAnual);
+        Assert.All(r.LineasRegistro, l => Assert.Equal(500, l.Length));
+    }
+}
