@@ -414,7 +414,7 @@ public static class InterpreteWhatsApp
         var palabras = Palabras(mensaje);
         if (palabras.Count == 0)
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.MenuPrincipal);
+            return new PeticionWhatsApp(IntencionWhatsApp.Menu);
         }
 
         // El tipo de documento se busca primero porque decide que consultas
@@ -433,7 +433,7 @@ public static class InterpreteWhatsApp
                 return !SoloPalabrasConocidas(palabras, posicionTipo, RellenoDePendientes)
                     ? NoEntendida()
                     : new PeticionWhatsApp(
-                        IntencionWhatsApp.ConsultarPendientes,
+                        IntencionWhatsApp.FacturasPendientes,
                         numero: BuscarNumeroDocumento(palabras, posicionTipo),
                         anio: BuscarAnio(palabras),
                         soloVencidas: palabras.Any(PalabrasDeVencido.Contains));
@@ -456,7 +456,7 @@ public static class InterpreteWhatsApp
                 }
 
                 return new PeticionWhatsApp(
-                    IntencionWhatsApp.ConsultarEntregas,
+                    IntencionWhatsApp.EntregasPrevistas,
                     numero: numeroEnMensaje);
             }
         }
@@ -482,21 +482,21 @@ public static class InterpreteWhatsApp
             // item and is rejected.
             return articulo.Length == 0
                 ? NoEntendida()
-                : new PeticionWhatsApp(IntencionWhatsApp.ConsultarPrecio, articulo: articulo);
+                : new PeticionWhatsApp(IntencionWhatsApp.PrecioVendido, articulo: articulo);
         }
 
         // This is checked after price, so "cuanto vale llamar" is read as a price query about
         // "llamar".
         if (palabras.Any(PalabrasDePersona.Contains))
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.PedirPersona);
+            return new PeticionWhatsApp(IntencionWhatsApp.HablarConPersona);
         }
 
         // Greeting and menu words count only in short messages of up to three words. Longer texts
         // that merely start with "hola" are not taken as a menu request.
         if (palabras.Count <= 3 && palabras.Any(PalabrasMenu.Contains))
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.MenuPrincipal);
+            return new PeticionWhatsApp(IntencionWhatsApp.Menu);
         }
 
         return NoEntendida();

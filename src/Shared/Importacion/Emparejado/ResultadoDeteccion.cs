@@ -1,6 +1,5 @@
 using SolvaDor.Shared.Importacion.Destinos;
 using SolvaDor.Shared.Importacion.Lectura;
-using SolvaDor.Shared.Importacion.Normalizacion;
 
 namespace SolvaDor.Shared.Importacion.Emparejado;
 

@@ -6,9 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using SolvaDor.Shared.Datos;
-using SolvaDor.Shared.Importacion.Formatos;
-using SolvaDor.Shared.Importacion.Modelo;
-using SolvaDor.Shared.Importacion.Valores;
 
 namespace SolvaDor.Shared.Importacion.Proceso
 {
