@@ -434,9 +434,9 @@ public static class InterpreteWhatsApp
                     ? NoEntendida()
                     : new PeticionWhatsApp(
                         IntencionWhatsApp.FacturasPendientes,
-                        numero: BuscarNumeroDocumento(palabras, posicionTipo),
-                        anio: BuscarAnio(palabras),
-                        soloVencidas: palabras.Any(PalabrasDeVencido.Contains));
+                        NumeroDocumento: BuscarNumeroDocumento(palabras, posicionTipo),
+                        Anio: BuscarAnio(palabras),
+                        SoloVencidas: palabras.Any(PalabrasDeVencido.Contains));
             }
 
             // This is checked after pending payments. A message that fits both, such as "pedido
@@ -457,7 +457,7 @@ public static class InterpreteWhatsApp
 
                 return new PeticionWhatsApp(
                     IntencionWhatsApp.EntregasPrevistas,
-                    numero: numeroEnMensaje);
+                    NumeroDocumento: numeroEnMensaje);
             }
         }
 
@@ -482,7 +482,7 @@ public static class InterpreteWhatsApp
             // item and is rejected.
             return articulo.Length == 0
                 ? NoEntendida()
-                : new PeticionWhatsApp(IntencionWhatsApp.PrecioVendido, articulo: articulo);
+                : new PeticionWhatsApp(IntencionWhatsApp.PrecioVendido, Articulo: articulo);
         }
 
         // This is checked after price, so "cuanto vale llamar" is read as a price query about
@@ -569,22 +569,22 @@ public static class InterpreteWhatsApp
             // year. With a number, that number is resent, and "ultimo" is set only when no number
             // was given.
             return numero is null && !ultimo
-                ? new PeticionWhatsApp(IntencionWhatsApp.ListarDocumentos, tipo: tipo, anio: anio)
+                ? new PeticionWhatsApp(IntencionWhatsApp.ListarDocumentos, TipoDocumento: tipo, Anio: anio)
                 : new PeticionWhatsApp(
                     IntencionWhatsApp.ReenviarDocumento,
-                    tipo: tipo,
-                    numero: numero,
-                    ultimo: numero is null && ultimo);
+                    TipoDocumento: tipo,
+                    NumeroDocumento: numero,
+                    ElUltimo: numero is null && ultimo);
         }
 
         // Without a send verb, the result is always a listing. The number, last flag and year act
         // as filters.
         return new PeticionWhatsApp(
             IntencionWhatsApp.ListarDocumentos,
-            tipo: tipo,
-            numero: numero,
-            ultimo: ultimo,
-            anio: anio);
+            TipoDocumento: tipo,
+            NumeroDocumento: numero,
+            ElUltimo: ultimo,
+            Anio: anio);
     }
 
     private static PeticionWhatsApp NoEntendida()

@@ -242,12 +242,12 @@ public sealed class ServicioWhatsApp
     private void Apuntar(string telefono, MensajeEntrante mensaje, string resultado) => _datos.Registrar(new RegistroSoporte(
         _ahora(),
         Recortar(telefono, 20),
-        WhatsApp: string.Empty, Ordenador: string.Empty,
+        CodCliente: string.Empty, CodContacto: string.Empty,
         Recortar(mensaje.Texto?.Trim() ?? string.Empty, 255),
-        Fichero: string.Empty,
+        Intencion: string.Empty,
         resultado,
         string.Empty, string.Empty,
-        Canal: "WhatsApp",
+        Origen: "WhatsApp",
         IdMensaje: Recortar(mensaje.Id, 128)));
 
     /// <summary>Contesta lo que ha quedado, y si Meta no acepta sigue probando antes de darlo por perdido.</summary>

@@ -32,10 +32,10 @@ public static class DestinosContabilidad
     // SUBCUENTAS (plan de cuentas)
     // ------------------------------------------------------------------
     public static DefinicionDestino Subcuentas { get; } = new(
-        Nombre: "Plan contable",
-        TablaFicha: TablaSubcuentas,
-        ClaveTabla: "CodCuenta",
-        Campos: new List<CampoDestino>
+        nombre: "Plan contable",
+        tablaFicha: TablaSubcuentas,
+        columnaCodigo: "CodCuenta",
+        campos: new List<CampoDestino>
         {
             new()
             {
@@ -67,16 +67,16 @@ public static class DestinosContabilidad
                 Sinonimos = SinonimosCentroCoste
             }
         },
-        CrearSiNoExiste: true, Limpiar: false, Modo: ModoDestino.Fichas);
+        codigoObligatorio: true, duplicadosPorNombre: false, modo: ModoDestino.Fichas);
 
     // ------------------------------------------------------------------
     // ASIENTOS (Diario): un registro por apunte
     // ------------------------------------------------------------------
     public static DefinicionDestino Asientos { get; } = new(
-        Nombre: TablaAsientos,
-        TablaFicha: TablaApuntes,
-        ClaveTabla: "Asiento",
-        Campos: new List<CampoDestino>
+        nombre: TablaAsientos,
+        tablaFicha: TablaApuntes,
+        columnaCodigo: "Asiento",
+        campos: new List<CampoDestino>
         {
             new()
             {
@@ -165,16 +165,16 @@ public static class DestinosContabilidad
                 Sinonimos = SinonimosCentroCoste
             }
         },
-        CrearSiNoExiste: false, Limpiar: false, Modo: ModoDestino.Asientos);
+        codigoObligatorio: false, duplicadosPorNombre: false, modo: ModoDestino.Asientos);
 
     // ------------------------------------------------------------------
     // SALDOS DE APERTURA: genera el asiento de apertura en Apuntes
     // ------------------------------------------------------------------
     public static DefinicionDestino Apertura { get; } = new(
-        Nombre: "Saldos iniciales",
-        TablaFicha: TablaApuntes,
-        ClaveTabla: "Asiento",
-        Campos: new List<CampoDestino>
+        nombre: "Saldos iniciales",
+        tablaFicha: TablaApuntes,
+        columnaCodigo: "Asiento",
+        campos: new List<CampoDestino>
         {
             new()
             {
@@ -245,7 +245,7 @@ public static class DestinosContabilidad
                 }
             }
         },
-        CrearSiNoExiste: false, Limpiar: false, Modo: ModoDestino.Apertura);
+        codigoObligatorio: false, duplicadosPorNombre: false, modo: ModoDestino.Apertura);
 
     /// <summary>
     /// Claves identify fields across the Asientos and Apertura destinations; Cuenta and

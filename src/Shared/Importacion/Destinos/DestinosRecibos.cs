@@ -22,10 +22,10 @@ public static class DestinosRecibos
     /// </summary>
     private static DefinicionDestino Crear(string nombre, string tabla, string columnaTercero,
                                            string etiqueta, string[] sinonimosTercero) => new(
-        Nombre: nombre,
-        TablaFicha: tabla,
-        ClaveTabla: "NumRecibo",
-        Campos: new List<CampoDestino>
+        nombre: nombre,
+        tablaFicha: tabla,
+        columnaCodigo: "NumRecibo",
+        campos: new List<CampoDestino>
         {
             new()
             {
@@ -107,7 +107,7 @@ public static class DestinosRecibos
                 }
             }
         },
-        CrearSiNoExiste: false, Limpiar: false, Modo: ModoDestino.Recibos);
+        codigoObligatorio: false, duplicadosPorNombre: false, modo: ModoDestino.Recibos);
 
     public static DefinicionDestino Clientes { get; } = Crear(
         "Recibos de clientes", "VenRecibos", "CodCliente", "Cliente",

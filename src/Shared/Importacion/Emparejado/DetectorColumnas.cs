@@ -1,6 +1,7 @@
 using SolvaDor.Shared.Importacion.Destinos;
 using SolvaDor.Shared.Importacion.Lectura;
 using SolvaDor.Shared.Importacion.Normalizacion;
+using SolvaDor.Shared.Importacion.Proceso;
 
 namespace SolvaDor.Shared.Importacion.Emparejado;
 

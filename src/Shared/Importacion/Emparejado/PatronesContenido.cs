@@ -79,7 +79,7 @@ public static partial class PatronesContenido
     }
 
     /// CP + población en un trozo: "08001 Barcelona".
-    public static (string cp, string poblacion)? SepararCodigoPostalYPoblacion(string v)
+    public static (string Codigo, string Poblacion)? SepararCodigoPostalYPoblacion(string v)
     {
         var m = RegexCpPoblacion().Match(v.Trim());
         if (!m.Success) return null;
@@ -90,7 +90,7 @@ public static partial class PatronesContenido
     }
 
     /// Dirección + CP + población en un trozo: "C/ Mayor 1 08001 Barcelona".
-    public static (string direccion, string cp, string poblacion)? SepararDireccionCompleta(string v)
+    public static (string Direccion, string CodigoPostal, string Poblacion)? SepararDireccionCompleta(string v)
     {
         var m = RegexDireccionCompleta().Match(v.Trim());
         if (!m.Success) return null;
@@ -103,6 +103,12 @@ public static partial class PatronesContenido
         string dir = m.Groups["dir"].Value.Trim().TrimEnd(',', '-').Trim();
         return (dir, cp, poblacion);
     }
+
+    /// <summary>Una celda con el CP y la población juntos.</summary>
+    public static bool EsCodigoPostalYPoblacion(string v) => SepararCodigoPostalYPoblacion(v) is not null;
+
+    /// <summary>Una celda con la dirección, el CP y la población juntos.</summary>
+    public static bool EsDireccionCompleta(string v) => SepararDireccionCompleta(v) is not null;
 
     public static bool PareceCalle(string v) => RegexCalle().IsMatch(v.Trim());
 
