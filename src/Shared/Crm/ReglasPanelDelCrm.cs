@@ -11,7 +11,7 @@ public static class ReglasPanelDelCrm
     {
         public int IdOportunidad { get; set; }
         public string ClaveAlbaran { get; set; } = "";
-        public DateTime FechaFactura { get; set; }
+        public DateTime? FechaFactura { get; set; }
         public decimal Importe { get; set; }
     }
 
@@ -26,7 +26,7 @@ public static class ReglasPanelDelCrm
         foreach (var a in albaranes ?? [])
         {
             if (a is null || a.IdOportunidad <= 0) continue;
-            if (a.FechaFactura.Date < desde.Date || a.FechaFactura.Date > hasta.Date) continue;
+            if (a.FechaFactura is not { } fecha || fecha.Date < desde.Date || fecha.Date > hasta.Date) continue;
             if (!string.IsNullOrWhiteSpace(a.ClaveAlbaran) && !vistos.Add(a.ClaveAlbaran.Trim())) continue;
             resultado[a.IdOportunidad] = resultado.TryGetValue(a.IdOportunidad, out var v) ? v + a.Importe : a.Importe;
         }

@@ -70,6 +70,18 @@ public partial class CrmOportunidadesWindow : Window
     private TextBox _fResponsable = null!;
     private ComboBox _cboOrden = null!;
 
+    // Los botones de las actividades, los documentos y los presupuestos: se crean al montar cada
+    // pestaña y se encienden según lo que haya elegido.
+    private Button _btnNuevaActividad = null!;
+    private Button _btnModificarActividad = null!;
+    private Button _btnMarcarHecha = null!;
+    private Button _btnDocsActividad = null!;
+    private Button _btnDocsOportunidad = null!;
+    private Button _btnDocsOportunidadFicha = null!;
+    private Button _btnNuevoPresupuesto = null!;
+    private Button _btnVincularPresupuesto = null!;
+    private Button _btnDesvincularPresupuesto = null!;
+
     // Los campos de la pestaña Ficha
     private TextBox _vTitulo = null!;
     private TextBox _vCliente = null!;

@@ -44,6 +44,7 @@ namespace SolvaDor.Modules.Crm.Views
         private readonly CheckBox _activo = new();
         private readonly TextBlock _aviso = new();
         private readonly Border _avisoBloque;
+        private Button _borrar = null!;
 
         // cuántas oportunidades usan cada estado (para saber qué se puede borrar)
         private List<CrmListaItem> _estados = new();

@@ -44,8 +44,8 @@ namespace SolvaDor.Modules.Crm.Views
         private readonly Border _avisoBloque = new();
         private readonly TextBlock _avisoTexto = new();
 
-        private List<Shared.Crm.OportunidadDelListado> _oportunidades = new();
-        private List<Shared.Crm.EstadoDelPipeline> _estados = new();
+        private List<global::SolvaDor.Shared.Crm.OportunidadDelListado> _oportunidades = new();
+        private List<global::SolvaDor.Shared.Crm.EstadoDelPipeline> _estados = new();
         private List<ReglasPanelDelCrm.AlbaranFacturadoDeOportunidad> _albaranes = new();
 
         private Dictionary<string, string> _nombresEstado = new(StringComparer.OrdinalIgnoreCase);
@@ -319,7 +319,7 @@ namespace SolvaDor.Modules.Crm.Views
             }
             catch (Exception ex)
             {
-                Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES R758] " + ex);
+                global::SolvaDor.Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES R758] " + ex);
                 MostrarAviso(T("Crm.Informes.NoSePuedeLeer", "No se han podido leer los datos del CRM. Las tablas se crean solas la primera vez que se usan, así que esto suele querer decir que el usuario de la base de datos no puede leerlas.") + "\n" + ex.Message);
             }
         }
@@ -432,7 +432,7 @@ namespace SolvaDor.Modules.Crm.Views
             {
                 // Failures are only logged. The grid and the footer keep the previous report, and
                 // the stored dates are not updated.
-                Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES R758] " + ex);
+                global::SolvaDor.Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES R758] " + ex);
             }
         }
 
@@ -543,7 +543,7 @@ namespace SolvaDor.Modules.Crm.Views
                 // _ultimoTotal is set only there.
                 if (_ultimoTotal == null)
                 {
-                    await Shared.Views.DialogoDeAviso.MostrarAsync(
+                    await global::SolvaDor.Shared.Views.DialogoDeAviso.MostrarAsync(
                         this,
                         T("Crm.Informes.Titulo", "Informes del CRM"),
                         T("Crm.Informes.NadaQueImprimir", "Primero pulsa «Ver informe»: no hay ningún informe calculado que imprimir."));
@@ -615,9 +615,9 @@ namespace SolvaDor.Modules.Crm.Views
             }
             catch (Exception ex)
             {
-                Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES IMPRIMIR R761] " + ex);
+                global::SolvaDor.Shared.Services.IncidenciaHelper.Registrar("[CRM INFORMES IMPRIMIR R761] " + ex);
 
-                await Shared.Views.DialogoDeAviso.MostrarAsync(
+                await global::SolvaDor.Shared.Views.DialogoDeAviso.MostrarAsync(
                     this,
                     T("Crm.Informes.Titulo", "Informes del CRM"),
                     T("Crm.Informes.NoSePuedeImprimir", "No se ha podido abrir el impreso del informe.") + "\n" + ex.Message);

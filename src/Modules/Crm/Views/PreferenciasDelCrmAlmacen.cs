@@ -12,7 +12,7 @@ public static class PreferenciasDelCrmAlmacen
     private sealed class Preferencias
     {
         public bool SaleElAvisoAlArrancar { get; set; } = true;
-        public double ZoomDelTablero { get; set; } = Shared.Crm.ReglasZoomDelTablero.DeEntrada;
+        public double ZoomDelTablero { get; set; } = global::SolvaDor.Shared.Crm.ReglasZoomDelTablero.DeEntrada;
     }
 
     internal static string Ruta { get; set; } = Path.Combine(
@@ -60,7 +60,7 @@ public static class PreferenciasDelCrmAlmacen
 /// <summary>El zoom del tablero Kanban de este puesto, guardado con las demás preferencias del CRM.</summary>
 public static class ZoomDelTableroAlmacen
 {
-    public static double Leer() => Shared.Crm.ReglasZoomDelTablero.Acotar(PreferenciasDelCrmAlmacen.ZoomDelTablero());
+    public static double Leer() => global::SolvaDor.Shared.Crm.ReglasZoomDelTablero.Acotar(PreferenciasDelCrmAlmacen.ZoomDelTablero());
 
     public static void Guardar(double zoom) => PreferenciasDelCrmAlmacen.GuardarZoomDelTablero(zoom);
 }

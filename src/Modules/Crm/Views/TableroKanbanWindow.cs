@@ -42,6 +42,8 @@ namespace SolvaDor.Modules.Crm.Views
         private TextBox _buscar = null!;
         private TextBlock _pie = null!;
         private TextBlock _rotuloDelZoom = null!;
+        private Button _btnMenos = null!;
+        private Button _btnMas = null!;
         private CheckBox _chkSoloMias = null!;
         private Border _franja = null!;
         private TextBlock _textoDeLaFranja = null!;

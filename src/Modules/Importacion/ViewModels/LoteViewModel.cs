@@ -11,6 +11,8 @@ public sealed partial class LoteViewModel
     /// </summary>
     public LoteViewModel(LoteImportacion lote) => Lote = lote;
     public LoteImportacion Lote { get; }
+    /// <summary>Deshecho: tiene la fecha en que se deshizo.</summary>
+    public bool Deshecho => Lote.DeshechoEl != null;
     /// <summary>
     /// Undone lots are drawn at 55% opacity so the whole row looks dimmed.
     /// </summary>

@@ -30,6 +30,7 @@ public sealed partial class SimuladorWhatsAppWindow : Window
     private readonly TextBox _mensaje;
     private readonly StackPanel _conversacion;
     private readonly ScrollViewer _desplazamiento;
+    private readonly Button _enviar;
     private Exception? _ultimoFallo;
 
     public SimuladorWhatsAppWindow()
