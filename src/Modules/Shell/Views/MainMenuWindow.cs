@@ -69,6 +69,9 @@ public partial class MainMenuWindow : Window
             boton.Click += async (_, _) => await AbrirPorClaveAsync(clave);
             barra.Children.Add(boton);
         }
+        var tpv = new Button { Content = LanguageService.T("MainMenu.Tpv", "TPV"), Margin = new Thickness(4), MinWidth = 110 };
+        tpv.Click += async (_, _) => await AbrirNodoAsync(NodoTpv);
+        barra.Children.Add(tpv);
         var asistente = new Button { Content = LanguageService.T("Asistente.Boton", "Preguntar a Mía"), Margin = new Thickness(4), MinWidth = 110 };
         asistente.Click += async (_, _) => await AbrirNodoAsync(NodoAsistente);
         barra.Children.Add(asistente);
@@ -109,6 +112,9 @@ public partial class MainMenuWindow : Window
 
     /// <summary>Botón del asistente: no tiene nodo en el árbol de permisos.</summary>
     internal const int NodoAsistente = -1;
+
+    /// <summary>Botón del TPV (venta en mostrador): tampoco tiene nodo en el árbol.</summary>
+    internal const int NodoTpv = -2;
 
     /// <summary>Vuelve a montar el menú, el título y la barra de estado (p. ej. tras cambiar de empresa).</summary>
     public void Construir()

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+98afe92b784edc129fbe103d838ef927371f23fd")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+198cf8f4dba86cb288998f6bda496874a1036697")]
 [assembly: System.Reflection.AssemblyProductAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
