@@ -1,0 +1,91 @@
+using System.Globalization;
+using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
+using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.Modelos;
+using Xunit;
+
+namespace SolvaDor.Tests.Tablas;
+
+/// <summary>
+/// VF-02 y VF-04: el alta de una factura se monta, se valida contra los esquemas incrustados y
+/// encadena con la anterior; la comprobación de la cadena la da por buena y detecta un registro tocado.
+/// </summary>
+public class VerifactuCadenaPruebas
+{
+    private static readonly DatosSistemaInformatico Sif = new()
+    {
+        NombreRazonProductor = DatosProductorSif.Actual.NombreRazon,
+        NifProductor = DatosProductorSif.Actual.Nif,
+        Version = "1.1.000",
+        NumeroInstalacion = "1",
+    };
+
+    private static FacturaVerifactu Factura(string numero, decimal baseImponible)
+    {
+        var fila = new Dictionary<string, object?>
+        {
+            ["BaseImponible1"] = baseImponible, ["Iva1"] = 21m, ["TIva1"] = baseImponible * 0.21m,
+            ["Total"] = baseImponible * 1.21m, ["NIF"] = "B12345674", ["NombreFiscal"] = "Cliente de prueba SL", ["CodPais"] = "ES",
+        };
+        return MapeoFacturaVerifactu.DesdeFila(fila, "B87654324", "Empresa de prueba SL", new DateTime(2026, 12, 1), numero, "F1", null);
+    }
+
+    private static RegistroGuardado Guardado(int orden, RegistroFacturacionAltaType alta, RegistroAnterior? anterior) => new()
+    {
+        Orden = orden,
+        NifEmisor = alta.IDFactura.IDEmisorFactura,
+        Entorno = "Pruebas",
+        TipoRegistro = "Alta",
+        NumSerieFactura = alta.IDFactura.NumSerieFactura,
+        FechaExpedicion = alta.IDFactura.FechaExpedicionFactura,
+        TipoFactura = alta.TipoFactura,
+        CuotaTotal = decimal.Parse(alta.CuotaTotal, CultureInfo.InvariantCulture),
+        ImporteTotal = decimal.Parse(alta.ImporteTotal, CultureInfo.InvariantCulture),
+        FechaHoraGeneracion = alta.FechaHoraHusoGenRegistro,
+        Huella = alta.Huella,
+        HuellaAnterior = anterior?.Huella ?? "",
+        NumSerieAnterior = anterior?.NumSerieFactura ?? "",
+        FechaAnterior = anterior?.FechaExpedicionFactura ?? "",
+        PrimerRegistro = anterior == null,
+    };
+
+    [Fact]
+    public void DosAltasEncadenadasPasanElEsquemaYLaCadena()
+    {
+        var momento = new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1));
+        var f1 = Factura("F2026-1", 100m);
+        var alta1 = GeneradorRegistroAlta.Generar(f1, Sif, null, momento);
+        var anterior = new RegistroAnterior
+        {
+            IdEmisorFactura = f1.NifEmisor, NumSerieFactura = f1.NumSerieFactura,
+            FechaExpedicionFactura = alta1.IDFactura.FechaExpedicionFactura, Huella = alta1.Huella,
+        };
+        var alta2 = GeneradorRegistroAlta.Generar(Factura("F2026-2", 50m), Sif, anterior, momento.AddMinutes(1));
+
+        foreach (var alta in new[] { alta1, alta2 })
+            Assert.Empty(VerifactuXml.Validar(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL"))));
+
+        var cadena = new List<RegistroGuardado> { Guardado(1, alta1, null), Guardado(2, alta2, anterior) };
+        var bien = ComprobadorCadena.Comprobar(cadena);
+        Assert.True(bien.Correcta, bien.Resumen());
+
+        // Un importe tocado después de registrar ya no cuadra con su huella.
+        var tocada = Guardado(2, alta2, anterior);
+        cadena[1] = new RegistroGuardado
+        {
+            Orden = tocada.Orden, NifEmisor = tocada.NifEmisor, Entorno = tocada.Entorno, TipoRegistro = tocada.TipoRegistro,
+            NumSerieFactura = tocada.NumSerieFactura, FechaExpedicion = tocada.FechaExpedicion, TipoFactura = tocada.TipoFactura,
+            CuotaTotal = tocada.CuotaTotal, ImporteTotal = tocada.ImporteTotal + 1m, FechaHoraGeneracion = tocada.FechaHoraGeneracion,
+            Huella = tocada.Huella, HuellaAnterior = tocada.HuellaAnterior, NumSerieAnterior = tocada.NumSerieAnterior,
+            FechaAnterior = tocada.FechaAnterior, PrimerRegistro = tocada.PrimerRegistro,
+        };
+        Assert.False(ComprobadorCadena.Comprobar(cadena).Correcta);
+    }
+
+    [Fact]
+    public void UnRegistroQueNoCumpleElEsquemaSeRechaza()
+    {
+        var alta = GeneradorRegistroAlta.Generar(Factura("F2026-3", 10m), Sif, null, DateTimeOffset.Now);
+        alta.TipoFactura = "X1";
+        Assert.NotEmpty(VerifactuXml.Validar(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL"))));
+    }
+}
