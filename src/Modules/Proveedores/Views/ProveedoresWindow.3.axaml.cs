@@ -25,7 +25,7 @@ public partial class ProveedoresWindow : Window
         return confirmado;
     }
 
-    private async System.Threading.Tasks.Task MostrarError(string titulo, string mensaje)
+    private async System.Threading.Tasks.Task MostrarAvisoProveedorAsync(string titulo, string mensaje)
     {
         // Separa el texto del mensaje de la incidencia resaltada via IncidenciaHelper.
         var (texto, incidencia) = SolvaDor.Shared.Services.IncidenciaHelper.Separar(mensaje);
