@@ -414,7 +414,7 @@ public static class InterpreteWhatsApp
         var palabras = Palabras(mensaje);
         if (palabras.Count == 0)
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.MenuPrincipal);
+            return new PeticionWhatsApp(IntencionWhatsApp.Menu);
         }
 
         // El tipo de documento se busca primero porque decide que consultas
@@ -433,10 +433,10 @@ public static class InterpreteWhatsApp
                 return !SoloPalabrasConocidas(palabras, posicionTipo, RellenoDePendientes)
                     ? NoEntendida()
                     : new PeticionWhatsApp(
-                        IntencionWhatsApp.ConsultarPendientes,
-                        numero: BuscarNumeroDocumento(palabras, posicionTipo),
-                        anio: BuscarAnio(palabras),
-                        soloVencidas: palabras.Any(PalabrasDeVencido.Contains));
+                        IntencionWhatsApp.FacturasPendientes,
+                        NumeroDocumento: BuscarNumeroDocumento(palabras, posicionTipo),
+                        Anio: BuscarAnio(palabras),
+                        SoloVencidas: palabras.Any(PalabrasDeVencido.Contains));
             }
 
             // This is checked after pending payments. A message that fits both, such as "pedido
@@ -456,8 +456,8 @@ public static class InterpreteWhatsApp
                 }
 
                 return new PeticionWhatsApp(
-                    IntencionWhatsApp.ConsultarEntregas,
-                    numero: numeroEnMensaje);
+                    IntencionWhatsApp.EntregasPrevistas,
+                    NumeroDocumento: numeroEnMensaje);
             }
         }
 
@@ -482,21 +482,21 @@ public static class InterpreteWhatsApp
             // item and is rejected.
             return articulo.Length == 0
                 ? NoEntendida()
-                : new PeticionWhatsApp(IntencionWhatsApp.ConsultarPrecio, articulo: articulo);
+                : new PeticionWhatsApp(IntencionWhatsApp.PrecioVendido, Articulo: articulo);
         }
 
         // This is checked after price, so "cuanto vale llamar" is read as a price query about
         // "llamar".
         if (palabras.Any(PalabrasDePersona.Contains))
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.PedirPersona);
+            return new PeticionWhatsApp(IntencionWhatsApp.HablarConPersona);
         }
 
         // Greeting and menu words count only in short messages of up to three words. Longer texts
         // that merely start with "hola" are not taken as a menu request.
         if (palabras.Count <= 3 && palabras.Any(PalabrasMenu.Contains))
         {
-            return new PeticionWhatsApp(IntencionWhatsApp.MenuPrincipal);
+            return new PeticionWhatsApp(IntencionWhatsApp.Menu);
         }
 
         return NoEntendida();
@@ -569,22 +569,22 @@ public static class InterpreteWhatsApp
             // year. With a number, that number is resent, and "ultimo" is set only when no number
             // was given.
             return numero is null && !ultimo
-                ? new PeticionWhatsApp(IntencionWhatsApp.ListarDocumentos, tipo: tipo, anio: anio)
+                ? new PeticionWhatsApp(IntencionWhatsApp.ListarDocumentos, TipoDocumento: tipo, Anio: anio)
                 : new PeticionWhatsApp(
                     IntencionWhatsApp.ReenviarDocumento,
-                    tipo: tipo,
-                    numero: numero,
-                    ultimo: numero is null && ultimo);
+                    TipoDocumento: tipo,
+                    NumeroDocumento: numero,
+                    ElUltimo: numero is null && ultimo);
         }
 
         // Without a send verb, the result is always a listing. The number, last flag and year act
         // as filters.
         return new PeticionWhatsApp(
             IntencionWhatsApp.ListarDocumentos,
-            tipo: tipo,
-            numero: numero,
-            ultimo: ultimo,
-            anio: anio);
+            TipoDocumento: tipo,
+            NumeroDocumento: numero,
+            ElUltimo: ultimo,
+            Anio: anio);
     }
 
     private static PeticionWhatsApp NoEntendida()

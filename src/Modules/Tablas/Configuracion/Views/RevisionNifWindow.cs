@@ -31,6 +31,7 @@ public sealed partial class RevisionNifWindow : Window
     private TextBlock _resumen = null!;
     private TextBox _detalle = null!;
     private CheckBox _soloErrores = null!;
+    private Button _botonRepasar = null!;
 
     public RevisionNifWindow()
     {
@@ -182,10 +183,10 @@ public sealed partial class RevisionNifWindow : Window
 
         // Per-record checks come first, then duplicates across all records; a record can therefore
         // appear in several rows.
-        List<Shared.Fiscal.HallazgoNif> hallazgos = new();
+        List<SolvaDor.Shared.Fiscal.HallazgoNif> hallazgos = new();
         foreach (FichaParaRevisar f in fichas)
         {
-            hallazgos.AddRange(Shared.Fiscal.RevisionNifTercero.Revisar(
+            hallazgos.AddRange(SolvaDor.Shared.Fiscal.RevisionNifTercero.Revisar(
                 f.Tipo,
                 f.Codigo,
                 f.Nombre,
@@ -193,30 +194,30 @@ public sealed partial class RevisionNifWindow : Window
                 f.Comunitario,
                 f.ExtraComunitario,
                 f.SujetoPasivo,
-                n => Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido(n)));
+                n => SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido(n)));
         }
 
         // Duplicates can only be found with every record in hand, so this call gets the whole
         // list, not one record at a time.
-        hallazgos.AddRange(Shared.Fiscal.RevisionNifTercero.Duplicados(
+        hallazgos.AddRange(SolvaDor.Shared.Fiscal.RevisionNifTercero.Duplicados(
             fichas.Select(f => (f.Tipo, f.Codigo, f.Nombre, f.Nif))));
 
         // Errors sort first (true before false under descending order), then by type and code
         // ignoring case, so one record's rows stay together.
         List<Fila> filas = hallazgos
-            .OrderByDescending(h => h.Gravedad == Shared.Fiscal.GravedadRevision.Error)
+            .OrderByDescending(h => h.Gravedad == SolvaDor.Shared.Fiscal.GravedadRevision.Error)
             .ThenBy(h => h.Tipo, StringComparer.OrdinalIgnoreCase)
             .ThenBy(h => h.Codigo, StringComparer.OrdinalIgnoreCase)
             .Select(h => new Fila
             {
-                Gravedad = h.Gravedad == Shared.Fiscal.GravedadRevision.Error ? "ARREGLAR" : "mirar",
+                Gravedad = h.Gravedad == SolvaDor.Shared.Fiscal.GravedadRevision.Error ? "ARREGLAR" : "mirar",
                 Tipo = h.Tipo,
                 Codigo = h.Codigo,
                 Nombre = h.Nombre,
                 Nif = h.Nif,
                 Problema = h.Problema,
                 QueHacer = h.QueHacer,
-                EsError = h.Gravedad == Shared.Fiscal.GravedadRevision.Error
+                EsError = h.Gravedad == SolvaDor.Shared.Fiscal.GravedadRevision.Error
             })
             .ToList();
 

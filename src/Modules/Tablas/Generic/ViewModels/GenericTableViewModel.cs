@@ -116,8 +116,8 @@ public partial class GenericTableViewModel : ObservableObject
 
             // Only rows with both a readable IVA and a readable recargo reach the check; rows that
             // fail to parse are skipped silently by LeerFilasDeIva.
-            var aviso = Shared.Fiscal.RecargoDeEquivalencia.ResumenDelRepaso(
-                Shared.Fiscal.RecargoDeEquivalencia.RepasarLaTabla(LeerFilasDeIva()));
+            var aviso = SolvaDor.Shared.Fiscal.RecargoDeEquivalencia.ResumenDelRepaso(
+                SolvaDor.Shared.Fiscal.RecargoDeEquivalencia.RepasarLaTabla(LeerFilasDeIva()));
 
             if (aviso.Length > 0)
             {
@@ -141,7 +141,7 @@ public partial class GenericTableViewModel : ObservableObject
 
             var codigo = ValorTexto(values, "CodIva", "Codigo", "Cod");
 
-            return Shared.Fiscal.RecargoDeEquivalencia.AvisoDeLaFila(codigo, iva, recargo);
+            return SolvaDor.Shared.Fiscal.RecargoDeEquivalencia.AvisoDeLaFila(codigo, iva, recargo);
         }
         catch (Exception)
         {
