@@ -1555,6 +1555,23 @@ public sealed class AccessConciliacionBancariaRepository
     }
 
     /// <summary>
+    /// Divide un movimiento con las partes tal como se teclean en el diálogo "Dividir movimiento":
+    /// importes en texto, y subcuentas y asuntos en listas alineadas con ellos (subcuentas null si no
+    /// se clasifican). El tercero de cada parte es cliente si el movimiento es un cobro.
+    /// </summary>
+    public int DividirMovimiento(MovimientoBancario movimiento, string codCuentaBanco, List<string> importes, List<string?>? subcuentas, List<string?> asuntos)
+    {
+        var partes = importes.Select((importe, i) => new ParteDivisionMovimiento
+        {
+            Importe = ExtractoImportService.ParsearImporte(importe),
+            EsCliente = movimiento.Importe >= 0m,
+            Asunto = string.IsNullOrWhiteSpace(asuntos.ElementAtOrDefault(i)) ? movimiento.Concepto : asuntos[i]!.Trim(),
+            CodSubcuenta = subcuentas?.ElementAtOrDefault(i)?.Trim() ?? string.Empty
+        }).ToList();
+        return DividirMovimiento(movimiento, partes, codCuentaBanco, null);
+    }
+
+    /// <summary>
     /// Divide un movimiento en varios pagos. Los pagos con subcuenta se contabilizan juntos
     /// en un asiento; los demás se crean como movimientos hijos pendientes de identificar.
     /// Devuelve el número de asiento generado (0 si no hubo).

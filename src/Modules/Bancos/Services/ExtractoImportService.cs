@@ -29,6 +29,10 @@ public static class ExtractoImportService
     private static readonly string[] TerminosSaldo      = ["saldo", "balance"];
     private static readonly string[] TerminosReferencia = ["referencia", "reference", "concepto2", "concepto adicional", "id operacion", "id operación"];
 
+    // Los extractos que no vienen en UTF-8 se leen en Windows-1252, que en .NET solo está
+    // disponible con el proveedor de páginas de código registrado.
+    static ExtractoImportService() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     // -----------------------------------------------------------------------
     // Punto de entrada principal
     // -----------------------------------------------------------------------
@@ -75,8 +79,8 @@ public static class ExtractoImportService
         if (!textoUtf8.Contains('\uFFFD'))
             return textoUtf8;
 
-        // Code page 1252 may be missing without a registered encoding provider, which is why
-        // ArgumentException is caught.
+        // Code page 1252 comes from the provider registered in the static constructor;
+        // ArgumentException is still caught in case it is not available.
         try
         {
             return Encoding.GetEncoding(1252).GetString(bytes);

@@ -35,7 +35,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         // The pending ids are taken before the run, so the summary only counts movements that were
         // already pending and ignores any others the reload brings in.
         var antesPendientes = _todas
-            .Where(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.PendienteRevision)
+            .Where(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.Revisar)
             .Select(f => f.Mov.CodMovimiento)
             .ToHashSet();
         // With nothing pending the confirmation dialog is skipped and the repository is never
@@ -49,8 +49,8 @@ public sealed partial class ConciliacionBancariaWindow : Window
             this,
             LanguageService.T("Bancos.Conciliacion.AutomaticoConfirmarTitulo", "Conciliar automáticamente"),
             string.Format(LanguageService.T("Bancos.Conciliacion.AutomaticoConfirmarMensaje", "Se van a revisar los {0} movimientos pendientes del rango de fechas actual. De ellos, se generará el asiento contable real de los que tengan una coincidencia de alta confianza (un recibo con el importe exacto, o una regla marcada \"Automático\") -- el resto se queda pendiente, para revisar a mano. Cada movimiento resuelto así se puede deshacer después, uno a uno, con \"↩ Deshacer conciliación\". ¿Seguro que quieres continuar?"), antesPendientes.Count),
-            yesText: LanguageService.T("Bancos.Conciliacion.Automatico", "Conciliar automáticamente"),
-            noText: LanguageService.T("Common.Cancel", "Cancelar"));
+            textoConfirmar: LanguageService.T("Bancos.Conciliacion.Automatico", "Conciliar automáticamente"),
+            textoCancelar: LanguageService.T("Common.Cancel", "Cancelar"));
         if (!confirm)
         {
             return;
@@ -62,13 +62,13 @@ public sealed partial class ConciliacionBancariaWindow : Window
             _btnAutomatico.IsEnabled = false;
             // The repository runs off the UI thread and gets the same account and date range as
             // the list on screen.
-            int resueltos = await Task.Run(() => _repository.ConciliarAutomatico(cuenta.CodCuentaBanco, desde, hasta));
+            int resueltos = await Task.Run(() => _repository.ConciliarAutomatico(cuenta.CodCuentaBanco, desde, hasta, cuenta.CodCuentaBanco));
             // The list must be reloaded before counting, or the states read below would still be
             // the ones from before the run.
             CargarMovimientos();
             var despues = _todas.Where(f => antesPendientes.Contains(f.Mov.CodMovimiento)).ToList();
             int pendienteFactura = despues.Count(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura);
-            int necesitanRevision = despues.Count(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.PendienteRevision);
+            int necesitanRevision = despues.Count(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.Revisar);
             Status(string.Format(LanguageService.T("Bancos.Conciliacion.ResumenAutomatico", "{0} movimientos conciliados automáticamente. {1} pendientes de factura. {2} necesitan revisión manual."), resueltos, pendienteFactura, necesitanRevision), isError: false);
         }
         catch (Exception ex)

@@ -156,7 +156,7 @@ namespace SolvaDor.Modules.Bancos.Views
             _btnAutomatico = new Button { Content = LanguageService.T("Bancos.Conciliacion.Automatico", "Conciliar automáticamente"), Margin = new Thickness(8, 0, 0, 0) };
             // The async lambda is awaited inside the handler, so the click returns control to the
             // UI while the automatic matching runs.
-            _btnAutomatico.Click += async (_, _) => await ConciliarAutomaticoAsync();
+            _btnAutomatico.Click += async (_, _) => await BtnAutomatico_Click();
             Colorear(_btnAutomatico, ColorFucsia);
             linea.Children.Add(_btnAutomatico);
 

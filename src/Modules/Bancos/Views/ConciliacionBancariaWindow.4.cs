@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 using SolvaDor.Shared;
 using SolvaDor.Shared.Controls;
 using System;
@@ -204,7 +205,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
 
         var lookupTercero = new LookupBox { CodeWidth = 90, DescriptionWidth = 200, ForceEditable = true };
-        AplicarPlaceholderLookup(lookupTercero);
+        ActualizarLookupTercero(radioCliente, lookupTercero);
         _panelAccion.Children.Add(lookupTercero);
 
         DataGrid? gridRecibos = null;
@@ -213,17 +214,20 @@ public sealed partial class ConciliacionBancariaWindow : Window
         var sugerenciasPanel = new WrapPanel { Margin = new Avalonia.Thickness(0, 0, 0, 4) };
         _panelAccion.Children.Add(sugerenciasTexto);
         _panelAccion.Children.Add(sugerenciasPanel);
+        // Las sugerencias de tercero por importe (y su búsqueda de recibos al elegir una).
+        var sugerencias = new bnk { radioCliente = radioCliente, lookupTercero = lookupTercero, sugerenciasPanel = sugerenciasPanel, sugerenciasTexto = sugerenciasTexto, ventana = this, importeMovimiento = importeMovimiento, fila = fila };
 
         // Changing the third-party type clears the chosen code and reloads the suggestions. It
         // also empties the receipt grid, so a receipt belonging to the other kind of party can't
         // be reconciled. gridRecibos is assigned further down, before any user click can fire this
         // handler.
-        radioCliente.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); CargarSugerenciasCandidatasTercero(fila); gridRecibos!.ItemsSource = null; };
-        radioProveedorPanel.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); CargarSugerenciasCandidatasTercero(fila); gridRecibos!.ItemsSource = null; };
+        radioCliente.IsCheckedChanged += (_, _) => { lookupTercero.Code = string.Empty; ActualizarLookupTercero(radioCliente, lookupTercero); sugerencias.ActualizarSugerenciasTercero(); gridRecibos!.ItemsSource = null; };
+        radioProveedorPanel.IsCheckedChanged += (_, _) => { lookupTercero.Code = string.Empty; ActualizarLookupTercero(radioCliente, lookupTercero); sugerencias.ActualizarSugerenciasTercero(); gridRecibos!.ItemsSource = null; };
 
-        CargarSugerenciasCandidatasTercero(fila);
+        sugerencias.ActualizarSugerenciasTercero();
 
         gridRecibos = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, CanUserResizeColumns = true, Height = 140, GridLinesVisibility = DataGridGridLinesVisibility.All, SelectionMode = DataGridSelectionMode.Single };
+        sugerencias.gridRecibos = gridRecibos;
         gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Factura", "Factura"), Binding = new Avalonia.Data.Binding("Recibo.NumFactura"), Width = new DataGridLength(AnchoImportePago) });
         gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.Recibo", "Recibo"), Binding = new Avalonia.Data.Binding("Recibo.NumRecibo"), Width = new DataGridLength(72) });
         gridRecibos.Columns.Add(new DataGridTextColumn { Header = LanguageService.T("Bancos.Conciliacion.Col.ImporteRecibo", "Importe"), Binding = new Avalonia.Data.Binding("Recibo.Importe") { StringFormat = "{0:N2}" }, Width = new DataGridLength(85) });
@@ -234,7 +238,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         var estiloFila = new Avalonia.Styling.Style(x => x.OfType<DataGridRow>());
         estiloFila.Setters.Add(new Avalonia.Styling.Setter(
             Avalonia.Controls.Primitives.TemplatedControl.BackgroundProperty,
-            new Avalonia.Data.Binding(nameof(ReciboSugerido.ColorFondo))));
+            new Avalonia.Data.Binding(nameof(ReciboFilaCandidata.ColorFondo))));
         gridRecibos.Styles.Add(estiloFila);
 
         _panelAccion.Children.Add(gridRecibos);
@@ -246,7 +250,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             try
             {
                 CuentaBancoPropia cuentaTrabajo = ObtenerCuentaTrabajo() ?? throw new InvalidOperationException("No hay ninguna cuenta.");
-                int codTercero = ObtenerCodTerceroSeleccionado(fila);
+                string codTercero = lookupTercero.Code;
                 bool clienteElegido = radioCliente.IsChecked == true;
                 bool esCobroActual = fila.Mov.Importe >= 0m;
                 // Cliente must go with a positive or zero amount and Proveedor with a negative
@@ -262,11 +266,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                     // No se descartan los "borrador" (Anulado=1): solo se avisa cuando
                     // el usuario pulsa el botón, no se ocultan.
                     .OrderBy(r => r.FechaVencimiento)];
-                // Only receipts flagged Anulado get their state looked up against the bank
-                // account. All the others are taken as ConRecibo without a query.
-                _recibosFiltrados = recibos.Select(r =>
-                    new ReciboSugerido(r, r.Anulado ? ObtenerEstadoRecibo(cuentaTrabajo.CodCuentaBanco, r) : EstadoMovimientoBanco.ConRecibo)).ToArray();
-                gridRecibos.ItemsSource = _recibosFiltrados;
+                gridRecibos.ItemsSource = recibos.Select(r => new ReciboFilaCandidata(r, importeMovimiento)).ToArray();
                 // An empty string is passed when receipts were found, so an earlier warning in the
                 // status line is cleared.
                 Status(recibos.Length == 0 ? LanguageService.T("Bancos.Conciliacion.SinRecibos", "No hay recibos pendientes de ese tercero sin cobrar ni pagar.") : string.Empty, true);
@@ -285,35 +285,13 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 return;
             }
 
-            if (gridRecibos.SelectedItem is not ReciboSugerido sugerido) { Status(LanguageService.T("Bancos.Conciliacion.SeleccionaRecibo", "Selecciona primero un recibo de la lista."), true); return; }
-            // Receipts in these two states are listed but refused here, because they have to be
-            // settled in the accounting module.
-            if (sugerido.Estado == EstadoMovimientoBanco.EfectoSegunContabilidad) { Status(LanguageService.T("Bancos.Conciliacion.ReciboSegunContabilidad", "Ya está cobrado/pagado según contabilidad; en estos casos se regulariza en contabilidad, no se conciliará aquí."), true); return; }
-            if (sugerido.Estado == EstadoMovimientoBanco.EfectoPendienteGenerar) { Status(LanguageService.T("Bancos.Conciliacion.ReciboPendienteGenerar", "Ya está conciliado en el banco, pero falta generar su efecto (cobro/pago) en contabilidad -- no se conciliará aquí; hágalo en contabilidad."), true); return; }
-            try
-            {
-                CuentaBancoPropia cuentaTrabajo = ObtenerCuentaTrabajo() ?? throw new InvalidOperationException("No hay ninguna cuenta.");
-                // The cobro/pago direction here comes from the movement's normalised
-                // TipoConciliacion, not from the sign of its amount or from the radio buttons.
-                bool esCobro = GrupoConciliacionBancaria.Normalizar(fila.Mov.TipoConciliacion) == GrupoConciliacionBancaria.Cobro;
-                _repository.ConciliarConRecibo(fila.Mov, esCobro, sugerido.Recibo, cuentaTrabajo.CodCuentaBanco, string.IsNullOrWhiteSpace(_lookupCentroCosteRapido.Code) ? null : _lookupCentroCosteRapido.Code);
-                CargarMovimientos();
-                AvisarAsientoGenerado(fila.Mov.CodMovimiento, LanguageService.T("Bancos.Conciliacion.Conciliado", "Movimiento conciliado."));
-            } catch (Exception ex) { Status(ex.Message, true); }
+            ConciliarReciboSeleccionado(gridRecibos, radioCliente, fila);
         };
         _panelAccion.Children.Add(botonConciliar);
 
         var botonAdjuntar = new Button { Content = LanguageService.T("Bancos.Conciliacion.AdjuntarFactura", "Adjuntar a esta factura...") };
         Colorear(botonAdjuntar, ColorGris);
-        botonAdjuntar.Click += (_, _) =>
-        {
-            // Nothing opens unless the attach lookup holds an integer code. Empty or non-numeric
-            // input is ignored.
-            if (int.TryParse(_lookupAdjuntar.Code, out int codFactura))
-            {
-                AbrirVentanaFactura(new Documentos.Models.FacturaDirectaListado { CodFactura = codFactura });
-            }
-        };
+        botonAdjuntar.Click += (_, _) => AbrirAdjuntosFacturaRecibo(gridRecibos, radioCliente);
         _panelAccion.Children.Add(botonAdjuntar);
     }
 
@@ -329,10 +307,10 @@ public sealed partial class ConciliacionBancariaWindow : Window
         _panelAccion.Children.Add(tipoPanel);
 
         var lookupTercero = new LookupBox { CodeWidth = 90, DescriptionWidth = 200, ForceEditable = true };
-        AplicarPlaceholderLookup(lookupTercero);
+        ActualizarLookupTercero(radioCliente, lookupTercero);
 
-        radioCliente.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); };
-        radioProveedorPanel.IsCheckedChanged += (_, _) => { lookupTercero.SetCode(null); AplicarPlaceholderLookup(lookupTercero); };
+        radioCliente.IsCheckedChanged += (_, _) => { lookupTercero.Code = string.Empty; ActualizarLookupTercero(radioCliente, lookupTercero); };
+        radioProveedorPanel.IsCheckedChanged += (_, _) => { lookupTercero.Code = string.Empty; ActualizarLookupTercero(radioCliente, lookupTercero); };
         _panelAccion.Children.Add(lookupTercero);
 
         var botonMarcar = new Button { Content = LanguageService.T("Bancos.Conciliacion.MarcarPendFactura", "Marcar pendiente de factura") };
@@ -341,16 +319,13 @@ public sealed partial class ConciliacionBancariaWindow : Window
         {
             try
             {
-                int codTercero = ObtenerCodTerceroSeleccionado(fila);
                 bool clienteElegido = radioCliente.IsChecked == true;
                 bool esCobroActual = fila.Mov.Importe >= 0m;
                 bool coincideConElMovimiento = clienteElegido == esCobroActual;
                 // The same sign rule as in the receipt search applies here. A mismatch marks
                 // nothing.
                 if (!coincideConElMovimiento) { Status(LanguageService.T("Bancos.Conciliacion.AvisoDireccionNoCoincide", "El tipo de tercero elegido no coincide con el signo del movimiento (si elige cliente, el signo tiene que ser positivo; si elige proveedor, negativo). No se marca -- revise qué pestaña ha elegido."), true); return; }
-                _repository.MarcarPendienteFactura(fila.Mov, clienteElegido, codTercero);
-                CargarMovimientos();
-                AvisarAsientoGenerado(fila.Mov.CodMovimiento, string.Format(LanguageService.T("Bancos.Conciliacion.MarcadoPendFacturaOk", ""), lookupTercero.Code));
+                MarcarPendienteFacturaDesdePanel(fila, radioCliente, lookupTercero);
             }
             catch (Exception ex) { Status(ex.Message, true); }
         };
@@ -362,8 +337,8 @@ public sealed partial class ConciliacionBancariaWindow : Window
         AgregarBotonAplicarATodos(
             LanguageService.T("Bancos.Conciliacion.MarcarPendFactura", "Marcar pendiente de factura"),
             LanguageService.T("Bancos.Conciliacion.ConfirmarPendFacturaTodos", "Se marcarán {0} movimientos como pendientes de factura del mismo cliente/proveedor. ¿Continuar?"),
-            () => EsCobroFilaActual == (fila.Mov.Importe >= 0m),
-            grupoFila => _repository.MarcarPendienteFactura(grupoFila.Mov, fila.Mov.Importe >= 0m, ObtenerCodTerceroSeleccionado(fila)),
+            () => TerceroIndicado(lookupTercero),
+            grupoFila => MarcarFilaPendienteFactura(grupoFila, radioCliente, lookupTercero),
             LanguageService.T("Bancos.Conciliacion.MarcadosOk", "{0} de {1} movimientos actualizados."));
     }
 
@@ -382,7 +357,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         var boton = new Button { Content = LanguageService.T("Bancos.Conciliacion.AbrirFacturaDirecta", "Abrir Factura Directa") };
         // A negative amount (a payment) opens the invoice window with the flag set to true. A
         // positive or zero amount opens it with the flag set to false.
-        boton.Click += (_, _) => new Documentos.Views.FacturaDirectaWindow(fila.Mov.Importe < 0m).Show();
+        boton.Click += (_, _) => AbrirFacturaDirecta(fila);
         Colorear(boton, ColorAzul);
         _panelAccion.Children.Add(boton);
     }

@@ -304,7 +304,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
 			{
 				// Nothing is changed unless the user confirms. The message differs for a
 				// classified movement, because there is no matched receipt to reopen.
-				if (await Shared.Services.DialogService.PreguntarSiNoAsync(this, LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarTitulo", "Deshacer conciliación"), esClasificado ? LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarMensajeClasificado", "Se borrará el asiento contable generado. ¿Seguro que quieres deshacer esta clasificación?") : LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarMensaje", "Se borrará el asiento contable generado y el recibo volverá a quedar pendiente. ¿Seguro que quieres deshacer esta conciliación?"), LanguageService.T("Bancos.Conciliacion.Deshacer", "↩ Deshacer conciliación"), LanguageService.T("Common.Cancel", "Cancelar")))
+				if (await global::SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(this, LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarTitulo", "Deshacer conciliación"), esClasificado ? LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarMensajeClasificado", "Se borrará el asiento contable generado. ¿Seguro que quieres deshacer esta clasificación?") : LanguageService.T("Bancos.Conciliacion.DeshacerConfirmarMensaje", "Se borrará el asiento contable generado y el recibo volverá a quedar pendiente. ¿Seguro que quieres deshacer esta conciliación?"), LanguageService.T("Bancos.Conciliacion.Deshacer", "↩ Deshacer conciliación"), LanguageService.T("Common.Cancel", "Cancelar")))
 				{
 					try
 					{
@@ -329,10 +329,10 @@ public sealed partial class ConciliacionBancariaWindow : Window
 		// Children are taken from the rows already loaded in _todas, matched by MovimientoOrigen,
 		// so the count reflects the last CargarMovimientos, not the database at click time.
 		var hijos = _todas.Where((MovimientoFila f) => f.Mov.MovimientoOrigen == fila.Mov.CodMovimiento).ToList();
-		// Any child that is not marked duplicate and is in Pendiente or Clasificado state blocks
+		// Any child that is not marked duplicate and is in Conciliado or Clasificado state blocks
 		// the undo. Children in other states, or marked duplicate, do not count toward the total
 		// shown in the message.
-		var yaAsignados = hijos.Where((MovimientoFila h) => !h.Mov.Duplicado && (h.Mov.Estado == EstadoConciliacion.Pendiente || h.Mov.Estado == EstadoConciliacion.Clasificado)).ToList();
+		var yaAsignados = hijos.Where((MovimientoFila h) => !h.Mov.Duplicado && (h.Mov.Estado == EstadoConciliacion.Conciliado || h.Mov.Estado == EstadoConciliacion.Clasificado)).ToList();
 		if (yaAsignados.Count > 0)
 		{
 			_panelAccion.Children.Add(new TextBlock
@@ -365,7 +365,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
 			{
 				Status(LanguageService.T("Bancos.Conciliacion.SeleccionaCuentaBanco", "Selecciona primero la cuenta bancaria, arriba."), isError: true);
 			}
-			else if (await Shared.Services.DialogService.PreguntarSiNoAsync(this, LanguageService.T("Bancos.Conciliacion.DeshacerDivisionConfirmarTitulo", "Deshacer división"), string.Format(LanguageService.T("Bancos.Conciliacion.DeshacerDivisionConfirmarMensaje", "Se borrarán los {0} pagos generados por la división. ¿Seguro que quieres deshacerla?"), hijos.Count), LanguageService.T("Bancos.Conciliacion.DeshacerDivision", "↩ Deshacer división"), LanguageService.T("Common.Cancel", "Cancelar")))
+			else if (await global::SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(this, LanguageService.T("Bancos.Conciliacion.DeshacerDivisionConfirmarTitulo", "Deshacer división"), string.Format(LanguageService.T("Bancos.Conciliacion.DeshacerDivisionConfirmarMensaje", "Se borrarán los {0} pagos generados por la división. ¿Seguro que quieres deshacerla?"), hijos.Count), LanguageService.T("Bancos.Conciliacion.DeshacerDivision", "↩ Deshacer división"), LanguageService.T("Common.Cancel", "Cancelar")))
 			{
 				try
 				{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SolvaDor.Modules.Bancos.Models;
@@ -318,7 +319,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
                 var numero = new TextBlock
                 {
-                    Text = LanguageService.F("Bancos.Conciliacion.ParteN", "Parte {0}", i + 1),
+                    Text = string.Format(LanguageService.T("Bancos.Conciliacion.ParteN", "Parte {0}"), i + 1),
                     Width = 56,
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
                 };
@@ -354,7 +355,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                     panelSub.Children.Add(lbl);
 
                     // Cliente o proveedor según el signo del movimiento original.
-                    txtSubCuenta = new LookupBox(LookupShared.LookupTipo.SubCuenta, LookupShared.LookupLimite.Ninguno, esClientePorDefecto, !esClientePorDefecto);
+                    txtSubCuenta = new LookupBox { TableName = "SubCuentas08", KeyField = "CodCuenta", DescriptionField = "Titulo", KeyPrefix = esClientePorDefecto ? "43" : "40,41", CodeWidth = 80, DescriptionWidth = 160, ForceEditable = true };
                     panelSub.Children.Add(txtSubCuenta);
 
                     var btnSugerir = new Button
@@ -375,7 +376,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                         // Only fills the field while it is blank, so a code the user already chose
                         // is never overwritten; a null suggestion leaves it as is.
                         if (string.IsNullOrWhiteSpace(txtSubCuenta.Code) && subCuenta is not null)
-                            txtSubCuenta.SelectedCode = subCuenta;
+                            txtSubCuenta.Code = subCuenta;
                     };
                     panelSub.Children.Add(btnSugerir);
                     part.Children.Add(panelSub);
@@ -451,6 +452,26 @@ public sealed partial class ConciliacionBancariaWindow : Window
         _panelAccion.Children.Add(botonDividirInterno);
     }
 
+    // "Contabilizar ahora" (con subcuentas) y "Dividir el importe" (sin ellas) acaban en el mismo
+    // reparto: las partes con subcuenta se contabilizan juntas y las demás quedan como movimientos
+    // pendientes de identificar. El botón que se desactiva mientras tanto es el último del panel.
+    private void ContabilizarPorSubcuentas(MovimientoFila fila, List<(TextBox Importe, TextBox Asunto, LookupBox SubCuenta)> partes, decimal importeTotal)
+        => DividirEnPartes(fila, partes, importeTotal);
+
+    private void DividirEnPartes(MovimientoFila fila, List<(TextBox Importe, TextBox Asunto, LookupBox SubCuenta)> partes, decimal importeTotal)
+    {
+        var reparto = new bmx
+        {
+            partes = partes,
+            boton = _panelAccion.Children.OfType<Button>().Last(),
+            importeTotal = importeTotal,
+            qnw = this,
+            esClientePorDefecto = fila.Mov.Importe >= 0,
+            fila = fila
+        };
+        reparto.DividirClick(this, new RoutedEventArgs());
+    }
+
     private static decimal ParsearImporteDividir(string? texto)
     {
         if (string.IsNullOrWhiteSpace(texto))
@@ -478,13 +499,13 @@ public sealed partial class ConciliacionBancariaWindow : Window
         if (_seleccionada is null)
         {
             Status(LanguageService.T("Bancos.Conciliacion.SeleccionaMovimientoCentro",
-                "Selecciona primero un movimiento."), error: true);
+                "Selecciona primero un movimiento."), isError: true);
             return;
         }
         if (string.IsNullOrWhiteSpace(_lookupCentroCosteRapido.Code))
         {
             Status(LanguageService.T("Bancos.Conciliacion.FaltaCentroCoste",
-                "Indica el centro de coste."), error: true);
+                "Indica el centro de coste."), isError: true);
             return;
         }
 
@@ -513,7 +534,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         }
         catch (Exception ex)
         {
-            Status(ex.Message, error: true);
+            Status(ex.Message, isError: true);
         }
     }
 
@@ -524,10 +545,10 @@ public sealed partial class ConciliacionBancariaWindow : Window
         ventana.Show();
     }
 
-    private void Status(string message, bool error = false)
+    private void Status(string message, bool isError = false)
     {
         _status.Text = message;
-        _status.Foreground = error ? Brushes.DarkRed : Brushes.DarkBlue;
+        _status.Foreground = isError ? Brushes.DarkRed : Brushes.DarkBlue;
         // Any new status message hides the journal-entry button; AvisarAsientoGenerado shows it
         // again after its own call to Status.
         _botonVerUltimoAsiento.IsVisible = false;

@@ -127,7 +127,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
     {
         // Children are taken from the rows currently loaded in the grid, so the count shown in the
         // confirmation reflects only loaded movements whose origin is this one.
-        var hijos = _movimientos.Where(f => f.Mov.MovimientoOrigen == fila.Mov.CodMovimiento).ToList();
+        var hijos = _todas.Where(f => f.Mov.MovimientoOrigen == fila.Mov.CodMovimiento).ToList();
         var cuenta = ObtenerCuentaTrabajo();
         // The working account is required before confirming, because undoing the split needs its
         // bank account code.

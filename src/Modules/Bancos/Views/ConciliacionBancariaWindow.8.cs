@@ -14,6 +14,12 @@ public sealed partial class ConciliacionBancariaWindow : Window
 {
     private sealed partial class bmx
     {
+        public List<(TextBox Importe, TextBox Asunto, LookupBox SubCuenta)> partes = null!;
+        public Button boton = null!;
+        public decimal importeTotal;
+        public ConciliacionBancariaWindow qnw = null!;
+        public bool esClientePorDefecto;
+        public MovimientoFila fila = null!;
         internal void DividirClick(object a, global::Avalonia.Interactivity.RoutedEventArgs b)
         {
             TrazaConciliacion($"Dividir: INICIO clic. partes.Count={partes.Count}, IsEnabled(boton)={boton.IsEnabled}, importeTotal={importeTotal:N2}.");

@@ -72,7 +72,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         }
         // Cinturón de seguridad: detecta un bucle de recargas consecutivas muy rápidas y lo corta en lugar de
         // congelar la aplicación.
-        if (BucleDetectado(ref _ultimaRecargaPesada, ref _recargasPesadasSeguidas, limite: 5))
+        if (BucleDetectado(ref _ultimaRecargaPesada, ref _recargasPesadasSeguidas, maximoEn1Segundo: 5))
         {
             TrazaConciliacion("CargarMovimientos() SALIDA -- BucleDetectado.");
             return;
@@ -120,7 +120,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 var fila = new MovimientoFila(movimiento);
                 // Proposals are computed only for open states. Other lines keep ConfianzaPropuesta
                 // null.
-                if (movimiento.Estado is EstadoConciliacion.SinAsiento or EstadoConciliacion.SinCoincidencia or EstadoConciliacion.Pendiente or EstadoConciliacion.Revisar)
+                if (movimiento.Estado is EstadoConciliacion.PendienteIdentificar or EstadoConciliacion.PendienteFactura or EstadoConciliacion.Revisar)
                 {
                     try
                     {
@@ -339,7 +339,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         TrazaConciliacion($"Seleccionar() INICIO. fila={fila.Fecha:dd/MM/yyyy} \"{fila.Concepto}\" seleccionesSeguidas={_seleccionesPesadasSeguidas} cacheNull={_reglasCache is null}/{_aliasCache is null}/{_proveedoresCache is null}/{_clientesCache is null}");
         // Cinturón de seguridad: detecta un bucle de selección+re-selección muy rápidas y lo corta en lugar de
         // congelar la aplicación.
-        if (BucleDetectado(ref _ultimaSeleccionPesada, ref _seleccionesPesadasSeguidas, limite: 20))
+        if (BucleDetectado(ref _ultimaSeleccionPesada, ref _seleccionesPesadasSeguidas, maximoEn1Segundo: 20))
         {
             TrazaConciliacion("Seleccionar() SALIDA -- BucleDetectado.");
             return;

@@ -69,10 +69,17 @@ public sealed partial class ConciliacionBancariaWindow : Window
     private const double AnchoAsuntoPago = 168;
     private const string VersionVisible = "release523";
     private EventHandler<RoutedEventArgs>? _handlerVerUltimoAsiento;
+    private Button _botonVerUltimoAsiento = null!;
+    private Button _btnCargar = null!;
+    private Button _btnImportar = null!;
+    private Button _btnHistorialImportaciones = null!;
+    private Button _btnAutomatico = null!;
+    private Button _btnReglas = null!;
+    private Button _btnAlias = null!;
 
     public ConciliacionBancariaWindow()
     {
-        _tituloBase = Shared.I18n.LanguageService.T("Bancos.Conciliacion.Titulo", "Conciliación bancaria") + " [" + VersionVisible + "]";
+        _tituloBase = global::SolvaDor.Shared.I18n.LanguageService.T("Bancos.Conciliacion.Titulo", "Conciliación bancaria") + " [" + VersionVisible + "]";
         Title = _tituloBase + " — Cuenta: (cargando...)";
         Width = 1180;
         Height = 820;
@@ -309,7 +316,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         ultimaVez = ahora;
         if (seguidas > maximoEn1Segundo)
         {
-            Status(Shared.I18n.LanguageService.T("Bancos.Conciliacion.BucleDetectado", "Se ha detenido una recarga automática que se repetía sin parar (probable fallo del programa), para evitar que la ventana se quedara colgada. Cierra esta ventana y vuelve a abrirla. Si vuelve a pasar, avisa con el log completo de este momento -- es justo la pista que hace falta para arreglarlo de raíz."), true);
+            Status(global::SolvaDor.Shared.I18n.LanguageService.T("Bancos.Conciliacion.BucleDetectado", "Se ha detenido una recarga automática que se repetía sin parar (probable fallo del programa), para evitar que la ventana se quedara colgada. Cierra esta ventana y vuelve a abrirla. Si vuelve a pasar, avisa con el log completo de este momento -- es justo la pista que hace falta para arreglarlo de raíz."), true);
             return true;
         }
         return false;
