@@ -1621,7 +1621,7 @@ public partial class ArticulosViewModel
         {
             Titulo = SolvaDor.Shared.I18n.LanguageService.T("Baja.Articulo.Titulo", "Borrar o dar de baja el artículo"),
             Mensaje = mensaje,
-            Opciones = ReglasBajaYBorrado.LoQueSeOfrece(puedeBorrar: true, yaDeBaja: yaDeBaja),
+            Opciones = ReglasBajaYBorrado.LoQueSeOfrece(sePuedeBorrar: true, estaDeBaja: yaDeBaja),
             AlElegir = que => HacerConElArticulo(cod, que),
         });
     }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
 using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.ViewModels;
 using System.IO;
