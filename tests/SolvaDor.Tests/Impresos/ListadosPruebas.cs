@@ -68,3 +68,19 @@ public class ListadosPruebas
         }
     }
 }
+
+/// <summary>IMP-02: el impreso de factura que se entrega pasa la comprobación de VERI*FACTU; uno sin QR no.</summary>
+public class ImpresoFacturaPruebas
+{
+    [Fact]
+    public void La_factura_lleva_QR_rotulo_frase_y_numero_oficial()
+    {
+        string listados = Path.Combine(AppContext.BaseDirectory, "Listados");
+        var factura = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "FacCliModernoQRCen.txt"));
+        var listado = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "ListadoClientes.txt"));
+
+        Assert.Null(ComprobadorImpresoFactura.Problema("FacCliModernoQRCen.txt", factura, modoOficial: true));
+        string? problema = ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true);
+        Assert.Contains("El código QR de VERI*FACTU", problema);
+    }
+}
