@@ -33,6 +33,7 @@ public sealed partial class RegistrosVerifactuWindow : Window
     private ComboBox _comboEntorno = null!;
     private DataGrid _grid = null!;
     private TextBlock _resumen = null!;
+    private Button _botonCotejar = null!, _botonEnviar = null!, _botonRefijar = null!;
     private TextBox _detalle = null!;
     private bool _enviando;
     private ComboBox _comboEjercicio = null!;
