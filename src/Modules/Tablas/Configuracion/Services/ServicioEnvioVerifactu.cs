@@ -173,9 +173,9 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
                 // On Postgres the check runs with no transaction. On other engines it runs in one
                 // that is always rolled back.
                 if (DbEngineHelper.EsPostgres)
-                    return CadenaVerifactuEnBaseDatos.ComprobarTestigo(con, null, nif, entorno);
+                    return CadenaVerifactuEnBaseDatos.ComprobarTestigo(con, null, nif, entorno, false);
                 using var tx = con.BeginTransaction();
-                try { return CadenaVerifactuEnBaseDatos.ComprobarTestigo(con, tx, nif, entorno); }
+                try { return CadenaVerifactuEnBaseDatos.ComprobarTestigo(con, tx, nif, entorno, false); }
                 finally { try { tx.Rollback(); } catch (Exception) { } }
             }
             catch (Exception)
