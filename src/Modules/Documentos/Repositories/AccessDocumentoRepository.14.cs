@@ -342,9 +342,9 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion,
                 lineasFactura, contrapartidasArticulos, cuentaClienteContable, conceptoAsientoV62i, articulosV62i,
                 esProveedor, monedaAsientoV62i, cambioAsientoV62i,
-                centrosPorCodArticulo: CentrosPorDefectoDeLosArticulos(connection, transaction, lineasFactura.Select(l => l.CodArticulo)),
-                centroPorDefectoDelTercero: CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente, false),
-                codigoTercero: albaran.CodCliente ?? string.Empty);
+                centroPorArticulo: CentrosPorDefectoDeLosArticulos(connection, transaction, lineasFactura.Select(l => l.CodArticulo)),
+                centroDelTercero: CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente, false),
+                codTercero: albaran.CodCliente ?? string.Empty);
         }
 
         // v62.2) IVA/RE en apuntes separados por cuenta.

@@ -167,10 +167,10 @@ namespace SolvaDor.Modules.Documentos.Repositories
                     lineasCompras,
                     esDebe: true,
                     codMoneda: codMoneda,
-                    cambioMoneda: cambioMoneda,
-                    centroPorOrigen: centros,
-                    centroPorDefecto: centroTercero,
-                    codigoTercero: albaran.CodCliente ?? string.Empty);
+                    cambio: cambioMoneda,
+                    centroPorArticulo: centros,
+                    centroDelTercero: centroTercero,
+                    codTercero: albaran.CodCliente ?? string.Empty);
             }
 
             // =============== IVA de compras y recargo de equivalencia ===============
@@ -336,7 +336,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 loDeLasReglas.LineasPorPlantilla);
             // The entry line keeps a single centre derived from the pieces, for the older column.
             // The full split goes into the analytic table.
-            return (SolvaDor.Shared.Contabilidad.ReglasAnaliticaDeLaFactura.CentroDeLaColumnaVieja(trozos), trozos);
+            return (SolvaDor.Shared.Contabilidad.ReglasAnaliticaDeLaFactura.CentroDeLaColumnaVieja(trozos), trozos.ToList());
         }
 
         private static string? CrearAsientoFacturaProveedorDirectaV1(DbConnection connection, DbTransaction transaction, string tablaFacturas, string codProveedor, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, IReadOnlyList<FacturaDirectaDesglose> tramos, decimal importeIva, decimal total, string codMoneda, decimal totalIrpf = 0m, decimal aranceles = 0m)

@@ -28,11 +28,11 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // lo firmado es lo mismo que queda grabado.
 		var factura = MapeoFacturaVerifactu.DesdeFila(
 			filaFactura,
-			emisorNif: contexto.NifEmisor,
-			emisorNombre: contexto.NombreEmisor,
+			nifEmisor: contexto.NifEmisor,
+			nombreEmisor: contexto.NombreEmisor,
 			fechaExpedicion: fechaFactura,
 			numSerieFactura: numeroOficial,
-			tipoFacturaAeat: tipoFacturaAeat,
+			tipoFactura: tipoFacturaAeat,
 			causaExencionPorDefecto: contexto.CausaExencionPorDefecto,
 			claveOperacionPorDefecto: contexto.ClaveOperacionPorDefecto,
 			sustitucion: sustitucion);
