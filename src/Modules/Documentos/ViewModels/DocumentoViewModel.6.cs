@@ -345,7 +345,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 // checked.
                 var fechaValidacion = DateTime.TryParse(Fecha, CultureInfo.CurrentCulture, DateTimeStyles.None, out var fDoc) ? fDoc : DateTime.Today;
                 var problemaCentro = new AccessAnaliticaRepository().PorQueNoValeElCentro(
-                    LineaCodCentroCoste, fechaValidacion, null, null, null, exigirActivo: false);
+                    LineaCodCentroCoste, fechaValidacion, null, null, null, mirarSiEsObligatorio: false);
                 if (problemaCentro.Length > 0)
                     errorValidacion = problemaCentro;
             }
