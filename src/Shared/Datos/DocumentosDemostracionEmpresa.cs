@@ -387,7 +387,7 @@ public static class DocumentosDemostracionEmpresa
     /// Cuántas campañas tiene un cliente ese año: de ninguna a cinco, según el cliente y el año, para que
     /// sus años no sean todos parecidos.
     /// </summary>
-    public static int CiclosDelAno(int indiceCliente, int ano) => (indiceCliente + ano) % 6 switch
+    public static int CiclosDelAno(int indiceCliente, int ano) => ((indiceCliente + ano) % 6) switch
     {
         0 => 0,
         5 => 5,
@@ -518,7 +518,7 @@ public static class DocumentosDemostracionEmpresa
                 Iva = l.PorcentajeIva,
                 Recargo = 0
             }),
-            descuento: 0, dtoPp: 0, porDescuento: 0, porDtoPp: 0, porRecargo: 0);
+            porcentajeIrpf: 0);
 
     /// <summary>El bruto de un documento: la suma de cantidad × precio de sus líneas. Las líneas con
     /// descuento siguen contando su bruto entero.</summary>

@@ -208,7 +208,7 @@ public sealed class SembradoAnaliticaDemostracionService
             resultado.Sembradas.Add("plantilla por metros (2 versiones)");
 
             // El centro «DEL06», con su detalle.
-            var centroConDetalle = AnaliticaDemostracionEmpresa.Centros(hoy, detalle: true).First(c => c.CodCentro == "DEL06");
+            var centroConDetalle = AnaliticaDemostracionEmpresa.Centros(hoy, conLaBaja: true).First(c => c.CodCentro == "DEL06");
             repo.GuardarCentro(centroConDetalle, nuevo: false);
         }
         catch (Exception ex)

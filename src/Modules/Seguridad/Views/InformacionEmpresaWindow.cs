@@ -213,8 +213,8 @@ public sealed class InformacionEmpresaWindow : Window
             destino = AvisoEntornoVerifactu.DondeSeEnvia(
                 ReglasRegistroOficial.GeneraRegistros(config),
                 config.Entorno,
-                SobreSoapVerifactu.Direccion(esPruebas, emisor: false),
-                SobreSoapVerifactu.Direccion(esPruebas, emisor: true));
+                SobreSoapVerifactu.Direccion(esPruebas, certificadoDeSello: false),
+                SobreSoapVerifactu.Direccion(esPruebas, certificadoDeSello: true));
 
             colorFondo = AvisoEntornoVerifactu.ColorFondo(ReglasRegistroOficial.GeneraRegistros(config), config.Entorno);
             colorBorde = AvisoEntornoVerifactu.ColorBorde(ReglasRegistroOficial.GeneraRegistros(config), config.Entorno);

@@ -1,0 +1,91 @@
+using System.Runtime.CompilerServices;
+using Npgsql;
+using SolvaDor.Modules.Seguridad.Repositories;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Models;
+using SolvaDor.Shared.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Comun;
+
+/// <summary>
+/// La empresa de demostración que comparten las pruebas, sobre el PostgreSQL local: el catálogo
+/// <c>WELBEVIO_permisos</c> (se crea si falta), la empresa <see cref="Codigo"/> con sus datos de
+/// demostración (se crea una vez y luego se reutiliza) y la sesión con el usuario Administrador en ella.
+/// Para usarla: <c>[Collection(EmpresaDemo.Coleccion)]</c> en la clase de pruebas (y, si hace falta,
+/// <c>EmpresaDemo</c> en su constructor).
+/// </summary>
+public sealed class EmpresaDemo
+{
+    public const string Coleccion = "EmpresaDemo";
+    public const string Codigo = "DEMO";
+    public const string BaseDatos = "comun_demo";
+
+    public static string Servidor => Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+
+    public EmpresaInfo Empresa { get; }
+    public AppUser Usuario { get; }
+
+    /// <summary>
+    /// BBDD.txt junto a las pruebas antes de que nada toque <see cref="AppConfig"/>, que lo lee una sola vez.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void EscribirBbddTxt() =>
+        File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "BBDD.txt"),
+            ["Postgres", "", Servidor, "5432", "postgres", ""]);
+
+    public EmpresaDemo()
+    {
+        // Varias pruebas (de varias partes) pueden arrancar a la vez contra el mismo servidor: la
+        // creación va bajo un cerrojo del propio PostgreSQL.
+        using var cerrojo = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", "postgres"));
+        cerrojo.Open();
+        using (var cmd = new NpgsqlCommand("SELECT pg_advisory_lock(7451)", cerrojo)) cmd.ExecuteNonQuery();
+        try
+        {
+            if (CatalogoPermisosPostgresService.Existe(Servidor, 5432, "postgres", "") != true)
+                CatalogoPermisosPostgresService.Crear(Servidor, 5432, "postgres", "");
+
+            var permisos = new PermisosRepository();
+            Empresa = permisos.ObtenerEmpresas().FirstOrDefault(e => e.Codigo == Codigo) ?? CrearLaEmpresa(permisos);
+            Usuario = permisos.ValidarUsuario("Administrador", "")
+                      ?? throw new InvalidOperationException("El catálogo no deja entrar al Administrador sin contraseña.");
+        }
+        finally
+        {
+            using var cmd = new NpgsqlCommand("SELECT pg_advisory_unlock(7451)", cerrojo);
+            cmd.ExecuteNonQuery();
+        }
+        AppSession.SetUser(Usuario);
+        AppSession.SetCompany(Empresa);
+    }
+
+    private static EmpresaInfo CrearLaEmpresa(PermisosRepository permisos)
+    {
+        string carpeta = Path.Combine(Path.GetTempPath(), "solvador_" + BaseDatos);
+        var empresa = new EmpresaInfo
+        {
+            Codigo = Codigo,
+            NombreEmpresa = "Empresa de demostración",
+            PathFicheros = carpeta,
+            BaseDatosPostgres = BaseDatos,
+            Motor = MotorBaseDatos.Postgres
+        };
+        Directory.CreateDirectory(carpeta);
+        using (var cn = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", "postgres")))
+        {
+            cn.Open();
+            using var existe = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname = @n", cn);
+            existe.Parameters.AddWithValue("n", BaseDatos);
+            if (existe.ExecuteScalar() is null)
+                using (var crear = new NpgsqlCommand($"CREATE DATABASE \"{BaseDatos}\"", cn)) crear.ExecuteNonQuery();
+        }
+        permisos.CrearEmpresa(empresa);
+        return empresa;
+    }
+}
+
+[CollectionDefinition(EmpresaDemo.Coleccion)]
+public sealed class ColeccionEmpresaDemo : ICollectionFixture<EmpresaDemo>;
