@@ -40,7 +40,7 @@ public sealed class EmpresaDemo
     {
         // Varias pruebas (de varias partes) pueden arrancar a la vez contra el mismo servidor: la
         // creación va bajo un cerrojo del propio PostgreSQL.
-        using var cerrojo = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", "postgres"));
+        using var cerrojo = new NpgsqlConnection(CadenaDe("postgres"));
         cerrojo.Open();
         using (var cmd = new NpgsqlCommand("SELECT pg_advisory_lock(7451)", cerrojo)) cmd.ExecuteNonQuery();
         try
@@ -50,6 +50,8 @@ public sealed class EmpresaDemo
 
             var permisos = new PermisosRepository();
             Empresa = permisos.ObtenerEmpresas().FirstOrDefault(e => e.Codigo == Codigo) ?? CrearLaEmpresa(permisos);
+            if (Mantenimiento() is { } servicio && !TieneClientes())
+                servicio.MeterDatosDeDemostracion(Empresa, null);
             Usuario = permisos.ValidarUsuario("Administrador", "")
                       ?? throw new InvalidOperationException("El catálogo no deja entrar al Administrador sin contraseña.");
         }
@@ -60,6 +62,27 @@ public sealed class EmpresaDemo
         }
         AppSession.SetUser(Usuario);
         AppSession.SetCompany(Empresa);
+    }
+
+    private static string CadenaDe(string baseDatos) =>
+        DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", baseDatos);
+
+    /// <summary>
+    /// El <c>BaseDatosMantenimientoService</c> del programa, cuando ya está en la compilación (espera a
+    /// otras partes); sin él la empresa se queda en una base vacía.
+    /// </summary>
+    private static dynamic? Mantenimiento() =>
+        typeof(PermisosRepository).Assembly.GetType("SolvaDor.Modules.Seguridad.Services.BaseDatosMantenimientoService") is { } tipo
+            ? Activator.CreateInstance(tipo)
+            : null;
+
+    private static bool TieneClientes()
+    {
+        using var cn = new NpgsqlConnection(CadenaDe(BaseDatos));
+        cn.Open();
+        using var cmd = new NpgsqlCommand("SELECT to_regclass('public.\"Clientes\"') IS NOT NULL AND EXISTS (SELECT 1 FROM \"Clientes\")", cn);
+        try { return cmd.ExecuteScalar() is true; }
+        catch (PostgresException) { return false; }
     }
 
     private static EmpresaInfo CrearLaEmpresa(PermisosRepository permisos)
@@ -73,15 +96,24 @@ public sealed class EmpresaDemo
             BaseDatosPostgres = BaseDatos,
             Motor = MotorBaseDatos.Postgres
         };
-        Directory.CreateDirectory(carpeta);
-        using (var cn = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", "postgres")))
+        using (var cn = new NpgsqlConnection(CadenaDe("postgres")))
         {
             cn.Open();
             using var existe = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname = @n", cn);
             existe.Parameters.AddWithValue("n", BaseDatos);
+            // Una base que ya está (de una vuelta anterior) se vuelve a dar de alta tal cual.
             if (existe.ExecuteScalar() is null)
-                using (var crear = new NpgsqlCommand($"CREATE DATABASE \"{BaseDatos}\"", cn)) crear.ExecuteNonQuery();
+            {
+                if (Mantenimiento() is { } servicio)
+                    servicio.CrearPostgres(BaseDatos, carpeta, null);
+                else
+                {
+                    using var crear = new NpgsqlCommand($"CREATE DATABASE \"{BaseDatos}\"", cn);
+                    crear.ExecuteNonQuery();
+                }
+            }
         }
+        Directory.CreateDirectory(carpeta);
         permisos.CrearEmpresa(empresa);
         return empresa;
     }
