@@ -199,5 +199,5 @@ public sealed class GenericTableRepository
         if (fieldName.Contains("Observ", StringComparison.OrdinalIgnoreCase)) return 360;
         return 150;
     }
-    private static string Q(string name) => "[" + name?.Replace("]", "]]") + "]";
+    private static string Q(string name) => SolvaDor.Shared.Data.DbEngineHelper.Comillas(name);
 }

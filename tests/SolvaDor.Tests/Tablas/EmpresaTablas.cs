@@ -1,0 +1,76 @@
+using Npgsql;
+using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Models;
+using SolvaDor.Shared.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Tablas;
+
+/// <summary>
+/// Una empresa de PostgreSQL propia de estas pruebas (base <c>tablas_pruebas</c>) con las tablas
+/// que usan: se crea de cero una vez por ejecución y queda como empresa activa de la sesión.
+/// </summary>
+public static class EmpresaTablas
+{
+    public const string BaseDatos = "tablas_pruebas";
+    private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+    private static readonly object Bloqueo = new();
+    private static bool _creada;
+
+    private const string Estructura = """
+        CREATE TABLE "Agencias" ("CodAgencia" varchar(10) PRIMARY KEY, "NombreAgencia" varchar(50));
+        CREATE TABLE "Paises" ("CodPais" varchar(10) PRIMARY KEY, "Pais" varchar(50), "CodHacienda" varchar(3), "CodMoneda" varchar(3));
+        CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "NombreFiscal" varchar(100), "NIF" varchar(20), "CodPais" varchar(10),
+            "Comunitario" boolean NOT NULL DEFAULT false, "ExtraComunitario" boolean NOT NULL DEFAULT false, "SujetoPasivo" boolean NOT NULL DEFAULT false);
+        CREATE TABLE "Secciones" ("Seccion" varchar(10) PRIMARY KEY, "NombreSeccion" varchar(50));
+        CREATE TABLE "Documentos" ("Seccion" varchar(10), "TipoDoc" integer, "Documento" varchar(100), "Cabecera" boolean NOT NULL DEFAULT false,
+            "Diseño" boolean NOT NULL DEFAULT false, "Dispositivo" varchar(255), "Agujas" boolean NOT NULL DEFAULT false, "NumCopias" integer, "Usuario" varchar(50));
+        CREATE TABLE "RegistrosOficiales" ("Orden" integer, "Entorno" varchar(20), "NifEmisor" varchar(20), "TipoRegistro" varchar(20),
+            "NumSerieFactura" varchar(60), "FechaExpedicion" varchar(10), "Estado" varchar(30), "Xml" text, "Intentos" integer,
+            "ProximoIntento" timestamp, "CsvAeat" varchar(60), "CodigoErrorAeat" varchar(20), "ErrorAeat" text, "FechaEnvio" timestamp);
+        """;
+
+    /// <summary>Deja la empresa activa; la primera vez, la crea.</summary>
+    public static void Activar()
+    {
+        lock (Bloqueo)
+        {
+            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
+            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "TAB", NombreEmpresa = "Tablas", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
+            if (_creada) return;
+
+            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.ExecuteNonQuery();
+            }
+            using (var cn = AppSession.CrearConexionEmpresa())
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = Estructura;
+                cmd.ExecuteNonQuery();
+            }
+            _creada = true;
+        }
+    }
+
+    public static void Ejecutar(string sql)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+}
+
+/// <summary>Las pruebas que usan la empresa de arriba no corren a la vez: comparten la sesión.</summary>
+[CollectionDefinition("EmpresaTablas", DisableParallelization = true)]
+public sealed class ColeccionEmpresaTablas;

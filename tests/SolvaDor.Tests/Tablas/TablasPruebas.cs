@@ -1,0 +1,90 @@
+using SolvaDor.Modules.Tablas.Configuracion.Repositories;
+using SolvaDor.Modules.Tablas.Configuracion.Services;
+using SolvaDor.Modules.Tablas.Generic.Services;
+using SolvaDor.Modules.Tablas.Generic.ViewModels;
+using SolvaDor.Modules.Tablas.Secciones.Models;
+using SolvaDor.Modules.Tablas.Secciones.Repositories;
+using SolvaDor.Shared.Fiscal;
+using SolvaDor.Shared.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Tablas;
+
+/// <summary>Los trabajos de Tablas sobre la empresa de pruebas, por las clases del programa.</summary>
+[Collection("EmpresaTablas")]
+public class TablasPruebas
+{
+    public TablasPruebas() => EmpresaTablas.Activar();
+
+    /// <summary>TAB-03/05..08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa.</summary>
+    [Fact]
+    public async Task TablaGeneralAltaLecturaYClaveRepetida()
+    {
+        var mensajes = new List<string>();
+        var vm = new GenericTableViewModel(GenericTablesRegistry.Get("Agencias"),
+            new GenericTableRepository(() => AppSession.CrearConexionEmpresa()), k => k);
+        vm.UserMessageRequested += mensajes.Add;
+        await vm.InitializeAsync();
+
+        async Task Alta()
+        {
+            await vm.NewAsync();
+            vm.SelectedGridRow!["CodAgencia"] = "SEUR";
+            vm.SelectedGridRow!["NombreAgencia"] = "Seur Transporte";
+            await vm.AcceptAsync();
+        }
+
+        await Alta();
+        Assert.Contains(vm.GridRows, f => f.GetString("CodAgencia") == "SEUR" && f.GetString("NombreAgencia") == "Seur Transporte");
+
+        await Alta();
+        Assert.Contains(mensajes, m => m.StartsWith("No se puede dar de alta. Ya existe un registro en Agencias"));
+        Assert.Single(vm.GridRows, f => f.GetString("CodAgencia") == "SEUR");
+    }
+
+    /// <summary>TAB-02: el impreso de una sección se guarda y se lee; sin tipo de documento no se guarda.</summary>
+    [Fact]
+    public void ImpresoDeSeccionSeGuardaYSinTipoSeRechaza()
+    {
+        EmpresaTablas.Ejecutar("INSERT INTO \"Secciones\" (\"Seccion\", \"NombreSeccion\") VALUES ('1', 'Principal') ON CONFLICT DO NOTHING");
+        var repo = new AccessSeccionesRepository();
+        repo.GuardarDocumento(new DocumentoSeccion { Seccion = "1", TipoDoc = 5, Documento = "Factura.txt", Dispositivo = "PDF", NumCopias = 2, Cabecera = true });
+
+        var factura = Assert.Single(repo.ObtenerDocumentos("1"), d => d.TipoDoc == 5);
+        Assert.Equal(("Factura.txt", "PDF", 2, true), (factura.Documento, factura.Dispositivo, factura.NumCopias, factura.Cabecera));
+
+        var ex = Assert.Throws<InvalidOperationException>(() => repo.GuardarDocumento(new DocumentoSeccion { Seccion = "1" }));
+        Assert.Equal("El tipo de documento es obligatorio.", ex.Message);
+    }
+
+    /// <summary>TAB-04: los países pasan a su código ISO y el viejo queda en CodPaisLegacy.</summary>
+    [Fact]
+    public void PaisesPasanACodigoIso()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Paises\"; INSERT INTO \"Paises\" (\"CodPais\", \"Pais\", \"CodHacienda\") VALUES ('1', 'España', 'ES'), ('2', 'Portugal', ''), ('3', 'Atlántida', '')");
+        var repo = new AccessMigracionPaisRepository();
+        var plan = MigracionCodigoPais.ConstruirPlan(repo.LeerPaises());
+        Assert.Equal(2, MigracionCodigoPais.Aplicables(plan).Count);
+
+        repo.Aplicar(plan);
+
+        var paises = repo.LeerPaises().ToDictionary(p => p.pais, p => p.codPais);
+        Assert.Equal(("ES", "PT", "3"), (paises["España"], paises["Portugal"], paises["Atlántida"]));
+        Assert.Throws<InvalidOperationException>(() => repo.Aplicar(MigracionCodigoPais.ConstruirPlan(repo.LeerPaises())));
+    }
+
+    /// <summary>TAB-10: la revisión lee clientes y proveedores y señala el NIF que hay que arreglar.</summary>
+    [Fact]
+    public void RevisionDeNifSenalaLosQueHayQueArreglar()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Clientes\"; INSERT INTO \"Clientes\" (\"CodCliente\", \"NombreFiscal\", \"NIF\", \"CodPais\", \"Comunitario\") VALUES " +
+            "('1', 'Bien SL', 'B12345674', 'ES', false), ('2', 'Mal SL', 'B12345670', 'ES', false)");
+        var fichas = new AccessRevisionNifRepository().LeerTodas();
+        Assert.Equal(2, fichas.Count(f => f.Tipo == "Cliente"));
+
+        var mal = fichas.Single(f => f.Codigo == "2");
+        var hallazgos = RevisionNifTercero.Revisar(mal.Tipo, mal.Codigo, mal.Nombre, mal.Nif, mal.Comunitario, mal.ExtraComunitario, mal.SujetoPasivo,
+            n => SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido(n));
+        Assert.Contains(hallazgos, h => h.Gravedad == GravedadRevision.Error);
+    }
+}
