@@ -18,6 +18,7 @@ public static class EmpresaTablas
     private static bool _creada;
 
     private const string Estructura = """
+        CREATE TABLE "Defecto" ("Seccion" varchar(10), "CodAlmacen" varchar(10), "ColorBarra" varchar(20), "UsarIRPF" boolean NOT NULL DEFAULT false);
         CREATE TABLE "Agencias" ("CodAgencia" varchar(10) PRIMARY KEY, "NombreAgencia" varchar(50));
         CREATE TABLE "Paises" ("CodPais" varchar(10) PRIMARY KEY, "Pais" varchar(50), "CodHacienda" varchar(3), "CodMoneda" varchar(3));
         CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "NombreFiscal" varchar(100), "NIF" varchar(20), "CodPais" varchar(10),

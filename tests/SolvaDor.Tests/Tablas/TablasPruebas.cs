@@ -4,6 +4,7 @@ using SolvaDor.Modules.Tablas.Generic.Services;
 using SolvaDor.Modules.Tablas.Generic.ViewModels;
 using SolvaDor.Modules.Tablas.Secciones.Models;
 using SolvaDor.Modules.Tablas.Secciones.Repositories;
+using SolvaDor.Modules.Tablas.ValoresPorDefecto.Repositories;
 using SolvaDor.Shared.Fiscal;
 using SolvaDor.Shared.Services;
 using Xunit;
@@ -55,6 +56,24 @@ public class TablasPruebas
 
         var ex = Assert.Throws<InvalidOperationException>(() => repo.GuardarDocumento(new DocumentoSeccion { Seccion = "1" }));
         Assert.Equal("El tipo de documento es obligatorio.", ex.Message);
+    }
+
+    /// <summary>TAB-09: los valores por defecto se guardan y se leen; lo que no tiene columna se avisa.</summary>
+    [Fact]
+    public void ValoresPorDefectoSeGuardanYAvisanDeLoQueNoCabe()
+    {
+        var repo = new AccessValoresPorDefectoRepository();
+        var valores = repo.Obtener();
+        valores.CodAlmacen = "ALM2";
+        valores.ColorBarra = "#336699";
+        valores.UsarIRPF = true;
+        valores.CodAgencia = "SEUR";
+
+        var noCaben = repo.GuardarYAvisarDeLoQueNoCabe(valores);
+
+        var leidos = repo.Obtener();
+        Assert.Equal(("ALM2", "#336699", true), (leidos.CodAlmacen, leidos.ColorBarra, leidos.UsarIRPF));
+        Assert.Contains("CodAgencia", noCaben);
     }
 
     /// <summary>TAB-04: los países pasan a su código ISO y el viejo queda en CodPaisLegacy.</summary>
