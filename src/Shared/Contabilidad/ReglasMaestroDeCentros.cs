@@ -263,7 +263,7 @@ public static class ReglasMaestroDeCentros
     /// <summary>
     /// Qué columnas se graban de un centro, con su valor. Si se conocen las columnas de la tabla, solo las que hay; las fechas, sin hora.
     /// </summary>
-    public static List<(string, object?)> LoQueSeGuardaDeUnCentro(CentroDeCoste? centro, IEnumerable<string>? columnasQueHay)
+    public static List<(string Columna, object? Valor)> LoQueSeGuardaDeUnCentro(CentroDeCoste? centro, IEnumerable<string>? columnasQueHay)
     {
         List<(string, object?)> fuera = new List<(string, object?)>();
         if (centro == null)
@@ -297,7 +297,7 @@ public static class ReglasMaestroDeCentros
     }
 
     /// <summary>Los campos de un grupo tal cual van a guardarse, sin valores nulos en los textos.</summary>
-    public static List<(string, object?)> LoQueSeGuardaDeUnGrupo(GrupoDeCentros? grupo)
+    public static List<(string Columna, object? Valor)> LoQueSeGuardaDeUnGrupo(GrupoDeCentros? grupo)
     {
         List<(string, object?)> fuera = new List<(string, object?)>();
         if (grupo == null)

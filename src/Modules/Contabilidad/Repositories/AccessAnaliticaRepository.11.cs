@@ -36,6 +36,21 @@ public sealed partial class AccessAnaliticaRepository
         // vuelve a escribir se deja en el historial lo que antes había.
         List<(int Apunte, ImputacionAnalitica Imputacion)> lasQueHay = LasQueTieneUnAsiento(cn, tx, cabecera);
 
+        // Lo de cada apunte del asiento: si es suyo, su fecha analítica (la que manda), sus meses y
+        // lo que tiene guardado.
+        bool EsDelAsiento(int apunte) => lineas.Any(l => l != null && l.Apunte == apunte);
+        ApunteLinea? LaLinea(int apunte) => lineas.FirstOrDefault(l => l != null && l.Apunte == apunte);
+        DateTime FechaDelImputado(int apunte) => ReglasFechaAnalitica.LaQueManda(cabecera.FechaAsiento, LaLinea(apunte)?.FechaAnalitica);
+        int MesesDelImputado(int apunte) => ReglasRepartoEnMeses.LosQueValen(LaLinea(apunte)?.MesesAnalitica);
+        List<ImputacionAnalitica> imputacionesDelImputado(int apunte) =>
+            lasQueHay.Where(x => x.Apunte == apunte).Select(x => x.Imputacion).ToList();
+        // Si lo guardado ya está partido en los meses que dice el apunte.
+        bool PartesDeAsiento(int apunte) => ReglasRepartoEnMeses.EstanComoDice(
+            imputacionesDelImputado(apunte).Where(i => i.FechaAnalitica.HasValue).Select(i => i.FechaAnalitica!.Value),
+            FechaDelImputado(apunte), MesesDelImputado(apunte));
+        // La fecha con la que una imputación cuenta para el bloqueo de meses.
+        static DateTime FechaParaLaQueManda(ImputacionAnalitica imputacion, DateTime fecha) => fecha.Date;
+
         // Lo que está escrito en las fichas de los demás ejes, por apunte.
         IReadOnlyDictionary<int, Dictionary<string, string>> loQueHayEnCadaFicha = lasQueHay
             .GroupBy(x => x.Apunte)
@@ -191,7 +206,7 @@ public sealed partial class AccessAnaliticaRepository
             DejarEnElHistorialLoQueHaCambiado(cn, tx,
                 lasQueHay.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)),
                 lasQueHay.Where(x => !seConservan.Contains(x.Apunte))
-                    .Concat(porApunte.SelectMany(x => x.Imputaciones.Select(i => (x.Linea!.Apunte, i))))
+                    .Concat(porApunte.SelectMany(x => x.Imputaciones.Select(i => (x.Linea!.Apunte, Imputacion: i))))
                     .Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)),
                 PorQueCambioLaAnalitica.Asiento);
             // Date changes are logged separately, comparing all old rows with the full final set.

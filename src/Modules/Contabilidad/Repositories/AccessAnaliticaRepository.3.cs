@@ -273,7 +273,7 @@ public sealed partial class AccessAnaliticaRepository
             string codCuenta = ATexto(apunte, "CodCuenta");
             // Accounts outside the company's analytic ranges are skipped.
             if (ReglasAnalitica.QueHaceLaAnaliticaCon(codCuenta, rangosCuenta) ==
-                RangoDeCuentasAnaliticas.Efecto.NoCuenta) continue;
+                UsoDeLaAnalitica.NoSeUsa) continue;
             string tipoDelAsiento = tipoPorAsiento.TryGetValue(
                 ClaveDeAsiento(AFecha(apunte, "FechaAsiento"), AEntero(apunte, "Asiento"),
                     LaSeccionDe(apunte)), out string? tn) ? tn : "";
@@ -428,7 +428,7 @@ public sealed partial class AccessAnaliticaRepository
             {
                 string codCuenta = ATexto(apunte, "CodCuenta");
                 if (ReglasAnalitica.QueHaceLaAnaliticaCon(codCuenta, rangos) ==
-                    RangoDeCuentasAnaliticas.Efecto.NoCuenta) continue;
+                    UsoDeLaAnalitica.NoSeUsa) continue;
                 var fecha = AFecha(apunte, "FechaAsiento");
                 int asiento = AEntero(apunte, "Asiento");
                 int seccion = LaSeccionDe(apunte);

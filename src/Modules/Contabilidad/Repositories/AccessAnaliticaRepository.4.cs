@@ -568,7 +568,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
         /// Devuelve el IdPlantilla, que el ALTA no lo da por sabido.
         /// </summary>
         public int GuardarPlantilla(PlantillaDeReparto plantilla, IEnumerable<LineaDePlantilla> lineas,
-                                    bool esNuevo, int idVersion)
+                                    bool esNuevo, int idVersion = 0)
         {
             // Validation runs against the current centres before any connection is opened, so a
             // rejected template writes nothing.

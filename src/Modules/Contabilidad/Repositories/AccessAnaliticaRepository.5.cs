@@ -298,7 +298,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
 
                 if (centro != null
                     && !(centro.Activo && centro.FechaBaja == null))
-                    throw new InvalidOperationException(string.Format(Shared.I18n.LanguageService.T("Analitica.Reglas.CentroDeBaja", "El centro {0} está dado de baja: una regla no puede mandar a él."), destino.CodCentro));
+                    throw new InvalidOperationException(string.Format(SolvaDor.Shared.I18n.LanguageService.T("Analitica.Reglas.CentroDeBaja", "El centro {0} está dado de baja: una regla no puede mandar a él."), destino.CodCentro));
             }
 
             var ejes = ObtenerEjes();

@@ -86,7 +86,7 @@ public sealed partial class AccessAnaliticaRepository
     /// Lo que se repartiría en el periodo, SIN escribir nada: los repartos que se harían, lo que queda sin
     /// repartir, lo que espera al cierre y los centros con lo que tiene cada uno.
     /// </summary>
-    public (List<LoQueHaceUnReparto> hecho, List<(string cuenta, decimal importe)> quedaSinRepartir, List<(string cuenta, decimal importe)> esperaAlCierre, List<LoQueTieneUnCentro> centros) SimularElReparto(
+    public (List<LoQueHaceUnReparto> hecho, List<(string centro, decimal importe)> quedaSinRepartir, List<(string centro, decimal importe)> esperaAlCierre, List<LoQueTieneUnCentro> centros) SimularElReparto(
         DateTime desde, DateTime hasta, string codEje)
     {
         var eje = (codEje ?? "").Trim();
@@ -144,7 +144,7 @@ public sealed partial class AccessAnaliticaRepository
     /// Los repartos que ya se han hecho, del más reciente al más antiguo: el Id, el eje, el periodo que se
     /// repartió, cuándo se hizo, el usuario, lo que se repartió y cuántas imputaciones hubo.
     /// </summary>
-    public List<(int idReparto, string codEje, DateTime fechaDesde, DateTime fechaHasta, DateTime cuando, string usuario, decimal importe, int imputaciones)> RepartosHechos()
+    public List<(int IdReparto, string CodEje, DateTime Desde, DateTime Hasta, DateTime Hecho, string Usuario, decimal Movido, int Cuantas)> RepartosHechos()
     {
         using var cn = _crearConexion();
         cn.Open();
@@ -206,6 +206,12 @@ public sealed partial class AccessAnaliticaRepository
 
         var idDe = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var p in loDeEsteProgramaGuardado.Plantillas) idDe[(p.CodPlantilla ?? "").Trim()] = p.IdPlantilla;
+        // El Id aquí de una plantilla de la configuración de origen, por su código; 0 si no está.
+        int IdDeLaPlantillaCopiada(int idOrigen)
+        {
+            var cod = (cfgDeLaPaginaWeb.Plantillas.FirstOrDefault(x => x.IdPlantilla == idOrigen)?.CodPlantilla ?? "").Trim();
+            return cod.Length > 0 && idDe.TryGetValue(cod, out var id) ? id : 0;
+        }
 
         // Los grupos que no se han podido copiar: los centros que cuelgan de ellos no se copian.
         var gruposFallidos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -429,7 +435,7 @@ public sealed partial class AccessAnaliticaRepository
         // The result keeps the newest-first order of RepartosHechos, and axes are compared
         // ignoring case.
         return RepartosHechos()
-            .Where(p => string.Equals((p.codEje ?? "").Trim(), eje, StringComparison.OrdinalIgnoreCase))
-            .Select(p => (p.idReparto, p.fechaDesde, p.fechaHasta)).ToList();
+            .Where(p => string.Equals((p.CodEje ?? "").Trim(), eje, StringComparison.OrdinalIgnoreCase))
+            .Select(p => (p.IdReparto, p.Desde, p.Hasta)).ToList();
     }
 }

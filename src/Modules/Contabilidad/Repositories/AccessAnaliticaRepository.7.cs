@@ -311,17 +311,16 @@ public sealed partial class AccessAnaliticaRepository
             // The centres are read again inside the transaction, because the undo can change what
             // each one holds.
             var centrosDeberia = LoQueTienenLosCentros(cn, tx, desde, hasta, eje);
-            int atUno = (int)SharedContab.OrigenDeLaImputacion.Reparto;
             foreach (var lineaDelReparto in SharedContab.ReglasRepartosPeriodicos
                 .LoQueSeVaARepartir(repartos, eje, filas, centrosDeberia, desde, hasta, plantilla, lineas, idReparto)
-                .Where(r => r.HayQueRepartir))
+                .Where(r => r.SeHace))
             {
                 // Todo lo que ha salido de un apunte se escribe junto.
                 foreach (var (fila, imputaciones) in lineaDelReparto.Escrituras)
                     lineasHechas += EscribirLasDeUnApunte(
                         cn, tx, fila.FechaAsiento, fila.Asiento, ASeccion(fila.Seccion), fila.Apunte,
                         fechaAnalitica: fila.FechaAnalitica,
-                        origen: atUno,
+                        meses: 1,
                         imputaciones: imputaciones);
                 // The absolute value is added, so a negative amount still raises the total.
                 importe += Math.Abs(lineaDelReparto.ImporteQueSale);

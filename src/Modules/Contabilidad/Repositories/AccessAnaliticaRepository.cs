@@ -612,5 +612,19 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
             // The cached state is dropped after the write so the next read reflects the new value.
             OlvidarElInterruptor();
         }
+
+        /// <summary>Lo que enseña el interruptor: cómo está, cuántas imputaciones y centros hay,
+        /// y si alguien lo ha tocado (hay un valor guardado que lo dice).</summary>
+        public (ComoEstaLaAnalitica Estado, int Imputaciones, int Centros, bool LaHaTocado) LoDelInterruptor()
+        {
+            using var connection = _crearConexion();
+            connection.Open();
+            AsegurarTablas(connection);
+            var valor = LeerElParametro(connection, null, ReglasActivarLaAnalitica.ClaveDelInterruptor);
+            var imputaciones = CuantasImputacionesHay(connection, null);
+            var centros = CuantosCentrosHay(connection, null);
+            return (ReglasActivarLaAnalitica.ComoEsta(valor, imputaciones, centros), imputaciones, centros,
+                ReglasActivarLaAnalitica.LoQueDiceElValorGuardado(valor).HasValue);
+        }
     }
 }

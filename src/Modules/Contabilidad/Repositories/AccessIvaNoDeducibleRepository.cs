@@ -142,9 +142,9 @@ public sealed class AccessIvaNoDeducibleRepository
             },
             modelo,
             esNuevo: false,
-            fechaOrigenSeguro: fecha,
-            numeroOrigenSeguro: f.Asiento,
-            seccionOrigenSegura: f.Seccion);
+            fechaOriginal: fecha,
+            asientoOriginal: f.Asiento,
+            seccionOriginal: f.Seccion);
 
         // Y la factura y su ficha. El asiento ya está cambiado: si esto
         // fallara, se dice hasta dónde se ha llegado.

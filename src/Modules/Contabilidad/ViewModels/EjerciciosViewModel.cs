@@ -143,9 +143,9 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             // the account will be created. The account itself is only saved after they accept.
             var hayQueCrearla = !_repository.ExisteSubCuenta(cuenta);
 
-            // incluyeBalance false leaves only income and expense balances, which are the ones
-            // regularization moves.
-            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluyeBalance: false);
+            // incluirRegularizacion false leaves out earlier regularisation entries, so the balances
+            // are the ones regularization moves.
+            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluirRegularizacion: false);
             var lineas = CierreDeEjercicio.Regularizacion(saldos, cuenta, "Regularización");
             if (lineas.Count == 0) { Avisar("No hay ninguna cuenta de explotación con saldo: no hay nada que regularizar."); return; }
 
@@ -177,7 +177,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                         _repository.GuardarSubCuenta(new SubCuentaContable
                         {
                             CodCuenta = cuenta, Titulo = T("Ejercicios.Cierre.TituloDeLa129", "Resultado del ejercicio"), DebeHaber = "H", CuentaExplotacion = false,
-                        }, esNuevo: true, codigoAnterior: null);
+                        }, esNuevo: true, codigoOriginal: null);
                     _repository.CrearAsientoEspecialConLineas(FechaFin.Date, NumeroAsientoRegularizacion, "0", "R", lineas);
                     ResumenCierre = $"Regularización creada: {lineas.Count} líneas, {queSale}.";
                     ActualizarEstadoApertCierre();
@@ -205,7 +205,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             var bloqueo = QueImpideCerrar();
             if (bloqueo != null) { Avisar("No se puede cerrar todavía." + System.Environment.NewLine + System.Environment.NewLine + bloqueo); return; }
 
-            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluyeBalance: true);
+            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluirRegularizacion: true);
             var lineas = CierreDeEjercicio.Cierre(saldos, "Cierre del ejercicio");
             if (lineas.Count == 0) { Avisar("No hay ninguna cuenta de balance con saldo: no hay nada que cerrar."); return; }
             // Bad lines are blocked here and nothing is written. An unbalanced close would carry
@@ -264,7 +264,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             }
 
             // Los saldos se sacan DESPUÉS de cerrar, así que incluyen el asiento de cierre.
-            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluyeBalance: true);
+            var saldos = _repository.ObtenerSaldosParaCierre(FechaInicio.Date, FechaFin.Date, incluirRegularizacion: true);
             var lineas = CierreDeEjercicio.Apertura(saldos, "Apertura del ejercicio");
             if (lineas.Count == 0) { Avisar("No hay saldos que arrastrar al ejercicio siguiente."); return; }
 

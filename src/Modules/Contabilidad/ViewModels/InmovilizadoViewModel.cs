@@ -162,7 +162,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                         ? "\n\nSi ya lo habías hecho a mano, contesta que no."
                         : $"\n\nSe rehará el asiento nº {_antes!.AsientoCompra} con estos datos (mismo número).");
 
-                var ventana = Shared.Services.DialogService.VentanaActiva();
+                var ventana = SolvaDor.Shared.Services.DialogService.VentanaActiva();
                 // With no active window there is nobody to ask, so the record is saved without
                 // touching the entry.
                 if (ventana is null)
@@ -170,7 +170,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                     return true;
                 }
 
-                if (await Shared.Services.DialogService.PreguntarSiNoAsync(
+                if (await SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(
                         ventana,
                         que == QueHacerConElAsiento.Generarlo ? "¿Generar asiento de compra?" : "¿Rehacer el asiento de compra?",
                         mensaje,
@@ -277,14 +277,14 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                     return;
                 }
 
-                var ventana = Shared.Services.DialogService.VentanaActiva();
+                var ventana = SolvaDor.Shared.Services.DialogService.VentanaActiva();
                 if (ventana is null) return;
 
                 // The same command toggles: an existing payment is only offered for undoing, never
                 // paid again.
                 if (ficha.TienePago)
                 {
-                    var deshacer = await Shared.Services.DialogService.PreguntarSiNoAsync(
+                    var deshacer = await SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(
                         ventana,
                         "¿Deshacer el pago?",
                         $"Esta ficha ya está pagada con el asiento nº {ficha.AsientoPago} del {ficha.FechaAsientoPago:d}.\n\nDeshacerlo borra ese asiento.",
@@ -326,7 +326,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
 
                 var pagina = new PagoInmovilizadoWindow(
                     $"{ficha.CodInventario} — {ficha.Concepto}  (Fra. {ficha.NumFactura})",
-                    cuenta523, proveedorContable, Shared.Services.AppSession.FechaTrabajo,
+                    cuenta523, proveedorContable, SolvaDor.Shared.Services.AppSession.FechaTrabajo,
                     ficha.ImpCompra, banco);
                 var pedido = await pagina.ShowDialog<PagoDeInmovilizadoPedido?>(ventana);
                 // A null result means the payment window was closed without confirming, and
@@ -344,7 +344,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
         }
 
         private static void Avisar(string mensaje) =>
-            new Shared.Views.AvisoBloqueanteWindow(LanguageService.T("Inmovilizado.Titulo.Inmovilizado", "Inmovilizado"), mensaje).Show();
+            new SolvaDor.Shared.Views.AvisoBloqueanteWindow(LanguageService.T("Inmovilizado.Titulo.Inmovilizado", "Inmovilizado"), mensaje).Show();
 
         protected override void AceptarEdicion()
         {
@@ -595,11 +595,11 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
                     return;
                 }
 
-                var ventana = Shared.Services.DialogService.VentanaActiva();
+                var ventana = SolvaDor.Shared.Services.DialogService.VentanaActiva();
                 if (ventana is null) return;
 
                 var pagina = new BajaInmovilizadoWindow(
-                    $"{_antes.CodInventario} — {_antes.Concepto}", AccessInmovilizadoRepository.DatosDe(_antes), Shared.Services.AppSession.FechaTrabajo);
+                    $"{_antes.CodInventario} — {_antes.Concepto}", AccessInmovilizadoRepository.DatosDe(_antes), SolvaDor.Shared.Services.AppSession.FechaTrabajo);
                 var pedida = await pagina.ShowDialog<BajaDeInmovilizadoPedida?>(ventana);
                 // A null result means the disposal window was cancelled, and nothing is changed.
                 if (pedida is null) return;
@@ -724,14 +724,14 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
         {
             try
             {
-                var ventana = Shared.Services.DialogService.VentanaActiva();
+                var ventana = SolvaDor.Shared.Services.DialogService.VentanaActiva();
                 var cuales = new List<string>();
                 if (ficha.TieneAsientoDeCompra) cuales.Add($"el de compra (nº {ficha.AsientoCompra} del {ficha.FechaAsientoCompra:d})");
                 if (ficha.TienePago) cuales.Add($"el del pago (nº {ficha.AsientoPago} del {ficha.FechaAsientoPago:d})");
 
                 // With no active window the answer counts as "no": the record is deleted and its
                 // entries are kept.
-                bool borrar = ventana is not null && await Shared.Services.DialogService.PreguntarSiNoAsync(
+                bool borrar = ventana is not null && await SolvaDor.Shared.Services.DialogService.PreguntarSiNoAsync(
                     ventana,
                     cuales.Count == 1 ? "¿Borrar también su asiento?" : "¿Borrar también sus asientos?",
                     $"Esta ficha tiene {string.Join(" y ", cuales)}.\n\nSi borras la ficha y los dejas, seguirán en la contabilidad.",
@@ -752,7 +752,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             catch (Exception ex)
             {
                 // Errors are shown through DbEngineHelper's detail, not the raw exception message.
-                new Shared.Views.AvisoBloqueanteWindow("No se ha podido eliminar", Shared.Data.DbEngineHelper.ExtraerDetalleError(ex)).Show();
+                new SolvaDor.Shared.Views.AvisoBloqueanteWindow("No se ha podido eliminar", SolvaDor.Shared.Data.DbEngineHelper.ExtraerDetalleError(ex)).Show();
             }
         }
 

@@ -20,7 +20,7 @@ public partial class AsientosWindow : Window
     /// <summary>
     /// Opens a modal delete confirmation and returns true only when Eliminar was pressed.
     /// </summary>
-    private async Task<bool> MostrarConfirmacion(string titulo, string mensaje)
+    private async Task<bool> MostrarConfirmacionAsync(string titulo, string mensaje)
     {
         // Starts false, so closing with Cancelar or the title bar close button counts as not
         // confirmed.
@@ -76,7 +76,7 @@ public partial class AsientosWindow : Window
     /// This method is async void, so callers continue immediately and cannot await the dialog or
     /// catch its exceptions.
     /// </summary>
-    private async void MostrarAvisoEliminacion(string mensaje)
+    private async void ViewModel_SolicitarAvisoIncidencia(object? sender, string mensaje)
     {
         var btnAceptar = new Button
         {
@@ -122,7 +122,7 @@ public partial class AsientosWindow : Window
     /// Returns the CodPredef of the chosen template, or null if the user cancels, closes the window
     /// or confirms with nothing selected.
     /// </summary>
-    private async Task<string?> MostrarSelectorPlantilla(
+    private async Task<string?> MostrarSelectorPlantillaAsync(
         ObservableCollection<PlantillaPredefinida> plantillas)
     {
         // Stays null unless a selected PlantillaPredefinida is confirmed.

@@ -119,9 +119,9 @@ public sealed class CampoFechaAnalitica : StackPanel
             using var cn = AppSession.CrearConexionEmpresa();
             cn.Open();
             var estado = SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.EstadoDeLaAnalitica(cn, null);
-            // Any state other than SinMigrar counts as ready; the two column checks then decide
-            // which controls are enabled.
-            var listo = estado != SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.Estado.SinMigrar;
+            // Analytics switched on counts as ready; the two column checks then decide which
+            // controls are enabled.
+            var listo = estado != SolvaDor.Shared.Contabilidad.ComoEstaLaAnalitica.Apagada;
             var fechaAnalitica = SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.ApuntesConFechaAnalitica(cn);
             var meses = SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.ApuntesConMesesAnalitica(cn);
             return (listo, fechaAnalitica, meses);

@@ -23,10 +23,10 @@ public partial class EjerciciosWindow : Window
             vm.SolicitarMensaje += async (_, mensaje) => await DialogoDeAviso.MostrarAsync(this, LanguageService.T("Ejercicios.Cierre.Titulo"), mensaje);
             vm.SolicitarConfirmacion += async (_, peticion) =>
             {
-                bool confirmado = await DialogoDeAviso.PreguntarAsync(this, peticion.Titulo, peticion.Mensaje);
+                bool confirmado = await DialogoDeAviso.PreguntarAsync(this, peticion.Titulo, peticion.Pregunta);
                 // The action runs only when the user confirms; on cancel nothing happens and the
                 // view model is not told.
-                if (confirmado) peticion.AlAceptar();
+                if (confirmado) peticion.SiSeAcepta();
             };
         }
         // Printing goes straight to the listing selector for the accounting module, bypassing the

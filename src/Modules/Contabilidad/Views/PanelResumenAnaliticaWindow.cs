@@ -411,7 +411,7 @@ public sealed class PanelResumenAnaliticaWindow : TituloWindow
         var escala = ReglasPanelResumen.LaEscala(actual.Concat(anterior));
         // When the scale spans nothing in either direction, every bar would have zero height, so a
         // message replaces the chart.
-        if (escala.Arriba == 0 && escala.Abajo == 0)
+        if (escala.Mayor == 0 && escala.Menor == 0)
         {
             _grafico.Children.Add(new TextBlock { Text = LanguageService.T("Analitica.Resumen.GraficoVacio", "Sin movimientos en este periodo ni en el anterior."),
                                                   Opacity = 0.7, Margin = new Thickness(0, 10) });

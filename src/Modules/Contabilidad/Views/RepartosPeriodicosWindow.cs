@@ -450,7 +450,7 @@ public class RepartosPeriodicosWindow : Window
         foreach (var h in _repo.RepartosHechos().Where(h => ReglasEjesAnaliticos.EsDelEje(h.CodEje, _eje.CodEje)))
             _hechas.Add(new FilaHecha
             {
-                Id = h.Id,
+                Id = h.IdReparto,
                 Cuando = h.Hecho.ToString("d", CultureInfo.CurrentCulture),
                 Periodo = h.Desde.ToString("d", CultureInfo.CurrentCulture) + " – " + h.Hasta.ToString("d", CultureInfo.CurrentCulture),
                 Movido = h.Movido.ToString("N2", CultureInfo.CurrentCulture),
@@ -784,7 +784,7 @@ public class RepartosPeriodicosWindow : Window
             // message says the reparto was redone.
             var (ya, _, _, _) = _repo.ElRepartoQueYaHay(desde, hasta, _eje.CodEje);
 
-            var (_, puestas, movido) = _repo.EjecutarElReparto(desde, hasta, _eje.CodEje, sobreescribir: ya > 0);
+            var (_, puestas, movido) = _repo.EjecutarElReparto(desde, hasta, _eje.CodEje, rehacerSiYaEsta: ya > 0);
             // Refresh the done-runs list before simulating again, so the grid shows the new run
             // next to the simulation.
             PintarLasHechas();
