@@ -303,7 +303,7 @@ public partial class ClientesWindow : Window
                 if (vm.IsEnEdicion)
                     AplicarDireccionComercial(vm, direccion);
             },
-            contextoOrigen: "Cliente");
+            etiquetaEntidad: "Cliente");
         await dialog.ShowDialog(this);
     }
 
@@ -318,7 +318,7 @@ public partial class ClientesWindow : Window
                 if (vm.IsEnEdicion)
                     AplicarDireccionEnvio(vm, direccion);
             },
-            contextoOrigen: "Cliente");
+            etiquetaEntidad: "Cliente");
         await dialog.ShowDialog(this);
     }
 }
