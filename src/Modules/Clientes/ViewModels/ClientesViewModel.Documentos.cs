@@ -513,7 +513,7 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
             var fechaHasta = DocumentosFechaHasta?.Date;
 
             var registrosCompletos = _clienteDocumentoRepository.ObtenerDocumentos(
-                    codigoClienteConsulta: codigoClienteConsulta,
+                    codCliente: codigoClienteConsulta,
                     filtro: FiltroDocumentosCliente,
                     fechaDesde: fechaDesde,
                     fechaHasta: fechaHasta,

@@ -89,7 +89,7 @@ public partial class ClientesWindow : Window
             CellTemplate = new FuncDataTemplate<SolvaDor.Shared.Crm.OportunidadDelListado>((fila, _) =>
                 new TextBlock
                 {
-                    Text = (fila?.Importe ?? 0m).ToString("N2", System.Globalization.CultureInfo.CurrentCulture),
+                    Text = (fila?.ImporteEstimado ?? 0m).ToString("N2", System.Globalization.CultureInfo.CurrentCulture),
                     TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(4, 0, 4, 0)
                 })
@@ -112,7 +112,7 @@ public partial class ClientesWindow : Window
                 // always treated as not won, and the current time is taken at the moment the cell
                 // is built.
                 bool vencida = avisarSiPaso
-                    && SolvaDor.Shared.Crm.ReglasPipeline.EstaVencida(fecha, estaGanado: false, ahora: DateTime.Now);
+                    && SolvaDor.Shared.Crm.ReglasPipeline.EstaVencida(fecha, completada: false, ahora: DateTime.Now);
                 return new TextBlock
                 {
                     Text = fecha.HasValue ? fecha.Value.ToString("d", System.Globalization.CultureInfo.CurrentCulture) : string.Empty,

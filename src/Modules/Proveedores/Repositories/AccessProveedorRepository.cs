@@ -564,7 +564,7 @@ public class AccessProveedorRepository : IProveedorRepository
         return v;
     }
 
-    public (string CodBanco, string IBAN, string FechaFirmaIban) ObtenerDatosCuentaBancariaProveedor(string codProveedor, string codCuenta)
+    public (string Bic, string Iban, string FechaFirma) ObtenerDatosCuentaBancariaProveedor(string codProveedor, string codCuenta)
     {
         // Blank arguments return three empty strings instead of querying.
         if (string.IsNullOrWhiteSpace(codProveedor) || string.IsNullOrWhiteSpace(codCuenta))
