@@ -41,7 +41,7 @@ public partial class ArticulosWindow : Window
             precio,
             nueva,
             vm.PreciosEspecialesArticulo.ToList(),
-            consultaArticuloCliente: true);
+            permitirEditarCliGru: true);
 
         // Only a ClientePrecioEspecial result counts as a save; closing the dialog or returning
         // anything else leaves the tariff list untouched and shows no message.
