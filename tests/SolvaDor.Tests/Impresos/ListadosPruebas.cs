@@ -69,18 +69,40 @@ public class ListadosPruebas
     }
 }
 
-/// <summary>IMP-02: el impreso de factura que se entrega pasa la comprobación de VERI*FACTU; uno sin QR no.</summary>
-public class ImpresoFacturaPruebas
+/// <summary>IMP-02: los impresos de documento que se entregan; las facturas pasan la comprobación de VERI*FACTU y un impreso sin QR no.</summary>
+public class ImpresoDocumentoPruebas
 {
-    [Fact]
-    public void La_factura_lleva_QR_rotulo_frase_y_numero_oficial()
-    {
-        string listados = Path.Combine(AppContext.BaseDirectory, "Listados");
-        var factura = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "FacCliModernoQRCen.txt"));
-        var listado = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "ListadoClientes.txt"));
+    private static string Listados => Path.Combine(AppContext.BaseDirectory, "Listados");
 
-        Assert.Null(ComprobadorImpresoFactura.Problema("FacCliModernoQRCen.txt", factura, modoOficial: true));
-        string? problema = ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true);
-        Assert.Contains("El código QR de VERI*FACTU", problema);
+    [Fact]
+    public void El_albaran_sale_con_su_cabecera_y_sus_lineas()
+    {
+        var definicion = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "AlbCliModerno.txt"));
+        var filas = new InMemoryImpresoDataProvider()
+            .AddGroup("DOC", new[] { (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["NumAlbaran"] = "A-17", ["NombreFiscal"] = "Ferretería Ruiz", ["Total"] = 121m } })
+            .AddGroup("LINEAS", new[] { (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["CodArticulo"] = "TORN", ["Descripcion"] = "Tornillo", ["Cantidad"] = 100m, ["Precio"] = 1m, ["Total"] = 100m } });
+
+        var textos = new LegacyImpresoExecutionService(filas).ExecutePages(definicion)
+            .SelectMany(p => p.Commands).Where(c => c.Type == LegacyRenderCommandType.Text).Select(c => c.Text).ToList();
+
+        Assert.Contains("A-17", textos);
+        Assert.Contains("Tornillo", textos);
+        Assert.Contains(121m.ToString("N2", System.Globalization.CultureInfo.CurrentCulture), textos);
+    }
+
+    [Theory]
+    [InlineData("FacCliModernoQRCen.txt")]
+    [InlineData("ticket.txt")]
+    public void La_factura_lleva_QR_rotulo_frase_y_numero_oficial(string impreso)
+    {
+        var factura = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, impreso));
+        Assert.Null(ComprobadorImpresoFactura.Problema(impreso, factura, modoOficial: true, documentoEsFacturaEmitida: true));
+    }
+
+    [Fact]
+    public void Un_impreso_sin_QR_no_vale_para_factura()
+    {
+        var listado = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "ListadoClientes.txt"));
+        Assert.Contains("El código QR de VERI*FACTU", ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true));
     }
 }
