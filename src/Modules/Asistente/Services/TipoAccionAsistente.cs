@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SolvaDor.Shared.Session;
 
 namespace SolvaDor.Modules.Asistente.Services;
 
