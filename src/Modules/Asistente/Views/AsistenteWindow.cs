@@ -44,6 +44,7 @@ public sealed partial class AsistenteWindow : Window
     private readonly ScrollViewer _scrollHistorial;
     private readonly TextBox _inputBox;
     private readonly ListBox _sugerenciasBox;
+    private readonly Button _botonMicrofono;
     private CancellationTokenSource? _ctsEscucha;
 
     // Consulta a WELBEVIO en curso (cancelable desde su burbuja de espera); null si no hay ninguna.
