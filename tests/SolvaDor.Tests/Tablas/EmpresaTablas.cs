@@ -18,6 +18,9 @@ public static class EmpresaTablas
     private static bool _creada;
 
     private const string Estructura = """
+        CREATE TABLE "Configuracion" ("NIF" varchar(20), "CodMoneda" varchar(3), "LOPD1" varchar(255), "ModoFacturacion" varchar(20), "EntornoAeat" varchar(20),
+            "FechaModoOficial" timestamp, "FechaEntornoProduccion" timestamp, "NifProductor" varchar(20), "NombreProductor" varchar(120),
+            "NumeroInstalacionSif" varchar(100), "CertificadoRuta" varchar(255), "CertificadoPassword" varchar(255));
         CREATE TABLE "Defecto" ("Seccion" varchar(10), "CodAlmacen" varchar(10), "ColorBarra" varchar(20), "UsarIRPF" boolean NOT NULL DEFAULT false);
         CREATE TABLE "Agencias" ("CodAgencia" varchar(10) PRIMARY KEY, "NombreAgencia" varchar(50));
         CREATE TABLE "Paises" ("CodPais" varchar(10) PRIMARY KEY, "Pais" varchar(50), "CodHacienda" varchar(3), "CodMoneda" varchar(3));

@@ -57,6 +57,19 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
     private TextBlock _vfReparosDatos = null!;
     private readonly ServicioEnvioVerifactu _envioVerifactu = new();
 
+    public ConfiguracionEmpresaWindow()
+    {
+        Title = LanguageService.T("Menu.Empresas", "Empresas");
+        Width = 980;
+        Height = 720;
+        MinWidth = 820;
+        MinHeight = 560;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Content = BuildContent();
+        // Los datos se leen ya con la ventana abierta.
+        Opened += (_, _) => Dispatcher.UIThread.Post(LoadData, DispatcherPriority.Background);
+    }
+
     private Control BuildContent()
     {
         var root = new DockPanel { LastChildFill = true };
