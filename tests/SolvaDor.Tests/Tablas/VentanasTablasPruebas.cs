@@ -7,6 +7,7 @@ using SolvaDor.Modules.Tablas.Generic.ViewModels;
 using SolvaDor.Modules.Tablas.Generic.Views;
 using SolvaDor.Modules.Tablas.Secciones.Models;
 using SolvaDor.Modules.Tablas.Secciones.Views;
+using SolvaDor.Modules.Tablas.ValoresPorDefecto.Views;
 using SolvaDor.Shared.Services;
 using Xunit;
 
@@ -32,6 +33,7 @@ public class VentanasTablasPruebas
             new DocumentoSeccionDetalleWindow(new DocumentoSeccion { Seccion = "9", TipoDoc = 5 }, ["PDF"], esNuevo: true),
             new MigrarCodigosPaisWindow(),
             new RevisionNifWindow(),
+            new ValoresPorDefectoWindow(),
         };
         foreach (var v in ventanas) v.Show();
         // Las ventanas cargan al abrirse, en segundo plano.

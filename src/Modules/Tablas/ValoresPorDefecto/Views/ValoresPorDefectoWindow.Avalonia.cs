@@ -51,6 +51,7 @@ public sealed partial class ValoresPorDefectoWindow : Window
     private ComboBox _modoTotalConIva = null!;
     private TextBox _colorBarra = null!;
     private Border _colorPreview = null!;
+    private Button _btnElegirColor = null!, _btnColorPredeterminado = null!, _btnWelbevioProbar = null!;
     private TextBox _welbevioUrl = null!, _welbevioClave = null!, _welbevioTiempo = null!;
     private TextBlock _welbevioProbado = null!;
     /// <summary>
@@ -350,7 +351,8 @@ public sealed partial class ValoresPorDefectoWindow : Window
         _welbevioProbado.Foreground = Brushes.DimGray;
         try
         {
-            var cliente = new SolvaDor.Modules.Asistente.Services.WelbevioCliente(url, _welbevioClave.Text);
+            var cliente = new SolvaDor.Modules.Asistente.Services.WelbevioCliente(url, _welbevioClave.Text,
+                SolvaDor.Shared.Welbevio.ReglasWelbevio.LoQueSeGuardaDelTiempo(_welbevioTiempo.Text));
             var salud = await cliente.SaludAsync();
             var empresa = SolvaDor.Shared.Services.AppSession.CurrentCompany;
             // False both for a non-PostgreSQL engine and when there is no current company.
@@ -553,7 +555,7 @@ public sealed partial class ValoresPorDefectoWindow : Window
             // Returns the names of values that could not be stored. The save still counts as done,
             // so the non-empty case is reported without leaving edit mode.
             var huecos = _repository.GuardarYAvisarDeLoQueNoCabe(_current);
-            SolvaDorRuntimeContext.Current.Recargar();
+            SolvaDorRuntimeContext.Current.RecargarAsync();
             AplicarIdiomaActual();
             AplicarColorBarra(_current.ColorBarra);
             AplicarOpcionesDeBarra(
