@@ -30,7 +30,7 @@ public static class EmpresaTablas
         CREATE TABLE "Documentos" ("Seccion" varchar(10), "TipoDoc" integer, "Documento" varchar(100), "Cabecera" boolean NOT NULL DEFAULT false,
             "Diseño" boolean NOT NULL DEFAULT false, "Dispositivo" varchar(255), "Agujas" boolean NOT NULL DEFAULT false, "NumCopias" integer, "Usuario" varchar(50));
         CREATE TABLE "RegistrosOficiales" ("Orden" integer, "Entorno" varchar(20), "NifEmisor" varchar(20), "TipoRegistro" varchar(20),
-            "NumSerieFactura" varchar(60), "FechaExpedicion" varchar(10), "Estado" varchar(30), "Xml" text, "Intentos" integer,
+            "NumSerieFactura" varchar(60), "FechaExpedicion" varchar(10), "Huella" varchar(64), "FechaHoraGeneracion" varchar(30), "Estado" varchar(30), "Xml" text, "Intentos" integer,
             "ProximoIntento" timestamp, "CsvAeat" varchar(60), "CodigoErrorAeat" varchar(20), "ErrorAeat" text, "FechaEnvio" timestamp);
         """;
 
