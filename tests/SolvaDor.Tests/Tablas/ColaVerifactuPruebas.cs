@@ -5,10 +5,9 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>VF-05: la cola de envío a la AEAT (pendientes, no llegados con su turno de reintento, rechazados reabiertos).</summary>
-[Collection("EmpresaTablas")]
-public class ColaVerifactuPruebas
+[Collection("EmpresaDemo")]
+public class ColaVerifactuPruebas : PruebaEnEmpresaTablas
 {
-    public ColaVerifactuPruebas() => EmpresaTablas.Activar();
 
     [Fact]
     public void LaColaRespetaElTurnoYReabreLosRechazados()

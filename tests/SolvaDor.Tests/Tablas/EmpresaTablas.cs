@@ -75,6 +75,21 @@ public static class EmpresaTablas
     }
 }
 
-/// <summary>Las pruebas que usan la empresa de arriba no corren a la vez: comparten la sesión.</summary>
-[CollectionDefinition("EmpresaTablas", DisableParallelization = true)]
-public sealed class ColeccionEmpresaTablas;
+/// <summary>
+/// Base de las pruebas sobre esa empresa. Van en la colección de la empresa de demostración
+/// (<c>EmpresaDemo</c>), que no corre a la vez que otras pruebas de sesión, y al acabar dejan la
+/// empresa que había.
+/// </summary>
+[Collection("EmpresaDemo")]
+public abstract class PruebaEnEmpresaTablas : IDisposable
+{
+    private readonly EmpresaInfo? _anterior = AppSession.CurrentCompany;
+
+    protected PruebaEnEmpresaTablas() => EmpresaTablas.Activar();
+
+    public void Dispose()
+    {
+        if (_anterior is not null) AppSession.SetCompany(_anterior);
+        GC.SuppressFinalize(this);
+    }
+}

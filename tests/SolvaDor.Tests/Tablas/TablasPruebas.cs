@@ -12,10 +12,9 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>Los trabajos de Tablas sobre la empresa de pruebas, por las clases del programa.</summary>
-[Collection("EmpresaTablas")]
-public class TablasPruebas
+[Collection("EmpresaDemo")]
+public class TablasPruebas : PruebaEnEmpresaTablas
 {
-    public TablasPruebas() => EmpresaTablas.Activar();
 
     /// <summary>TAB-03/05..08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa.</summary>
     [Fact]

@@ -9,10 +9,9 @@ namespace SolvaDor.Tests.Tablas;
 /// VF-07: «Seguir con esta base de datos» fija el testigo en el último registro; si después la
 /// cadena pierde ese registro (una copia restaurada), el testigo da la alarma.
 /// </summary>
-[Collection("EmpresaTablas")]
-public class TestigoCadenaPruebas
+[Collection("EmpresaDemo")]
+public class TestigoCadenaPruebas : PruebaEnEmpresaTablas
 {
-    public TestigoCadenaPruebas() => EmpresaTablas.Activar();
 
     [Fact]
     public void ElTestigoFijadoDetectaQueLaCadenaRetrocede()

@@ -14,10 +14,9 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>Las ventanas de Tablas se abren sobre la empresa de pruebas y cargan sus datos.</summary>
-[Collection("EmpresaTablas")]
-public class VentanasTablasPruebas
+[Collection("EmpresaDemo")]
+public class VentanasTablasPruebas : PruebaEnEmpresaTablas
 {
-    public VentanasTablasPruebas() => EmpresaTablas.Activar();
 
     [AvaloniaFact]
     public async Task LasVentanasDeTablasSeAbren()
