@@ -7,16 +7,16 @@ using SolvaDor.Modules.Tablas.Generic.ViewModels;
 using SolvaDor.Modules.Tablas.Generic.Views;
 using SolvaDor.Modules.Tablas.Secciones.Models;
 using SolvaDor.Modules.Tablas.Secciones.Views;
+using SolvaDor.Modules.Tablas.ValoresPorDefecto.Views;
 using SolvaDor.Shared.Services;
 using Xunit;
 
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>Las ventanas de Tablas se abren sobre la empresa de pruebas y cargan sus datos.</summary>
-[Collection("EmpresaTablas")]
-public class VentanasTablasPruebas
+[Collection("EmpresaDemo")]
+public class VentanasTablasPruebas : PruebaEnEmpresaTablas
 {
-    public VentanasTablasPruebas() => EmpresaTablas.Activar();
 
     [AvaloniaFact]
     public async Task LasVentanasDeTablasSeAbren()
@@ -32,6 +32,7 @@ public class VentanasTablasPruebas
             new DocumentoSeccionDetalleWindow(new DocumentoSeccion { Seccion = "9", TipoDoc = 5 }, ["PDF"], esNuevo: true),
             new MigrarCodigosPaisWindow(),
             new RevisionNifWindow(),
+            new ValoresPorDefectoWindow(),
         };
         foreach (var v in ventanas) v.Show();
         // Las ventanas cargan al abrirse, en segundo plano.
