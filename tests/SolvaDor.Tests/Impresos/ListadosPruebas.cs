@@ -106,3 +106,39 @@ public class ImpresoDocumentoPruebas
         Assert.Contains("El código QR de VERI*FACTU", ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true));
     }
 }
+
+/// <summary>Los impresos que se entregan en Listados/ se leen todos, y el del CRM sale con las filas que le da su ventana.</summary>
+public class ImpresosEntregadosPruebas
+{
+    private static string Listados => Path.Combine(AppContext.BaseDirectory, "Listados");
+
+    [Fact]
+    public void Todos_los_impresos_se_leen_y_el_menu_los_nombra_bien()
+    {
+        foreach (string fichero in Directory.EnumerateFiles(Listados, "*.txt").Where(f => !f.EndsWith("Znodelistmn.txt")))
+            Assert.NotEmpty(new LegacyImpresoParser().ParseFile(fichero).Groups);
+
+        ListadoTreeNode menu = new ZNodeListParser().ParseFile(Path.Combine(Listados, "Znodelistmn.txt"));
+        var hojas = menu.Children.SelectMany(n => n.Children).ToList();
+        Assert.Equal(new[] { "Clientes", "Proveedores", "Artículos", "Contabilidad" }, menu.Children.Select(n => n.Title));
+        Assert.All(hojas, h => Assert.True(File.Exists(Path.Combine(Listados, h.FileName)), h.FileName));
+    }
+
+    [Fact]
+    public void Informe_del_CRM_con_sus_grupos()
+    {
+        var definicion = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "CrmInformeComercial.txt"));
+        IReadOnlyDictionary<string, object?> Fila(params (string, object?)[] v) => v.ToDictionary(x => x.Item1, x => x.Item2);
+        var filas = new InMemoryImpresoDataProvider()
+            .AddGroup("CABECERA", new[] { Fila(("NombreFiscal", "Empresa de prueba")) })
+            .AddGroup("CAB 1", new[] { Fila(("Titulo", "Por comercial"), ("TotalNombre", "TOTAL"), ("TotalCuantas", "7")) })
+            .AddGroup("COS", new[] { Fila(("Nombre", "Marta"), ("Cuantas", "4")), Fila(("Nombre", "Luis"), ("Cuantas", "3")) });
+
+        var textos = new LegacyImpresoExecutionService(filas).ExecutePages(definicion)
+            .SelectMany(p => p.Commands).Select(c => c.Text).ToList();
+
+        Assert.Contains("Por comercial", textos);
+        Assert.Contains("Luis", textos);
+        Assert.Contains("TOTAL", textos);
+    }
+}
