@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
 using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.ViewModels;
 using System.IO;
@@ -40,7 +41,7 @@ public partial class ArticulosWindow : Window
             precio,
             nueva,
             vm.PreciosEspecialesArticulo.ToList(),
-            consultaArticuloCliente: true);
+            permitirEditarCliGru: true);
 
         // Only a ClientePrecioEspecial result counts as a save; closing the dialog or returning
         // anything else leaves the tariff list untouched and shows no message.
