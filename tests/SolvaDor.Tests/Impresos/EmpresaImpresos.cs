@@ -1,0 +1,60 @@
+using Npgsql;
+using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Models;
+using SolvaDor.Shared.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>
+/// Empresa de PostgreSQL de estas pruebas (base <c>impresos_pruebas</c>) con las facturas que leen el
+/// dashboard y los modelos: se crea de cero una vez por ejecución y queda como empresa activa.
+/// </summary>
+public static class EmpresaImpresos
+{
+    public const string BaseDatos = "impresos_pruebas";
+    private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+    private static readonly object Bloqueo = new();
+    private static bool _creada;
+
+    private const string Estructura = """
+        CREATE TABLE "VenFacturas" ("NumFactura" varchar(20), "Seccion" varchar(10), "FechaFactura" timestamp, "CodCliente" varchar(10),
+            "NombreFiscal" varchar(100), "NumSerieFactura" varchar(60), "Total" numeric(18,2));
+        INSERT INTO "VenFacturas" VALUES ('1', 'A', now(), '4300000001', 'Ferretería Ruiz', 'A-1', 1210),
+                                         ('2', 'A', now(), '4300000002', 'Panadería Sol', 'A-2', 242);
+        """;
+
+    public static void Activar()
+    {
+        lock (Bloqueo)
+        {
+            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
+            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "IMP", NombreEmpresa = "Impresos", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
+            if (_creada) return;
+
+            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.ExecuteNonQuery();
+            }
+            using (var cn = AppSession.CrearConexionEmpresa())
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = Estructura;
+                cmd.ExecuteNonQuery();
+            }
+            _creada = true;
+        }
+    }
+}
+
+/// <summary>Las pruebas que usan la empresa de arriba no corren a la vez que otras: comparten la sesión.</summary>
+[CollectionDefinition("EmpresaImpresos", DisableParallelization = true)]
+public sealed class ColeccionEmpresaImpresos;
