@@ -40,14 +40,7 @@ public class CorreoPruebas
                 Adjuntos = { new AdjuntoCorreo { RutaCompleta = pdf } }
             });
 
-            MimeMessage? recibido = null;
-            for (int i = 0; i < 50 && recibido is null; i++)
-            {
-                recibido = Directory.EnumerateFiles(Path.Combine(Buzon, "new"))
-                    .Select(f => MimeMessage.Load(f))
-                    .FirstOrDefault(m => m.Subject == asunto);
-                if (recibido is null) await Task.Delay(100);
-            }
+            MimeMessage? recibido = LeerDelBuzon(asunto);
 
             Assert.NotNull(recibido);
             Assert.Equal("cliente@cliente.example", recibido!.To.Mailboxes.Single().Address);
@@ -58,6 +51,20 @@ public class CorreoPruebas
         {
             File.Delete(pdf);
         }
+    }
+
+    /// <summary>El mensaje con ese asunto que el servidor ha dejado en el buzón (espera hasta 5 s).</summary>
+    internal static MimeMessage? LeerDelBuzon(string asunto)
+    {
+        for (int i = 0; i < 50; i++)
+        {
+            var recibido = Directory.EnumerateFiles(Path.Combine(Buzon, "new"))
+                .Select(f => MimeMessage.Load(f))
+                .FirstOrDefault(m => m.Subject == asunto);
+            if (recibido is not null) return recibido;
+            Thread.Sleep(100);
+        }
+        return null;
     }
 
     [Fact]

@@ -7,8 +7,8 @@ using Xunit;
 namespace SolvaDor.Tests.Impresos;
 
 /// <summary>
-/// Empresa de PostgreSQL de estas pruebas (base <c>impresos_pruebas</c>) con las facturas que leen el
-/// dashboard y los modelos: se crea de cero una vez por ejecución y queda como empresa activa.
+/// Empresa de PostgreSQL de estas pruebas (base <c>impresos_pruebas</c>) con las facturas que lee el
+/// dashboard, un cliente con su correo y la cuenta SMTP de la empresa (el servidor de smtp.sh): se crea de cero una vez por ejecución y queda como empresa activa.
 /// </summary>
 public static class EmpresaImpresos
 {
@@ -22,6 +22,11 @@ public static class EmpresaImpresos
             "NombreFiscal" varchar(100), "NumSerieFactura" varchar(60), "Total" numeric(18,2));
         INSERT INTO "VenFacturas" VALUES ('1', 'A', now(), '4300000001', 'Ferretería Ruiz', 'A-1', 1210),
                                          ('2', 'A', now(), '4300000002', 'Panadería Sol', 'A-2', 242);
+        CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "NombreFiscal" varchar(100), "eMail" varchar(100));
+        INSERT INTO "Clientes" VALUES ('4300000001', 'Ferretería Ruiz', 'compras@ferreteria.example');
+        CREATE TABLE "Configuracion" ("SMTPServer" varchar(100), "PuertoSMTP" integer, "SSLSmtp" boolean, "De" varchar(100),
+            "DeMail" varchar(100), "UsuarioMail" varchar(100), "PassUsuario" varchar(100), "ConCopia" varchar(100), "ConCopiaOculta" varchar(100));
+        INSERT INTO "Configuracion" VALUES ('127.0.0.1', {PUERTO}, false, 'Empresa de prueba', 'facturacion@empresa.example', '', '', '', '');
         """;
 
     public static void Activar()
@@ -47,7 +52,7 @@ public static class EmpresaImpresos
             {
                 cn.Open();
                 using var cmd = cn.CreateCommand();
-                cmd.CommandText = Estructura;
+                cmd.CommandText = Estructura.Replace("{PUERTO}", Environment.GetEnvironmentVariable("SOLVADOR_SMTP_PORT") ?? "2525");
                 cmd.ExecuteNonQuery();
             }
             _creada = true;

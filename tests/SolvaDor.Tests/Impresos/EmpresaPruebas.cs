@@ -42,3 +42,35 @@ public class EmpresaPruebas
         Assert.DoesNotContain(new PlantillasCorreoEditorViewModel().Plantillas, p => p.Nombre == "Envío de factura");
     }
 }
+
+/// <summary>IMP-04 / COR-01: la ventana de correo con el PDF del documento, la dirección del cliente y la cuenta de la empresa.</summary>
+[Collection("EmpresaImpresos")]
+public class EnviarCorreoPruebas
+{
+    [AvaloniaFact]
+    public async Task El_documento_sale_por_correo_desde_la_cuenta_de_la_empresa()
+    {
+        EmpresaImpresos.Activar();
+        string asunto = "Albarán " + Guid.NewGuid().ToString("N");
+        string pdf = Path.Combine(Path.GetTempPath(), "albaran_" + Guid.NewGuid().ToString("N") + ".pdf");
+        await File.WriteAllTextAsync(pdf, "%PDF-1.4\n%%EOF\n");
+        try
+        {
+            var vm = new SolvaDor.Modules.Correo.ViewModels.EnviarCorreoViewModel(new SolvaDor.Modules.Correo.Models.EnviarCorreoContexto
+            {
+                CodCliente = "4300000001", RutaAdjuntoInicial = pdf, AsuntoInicial = asunto
+            });
+            Assert.Equal("compras@ferreteria.example", Assert.Single(vm.Destinatarios).Email);
+            Assert.Contains("la cuenta de la empresa", vm.CuentaOrigenMostrada);
+
+            await vm.EnviarCommand.ExecuteAsync(null);
+
+            Assert.Equal("Enviado correctamente.", vm.Mensaje);
+            Assert.NotNull(CorreoPruebas.LeerDelBuzon(asunto));
+        }
+        finally
+        {
+            File.Delete(pdf);
+        }
+    }
+}
