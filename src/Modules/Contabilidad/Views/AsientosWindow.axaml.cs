@@ -22,7 +22,7 @@ public partial class AsientosWindow : Window
         SuscribirViewModel();
         this.DataContextChanged += (_, _) => SuscribirViewModel();
 
-        BarraRegistro.ConAspectoModerno();
+        BarraRegistro.ConAspectoModerno(false);
         BarraRegistro.ImprimirButton.Click += async (_, _) =>
             await DocumentoImpresionLegacyService.MostrarSelectorListadosAsync(this, "Contabilidad");
 
