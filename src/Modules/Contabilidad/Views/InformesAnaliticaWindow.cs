@@ -68,6 +68,7 @@ public sealed partial class InformesAnaliticaWindow : Window
     private bool _laAnaliticaEstaApagada;
     private TextBlock _loDelCosteUnitario;
     private TextBlock _loQueSeMira;
+    private Button _verTodo = null!;
     private TextBlock _limite;
 
     // ------------- el repositorio, el eje y lo que se pinta
