@@ -1,0 +1,80 @@
+using System.Text.RegularExpressions;
+using Npgsql;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Models;
+using SolvaDor.Shared.Services;
+using Xunit;
+
+namespace SolvaDor.Tests.Contabilidad;
+
+/// <summary>
+/// Una empresa de PostgreSQL propia de estas pruebas (base <c>contabilidad_pruebas</c>), con las
+/// tablas de EstructuraInicial.dbq del programa (SqlDeEstructuraDbq): se crea de cero una vez por
+/// ejecución y queda como empresa activa de la sesión.
+/// </summary>
+public static class EmpresaContabilidad
+{
+    public const string BaseDatos = "contabilidad_pruebas";
+    private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+    private static readonly object Bloqueo = new();
+    private static bool _creada;
+
+    public static void Activar()
+    {
+        lock (Bloqueo)
+        {
+            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
+            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
+            if (_creada) return;
+
+            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.ExecuteNonQuery();
+            }
+            foreach (var sql in SqlDeLaEstructura(Path.Combine(AppContext.BaseDirectory, "EstructuraInicial.dbq")))
+                Ejecutar(sql);
+            _creada = true;
+        }
+    }
+
+    /// <summary>Las sentencias de las líneas TABLA/AddCAMPO/AddKEY del fichero .dbq.</summary>
+    private static IEnumerable<string> SqlDeLaEstructura(string fichero)
+    {
+        var tablas = new List<(string Tabla, List<(string, int, int)> Campos)>();
+        var indices = new List<string>();
+        foreach (var linea in File.ReadAllLines(fichero))
+        {
+            var p = Regex.Matches(linea, "\"[^\"]*\"|[^,]+").Select(m => m.Value.Trim('"')).ToList();
+            if (p.Count == 0) continue;
+            switch (p[0])
+            {
+                case "TABLA": tablas.Add((p[1], new())); break;
+                case "AddCAMPO": tablas.First(t => t.Tabla == p[1]).Campos.Add((p[2], int.Parse(p[3]), int.Parse(p[4]))); break;
+                case "AddKEY": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, false)); break;
+                case "AddKEYUnica": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, true)); break;
+            }
+        }
+        return tablas.Select(t => SqlDeEstructuraDbq.CrearTabla(t.Tabla, t.Campos, true)).Concat(indices);
+    }
+
+    public static void Ejecutar(string sql)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+}
+
+/// <summary>Las pruebas que usan la empresa de arriba no corren a la vez: comparten la sesión.</summary>
+[CollectionDefinition("EmpresaContabilidad", DisableParallelization = true)]
+public sealed class ColeccionEmpresaContabilidad;
