@@ -6,7 +6,7 @@ using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
 using SolvaDor.Shared.SoporteWhatsApp;
 
-namespace SolvaDor.Modules.SoporteWhatsApp.Views;
+namespace SolvaDor.Modules.SoporteWhatsApp.Services;
 
 /// <summary>
 /// El reenvío de un documento que un cliente pide por WhatsApp: se imprime en PDF con su impreso
