@@ -1,0 +1,75 @@
+using Npgsql;
+using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Models;
+using SolvaDor.Shared.Services;
+
+namespace SolvaDor.Tests.Crm;
+
+/// <summary>
+/// La empresa de las pruebas del CRM, la importación, el asistente y WhatsApp: una base PostgreSQL
+/// propia (crm_pruebas) con las tablas de la empresa que tocan estos trabajos, tal como las define
+/// EstructuraInicial.dbq. Las del CRM (CRMEstados, CRMOportunidades…) las crea el propio programa.
+/// </summary>
+public static class EmpresaCrm
+{
+    public const string BaseDatos = "crm_pruebas";
+    public static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+    private static readonly object Bloqueo = new();
+    private static bool _creada;
+
+    private const string Estructura = """
+        CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "Nombre" varchar(50), "NombreFiscal" varchar(50), "NIF" varchar(20),
+            "Telefono" varchar(30), "Mail" varchar(100), "mailEnvio" varchar(100), "CodDireccion" varchar(10), "DadoDeBaja" boolean NOT NULL DEFAULT false);
+        CREATE TABLE "Incidencias" ("IdActividad" integer, "CodCliente" varchar(10), "Tipo" varchar(3), "Crea" varchar(20), "Realiza" varchar(20),
+            "Fecha" timestamp, "Hora" timestamp, "Duracion" varchar(10), "Estado" varchar(3), "Asunto" varchar(255), "Contacto" varchar(100),
+            "Tel" varchar(30), "Pass" varchar(20), "Observaciones" text, "IdOportunidad" integer, "FechaVencimiento" timestamp,
+            "Completada" boolean NOT NULL DEFAULT false, "FechaCompletada" timestamp, "Prioridad" integer);
+        CREATE TABLE "IncidenciaTipo" ("Tipo" varchar(3) PRIMARY KEY, "Descripcion" varchar(50));
+        CREATE TABLE "Estados" ("Estado" varchar(3) PRIMARY KEY, "Descripcion" varchar(50), "Cerrado" boolean NOT NULL DEFAULT false);
+        INSERT INTO "Estados" VALUES ('PEN', 'Pendiente', false), ('HEC', 'Hecha', true);
+        INSERT INTO "Clientes" ("CodCliente", "Nombre", "NombreFiscal", "NIF") VALUES ('43000001', 'Ferretería Ruiz', 'Ruiz e Hijos SL', 'B12345674');
+        """;
+
+    /// <summary>Deja la empresa activa; la primera vez, la crea desde cero.</summary>
+    public static void Activar()
+    {
+        lock (Bloqueo)
+        {
+            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
+            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "CRM", NombreEmpresa = "Pruebas CRM", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
+            if (_creada) return;
+
+            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
+            {
+                cn.Open();
+                using var cmd = cn.CreateCommand();
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.ExecuteNonQuery();
+            }
+            Ejecutar(Estructura);
+            _creada = true;
+        }
+    }
+
+    public static void Ejecutar(string sql)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
+    public static object? Valor(string sql)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
+    }
+}
