@@ -27,6 +27,25 @@ public static class EmpresaCrm
         CREATE TABLE "IncidenciaTipo" ("Tipo" varchar(3) PRIMARY KEY, "Descripcion" varchar(50));
         CREATE TABLE "Estados" ("Estado" varchar(3) PRIMARY KEY, "Descripcion" varchar(50), "Cerrado" boolean NOT NULL DEFAULT false);
         INSERT INTO "Estados" VALUES ('PEN', 'Pendiente', false), ('HEC', 'Hecha', true);
+        CREATE TABLE "Direcciones" ("CodCliente" varchar(10), "CodDireccion" varchar(10), "Direccion" varchar(140), "CodPostal" varchar(10),
+            "CodPais" varchar(3), "DniCif" varchar(20), "Ciudad" varchar(100));
+        CREATE TABLE "Paises" ("CodPais" varchar(3) PRIMARY KEY, "Pais" varchar(50), "CodMoneda" varchar(3), "CodHacienda" varchar(3));
+        CREATE TABLE "CodigosPostales" ("CodPais" varchar(3), "CodPostal" varchar(10), "Ciudad" varchar(100), "CodProvincia" varchar(3));
+        CREATE TABLE "Configuracion" ("NIF" varchar(20), "NumDigCuentas" integer);
+        CREATE TABLE "Defecto" ("Seccion" varchar(3), "CodAlmacen" varchar(3), "CodMoneda" varchar(3));
+        CREATE TABLE "Secciones" ("Seccion" varchar(3) PRIMARY KEY, "NombreSeccion" varchar(50));
+        CREATE TABLE "Vitacora" ("Usuario" varchar(20), "Fecha" timestamp, "Accion" varchar(2), "TipoDocumento" varchar(2), "Observaciones" varchar(255));
+        CREATE TABLE "VenRecibos" ("Seccion" varchar(3), "NumFactura" varchar(15), "NumRecibo" integer, "CodCliente" varchar(10),
+            "FechaEmision" timestamp, "FechaVencimiento" timestamp, "Importe" numeric(18,4), "CodMoneda" varchar(3), "CodPago" varchar(3),
+            "Emitido" boolean NOT NULL DEFAULT false, "Realizado" boolean NOT NULL DEFAULT false, "Contabilizado" boolean NOT NULL DEFAULT false,
+            "Manual" boolean NOT NULL DEFAULT false, "Cambio" numeric(18,6), "ConceptoManual" varchar(50));
+        CREATE TABLE "ImportacionPlantillas" ("Destino" varchar(30), "Nombre" varchar(100), "Contenido" text, "Usuario" varchar(50), "Fecha" timestamp);
+        CREATE TABLE "ImportacionLotes" ("Id" varchar(30), "Fecha" timestamp, "Usuario" varchar(50), "Destino" varchar(30), "Fichero" varchar(255),
+            "Contenido" text, "Deshecho" timestamp);
+        INSERT INTO "Paises" VALUES ('ES', 'España', 'EUR', 'ES');
+        INSERT INTO "Configuracion" VALUES ('B00000000', 8);
+        INSERT INTO "Defecto" VALUES ('1', '1', 'EUR');
+        INSERT INTO "Secciones" VALUES ('1', 'Principal');
         INSERT INTO "Clientes" ("CodCliente", "Nombre", "NombreFiscal", "NIF") VALUES ('43000001', 'Ferretería Ruiz', 'Ruiz e Hijos SL', 'B12345674');
         """;
 

@@ -334,6 +334,7 @@ public sealed class AccessContextoImportacion : IContextoImportacion
             // Línea de asiento: el Proveedor y la cuenta del plan. Si la cuenta no existe se queda PENDIENTE;
             // nunca se inventa un número de cuenta (petición 46 + regla APP 3).
             "CODPROVEEDOR" => ("Proveedores", "CodProveedor", "Nombre"),
+            "CODCLIENTE" => ("Clientes", "CodCliente", "Nombre"),
             "CODCUENTA" => ("SubCuentas08", "CodCuenta", "Titulo"),
             // Centro de coste de la línea de asiento: dato del asiento, no decisión estructurada (regla APP 7).
             "CENTROCOSTE" => ("CentrosCoste", "CodCentroCoste", "Descripcion"),
@@ -395,8 +396,8 @@ public sealed class AccessContextoImportacion : IContextoImportacion
                         alias.TryAdd(raz, cod);
                 }
             }
-            // Alias is set only when at least one was found; otherwise it stays null.
-            return new TablaMaestra(tabla, datos.Value.Codigo, sCol ?? "", descripciones) with { Alias = alias.Count > 0 ? alias : null };
+            // With no alias found the list stays empty: the lookups then go by code and description only.
+            return new TablaMaestra(tabla, datos.Value.Codigo, sCol ?? "", descripciones) with { Alias = alias };
         }
         catch (Exception)
         {

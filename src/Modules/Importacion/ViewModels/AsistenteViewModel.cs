@@ -689,7 +689,7 @@ public sealed partial class AsistenteViewModel : ObservableObject
 			// does not touch the assignment.
 			if (asign.Count == 0)
 				seleccionada = opciones[0];
-			else if (asign.Count == 1 && asign[0].Modo == ModoAsignacion.Columna)
+			else if (asign.Count == 1 && asign[0].Modo == ModoAsignacion.DirectoCampo)
 				seleccionada = opciones.First(o => o.Clave == asign[0].CampoClave);
 			else if (asign.All(a => a.Modo == ModoAsignacion.ExtraerCodigoPostal || a.Modo == ModoAsignacion.ExtraerPoblacion) && asign.Count == 2)
 				seleccionada = opciones.First(o => o.Tipo == TipoOpcion.CpYPoblacion);

@@ -14,8 +14,8 @@ public enum ModoAsignacion
     SinAsignar,
     /// <summary>Una columna tal cual.</summary>
     Columna,
-    /// <summary>En las plantillas guardadas: una columna directa a un campo.</summary>
-    DirectoCampo,
+    /// <summary>Una columna directa a un campo: lo mismo que <see cref="Columna"/>.</summary>
+    DirectoCampo = Columna,
     /// <summary>En las plantillas guardadas: las columnas por su título.</summary>
     ColumnaExcel,
     /// <summary>Varias columnas juntas, con un separador.</summary>

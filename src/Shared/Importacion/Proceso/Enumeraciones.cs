@@ -16,16 +16,21 @@ public enum NivelAviso
     Error,
 }
 
-/// <summary>Qué se hace con una fila que parece una ficha que ya existe.</summary>
+/// <summary>
+/// Qué se hace con una fila que parece una ficha que ya existe. Los cuatro primeros valores son,
+/// en orden, las opciones del desplegable de fichas del asistente («Saltarla», «Completar lo que
+/// le falte», «Sobrescribirla con el Excel», «Crear otra igualmente»); los otros nombres son los
+/// mismos valores con el nombre que les dan otras partes del importador.
+/// </summary>
 public enum PoliticaDuplicados
 {
-    Ignorar,
-    Saltar,
-    CrearIgualmente,
-    Completar,
-    CompletarVacios,
-    ActualizarAvisandoDeCambios,
-    Sobrescribir,
+    Saltar = 0,
+    CompletarVacios = 1,
+    ActualizarAvisandoDeCambios = 2,
+    CrearIgualmente = 3,
+    Ignorar = Saltar,
+    Completar = CompletarVacios,
+    Sobrescribir = ActualizarAvisandoDeCambios,
 }
 
 /// <summary>Qué se hace con las mayúsculas de los textos.</summary>
