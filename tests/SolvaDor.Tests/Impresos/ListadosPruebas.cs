@@ -69,18 +69,76 @@ public class ListadosPruebas
     }
 }
 
-/// <summary>IMP-02: el impreso de factura que se entrega pasa la comprobación de VERI*FACTU; uno sin QR no.</summary>
-public class ImpresoFacturaPruebas
+/// <summary>IMP-02: los impresos de documento que se entregan; las facturas pasan la comprobación de VERI*FACTU y un impreso sin QR no.</summary>
+public class ImpresoDocumentoPruebas
 {
-    [Fact]
-    public void La_factura_lleva_QR_rotulo_frase_y_numero_oficial()
-    {
-        string listados = Path.Combine(AppContext.BaseDirectory, "Listados");
-        var factura = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "FacCliModernoQRCen.txt"));
-        var listado = new LegacyImpresoParser().ParseFile(Path.Combine(listados, "ListadoClientes.txt"));
+    private static string Listados => Path.Combine(AppContext.BaseDirectory, "Listados");
 
-        Assert.Null(ComprobadorImpresoFactura.Problema("FacCliModernoQRCen.txt", factura, modoOficial: true));
-        string? problema = ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true);
-        Assert.Contains("El código QR de VERI*FACTU", problema);
+    [Fact]
+    public void El_albaran_sale_con_su_cabecera_y_sus_lineas()
+    {
+        var definicion = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "AlbCliModerno.txt"));
+        var filas = new InMemoryImpresoDataProvider()
+            .AddGroup("DOC", new[] { (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["NumAlbaran"] = "A-17", ["NombreFiscal"] = "Ferretería Ruiz", ["Total"] = 121m } })
+            .AddGroup("LINEAS", new[] { (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["CodArticulo"] = "TORN", ["Descripcion"] = "Tornillo", ["Cantidad"] = 100m, ["Precio"] = 1m, ["Total"] = 100m } });
+
+        var textos = new LegacyImpresoExecutionService(filas).ExecutePages(definicion)
+            .SelectMany(p => p.Commands).Where(c => c.Type == LegacyRenderCommandType.Text).Select(c => c.Text).ToList();
+
+        Assert.Contains("A-17", textos);
+        Assert.Contains("Tornillo", textos);
+        Assert.Contains(121m.ToString("N2", System.Globalization.CultureInfo.CurrentCulture), textos);
+    }
+
+    [Theory]
+    [InlineData("FacCliModernoQRCen.txt")]
+    [InlineData("ticket.txt")]
+    public void La_factura_lleva_QR_rotulo_frase_y_numero_oficial(string impreso)
+    {
+        var factura = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, impreso));
+        Assert.Null(ComprobadorImpresoFactura.Problema(impreso, factura, modoOficial: true, documentoEsFacturaEmitida: true));
+    }
+
+    [Fact]
+    public void Un_impreso_sin_QR_no_vale_para_factura()
+    {
+        var listado = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "ListadoClientes.txt"));
+        Assert.Contains("El código QR de VERI*FACTU", ComprobadorImpresoFactura.Problema("FacCliListado.txt", listado, modoOficial: true));
+    }
+}
+
+/// <summary>Los impresos que se entregan en Listados/ se leen todos, y el del CRM sale con las filas que le da su ventana.</summary>
+public class ImpresosEntregadosPruebas
+{
+    private static string Listados => Path.Combine(AppContext.BaseDirectory, "Listados");
+
+    [Fact]
+    public void Todos_los_impresos_se_leen_y_el_menu_los_nombra_bien()
+    {
+        foreach (string fichero in Directory.EnumerateFiles(Listados, "*.txt").Where(f => !f.EndsWith("Znodelistmn.txt")))
+            Assert.NotEmpty(new LegacyImpresoParser().ParseFile(fichero).Groups);
+
+        ListadoTreeNode menu = new ZNodeListParser().ParseFile(Path.Combine(Listados, "Znodelistmn.txt"));
+        var hojas = menu.Children.SelectMany(n => n.Children).ToList();
+        Assert.Equal(new[] { "Clientes", "Proveedores", "Artículos", "Contabilidad" }, menu.Children.Select(n => n.Title));
+        Assert.All(hojas, h => Assert.True(File.Exists(Path.Combine(Listados, h.FileName)), h.FileName));
+    }
+
+    [Fact]
+    public void Informe_del_CRM_con_sus_grupos()
+    {
+        var definicion = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "CrmInformeComercial.txt"));
+        IReadOnlyDictionary<string, object?> Fila(params (string, object?)[] v) => v.ToDictionary(x => x.Item1, x => x.Item2);
+        var filas = new InMemoryImpresoDataProvider()
+            .AddGroup("CABECERA", new[] { Fila(("NombreFiscal", "Empresa de prueba")) })
+            .AddGroup("CAB 1", new[] { Fila(("Titulo", "Por comercial"), ("TotalNombre", "TOTAL"), ("TotalCuantas", "7")) })
+            .AddGroup("COS", new[] { Fila(("Nombre", "Marta"), ("Cuantas", "4")), Fila(("Nombre", "Luis"), ("Cuantas", "3")) });
+
+        var textos = new LegacyImpresoExecutionService(filas).ExecutePages(definicion)
+            .SelectMany(p => p.Commands).Select(c => c.Text).ToList();
+
+        Assert.Contains("Por comercial", textos);
+        Assert.Contains("Luis", textos);
+        Assert.Contains("TOTAL", textos);
     }
 }
