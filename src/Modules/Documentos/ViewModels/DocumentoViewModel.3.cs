@@ -179,7 +179,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
             RefrescarRegistros();
 
-            return _cabeceraActual.Numero;
+            // RefrescarRegistros vuelve a cargar la lista y cambia el documento actual: el número
+            // del pedido es el que se ha guardado antes.
+            return numeroPedidoNuevo;
         }
         catch (DocumentoBloqueadoException ex)
         {
