@@ -23,12 +23,17 @@ public class AyudaYLicenciaPruebas
     }
 
     [AvaloniaFact]
-    public void LaListaDeLimitacionesDesdeAyudaNoSeAcepta()
+    public void LasLimitacionesSoloSeAceptanMarcandoLaCasilla()
     {
-        var ventana = new LimitacionesWindow(false);
+        var ventana = new LimitacionesWindow(true);
         ventana.Show();
-        Assert.False(ventana.Aceptada);
-        Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBox>(), t => t.Text?.Length > 0);
+        var aceptar = ventana.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Entendido, entrar");
+        Assert.False(aceptar.IsEnabled);
+
+        ventana.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        aceptar.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(ventana.Aceptada);
     }
 
     [Fact]
