@@ -20,10 +20,11 @@ public class BaseDatosMantenimientoService
     /// <summary>
     /// Suelta las conexiones que el programa tiene abiertas (la agrupación de conexiones de OLE DB
     /// y los pools de Npgsql), para que el fichero Access no quede bloqueado y se pueda compactar.
+    /// OLE DB solo existe en Windows: fuera de él no hay agrupación de Access que soltar.
     /// </summary>
     public void Desconectar()
     {
-        OleDbConnection.ReleaseObjectPool();
+        if (OperatingSystem.IsWindows()) OleDbConnection.ReleaseObjectPool();
         NpgsqlConnection.ClearAllPools();
     }
 
