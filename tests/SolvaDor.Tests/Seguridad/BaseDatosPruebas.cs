@@ -58,7 +58,7 @@ public class BaseDatosPruebas
     }
 
     [Fact]
-    public void LaCopiaDeUnaEmpresaPostgresLlevaElVolcadoYSeComprueba()
+    public void LaCopiaDeUnaEmpresaPostgresSeCompruebaYSeRestauraEnUnaBaseAparte()
     {
         BaseConUnaFila("seguridad_copia");
         string carpeta = Directory.CreateTempSubdirectory("seguridad_copias").FullName;
@@ -71,6 +71,18 @@ public class BaseDatosPruebas
 
         Assert.True(copia.Correcto, copia.Mensaje);
         Assert.True(servicio.VerificarCopia(copia.RutaZip).Correcto);
+
+        using (var cn = new NpgsqlConnection(Cadena("postgres")))
+        {
+            cn.Open();
+            new NpgsqlCommand("DROP DATABASE IF EXISTS seguridad_copia_rest WITH (FORCE)", cn).ExecuteNonQuery();
+        }
+        var restaurada = servicio.Restaurar(copia.RutaZip, new DestinoRestauracion { CarpetaEmpresa = Path.Combine(carpeta, "restaurada") },
+            volcado => { new PostgreSqlBackupService().RestoreBackupAsync(Opciones("seguridad_copia_rest"), volcado, true, false).GetAwaiter().GetResult(); return ""; });
+        Assert.True(restaurada.Correcto, restaurada.Mensaje);
+        using var c2 = new NpgsqlConnection(Cadena("seguridad_copia_rest"));
+        c2.Open();
+        Assert.Equal(1L, new NpgsqlCommand("SELECT COUNT(*) FROM \"Clientes\"", c2).ExecuteScalar());
     }
 
     [Fact]
