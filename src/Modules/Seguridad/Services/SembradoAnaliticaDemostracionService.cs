@@ -119,11 +119,11 @@ public sealed class SembradoAnaliticaDemostracionService
             repo.GuardarElInterruptor(true);
 
             foreach (var grupo in AnaliticaDemostracionEmpresa.Grupos)
-                repo.GuardarGrupo(grupo, nuevo: true);
+                repo.GuardarGrupo(grupo, esNuevo: true);
 
             var centros = AnaliticaDemostracionEmpresa.Centros(hoy);
             foreach (var centro in centros)
-                repo.GuardarCentro(centro, nuevo: true);
+                repo.GuardarCentro(centro, esNuevo: true);
 
             resultado.Sembradas.Add($"grupos ({AnaliticaDemostracionEmpresa.Grupos.Count})");
             resultado.Sembradas.Add($"centros ({centros.Count})");
@@ -176,7 +176,7 @@ public sealed class SembradoAnaliticaDemostracionService
         // Se guarda la regla y se aplica a lo que ya hay, desde el primer apunte hasta hoy.
         try
         {
-            int idRegla = repo.GuardarRegla(AnaliticaDemostracionEmpresa.LaRegla(), nuevo: true);
+            int idRegla = repo.GuardarRegla(AnaliticaDemostracionEmpresa.LaRegla(), esNueva: true);
             int aplicadas = repo.RecalcularLaRegla(idRegla, desde, hoy, Eje).Item2;
             resultado.Sembradas.Add($"regla «compras al almacén» aplicada a {aplicadas} apunte(s)");
         }
@@ -195,7 +195,7 @@ public sealed class SembradoAnaliticaDemostracionService
         {
             var plantilla = AnaliticaDemostracionEmpresa.LaPlantilla();
             // Las dos versiones se cuelgan de UNA plantilla: es para lo que sirven las versiones.
-            idPlantilla = repo.GuardarPlantilla(plantilla, AnaliticaDemostracionEmpresa.LineasDeSiempre(), nuevo: true);
+            idPlantilla = repo.GuardarPlantilla(plantilla, AnaliticaDemostracionEmpresa.LineasDeSiempre(), esNuevo: true);
 
             // The version must exist before the second save, because that save needs its id to
             // attach this year's lines to it.
@@ -204,12 +204,12 @@ public sealed class SembradoAnaliticaDemostracionService
             {
                 IdPlantilla = idPlantilla, CodPlantilla = plantilla.CodPlantilla, Nombre = plantilla.Nombre,
                 CodEje = plantilla.CodEje, Como = plantilla.Como, Activo = plantilla.Activo
-            }, AnaliticaDemostracionEmpresa.LineasDeEsteAno(), nuevo: false, idVersion: idVersionActual);
+            }, AnaliticaDemostracionEmpresa.LineasDeEsteAno(), esNuevo: false, idVersion: idVersionActual);
             resultado.Sembradas.Add("plantilla por metros (2 versiones)");
 
             // El centro «DEL06», con su detalle.
             var centroConDetalle = AnaliticaDemostracionEmpresa.Centros(hoy, conLaBaja: true).First(c => c.CodCentro == "DEL06");
-            repo.GuardarCentro(centroConDetalle, nuevo: false);
+            repo.GuardarCentro(centroConDetalle, esNuevo: false);
         }
         catch (Exception ex)
         {
@@ -228,7 +228,7 @@ public sealed class SembradoAnaliticaDemostracionService
             {
                 // The allocation is saved once, then run month by month. A failing month is
                 // recorded and the loop goes on, so one bad month does not stop the others.
-                repo.GuardarReparto(AnaliticaDemostracionEmpresa.ElReparto(idPlantilla), nuevo: true);
+                repo.GuardarReparto(AnaliticaDemostracionEmpresa.ElReparto(idPlantilla), esNuevo: true);
                 int meses = 0;
                 decimal movidos = 0;
                 var fallidos = new List<string>();
@@ -237,7 +237,7 @@ public sealed class SembradoAnaliticaDemostracionService
                 {
                     try
                     {
-                        var (_, apuntesMovidos, importe) = repo.EjecutarElReparto(inicio, fin, Eje, simular: false);
+                        var (_, apuntesMovidos, importe) = repo.EjecutarElReparto(inicio, fin, Eje, rehacerSiYaEsta: false);
                         // Only months that actually moved entries are counted, and only their
                         // amounts are summed.
                         if (apuntesMovidos > 0) { meses++; movidos += importe; }
