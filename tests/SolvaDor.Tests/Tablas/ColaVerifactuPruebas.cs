@@ -5,7 +5,7 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>VF-05: la cola de envío a la AEAT (pendientes, no llegados con su turno de reintento, rechazados reabiertos).</summary>
-[Collection("EmpresaDemo")]
+[Collection("EmpresaTablas")]
 public class ColaVerifactuPruebas : PruebaEnEmpresaTablas
 {
 

@@ -76,11 +76,15 @@ public static class EmpresaTablas
 }
 
 /// <summary>
-/// Base de las pruebas sobre esa empresa. Van en la colección de la empresa de demostración
-/// (<c>EmpresaDemo</c>), que no corre a la vez que otras pruebas de sesión, y al acabar dejan la
-/// empresa que había.
+/// Las pruebas que usan esta empresa no corren a la vez que otras: comparten la sesión. La empresa
+/// de demostración común (Comun/EmpresaDemo) aún se queda en una base vacía, y estas pruebas
+/// borran y escriben filas: por eso usan una base propia.
 /// </summary>
-[Collection("EmpresaDemo")]
+[CollectionDefinition("EmpresaTablas", DisableParallelization = true)]
+public sealed class ColeccionEmpresaTablas;
+
+/// <summary>Base de las pruebas sobre esa empresa: al acabar dejan la empresa que había.</summary>
+[Collection("EmpresaTablas")]
 public abstract class PruebaEnEmpresaTablas : IDisposable
 {
     private readonly EmpresaInfo? _anterior = AppSession.CurrentCompany;

@@ -12,7 +12,7 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>Los trabajos de Tablas sobre la empresa de pruebas, por las clases del programa.</summary>
-[Collection("EmpresaDemo")]
+[Collection("EmpresaTablas")]
 public class TablasPruebas : PruebaEnEmpresaTablas
 {
 

@@ -9,7 +9,7 @@ namespace SolvaDor.Tests.Tablas;
 /// VF-07: «Seguir con esta base de datos» fija el testigo en el último registro; si después la
 /// cadena pierde ese registro (una copia restaurada), el testigo da la alarma.
 /// </summary>
-[Collection("EmpresaDemo")]
+[Collection("EmpresaTablas")]
 public class TestigoCadenaPruebas : PruebaEnEmpresaTablas
 {
 

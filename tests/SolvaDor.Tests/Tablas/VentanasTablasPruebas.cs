@@ -14,7 +14,7 @@ using Xunit;
 namespace SolvaDor.Tests.Tablas;
 
 /// <summary>Las ventanas de Tablas se abren sobre la empresa de pruebas y cargan sus datos.</summary>
-[Collection("EmpresaDemo")]
+[Collection("EmpresaTablas")]
 public class VentanasTablasPruebas : PruebaEnEmpresaTablas
 {
 
