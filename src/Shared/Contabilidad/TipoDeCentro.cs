@@ -1,10 +1,8 @@
 namespace SolvaDor.Shared.Contabilidad;
 
-/// <summary>El tipo de un centro de coste.</summary>
+/// <summary>El tipo de un centro de coste; se guarda como número (0 principal, 1 común).</summary>
 public enum TipoDeCentro
 {
     Principal,
     Comun,
-    Imputado,
-    Repartido,
 }

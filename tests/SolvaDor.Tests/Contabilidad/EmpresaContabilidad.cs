@@ -16,32 +16,34 @@ namespace SolvaDor.Tests.Contabilidad;
 public static class EmpresaContabilidad
 {
     public const string BaseDatos = "contabilidad_pruebas";
+    /// <summary>La de las pruebas de la analítica, que la encienden.</summary>
+    public const string BaseDatosAnalitica = "contabilidad_analitica_pruebas";
     private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
     private static readonly object Bloqueo = new();
-    private static bool _creada;
+    private static readonly HashSet<string> Creadas = new();
 
-    public static void Activar()
+    public static void Activar(string baseDatos = BaseDatos)
     {
         lock (Bloqueo)
         {
             var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
             if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
             AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
-            AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
-            if (_creada) return;
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = baseDatos });
+            if (Creadas.Contains(baseDatos)) return;
 
             using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
             {
                 cn.Open();
                 using var cmd = cn.CreateCommand();
-                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {baseDatos} WITH (FORCE)";
                 cmd.ExecuteNonQuery();
-                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.CommandText = $"CREATE DATABASE {baseDatos}";
                 cmd.ExecuteNonQuery();
             }
             foreach (var sql in SqlDeLaEstructura(Path.Combine(AppContext.BaseDirectory, "EstructuraInicial.dbq")))
                 Ejecutar(sql);
-            _creada = true;
+            Creadas.Add(baseDatos);
         }
     }
 

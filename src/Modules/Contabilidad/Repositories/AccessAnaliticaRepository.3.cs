@@ -341,7 +341,7 @@ public sealed partial class AccessAnaliticaRepository
                 Nombre = ATexto(fila, "Descripcion"),
                 CodEje = eje.Length > 0 ? eje : "1",
                 CodGrupo = ATexto(fila, "CodGrupo"),
-                Tipo = AEntero(fila, "Tipo") == 1 ? TipoDeCentro.Imputado : TipoDeCentro.Repartido,
+                Tipo = AEntero(fila, "Tipo") == 1 ? TipoDeCentro.Comun : TipoDeCentro.Principal,
                 Activo = ASiONo(fila, "Activo"),
                 FechaAlta = AFecha(fila, "FechaAlta"),
                 FechaBaja = AFecha(fila, "FechaBaja")
