@@ -52,6 +52,8 @@ public static class EmpresaContabilidad
     {
         var tablas = new List<(string Tabla, List<(string, int, int)> Campos)>();
         var indices = new List<string>();
+        // En PostgreSQL el nombre de un índice no se puede repetir en toda la base.
+        var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var linea in File.ReadAllLines(fichero))
         {
             var p = Regex.Matches(linea, "\"[^\"]*\"|[^,]+").Select(m => m.Value.Trim('"')).ToList();
@@ -60,8 +62,13 @@ public static class EmpresaContabilidad
             {
                 case "TABLA": tablas.Add((p[1], new())); break;
                 case "AddCAMPO": tablas.First(t => t.Tabla == p[1]).Campos.Add((p[2], int.Parse(p[3]), int.Parse(p[4]))); break;
-                case "AddKEY": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, false)); break;
-                case "AddKEYUnica": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, true)); break;
+                case "AddKEY":
+                case "AddKEYUnica":
+                    var campos = p.Skip(3).ToList();
+                    var nombre = NombreDeIndiceDbq.Calcular(p[1], p[2], campos, usados);
+                    usados.Add(nombre);
+                    indices.Add(SqlDeEstructuraDbq.CrearIndice(nombre, p[1], campos, true, p[0] == "AddKEYUnica"));
+                    break;
             }
         }
         return tablas.Select(t => SqlDeEstructuraDbq.CrearTabla(t.Tabla, t.Campos, true)).Concat(indices);

@@ -32,6 +32,11 @@ public sealed partial class CentrosCosteWindow : Window
     private DatePicker _fechaBaja = null!;
     private CheckBox _chkActivo = null!;
     private TextBlock _status = null!;
+    private Button _btnEjes = null!;
+    private Button _btnMigrar = null!;
+    private Button _btnNuevoGrupo = null!;
+    private Button _btnEditarGrupo = null!;
+    private Button _btnBorrarGrupo = null!;
 
     private readonly AccessAnaliticaRepository _analitica = new();
     private readonly ObservableCollection<CentroDeCoste> _centros = new();
