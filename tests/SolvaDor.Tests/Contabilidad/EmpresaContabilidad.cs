@@ -16,32 +16,34 @@ namespace SolvaDor.Tests.Contabilidad;
 public static class EmpresaContabilidad
 {
     public const string BaseDatos = "contabilidad_pruebas";
+    /// <summary>La de las pruebas de la analítica, que la encienden.</summary>
+    public const string BaseDatosAnalitica = "contabilidad_analitica_pruebas";
     private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
     private static readonly object Bloqueo = new();
-    private static bool _creada;
+    private static readonly HashSet<string> Creadas = new();
 
-    public static void Activar()
+    public static void Activar(string baseDatos = BaseDatos)
     {
         lock (Bloqueo)
         {
             var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
             if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
             AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
-            AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
-            if (_creada) return;
+            AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = baseDatos });
+            if (Creadas.Contains(baseDatos)) return;
 
             using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
             {
                 cn.Open();
                 using var cmd = cn.CreateCommand();
-                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
+                cmd.CommandText = $"DROP DATABASE IF EXISTS {baseDatos} WITH (FORCE)";
                 cmd.ExecuteNonQuery();
-                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
+                cmd.CommandText = $"CREATE DATABASE {baseDatos}";
                 cmd.ExecuteNonQuery();
             }
             foreach (var sql in SqlDeLaEstructura(Path.Combine(AppContext.BaseDirectory, "EstructuraInicial.dbq")))
                 Ejecutar(sql);
-            _creada = true;
+            Creadas.Add(baseDatos);
         }
     }
 
@@ -50,6 +52,8 @@ public static class EmpresaContabilidad
     {
         var tablas = new List<(string Tabla, List<(string, int, int)> Campos)>();
         var indices = new List<string>();
+        // En PostgreSQL el nombre de un índice no se puede repetir en toda la base.
+        var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var linea in File.ReadAllLines(fichero))
         {
             var p = Regex.Matches(linea, "\"[^\"]*\"|[^,]+").Select(m => m.Value.Trim('"')).ToList();
@@ -58,8 +62,13 @@ public static class EmpresaContabilidad
             {
                 case "TABLA": tablas.Add((p[1], new())); break;
                 case "AddCAMPO": tablas.First(t => t.Tabla == p[1]).Campos.Add((p[2], int.Parse(p[3]), int.Parse(p[4]))); break;
-                case "AddKEY": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, false)); break;
-                case "AddKEYUnica": indices.Add(SqlDeEstructuraDbq.CrearIndice(p[2], p[1], p.Skip(3).ToList(), true, true)); break;
+                case "AddKEY":
+                case "AddKEYUnica":
+                    var campos = p.Skip(3).ToList();
+                    var nombre = NombreDeIndiceDbq.Calcular(p[1], p[2], campos, usados);
+                    usados.Add(nombre);
+                    indices.Add(SqlDeEstructuraDbq.CrearIndice(nombre, p[1], campos, true, p[0] == "AddKEYUnica"));
+                    break;
             }
         }
         return tablas.Select(t => SqlDeEstructuraDbq.CrearTabla(t.Tabla, t.Campos, true)).Concat(indices);
