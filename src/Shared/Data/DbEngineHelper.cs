@@ -234,12 +234,12 @@ public static class DbEngineHelper
         return ObtenerNombresTablas(cn).FirstOrDefault(t => string.Equals(t, limpio, StringComparison.OrdinalIgnoreCase)) ?? limpio;
     }
 
-    /// <summary>Las columnas de la tabla (sin distinguir mayúsculas) con su posición; vacío si la tabla no existe.</summary>
+    /// <summary>Las columnas de la tabla (sin distinguir mayúsculas) con su longitud máxima (0 si no es de texto); vacío si la tabla no existe.</summary>
     public static Dictionary<string, int> ObtenerColumnasTabla(DbConnection cn, string tabla)
     {
         var resultado = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var c in LeerColumnas(cn, tabla))
-            resultado.TryAdd(c.Nombre, resultado.Count + 1);
+            resultado.TryAdd(c.Nombre, c.MaxLength);
         return resultado;
     }
 

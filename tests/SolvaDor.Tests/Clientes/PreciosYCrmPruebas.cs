@@ -1,0 +1,54 @@
+using SolvaDor.Modules.Clientes.Models;
+using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Clientes;
+
+/// <summary>CLI-06 (precios especiales del cliente) y CLI-07 (incidencias del CRM), por sus repositorios.</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public sealed class PreciosYCrmPruebas
+{
+    public PreciosYCrmPruebas(EmpresaDemo empresa) { _ = empresa; EstructuraAlDia.Aplicar(); }
+
+    [Fact]
+    public void El_precio_especial_guardado_sale_en_la_pestana_del_cliente()
+    {
+        string cliente = "CP" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessClientePreciosRepository();
+
+        repositorio.GuardarTarifa(new ClientePrecioEspecial
+        {
+            CodCliGru = cliente, CodArticulo = "ART-PRU", Precio = 12.5m, CodMoneda = "EUR", FechaUltModif = DateTime.Today
+        });
+
+        var precio = Assert.Single(repositorio.ObtenerPreciosCliente(cliente, "", incluirGrupo: false));
+        Assert.Equal("ART-PRU", precio.CodArticulo);
+        Assert.Equal(12.5m, precio.Precio);
+    }
+
+    [Fact]
+    public void Una_tarifa_sin_articulo_no_se_guarda()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            new AccessClientePreciosRepository().GuardarTarifa(new ClientePrecioEspecial { CodCliGru = "CLIPRE0", Precio = 1m }));
+        Assert.Equal("Selecciona un Artículo antes de guardar la tarifa.", error.Message);
+    }
+
+    [Fact]
+    public void La_incidencia_del_cliente_se_guarda_y_sale_en_su_lista()
+    {
+        string cliente = "CC" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessCrmRepository();
+
+        repositorio.Guardar(new CrmIncidencia
+        {
+            CodCliente = cliente, Tipo = "L", Crea = "Administrador", Realiza = "Administrador",
+            Fecha = DateTime.Today, Hora = "10:30", Asunto = "Llamar para el pedido de enero"
+        });
+
+        var incidencia = Assert.Single(repositorio.ObtenerIncidenciasCliente(cliente));
+        Assert.Equal("Llamar para el pedido de enero", incidencia.Asunto);
+        Assert.Equal(DateTime.Today, incidencia.Fecha);
+    }
+}
