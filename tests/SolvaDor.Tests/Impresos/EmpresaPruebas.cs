@@ -74,3 +74,29 @@ public class EnviarCorreoPruebas
         }
     }
 }
+
+/// <summary>HAC-05: la configuración de los modelos y el historial de declaraciones, en las tablas que crea el repositorio.</summary>
+[Collection("EmpresaImpresos")]
+public class ModelosHaciendaRepositorioPruebas
+{
+    [Fact]
+    public void Configuracion_e_historial_de_declaraciones()
+    {
+        EmpresaImpresos.Activar();
+        var repositorio = new SolvaDor.Modules.Impresos.ModelosHacienda.Repositories.AccessModelosHaciendaRepository();
+
+        repositorio.GuardarConfiguracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.ModelosHaciendaConfiguracion { PersonaContacto = "Ana", RutaExportacion = "/tmp" });
+        repositorio.GuardarConfiguracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.ModelosHaciendaConfiguracion { PersonaContacto = "Luis", RutaExportacion = "/tmp" });
+        Assert.Equal("Luis", repositorio.CargarConfiguracion().PersonaContacto);
+
+        repositorio.GuardarDeclaracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.DeclaracionGenerada
+        {
+            Modelo = "349", Ejercicio = "2026", Periodo = "1T", NumeroDeclaracion = "3492026000001", FechaGeneracion = DateTime.Now, NumRegistros = 2, ImporteTotal = 1500m
+        });
+        var declaracion = Assert.Single(repositorio.ObtenerHistorial("349"));
+        Assert.Equal(1500m, declaracion.ImporteTotal);
+
+        repositorio.EliminarDeclaracion(declaracion.Id);
+        Assert.Empty(repositorio.ObtenerHistorial("349"));
+    }
+}

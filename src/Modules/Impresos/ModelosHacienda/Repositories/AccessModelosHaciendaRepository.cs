@@ -63,10 +63,10 @@ public sealed class AccessModelosHaciendaRepository
         AsegurarTablaConfig(connection);
         // The UPDATE has no WHERE clause, so when the table already holds rows, every one of them
         // is overwritten. That keeps the single-row rule that loading relies on.
-        var exists = Ejecutar(connection, ConTope($"SELECT TOP 1 Id FROM {C(TablaConfig)}", 1), []).Count > 0;
+        var exists = Ejecutar(connection, ConTope($"SELECT TOP 1 {C("Id")} FROM {C(TablaConfig)}", 1), []).Count > 0;
         var sql = exists
-            ? $"UPDATE {C(TablaConfig)} SET PersonaContacto=?, TelefonoContacto=?, NifRepresentante=?, SeccionDesde=?, SeccionHasta=?, CodigoClienteTiques=?, CodigoProveedorTiques=?, EmpresaSinActividad=?, RutaExportacion=?"
-            : $"INSERT INTO {C(TablaConfig)} (PersonaContacto, TelefonoContacto, NifRepresentante, SeccionDesde, SeccionHasta, CodigoClienteTiques, CodigoProveedorTiques, EmpresaSinActividad, RutaExportacion) VALUES (?,?,?,?,?,?,?,?,?)";
+            ? $"UPDATE {C(TablaConfig)} SET {C("PersonaContacto")}=?, {C("TelefonoContacto")}=?, {C("NifRepresentante")}=?, {C("SeccionDesde")}=?, {C("SeccionHasta")}=?, {C("CodigoClienteTiques")}=?, {C("CodigoProveedorTiques")}=?, {C("EmpresaSinActividad")}=?, {C("RutaExportacion")}=?"
+            : $"INSERT INTO {C(TablaConfig)} ({C("PersonaContacto")}, {C("TelefonoContacto")}, {C("NifRepresentante")}, {C("SeccionDesde")}, {C("SeccionHasta")}, {C("CodigoClienteTiques")}, {C("CodigoProveedorTiques")}, {C("EmpresaSinActividad")}, {C("RutaExportacion")}) VALUES (?,?,?,?,?,?,?,?,?)";
         using var command = connection.CreateCommand();
         // Parameters are added in the same order as the ? placeholders. Reordering the column list
         // without reordering the parameters would store values in the wrong fields.
@@ -121,10 +121,10 @@ public sealed class AccessModelosHaciendaRepository
         // Modelo matches exactly are returned.
         if (!string.IsNullOrWhiteSpace(modelo))
         {
-            sql += " WHERE Modelo = ?";
+            sql += $" WHERE {C("Modelo")} = ?";
             parameters.Add(modelo);
         }
-        sql += " ORDER BY FechaGeneracion DESC";
+        sql += $" ORDER BY {C("FechaGeneracion")} DESC";
         // Numeric fields go through FirstDecimal, so a null Id or NumRegistros becomes 0. A
         // missing or unreadable generation date becomes the current time.
         return Ejecutar(connection, sql, parameters).Select(fila => new DeclaracionGenerada
@@ -149,7 +149,7 @@ public sealed class AccessModelosHaciendaRepository
         connection.Open();
         AsegurarTablaHistorial(connection);
         using var command = connection.CreateCommand();
-        command.CommandText = DbEngineHelper.NumerarPlaceholders($"INSERT INTO {C(TablaHistorial)} (Modelo, Ejercicio, Periodo, Tipo, NumeroDeclaracion, NumeroComplementaSustituye, FechaGeneracion, NumRegistros, ImporteTotal, RutaFichero) VALUES (?,?,?,?,?,?,?,?,?,?)");
+        command.CommandText = DbEngineHelper.NumerarPlaceholders($"INSERT INTO {C(TablaHistorial)} ({C("Modelo")}, {C("Ejercicio")}, {C("Periodo")}, {C("Tipo")}, {C("NumeroDeclaracion")}, {C("NumeroComplementaSustituye")}, {C("FechaGeneracion")}, {C("NumRegistros")}, {C("ImporteTotal")}, {C("RutaFichero")}) VALUES (?,?,?,?,?,?,?,?,?,?)");
         DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(1), declaracion.Modelo);
         DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(2), declaracion.Ejercicio);
         DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(3), declaracion.Periodo);
@@ -172,7 +172,7 @@ public sealed class AccessModelosHaciendaRepository
         // Deleting an Id that does not exist affects no rows and raises no error.
         AsegurarTablaHistorial(connection);
         using var command = connection.CreateCommand();
-        command.CommandText = DbEngineHelper.NumerarPlaceholders($"DELETE FROM {C(TablaHistorial)} WHERE Id = ?");
+        command.CommandText = DbEngineHelper.NumerarPlaceholders($"DELETE FROM {C(TablaHistorial)} WHERE {C("Id")} = ?");
         DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(1), id);
         command.ExecuteNonQuery();
     }
