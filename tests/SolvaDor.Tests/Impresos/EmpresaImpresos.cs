@@ -29,7 +29,7 @@ public static class EmpresaImpresos
             "TIRPF" numeric(18,2), "Total" numeric(18,2));
         INSERT INTO "ComFacturas" VALUES ('F-9', 'A', now(), '4000000001', 'Asesoría Pérez', 'B11111111', 500, 21, 105, 75, 530);
         CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "NombreFiscal" varchar(100), "eMail" varchar(100));
-        INSERT INTO "Clientes" VALUES ('4300000001', 'Ferretería Ruiz', 'compras@ferreteria.example');
+        INSERT INTO "Clientes" VALUES ('4300000001', 'Ferretería Ruiz', 'compras@ferreteria.example'), ('4300000002', 'Panadería Sol', '');
         CREATE TABLE "Configuracion" ("SMTPServer" varchar(100), "PuertoSMTP" integer, "SSLSmtp" boolean, "De" varchar(100),
             "DeMail" varchar(100), "UsuarioMail" varchar(100), "PassUsuario" varchar(100), "ConCopia" varchar(100), "ConCopiaOculta" varchar(100));
         INSERT INTO "Configuracion" VALUES ('127.0.0.1', {PUERTO}, false, 'Empresa de prueba', 'facturacion@empresa.example', '', '', '', '');

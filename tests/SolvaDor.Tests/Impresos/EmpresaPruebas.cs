@@ -100,3 +100,33 @@ public class ModelosHaciendaRepositorioPruebas
         Assert.Empty(repositorio.ObtenerHistorial("349"));
     }
 }
+
+/// <summary>IMP-01 contra la base: el listado de clientes con el proveedor de datos del programa y el filtro de su configuración.</summary>
+[Collection("EmpresaImpresos")]
+public class ListadoEnLaBasePruebas
+{
+    [AvaloniaFact]
+    public void Listado_de_clientes_lee_la_base_y_aplica_el_filtro()
+    {
+        EmpresaImpresos.Activar();
+        string ruta = Path.Combine(AppContext.BaseDirectory, "Listados", "ListadoClientes.txt");
+        var definicion = new SolvaDor.Modules.Impresos.Parser.LegacyImpresoParser().ParseFile(ruta);
+        var config = new SolvaDor.Modules.Impresos.Views.ConfiguracionListadoWindow(definicion, ruta);
+        var motor = new SolvaDor.Modules.Impresos.Engine.LegacyImpresoExecutionService(new SolvaDor.Modules.Impresos.Data.AccessImpresoDataProvider());
+        List<string> Textos(IReadOnlyDictionary<string, object?> parametros) => motor.ExecutePages(definicion, parametros!)
+            .SelectMany(p => p.Commands).Select(c => c.Text).ToList();
+
+        Assert.Contains("Ferretería Ruiz", Textos(config.BuildParameters()));
+
+        var filtrado = new Dictionary<string, object?>(config.BuildParameters())
+        {
+            ["__ListadoFiltros"] = new List<SolvaDor.Modules.Impresos.Models.ListadoFiltroAplicado>
+            {
+                new() { GroupName = "CLIENTES", Field = "CodCliente", FromValue = "4300000002" }
+            }
+        };
+        var textos = Textos(filtrado);
+        Assert.Contains("Panadería Sol", textos);
+        Assert.DoesNotContain("Ferretería Ruiz", textos);
+    }
+}
