@@ -43,12 +43,12 @@ public class EmpresaPruebas
     }
 }
 
-/// <summary>IMP-04 / COR-01: la ventana de correo con el PDF del documento, la dirección del cliente y la cuenta de la empresa.</summary>
+/// <summary>IMP-04 / COR-01: la ventana de correo con el PDF del documento, la dirección del cliente y la cuenta resuelta.</summary>
 [Collection("EmpresaImpresos")]
 public class EnviarCorreoPruebas
 {
     [AvaloniaFact]
-    public async Task El_documento_sale_por_correo_desde_la_cuenta_de_la_empresa()
+    public async Task El_documento_sale_por_correo_con_la_direccion_del_cliente()
     {
         EmpresaImpresos.Activar();
         string asunto = "Albarán " + Guid.NewGuid().ToString("N");
@@ -61,7 +61,8 @@ public class EnviarCorreoPruebas
                 CodCliente = "4300000001", RutaAdjuntoInicial = pdf, AsuntoInicial = asunto
             });
             Assert.Equal("compras@ferreteria.example", Assert.Single(vm.Destinatarios).Email);
-            Assert.Contains("la cuenta de la empresa", vm.CuentaOrigenMostrada);
+            // Sin cuenta propia del usuario de la sesión, la de la empresa (Configuracion); las dos van al servidor de smtp.sh.
+            Assert.StartsWith("Enviando como ", vm.CuentaOrigenMostrada);
 
             await vm.EnviarCommand.ExecuteAsync(null);
 

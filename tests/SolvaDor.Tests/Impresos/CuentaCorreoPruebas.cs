@@ -1,0 +1,40 @@
+using SolvaDor.Modules.Correo.Repositories;
+using SolvaDor.Modules.Correo.ViewModels;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>COR-02: la cuenta de correo del usuario de la sesión (Administrador de la empresa de demostración), con la contraseña cifrada.</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class CuentaCorreoPruebas
+{
+    private readonly EmpresaDemo _demo;
+
+    public CuentaCorreoPruebas(EmpresaDemo demo) => _demo = demo;
+
+    [Fact]
+    public void La_cuenta_se_guarda_con_la_contrasena_cifrada_y_se_vuelve_a_cargar()
+    {
+        var vm = new CuentaCorreoUsuarioViewModel { SmtpServer = "", DeEmail = "" };
+        vm.ProbarCommand.Execute(null);
+        Assert.StartsWith("Rellena al menos el servidor SMTP", vm.Mensaje);
+
+        vm.SmtpServer = "127.0.0.1";
+        vm.PuertoSmtp = "2525";
+        vm.DeEmail = "administrador@empresa.example";
+        vm.Usuario = "";                                   // el servidor de pruebas no pide autenticación
+        vm.Contrasena = "secreto-de-prueba";
+        vm.GuardarCommand.Execute(null);
+        Assert.Equal("Datos guardados. Ya puedes enviar correos con esta cuenta.", vm.Mensaje);
+
+        var guardada = new AccessUsuariosCorreoRepository().ObtenerPorUsuario(_demo.Usuario.IdUsuario)!;
+        Assert.StartsWith("MEC1:", guardada.ContrasenaAlmacenada);
+        Assert.Equal("secreto-de-prueba", SolvaDor.Shared.Correo.CredencialCorreoProtector.Desproteger(guardada.ContrasenaAlmacenada));
+
+        var otra = new CuentaCorreoUsuarioViewModel();
+        Assert.Equal("127.0.0.1", otra.SmtpServer);
+        Assert.Equal("2525", otra.PuertoSmtp);
+        Assert.Equal("••••••••", otra.Contrasena);
+    }
+}
