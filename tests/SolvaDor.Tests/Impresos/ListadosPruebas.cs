@@ -142,3 +142,31 @@ public class ImpresosEntregadosPruebas
         Assert.Contains("TOTAL", textos);
     }
 }
+
+/// <summary>La maqueta de los informes que se llevan a PDF (la usan los informes de analítica): hojas, tramos de columnas y números de hoja.</summary>
+public class MaquetaDeInformePruebas
+{
+    [Fact]
+    public void Un_informe_ancho_y_largo_se_reparte_en_tramos_y_hojas()
+    {
+        var informe = new SolvaDor.Shared.Informes.InformeParaPapel
+        {
+            Empresa = "Empresa de prueba",
+            Titulo = "Analítica por centro",
+            Titulos = Enumerable.Range(1, 16).Select(c => "Centro de coste número " + c).ToList(),
+            Filas = Enumerable.Range(1, 60).Select(f => new SolvaDor.Shared.Informes.FilaDePapel(
+                Enumerable.Range(1, 16).Select(c => (f * c).ToString("N2")).ToList(), Resaltada: f % 10 == 0)).ToList(),
+            Pie = "Fin del informe"
+        };
+
+        var hojas = SolvaDor.Shared.Informes.MaquetaDeInforme.Maquetar(informe);
+
+        Assert.True(hojas.Count >= 4, "16 columnas anchas y 60 filas no caben en una hoja");
+        Assert.Contains(hojas[0], d => d.Texto == $"1 / {hojas.Count}");
+        Assert.Contains(hojas[0], d => d.Texto.StartsWith("1 - ") && d.Texto.EndsWith("/ 16"));
+        Assert.All(hojas.SelectMany(h => h), d => Assert.True(d.X + d.W <= 297 && d.Y <= 210, d.Texto));
+        int tramos = hojas.SelectMany(h => h).Where(d => d.Texto.EndsWith("/ 16")).Select(d => d.Texto).Distinct().Count();
+        Assert.True(tramos > 1);
+        Assert.Equal(tramos, hojas.SelectMany(h => h).Count(d => d.Texto == "Fin del informe"));   // el pie, una vez por tramo
+    }
+}
