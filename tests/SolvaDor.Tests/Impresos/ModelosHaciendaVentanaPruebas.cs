@@ -1,0 +1,56 @@
+// Entra cuando ModelosHaciendaViewModel esté en la compilación (espera a AccessInmovilizadoRepository de Contabilidad): quitar el #if.
+#if MODELOS_HACIENDA_EN_COMPILACION
+using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Impresos.ModelosHacienda.ViewModels;
+using SolvaDor.Modules.Impresos.ModelosHacienda.Views;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>HAC-01 y HAC-05: la ventana de modelos de Hacienda sobre las facturas de la empresa de pruebas.</summary>
+[Collection("EmpresaImpresos")]
+public class ModelosHaciendaVentanaPruebas
+{
+    [AvaloniaFact]
+    public void Modelo303_del_trimestre_y_su_resumen_exportado()
+    {
+        EmpresaImpresos.Activar();
+        var vm = (ModelosHaciendaViewModel)new ModelosHaciendaWindow().DataContext!;
+        vm.Ejercicio303 = DateTime.Today.Year.ToString();
+        vm.Periodo303 = $"{(DateTime.Today.Month - 1) / 3 + 1}T";
+
+        vm.ExportarResumen303Command.Execute(null);
+        Assert.Equal("Calcule antes de exportar el resumen.", vm.Mensaje303);
+
+        vm.Calcular303Command.Execute(null);
+        Assert.Equal(252m, vm.Resultado303!.CuotaDevengada);     // 210 + 42
+        Assert.Equal(105m, vm.Resultado303.TotalADeducir);
+
+        vm.RutaExportacion = "";
+        vm.ExportarResumen303Command.Execute(null);
+        Assert.StartsWith("Elija primero una carpeta de exportación", vm.Mensaje303);
+
+        vm.RutaExportacion = Path.GetTempPath();
+        vm.ExportarResumen303Command.Execute(null);
+        string fichero = Path.Combine(Path.GetTempPath(), $"Modelo303_{vm.Ejercicio303}_{vm.Periodo303}.txt");
+        Assert.Contains("IVA DEVENGADO", File.ReadAllText(fichero));
+    }
+
+    [AvaloniaFact]
+    public void Modelo347_genera_el_fichero_y_queda_en_el_historial()
+    {
+        EmpresaImpresos.Activar();
+        var vm = new ModelosHaciendaViewModel { RutaExportacion = Path.GetTempPath(), Ejercicio347 = (DateTime.Today.Year - 1).ToString() };
+
+        vm.Calcular347Command.Execute(null);
+        Assert.Equal("4300000001", Assert.Single(vm.Resultado347!.Clientes).CodTercero);
+        vm.Generar347Command.Execute(null);
+
+        var declaracion = Assert.Single(vm.Historial, d => d.Modelo == "347");
+        Assert.True(File.Exists(declaracion.RutaFichero));
+        vm.DeclaracionSeleccionada = declaracion;
+        vm.EliminarDeclaracionHistorialCommand.Execute(null);
+        Assert.DoesNotContain(vm.Historial, d => d.Modelo == "347");
+    }
+}
+#endif

@@ -1,0 +1,50 @@
+// Entra cuando LegacyImpresoPreviewWindow esté en la compilación (espera a que exista SolvaDor.Modules.Proveedores.Views, de ProveedoresWindow): quitar el #if.
+#if VISOR_EN_COMPILACION
+using System.Text;
+using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Impresos.Data;
+using SolvaDor.Modules.Impresos.Parser;
+using SolvaDor.Modules.Impresos.Views;
+using Xunit;
+
+namespace SolvaDor.Tests.Impresos;
+
+/// <summary>
+/// IMP-03: el visor pinta las páginas del listado y la impresión directa manda el PDF que escribe el
+/// programa a la impresora con lp (cola PDF de cups-pdf, tests/SolvaDor.Tests/Impresos/impresora.sh).
+/// </summary>
+public class VisorPruebas
+{
+    [AvaloniaFact]
+    public void Impresion_directa_manda_el_PDF_del_listado_a_la_impresora()
+    {
+        string ruta = Path.Combine(AppContext.BaseDirectory, "Listados", "ListadoClientes.txt");
+        var filas = new InMemoryImpresoDataProvider().AddGroup("CLIENTES", Enumerable.Range(1, 80).Select(i =>
+            (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?>
+            {
+                ["CodCliente"] = "43000000" + i.ToString("00"), ["NombreFiscal"] = "Cliente " + i, ["Nif"] = "B000000" + i.ToString("00")
+            }));
+        var visor = new LegacyImpresoPreviewWindow(new LegacyImpresoParser().ParseFile(ruta), ruta, "", "", "",
+            new Dictionary<string, object> { ["__ListadoImpresora"] = "PDF" }, filas);
+        string salida = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
+        var antes = Directory.Exists(salida) ? Directory.GetFiles(salida).ToHashSet() : new HashSet<string>();
+
+        var resultado = visor.ImprimirDirecta();
+
+        Assert.True(resultado.Enviado, resultado.Texto);
+        Assert.Equal("PDF", resultado.Impresora);
+        string? impreso = null;
+        for (int i = 0; i < 100 && impreso is null; i++)
+        {
+            impreso = Directory.Exists(salida) ? Directory.GetFiles(salida).FirstOrDefault(f => !antes.Contains(f)) : null;
+            if (impreso is null) Thread.Sleep(100);
+        }
+        Assert.NotNull(impreso);
+        // cups-pdf lo va escribiendo: se lee cuando deja de crecer.
+        for (long tam = -1; tam != new FileInfo(impreso!).Length; Thread.Sleep(300)) tam = new FileInfo(impreso!).Length;
+        string pdf = Encoding.Latin1.GetString(File.ReadAllBytes(impreso!));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 2, "80 clientes no caben en una página");
+    }
+}
+#endif
