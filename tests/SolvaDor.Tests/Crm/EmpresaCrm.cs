@@ -31,7 +31,15 @@ public static class EmpresaCrm
             "CodPais" varchar(3), "DniCif" varchar(20), "Ciudad" varchar(100));
         CREATE TABLE "Paises" ("CodPais" varchar(3) PRIMARY KEY, "Pais" varchar(50), "CodMoneda" varchar(3), "CodHacienda" varchar(3));
         CREATE TABLE "CodigosPostales" ("CodPais" varchar(3), "CodPostal" varchar(10), "Ciudad" varchar(100), "CodProvincia" varchar(3));
-        CREATE TABLE "Configuracion" ("NIF" varchar(20), "NumDigCuentas" integer);
+        CREATE TABLE "Configuracion" ("NIF" varchar(20), "NumDigCuentas" integer, "WhatsAppActivo" boolean NOT NULL DEFAULT false,
+            "WhatsAppReleUrl" varchar(255), "WhatsAppReleClave" varchar(255), "WhatsAppPhoneNumberId" varchar(30), "WhatsAppToken" text,
+            "WhatsAppSecreto" varchar(255), "WhatsAppPagosPendientes" boolean NOT NULL DEFAULT false, "Telefono1" varchar(30), "E-Mail" varchar(100));
+        CREATE TABLE "ContactosClientes" ("CodCliente" varchar(10), "CodContacto" varchar(10), "Nombre" varchar(100), "Telefono" varchar(30),
+            "Movil" varchar(30), "eMail" varchar(100), "DadoDeBaja" boolean NOT NULL DEFAULT false, "AccesoWhatsApp" boolean NOT NULL DEFAULT false);
+        CREATE TABLE "RegistroWhatsApp" ("IdRegistro" varchar(32), "Fecha" timestamp, "Telefono" varchar(20), "CodCliente" varchar(10),
+            "CodContacto" varchar(10), "Mensaje" varchar(255), "Intencion" varchar(50), "Resultado" varchar(50), "Documento" varchar(60),
+            "CorreoDestino" varchar(100), "Origen" varchar(20), "IdMensaje" varchar(128));
+        INSERT INTO "ContactosClientes" VALUES ('43000001', '1', 'Ana', '', '600111222', 'ana@ruiz.es', false, true);
         CREATE TABLE "Defecto" ("Seccion" varchar(3), "CodAlmacen" varchar(3), "CodMoneda" varchar(3));
         CREATE TABLE "Secciones" ("Seccion" varchar(3) PRIMARY KEY, "NombreSeccion" varchar(50));
         CREATE TABLE "Vitacora" ("Usuario" varchar(20), "Fecha" timestamp, "Accion" varchar(2), "TipoDocumento" varchar(2), "Observaciones" varchar(255));
