@@ -40,7 +40,20 @@ public static class EmpresaCrm
             "CodContacto" varchar(10), "Mensaje" varchar(255), "Intencion" varchar(50), "Resultado" varchar(50), "Documento" varchar(60),
             "CorreoDestino" varchar(100), "Origen" varchar(20), "IdMensaje" varchar(128));
         INSERT INTO "ContactosClientes" VALUES ('43000001', '1', 'Ana', '', '600111222', 'ana@ruiz.es', false, true);
-        CREATE TABLE "Defecto" ("Seccion" varchar(3), "CodAlmacen" varchar(3), "CodMoneda" varchar(3));
+        CREATE TABLE "Defecto" ("Seccion" varchar(3), "CodAlmacen" varchar(3), "CodMoneda" varchar(3), "WelbevioUrl" varchar(255),
+            "WelbevioClave" varchar(255), "WelbevioTiempoMaximo" integer, "CargarVozAlIniciar" boolean NOT NULL DEFAULT false);
+        CREATE TABLE "Familias" ("CodFamilia" varchar(10) PRIMARY KEY, "Descripcion" varchar(50));
+        CREATE TABLE "Articulos" ("CodArticulo" varchar(20) PRIMARY KEY, "Descripcion" varchar(100), "CodFamilia" varchar(10), "PVP1" numeric(18,4));
+        CREATE TABLE "Stocks" ("CodAlmacen" varchar(3), "CodArticulo" varchar(20), "StockActual" numeric(18,4), "StockMinimo" numeric(18,4), "StockMaximo" numeric(18,4));
+        CREATE TABLE "VenAlba" ("CodCliente" varchar(10), "NumAlbaran" integer, "FechaAlbaran" timestamp, "Seccion" varchar(3), "Total" numeric(18,4),
+            "NumFactura" varchar(15), "FechaFactura" timestamp);
+        CREATE TABLE "VenAlbaLin" ("CodCliente" varchar(10), "NumAlbaran" integer, "NumLinea" integer, "Seccion" varchar(3), "CodArticulo" varchar(20),
+            "Descripcion" varchar(100), "Cantidad" numeric(18,4), "Precio" numeric(18,4), "Descuento1" numeric(18,4), "BaseImponible" numeric(18,4));
+        INSERT INTO "Familias" VALUES ('TOR', 'Tornillería'), ('HER', 'Herramientas');
+        INSERT INTO "Articulos" VALUES ('T-6', 'Tornillo de 6 mm', 'TOR', 0.10), ('MAR', 'Martillo', 'HER', 12.50);
+        INSERT INTO "Stocks" VALUES ('1', 'MAR', 7, 2, 20);
+        INSERT INTO "VenAlba" VALUES ('43000001', 1, '2026-03-10', '1', 162.00, '', NULL);
+        INSERT INTO "VenAlbaLin" VALUES ('43000001', 1, 1, '1', 'T-6', 'Tornillo de 6 mm', 400, 0.10, 0, 40.00), ('43000001', 1, 2, '1', 'MAR', 'Martillo', 10, 12.20, 0, 122.00);
         CREATE TABLE "Secciones" ("Seccion" varchar(3) PRIMARY KEY, "NombreSeccion" varchar(50));
         CREATE TABLE "Vitacora" ("Usuario" varchar(20), "Fecha" timestamp, "Accion" varchar(2), "TipoDocumento" varchar(2), "Observaciones" varchar(255));
         CREATE TABLE "VenRecibos" ("Seccion" varchar(3), "NumFactura" varchar(15), "NumRecibo" integer, "CodCliente" varchar(10),
