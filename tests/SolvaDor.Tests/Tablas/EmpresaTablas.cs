@@ -18,6 +18,9 @@ public static class EmpresaTablas
     private static bool _creada;
 
     private const string Estructura = """
+        CREATE TABLE "Configuracion" ("NIF" varchar(20), "CodMoneda" varchar(3), "LOPD1" varchar(255), "ModoFacturacion" varchar(20), "EntornoAeat" varchar(20),
+            "FechaModoOficial" timestamp, "FechaEntornoProduccion" timestamp, "NifProductor" varchar(20), "NombreProductor" varchar(120),
+            "NumeroInstalacionSif" varchar(100), "CertificadoRuta" varchar(255), "CertificadoPassword" varchar(255));
         CREATE TABLE "Defecto" ("Seccion" varchar(10), "CodAlmacen" varchar(10), "ColorBarra" varchar(20), "UsarIRPF" boolean NOT NULL DEFAULT false);
         CREATE TABLE "Agencias" ("CodAgencia" varchar(10) PRIMARY KEY, "NombreAgencia" varchar(50));
         CREATE TABLE "Paises" ("CodPais" varchar(10) PRIMARY KEY, "Pais" varchar(50), "CodHacienda" varchar(3), "CodMoneda" varchar(3));
@@ -27,7 +30,7 @@ public static class EmpresaTablas
         CREATE TABLE "Documentos" ("Seccion" varchar(10), "TipoDoc" integer, "Documento" varchar(100), "Cabecera" boolean NOT NULL DEFAULT false,
             "Diseño" boolean NOT NULL DEFAULT false, "Dispositivo" varchar(255), "Agujas" boolean NOT NULL DEFAULT false, "NumCopias" integer, "Usuario" varchar(50));
         CREATE TABLE "RegistrosOficiales" ("Orden" integer, "Entorno" varchar(20), "NifEmisor" varchar(20), "TipoRegistro" varchar(20),
-            "NumSerieFactura" varchar(60), "FechaExpedicion" varchar(10), "Estado" varchar(30), "Xml" text, "Intentos" integer,
+            "NumSerieFactura" varchar(60), "FechaExpedicion" varchar(10), "Huella" varchar(64), "FechaHoraGeneracion" varchar(30), "Estado" varchar(30), "Xml" text, "Intentos" integer,
             "ProximoIntento" timestamp, "CsvAeat" varchar(60), "CodigoErrorAeat" varchar(20), "ErrorAeat" text, "FechaEnvio" timestamp);
         """;
 
@@ -72,6 +75,21 @@ public static class EmpresaTablas
     }
 }
 
-/// <summary>Las pruebas que usan la empresa de arriba no corren a la vez: comparten la sesión.</summary>
-[CollectionDefinition("EmpresaTablas", DisableParallelization = true)]
-public sealed class ColeccionEmpresaTablas;
+/// <summary>
+/// Base de las pruebas sobre esa empresa. Van en la colección de la empresa de demostración
+/// (<c>EmpresaDemo</c>), que no corre a la vez que otras pruebas de sesión, y al acabar dejan la
+/// empresa que había.
+/// </summary>
+[Collection("EmpresaDemo")]
+public abstract class PruebaEnEmpresaTablas : IDisposable
+{
+    private readonly EmpresaInfo? _anterior = AppSession.CurrentCompany;
+
+    protected PruebaEnEmpresaTablas() => EmpresaTablas.Activar();
+
+    public void Dispose()
+    {
+        if (_anterior is not null) AppSession.SetCompany(_anterior);
+        GC.SuppressFinalize(this);
+    }
+}
