@@ -1,14 +1,15 @@
 using SolvaDor.Modules.Asistente.Services;
 using SolvaDor.Shared.Welbevio;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Crm;
 
 /// <summary>El asistente: la voz (sin motor de voz aquí) y las preguntas de análisis a WELBEVIO (stubs/welbevio).</summary>
-[Collection("EmpresaCrm")]
-public class AsistentePruebas
+[Collection(EmpresaDemo.Coleccion)]
+public class AsistentePruebas : PruebaConEmpresaCrm
 {
-    public AsistentePruebas() => EmpresaCrm.Activar();
+    public AsistentePruebas(EmpresaDemo demo) : base(demo) { }
 
     /// <summary>ASI-03: sin el modelo de voz, escuchar dice cómo instalarlo en vez de fallar.</summary>
     [Fact]

@@ -4,15 +4,16 @@ using SolvaDor.Modules.Crm.Models;
 using SolvaDor.Modules.Crm.Repositories;
 using SolvaDor.Modules.Crm.Services;
 using SolvaDor.Shared.Crm;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Crm;
 
 /// <summary>Los trabajos del CRM sobre la empresa de pruebas, por el repositorio del embudo y las reglas del programa.</summary>
-[Collection("EmpresaCrm")]
-public class CrmPruebas
+[Collection(EmpresaDemo.Coleccion)]
+public class CrmPruebas : PruebaConEmpresaCrm
 {
-    public CrmPruebas() => EmpresaCrm.Activar();
+    public CrmPruebas(EmpresaDemo demo) : base(demo) { }
 
     private static Oportunidad Nueva(AccessCrmPipelineRepository repo, string titulo)
     {

@@ -2,6 +2,7 @@ using Npgsql;
 using SolvaDor.Shared.Config;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
 
 namespace SolvaDor.Tests.Crm;
 
@@ -112,4 +113,22 @@ public static class EmpresaCrm
         cmd.CommandText = sql;
         return cmd.ExecuteScalar();
     }
+}
+
+/// <summary>
+/// Base de las clases de pruebas de esta parte: van en la colección de la empresa de demostración
+/// (así no corren a la vez que las demás que cambian la empresa de la sesión), trabajan sobre
+/// <see cref="EmpresaCrm"/> y al acabar dejan en la sesión la empresa de demostración.
+/// </summary>
+public abstract class PruebaConEmpresaCrm : IDisposable
+{
+    private readonly EmpresaDemo _demo;
+
+    protected PruebaConEmpresaCrm(EmpresaDemo demo)
+    {
+        _demo = demo;
+        EmpresaCrm.Activar();
+    }
+
+    public void Dispose() => AppSession.SetCompany(_demo.Empresa);
 }
