@@ -61,6 +61,9 @@ public static class EmpresaCrm
             "FechaEmision" timestamp, "FechaVencimiento" timestamp, "Importe" numeric(18,4), "CodMoneda" varchar(3), "CodPago" varchar(3),
             "Emitido" boolean NOT NULL DEFAULT false, "Realizado" boolean NOT NULL DEFAULT false, "Contabilizado" boolean NOT NULL DEFAULT false,
             "Manual" boolean NOT NULL DEFAULT false, "Cambio" numeric(18,6), "ConceptoManual" varchar(50));
+        CREATE TABLE "SubCuentas08" ("CodCuenta" varchar(10), "Titulo" varchar(100), "DebeHaber" varchar(1), "CentroCosteDefecto" varchar(20));
+        CREATE TABLE "CentrosCoste" ("CodCentroCoste" varchar(10) PRIMARY KEY, "Descripcion" varchar(100), "Activo" boolean NOT NULL DEFAULT true);
+        INSERT INTO "CentrosCoste" VALUES ('TIENDA', 'Tienda', true);
         CREATE TABLE "ImportacionPlantillas" ("Destino" varchar(30), "Nombre" varchar(100), "Contenido" text, "Usuario" varchar(50), "Fecha" timestamp);
         CREATE TABLE "ImportacionLotes" ("Id" varchar(30), "Fecha" timestamp, "Usuario" varchar(50), "Destino" varchar(30), "Fichero" varchar(255),
             "Contenido" text, "Deshecho" timestamp);

@@ -338,6 +338,8 @@ public sealed class AccessContextoImportacion : IContextoImportacion
             "CODCUENTA" => ("SubCuentas08", "CodCuenta", "Titulo"),
             // Centro de coste de la línea de asiento: dato del asiento, no decisión estructurada (regla APP 7).
             "CENTROCOSTE" => ("CentrosCoste", "CodCentroCoste", "Descripcion"),
+            // El centro por defecto de una subcuenta del plan contable sale de la misma tabla.
+            "CENTROCOSTEDEFECTO" => ("CentrosCoste", "CodCentroCoste", "Descripcion"),
             _ => null
         };
         // Columns outside the fixed list have no master table and return null.
