@@ -1,0 +1,25 @@
+// Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
+// hasta entonces no se compila.
+#if SOLVADOR_CRM_PENDIENTE
+using SolvaDor.Modules.Asistente.Services;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Crm;
+
+/// <summary>ASI-02: las preguntas de datos en castellano se contestan con la base de la empresa.</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class InterpretePruebas : PruebaConEmpresaCrm
+{
+    public InterpretePruebas(EmpresaDemo demo) : base(demo) { }
+
+    [Fact]
+    public void StockYPrecioDeUnArticuloPorSuNombre()
+    {
+        var asistente = new InterpretePreguntasService();
+        Assert.Equal("Del artículo \"Martillo\" (código MAR) hay 7 unidades en total.", asistente.Interpretar("¿cuánto stock hay de martillo?").Mensaje);
+        Assert.Equal("El artículo \"Martillo\" (código MAR) tiene un PVP de 12,50 €.", asistente.Interpretar("precio del martillo").Mensaje);
+        Assert.StartsWith("No he entendido la pregunta.", asistente.Interpretar("qué es la vida").Mensaje);
+    }
+}
+#endif
