@@ -113,4 +113,32 @@ public class CrmPruebas : PruebaConEmpresaCrm
         AvisoDelCrmAlArrancar.Apuntar(empresa);
         Assert.False(AvisoDelCrmAlArrancar.Calcular("luis", empresa, DateTime.Now).HayQueEnsenar);
     }
+
+    /// <summary>CRM-05: el informe por origen del periodo cuenta las ganadas y perdidas y saca la conversión, con lo que facturaron.</summary>
+    [Fact]
+    public void InformePorOrigenConLaConversion()
+    {
+        var repo = new AccessCrmPipelineRepository();
+        var estados = repo.ObtenerEstadosDelPipeline();
+        foreach (var (titulo, estado, importe) in new[] { ("Feria A", ReglasPipeline.EstadoGanado, 500m), ("Feria B", ReglasPipeline.EstadoPerdido, 300m), ("Feria C", "REUNION", 100m) })
+        {
+            var o = Nueva(repo, titulo);
+            o.IdOrigen = "EVENTO";
+            o.IdEstado = estado;
+            o.ImporteEstimado = importe;
+            o.FechaCierreReal = ReglasPipeline.FechaDeCierre(estados.Single(e => e.Id == estado), null, DateTime.Now);
+            if (estado == ReglasPipeline.EstadoPerdido) o.IdMotivoPerdida = "PRECIO";
+            repo.Actualizar(o, "ana");
+        }
+
+        var delPeriodo = ReglasInformesDelCrm.Delperiodo(repo.ObtenerParaElListado(), DateTime.Today.AddDays(-1), DateTime.Today,
+            ReglasInformesDelCrm.CriterioDeFecha.PorAlta, incluirArchivadas: true);
+        var nombres = repo.ObtenerOrigenes().ToDictionary(i => i.Id, i => i.Nombre);
+        var evento = Assert.Single(ReglasInformesDelCrm.PorOrigen(delPeriodo, estados, new Dictionary<int, decimal>(), nombres), f => f.Clave == "EVENTO");
+        Assert.Equal(("Evento", 3, 1, 1, 1, 900m), (evento.Nombre, evento.Cuantas, evento.Ganadas, evento.Perdidas, evento.Abiertas, evento.Estimado));
+        Assert.Equal(50m, evento.ConversionPorCien);
+        var motivo = Assert.Single(ReglasInformesDelCrm.PorMotivoDePerdida(delPeriodo, estados, new Dictionary<int, decimal>(),
+            repo.ObtenerMotivosDePerdida().ToDictionary(i => i.Id, i => i.Nombre)), f => f.Clave == "PRECIO");
+        Assert.Equal(("Precio", 1), (motivo.Nombre, motivo.Cuantas));
+    }
 }
