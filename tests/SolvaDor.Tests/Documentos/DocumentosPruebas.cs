@@ -1,0 +1,197 @@
+// Estas pruebas usan AccessDocumentoRepository y DocumentoViewModel, que aún se quedan fuera de la
+// compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
+// y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
+#if DOCUMENTOS_EN_LA_COMPILACION
+using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.Repositories;
+using SolvaDor.Modules.Documentos.ViewModels;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Documentos;
+
+/// <summary>
+/// Los documentos sobre la empresa de demostración, por la pantalla (DocumentoViewModel) y su
+/// repositorio. El proveedor, el cliente y el artículo son los de estas pruebas (PDOC1, CDOC1,
+/// ADOC1), para no tocar los de nadie.
+/// </summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class DocumentosPruebas
+{
+    private const string Proveedor = "PDOC1";
+    private const string Cliente = "CDOC1";
+    private const string Articulo = "ADOC1";
+    private readonly AccessDocumentoRepository _repo = new();
+
+    public DocumentosPruebas(EmpresaDemo demo)
+    {
+        // Como al arrancar el programa (App): textos y números en español.
+        SolvaDor.Shared.I18n.LanguageService.Load("es-ES");
+        // La estructura de la empresa con las columnas de los documentos (solo añade lo que falte).
+        var estructura = new DbEstructuraUpdateService();
+        estructura.ActualizarEmpresa(demo.Empresa,
+            estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, "EstructuraInicial.dbq")));
+
+        // Cada prueba empieza sin los documentos que dejaron las anteriores con estos terceros.
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        foreach (var (tabla, campo) in new[]
+        {
+            ("VenPrev", "CodCliente"), ("VenPrevLin", "CodCliente"), ("VenAlba", "CodCliente"), ("VenAlbaLin", "CodCliente"),
+            ("VenFacturas", "CodCliente"), ("ComPrev", "CodProveedor"), ("ComPrevLin", "CodProveedor"),
+            ("ComAlba", "CodProveedor"), ("ComAlbaLin", "CodProveedor"), ("ComFacturas", "CodProveedor"),
+        })
+        {
+            using var borrar = cn.CreateCommand();
+            borrar.CommandText = DbEngineHelper.NumerarPlaceholders(
+                $"DELETE FROM {DbEngineHelper.Comillas(tabla)} WHERE {DbEngineHelper.Comillas(campo)} IN (?, ?)");
+            DbEngineHelper.AgregarParametro(borrar, DbEngineHelper.NombreParametro(1), Proveedor);
+            DbEngineHelper.AgregarParametro(borrar, DbEngineHelper.NombreParametro(2), Cliente);
+            borrar.ExecuteNonQuery();
+        }
+    }
+
+    private static decimal StockDe(string articulo)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(
+            "SELECT COALESCE(SUM(\"StockActual\"), 0) FROM \"Stocks\" WHERE \"CodArticulo\" = ?");
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), articulo);
+        return Convert.ToDecimal(cmd.ExecuteScalar());
+    }
+
+    /// <summary>Un documento nuevo con una línea, como en la pantalla: Nuevo, línea, Aceptar línea, Aceptar.</summary>
+    private static (DocumentoViewModel Vm, DocumentoCabecera Cabecera) Crear(DocumentoConfig config, string tercero, decimal cantidad)
+    {
+        var vm = new DocumentoViewModel(config);
+        vm.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest
+        {
+            CodTercero = tercero, NombreTercero = "Tercero de las pruebas de documentos", Seccion = "0",
+        });
+        vm.NuevaLineaFinalCommand.Execute(null);
+        vm.LineaCodArticulo = Articulo;
+        vm.LineaDescripcion = "Artículo de las pruebas de documentos";
+        vm.LineaCantidad = cantidad.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        vm.LineaPrecio = "2";
+        vm.AceptarLineaActualCommand.Execute(null);
+        vm.AceptarEdicionCommand.Execute(null);
+        var cabecera = new AccessDocumentoRepository().ObtenerCabecerasDeCliente(config, tercero)
+            .Single(c => c.Numero.ToString() == vm.NumeroDocumento);
+        return (vm, cabecera);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PresupuestoDeProveedor_SeGuardaComoPresupuestoYNoComoPedido()
+    {
+        var (_, presupuesto) = Crear(DocumentoConfig.PresupuestoProveedor, Proveedor, 1);
+
+        Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PresupuestoProveedor, presupuesto));
+        Assert.DoesNotContain(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoProveedor, Proveedor),
+            c => c.Numero == presupuesto.Numero && c.Seccion == presupuesto.Seccion);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void AlbaranDeProveedor_MeteElGeneroEnElStock()
+    {
+        decimal antes = StockDe(Articulo);
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 5);
+
+        Assert.Equal(antes + 5m, StockDe(Articulo));
+        Assert.Single(_repo.ObtenerLineas(DocumentoConfig.AlbaranProveedor, albaran));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PedidoDeProveedorAceptado_PasaAAlbaranYMeteElStock()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoProveedor, Proveedor, 3);
+        decimal antes = StockDe(Articulo);
+
+        int albaran = _repo.CrearAlbaranClienteDesdePedido(pedido,
+            _repo.ObtenerLineas(DocumentoConfig.PedidoProveedor, pedido), esProveedor: true);
+
+        Assert.True(albaran > 0);
+        Assert.Equal(antes + 3m, StockDe(Articulo));
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void DosAlbaranesDeProveedor_SeFacturanEnUnaFactura()
+    {
+        var (_, uno) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        var (_, dos) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 2);
+
+        int factura = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [uno, dos]);
+
+        Assert.True(factura > 0);
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == factura);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void AlbaranDeCliente_SacaElGeneroDelStock()
+    {
+        decimal antes = StockDe(Articulo);
+        Crear(DocumentoConfig.AlbaranCliente, Cliente, 2);
+        Assert.Equal(antes - 2m, StockDe(Articulo));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PresupuestoDeCliente_PasaAPedido()
+    {
+        var (vm, _) = Crear(DocumentoConfig.PresupuestoCliente, Cliente, 1);
+
+        int pedido = vm.ConvertirPresupuestoActualAPedido();
+
+        Assert.True(pedido > 0, vm.ArticuloAviso);
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero == pedido);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void FacturaDeCliente_SeParaEnElAvisoDeLaLicencia()
+    {
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranCliente, Cliente, 1);
+
+        var error = Assert.ThrowsAny<Exception>(() => _repo.CrearFacturaClienteDesdeAlbaran(
+            DocumentoConfig.AlbaranCliente, albaran, _repo.ObtenerLineas(DocumentoConfig.AlbaranCliente, albaran)));
+
+        Assert.Contains("no emite facturas de venta", error.Message);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void DuplicarUnPedido_DaOtroConSusLineas()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoCliente, Cliente, 1);
+
+        int copia = _repo.DuplicarDocumento(DocumentoConfig.PedidoCliente, pedido,
+            _repo.ObtenerLineas(DocumentoConfig.PedidoCliente, pedido), Cliente, pedido.NombreCliente,
+            0, true, DateTime.Today, "0", null);
+
+        var duplicado = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente).Single(c => c.Numero == copia && c.Seccion == "0");
+        Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoCliente, duplicado));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void BorrarUnAlbaranDeProveedor_DevuelveElStock()
+    {
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 4);
+        decimal antes = StockDe(Articulo);
+
+        _repo.EliminarDocumento(DocumentoConfig.AlbaranProveedor, albaran, _repo.ObtenerLineas(DocumentoConfig.AlbaranProveedor, albaran));
+
+        Assert.Equal(antes - 4m, StockDe(Articulo));
+        Assert.DoesNotContain(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran.Numero);
+    }
+
+    [Fact]
+    public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
+    {
+        var vm = new NumerarFacturasProveedorViewModel { NumeroOrdenInicial = "" };
+        vm.AceptarCommand.Execute(null);
+        Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
+    }
+}
+#endif
