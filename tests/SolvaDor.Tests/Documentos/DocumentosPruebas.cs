@@ -186,6 +186,37 @@ public class DocumentosPruebas
         Assert.DoesNotContain(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran.Numero);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void FacturaDirectaDeProveedor_SeGuardaPorTramosDeIva()
+    {
+        var (numero, _) = _repo.CrearFacturaDirecta(true, Proveedor, "0", DateTime.Today,
+            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }],
+            "FD-PRUEBA-1", null, null, null);
+
+        Assert.True(numero > 0);
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == numero);
+    }
+
+    [Fact]
+    public void FacturaDirectaSinProveedor_DiceQueFaltaSuCodigo()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() => _repo.CrearFacturaDirecta(true, " ", "0", DateTime.Today,
+            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "X", null, null, null));
+        Assert.Equal("No se puede crear la factura: falta el código de proveedor.", error.Message);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void DeshacerUnaFacturaDeProveedorContabilizada_SeParaYDiceQueSeDescontabilicePrimero()
+    {
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        int numero = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [albaran]);
+        var factura = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor).Single(c => c.Numero == numero);
+
+        var error = Assert.Throws<InvalidOperationException>(() => _repo.DeshacerFacturaDeProveedor(DocumentoConfig.FacturaProveedor, factura));
+
+        Assert.Contains("contabiliz", error.Message, StringComparison.OrdinalIgnoreCase);
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
