@@ -217,6 +217,33 @@ public class DocumentosPruebas
         Assert.Contains("contabiliz", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void FacturarVariosAlbaranesDeCliente_SeParaEnElAvisoDeLaLicencia()
+    {
+        var (_, uno) = Crear(DocumentoConfig.AlbaranCliente, Cliente, 1);
+        var (_, dos) = Crear(DocumentoConfig.AlbaranCliente, Cliente, 1);
+
+        var error = Assert.ThrowsAny<Exception>(() => _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranCliente, [uno, dos]));
+
+        Assert.Contains("no emite facturas de venta", error.Message);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void CobrarUnaVentaDelTpv_DiceQueEstaEdicionNoEmiteTickets()
+    {
+        var (vm, _) = Crear(DocumentoConfig.TpvCliente, Cliente, 1);
+
+        Assert.Contains(vm.ProblemasParaCobrarTpv(), p => p.Contains("no emite facturas de venta (ni tickets)"));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void RentabilidadDeUnPedido_SumaElBrutoDeSusLineas()
+    {
+        var (vm, _) = Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+
+        Assert.Equal(10m, vm.CalcularRentabilidad().PvBruto);
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
