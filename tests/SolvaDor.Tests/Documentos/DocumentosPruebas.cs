@@ -244,6 +244,22 @@ public class DocumentosPruebas
         Assert.Equal(10m, vm.CalcularRentabilidad().PvBruto);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PedidosBajoMinimos_CreanElPedidoDelProveedorPropuesto()
+    {
+        var servicio = new SolvaDor.Modules.Compras.Services.PedidosBajoMinimosService();
+        var propuesta = servicio.CalcularPropuestas(SolvaDor.Modules.Compras.Services.ModoPedidosBajoMinimos.PorArticulo, "", "ZZZZZZZZ")
+            .Propuestas.First(p => p.Lineas.Count > 0);
+
+        var (codProveedor, _, numero) = servicio.CrearPedidos([propuesta]).Single();
+
+        var pedido = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoProveedor, codProveedor).Single(c => c.Numero == numero);
+        var lineas = _repo.ObtenerLineas(DocumentoConfig.PedidoProveedor, pedido);
+        Assert.Equal(propuesta.Lineas.Count(l => l.Incluir), lineas.Count);
+        // El pedido es de un proveedor de la demostración: no se queda en ella.
+        _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
