@@ -2,6 +2,7 @@
 // compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 #if DOCUMENTOS_EN_LA_COMPILACION
+using Avalonia.Controls;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Documentos.ViewModels;
@@ -258,6 +259,26 @@ public class DocumentosPruebas
         Assert.Equal(propuesta.Lineas.Count(l => l.Incluir), lineas.Count);
         // El pedido es de un proveedor de la demostración: no se queda en ella.
         _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaVentanaDelPedidoDeProveedorSeAbreConSuDocumentoYSusLineas()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoProveedor, Proveedor, 2);
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoProveedor, Proveedor);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            var grid = ventana.FindControl<DataGrid>("LineasGrid");
+            Assert.NotNull(grid);
+            Assert.Equal(pedido.Numero.ToString(), vm.NumeroDocumento);
+            Assert.Single(vm.Lineas);
+        }
+        finally
+        {
+            ventana.Close();
+        }
     }
 
     [Fact]
