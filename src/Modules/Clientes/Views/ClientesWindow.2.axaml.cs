@@ -80,7 +80,7 @@ public partial class ClientesWindow : Window
                     pedido.Seccion,
                     "(se asignará al confirmar)",
                     lineasSrv,
-                    tieneImportacion: false);
+                    esProveedor: false);
 
                 var aceptadoSrv = await ventanaSrv.ShowDialog<IReadOnlyList<AceptarPedidoLineaViewModel>?>(this);
                 // Cancelling the dialog (null) and accepting no lines (empty) both leave without

@@ -8,6 +8,7 @@ using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.ViewModels;
 using SolvaDor.Shared.Localization;
 using SolvaDor.Shared.Seguridad;
+using SolvaDor.Modules.Seguridad.Services;
 using System;
 using System.Collections;
 using System.Linq;

@@ -73,7 +73,7 @@ public partial class ProveedoresWindow : Window
                     pedido.Seccion,
                     "(se asignará al confirmar)",
                     lineasPendientes,
-                    soloForzarLineasPedido: true);
+                    esProveedor: true);
 
                 var lineasAlmacen = await confirmarForzar.ShowDialog<IReadOnlyList<SolvaDor.Modules.Documentos.ViewModels.AceptarPedidoLineaViewModel>>(this);
 
@@ -131,7 +131,7 @@ public partial class ProveedoresWindow : Window
                 pedidosConLineas[0].pedido.Seccion,
                 "(se asignará al confirmar)",
                 resumenPedidos,
-                soloForzarLineasPedido: true);
+                esProveedor: true);
 
             var lineasMultiConfirmadas = await confirmarMulti.ShowDialog<IReadOnlyList<SolvaDor.Modules.Documentos.ViewModels.AceptarPedidoLineaViewModel>>(this);
 
