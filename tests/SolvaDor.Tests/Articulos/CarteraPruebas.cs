@@ -1,0 +1,74 @@
+using System.Data.Common;
+using System.Xml.Linq;
+using SolvaDor.Modules.Cartera.Models;
+using SolvaDor.Modules.Cartera.Repositories;
+using SolvaDor.Modules.Cartera.Services;
+using SolvaDor.Modules.Cartera.ViewModels;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Articulos;
+
+/// <summary>Cartera de la empresa de demostración: remesas (CAR-04) y recibos manuales (CAR-06).</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class CarteraPruebas
+{
+    public CarteraPruebas(EmpresaDemo _) { }
+
+    [Fact]
+    public void Remesa_sepa_de_los_recibos_pendientes_de_clientes()
+    {
+        var recibos = new AccessReciboRepository()
+            .Buscar(true, new EfectosFiltro { EstadoCobroPago = 0, EstadoImpresion = 2 })
+            .Where(r => r.Importe > 0).Take(3).ToList();
+        Assert.NotEmpty(recibos);
+
+        var resultado = new SepaDirectDebitService(new AccessRemesaDatosRepository())
+            .Generar(SepaFormatoAdeudo.Core, true, recibos, "", "", juntos: true, numeroRemesa: 1);
+
+        var xml = XDocument.Parse(resultado.ContenidoXml);
+        XNamespace ns = "urn:iso:std:iso:20022:tech:xsd:pain.008.001.02";
+        Assert.Equal(recibos.Count, xml.Descendants(ns + "DrctDbtTxInf").Count());
+        Assert.Equal(recibos.Sum(r => r.Importe).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
+            xml.Descendants(ns + "GrpHdr").Single().Element(ns + "CtrlSum")!.Value);
+        // El fichero de texto: registros de 600 posiciones, uno 03 por recibo.
+        var lineas = resultado.ContenidoTxt.Split("\r\n", StringSplitOptions.RemoveEmptyEntries)
+            .SelectMany(l => l.Split('\n', StringSplitOptions.RemoveEmptyEntries)).ToList();
+        Assert.All(lineas, l => Assert.Equal(600, l.Length));
+        Assert.Equal(recibos.Count, lineas.Count(l => l.StartsWith("03", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void Recibo_manual_de_cliente_se_guarda_y_sin_tercero_lo_dice()
+    {
+        var vm = new RecibosManualesViewModel(true);
+        vm.GuardarCommand.Execute(null);
+        Assert.Equal(vm.QueFaltaPorRellenar(), vm.Mensaje);
+        Assert.False(string.IsNullOrWhiteSpace(vm.Mensaje));
+
+        string referencia = "PRU" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        vm.CodTercero = PrimerCliente();
+        vm.Referencia = referencia;
+        vm.Importe = 125.50m;
+        vm.FechaVencimiento = DateTime.Today.AddDays(30);
+        vm.GuardarCommand.Execute(null);
+
+        var guardado = new AccessReciboRepository()
+            .Buscar(true, new EfectosFiltro { CodTercero = vm.CodTercero, EstadoCobroPago = 2, EstadoImpresion = 2 })
+            .SingleOrDefault(r => r.NumFactura == referencia);
+        Assert.NotNull(guardado);
+        Assert.Equal(125.50m, guardado!.Importe);
+        Assert.True(guardado.Manual);
+    }
+
+    private static string PrimerCliente()
+    {
+        using DbConnection cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = $"SELECT {DbEngineHelper.Comillas("CodCliente")} FROM {DbEngineHelper.Comillas("Clientes")} ORDER BY 1";
+        return Convert.ToString(cmd.ExecuteScalar())!.Trim();
+    }
+}

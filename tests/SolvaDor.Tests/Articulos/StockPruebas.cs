@@ -1,0 +1,77 @@
+using System.Data.Common;
+using SolvaDor.Modules.Articulos.Repositories;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Articulos;
+
+/// <summary>
+/// ART-02 / ART-04: el stock de un artículo de la empresa de demostración, por almacén, con
+/// AccessStockRepository (el de la pestaña de stocks de la ficha y el de StocksWindow).
+/// </summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class StockPruebas
+{
+    public StockPruebas(EmpresaDemo _) { }
+
+    [Fact]
+    public void Traspasa_stock_entre_almacenes_y_deja_los_dos_movimientos()
+    {
+        var repositorio = new AccessStockRepository();
+        HashSet<string> sinStock;
+        using (DbConnection cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            sinStock = AccessStockRepository.LosQueNoLlevanStock(cn, null);
+        }
+        var origen = repositorio.ObtenerTodos()
+            .First(s => Decimal(s.StockActual) >= 2 && !sinStock.Contains(s.CodArticulo.Trim()));
+        string destino = OtroAlmacen(origen.CodAlmacen);
+        decimal antesOrigen = Decimal(origen.StockActual);
+        decimal antesDestino = StockEn(repositorio, origen.CodArticulo, destino);
+        int movimientosAntes = repositorio.ObtenerMovimientos(origen.CodArticulo).Count;
+
+        repositorio.Traspasar(origen.CodArticulo, origen.CodAlmacen, destino, 1m, "");
+
+        Assert.Equal(antesOrigen - 1m, StockEn(repositorio, origen.CodArticulo, origen.CodAlmacen));
+        Assert.Equal(antesDestino + 1m, StockEn(repositorio, origen.CodArticulo, destino));
+        Assert.Equal(movimientosAntes + 2, repositorio.ObtenerMovimientos(origen.CodArticulo).Count);
+
+        // Más de lo que hay en el origen: el mensaje del programa, y nada se mueve.
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            repositorio.Traspasar(origen.CodArticulo, destino, origen.CodAlmacen, antesDestino + 1000m, ""));
+        Assert.Contains("No hay suficiente stock", error.Message);
+        Assert.Equal(antesDestino + 1m, StockEn(repositorio, origen.CodArticulo, destino));
+    }
+
+    private static decimal StockEn(AccessStockRepository repositorio, string codArticulo, string codAlmacen) =>
+        repositorio.ObtenerPorArticulo(codArticulo)
+            .Where(s => s.CodAlmacen.Trim().Equals(codAlmacen.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Sum(s => Decimal(s.StockActual));
+
+    private static decimal Decimal(string texto) =>
+        decimal.TryParse(texto.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
+
+    /// <summary>Un almacén que no sea el de origen: el primero de la tabla o, si solo hay uno, uno nuevo.</summary>
+    private static string OtroAlmacen(string origen)
+    {
+        using DbConnection cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using (var cmd = cn.CreateCommand())
+        {
+            cmd.CommandText = $"SELECT {DbEngineHelper.Comillas("CodAlmacen")} FROM {DbEngineHelper.Comillas("Almacenes")}";
+            using var rd = cmd.ExecuteReader();
+            while (rd.Read())
+            {
+                string cod = Convert.ToString(rd.GetValue(0))!.Trim();
+                if (!cod.Equals(origen.Trim(), StringComparison.OrdinalIgnoreCase)) return cod;
+            }
+        }
+        using var alta = cn.CreateCommand();
+        alta.CommandText = $"INSERT INTO {DbEngineHelper.Comillas("Almacenes")} ({DbEngineHelper.Comillas("CodAlmacen")}, {DbEngineHelper.Comillas("Descripcion")}) VALUES ('PR2', 'Almacén de pruebas')";
+        alta.ExecuteNonQuery();
+        return "PR2";
+    }
+}
