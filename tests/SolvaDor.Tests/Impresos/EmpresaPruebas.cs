@@ -43,12 +43,12 @@ public class EmpresaPruebas
     }
 }
 
-/// <summary>IMP-04 / COR-01: la ventana de correo con el PDF del documento, la dirección del cliente y la cuenta de la empresa.</summary>
+/// <summary>IMP-04 / COR-01: la ventana de correo con el PDF del documento, la dirección del cliente y la cuenta resuelta.</summary>
 [Collection("EmpresaImpresos")]
 public class EnviarCorreoPruebas
 {
     [AvaloniaFact]
-    public async Task El_documento_sale_por_correo_desde_la_cuenta_de_la_empresa()
+    public async Task El_documento_sale_por_correo_con_la_direccion_del_cliente()
     {
         EmpresaImpresos.Activar();
         string asunto = "Albarán " + Guid.NewGuid().ToString("N");
@@ -61,7 +61,8 @@ public class EnviarCorreoPruebas
                 CodCliente = "4300000001", RutaAdjuntoInicial = pdf, AsuntoInicial = asunto
             });
             Assert.Equal("compras@ferreteria.example", Assert.Single(vm.Destinatarios).Email);
-            Assert.Contains("la cuenta de la empresa", vm.CuentaOrigenMostrada);
+            // Sin cuenta propia del usuario de la sesión, la de la empresa (Configuracion); las dos van al servidor de smtp.sh.
+            Assert.StartsWith("Enviando como ", vm.CuentaOrigenMostrada);
 
             await vm.EnviarCommand.ExecuteAsync(null);
 
@@ -72,5 +73,61 @@ public class EnviarCorreoPruebas
         {
             File.Delete(pdf);
         }
+    }
+}
+
+/// <summary>HAC-05: la configuración de los modelos y el historial de declaraciones, en las tablas que crea el repositorio.</summary>
+[Collection("EmpresaImpresos")]
+public class ModelosHaciendaRepositorioPruebas
+{
+    [Fact]
+    public void Configuracion_e_historial_de_declaraciones()
+    {
+        EmpresaImpresos.Activar();
+        var repositorio = new SolvaDor.Modules.Impresos.ModelosHacienda.Repositories.AccessModelosHaciendaRepository();
+
+        repositorio.GuardarConfiguracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.ModelosHaciendaConfiguracion { PersonaContacto = "Ana", RutaExportacion = "/tmp" });
+        repositorio.GuardarConfiguracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.ModelosHaciendaConfiguracion { PersonaContacto = "Luis", RutaExportacion = "/tmp" });
+        Assert.Equal("Luis", repositorio.CargarConfiguracion().PersonaContacto);
+
+        repositorio.GuardarDeclaracion(new SolvaDor.Modules.Impresos.ModelosHacienda.Models.DeclaracionGenerada
+        {
+            Modelo = "349", Ejercicio = "2026", Periodo = "1T", NumeroDeclaracion = "3492026000001", FechaGeneracion = DateTime.Now, NumRegistros = 2, ImporteTotal = 1500m
+        });
+        var declaracion = Assert.Single(repositorio.ObtenerHistorial("349"));
+        Assert.Equal(1500m, declaracion.ImporteTotal);
+
+        repositorio.EliminarDeclaracion(declaracion.Id);
+        Assert.Empty(repositorio.ObtenerHistorial("349"));
+    }
+}
+
+/// <summary>IMP-01 contra la base: el listado de clientes con el proveedor de datos del programa y el filtro de su configuración.</summary>
+[Collection("EmpresaImpresos")]
+public class ListadoEnLaBasePruebas
+{
+    [AvaloniaFact]
+    public void Listado_de_clientes_lee_la_base_y_aplica_el_filtro()
+    {
+        EmpresaImpresos.Activar();
+        string ruta = Path.Combine(AppContext.BaseDirectory, "Listados", "ListadoClientes.txt");
+        var definicion = new SolvaDor.Modules.Impresos.Parser.LegacyImpresoParser().ParseFile(ruta);
+        var config = new SolvaDor.Modules.Impresos.Views.ConfiguracionListadoWindow(definicion, ruta);
+        var motor = new SolvaDor.Modules.Impresos.Engine.LegacyImpresoExecutionService(new SolvaDor.Modules.Impresos.Data.AccessImpresoDataProvider());
+        List<string> Textos(IReadOnlyDictionary<string, object?> parametros) => motor.ExecutePages(definicion, parametros!)
+            .SelectMany(p => p.Commands).Select(c => c.Text).ToList();
+
+        Assert.Contains("Ferretería Ruiz", Textos(config.BuildParameters()));
+
+        var filtrado = new Dictionary<string, object?>(config.BuildParameters())
+        {
+            ["__ListadoFiltros"] = new List<SolvaDor.Modules.Impresos.Models.ListadoFiltroAplicado>
+            {
+                new() { GroupName = "CLIENTES", Field = "CodCliente", FromValue = "4300000002" }
+            }
+        };
+        var textos = Textos(filtrado);
+        Assert.Contains("Panadería Sol", textos);
+        Assert.DoesNotContain("Ferretería Ruiz", textos);
     }
 }
