@@ -1,5 +1,6 @@
 using System.Data.Common;
 using SolvaDor.Modules.Articulos.Repositories;
+using SolvaDor.Modules.Articulos.ViewModels;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
@@ -44,6 +45,41 @@ public class StockPruebas
             repositorio.Traspasar(origen.CodArticulo, destino, origen.CodAlmacen, antesDestino + 1000m, ""));
         Assert.Contains("No hay suficiente stock", error.Message);
         Assert.Equal(antesDestino + 1m, StockEn(repositorio, origen.CodArticulo, destino));
+    }
+
+    [Fact]
+    public async Task La_tabla_de_stocks_avisa_bajo_minimos_y_pide_el_articulo()
+    {
+        var vm = new StocksViewModel();
+        await vm.InitializeAsync();
+        var fila = vm.Rows.First(r => Decimal(r.StockActual) > 0);
+        string minimoAntes = fila.StockMinimo;
+        vm.SelectedStock = fila;
+        vm.Edit();
+        vm.StockMinimo = (Decimal(fila.StockActual) + 10m).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        await vm.AcceptAsync();
+        try
+        {
+            Assert.Equal(fila.CodArticulo, vm.SelectedStock!.CodArticulo);
+            Assert.True(vm.BajoMinimos);
+            Assert.False(string.IsNullOrWhiteSpace(vm.BajoMinimosText));
+        }
+        finally
+        {
+            vm.Edit();
+            vm.StockMinimo = minimoAntes;
+            await vm.AcceptAsync();
+        }
+
+        // Un stock nuevo sin artículo: el aviso del programa, sin guardar nada.
+        string? aviso = null;
+        vm.UserMessageRequested += m => aviso = m;
+        int filas = vm.Rows.Count;
+        vm.New();
+        await vm.AcceptAsync();
+        Assert.False(string.IsNullOrWhiteSpace(aviso));
+        Assert.True(vm.IsEditing);
+        Assert.Equal(filas, vm.Rows.Count);
     }
 
     private static decimal StockEn(AccessStockRepository repositorio, string codArticulo, string codAlmacen) =>
