@@ -116,7 +116,13 @@ public class ImpresosEntregadosPruebas
     public void Todos_los_impresos_se_leen_y_el_menu_los_nombra_bien()
     {
         foreach (string fichero in Directory.EnumerateFiles(Listados, "*.txt").Where(f => !f.EndsWith("Znodelistmn.txt")))
-            Assert.NotEmpty(new LegacyImpresoParser().ParseFile(fichero).Groups);
+        {
+            var impreso = new LegacyImpresoParser().ParseFile(fichero);
+            Assert.NotEmpty(impreso.Groups);
+            // Nada se sale del papel: la caja de cada campo (X cuenta desde el margen) acaba antes del margen derecho.
+            foreach (var campo in impreso.Groups.SelectMany(g => g.Header.Elements.Concat(g.Footer.Elements)).OfType<LegacyTextField>())
+                Assert.True(impreso.MarginXMm + campo.Xmm + campo.WidthMm <= impreso.PageWidthMm - impreso.MarginXMm, $"{Path.GetFileName(fichero)}: {campo.FieldOrText}");
+        }
 
         ListadoTreeNode menu = new ZNodeListParser().ParseFile(Path.Combine(Listados, "Znodelistmn.txt"));
         var hojas = menu.Children.SelectMany(n => n.Children).ToList();
