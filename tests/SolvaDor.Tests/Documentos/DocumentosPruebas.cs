@@ -281,6 +281,55 @@ public class DocumentosPruebas
         }
     }
 
+    private static string FacturaeDe(string nif, string nombre) => SolvaDor.Modules.Documentos.Facturae.FacturaeXmlBuilder.Generar(new()
+    {
+        Emisor = new() { Nif = nif, NombreORazonSocial = nombre, Direccion = "Calle 1", CodigoPostal = "28001", Poblacion = "Madrid", Provincia = "Madrid" },
+        Receptor = new() { Nif = "A58818501", NombreORazonSocial = "Empresa de demostración", Direccion = "Calle 2", CodigoPostal = "28002", Poblacion = "Madrid", Provincia = "Madrid" },
+        Numero = 4711,
+        NumeroOficial = "PR-4711",
+        FechaEmisionIso = DateTime.Today.ToString("yyyy-MM-dd"),
+        Lineas = [new() { Descripcion = "Material", Cantidad = 1, PrecioUnitarioSinImpuestos = 50m, BaseImponibleLinea = 50m, TipoIva = 21m }],
+    }).Xml;
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaFacturaeDeUnProveedorConocidoSeImportaComoSuFactura()
+    {
+        string codProveedor;
+        using (var cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT \"CodProveedor\" FROM \"Proveedores\" WHERE \"NIF\" = 'A00020016'";
+            codProveedor = cmd.ExecuteScalar()?.ToString() ?? "";
+        }
+        var servicio = new SolvaDor.Modules.Documentos.Services.ImportarFacturaProveedorService();
+
+        var preparacion = servicio.Preparar(FacturaeDe("A00020016", "SUMINISTROS MODELO, S.A."));
+        Assert.True(preparacion.PuedeConfirmar, preparacion.Error);
+        var resultado = servicio.Confirmar(preparacion, null);
+
+        Assert.True(resultado.Ok, resultado.Error);
+        Assert.Equal(codProveedor, resultado.CodProveedor);
+        var factura = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, codProveedor).Single(c => c.Numero == resultado.NumeroFacturaCreada);
+        // La factura es de un proveedor de la demostración: no se queda en ella.
+        using var borrar = AppSession.CrearConexionEmpresa();
+        borrar.Open();
+        using var del = borrar.CreateCommand();
+        del.CommandText = DbEngineHelper.NumerarPlaceholders("DELETE FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NOrden\" = ?");
+        DbEngineHelper.AgregarParametro(del, DbEngineHelper.NombreParametro(1), codProveedor);
+        DbEngineHelper.AgregarParametro(del, DbEngineHelper.NombreParametro(2), factura.Numero.ToString());
+        del.ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void LaFacturaeDeUnNifQueNoEsProveedorNoSeImporta()
+    {
+        var preparacion = new SolvaDor.Modules.Documentos.Services.ImportarFacturaProveedorService()
+            .Preparar(FacturaeDe("B99999997", "Desconocida S.L."));
+        Assert.True(preparacion.ProveedorNoEncontrado);
+        Assert.False(preparacion.PuedeConfirmar);
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
