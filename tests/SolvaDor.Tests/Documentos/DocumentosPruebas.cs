@@ -330,6 +330,19 @@ public class DocumentosPruebas
         Assert.False(preparacion.PuedeConfirmar);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task UnPagoACuentaDelPedidoSeContabilizaConSuAsiento()
+    {
+        var (vm, _) = Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+
+        Assert.False(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today));
+        Assert.Equal("Indica primero el importe del pago a cuenta (mayor que 0).", vm.ArticuloAviso);
+
+        vm.ACuenta = "4";
+        Assert.True(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today), vm.ArticuloAviso);
+        Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
