@@ -343,6 +343,30 @@ public class DocumentosPruebas
         Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task RectificarUnaFacturaDeLaDemostracion_SeParaEnElAvisoDeLaLicencia()
+    {
+        var servicio = new SolvaDor.Modules.Documentos.Services.CreacionRectificativaService();
+        var factura = servicio.Leer("4300000011", "1", "0", yaEsRectificativa: false);
+
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => servicio.CrearAsync(new SolicitudRectificativa
+        {
+            CodCliente = "4300000011", NumFacturaOriginal = "1", Seccion = "0", Total = true,
+            Motivo = "Devolución de la mercancía", Clave = "R1",
+        }));
+
+        Assert.True(factura.Tramos.Count > 0);
+        Assert.Contains("no emite facturas de venta", error.Message);
+    }
+
+    [Fact]
+    public void UnaRectificativaNoSeRectifica()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            new SolvaDor.Modules.Documentos.Services.CreacionRectificativaService().Leer("4300000011", "1", "0", yaEsRectificativa: true));
+        Assert.False(string.IsNullOrWhiteSpace(error.Message));
+    }
+
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
