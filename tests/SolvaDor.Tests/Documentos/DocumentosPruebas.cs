@@ -3,6 +3,7 @@
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 #if DOCUMENTOS_EN_LA_COMPILACION
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Documentos.ViewModels;
@@ -365,6 +366,34 @@ public class DocumentosPruebas
         var error = Assert.Throws<InvalidOperationException>(() =>
             new SolvaDor.Modules.Documentos.Services.CreacionRectificativaService().Leer("4300000011", "1", "0", yaEsRectificativa: true));
         Assert.False(string.IsNullOrWhiteSpace(error.Message));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PedidoDeClienteServido_PasaAAlbaranYSacaElStock()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoCliente, Cliente, 2);
+        decimal antes = StockDe(Articulo);
+
+        int albaran = _repo.CrearAlbaranClienteDesdePedido(pedido, _repo.ObtenerLineas(DocumentoConfig.PedidoCliente, pedido));
+
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranCliente, Cliente), c => c.Numero == albaran);
+        Assert.Equal(antes - 2m, StockDe(Articulo));
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaVentanaDeFacturarTicketsNoDejaEmitirSinCliente()
+    {
+        var ventana = new SolvaDor.Modules.Documentos.Views.FacturarTicketWindow("0");
+        ventana.Show();
+        try
+        {
+            Assert.Null(ventana.NumeroOficialCreado);
+            Assert.Contains(ventana.GetVisualDescendants().OfType<Button>(), b => Equals(b.Content, "Emitir la factura") && !b.IsEnabled);
+        }
+        finally
+        {
+            ventana.Close();
+        }
     }
 
     [Fact]
