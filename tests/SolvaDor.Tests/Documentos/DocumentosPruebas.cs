@@ -199,6 +199,23 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == numero);
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void FacturaDeAduanas_GuardaSusArancelesYSuDua()
+    {
+        var (numero, _) = _repo.CrearFacturaDirecta(true, Proveedor, "0", DateTime.Today,
+            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 200m, Cuota = 42m }],
+            "DUA-FRA-1", null, null, null, "N", aranceles: 30m, numDua: "26ES00281110000001");
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(
+            "SELECT \"NumDua\" FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NOrden\" = ?");
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), Proveedor);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(2), numero.ToString());
+        Assert.Equal("26ES00281110000001", cmd.ExecuteScalar());
+    }
+
     [Fact]
     public void FacturaDirectaSinProveedor_DiceQueFaltaSuCodigo()
     {
