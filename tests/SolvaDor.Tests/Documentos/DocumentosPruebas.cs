@@ -2,6 +2,7 @@
 // compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 #if DOCUMENTOS_EN_LA_COMPILACION
+using Avalonia.Controls;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Documentos.ViewModels;
@@ -258,6 +259,75 @@ public class DocumentosPruebas
         Assert.Equal(propuesta.Lineas.Count(l => l.Incluir), lineas.Count);
         // El pedido es de un proveedor de la demostración: no se queda en ella.
         _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaVentanaDelPedidoDeProveedorSeAbreConSuDocumentoYSusLineas()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoProveedor, Proveedor, 2);
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoProveedor, Proveedor);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            var grid = ventana.FindControl<DataGrid>("LineasGrid");
+            Assert.NotNull(grid);
+            Assert.Equal(pedido.Numero.ToString(), vm.NumeroDocumento);
+            Assert.Single(vm.Lineas);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+    }
+
+    private static string FacturaeDe(string nif, string nombre) => SolvaDor.Modules.Documentos.Facturae.FacturaeXmlBuilder.Generar(new()
+    {
+        Emisor = new() { Nif = nif, NombreORazonSocial = nombre, Direccion = "Calle 1", CodigoPostal = "28001", Poblacion = "Madrid", Provincia = "Madrid" },
+        Receptor = new() { Nif = "A58818501", NombreORazonSocial = "Empresa de demostración", Direccion = "Calle 2", CodigoPostal = "28002", Poblacion = "Madrid", Provincia = "Madrid" },
+        Numero = 4711,
+        NumeroOficial = "PR-4711",
+        FechaEmisionIso = DateTime.Today.ToString("yyyy-MM-dd"),
+        Lineas = [new() { Descripcion = "Material", Cantidad = 1, PrecioUnitarioSinImpuestos = 50m, BaseImponibleLinea = 50m, TipoIva = 21m }],
+    }).Xml;
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaFacturaeDeUnProveedorConocidoSeImportaComoSuFactura()
+    {
+        string codProveedor;
+        using (var cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT \"CodProveedor\" FROM \"Proveedores\" WHERE \"NIF\" = 'A00020016'";
+            codProveedor = cmd.ExecuteScalar()?.ToString() ?? "";
+        }
+        var servicio = new SolvaDor.Modules.Documentos.Services.ImportarFacturaProveedorService();
+
+        var preparacion = servicio.Preparar(FacturaeDe("A00020016", "SUMINISTROS MODELO, S.A."));
+        Assert.True(preparacion.PuedeConfirmar, preparacion.Error);
+        var resultado = servicio.Confirmar(preparacion, null);
+
+        Assert.True(resultado.Ok, resultado.Error);
+        Assert.Equal(codProveedor, resultado.CodProveedor);
+        var factura = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, codProveedor).Single(c => c.Numero == resultado.NumeroFacturaCreada);
+        // La factura es de un proveedor de la demostración: no se queda en ella.
+        using var borrar = AppSession.CrearConexionEmpresa();
+        borrar.Open();
+        using var del = borrar.CreateCommand();
+        del.CommandText = DbEngineHelper.NumerarPlaceholders("DELETE FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NOrden\" = ?");
+        DbEngineHelper.AgregarParametro(del, DbEngineHelper.NombreParametro(1), codProveedor);
+        DbEngineHelper.AgregarParametro(del, DbEngineHelper.NombreParametro(2), factura.Numero.ToString());
+        del.ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void LaFacturaeDeUnNifQueNoEsProveedorNoSeImporta()
+    {
+        var preparacion = new SolvaDor.Modules.Documentos.Services.ImportarFacturaProveedorService()
+            .Preparar(FacturaeDe("B99999997", "Desconocida S.L."));
+        Assert.True(preparacion.ProveedorNoEncontrado);
+        Assert.False(preparacion.PuedeConfirmar);
     }
 
     [Fact]
