@@ -88,4 +88,15 @@ public class VerifactuCadenaPruebas
         alta.TipoFactura = "X1";
         Assert.NotEmpty(VerifactuXml.Validar(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL"))));
     }
+
+    /// <summary>VF-06: anular o subsanar un registro se queda en el mensaje de la edición gratuita.</summary>
+    [Fact]
+    public void AnularYSubsanarDanElMensajeDeLaEdicionGratuita()
+    {
+        var anular = Assert.Throws<InvalidOperationException>(() =>
+            new SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessAnulacionVerifactuRepository().Crear("Pruebas", "F2026-1"));
+        var subsanar = Assert.Throws<InvalidOperationException>(() =>
+            new SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessSubsanacionVerifactuRepository().Crear("Pruebas", "F2026-1"));
+        Assert.All(new[] { anular.Message, subsanar.Message }, m => Assert.Contains("edición gratuita", m));
+    }
 }
