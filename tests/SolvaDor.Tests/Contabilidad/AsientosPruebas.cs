@@ -1,0 +1,130 @@
+// Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
+// .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
+// AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
+#if CONTABILIDAD_ENTERA
+using SolvaDor.Modules.Contabilidad.Models;
+using SolvaDor.Modules.Contabilidad.Repositories;
+using SolvaDor.Modules.Contabilidad.ViewModels;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Xunit;
+
+namespace SolvaDor.Tests.Contabilidad;
+
+[Collection("EmpresaContabilidad")]
+public sealed class AsientosPruebas
+{
+    private static ApunteLinea Linea(string cuenta, decimal debe, decimal haber) =>
+        new() { CodCuenta = cuenta, Descripcion = "Prueba", CantidadD = debe, CantidadH = haber };
+
+    private static void Asiento(AccessAsientoRepository repo, DateTime fecha, int numero, params ApunteLinea[] lineas) =>
+        repo.GuardarAsiento(new AsientoCabecera { FechaAsiento = fecha, Asiento = numero, Seccion = "0", Tipo = "" }, [.. lineas], esNuevo: true);
+
+    // CON-03: un asiento cuadrado se guarda y se lee en el extracto de su cuenta.
+    [Fact]
+    public void UnAsientoCuadradoSeGuardaYSaleEnElExtracto()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        var fecha = new DateTime(2025, 3, 10);
+        Asiento(repo, fecha, 501, Linea("6290001", 100m, 0m), Linea("5720001", 0m, 100m));
+
+        var apuntes = repo.ObtenerApuntes(fecha, 501, "0");
+        Assert.Equal(2, apuntes.Count);
+        Assert.Equal(apuntes.Sum(a => a.CantidadD), apuntes.Sum(a => a.CantidadH));
+        Assert.Contains(repo.ObtenerExtracto("6290001"), l => l.Asiento == 501 && l.CantidadD == 100m);
+    }
+
+    // CON-02: una subcuenta nueva se guarda y sus acumulados salen por meses.
+    [Fact]
+    public void LaSubcuentaTieneSusAcumuladosPorMes()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        repo.GuardarSubCuenta(new SubCuentaContable { CodCuenta = "6280001", Titulo = "Suministros", DebeHaber = "D", CuentaExplotacion = true }, esNuevo: true);
+        Assert.Contains(repo.ObtenerSubCuentas(), s => s.CodCuenta == "6280001" && s.CuentaExplotacion);
+        Asiento(repo, new DateTime(2025, 4, 5), 601, Linea("6280001", 80m, 0m), Linea("5720001", 0m, 80m));
+        Asiento(repo, new DateTime(2025, 5, 5), 602, Linea("6280001", 20m, 0m), Linea("5720001", 0m, 20m));
+
+        var acumulados = repo.ObtenerAcumulados("6280001");
+        Assert.Equal(80m, acumulados.Single(a => a.Anio == 2025 && a.Mes == 4).Debe);
+        Assert.Equal(20m, acumulados.Single(a => a.Anio == 2025 && a.Mes == 5).Debe);
+        Assert.Equal(100m, repo.ObtenerSaldoCuenta("6280001"));
+    }
+
+    // CON-04: un concepto contable se guarda y se lee.
+    [Fact]
+    public void UnConceptoSeGuarda()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        repo.GuardarConcepto(new ConceptoContable { CodConcepto = "N01", Descripcion = "Nómina del mes" }, esNuevo: true);
+        Assert.Contains(repo.ObtenerConceptosCompletos(), c => c.CodConcepto == "N01" && c.Descripcion == "Nómina del mes");
+    }
+
+    // CON-10: los asientos de un periodo se renumeran por orden de fecha; un número inicial de 0 se rechaza.
+    [Fact]
+    public void LosAsientosSeRenumeranPorFecha()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        Asiento(repo, new DateTime(2023, 2, 1), 900, Linea("6290001", 10m, 0m), Linea("5720001", 0m, 10m));
+        Asiento(repo, new DateTime(2023, 1, 15), 950, Linea("6290001", 5m, 0m), Linea("5720001", 0m, 5m));
+
+        var r = repo.ReordenarAsientos(new DateTime(2023, 1, 1), new DateTime(2023, 12, 31), "0", 1);
+        Assert.Equal(2, r.Cantidad);
+        Assert.Equal(5m, repo.ObtenerApuntes(new DateTime(2023, 1, 15), 1, "0").Sum(a => a.CantidadD));
+        Assert.Equal(10m, repo.ObtenerApuntes(new DateTime(2023, 2, 1), 2, "0").Sum(a => a.CantidadD));
+        Assert.Throws<InvalidOperationException>(() => repo.ReordenarAsientos(new DateTime(2023, 1, 1), new DateTime(2023, 12, 31), "0", 0));
+    }
+
+    // CON-01: la ficha del ejercicio regulariza (asiento R a la 129) y no deja regularizar dos veces.
+    [Fact]
+    public void ElEjercicioSeRegulariza()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        repo.GuardarEjercicio(new EjercicioContable { CodEjercicio = "2024", Ejercicio = "Año 2024", FechaInicio = new DateTime(2024, 1, 1), FechaFin = new DateTime(2024, 12, 31) }, esNuevo: true);
+        repo.GuardarSubCuenta(new SubCuentaContable { CodCuenta = "7000001", Titulo = "Ventas", DebeHaber = "H", CuentaExplotacion = true }, esNuevo: true);
+        repo.GuardarSubCuenta(new SubCuentaContable { CodCuenta = "5700001", Titulo = "Caja", DebeHaber = "D" }, esNuevo: true);
+        Asiento(repo, new DateTime(2024, 6, 1), 1, Linea("5700001", 1000m, 0m), Linea("7000001", 0m, 1000m));
+
+        var vm = new EjerciciosViewModel();
+        var mensajes = new List<string>();
+        vm.SolicitarMensaje += (_, m) => mensajes.Add(m);
+        vm.SolicitarConfirmacion += (_, p) => p.SiSeAcepta();
+        vm.RegistroSeleccionadoEnGrid = repo.ObtenerEjercicios().Single(e => e.CodEjercicio == "2024");
+
+        vm.RegularizarCommand.Execute(null);
+        Assert.True(vm.RegularizacionExiste, string.Join(" | ", mensajes));
+        var regularizacion = repo.ObtenerApuntes(new DateTime(2024, 12, 31), EjerciciosViewModel.NumeroAsientoRegularizacion, "0");
+        Assert.Equal(1000m, regularizacion.Single(a => a.CodCuenta == "7000001").CantidadD);
+
+        vm.RegularizarCommand.Execute(null);
+        Assert.Contains("Este ejercicio ya está regularizado.", mensajes);
+    }
+
+    // CON-03: el Libro Diario guarda el asiento aunque no cuadre, y avisa con su incidencia.
+    [AvaloniaFact]
+    public async Task ElDiarioAvisaDelAsientoQueNoCuadra()
+    {
+        EmpresaContabilidad.Activar();
+        var vm = new AsientosViewModel();
+        string? aviso = null;
+        vm.SolicitarAvisoIncidencia += (_, m) => aviso = m;
+        vm.NuevoRegistroCommand.Execute(null);
+        vm.FechaAsiento = new DateTimeOffset(new DateTime(2025, 11, 10));
+        int numero = vm.NumeroAsiento;
+        vm.NuevaLineaCommand.Execute(null);
+        vm.CodCuentaLinea = "6290001";
+        vm.ImporteDebeLinea = 70m;
+        vm.AceptarLineaActualCommand.Execute(null);
+        vm.AceptarEdicionCommand.Execute(null);
+        for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+
+        Assert.NotNull(aviso);
+        Assert.Contains("no cuadra", aviso);
+        Assert.Equal(70m, new AccessAsientoRepository().ObtenerApuntes(new DateTime(2025, 11, 10), numero, "0").Sum(a => a.CantidadD));
+    }
+}
+#endif

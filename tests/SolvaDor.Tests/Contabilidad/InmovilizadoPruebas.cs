@@ -1,0 +1,74 @@
+// Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
+// .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
+// AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
+#if CONTABILIDAD_ENTERA
+using SolvaDor.Modules.Contabilidad.Models;
+using SolvaDor.Modules.Contabilidad.Repositories;
+using Xunit;
+
+namespace SolvaDor.Tests.Contabilidad;
+
+[Collection("EmpresaContabilidad")]
+public sealed class InmovilizadoPruebas
+{
+    private static ActivoInmovilizado Activo(string cod) => new()
+    {
+        CodInventario = cod, Seccion = "0", Concepto = "Furgoneta " + cod, ImpCompra = 1200m,
+        FechaCompra = new DateTime(2025, 1, 1), FechaInicio = new DateTime(2025, 1, 1), Meses = 12, CodGrupo = "ELEM",
+        SubInmovilizado = "2180001", SubDotacion = "6810001", SubAmortizacion = "2818001", Ubicacion = "NAVE",
+    };
+
+    // CON-08: grupos de amortización, conceptos y ubicaciones se guardan y se leen.
+    [Fact]
+    public void LasTablasDelInmovilizadoSeGuardan()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessInmovilizadoRepository();
+        repo.GuardarGrupo(new GrupoAmortizacion { Grupo = "ELEM", Titulo = "Elementos de transporte", PorcentajeAmortizacion = 16, Meses = 72,
+            SubCuentaAmortizacion = "2818001", SubCuentaDotacion = "6810001" }, esNuevo: true);
+        repo.GuardarConceptoAmort(new ConceptoAmortizacion { Tipo = "N", Concepto = "AMO", TextoConcepto = "Amortización del periodo" }, esNuevo: true);
+        repo.GuardarUbicacion(new UbicacionInmovilizado { Ubicacion = "NAVE", Direccion = "Polígono 1", Situacion = "Almacén" }, esNuevo: true);
+
+        Assert.Contains(repo.ObtenerGrupos(), g => g.Grupo == "ELEM" && g.PorcentajeAmortizacion == 16 && g.SubCuentaDotacion == "6810001");
+        Assert.Contains(repo.ObtenerConceptosAmort(), c => c.Tipo == "N" && c.TextoConcepto == "Amortización del periodo");
+        Assert.Contains(repo.ObtenerUbicaciones(), u => u.Ubicacion == "NAVE");
+    }
+
+    // CON-07: un bien se da de alta, se paga (con su asiento) y se da de baja y se anula la baja.
+    [Fact]
+    public void UnBienSePagaYSeDaDeBaja()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessInmovilizadoRepository();
+        repo.GuardarActivo(Activo("INV-P1"), esNuevo: true);
+        var activo = repo.ObtenerActivos().Single(a => a.CodInventario == "INV-P1");
+
+        int asiento = repo.RegistrarPago(activo, "5720001", new DateTime(2025, 2, 1), 1200m, "Proveedor de prueba");
+        Assert.True(asiento > 0);
+        Assert.True(repo.ObtenerActivos().Single(a => a.CodInventario == "INV-P1").TienePago);
+
+        repo.DarDeBajaActivo("INV-P1", new DateTime(2025, 6, 30), "Venta", 900m);
+        Assert.True(repo.ObtenerActivos().Single(a => a.CodInventario == "INV-P1").EstaDeBaja);
+        repo.AnularBajaActivo("INV-P1");
+        Assert.False(repo.ObtenerActivos().Single(a => a.CodInventario == "INV-P1").EstaDeBaja);
+    }
+
+    // CON-09: la amortización del periodo se calcula, se aplica con su asiento y no se repite.
+    [Fact]
+    public void LaAmortizacionSeAplicaUnaSolaVez()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessInmovilizadoRepository();
+        repo.GuardarActivo(Activo("INV-A1"), esNuevo: true);
+
+        var fecha = new DateTime(2025, 3, 31);
+        var calculo = repo.CalcularAmortizaciones(fecha, null, null).Where(c => c.Activo.CodInventario == "INV-A1").ToList();
+        Assert.Equal(300m, Assert.Single(calculo).Dotacion);
+
+        var resultado = repo.AplicarAmortizaciones(calculo.Select(c => (c.Activo, c.Dotacion, c.NuevaAmortizacionAcumulada)).ToList(), fecha, "0");
+        Assert.Equal(1, resultado.CuantosAplicados);
+        Assert.Equal(300m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A1").ImpAmortizado);
+        Assert.DoesNotContain(repo.CalcularAmortizaciones(fecha, null, null), c => c.Activo.CodInventario == "INV-A1");
+    }
+}
+#endif
