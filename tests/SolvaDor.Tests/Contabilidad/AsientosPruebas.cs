@@ -102,6 +102,13 @@ public sealed class AsientosPruebas
 
         vm.RegularizarCommand.Execute(null);
         Assert.Contains("Este ejercicio ya está regularizado.", mensajes);
+
+        // Se cierra y se abre el siguiente: la apertura lleva a la caja lo que tenía.
+        vm.CerrarEjercicioCommand.Execute(null);
+        Assert.True(vm.CierreExiste, string.Join(" | ", mensajes));
+        vm.AbrirSiguienteCommand.Execute(null);
+        var apertura = repo.ObtenerApuntes(new DateTime(2025, 1, 1), EjerciciosViewModel.NumeroAsientoApertura, "0");
+        Assert.Equal(1000m, apertura.Single(a => a.CodCuenta == "5700001").CantidadD);
     }
 
     // CON-03: el Libro Diario guarda el asiento aunque no cuadre, y avisa con su incidencia.
