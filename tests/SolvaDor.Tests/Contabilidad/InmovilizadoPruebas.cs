@@ -69,6 +69,10 @@ public sealed class InmovilizadoPruebas
         Assert.Equal(1, resultado.CuantosAplicados);
         Assert.Equal(300m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A1").ImpAmortizado);
         Assert.DoesNotContain(repo.CalcularAmortizaciones(fecha, null, null), c => c.Activo.CodInventario == "INV-A1");
+
+        // Deshacer la de esa fecha deja el bien como estaba.
+        repo.DeshacerAmortizaciones(fecha);
+        Assert.Equal(0m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A1").ImpAmortizado);
     }
 }
 #endif
