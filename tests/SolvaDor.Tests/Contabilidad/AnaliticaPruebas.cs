@@ -81,6 +81,11 @@ public sealed class AnaliticaPruebas
         var (pasada, lineas, importe) = repo.EjecutarElReparto(desde, hasta, "1", rehacerSiYaEsta: false);
         Assert.True(pasada > 0);
         Assert.Equal(100m, importe);
+
+        // Deshacer la pasada quita lo que puso.
+        var (quitadas, _) = repo.DeshacerElReparto(pasada);
+        Assert.Equal(lineas, quitadas);
+        Assert.DoesNotContain(repo.RepartosHechos(), h => h.IdReparto == pasada);
     }
 
     // ANA-05: una plantilla que no suma el 100 % no se guarda; una de 60/40 sí.
