@@ -171,7 +171,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             bool esCliente = radioCliente.IsChecked == true;
             // The document type follows the customer/supplier radio, so the attachments belong to
             // the customer or the supplier invoice accordingly.
-            int codigoTipo = AccessVitacoraRepository.ObtenerCodigoTipoDocumento(esCliente ? DocumentoConfig.FacturaCliente : DocumentoConfig.FacturaProveedor);
+            string codigoTipo = AccessVitacoraRepository.ObtenerCodigoTipoDocumento(esCliente ? DocumentoConfig.FacturaCliente : DocumentoConfig.FacturaProveedor);
             var ventana = new AdjuntosDocumentoWindow(codigoTipo, recibo.Seccion, numFactura, recibo.CodTercero, recibo.NombreF, null, null, null);
             await ventana.ShowDialog(this);
         }
