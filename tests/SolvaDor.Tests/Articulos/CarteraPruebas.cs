@@ -4,6 +4,8 @@ using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
 using SolvaDor.Modules.Cartera.Services;
 using SolvaDor.Modules.Cartera.ViewModels;
+using SolvaDor.Modules.Cartera.Views;
+using Avalonia.Headless.XUnit;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
@@ -40,10 +42,14 @@ public class CarteraPruebas
         Assert.Equal(recibos.Count, lineas.Count(l => l.StartsWith("03", StringComparison.Ordinal)));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Recibo_manual_de_cliente_se_guarda_y_sin_tercero_lo_dice()
     {
-        var vm = new RecibosManualesViewModel(true);
+        // Como desde el menú: la ventana de recibos manuales de clientes, que busca al abrirse.
+        var ventana = new RecibosManualesWindow(true);
+        ventana.Show();
+        var vm = Assert.IsType<RecibosManualesViewModel>(ventana.DataContext);
+        Assert.True(vm.HayBusquedaHecha);
         vm.GuardarCommand.Execute(null);
         Assert.Equal(vm.QueFaltaPorRellenar(), vm.Mensaje);
         Assert.False(string.IsNullOrWhiteSpace(vm.Mensaje));
@@ -61,6 +67,7 @@ public class CarteraPruebas
         Assert.NotNull(guardado);
         Assert.Equal(125.50m, guardado!.Importe);
         Assert.True(guardado.Manual);
+        ventana.Close();
     }
 
     private static string PrimerCliente()
