@@ -99,4 +99,29 @@ public class VerifactuCadenaPruebas
             new SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessSubsanacionVerifactuRepository().Crear("Pruebas", "F2026-1"));
         Assert.All(new[] { anular.Message, subsanar.Message }, m => Assert.Contains("edición gratuita", m));
     }
+
+    /// <summary>AUTO-01: un envío a mano espera a que termine el que tiene el turno (una tanda cada vez).</summary>
+    [Fact]
+    public async Task LosEnviosVanDeUnoEnUno()
+    {
+        var soltar = new TaskCompletionSource();
+        var orden = new List<string>();
+        var primero = SolvaDor.Modules.Tablas.Configuracion.Services.EnvioAutomaticoVerifactu.ConElTurnoDeEnvioAsync(async () =>
+        {
+            await soltar.Task;
+            lock (orden) orden.Add("primero");
+            return new SolvaDor.Modules.Tablas.Configuracion.Services.ResultadoTandaEnvio();
+        });
+        var segundo = SolvaDor.Modules.Tablas.Configuracion.Services.EnvioAutomaticoVerifactu.ConElTurnoDeEnvioAsync(() =>
+        {
+            lock (orden) orden.Add("segundo");
+            return Task.FromResult(new SolvaDor.Modules.Tablas.Configuracion.Services.ResultadoTandaEnvio());
+        });
+
+        await Task.Delay(200);
+        Assert.False(segundo.IsCompleted);
+        soltar.SetResult();
+        await Task.WhenAll(primero, segundo);
+        Assert.Equal(new[] { "primero", "segundo" }, orden);
+    }
 }
