@@ -1,0 +1,41 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using SolvaDor.Modules.Clientes.Views;
+using SolvaDor.Shared.Controls;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Clientes;
+
+/// <summary>CLI-04: los contactos de un cliente, por su ventana (ContactosClienteWindow) y su barra.</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public sealed class ContactosPruebas
+{
+    public ContactosPruebas(EmpresaDemo empresa) { _ = empresa; EstructuraAlDia.Aplicar(); }
+
+    [AvaloniaFact]
+    public void Un_contacto_nuevo_se_guarda_y_vuelve_a_salir_al_abrir()
+    {
+        string cliente = "CT" + Random.Shared.Next(100000, 999999);
+        var ventana = new ContactosClienteWindow(cliente, "Cliente de pruebas");
+        ventana.Show();
+        var barra = ventana.GetLogicalDescendants().OfType<ErpActionToolbar>().Single();
+
+        barra.NuevoButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var nuevo = (ContactoClienteItem)ventana.GetLogicalDescendants().OfType<DataGrid>().First().SelectedItem!;
+        nuevo.Nombre = "Ana Pérez";
+        nuevo.Telefono = "600111222";
+        barra.AceptarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ventana.Close();
+
+        var otra = new ContactosClienteWindow(cliente, "Cliente de pruebas");
+        otra.Show();
+        var filas = otra.GetLogicalDescendants().OfType<DataGrid>().First().ItemsSource!.Cast<ContactoClienteItem>().ToList();
+        var guardado = Assert.Single(filas);
+        Assert.Equal("Ana Pérez", guardado.Nombre);
+        Assert.Equal("1", guardado.CodContacto);
+        otra.Close();
+    }
+}
