@@ -92,8 +92,13 @@ public sealed class GeneracionRecibosAlFacturarService
             // "NumFactura" is used if none of them exist.
             var campoNumFac = ResolverCampoOpcional(camposFac, "NOrden", "NFactura", "NumFactura", "Factura") ?? "NumFactura";
 
-            var sqlFac = $"SELECT * FROM {C(tablaFacturas)} WHERE {C(codCampo)} = {DbEngineHelper.Placeholder(1)} AND {C(campoNumFac)} = {DbEngineHelper.Placeholder(2)} AND {C("Seccion")} = {DbEngineHelper.Placeholder(3)}";
-            var fila = LeerFila(cn, sqlFac, codTercero.Trim(), numFactura.Trim(), seccionUsar);
+            // The number is compared in the column's own type (a numeric column in PostgreSQL does
+            // not compare with text).
+            var parametrosFac = new List<object?> { codTercero.Trim() };
+            var condicionNumFac = DbEngineHelper.ComparacionPorTipo(cn, tablaFacturas, campoNumFac, numFactura.Trim(), parametrosFac, DbEngineHelper.Placeholder(2), out bool numeroApto);
+            parametrosFac.Add(seccionUsar);
+            var sqlFac = $"SELECT * FROM {C(tablaFacturas)} WHERE {C(codCampo)} = {DbEngineHelper.Placeholder(1)} AND {condicionNumFac} AND {C("Seccion")} = {DbEngineHelper.Placeholder(3)}";
+            var fila = numeroApto ? LeerFila(cn, sqlFac, parametrosFac.ToArray()) : null;
 
             if (fila is null)
             {
