@@ -37,6 +37,24 @@ public class ProveedoresDeArticuloPruebas
         Assert.Contains("no es un número", error.Message);
     }
 
+    [Fact]
+    public void Lista_las_compras_de_un_articulo_comprado()
+    {
+        string codArticulo;
+        using (DbConnection cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $"SELECT {DbEngineHelper.Comillas("CodArticulo")} FROM {DbEngineHelper.Comillas("ComAlbaLin")} WHERE {DbEngineHelper.Comillas("CodArticulo")} IS NOT NULL ORDER BY 1";
+            codArticulo = Convert.ToString(cmd.ExecuteScalar())!.Trim();
+        }
+
+        var compras = AccessArticuloProveedoresRepository.ComprasDelArticulo(codArticulo);
+
+        Assert.NotEmpty(compras);
+        Assert.All(compras, c => Assert.False(string.IsNullOrWhiteSpace(c.CodProveedor)));
+    }
+
     private static (string Articulo, string Proveedor) ArticuloYProveedor()
     {
         using DbConnection cn = AppSession.CrearConexionEmpresa();
