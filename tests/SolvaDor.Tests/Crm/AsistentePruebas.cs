@@ -16,7 +16,7 @@ public class AsistentePruebas : PruebaConEmpresaCrm
     public async Task SinModeloDeVozLoDiceAlEscuchar()
     {
         Assert.False(ReconocimientoVozService.ModeloDisponible);
-        var escucha = await ReconocimientoVozService.EscucharAsync(CancellationToken.None);
+        var escucha = await ReconocimientoVozService.EscucharAsync(TestContext.Current.CancellationToken);
         Assert.False(escucha.Exito);
         Assert.Contains("modelo de reconocimiento de voz", escucha.Error);
     }
@@ -31,16 +31,16 @@ public class AsistentePruebas : PruebaConEmpresaCrm
         var (direccion, cliente) = WelbevioCliente.DeLaEmpresaAbierta();
         Assert.Equal(stub.Url, direccion);
         Assert.NotNull(cliente);
-        var salud = await cliente!.SaludAsync();
+        var salud = await cliente!.SaludAsync(TestContext.Current.CancellationToken);
         Assert.Equal(ComoEstaWelbevio.ConEstaEmpresa, ReglasWelbevio.ComoEsta(salud, EmpresaCrm.BaseDatos, true));
 
-        var ventas = await cliente.PreguntarAsync(EmpresaCrm.BaseDatos, "ventas por familia de 2026", "ana");
+        var ventas = await cliente.PreguntarAsync(EmpresaCrm.BaseDatos, "ventas por familia de 2026", "ana", TestContext.Current.CancellationToken);
         Assert.True(ventas.HaContestado, ventas.Detalle);
         Assert.Equal(ConfianzaWelbevio.Alta, ventas.Confianza);
         Assert.Equal(["HER", "122.00"], ventas.Tabla!.Filas[0].Select(c => c?.ToString()));
         Assert.Equal(["TOR", "40.00"], ventas.Tabla.Filas[1].Select(c => c?.ToString()));
 
-        var noLoSabe = await cliente.PreguntarAsync(EmpresaCrm.BaseDatos, "¿qué tiempo hará mañana?", "ana");
+        var noLoSabe = await cliente.PreguntarAsync(EmpresaCrm.BaseDatos, "¿qué tiempo hará mañana?", "ana", TestContext.Current.CancellationToken);
         Assert.Equal(ConfianzaWelbevio.NoLoSe, noLoSabe.Confianza);
     }
 }
