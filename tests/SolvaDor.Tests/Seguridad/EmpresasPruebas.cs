@@ -1,5 +1,3 @@
-// Se compila cuando entra en la compilación DbEstructuraUpdateService (espera a BelvaLorOficialRepository, de Tablas): entonces se quita este #if.
-#if SEGURIDAD_PENDIENTE
 using Npgsql;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
@@ -86,4 +84,3 @@ public class EmpresasPruebas(EmpresaDemo demo)
         finally { AppSession.SetCompany(demo.Empresa); }
     }
 }
-#endif
