@@ -50,8 +50,8 @@ public sealed class EmpresaDemo
 
             var permisos = new PermisosRepository();
             Empresa = permisos.ObtenerEmpresas().FirstOrDefault(e => e.Codigo == Codigo) ?? CrearLaEmpresa(permisos);
-            if (Mantenimiento() is { } servicio && !TieneClientes())
-                servicio.MeterDatosDeDemostracion(Empresa, null);
+            if (!TieneClientes())
+                MeterLaDemostracion(Empresa);
             Usuario = permisos.ValidarUsuario("Administrador", "")
                       ?? throw new InvalidOperationException("El catálogo no deja entrar al Administrador sin contraseña.");
         }
@@ -64,12 +64,35 @@ public sealed class EmpresaDemo
         AppSession.SetCompany(Empresa);
     }
 
+    /// <summary>
+    /// Los datos de demostración como los mete «Datos de demostración»: con el
+    /// <c>BaseDatosMantenimientoService</c> del programa si ya está en la compilación; si no, con las
+    /// mismas piezas suyas que ya están (estructura, datos iniciales, catálogo, documentos y CRM).
+    /// </summary>
+    private static void MeterLaDemostracion(EmpresaInfo empresa)
+    {
+        if (Mantenimiento() is { } servicio)
+        {
+            servicio.MeterDatosDeDemostracion(empresa, null);
+            return;
+        }
+        foreach (var fichero in new[] { "EstructuraInicial.dbq", "Actualiza.dbq" })
+        {
+            var estructura = new DbEstructuraUpdateService();
+            estructura.ActualizarEmpresa(empresa, estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, fichero)));
+        }
+        new SembradoDatosInicialesService().Sembrar(empresa, DateTime.Today.Year);
+        new SembradoDemostracionService().Sembrar(empresa, null);
+        new SembradoDocumentosDemostracionService().Sembrar(empresa, DateTime.Today, null);
+        new SembradoCrmDemostracionService().Sembrar(empresa, DateTime.Today, null);
+    }
+
     private static string CadenaDe(string baseDatos) =>
         DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", baseDatos);
 
     /// <summary>
     /// El <c>BaseDatosMantenimientoService</c> del programa, cuando ya está en la compilación (espera a
-    /// otras partes); sin él la empresa se queda en una base vacía.
+    /// otras partes).
     /// </summary>
     private static dynamic? Mantenimiento() =>
         typeof(PermisosRepository).Assembly.GetType("SolvaDor.Modules.Seguridad.Services.BaseDatosMantenimientoService") is { } tipo
