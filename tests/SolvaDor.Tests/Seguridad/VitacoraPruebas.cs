@@ -1,5 +1,3 @@
-// Se compila cuando entra en la compilación la empresa común con su estructura (espera a BaseDatosMantenimientoService): entonces se quita este #if.
-#if SEGURIDAD_PENDIENTE
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -26,4 +24,3 @@ public class VitacoraPruebas(EmpresaDemo demo)
         Assert.Equal(demo.Usuario.Usuario, filas[0].Usuario);
     }
 }
-#endif
