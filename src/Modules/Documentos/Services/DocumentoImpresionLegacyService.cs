@@ -1143,8 +1143,8 @@ public static class DocumentoImpresionLegacyService
                 return;
             }
 
-            var parser = new LegacyImpresoParser();
-            var definition = parser.ParseFile(selectedPath);
+            var parserImpreso = new LegacyImpresoParser();
+            var definition = parserImpreso.ParseFile(selectedPath);
             if (selector.EditMode)
             {
                 var designer = new LegacyImpresoDesignerWindow(definition, selectedPath);
