@@ -282,9 +282,9 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
                 : "No se puede retroceder: este pedido está parcialmente servido. Deshaz primero el/los albarán(es) correspondiente(s) (Retroceder a Pedido).";
         }
 
-        // presupuestoOrigen: true marks that removing the order restores the estimate it came
+        // convertirPedidoAPresupuesto: true marks that removing the order restores the estimate it came
         // from.
-        var resultado = _documentoRepository.EliminarDocumento(DocumentoConfig.PedidoCliente, cabecera, lineas, presupuestoOrigen: true);
+        var resultado = _documentoRepository.EliminarDocumento(DocumentoConfig.PedidoCliente, cabecera, lineas, convertirPedidoAPresupuesto: true);
         CargarDocumentosCliente(CodigoCliente);
         return resultado;
     }
@@ -296,7 +296,7 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
 
         var cabecera  = CrearCabeceraDesde(DocumentosClienteSeleccionados[0]);
         var lineas    = _documentoRepository.ObtenerLineas(DocumentoConfig.AlbaranCliente, cabecera);
-        var resultado = _documentoRepository.EliminarDocumento(DocumentoConfig.AlbaranCliente, cabecera, lineas, presupuestoOrigen: false);
+        var resultado = _documentoRepository.EliminarDocumento(DocumentoConfig.AlbaranCliente, cabecera, lineas, convertirPedidoAPresupuesto: false);
 
         CargarDocumentosCliente(CodigoCliente);
         return resultado;
@@ -315,7 +315,7 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
 
     public int CrearAlbaranDesdePedidoUnico(DocumentoCabecera pedido, IReadOnlyList<DocumentoLinea> lineasAServir)
     {
-        var numAlb = _documentoRepository.CrearAlbaranClienteDesdePedido(pedido, lineasAServir, presupuestoOrigen: false);
+        var numAlb = _documentoRepository.CrearAlbaranClienteDesdePedido(pedido, lineasAServir, esProveedor: false);
         CargarDocumentosCliente(CodigoCliente);
         return numAlb;
     }
@@ -323,7 +323,7 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
     public int CrearAlbaranDesdeVariosPedidos(
         IReadOnlyList<(DocumentoCabecera Pedido, List<DocumentoLinea> Lineas)> grupos)
     {
-        var numAlb = _documentoRepository.CrearAlbaranClienteDesdeVariosPedidos(grupos, presupuestoOrigen: false);
+        var numAlb = _documentoRepository.CrearAlbaranClienteDesdeVariosPedidos(grupos, esProveedor: false);
         CargarDocumentosCliente(CodigoCliente);
         return numAlb;
     }

@@ -505,7 +505,7 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Models.Proveed
         // Stock is updated when the delivery note is created; the returned value is the new
         // delivery note number.
         int numero = _documentoRepository.CrearAlbaranClienteDesdePedido(
-            pedido, lineasAServir, stock: true);
+            pedido, lineasAServir, esProveedor: true);
         CargarDocumentosProveedor(CodigoProveedor);
         return numero;
     }
@@ -517,7 +517,7 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Models.Proveed
         IReadOnlyList<(DocumentoCabecera Pedido, List<DocumentoLinea> LineasAServir)> grupos)
     {
         // All groups go into a single delivery note, with stock updated.
-        int numero = _documentoRepository.CrearAlbaranClienteDesdeVariosPedidos(grupos, stock: true);
+        int numero = _documentoRepository.CrearAlbaranClienteDesdeVariosPedidos(grupos, esProveedor: true);
         CargarDocumentosProveedor(CodigoProveedor);
         return numero;
     }
