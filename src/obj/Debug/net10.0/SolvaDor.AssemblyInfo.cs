@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7d289fb930a942ec3f9ced8bff9f055a01c1fd1b")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+6ff3753537a758735d577c79787a18ebd2549f5b")]
 [assembly: System.Reflection.AssemblyProductAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyTitleAttribute("DorneMex")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
