@@ -37,8 +37,6 @@ public class ArranquePruebas
     [Fact]
     public void LosMarcadoresSeNumeranFueraDeLasComillas()
     {
-        var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
-        if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
         SolvaDor.Shared.Services.AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
         using var cn = DbEngineHelper.CrearConexionEmpresa("", "postgres");
         cn.Open();

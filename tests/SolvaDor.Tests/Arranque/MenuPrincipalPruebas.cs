@@ -1,0 +1,67 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using SolvaDor.Modules.Seguridad.Models;
+using SolvaDor.Modules.Seguridad.Repositories;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Modules.Shell.Views;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Arranque;
+
+/// <summary>
+/// SEG-03 termina en el menú principal: sus menús salen del árbol de permisos, y lo que un usuario
+/// tiene oculto (permiso "0") no aparece.
+/// </summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class MenuPrincipalPruebas(EmpresaDemo demo)
+{
+    private static List<string> Menus(MainMenuWindow ventana) =>
+        ventana.GetLogicalDescendants().OfType<Menu>().First().Items.OfType<MenuItem>().Select(m => (string)m.Header!).ToList();
+
+    [AvaloniaFact]
+    public void ElAdministradorVeTodosLosMenusDelArbol()
+    {
+        PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        var menus = Menus(new MainMenuWindow());
+        Assert.Equal(CatalogoPermisos.MenuRaiz.Hijos.Select(n => n.Texto), menus);
+    }
+
+    [AvaloniaFact]
+    public void UnMenuOcultoAlUsuarioNoSaleYLoDemasSi()
+    {
+        const string empresa = "MENU_PRUEBA";
+        var repositorio = new PermisosRepository();
+        var usuario = repositorio.ObtenerUsuarios().First(u => !u.Administrador);
+        var tablas = MainMenuWindow.Nodo(38)!;
+        var (f, s, i) = CatalogoPermisos.ClaveDe(tablas);
+        repositorio.BorrarTodosLosPermisos(empresa, usuario.IdUsuario);
+        repositorio.GuardarPermiso(new PermisoRegistro
+        {
+            CodEmpresa = empresa, CodUsuario = usuario.IdUsuario,
+            CodFormulario = f, CodSubFormulario = s, CodItemSubFormulario = i, CodPermiso = "0",
+        });
+        try
+        {
+            PermisosContexto.Inicializar(empresa, usuario.IdUsuario, esAdministrador: false);
+            var menus = Menus(new MainMenuWindow());
+            Assert.DoesNotContain(tablas.Texto, menus);
+            Assert.Contains(MainMenuWindow.Nodo(45)!.Texto, menus);
+        }
+        finally
+        {
+            repositorio.BorrarTodosLosPermisos(empresa, usuario.IdUsuario);
+            PermisosContexto.Limpiar();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task UnaEntradaSinVentanaLoDiceEnElAviso()
+    {
+        PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        var ventana = new MainMenuWindow();
+        await ventana.AbrirNodoAsync(1006);
+        Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Esta opción todavía no está disponible.");
+    }
+}
