@@ -96,7 +96,7 @@ public partial class MainMenuWindow : Window
     }
 
     /// <summary>El nodo del árbol de permisos con ese id, o null.</summary>
-    internal static NodoPermiso? Nodo(int id)
+    public static NodoPermiso? Nodo(int id)
     {
         NodoPermiso? Buscar(IEnumerable<NodoPermiso> nodos)
         {
@@ -137,7 +137,7 @@ public partial class MainMenuWindow : Window
         var entrada = new ReglasVisibilidadDelMenu.Entrada
         {
             Id = nodo.Id,
-            EsGrupo = nodo.Hijos.Count > 0 || nodo.Tipo == TipoNodoPermiso.Grupo,
+            EsGrupo = nodo.Tipo == TipoNodoPermiso.Grupo,
             Permitido = PermisosContexto.EsVisible(nodo),
         };
         entrada.Hijos.AddRange(nodo.Hijos.Select(Entrada));
