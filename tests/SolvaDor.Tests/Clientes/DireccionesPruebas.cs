@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -48,5 +50,24 @@ public sealed class DireccionesPruebas
         Assert.Equal("No se puede guardar la dirección: el código de dirección está vacío.", aviso);
         Assert.True(vm.IsEnEdicion);
         Assert.Empty(new AccessDireccionClienteRepository().ObtenerPorCliente(cliente));
+    }
+
+    [AvaloniaFact]
+    public void La_direccion_elegida_en_la_ventana_vuelve_a_la_ficha_que_la_pidio()
+    {
+        string cliente = "CE" + Random.Shared.Next(100000, 999999);
+        new AccessDireccionClienteRepository().InsertarDireccion(new DireccionCliente
+        {
+            CodCliente = cliente, CodDireccion = "1", Destinatario = "Tienda del centro", Direccion = "Calle Mayor 1"
+        });
+        DireccionCliente? elegida = null;
+
+        var ventana = new DireccionesClienteWindow(cliente, "Cliente de pruebas", "1", true, d => elegida = d, "Cliente");
+        ventana.Show();
+        ventana.ElegirLoQueSeEstaViendo();
+
+        Assert.NotNull(elegida);
+        Assert.Equal("1", elegida.CodDireccion);
+        Assert.Equal("Calle Mayor 1", elegida.Direccion);
     }
 }
