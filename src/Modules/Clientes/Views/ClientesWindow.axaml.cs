@@ -140,6 +140,7 @@ public partial class ClientesWindow : Window
         Dispatcher.UIThread.Post(ForzarGridClientesTodosCampos, DispatcherPriority.Background);
         // Posted at loaded priority so the CRM parts are set up once the visual tree is loaded.
         Dispatcher.UIThread.Post(InicializarCrmRuntime, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(InicializarPreciosRuntime, DispatcherPriority.Loaded);
         ConectarTabsCrmRuntime();
         ConectarBotonesOtrosDatos();
         ConectarBotonesTransformarDocumentos();
