@@ -245,6 +245,7 @@ public partial class ProveedoresWindow : Window
         }
 
         _prmRuntimeInitialized = true;
+        SuscribirCambiosProveedorPrm();
     }
 
     private bool ConstruirTabPrmRuntime()
