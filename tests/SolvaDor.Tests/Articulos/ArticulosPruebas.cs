@@ -1,0 +1,62 @@
+// Estas pruebas esperan a que entren en la compilación las clases de las que tiran (AccessConciliacionBancariaRepository,
+// EfectosViewModel, GeneracionRecibosAlFacturarService, ArticulosViewModel, AccessMateriasPrimasRepository), que a su vez
+// esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
+// AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
+#if ARTICULOS_CON_CONTABILIDAD_Y_CLIENTES
+using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Articulos.Models;
+using SolvaDor.Modules.Articulos.Repositories;
+using SolvaDor.Modules.Articulos.ViewModels;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Articulos;
+
+/// <summary>La ficha de artículos (ART-01) y sus materias primas (ART-05).</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class ArticulosPruebas
+{
+    public ArticulosPruebas(EmpresaDemo _) { }
+
+    [AvaloniaFact]
+    public void Da_de_alta_un_articulo_y_sin_codigo_no_lo_guarda()
+    {
+        var vm = new ArticulosViewModel();
+        int antes = vm.ArticuloGridRows.Count;
+
+        vm.NuevoRegistroCommand.Execute(null);
+        Assert.True(vm.IsEnEdicion);
+        vm.AceptarEdicionCommand.Execute(null);
+        // Sin código: el aviso del programa y la ficha sigue en edición, sin guardar nada.
+        Assert.True(vm.IsEnEdicion);
+        Assert.Equal(antes, vm.ArticuloGridRows.Count);
+
+        string codigo = "PRU" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        vm.CodigoArticulo = codigo;
+        vm.NombreArticulo = "Artículo de prueba";
+        vm.Pvp1 = "12,50";
+        vm.AceptarEdicionCommand.Execute(null);
+
+        Assert.False(vm.IsEnEdicion);
+        Assert.Contains(vm.ArticuloGridRows, r => r.GetString("CodArticulo").Trim() == codigo);
+        Assert.Equal(codigo, vm.CodigoArticulo);
+    }
+
+    [Fact]
+    public void Un_articulo_lleva_otro_como_materia_prima_una_sola_vez()
+    {
+        var repositorio = new AccessMateriasPrimasRepository();
+        var articulos = repositorio.ObtenerArticulos().Take(2).ToList();
+        string compuesto = articulos[0].CodArticulo, componente = articulos[1].CodArticulo;
+        if (repositorio.ObtenerPorArticulo(compuesto).Any(m => m.CodMP == componente))
+            repositorio.Eliminar(compuesto, componente);
+
+        repositorio.Insertar(new MateriaPrimaArticulo { CodArticulo = compuesto, CodMP = componente, Cantidad = 3 });
+
+        Assert.Contains(repositorio.ObtenerPorArticulo(compuesto), m => m.CodMP == componente && m.Cantidad == 3);
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            repositorio.Insertar(new MateriaPrimaArticulo { CodArticulo = compuesto, CodMP = componente, Cantidad = 1 }));
+        Assert.StartsWith("Ya existe la materia prima", error.Message);
+    }
+}
+#endif
