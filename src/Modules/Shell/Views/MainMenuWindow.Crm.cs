@@ -32,10 +32,18 @@ public partial class MainMenuWindow
         Opened += (_, _) =>
         {
             if (Nodo(NodoAvisoDelCrm) is { } permiso && !SolvaDor.Modules.Seguridad.Services.PermisosContexto.EsVisible(permiso)) return;
+            if (!PreferenciasDelCrmAlmacen.SaleElAvisoAlArrancar()) return;
             var empresa = AppSession.CurrentCompany?.Codigo ?? "";
-            var aviso = AvisoDelCrmAlArrancar.Calcular(AppSession.CurrentUser?.Usuario ?? "", empresa, DateTime.Now);
+            var usuario = AppSession.CurrentUser?.Usuario ?? "";
+            var aviso = AvisoDelCrmAlArrancar.Calcular(usuario, empresa, DateTime.Now);
             AvisoDelCrmAlArrancar.Apuntar(empresa);
-            if (aviso.HayQueEnsenar) new AvisoDelCrmWindow(aviso).Show(this);
+            if (!aviso.HayQueEnsenar) return;
+            var ventana = new AvisoDelCrmWindow(aviso);
+            ventana.Closed += (_, _) =>
+            {
+                if (ventana.AbrirLasOlvidadas) new CrmOportunidadesWindow(usuario, entrarEnLasOlvidadas: true).Show();
+            };
+            ventana.Show(this);
         };
     }
 }
