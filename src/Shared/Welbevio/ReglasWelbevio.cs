@@ -65,7 +65,7 @@ namespace SolvaDor.Shared.Welbevio
         /// outside Postgres only gets a notice when the question was not understood.
         /// </summary>
         public static QueHacerConWelbevio QueHacer(
-            WelbevioPuedeIntentarlo dice,
+            WelbevioPuedeIntentarlo? dice,
             bool huboAccion,
             string? url,
             bool empresaEnPostgres)
