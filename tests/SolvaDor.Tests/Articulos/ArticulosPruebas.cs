@@ -2,7 +2,6 @@
 // EfectosViewModel, GeneracionRecibosAlFacturarService, ArticulosViewModel, AccessMateriasPrimasRepository), que a su vez
 // esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
-#if ARTICULOS_CON_CONTABILIDAD_Y_CLIENTES
 using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.Repositories;
@@ -59,4 +58,3 @@ public class ArticulosPruebas
         Assert.StartsWith("Ya existe la materia prima", error.Message);
     }
 }
-#endif

@@ -2,7 +2,6 @@
 // EfectosViewModel, GeneracionRecibosAlFacturarService, ArticulosViewModel, AccessMateriasPrimasRepository), que a su vez
 // esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
-#if ARTICULOS_CON_CONTABILIDAD_Y_CLIENTES
 using System.Data.Common;
 using SolvaDor.Modules.Bancos.Models;
 using SolvaDor.Modules.Bancos.Repositories;
@@ -118,4 +117,3 @@ public class BancosPruebas
         HashLinea = ExtractoImportService.CalcularHash(Cuenta, fecha, concepto, importe, referencia)
     };
 }
-#endif

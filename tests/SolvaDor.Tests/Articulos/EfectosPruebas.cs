@@ -2,7 +2,6 @@
 // EfectosViewModel, GeneracionRecibosAlFacturarService, ArticulosViewModel, AccessMateriasPrimasRepository), que a su vez
 // esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
-#if ARTICULOS_CON_CONTABILIDAD_Y_CLIENTES
 using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
 using SolvaDor.Modules.Cartera.Services;
@@ -111,4 +110,3 @@ public class RecibosAlFacturarPruebas
         Assert.True(vencimientos[0] > new DateTime(2026, 3, 1) && vencimientos[0] < vencimientos[1] && vencimientos[1] < vencimientos[2]);
     }
 }
-#endif

@@ -1,7 +1,6 @@
 // Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
 // .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
 // AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
-#if CONTABILIDAD_ENTERA
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Shared.Contabilidad;
@@ -203,4 +202,3 @@ public sealed class AnaliticaPruebas
         finally { repo.BloquearHasta(null); }
     }
 }
-#endif

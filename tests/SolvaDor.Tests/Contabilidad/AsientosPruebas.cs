@@ -1,7 +1,6 @@
 // Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
 // .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
 // AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
-#if CONTABILIDAD_ENTERA
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.ViewModels;
@@ -134,4 +133,3 @@ public sealed class AsientosPruebas
         Assert.Equal(70m, new AccessAsientoRepository().ObtenerApuntes(new DateTime(2025, 11, 10), numero, "0").Sum(a => a.CantidadD));
     }
 }
-#endif

@@ -1,7 +1,6 @@
 // Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
 // .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
 // AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
-#if CONTABILIDAD_ENTERA
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using Xunit;
@@ -75,4 +74,3 @@ public sealed class InmovilizadoPruebas
         Assert.Equal(0m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A1").ImpAmortizado);
     }
 }
-#endif

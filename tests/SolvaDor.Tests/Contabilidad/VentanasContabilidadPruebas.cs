@@ -1,7 +1,6 @@
 // Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
 // .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
 // AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
-#if CONTABILIDAD_ENTERA
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -33,4 +32,3 @@ public sealed class VentanasContabilidadPruebas
         foreach (var v in ventanas) v.Close();
     }
 }
-#endif

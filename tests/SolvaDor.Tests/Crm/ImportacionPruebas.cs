@@ -1,6 +1,5 @@
 // Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
 // hasta entonces no se compila.
-#if SOLVADOR_CRM_PENDIENTE
 using SolvaDor.Modules.Importacion.Repositories;
 using SolvaDor.Modules.Importacion.ViewModels;
 using SolvaDor.Tests.Comun;
@@ -94,4 +93,3 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
         Assert.Equal(0L, EmpresaCrm.Valor("SELECT COUNT(*) FROM \"SubCuentas08\" WHERE \"Titulo\" = 'No es una cuenta'"));
     }
 }
-#endif

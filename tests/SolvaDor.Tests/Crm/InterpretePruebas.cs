@@ -1,6 +1,5 @@
 // Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
 // hasta entonces no se compila.
-#if SOLVADOR_CRM_PENDIENTE
 using SolvaDor.Modules.Asistente.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -22,4 +21,3 @@ public class InterpretePruebas : PruebaConEmpresaCrm
         Assert.StartsWith("No he entendido la pregunta.", asistente.Interpretar("qué es la vida").Mensaje);
     }
 }
-#endif

@@ -1,6 +1,5 @@
 // Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
 // hasta entonces no se compila.
-#if SOLVADOR_CRM_PENDIENTE
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -48,4 +47,3 @@ public class SimuladorWhatsAppPruebas : PruebaConEmpresaCrm
         ventana.Close();
     }
 }
-#endif

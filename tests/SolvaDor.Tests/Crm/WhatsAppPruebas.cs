@@ -1,6 +1,5 @@
 // Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
 // hasta entonces no se compila.
-#if SOLVADOR_CRM_PENDIENTE
 using System.Net.Http.Json;
 using System.Text.Json;
 using SolvaDor.Modules.SoporteWhatsApp.Services;
@@ -62,4 +61,3 @@ public class WhatsAppPruebas : PruebaConEmpresaCrm
         Assert.Equal("Menu", EmpresaCrm.Valor("SELECT \"Resultado\" FROM \"RegistroWhatsApp\" WHERE \"IdMensaje\" = 'wamid.menu1'"));
     }
 }
-#endif

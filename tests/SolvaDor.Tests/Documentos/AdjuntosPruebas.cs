@@ -1,6 +1,5 @@
 // Usa DbEstructuraUpdateService (para tener la tabla DocumentosAdjuntos en la empresa de demostración), que
 // aún se queda fuera de la compilación: se quita el #if cuando entre (como en DocumentosPruebas.cs).
-#if DOCUMENTOS_EN_LA_COMPILACION
 using SolvaDor.Modules.Documentos.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Tests.Comun;
@@ -50,4 +49,3 @@ public class AdjuntosPruebas
         Assert.Equal("No se encuentra el fichero a adjuntar.", error.Message);
     }
 }
-#endif

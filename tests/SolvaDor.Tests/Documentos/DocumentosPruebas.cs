@@ -1,7 +1,6 @@
 // Estas pruebas usan AccessDocumentoRepository y DocumentoViewModel, que aún se quedan fuera de la
 // compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
-#if DOCUMENTOS_EN_LA_COMPILACION
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using SolvaDor.Modules.Documentos.Models;
@@ -421,4 +420,3 @@ public class DocumentosPruebas
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
 }
-#endif

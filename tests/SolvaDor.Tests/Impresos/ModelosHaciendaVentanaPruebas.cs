@@ -1,5 +1,4 @@
 // Entra cuando ModelosHaciendaViewModel esté en la compilación (espera a AccessInmovilizadoRepository de Contabilidad): quitar el #if.
-#if MODELOS_HACIENDA_EN_COMPILACION
 using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Impresos.ModelosHacienda.ViewModels;
 using SolvaDor.Modules.Impresos.ModelosHacienda.Views;
@@ -53,4 +52,3 @@ public class ModelosHaciendaVentanaPruebas
         Assert.DoesNotContain(vm.Historial, d => d.Modelo == "347");
     }
 }
-#endif

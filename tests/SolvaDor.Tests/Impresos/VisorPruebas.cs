@@ -1,5 +1,4 @@
 // Entra cuando LegacyImpresoPreviewWindow esté en la compilación (espera a que exista SolvaDor.Modules.Proveedores.Views, de ProveedoresWindow): quitar el #if.
-#if VISOR_EN_COMPILACION
 using System.Text;
 using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Impresos.Data;
@@ -47,4 +46,3 @@ public class VisorPruebas
         Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 2, "80 clientes no caben en una página");
     }
 }
-#endif

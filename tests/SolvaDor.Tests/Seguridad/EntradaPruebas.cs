@@ -1,5 +1,4 @@
 // Se compila cuando entra en la compilación LoginWindow (espera a MainMenuWindow) y EmpresaSelectionWindow (espera a BaseDatosMantenimientoService): entonces se quita este #if.
-#if SEGURIDAD_PENDIENTE
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -40,4 +39,3 @@ public class EntradaPruebas(EmpresaDemo demo)
         Assert.Same(ventana.Empresas[0], ventana.FindControl<DataGrid>("EmpresasGrid")!.SelectedItem);
     }
 }
-#endif

@@ -1,5 +1,4 @@
 // Se compila cuando entra en la compilación BaseDatosMantenimientoService (espera a BelvaLorOficialRepository, AccessAnaliticaRepository y AccessConciliacionBancariaRepository): entonces se quita este #if.
-#if SEGURIDAD_PENDIENTE
 using Npgsql;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
@@ -69,4 +68,3 @@ public class MantenimientoPruebas(EmpresaDemo demo)
         Assert.True(Convert.ToInt32(cmd.ExecuteScalar()) > 200);
     }
 }
-#endif
