@@ -13,7 +13,7 @@ internal sealed class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // DorneMex --exportar-catalogo-permisos <servidor[:puerto]> <fichero>
+        // DorneMex --exportar-catalogo-permisos <permisos.accdb> <salida.json>
         // Para mantener el catálogo donante y los ficheros de datos/catalogo_permisos.sql.
         if (args.Length == 3 && args[0] == "--exportar-catalogo-permisos")
         {
