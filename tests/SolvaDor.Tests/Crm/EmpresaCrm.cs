@@ -15,8 +15,6 @@ public static class EmpresaCrm
 {
     public const string BaseDatos = "crm_pruebas";
     public static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
-    private static readonly object Bloqueo = new();
-    private static bool _creada;
 
     private const string Estructura = """
         CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "Nombre" varchar(50), "NombreFiscal" varchar(50), "NIF" varchar(20),
@@ -75,38 +73,9 @@ public static class EmpresaCrm
         """;
 
     /// <summary>Deja la empresa activa; la primera vez, la crea desde cero.</summary>
-    public static void Activar()
-    {
-        lock (Bloqueo)
-        {
-            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
-            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
-            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
-            AppSession.SetCompany(new EmpresaInfo { Codigo = "CRM", NombreEmpresa = "Pruebas CRM", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
-            if (_creada) return;
+    public static void Activar() => EmpresaDePrueba.Activar("CRM", "Pruebas CRM", BaseDatos, Estructura);
 
-            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
-                cmd.ExecuteNonQuery();
-                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
-                cmd.ExecuteNonQuery();
-            }
-            Ejecutar(Estructura);
-            _creada = true;
-        }
-    }
-
-    public static void Ejecutar(string sql)
-    {
-        using var cn = AppSession.CrearConexionEmpresa();
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
-    }
+    public static void Ejecutar(string sql) => EmpresaDePrueba.Ejecutar(sql);
 
     public static object? Valor(string sql)
     {

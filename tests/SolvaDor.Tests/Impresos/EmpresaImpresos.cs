@@ -2,6 +2,7 @@ using Npgsql;
 using SolvaDor.Shared.Config;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Impresos;
@@ -13,9 +14,6 @@ namespace SolvaDor.Tests.Impresos;
 public static class EmpresaImpresos
 {
     public const string BaseDatos = "impresos_pruebas";
-    private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
-    private static readonly object Bloqueo = new();
-    private static bool _creada;
 
     private const string Estructura = """
         CREATE TABLE "VenFacturas" ("NumFactura" varchar(20), "Seccion" varchar(10), "FechaFactura" timestamp, "CodCliente" varchar(10),
@@ -35,35 +33,8 @@ public static class EmpresaImpresos
         INSERT INTO "Configuracion" VALUES ('127.0.0.1', {PUERTO}, false, 'Empresa de prueba', 'facturacion@empresa.example', '', '', '', '');
         """;
 
-    public static void Activar()
-    {
-        lock (Bloqueo)
-        {
-            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
-            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
-            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
-            AppSession.SetCompany(new EmpresaInfo { Codigo = "IMP", NombreEmpresa = "Impresos", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
-            if (_creada) return;
-
-            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
-                cmd.ExecuteNonQuery();
-                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
-                cmd.ExecuteNonQuery();
-            }
-            using (var cn = AppSession.CrearConexionEmpresa())
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = Estructura.Replace("{PUERTO}", Environment.GetEnvironmentVariable("SOLVADOR_SMTP_PORT") ?? "2525");
-                cmd.ExecuteNonQuery();
-            }
-            _creada = true;
-        }
-    }
+    public static void Activar() => EmpresaDePrueba.Activar("IMP", "Impresos", BaseDatos,
+        Estructura.Replace("{PUERTO}", Environment.GetEnvironmentVariable("SOLVADOR_SMTP_PORT") ?? "2525"));
 }
 
 /// <summary>Las pruebas que usan la empresa de arriba no corren a la vez que otras: comparten la sesión.</summary>

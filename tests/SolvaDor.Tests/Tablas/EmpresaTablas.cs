@@ -2,6 +2,7 @@ using Npgsql;
 using SolvaDor.Shared.Config;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Tablas;
@@ -13,9 +14,6 @@ namespace SolvaDor.Tests.Tablas;
 public static class EmpresaTablas
 {
     public const string BaseDatos = "tablas_pruebas";
-    private static readonly string Servidor = Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
-    private static readonly object Bloqueo = new();
-    private static bool _creada;
 
     private const string Estructura = """
         CREATE TABLE "Configuracion" ("NIF" varchar(20), "CodMoneda" varchar(3), "LOPD1" varchar(255), "ModoFacturacion" varchar(20), "EntornoAeat" varchar(20),
@@ -35,44 +33,9 @@ public static class EmpresaTablas
         """;
 
     /// <summary>Deja la empresa activa; la primera vez, la crea.</summary>
-    public static void Activar()
-    {
-        lock (Bloqueo)
-        {
-            var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
-            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
-            AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
-            AppSession.SetCompany(new EmpresaInfo { Codigo = "TAB", NombreEmpresa = "Tablas", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = BaseDatos });
-            if (_creada) return;
+    public static void Activar() => EmpresaDePrueba.Activar("TAB", "Tablas", BaseDatos, Estructura);
 
-            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = $"DROP DATABASE IF EXISTS {BaseDatos} WITH (FORCE)";
-                cmd.ExecuteNonQuery();
-                cmd.CommandText = $"CREATE DATABASE {BaseDatos}";
-                cmd.ExecuteNonQuery();
-            }
-            using (var cn = AppSession.CrearConexionEmpresa())
-            {
-                cn.Open();
-                using var cmd = cn.CreateCommand();
-                cmd.CommandText = Estructura;
-                cmd.ExecuteNonQuery();
-            }
-            _creada = true;
-        }
-    }
-
-    public static void Ejecutar(string sql)
-    {
-        using var cn = AppSession.CrearConexionEmpresa();
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
-    }
+    public static void Ejecutar(string sql) => EmpresaDePrueba.Ejecutar(sql);
 }
 
 /// <summary>
