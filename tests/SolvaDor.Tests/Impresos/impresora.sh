@@ -14,9 +14,11 @@ if [ ${#faltan[@]} -gt 0 ]; then
     || { apt-get update -qq && apt-get install -y -qq --no-install-recommends "${faltan[@]}" >/dev/null; }
 fi
 
-if ! lpstat -r >/dev/null 2>&1; then
+# lpstat -r sale con 0 aunque el planificador no corra: se mira lo que dice.
+corre() { lpstat -r 2>/dev/null | grep -q "is running"; }
+if ! corre; then
   /usr/sbin/cupsd
-  for _ in $(seq 1 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.1; done
+  for _ in $(seq 1 50); do corre && break; sleep 0.1; done
 fi
 if ! lpstat -p PDF >/dev/null 2>&1; then
   lpadmin -p PDF -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_noopt.ppd -E 2>/dev/null
