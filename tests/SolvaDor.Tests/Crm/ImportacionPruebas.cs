@@ -1,7 +1,7 @@
 // Espera a que entren en la compilación las clases de otras partes que usa (ver el bloque «Fuera» de la parte):
 // hasta entonces no se compila.
-using SolvaDor.Modules.Importacion.Repositories;
 using SolvaDor.Modules.Importacion.ViewModels;
+using SolvaDor.Modules.Shell.Views;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -13,8 +13,15 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
 {
     public ImportacionPruebas(EmpresaDemo demo) : base(demo) { }
 
-    private static AsistenteViewModel Asistente() => new(new AccessContextoImportacion(), new AccessEscritorImportacion(),
-        new AlmacenPlantillasDeLaEmpresa(), "ana", null, "Pruebas CRM", new RegistroLotesDeLaEmpresa());
+    /// <summary>El asistente como lo abre el menú, conectado (PostgreSQL) a la base de la empresa, que ya viene puesta.</summary>
+    private static async Task<AsistenteViewModel> Asistente()
+    {
+        var vm = MainMenuWindow.AsistenteDeImportacion();
+        vm.DestinoPostgres = true;
+        await vm.ConectarCommand.ExecuteAsync(null);
+        Assert.True(vm.Conectado, vm.EstadoConexion);
+        return vm;
+    }
 
     private static string Csv(string contenido)
     {
@@ -34,7 +41,7 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
     [Fact]
     public async Task CsvDeClientesEntraYSeDeshace()
     {
-        var vm = Asistente();
+        var vm = await Asistente();
         vm.EsClientes = true;
         vm.AbrirFichero(Csv("Nombre;NIF;Dirección;CP;Población;Teléfono\n" +
                             "Panadería Sol;12345678Z;Av. del Sol 5;28001;Madrid;915554433\n" +
@@ -53,7 +60,7 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
         Assert.Equal(1L, EmpresaCrm.Valor("SELECT COUNT(*) FROM \"Clientes\" WHERE \"NIF\" = 'B12345674'"));
 
         // IMPX-04: el lote queda apuntado y se deshace entero.
-        var otro = Asistente();
+        var otro = await Asistente();
         otro.LoteSeleccionado = otro.LotesHechos.First(l => !l.Deshecho);
         otro.PedirDeshacerCommand.Execute(null);
         await otro.ConfirmarDeshacerCommand.ExecuteAsync(null);
@@ -61,11 +68,24 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
         Assert.Equal(0L, EmpresaCrm.Valor("SELECT COUNT(*) FROM \"Clientes\" WHERE \"NIF\" = '12345678Z'"));
     }
 
+    /// <summary>IMPX-04: el asistente del menú empieza en la base de prueba, que lo hace todo y no deja nada escrito.</summary>
+    [Fact]
+    public async Task LaBaseDePruebaNoDejaNadaEscrito()
+    {
+        var vm = MainMenuWindow.AsistenteDeImportacion();
+        Assert.True(vm.DestinoPrueba);
+        vm.EsClientes = true;
+        vm.AbrirFichero(Csv("Nombre;NIF\nEnsayo Uno;11111111H\n"));
+        await HastaElResultado(vm);
+        Assert.True(vm.ResultadoCorrecto, vm.TextoResultado);
+        Assert.Equal(0L, EmpresaCrm.Valor("SELECT COUNT(*) FROM \"Clientes\" WHERE \"NIF\" = '11111111H'"));
+    }
+
     /// <summary>IMPX-03: recibos de clientes pendientes; el de un cliente que no existe no entra.</summary>
     [Fact]
     public async Task RecibosDeClientes()
     {
-        var vm = Asistente();
+        var vm = await Asistente();
         vm.EsRecibosClientes = true;
         vm.AbrirFichero(Csv("Cliente;Factura;Vencimiento;Importe\n" +
                             "43000001;F-2026/7;15/01/2027;250,50\n" +
@@ -82,7 +102,7 @@ public class ImportacionPruebas : PruebaConEmpresaCrm
     [Fact]
     public async Task PlanContable()
     {
-        var vm = Asistente();
+        var vm = await Asistente();
         vm.EsPlanContable = true;
         vm.AbrirFichero(Csv("Cuenta;Título;Centro de coste\n430.1;Clientes varios;TIENDA\n57200001;Banco Sabadell;\nabc;No es una cuenta;\n"));
         await HastaElResultado(vm);

@@ -21,8 +21,12 @@ namespace SolvaDor.Modules.Importacion.Repositories;
 /// </summary>
 public sealed class AccessContextoImportacion : IContextoImportacion
 {
-    public AccessContextoImportacion()
+    private readonly Func<DbConnection> _crearConexion;
+
+    /// <param name="crearConexion">La conexión (sin abrir) a la base que se lee; sin ella, la de la empresa abierta.</param>
+    public AccessContextoImportacion(Func<DbConnection>? crearConexion = null)
     {
+        _crearConexion = crearConexion ?? AppSession.CrearConexionEmpresa;
     }
 
     private readonly Dictionary<string, IReadOnlySet<string>> _columnas = new(StringComparer.OrdinalIgnoreCase);
@@ -32,9 +36,9 @@ public sealed class AccessContextoImportacion : IContextoImportacion
     private List<string>? _nombresDeTablas;
 
     /// <summary>Identificador entre las comillas del motor activo.</summary>
-    private static string C(string identificador) => DbEngineHelper.Comillas(identificador);    private static DbConnection Abrir()
+    private static string C(string identificador) => DbEngineHelper.Comillas(identificador);    private DbConnection Abrir()
     {
-        DbConnection cn = AppSession.CrearConexionEmpresa();
+        DbConnection cn = _crearConexion();
         cn.Open();
         return cn;
     }

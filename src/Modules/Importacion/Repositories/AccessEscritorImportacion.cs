@@ -28,11 +28,22 @@ public sealed class AccessEscritorImportacion : IEscritorImportacion
     /// </summary>
     private static string C(string identificador) => DbEngineHelper.Comillas(identificador);
 
+    private readonly Func<DbConnection> _crearConexion;
+    private readonly bool _ensayo;
+
+    /// <param name="crearConexion">La conexión (sin abrir) a la base en la que se escribe; sin ella, la de la empresa abierta.</param>
+    /// <param name="ensayo">Un ensayo lo hace todo y al final lo deshace: no queda nada escrito.</param>
+    public AccessEscritorImportacion(Func<DbConnection>? crearConexion = null, bool ensayo = false)
+    {
+        _crearConexion = crearConexion ?? AppSession.CrearConexionEmpresa;
+        _ensayo = ensayo;
+    }
+
     public void EnTransaccion(Action<IOperacionesImportacion> trabajo)
     {
         if (trabajo == null) throw new ArgumentNullException(nameof(trabajo));
 
-        using var cn = AppSession.CrearConexionEmpresa();
+        using var cn = _crearConexion();
         cn.Open();
         using var tx = cn.BeginTransaction();
         try
@@ -40,7 +51,7 @@ public sealed class AccessEscritorImportacion : IEscritorImportacion
             trabajo(new Operaciones(cn, tx));
             // Commit is reached only if the whole delegate returned. Any exception thrown by an
             // insert, update, delete or audit entry leaves the import with nothing written.
-            tx.Commit();
+            if (_ensayo) tx.Rollback(); else tx.Commit();
         }
         catch
         {

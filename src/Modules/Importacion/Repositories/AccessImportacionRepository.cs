@@ -162,11 +162,19 @@ public sealed class RegistroLotesDeLaEmpresa : IRegistroLotes
 {
     private static string C(string identificador) => DbEngineHelper.Comillas(identificador);
 
+    private readonly Func<DbConnection> _crearConexion;
+
+    /// <param name="crearConexion">La conexión (sin abrir) a la base de los lotes; sin ella, la de la empresa abierta.</param>
+    public RegistroLotesDeLaEmpresa(Func<DbConnection>? crearConexion = null)
+    {
+        _crearConexion = crearConexion ?? AppSession.CrearConexionEmpresa;
+    }
+
     public IReadOnlyList<LoteImportacion> Listar()
     {
         var salida = new List<LoteImportacion>();
 
-        using var cn = AppSession.CrearConexionEmpresa();
+        using var cn = _crearConexion();
         cn.Open();
         var tabla = NombreDeLaTabla(cn);
         if (tabla.Length == 0) return salida;
@@ -191,7 +199,7 @@ public sealed class RegistroLotesDeLaEmpresa : IRegistroLotes
     {
         if (lote == null) throw new ArgumentNullException(nameof(lote));
 
-        using var cn = AppSession.CrearConexionEmpresa();
+        using var cn = _crearConexion();
         cn.Open();
         var tabla = NombreDeLaTabla(cn);
         if (tabla.Length == 0) throw new InvalidOperationException(AccessImportacionRepository.FaltaLaTabla(AccessImportacionRepository.TablaLotes));
