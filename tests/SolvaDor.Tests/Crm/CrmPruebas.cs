@@ -141,4 +141,74 @@ public class CrmPruebas : PruebaConEmpresaCrm
             repo.ObtenerMotivosDePerdida().ToDictionary(i => i.Id, i => i.Nombre)), f => f.Clave == "PRECIO");
         Assert.Equal(("Precio", 1), (motivo.Nombre, motivo.Cuantas));
     }
+
+    /// <summary>CRM-02: un presupuesto suelto del cliente se enlaza a la oportunidad, se ofrece pasar su total, no se enlaza dos veces y se vuelve a soltar.</summary>
+    [Fact]
+    public void PresupuestoSeEnlazaALaOportunidadYSeSuelta()
+    {
+        var repo = new AccessCrmPipelineRepository();
+        var o = Nueva(repo, "Mostrador nuevo");
+        string Enlace() => $"SELECT \"IdOportunidad\" FROM \"VenPrev\" WHERE \"CodCliente\" = '43000001' AND \"Numero\" = 501";
+
+        // «Vincular uno que ya existe»: el suelto del cliente sale en la lista y se puede enlazar.
+        var elegido = Assert.Single(ReglasPresupuestos.CandidatosParaEnlazar(repo.ObtenerPresupuestos(), o.CodCliente, o.IdOportunidad), p => p.Numero == 501);
+        Assert.True(ReglasPresupuestos.PuedeEnlazarse(elegido, o.CodCliente, o.IdOportunidad).SePuede);
+        repo.EnlazarPresupuesto(elegido.CodCliente, elegido.Numero, o.IdOportunidad);
+        Assert.Equal(o.IdOportunidad, EmpresaCrm.Valor(Enlace()));
+        Assert.Equal((1, 1452m), ReglasPresupuestos.Resumir(ReglasPresupuestos.DeLaOportunidad(repo.ObtenerPresupuestos(), o.IdOportunidad)));
+
+        // Los importes no cuadran: se pregunta y, si se acepta, el total pasa a la oportunidad.
+        var decision = ReglasPresupuestos.AlEnlazar(o.ImporteEstimado, elegido.Total);
+        Assert.Equal((true, 1200m, 1452m), (decision.SePregunta, decision.ImporteDeLaOportunidad, decision.ImporteDelPresupuesto));
+        o.ImporteEstimado = decision.ImporteDelPresupuesto;
+        repo.Actualizar(o, "ana");
+        Assert.Equal(1452m, EmpresaCrm.Valor($"SELECT \"ImporteEstimado\" FROM \"CRMOportunidades\" WHERE \"IdOportunidad\" = {o.IdOportunidad}"));
+
+        // Ya enlazado, no se vuelve a enlazar; «Quitar de esta oportunidad» lo deja suelto otra vez.
+        var yaEnlazado = repo.ObtenerPresupuestos().Single(p => p.Numero == 501);
+        Assert.Equal("Ese presupuesto ya cuelga de esta oportunidad.", ReglasPresupuestos.PuedeEnlazarse(yaEnlazado, o.CodCliente, o.IdOportunidad).Motivo);
+        repo.EnlazarPresupuesto(yaEnlazado.CodCliente, yaEnlazado.Numero, 0);
+        Assert.Equal(0, EmpresaCrm.Valor(Enlace()));
+        Assert.Empty(ReglasPresupuestos.DeLaOportunidad(repo.ObtenerPresupuestos(), o.IdOportunidad));
+    }
+
+    /// <summary>CRM-03: una actividad de la oportunidad se apunta, se modifica y se marca hecha (con su número para colgarle documentos); sin asunto no se deja guardar.</summary>
+    [Fact]
+    public void ActividadSeApuntaSeModificaYSeCompleta()
+    {
+        var repo = new AccessCrmPipelineRepository();
+        var incidencias = new AccessCrmRepository();
+        var o = Nueva(repo, "Cambio de estanterías");
+        var sinAsunto = ReglasActividades.PuedeGuardarse("  ");
+        Assert.Equal((false, "Asunto"), (sinAsunto.SePuede, sinAsunto.Campo));
+        Assert.Equal("Escribe el asunto de la actividad: es lo que se lee en la lista y en el aviso.", sinAsunto.Motivo);
+
+        // El alta, tal como la arma NuevaActividadWindow al aceptar.
+        Assert.True(ReglasActividades.PuedeGuardarse("Enviar la oferta").SePuede);
+        var ahora = DateTime.Now;
+        incidencias.Guardar(new CrmIncidencia
+        {
+            CodCliente = o.CodCliente, IdOportunidad = o.IdOportunidad, Asunto = "Enviar la oferta", Realiza = "ana", Crea = "ana",
+            Fecha = ahora.Date, Hora = ahora.ToString("HH:mm:ss"), FechaVencimiento = DateTime.Today.AddDays(7), Prioridad = 0,
+        });
+
+        // Modificarla: la fila de la pestaña, cambiada como la ventana en modo edición.
+        var fila = Assert.Single(repo.ActividadesConSuFila(o.IdOportunidad)).incidencia;
+        (fila.Asunto, fila.Realiza, fila.Prioridad, fila.Observaciones, fila.FechaVencimiento) = ("Enviar la oferta revisada", "luis", 1, "Con el descuento", DateTime.Today.AddDays(2));
+        incidencias.Guardar(fila);
+
+        // Marcarla hecha, como el botón de la pestaña: hecha hoy y con el estado cerrado de la tabla.
+        var hecha = Assert.Single(repo.ActividadesConSuFila(o.IdOportunidad)).incidencia;
+        var alCompletar = ReglasActividades.AlCompletar(DateTime.Today, ReglasActividades.EstadoCerradoDeLaTabla(repo.CerradoDeCadaEstado().Select(p => (p.Key, p.Value))));
+        (hecha.Completada, hecha.FechaCompletada, hecha.Estado) = (alCompletar.Completada, alCompletar.FechaCompletada, alCompletar.Estado);
+        incidencias.Guardar(hecha);
+
+        var donde = $"FROM \"Incidencias\" WHERE \"IdOportunidad\" = {o.IdOportunidad}";
+        Assert.Equal(1L, EmpresaCrm.Valor("SELECT COUNT(*) " + donde));
+        Assert.Equal("Enviar la oferta revisada|luis|1|Con el descuento|HEC|true",
+            EmpresaCrm.Valor("SELECT \"Asunto\" || '|' || \"Realiza\" || '|' || \"Prioridad\" || '|' || \"Observaciones\" || '|' || \"Estado\" || '|' || \"Completada\" " + donde));
+        Assert.Equal(DateTime.Today, EmpresaCrm.Valor("SELECT \"FechaCompletada\" " + donde));
+        Assert.False(ReglasActividades.EstaPendiente(Assert.Single(repo.ActividadesDeLaOportunidad(o.IdOportunidad))));
+        Assert.Equal(EmpresaCrm.Valor("SELECT \"IdActividad\" " + donde), incidencias.AsegurarIdActividad(hecha));
+    }
 }

@@ -53,6 +53,9 @@ public static class EmpresaCrm
         INSERT INTO "Stocks" VALUES ('1', 'MAR', 7, 2, 20);
         INSERT INTO "VenAlba" VALUES ('43000001', 1, '2026-03-10', '1', 162.00, '', NULL);
         INSERT INTO "VenAlbaLin" VALUES ('43000001', 1, 1, '1', 'T-6', 'Tornillo de 6 mm', 400, 0.10, 0, 40.00), ('43000001', 1, 2, '1', 'MAR', 'Martillo', 10, 12.20, 0, 122.00);
+        CREATE TABLE "VenPrev" ("CodCliente" varchar(20), "Numero" integer, "Fecha" timestamp, "NombreCliente" varchar(100), "Pedido" boolean NOT NULL DEFAULT false,
+            "Total" numeric(18,4), "IdOportunidad" integer, "Observaciones" text);
+        INSERT INTO "VenPrev" VALUES ('43000001', 501, '2026-03-02', 'Ferretería Ruiz', false, 1452.00, 0, 'Mostrador y estanterías');
         CREATE TABLE "Secciones" ("Seccion" varchar(3) PRIMARY KEY, "NombreSeccion" varchar(50));
         CREATE TABLE "Vitacora" ("Usuario" varchar(20), "Fecha" timestamp, "Accion" varchar(2), "TipoDocumento" varchar(2), "Observaciones" varchar(255));
         CREATE TABLE "VenRecibos" ("Seccion" varchar(3), "NumFactura" varchar(15), "NumRecibo" integer, "CodCliente" varchar(10),

@@ -643,8 +643,11 @@ ORDER BY {C("Fecha")} DESC, {C("Hora")} DESC";
     {
         string campo = ResolverCampo(fields, field);
         if (string.IsNullOrWhiteSpace(campo)) return;
+        object valor = NormalizarValor(value);
+        // Un valor en blanco se guarda como NULL, y "= NULL" no casa con nada.
+        if (valor is DBNull) { where.Add($"({C(campo)} IS NULL OR {C(campo)} = '')"); return; }
         where.Add($"{C(campo)} = {DbEngineHelper.Placeholder(pars.Count + 1)}");
-        pars.Add(NormalizarValor(value));
+        pars.Add(valor);
     }
 
     private static void AddWhereHora(DbConnection connection, List<string> where, List<object> pars, HashSet<string> fields, string value)
