@@ -1,6 +1,7 @@
 using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Shared.Config;
 using SolvaDor.Shared.Data;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Arranque;
@@ -22,7 +23,7 @@ public class ArranquePruebas
     [Fact]
     public void SinCatalogoEnElServidorOfreceCrearlo()
     {
-        var (que, _) = Decidir(Servidor, 5432, "arranque_catalogo_que_no_existe", hayContrasena: false);
+        var (que, _) = Decidir(Servidor, EmpresaDemo.Puerto, "arranque_catalogo_que_no_existe", hayContrasena: false);
         Assert.Equal(QueHacerAlArrancar.CrearCatalogo, que);
     }
 

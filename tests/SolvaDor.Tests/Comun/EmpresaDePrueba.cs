@@ -21,7 +21,7 @@ public static class EmpresaDePrueba
             AppSession.SetCompany(new EmpresaInfo { Codigo = codigo, NombreEmpresa = nombre, Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = baseDatos });
             if (Creadas.Contains(baseDatos)) return;
 
-            using (var cn = new NpgsqlConnection($"Host={EmpresaDemo.Servidor};Port=5432;Username=postgres;Database=postgres"))
+            using (var cn = new NpgsqlConnection($"Host={EmpresaDemo.Servidor};Port={EmpresaDemo.Puerto};Username=postgres;Database=postgres"))
             {
                 cn.Open();
                 using var cmd = cn.CreateCommand();

@@ -24,6 +24,7 @@ public sealed class EmpresaDemo
     public const string BaseDatos = "comun_demo";
 
     public static string Servidor => Environment.GetEnvironmentVariable("SOLVADOR_PG_HOST") ?? "127.0.0.1";
+    public static int Puerto => int.TryParse(Environment.GetEnvironmentVariable("SOLVADOR_PG_PORT"), out var p) ? p : 5432;
 
     public EmpresaInfo Empresa { get; }
     public AppUser Usuario { get; }
@@ -34,7 +35,7 @@ public sealed class EmpresaDemo
     [ModuleInitializer]
     internal static void EscribirBbddTxt() =>
         File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "BBDD.txt"),
-            ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            ["Postgres", "", Servidor, EmpresaDemo.Puerto.ToString(), "postgres", ""]);
 
     public EmpresaDemo()
     {
@@ -45,8 +46,8 @@ public sealed class EmpresaDemo
         using (var cmd = new NpgsqlCommand("SELECT pg_advisory_lock(7451)", cerrojo)) cmd.ExecuteNonQuery();
         try
         {
-            if (CatalogoPermisosPostgresService.Existe(Servidor, 5432, "postgres", "") != true)
-                CatalogoPermisosPostgresService.Crear(Servidor, 5432, "postgres", "");
+            if (CatalogoPermisosPostgresService.Existe(Servidor, EmpresaDemo.Puerto, "postgres", "") != true)
+                CatalogoPermisosPostgresService.Crear(Servidor, EmpresaDemo.Puerto, "postgres", "");
 
             var permisos = new PermisosRepository();
             Empresa = permisos.ObtenerEmpresas().FirstOrDefault(e => e.Codigo == Codigo) ?? CrearLaEmpresa(permisos);
@@ -88,7 +89,7 @@ public sealed class EmpresaDemo
     }
 
     private static string CadenaDe(string baseDatos) =>
-        DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, 5432, "postgres", "", baseDatos);
+        DbEngineHelper.CalcularCadenaConexionPostgres(Servidor, EmpresaDemo.Puerto, "postgres", "", baseDatos);
 
     /// <summary>
     /// El <c>BaseDatosMantenimientoService</c> del programa, cuando ya está en la compilación (espera a

@@ -4,6 +4,7 @@ using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Shared.Config;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Contabilidad;
@@ -27,12 +28,12 @@ public static class EmpresaContabilidad
         lock (Bloqueo)
         {
             var bbdd = Path.Combine(AppContext.BaseDirectory, "BBDD.txt");
-            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, "5432", "postgres", ""]);
+            if (!File.Exists(bbdd)) File.WriteAllLines(bbdd, ["Postgres", "", Servidor, EmpresaDemo.Puerto.ToString(), "postgres", ""]);
             AppConfig.EstablecerMotorEmpresaActiva(MotorBaseDatos.Postgres);
             AppSession.SetCompany(new EmpresaInfo { Codigo = "CON", NombreEmpresa = "Contabilidad", Motor = MotorBaseDatos.Postgres, BaseDatosPostgres = baseDatos });
             if (Creadas.Contains(baseDatos)) return;
 
-            using (var cn = new NpgsqlConnection($"Host={Servidor};Port=5432;Username=postgres;Database=postgres"))
+            using (var cn = new NpgsqlConnection($"Host={Servidor};Port={EmpresaDemo.Puerto};Username=postgres;Database=postgres"))
             {
                 cn.Open();
                 using var cmd = cn.CreateCommand();

@@ -25,7 +25,7 @@ public class AsistentePruebas : PruebaConEmpresaCrm
     [Fact]
     public async Task PreguntaDeAnalisisAWelbevio()
     {
-        using var stub = new Sustituto(Path.Combine("welbevio", "welbevio.cs"), EmpresaCrm.Servidor, "5432", "postgres", "");
+        using var stub = new Sustituto(Path.Combine("welbevio", "welbevio.cs"), EmpresaCrm.Servidor, EmpresaDemo.Puerto.ToString(), "postgres", "");
         EmpresaCrm.Ejecutar($"UPDATE \"Defecto\" SET \"WelbevioUrl\" = '{stub.Url}', \"WelbevioTiempoMaximo\" = 30");
 
         var (direccion, cliente) = WelbevioCliente.DeLaEmpresaAbierta();

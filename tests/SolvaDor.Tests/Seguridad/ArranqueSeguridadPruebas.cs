@@ -14,7 +14,7 @@ namespace SolvaDor.Tests.Seguridad;
 /// <summary>ARR-02 y ARR-03: el primer arranque con PostgreSQL (conexión y catálogo) y la exportación de la semilla.</summary>
 public class ArranqueSeguridadPruebas
 {
-    private static string Cadena(string db) => DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, 5432, "postgres", "", db);
+    private static string Cadena(string db) => DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres", "", db);
 
     [Fact]
     public void ElCatalogoSeCreaDesdeLaSemillaConSusDosUsuarios()
@@ -26,7 +26,7 @@ public class ArranqueSeguridadPruebas
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {db} WITH (FORCE)", cn).ExecuteNonQuery();
         }
 
-        string msg = CatalogoPermisosPostgresService.Crear(EmpresaDemo.Servidor, 5432, "postgres", "", db);
+        string msg = CatalogoPermisosPostgresService.Crear(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres", "", db);
 
         Assert.Contains("Administrador", msg);
         using var c2 = new NpgsqlConnection(Cadena(db));
@@ -36,7 +36,7 @@ public class ArranqueSeguridadPruebas
             while (rd.Read()) usuarios.Add(rd.GetString(0));
         Assert.Equal(new[] { "Administrador", "Usuario 1" }, usuarios);
         // La segunda vez no toca lo que ya hay.
-        Assert.Throws<InvalidOperationException>(() => CatalogoPermisosPostgresService.Crear(EmpresaDemo.Servidor, 5432, "postgres", "", db));
+        Assert.Throws<InvalidOperationException>(() => CatalogoPermisosPostgresService.Crear(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres", "", db));
     }
 
     [AvaloniaFact]
@@ -53,11 +53,11 @@ public class ArranqueSeguridadPruebas
         Assert.False(ventana.Confirmado);
         Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("El puerto tiene que ser") == true);
 
-        cajas[1].Text = "5432";
+        cajas[1].Text = EmpresaDemo.Puerto.ToString();
         conectar.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         for (int i = 0; i < 200 && !ventana.Confirmado; i++) { Thread.Sleep(25); Dispatcher.UIThread.RunJobs(); }
         Assert.True(ventana.Confirmado);
-        Assert.Equal((EmpresaDemo.Servidor, 5432, "postgres"), (ventana.Servidor, ventana.Puerto, ventana.Usuario));
+        Assert.Equal((EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres"), (ventana.Servidor, ventana.Puerto, ventana.Usuario));
     }
 
     [Fact]

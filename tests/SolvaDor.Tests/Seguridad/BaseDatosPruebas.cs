@@ -10,7 +10,7 @@ namespace SolvaDor.Tests.Seguridad;
 /// <summary>BD-01, BD-02, BD-04, BD-05 y BD-06 sobre bases propias del PostgreSQL local.</summary>
 public class BaseDatosPruebas
 {
-    private static string Cadena(string db) => DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, 5432, "postgres", "", db);
+    private static string Cadena(string db) => DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres", "", db);
 
     /// <summary>Una base con una tabla y una fila, recién hecha.</summary>
     private static void BaseConUnaFila(string db)
@@ -27,7 +27,7 @@ public class BaseDatosPruebas
         new NpgsqlCommand("CREATE TABLE \"Clientes\" (\"CodCliente\" varchar(10), \"Nombre\" varchar(100)); INSERT INTO \"Clientes\" VALUES ('4300000001', 'Uno')", c).ExecuteNonQuery();
     }
 
-    private static PostgreSqlBackupOptions Opciones(string db) => new(EmpresaDemo.Servidor, 5432, db, "postgres", "");
+    private static PostgreSqlBackupOptions Opciones(string db) => new(EmpresaDemo.Servidor, EmpresaDemo.Puerto, db, "postgres", "");
 
     [Fact]
     public async Task UnVolcadoSeRestauraEnOtraBaseQueSeCrea()
@@ -89,7 +89,7 @@ public class BaseDatosPruebas
     public async Task ElExploradorVeLasTablasYLasColumnas()
     {
         BaseConUnaFila("seguridad_explorar");
-        var opciones = new PostgreSqlExplorerOptions(EmpresaDemo.Servidor, 5432, "seguridad_explorar", "public", "postgres", "");
+        var opciones = new PostgreSqlExplorerOptions(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "seguridad_explorar", "public", "postgres", "");
         var explorador = new PostgreSqlExplorerService();
 
         var tablas = await explorador.ListTablesAsync(opciones, CancellationToken.None);

@@ -18,7 +18,7 @@ public class EmpresasPruebas(EmpresaDemo demo)
     private static EmpresaInfo EmpresaVacia(string db)
     {
         NpgsqlConnection.ClearAllPools();
-        using (var cn = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, 5432, "postgres", "", "postgres")))
+        using (var cn = new NpgsqlConnection(DbEngineHelper.CalcularCadenaConexionPostgres(EmpresaDemo.Servidor, EmpresaDemo.Puerto, "postgres", "", "postgres")))
         {
             cn.Open();
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {db} WITH (FORCE)", cn).ExecuteNonQuery();
