@@ -1,15 +1,43 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using SolvaDor.Modules.Asistente.Services;
+using SolvaDor.Modules.Asistente.Views;
 using SolvaDor.Shared.Welbevio;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Crm;
 
-/// <summary>El asistente: la voz (sin motor de voz aquí) y las preguntas de análisis a WELBEVIO (stubs/welbevio).</summary>
+/// <summary>El asistente: abrir por el nombre, la voz (sin motor de voz aquí) y las preguntas de análisis a WELBEVIO (stubs/welbevio).</summary>
 [Collection(EmpresaDemo.Coleccion)]
 public class AsistentePruebas : PruebaConEmpresaCrm
 {
     public AsistentePruebas(EmpresaDemo demo) : base(demo) { }
+
+    /// <summary>ASI-01: «abre …» propone y abre la ventana del catálogo: la que se llama igual, si no la que empieza así, si no la que lo contiene; un código abre su ficha.</summary>
+    [AvaloniaFact]
+    public void AbreLaVentanaOLaFichaPorSuNombre()
+    {
+        var ventana = new AsistenteWindow();
+        ventana.Show();
+        ventana.FindControl<TextBox>("InputBox")!.Text = "abre clientes";
+        Dispatcher.UIThread.RunJobs();
+        var sugerida = ventana.FindControl<ListBox>("SugerenciasBox")!.ItemsSource!.Cast<CatalogoVentanasPrograma.EntradaVentanaPrograma>().First();
+        Assert.Equal("Clientes", sugerida.Clave);
+        ventana.Close();
+
+        var asistente = new InterpretePreguntasService();
+        // «amortiz» está dentro de «grupos de amortizacion», pero «amortizaciones» empieza así y gana.
+        Assert.Equal("EjecutarAmortizaciones", asistente.Interpretar("abre amortiz").Accion?.ClaveVentana);
+        Assert.Equal("CentrosCoste", asistente.Interpretar("busca coste").Accion?.ClaveVentana);
+        var ambigua = asistente.Interpretar("abre prov");
+        Assert.Null(ambigua.Accion);
+        Assert.Contains("\"Provincias\", \"Proveedores\"", ambigua.Mensaje);
+
+        var ficha = asistente.Interpretar("abre 43000001").Accion!;
+        Assert.Equal((TipoAccionAsistente.AbrirCliente, "43000001"), (ficha.Tipo, ficha.Codigo));
+    }
 
     /// <summary>ASI-03: sin el modelo de voz, escuchar dice cómo instalarlo en vez de fallar.</summary>
     [Fact]
