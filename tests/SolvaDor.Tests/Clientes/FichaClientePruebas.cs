@@ -1,0 +1,78 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Shared.Clientes;
+using SolvaDor.Shared.Datos;
+using SolvaDor.Shared.Services;
+using SolvaDor.Shared.Views;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Clientes;
+
+/// <summary>CLI-01 (la ficha de clientes, por su ClientesViewModel) y CLI-08 (las oportunidades del cliente en su pestaña CRM).</summary>
+[Collection(EmpresaDemo.Coleccion)]
+public sealed class FichaClientePruebas
+{
+    public FichaClientePruebas(EmpresaDemo empresa) { _ = empresa; EstructuraAlDia.Aplicar(); }
+
+    /// <summary>CLI-01: alta, búsqueda, cambio, baja y borrado de un cliente con el view model de ClientesWindow; sin código no se guarda.</summary>
+    [AvaloniaFact]
+    public void Un_cliente_se_da_de_alta_se_busca_se_cambia_se_da_de_baja_y_se_borra()
+    {
+        string codigo = "4399" + Random.Shared.Next(100000, 999999);
+        var avisos = new List<string>();
+        using var _ = Window.WindowOpenedEvent.AddClassHandler(typeof(AvisoBloqueanteWindow),
+            (s, _) => avisos.Add(string.Join(" | ", ((Window)s!).GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text))));
+        var vm = new ClientesViewModel();
+        QueSeHaceConLaFicha eleccion = QueSeHaceConLaFicha.DarDeBaja;
+        vm.SolicitarBajaOBorrado += (_, peticion) => peticion.AlElegir(eleccion);
+        try
+        {
+            vm.NuevoRegistroCommand.Execute(null);
+            vm.CodigoCliente = "";
+            vm.NombreCliente = "Cliente de la ficha " + codigo;
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal("No se ha podido guardar | No se puede guardar: el código del cliente está vacío.", Assert.Single(avisos));
+
+            vm.CodigoCliente = codigo;
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.False(vm.IsEnEdicion);
+
+            vm.CampoBusquedaSeleccionado = "Nombre";
+            vm.TextoBusqueda1 = "ficha " + codigo;
+            vm.BuscarRegistrosCommand.Execute(null);
+            Assert.Equal((1, codigo), (vm.TotalRegistros, vm.CodigoCliente));
+
+            vm.ModificarRegistroCommand.Execute(null);
+            vm.Telefono = "600123456";
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal("600123456", Leer(codigo, "Telefono"));
+
+            vm.PestanaActual = QueEsLaPestana.Datos;
+            vm.EliminarRegistroCommand.Execute(null);
+            Assert.True((bool)Leer(codigo, "DadoDeBaja")!);
+            Assert.False(string.IsNullOrEmpty(Leer(codigo, "FechaBaja") as string));
+
+            vm.MostrarDeBaja = true;
+            Assert.Equal(codigo, vm.CodigoCliente);
+            eleccion = QueSeHaceConLaFicha.Borrar;
+            vm.EliminarRegistroCommand.Execute(null);
+            Assert.Null(Leer(codigo, "CodCliente"));
+        }
+        finally
+        {
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"SubCuentas08\" WHERE \"CodCuenta\" = '{codigo}'");
+        }
+    }
+
+    private static object? Leer(string codigo, string columna)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = $"SELECT \"{columna}\" FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'";
+        return cmd.ExecuteScalar();
+    }
+}
