@@ -1,8 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Modules.Clientes.Views;
+using SolvaDor.Modules.Crm.Views;
 using SolvaDor.Shared.Clientes;
+using SolvaDor.Shared.Crm;
 using SolvaDor.Shared.Datos;
 using SolvaDor.Shared.Services;
 using SolvaDor.Shared.Views;
@@ -66,6 +71,48 @@ public sealed class FichaClientePruebas
             EmpresaDePrueba.Ejecutar($"DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"SubCuentas08\" WHERE \"CodCuenta\" = '{codigo}'");
         }
     }
+
+    /// <summary>CLI-08: «Nueva oportunidad» en la pestaña CRM de ClientesWindow da de alta la oportunidad del cliente y, al cerrar el CRM, sale en la lista de la pestaña.</summary>
+    [AvaloniaFact]
+    public void La_oportunidad_nueva_del_cliente_sale_en_su_pestana_crm()
+    {
+        string codigo = "4398" + Random.Shared.Next(100000, 999999);
+        EmpresaDePrueba.Ejecutar($"INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\") VALUES ('{codigo}', 'Cliente del CRM {codigo}')");
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.CampoBusquedaSeleccionado = "Nombre";
+            vm.TextoBusqueda1 = "CRM " + codigo;
+            vm.BuscarRegistrosCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(codigo, vm.CodigoCliente);
+
+            Boton(ficha, "Nueva oportunidad").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var crm = Assert.IsType<CrmOportunidadesWindow>(Assert.Single(ficha.OwnedWindows));
+            var alta = Assert.IsType<AltaRapidaOportunidadWindow>(Assert.Single(crm.OwnedWindows));
+            alta.GetLogicalDescendants().OfType<TextBox>().ElementAt(2).Text = "Reforma del almacén";
+            Boton(alta, "Aceptar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            crm.Close();
+            Dispatcher.UIThread.RunJobs();
+
+            var lista = ficha.GetLogicalDescendants().OfType<DataGrid>().Single(g => g.ItemsSource is IEnumerable<OportunidadDelListado>);
+            var oportunidad = Assert.Single(lista.ItemsSource!.Cast<OportunidadDelListado>());
+            Assert.Equal(("Reforma del almacén", codigo), (oportunidad.Titulo, oportunidad.CodCliente));
+        }
+        finally
+        {
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"CRMOportunidades\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'");
+        }
+    }
+
+    private static Button Boton(Window ventana, string rotulo) =>
+        ventana.GetLogicalDescendants().OfType<Button>().First(b =>
+            b.Content as string == rotulo || b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == rotulo));
 
     private static object? Leer(string codigo, string columna)
     {
