@@ -3,11 +3,19 @@
 // esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
 using System.Data.Common;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Bancos.Models;
 using SolvaDor.Modules.Bancos.Repositories;
 using SolvaDor.Modules.Bancos.Services;
+using SolvaDor.Modules.Bancos.Views;
 using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
+using SolvaDor.Shared.Controls;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
@@ -18,7 +26,7 @@ namespace SolvaDor.Tests.Articulos;
 /// <summary>
 /// Conciliación bancaria de la empresa de demostración (la cuenta corriente 5720000000 que siembra):
 /// cuentas propias (BAN-01), importar el extracto de demostración (BAN-02) y conciliar solo (BAN-03)
-/// con un alias (BAN-06) y una regla (BAN-07), y dividir un movimiento (BAN-05).
+/// con un alias (BAN-06) y una regla (BAN-07), conciliar a mano con un recibo (BAN-04) y dividir un movimiento (BAN-05).
 /// </summary>
 [Collection(EmpresaDemo.Coleccion)]
 public class BancosPruebas
@@ -77,6 +85,49 @@ public class BancosPruebas
         Assert.NotNull(porRegla.Asiento);
     }
 
+    /// <summary>BAN-04: un cobro del banco se concilia a mano, desde su ventana, con el recibo pendiente del cliente.</summary>
+    [AvaloniaFact]
+    public async Task Concilia_a_mano_un_cobro_con_el_recibo_pendiente_del_cliente()
+    {
+        var recibos = new AccessReciboRepository();
+        var repositorio = new AccessConciliacionBancariaRepository();
+        string marca = Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        DateTime dia = DateTime.Today.AddDays(-2);
+        // Un recibo propio, de céntimos (solo salen los que no pasan del importe del banco), de un cliente de la demostración.
+        string cliente = recibos.Buscar(true, new EfectosFiltro { EstadoCobroPago = 0, EstadoImpresion = 2 }).First(r => r.Importe > 0).CodTercero;
+        recibos.InsertarRecibosFactura(true, [new ReciboDocumento { CodTercero = cliente, NumFactura = "B4" + marca, NumRecibo = 1, Importe = 0.37m, FechaEmision = dia, FechaVencimiento = dia, CodMoneda = "EUR" }], manual: true);
+        repositorio.ImportarMovimientos(Cuenta, [Movimiento(dia, "INGRESO " + marca, 0.37m, marca)]);
+
+        var ventana = new ConciliacionBancariaWindow();
+        ventana.Show();
+        await Esperar();
+        var controles = ventana.GetLogicalDescendants();
+        controles.OfType<TextBox>().First(t => t.PlaceholderText == "texto a buscar...").Text = marca;
+        await Esperar();
+        // El usuario pulsa en la fila del movimiento y elige "Buscar factura existente".
+        var movimientos = controles.OfType<DataGrid>().First();
+        movimientos.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.None });
+        movimientos.SelectedIndex = 0;
+        controles.OfType<ComboBox>().First(c => c.ItemsSource is string[] { Length: 10 }).SelectedIndex = 1;
+
+        var buscar = ventana.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Buscar recibos pendientes"));
+        var panel = (StackPanel)buscar.Parent!;
+        panel.Children.OfType<LookupBox>().Single().Code = cliente;
+        buscar.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var candidatos = panel.Children.OfType<DataGrid>().Single();
+        candidatos.SelectedItem = candidatos.ItemsSource!.Cast<object>()
+            .Single(f => ((ReciboDocumento)f.GetType().GetProperty("Recibo")!.GetValue(f)!).NumFactura == "B4" + marca);
+        panel.Children.OfType<Button>().Single(b => Equals(b.Content, "Conciliar con el seleccionado")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ventana.Close();
+
+        var movimiento = repositorio.ObtenerMovimientos(Cuenta, dia, dia).Single(m => m.Referencia == marca);
+        Assert.Equal(EstadoConciliacion.Conciliado, movimiento.Estado);
+        Assert.Equal("B4" + marca, movimiento.NumFactura);
+        // El recibo queda cobrado (contabilizado) con el mismo asiento que el movimiento.
+        var cobrado = recibos.Buscar(true, new EfectosFiltro { CodTercero = cliente, EstadoCobroPago = 1, EstadoImpresion = 2 }).Single(r => r.NumFactura == "B4" + marca);
+        Assert.Equal(movimiento.Asiento, cobrado.Asiento);
+    }
+
     [Fact]
     public void Divide_un_cargo_en_dos_pagos_pendientes_de_identificar()
     {
@@ -95,6 +146,11 @@ public class BancosPruebas
         Assert.All(pagos, p => Assert.Equal(EstadoConciliacion.PendienteIdentificar, p.Estado));
         // Un pago que ya sale de un reparto no se vuelve a dividir.
         Assert.Throws<InvalidOperationException>(() => repositorio.DividirMovimiento(pagos[0], Cuenta, ["30", "30"], null, [null, null]));
+    }
+
+    private static async Task Esperar()
+    {
+        for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
     }
 
     private static string PrimeraSubcuenta(string grupo)
