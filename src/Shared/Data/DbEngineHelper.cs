@@ -189,11 +189,11 @@ public static class DbEngineHelper
         command.Parameters.Add(p);
     }
 
-    /// <summary>La columna como texto, compare con lo que compare y sea del tipo que sea.</summary>
+    /// <summary>La columna como texto, compare con lo que compare y sea del tipo que sea; la nula, como ''.</summary>
     public static string ExpresionTextoTolerante(string campo)
     {
         var c = ComillasSiHaceFalta(campo);
-        return EsPostgres ? "CAST(" + c + " AS TEXT)" : "CStr(" + c + ")";
+        return EsPostgres ? "COALESCE(CAST(" + c + " AS TEXT), '')" : "IIf(" + c + " Is Null, '', CStr(" + c + "))";
     }
 
     /// <summary>La columna, o 0 si es nula.</summary>

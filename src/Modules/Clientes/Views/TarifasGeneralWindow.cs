@@ -500,12 +500,13 @@ public partial class TarifasGeneralWindow : Window
         var column = fields.FirstOrDefault(f => f.Equals(field, StringComparison.OrdinalIgnoreCase));
         if (string.IsNullOrWhiteSpace(column)) return;
 
-        // An empty family or subfamily is compared as NULL or, through a tolerant expression, against
-        // '' instead of a parameter, so stored blanks and stored NULLs are handled alike; no value
-        // is added, which keeps later placeholder numbers aligned with the values list.
+        // An empty family or subfamily is compared through a tolerant expression against ''
+        // instead of a parameter, so stored blanks and stored NULLs are handled alike by that
+        // helper; no value is added, which keeps later placeholder numbers aligned with the values
+        // list.
         if (string.IsNullOrWhiteSpace(value))
         {
-            where.Add($"({C(column)} IS NULL OR {DbEngineHelper.ExpresionTextoTolerante(column)} = '')");
+            where.Add($"{DbEngineHelper.ExpresionTextoTolerante(column)} = ''");
             return;
         }
 
