@@ -86,6 +86,7 @@ public class DocumentosPruebas
         return (vm, cabecera);
     }
 
+    /// <summary>COM-01: el presupuesto de proveedor se guarda con su línea como presupuesto, no como pedido.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PresupuestoDeProveedor_SeGuardaComoPresupuestoYNoComoPedido()
     {
@@ -96,6 +97,7 @@ public class DocumentosPruebas
             c => c.Numero == presupuesto.Numero && c.Seccion == presupuesto.Seccion);
     }
 
+    /// <summary>COM-03: el albarán de proveedor mete el género en el stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlbaranDeProveedor_MeteElGeneroEnElStock()
     {
@@ -106,6 +108,7 @@ public class DocumentosPruebas
         Assert.Single(_repo.ObtenerLineas(DocumentoConfig.AlbaranProveedor, albaran));
     }
 
+    /// <summary>COM-02: el pedido de proveedor aceptado pasa a albarán y mete el stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PedidoDeProveedorAceptado_PasaAAlbaranYMeteElStock()
     {
@@ -120,6 +123,7 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran);
     }
 
+    /// <summary>COM-05: dos albaranes del mismo proveedor se facturan en una sola factura.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DosAlbaranesDeProveedor_SeFacturanEnUnaFactura()
     {
@@ -132,6 +136,7 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == factura);
     }
 
+    /// <summary>VEN-03: el albarán de cliente saca el género del stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlbaranDeCliente_SacaElGeneroDelStock()
     {
@@ -140,6 +145,7 @@ public class DocumentosPruebas
         Assert.Equal(antes - 2m, StockDe(Articulo));
     }
 
+    /// <summary>VEN-01: «Pasar a pedido» hace del presupuesto de cliente un pedido.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PresupuestoDeCliente_PasaAPedido()
     {
@@ -151,6 +157,7 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero == pedido);
     }
 
+    /// <summary>VEN-04 / VEN-03: facturar el albarán de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDeCliente_SeParaEnElAvisoDeLaLicencia()
     {
@@ -162,6 +169,7 @@ public class DocumentosPruebas
         Assert.Contains("no emite facturas de venta", error.Message);
     }
 
+    /// <summary>DOC-02: duplicar un pedido da otro con sus líneas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DuplicarUnPedido_DaOtroConSusLineas()
     {
@@ -175,6 +183,7 @@ public class DocumentosPruebas
         Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoCliente, duplicado));
     }
 
+    /// <summary>DOC-01: borrar un albarán de proveedor lo quita y devuelve el stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void BorrarUnAlbaranDeProveedor_DevuelveElStock()
     {
@@ -187,6 +196,7 @@ public class DocumentosPruebas
         Assert.DoesNotContain(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran.Numero);
     }
 
+    /// <summary>COM-06: la factura directa de proveedor se guarda por tramos de IVA.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDirectaDeProveedor_SeGuardaPorTramosDeIva()
     {
@@ -198,6 +208,7 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == numero);
     }
 
+    /// <summary>COM-07: la factura de aduanas guarda sus aranceles y su número de DUA.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDeAduanas_GuardaSusArancelesYSuDua()
     {
@@ -215,6 +226,7 @@ public class DocumentosPruebas
         Assert.Equal("26ES00281110000001", cmd.ExecuteScalar());
     }
 
+    /// <summary>COM-06: sin código de proveedor, la factura directa dice que falta.</summary>
     [Fact]
     public void FacturaDirectaSinProveedor_DiceQueFaltaSuCodigo()
     {
@@ -223,6 +235,7 @@ public class DocumentosPruebas
         Assert.Equal("No se puede crear la factura: falta el código de proveedor.", error.Message);
     }
 
+    /// <summary>COM-04 / DOC-04: deshacer una factura de proveedor contabilizada se para y pide descontabilizarla antes.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DeshacerUnaFacturaDeProveedorContabilizada_SeParaYDiceQueSeDescontabilicePrimero()
     {
@@ -235,6 +248,7 @@ public class DocumentosPruebas
         Assert.Contains("contabiliz", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>VEN-05: facturar varios albaranes de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturarVariosAlbaranesDeCliente_SeParaEnElAvisoDeLaLicencia()
     {
@@ -246,6 +260,7 @@ public class DocumentosPruebas
         Assert.Contains("no emite facturas de venta", error.Message);
     }
 
+    /// <summary>VEN-07: cobrar una venta del TPV dice que esta edición no emite tickets.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void CobrarUnaVentaDelTpv_DiceQueEstaEdicionNoEmiteTickets()
     {
@@ -254,6 +269,7 @@ public class DocumentosPruebas
         Assert.Contains(vm.ProblemasParaCobrarTpv(), p => p.Contains("no emite facturas de venta (ni tickets)"));
     }
 
+    /// <summary>DOC-06: la rentabilidad de un pedido suma el bruto de sus líneas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void RentabilidadDeUnPedido_SumaElBrutoDeSusLineas()
     {
@@ -262,6 +278,7 @@ public class DocumentosPruebas
         Assert.Equal(10m, vm.CalcularRentabilidad().PvBruto);
     }
 
+    /// <summary>COM-10: los pedidos bajo mínimos crean el pedido del proveedor propuesto con sus líneas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PedidosBajoMinimos_CreanElPedidoDelProveedorPropuesto()
     {
@@ -278,6 +295,7 @@ public class DocumentosPruebas
         _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
     }
 
+    /// <summary>COM-02 / DOC-01: la ventana del pedido de proveedor se abre con su documento y sus líneas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaVentanaDelPedidoDeProveedorSeAbreConSuDocumentoYSusLineas()
     {
@@ -308,6 +326,7 @@ public class DocumentosPruebas
         Lineas = [new() { Descripcion = "Material", Cantidad = 1, PrecioUnitarioSinImpuestos = 50m, BaseImponibleLinea = 50m, TipoIva = 21m }],
     }).Xml;
 
+    /// <summary>COM-09: la Facturae de un proveedor conocido se importa como su factura.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaFacturaeDeUnProveedorConocidoSeImportaComoSuFactura()
     {
@@ -338,6 +357,7 @@ public class DocumentosPruebas
         del.ExecuteNonQuery();
     }
 
+    /// <summary>COM-09: la Facturae de un NIF que no es proveedor no se importa.</summary>
     [Fact]
     public void LaFacturaeDeUnNifQueNoEsProveedorNoSeImporta()
     {
@@ -347,6 +367,7 @@ public class DocumentosPruebas
         Assert.False(preparacion.PuedeConfirmar);
     }
 
+    /// <summary>DOC-05: el pago a cuenta del pedido pide su importe y se contabiliza con su asiento.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task UnPagoACuentaDelPedidoSeContabilizaConSuAsiento()
     {
@@ -360,6 +381,7 @@ public class DocumentosPruebas
         Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
     }
 
+    /// <summary>DOC-07: rectificar una factura lee sus tramos y se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task RectificarUnaFacturaDeLaDemostracion_SeParaEnElAvisoDeLaLicencia()
     {
@@ -376,6 +398,7 @@ public class DocumentosPruebas
         Assert.Contains("no emite facturas de venta", error.Message);
     }
 
+    /// <summary>DOC-07: una rectificativa no se rectifica.</summary>
     [Fact]
     public void UnaRectificativaNoSeRectifica()
     {
@@ -384,6 +407,7 @@ public class DocumentosPruebas
         Assert.False(string.IsNullOrWhiteSpace(error.Message));
     }
 
+    /// <summary>VEN-02: el pedido de cliente servido pasa a albarán y saca el stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PedidoDeClienteServido_PasaAAlbaranYSacaElStock()
     {
@@ -396,6 +420,7 @@ public class DocumentosPruebas
         Assert.Equal(antes - 2m, StockDe(Articulo));
     }
 
+    /// <summary>VEN-08: la ventana de facturar tickets no deja emitir sin cliente.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaVentanaDeFacturarTicketsNoDejaEmitirSinCliente()
     {
@@ -412,6 +437,7 @@ public class DocumentosPruebas
         }
     }
 
+    /// <summary>COM-11: numerar las facturas de proveedor sin número inicial lo pide.</summary>
     [Fact]
     public void NumerarFacturasDeProveedor_SinNumeroInicialLoPide()
     {
@@ -419,4 +445,5 @@ public class DocumentosPruebas
         vm.AceptarCommand.Execute(null);
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
+
 }
