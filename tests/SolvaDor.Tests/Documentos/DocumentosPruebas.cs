@@ -66,6 +66,17 @@ public class DocumentosPruebas
         return Convert.ToDecimal(cmd.ExecuteScalar());
     }
 
+    private static void Ejecutar(string sql, params string[] valores)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(sql);
+        for (int i = 0; i < valores.Length; i++)
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i + 1), valores[i]);
+        cmd.ExecuteNonQuery();
+    }
+
     /// <summary>Un documento nuevo con una línea, como en la pantalla: Nuevo, línea, Aceptar línea, Aceptar.</summary>
     private static (DocumentoViewModel Vm, DocumentoCabecera Cabecera) Crear(DocumentoConfig config, string tercero, decimal cantidad)
     {
@@ -446,4 +457,57 @@ public class DocumentosPruebas
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
 
+    /// <summary>VEN-06: la factura directa de cliente se para en el aviso de la edición gratuita y no deja factura.</summary>
+    [Fact]
+    public void FacturaDirectaDeCliente_SeParaEnElAvisoDeLaLicencia()
+    {
+        var error = Assert.Throws<InvalidOperationException>(() => _repo.CrearFacturaDirecta(false, Cliente, "0", DateTime.Today,
+            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], null, null, null, null));
+
+        Assert.Contains("no emite facturas de venta", error.Message);
+        Assert.Empty(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaCliente, Cliente));
+    }
+
+    /// <summary>DOC-09: el pedido se imprime con el impreso de su sección y su tipo (tabla Documentos) y sale su PDF.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task ImprimirUnPedido_SaleConElImpresoDeSuSeccion()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoCliente, Cliente, 1);
+
+        var pdf = await SolvaDor.Modules.Documentos.Services.DocumentoImpresionLegacyService.GenerarPdfSinVentanaAsync(
+            "Pedido Cliente", pedido.Numero.ToString(), pedido.Seccion, Cliente);
+
+        Assert.Null(pdf.Problema);
+        Assert.StartsWith("%PDF", System.Text.Encoding.Latin1.GetString(pdf.Bytes, 0, 4));
+    }
+
+    /// <summary>
+    /// VF-03: en una factura de cliente con su registro y su XML guardados, «Ver lo que se registra» y «Guardar XML del
+    /// registro» se ven, y los dos dan el aviso de la edición gratuita: no prepara el registro ni entrega su XML.
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LoQueSeRegistraYElXmlDeUnaFactura_DanElAvisoDeLaEdicionGratuita()
+    {
+        const string numeroOficial = "VF03-PRUEBA-1";
+        Ejecutar("INSERT INTO \"VenFacturas\" (\"CodCliente\", \"NumFactura\", \"Seccion\", \"FechaFactura\", \"NombreFiscal\", \"Total\", \"NumSerieFactura\") " +
+            "VALUES (?, 990301, '0', CURRENT_DATE, 'Cliente de las pruebas', 121, ?); " +
+            "INSERT INTO \"RegistrosOficiales\" (\"Entorno\", \"TipoRegistro\", \"NumSerieFactura\", \"Estado\", \"Xml\") VALUES ('Pruebas', 'Alta', ?, 'Enviado', '<RegistroAlta/>')",
+            Cliente, numeroOficial, numeroOficial);
+        try
+        {
+            var vm = new DocumentoViewModel(DocumentoConfig.FacturaCliente, Cliente);
+            var (xml, motivo) = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorsOficialesRepository().XmlDelAlta(vm.NumeroOficialCrudo);
+
+            Assert.Equal(numeroOficial, vm.NumeroOficialCrudo);
+            Assert.True(vm.MostrarBotonVerRegistro && vm.MostrarBotonGuardarXmlRegistro);
+            Assert.StartsWith("Esta es la edición gratuita de DorneMex", vm.TextoDeLoQueSeVaARegistrar());
+            Assert.Equal("", xml);
+            Assert.StartsWith("Esta es la edición gratuita de DorneMex", motivo);
+        }
+        finally
+        {
+            Ejecutar("DELETE FROM \"RegistrosOficiales\" WHERE \"NumSerieFactura\" = ?; DELETE FROM \"VenFacturas\" WHERE \"CodCliente\" = ?",
+                numeroOficial, Cliente);
+        }
+    }
 }
