@@ -1,0 +1,242 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Modules.Clientes.Views;
+using SolvaDor.Modules.Contabilidad.Models;
+using SolvaDor.Modules.Contabilidad.Repositories;
+using SolvaDor.Modules.Contabilidad.Views;
+using SolvaDor.Modules.Documentos.Repositories;
+using SolvaDor.Modules.Proveedores.Models;
+using SolvaDor.Modules.Proveedores.Repositories;
+using SolvaDor.Modules.Proveedores.ViewModels;
+using SolvaDor.Modules.Proveedores.Views;
+using SolvaDor.Shared.Clientes;
+using SolvaDor.Shared.Contabilidad;
+using SolvaDor.Shared.Controls;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Datos;
+using SolvaDor.Shared.Repositories;
+using SolvaDor.Shared.Services;
+using SolvaDor.Shared.ViewModels;
+using SolvaDor.Tests.Clientes;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Proveedores;
+
+/// <summary>
+/// La ficha de proveedores (ProveedoresViewModel, ProveedoresWindow) sobre la empresa de demostración,
+/// con proveedores propios de cada prueba (4009……), que se quitan al acabar.
+/// </summary>
+[Collection(EmpresaDemo.Coleccion)]
+public sealed class ProveedoresPruebas
+{
+    public ProveedoresPruebas(EmpresaDemo empresa) { _ = empresa; EstructuraAlDia.Aplicar(); }
+
+    /// <summary>Un código de proveedor propio, que es también su subcuenta (10 dígitos, 400…).</summary>
+    private static string Codigo() => "4009" + Random.Shared.Next(100000, 999999);
+
+    /// <summary>«Nuevo» en la ficha, «Proveedor» en el diálogo del tipo, código y nombre, y «Aceptar».</summary>
+    private static ProveedoresViewModel FichaConProveedorNuevo(string codigo, string nombre)
+    {
+        var vm = new ProveedoresViewModel();
+        vm.SolicitarTipoNuevoProveedor += (_, _) => vm.ContinuarNuevoRegistroConPrefijo("40");
+        vm.NuevoRegistroCommand.Execute(null);
+        vm.CodigoProveedor = codigo;
+        vm.NombreProveedor = nombre;
+        vm.AceptarEdicionCommand.Execute(null);
+        return vm;
+    }
+
+    private static object? Dato(string tabla, string campo, string donde, string valor)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = $"SELECT {DbEngineHelper.Comillas(campo)} FROM {DbEngineHelper.Comillas(tabla)} " +
+                          $"WHERE {DbEngineHelper.Comillas(donde)} = {DbEngineHelper.Placeholder(1)}";
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), valor);
+        return cmd.ExecuteScalar();
+    }
+
+    /// <summary>Quita lo que deja una prueba con su proveedor: asientos, facturas, fichas de inmovilizado, su 523, sus direcciones y el proveedor.</summary>
+    private static void Limpiar(string codigo, string nombre)
+    {
+        var asientos = new AccessAsientoRepository();
+        foreach (var f in new AccessProveedorDocumentoRepository().ObtenerDocumentos(codigo, ProveedorDocumentoFiltro.FacturasTodas, null, null, ""))
+            if (new AccessInmovilizadoRepository().LeerFacturaDeProveedor(codigo, f.Numero, f.Seccion) is { TieneAsiento: true } leida)
+                asientos.EliminarAsiento(new AsientoCabecera { FechaAsiento = leida.FechaAsiento!.Value, Asiento = leida.Asiento, Seccion = leida.Seccion });
+        using (var cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            foreach (var (tabla, campo, valor) in new[] { ("ComFacturas", "CodProveedor", codigo), ("ComRecibos", "CodProveedor", codigo),
+                         ("I_Amortizacion", "Proveedor", codigo), ("SubCuentas08", "Titulo", nombre), ("Direcciones", "CodCliente", codigo) })
+            {
+                using var borrar = cn.CreateCommand();
+                borrar.CommandText = $"DELETE FROM {DbEngineHelper.Comillas(tabla)} WHERE {DbEngineHelper.Comillas(campo)} = {DbEngineHelper.Placeholder(1)}";
+                DbEngineHelper.AgregarParametro(borrar, DbEngineHelper.NombreParametro(1), valor);
+                borrar.ExecuteNonQuery();
+            }
+        }
+        if (Dato("Proveedores", "CodProveedor", "CodProveedor", codigo) is not null)
+            new AccessTerceroRepository().Borrar(QueEsUnTercero.Proveedor, codigo);
+    }
+
+    /// <summary>PRO-01: el proveedor se crea, se modifica, se busca, se da de baja y se borra desde su ficha.</summary>
+    [AvaloniaFact]
+    public void Un_proveedor_se_crea_se_modifica_se_busca_se_da_de_baja_y_se_borra()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        try
+        {
+            string? aviso = null;
+            PeticionBajaOBorrado? pregunta = null;
+            vm.SolicitarAvisoDeTercero += (_, m) => aviso = m;
+            vm.SolicitarBajaOBorrado += (_, p) => pregunta = p;
+            Assert.Equal(nombre, Dato("Proveedores", "NombreFiscal", "CodProveedor", codigo));
+            Assert.Equal(nombre, Dato("SubCuentas08", "Titulo", "CodCuenta", codigo));
+
+            vm.ModificarRegistroCommand.Execute(null);
+            vm.Telefono = "600111222";
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal("600111222", Dato("Proveedores", "Telefono", "CodProveedor", codigo));
+
+            vm.MostrarDeBaja = true;
+            vm.TextoBusqueda1 = nombre;                     // el campo de búsqueda es «Nombre»
+            vm.BuscarRegistrosCommand.Execute(null);
+            Assert.Equal(codigo, Assert.Single(vm.ProveedorGridRows).GetString("CodProveedor"));
+
+            vm.PestanaActual = QueEsLaPestana.Datos;      // la baja se pide desde la pestaña de datos
+            vm.EliminarRegistroCommand.Execute(null);
+            pregunta!.AlElegir(QueSeHaceConLaFicha.DarDeBaja);
+            Assert.Equal(true, Dato("Proveedores", "DadoDeBaja", "CodProveedor", codigo));
+            Assert.True(vm.DadoDeBaja);
+
+            vm.EliminarRegistroCommand.Execute(null);
+            Assert.Contains(QueSeHaceConLaFicha.Borrar, pregunta.Opciones);
+            pregunta.AlElegir(QueSeHaceConLaFicha.Borrar);
+            Assert.Null(Dato("Proveedores", "CodProveedor", "CodProveedor", codigo));
+            Assert.Null(Dato("SubCuentas08", "CodCuenta", "CodCuenta", codigo));
+
+            // Con la búsqueda ya sin nadie, «Borrar» no tiene a quién: lo dice y no toca nada.
+            Assert.Empty(vm.ProveedorGridRows);
+            vm.EliminarRegistroCommand.Execute(null);
+            Assert.Equal("No hay ningún proveedor guardado que borrar.", aviso);
+        }
+        finally { Limpiar(codigo, nombre); }
+    }
+
+    /// <summary>
+    /// PRO-02: el botón «Direcciones» de la ficha del proveedor abre la ventana de direcciones de
+    /// clientes con él; la dirección que se da de alta allí queda a nombre del proveedor.
+    /// </summary>
+    [AvaloniaFact]
+    public void La_direccion_dada_de_alta_desde_la_ficha_queda_a_nombre_del_proveedor()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        try
+        {
+            var ficha = new ProveedoresWindow { DataContext = vm };
+            ficha.Show();
+            ficha.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Direcciones")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var ventana = Assert.Single(ficha.OwnedWindows.OfType<DireccionesClienteWindow>());
+            var direcciones = (DireccionesClienteViewModel)ventana.DataContext!;
+            Assert.Equal("Proveedor:", direcciones.EtiquetaEntidad);
+
+            direcciones.NuevoRegistroCommand.Execute(null);
+            direcciones.CodDireccion = "2";
+            direcciones.Direccion = "Polígono Norte, nave 4";
+            direcciones.AceptarEdicionCommand.Execute(null);
+            ventana.Close();
+            ficha.Close();
+
+            var guardada = Assert.Single(new AccessDireccionClienteRepository().ObtenerPorCliente(codigo));
+            Assert.Equal("Polígono Norte, nave 4", guardada.Direccion);
+            Assert.Null(Dato("Clientes", "CodCliente", "CodCliente", codigo));
+        }
+        finally { Limpiar(codigo, nombre); }
+    }
+
+    /// <summary>
+    /// PRO-04: la factura marcada en la ficha del proveedor pasa a inmovilizado por su ventana: una
+    /// cuenta del bien que no es del grupo 2 no se deja pasar; con la 21… el asiento va al bien y a la
+    /// 523, la factura queda marcada y se crea la ficha del bien.
+    /// </summary>
+    [AvaloniaFact]
+    public void La_factura_del_proveedor_pasa_a_inmovilizado_con_su_ficha_y_su_523()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        try
+        {
+            var (nOrden, _) = new AccessDocumentoRepository().CrearFacturaDirecta(true, codigo, "0", DateTime.Today,
+                [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 1000m, Cuota = 210m }], "INM-" + codigo, null, null, null);
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasTodas;
+            vm.ActualizarSeleccionMultipleDocumentosProveedor([Assert.Single(vm.DocumentosProveedor)]);
+            var marcada = vm.LaFacturaParaInmovilizado()!;
+            var repo = new AccessInmovilizadoRepository();
+            Assert.True(repo.TieneSitioParaLasFacturasDeInmovilizado());
+            var factura = repo.LeerFacturaDeProveedor(marcada.CodProveedor, marcada.Numero, marcada.Seccion)!;
+            Assert.Equal("", AccessInmovilizadoRepository.PorQueNoSePuedePasar(factura));
+
+            var ventana = new FacturaAInmovilizadoWindow(repo, factura);
+            ventana.Show();
+            var cuentaDelBien = ventana.GetLogicalDescendants().OfType<LookupBox>().First();
+            var pasar = ventana.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Pasar a inmovilizado");
+            cuentaDelBien.Code = "6290000000";
+            Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("la cuenta del bien tiene que ser de inmovilizado (21…)") == true);
+            Assert.False(pasar.IsEnabled);
+
+            cuentaDelBien.Code = "2170000000";
+            ventana.GetLogicalDescendants().OfType<TextBox>().Single(t => t.MaxLength == 30).Text = "Ordenador de pruebas";
+            pasar.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            var cuenta523 = (string)Dato("ComFacturas", AccessInmovilizadoRepository.ColCuenta523DeLaFactura, "CodProveedor", codigo)!;
+            Assert.StartsWith("523", cuenta523);
+            var bien = Assert.Single(repo.ObtenerActivos(), a => a.Proveedor.Trim() == codigo);
+            Assert.Equal(nOrden.ToString(), bien.NOrdenFactura.Trim());
+            Assert.Equal(1000m, bien.ImpCompra);
+            var apuntes = new AccessAsientoRepository().ObtenerApuntes(factura.FechaAsiento!.Value, factura.Asiento, factura.Seccion);
+            Assert.Equal(1000m, apuntes.Where(a => a.CodCuenta.Trim() == "2170000000").Sum(a => a.CantidadD));
+            Assert.Equal(1210m, apuntes.Where(a => a.CodCuenta.Trim() == cuenta523).Sum(a => a.CantidadH));
+            Assert.DoesNotContain(apuntes, a => a.CodCuenta.Trim() == codigo);
+        }
+        finally { Limpiar(codigo, nombre); }
+    }
+
+    /// <summary>
+    /// PRO-05: el IVA de una factura contabilizada deja de deducirse: la factura queda marcada y su
+    /// asiento lleva el IVA del 472 al gasto.
+    /// </summary>
+    [AvaloniaFact]
+    public void El_iva_de_la_factura_deja_de_deducirse_y_pasa_al_gasto()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        FichaConProveedorNuevo(codigo, nombre);
+        try
+        {
+            var (nOrden, _) = new AccessDocumentoRepository().CrearFacturaDirecta(true, codigo, "0", DateTime.Today,
+                [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "IVA-" + codigo, null, null, null);
+            var repo = new AccessIvaNoDeducibleRepository();
+            Assert.True(repo.TieneSitio());
+            var factura = new AccessInmovilizadoRepository().LeerFacturaDeProveedor(codigo, nOrden.ToString(), "0")!;
+            Assert.False(ReglasIvaNoDeducible.NoDeduce(factura.IvaNoDeducible));
+
+            decimal movido = repo.Cambiar(factura, ReglasIvaNoDeducible.NoDeduce(factura.IvaNoDeducible));
+
+            Assert.Equal(21m, movido);
+            var marcada = new AccessInmovilizadoRepository().LeerFacturaDeProveedor(codigo, nOrden.ToString(), "0")!;
+            Assert.True(ReglasIvaNoDeducible.NoDeduce(marcada.IvaNoDeducible));
+            var apuntes = new AccessAsientoRepository().ObtenerApuntes(factura.FechaAsiento!.Value, factura.Asiento, factura.Seccion);
+            Assert.DoesNotContain(apuntes, a => a.CodCuenta.Trim().StartsWith("472"));
+            Assert.Equal(121m, apuntes.Where(a => a.CodCuenta.Trim().StartsWith('6')).Sum(a => a.CantidadD));
+        }
+        finally { Limpiar(codigo, nombre); }
+    }
+}
