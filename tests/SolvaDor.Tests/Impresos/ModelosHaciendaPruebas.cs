@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SolvaDor.Tests.Impresos;
 
-/// <summary>HAC-01..04: las cifras de los modelos a partir de facturas emitidas y recibidas.</summary>
+/// <summary>HAC-01, HAC-02, HAC-03 y HAC-04: las cifras de los modelos a partir de facturas emitidas y recibidas.</summary>
 public class ModelosHaciendaPruebas
 {
     private static FacturaFiscal Factura(string tercero, string nif, decimal baseImponible, decimal porcIva, decimal irpf = 0m, string fecha = "2026-02-10")
@@ -54,5 +54,23 @@ public class ModelosHaciendaPruebas
         Assert.Equal("C1", Assert.Single(r.Clientes).CodTercero);
         Assert.Equal(4840m, r.ImporteTotalAnual);
         Assert.All(r.LineasRegistro, l => Assert.Equal(500, l.Length));
+    }
+
+    [Fact]
+    public void Modelo390_los_trimestres_suman_el_anyo_y_una_factura_fuera_de_ellos_se_avisa()
+    {
+        var vacio = new Modelo390CalculoService.FacturasDePeriodo(Array.Empty<FacturaFiscal>(), Array.Empty<FacturaFiscal>());
+        var primero = new Modelo390CalculoService.FacturasDePeriodo(new[] { Factura("C1", "B11111111", 1000m, 21m) }, Array.Empty<FacturaFiscal>());
+        var tercero = new Modelo390CalculoService.FacturasDePeriodo(new[] { Factura("C2", "B22222222", 200m, 10m, fecha: "2026-08-10") }, Array.Empty<FacturaFiscal>());
+        var anyo = new Modelo390CalculoService.FacturasDePeriodo(primero.Venta.Concat(tercero.Venta).ToList(), Array.Empty<FacturaFiscal>());
+
+        var r = Modelo390CalculoService.Calcular("2026", new[] { primero, vacio, tercero, vacio }, anyo);
+        Assert.True(r.Cuadra);
+        Assert.Equal(230m, r.CuotaDevengadaAnual);
+
+        // El tercer trimestre se queda sin su factura: el año ya no cuadra con los trimestres.
+        var mal = Modelo390CalculoService.Calcular("2026", new[] { primero, vacio, vacio, vacio }, anyo);
+        Assert.False(mal.Cuadra);
+        Assert.Contains(mal.Incidencias, i => i.Mensaje.Contains("fuera de los cuatro trimestres"));
     }
 }

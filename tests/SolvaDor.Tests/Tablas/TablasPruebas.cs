@@ -16,7 +16,7 @@ namespace SolvaDor.Tests.Tablas;
 public class TablasPruebas : PruebaEnEmpresaTablas
 {
 
-    /// <summary>TAB-03/05..08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa.</summary>
+    /// <summary>TAB-03, TAB-05, TAB-06, TAB-07 y TAB-08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa.</summary>
     [Fact]
     public async Task TablaGeneralAltaLecturaYClaveRepetida()
     {
