@@ -153,6 +153,25 @@ public sealed class AnaliticaPruebas
         Assert.Contains(pendientes, a => a.Asiento == 901 && a.CodCuenta == "6260001");
     }
 
+    // ANA-02: la fecha analítica se pone en bloque (Apuntes.FechaAnalitica) y el apunte pasa al mes nuevo.
+    [Fact]
+    public void LaFechaAnaliticaSePoneEnBloque()
+    {
+        var repo = Empresa();
+        repo.GuardarElInterruptor(true);
+        Centro(repo, "CA", TipoDeCentro.Principal);
+        new AccessAsientoRepository().GuardarAsiento(new AsientoCabecera { FechaAsiento = new DateTime(2022, 11, 20), Asiento = 2201, Seccion = "0", Tipo = "" },
+        [
+            new ApunteLinea { CodCuenta = "6290001", Descripcion = "Factura de diciembre", CantidadD = 40m, CentroCoste = "CA" },
+            new ApunteLinea { CodCuenta = "5720001", Descripcion = "Banco", CantidadH = 40m },
+        ], esNuevo: true);
+
+        var cambiados = repo.PonerLaFechaAnaliticaEnMasa("1", "CA", "6290001", new DateTime(2022, 11, 1), new DateTime(2022, 11, 30), new DateTime(2022, 12, 1));
+        Assert.Equal(1, cambiados);
+        Assert.Equal(new DateTime(2022, 12, 1), new AccessAsientoRepository().ObtenerApuntes(new DateTime(2022, 11, 20), 2201, "0").Single(a => a.CodCuenta == "6290001").FechaAnalitica);
+        Assert.Contains(repo.ImputacionesDelPeriodo(new DateTime(2022, 12, 1), new DateTime(2022, 12, 31), "1"), i => i.Asiento == 2201 && i.CodCentro == "CA");
+    }
+
     // ANA-04 y ANA-10: lo imputado a un centro sale en el resultado por centro y en su tarjeta del panel, contra el año anterior.
     [Fact]
     public void ElResultadoPorCentroYSuTarjeta()

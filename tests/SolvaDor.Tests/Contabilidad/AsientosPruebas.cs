@@ -51,6 +51,16 @@ public sealed class AsientosPruebas
         Assert.Equal(100m, repo.ObtenerSaldoCuenta("6280001"));
     }
 
+    // CON-02: una cuenta del plan contable se guarda con su título de situación (Cuentas08.TituloSituacion).
+    [Fact]
+    public void UnaCuentaDelPlanSeGuardaConSuSituacion()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        repo.GuardarCuenta(new CuentaContable { CodCuenta = "627", Titulo = "Publicidad", TituloSituacion = "Otros gastos de explotación", DebeHaber = "D", CuentaExplotacion = true }, esNuevo: true);
+        Assert.Contains(repo.ObtenerCuentas(), c => c.CodCuenta == "627" && c.TituloSituacion == "Otros gastos de explotación");
+    }
+
     // CON-04: un concepto contable se guarda y se lee.
     [Fact]
     public void UnConceptoSeGuarda()
