@@ -457,6 +457,26 @@ public class DocumentosPruebas
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
 
+    /// <summary>COM-11: numerar las facturas de proveedor de unas fechas les pone el número de orden desde el inicial.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void NumerarFacturasDeProveedor_LesPoneElNumeroDeOrdenDesdeElInicial()
+    {
+        var fecha = new DateTime(2019, 2, 3);
+        _repo.CrearFacturaDirecta(true, Proveedor, "0", fecha,
+            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "NUM-PRUEBA-1", null, null, null);
+        var vm = new NumerarFacturasProveedorViewModel { FechaDesde = fecha, FechaHasta = fecha, SoloSinNumero = false, NumeroOrdenInicial = "880001" };
+
+        vm.AceptarCommand.Execute(null);
+
+        Assert.True(vm.UltimoResultadoOk, vm.Mensaje);
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders("SELECT \"NOrden\" FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NumFactura\" = 'NUM-PRUEBA-1'");
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), Proveedor);
+        Assert.Equal("880001", cmd.ExecuteScalar());
+    }
+
     /// <summary>VEN-06: la factura directa de cliente se para en el aviso de la edición gratuita y no deja factura.</summary>
     [Fact]
     public void FacturaDirectaDeCliente_SeParaEnElAvisoDeLaLicencia()

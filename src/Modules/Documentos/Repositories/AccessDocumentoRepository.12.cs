@@ -299,11 +299,11 @@ namespace SolvaDor.Modules.Documentos.Repositories
             var columns = ObtenerCamposTabla(dbConn, table);
             var fecha = ResolverCampoOpcional(columns, "FechaFactura");
             var norden = ResolverCampoOpcional(columns, "NOrden");
-            var numProv = ResolverCampoOpcional(columns, "NFactura");
+            var numProv = ResolverCampoOpcional(columns, "NFactura", "NumFactura");
             var numCliente = ResolverCampoOpcional(columns, "NumFactura");
             var seccionCol = ResolverCampoOpcional(columns, "Seccion", "Sección");
-            // NFactura is required because the updates are keyed on it. NumCliente and the section
-            // are optional.
+            // The supplier's number (NFactura, or NumFactura where there is none) is required because the
+            // updates are keyed on it. NumCliente and the section are optional.
             if (fecha == null || norden == null || numProv == null)
             {
                 throw new InvalidOperationException("No se han encontrado los campos FechaFactura/NOrden/NFactura en ComFacturas.");
