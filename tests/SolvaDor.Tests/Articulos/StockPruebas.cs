@@ -61,6 +61,8 @@ public class StockPruebas
         try
         {
             Assert.Equal(fila.CodArticulo, vm.SelectedStock!.CodArticulo);
+            // Cambiar el mínimo no toca el stock actual que se guardó con él.
+            Assert.Equal(Decimal(fila.StockActual), StockEn(new AccessStockRepository(), fila.CodArticulo, fila.CodAlmacen));
             Assert.True(vm.BajoMinimos);
             Assert.False(string.IsNullOrWhiteSpace(vm.BajoMinimosText));
         }
@@ -80,6 +82,24 @@ public class StockPruebas
         Assert.False(string.IsNullOrWhiteSpace(aviso));
         Assert.True(vm.IsEditing);
         Assert.Equal(filas, vm.Rows.Count);
+    }
+
+    /// <summary>ART-02: la regularización deja el recuento en el almacén y el seguimiento de stock suma ese mismo stock.</summary>
+    [Fact]
+    public void Regulariza_el_stock_y_el_seguimiento_suma_lo_mismo()
+    {
+        var repositorio = new AccessStockRepository();
+        var fila = repositorio.ObtenerTodos().First(s => Decimal(s.StockActual) > 0);
+        decimal otros = repositorio.ObtenerPorArticulo(fila.CodArticulo)
+            .Where(s => s.CodAlmacen != fila.CodAlmacen).Sum(s => Decimal(s.StockActual));
+        decimal recuento = Decimal(fila.StockActual) + 1.5m;
+
+        repositorio.Regularizar(fila.CodArticulo, fila.CodAlmacen, null, recuento);
+
+        Assert.Equal(recuento, StockEn(repositorio, fila.CodArticulo, fila.CodAlmacen));
+        Assert.Contains(repositorio.ObtenerMovimientos(fila.CodArticulo), m => m.TipoDocumento == "Regularización" && m.Cantidad == 1.5m);
+        // Lo que enseña SeguimientoStockWindow: el total de todos los almacenes.
+        Assert.Equal(recuento + otros, repositorio.ObtenerTotalesCombinados(fila.CodArticulo).StockActual);
     }
 
     private static decimal StockEn(AccessStockRepository repositorio, string codArticulo, string codAlmacen) =>

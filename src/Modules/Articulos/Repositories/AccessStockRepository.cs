@@ -953,7 +953,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                 }
 
                 // NULL, a missing column or a conversion error all return the fallback.
-                return Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture)?.Trim() ?? fallback;
+                return Convert.ToString(reader.GetValue(ordinal), CultureInfo.GetCultureInfo("es-ES"))?.Trim() ?? fallback;
             }
             catch
             {
