@@ -41,6 +41,26 @@ public class ArticulosPruebas
         Assert.Equal(codigo, vm.CodigoArticulo);
     }
 
+    /// <summary>ART-01: al modificar la ficha, la descripción nueva se guarda en la tabla de artículos.</summary>
+    [AvaloniaFact]
+    public void Modifica_la_descripcion_de_un_articulo_y_queda_guardada()
+    {
+        var vm = new ArticulosViewModel();
+        string codigo = "PRD" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        vm.NuevoRegistroCommand.Execute(null);
+        vm.CodigoArticulo = codigo;
+        vm.NombreArticulo = "Descripción de alta";
+        vm.AceptarEdicionCommand.Execute(null);
+
+        vm.ModificarRegistroCommand.Execute(null);
+        vm.NombreArticulo = "Descripción cambiada";
+        vm.AceptarEdicionCommand.Execute(null);
+
+        Assert.False(vm.IsEnEdicion);
+        var guardado = new AccessArticuloRepository().ObtenerTodos().Single(a => a.Codigo.Trim() == codigo);
+        Assert.Equal("Descripción cambiada", guardado.Nombre);
+    }
+
     [Fact]
     public void Un_articulo_lleva_otro_como_materia_prima_una_sola_vez()
     {

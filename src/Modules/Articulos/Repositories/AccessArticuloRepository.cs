@@ -441,6 +441,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
         /// </summary>
         public void ActualizarArticuloCompleto(
             string codArticuloOriginal,
+            string nombreArticulo,
 
             string codTipoArticulo,
             string codFamilia,
@@ -641,6 +642,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                         List<object?> values = new List<object?>();
                         List<string> camposActualizados = new List<string>();
 
+                        AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "Descripcion", "NombreArticulo" }, nombreArticulo, campoSuReferencia);
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "TipoArticulo", "CodTipoArticulo", "CodTipo" }, codTipoArticulo, campoSuReferencia);
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "CodFamilia" }, codFamilia, campoSuReferencia);
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "CodSubFamil", "CodSubFamilia", "CodSubFam" }, codSubFamilia, campoSuReferencia);

@@ -65,11 +65,12 @@ public interface IArticuloRepository
         string codCentroCoste = "");
 
     /// <summary>
-    /// codArticuloOriginal identifies the record to update, and this signature takes no new code or
-    /// name, so those fields are not changed through this call.
+    /// codArticuloOriginal identifies the record to update; the code itself is not changed through
+    /// this call.
     /// </summary>
     void ActualizarArticuloCompleto(
         string codArticuloOriginal,
+        string nombreArticulo,
         string codTipoArticulo,
         string codFamilia,
         string codSubFamilia,

@@ -975,7 +975,7 @@ public partial class ArticulosViewModel
 
         // The update is keyed by the original code.
         _articuloRepository.ActualizarArticuloCompleto(
-            _codArticuloOriginal, CodTipoArticulo, CodFamilia, CodSubFamilia, CodProveedor, CodIva,
+            _codArticuloOriginal, NombreArticulo, CodTipoArticulo, CodFamilia, CodSubFamilia, CodProveedor, CodIva,
             CodArticuloProveedor, TipoUnidad, UnidadBulto, Peso, Volumen, Comision, EcoTasa,
             CodMercanciaIntrastat, CodNatAdicCombIntrastat, CodAcabado, CodLibre, CodLibre1, CodLibre2, CodLibre3,
             PrecioCoste, PrecioCosteMedio, PrecioVentaMedio,
