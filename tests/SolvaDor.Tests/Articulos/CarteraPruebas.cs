@@ -70,6 +70,33 @@ public class CarteraPruebas
         ventana.Close();
     }
 
+    /// <summary>CAR-04: la transferencia de la Norma 34.14 lleva la provincia del código postal del proveedor.</summary>
+    [Fact]
+    public void Norma_3414_pone_la_provincia_del_codigo_postal_del_proveedor()
+    {
+        string proveedor = Valor($"SELECT T.{Q("CodProveedor")} FROM {Q("Proveedores")} T JOIN {Q("Direcciones")} D ON T.{Q("CodProveedor")} = D.{Q("CodCliente")} AND T.{Q("CodDireccion")} = D.{Q("CodDireccion")} WHERE D.{Q("CodPostal")} NOT LIKE '01%' AND D.{Q("CodPostal")} <> '' ORDER BY 1");
+        var recibo = new ReciboDocumento { CodTercero = proveedor, Seccion = "0", NumFactura = "N34", NumRecibo = 1, Importe = 12.34m, CodPago = "TR", NombreF = "Proveedor" };
+
+        var resultado = new Norma3414Service(new AccessRemesaDatosRepository()).Generar(false, [recibo], DateTime.Today);
+
+        string linea = resultado.Contenido.Split('\n').Single(l => l.StartsWith("03SCT", StringComparison.Ordinal));
+        // Tras el nombre (70) y la dirección (50) van el código postal con la población (50) y la provincia (40).
+        string codigoPostal = linea.Substring(226, 5);
+        string provincia = Valor($"SELECT {Q("Provincia")} FROM {Q("Provincias")} WHERE {Q("CodPais")} = 'ES' AND {Q("CodProvincia")} = '{codigoPostal[..2]}'");
+        Assert.Equal(CuadernoTextoService.ArreglaCadena(provincia), linea.Substring(276, 40).Trim());
+    }
+
+    private static string Q(string nombre) => DbEngineHelper.Comillas(nombre);
+
+    private static string Valor(string sql)
+    {
+        using DbConnection cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        return Convert.ToString(cmd.ExecuteScalar())!.Trim();
+    }
+
     private static string PrimerCliente()
     {
         using DbConnection cn = AppSession.CrearConexionEmpresa();

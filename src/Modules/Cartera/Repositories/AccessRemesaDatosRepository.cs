@@ -205,14 +205,14 @@ public sealed class AccessRemesaDatosRepository
                      SELECT {topPrefix}PR.{C("Provincia")}
                      FROM (({C(tablaTercero)} AS T INNER JOIN {C("Direcciones")} AS D ON T.{C(campoClave)} = D.{C("CodCliente")} AND T.{C("CodDireccion")} = D.{C("CodDireccion")})
                            INNER JOIN {C("CodigosPostales")} AS CP ON D.{C("CodPostal")} = CP.{C("CodPostal")} AND D.{C("CodPais")} = CP.{C("CodPais")})
-                          INNER JOIN {C("Provincias")} AS PR ON CP.{C("CodPais")} = PR.{C("CodPais")}
+                          INNER JOIN {C("Provincias")} AS PR ON CP.{C("CodPais")} = PR.{C("CodPais")} AND CP.{C("CodProvincia")} = PR.{C("CodProvincia")}
                      WHERE T.{C(campoClave)} = {DbEngineHelper.Placeholder(1)}{limitSuffix}
                      """;
                 using var cmd = cn.CreateCommand();
                 cmd.CommandText = sqlProvincia;
                 DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), codTercero ?? "");
                 var valor = cmd.ExecuteScalar();
-                // Only the first matching row is taken, as the province join is on country alone.
+                // Only the first matching row is taken.
                 datos.Provincia = valor is null or DBNull ? "" : Convert.ToString(valor, CultureInfo.InvariantCulture) ?? "";
             }
             catch (Exception ex) when (ex is System.Data.Common.DbException)
