@@ -70,6 +70,30 @@ public class CarteraPruebas
         ventana.Close();
     }
 
+    /// <summary>CAR-06: al modificar un recibo manual se guarda lo que enseña la ficha (nº de recibo, emisión) y sigue contabilizado.</summary>
+    [Fact]
+    public void Modifica_un_recibo_manual_contabilizado_sin_perder_lo_cambiado()
+    {
+        var repositorio = new AccessReciboRepository();
+        string referencia = "MOD" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        string cliente = PrimerCliente();
+        repositorio.InsertarRecibosFactura(true, [new ReciboDocumento { CodTercero = cliente, Seccion = "0", NumFactura = referencia, NumRecibo = 1, Importe = 30m, FechaEmision = DateTime.Today, FechaVencimiento = DateTime.Today, CodMoneda = "EUR" }], manual: true);
+        ReciboDocumento Guardado() => repositorio.Buscar(true, new EfectosFiltro { CodTercero = cliente, EstadoCobroPago = 2, EstadoImpresion = 2 }).Single(r => r.NumFactura == referencia);
+        repositorio.MarcarContabilizado(true, Guardado(), DateTime.Today, 99);
+
+        var vm = new RecibosManualesViewModel(true) { CodTerceroFiltro = cliente };
+        vm.BuscarCommand.Execute(null);
+        vm.ReciboSeleccionado = vm.Recibos.Single(r => r.NumFactura == referencia);
+        vm.NumRecibo = 7;
+        vm.FechaEmision = DateTime.Today.AddDays(-3);
+        vm.GuardarCommand.Execute(null);
+
+        var guardado = Guardado();
+        Assert.Equal(7, guardado.NumRecibo);
+        Assert.Equal(DateTime.Today.AddDays(-3), guardado.FechaEmision);
+        Assert.True(guardado.Contabilizado);
+    }
+
     /// <summary>CAR-04: la transferencia de la Norma 34.14 lleva la provincia del código postal del proveedor.</summary>
     [Fact]
     public void Norma_3414_pone_la_provincia_del_codigo_postal_del_proveedor()

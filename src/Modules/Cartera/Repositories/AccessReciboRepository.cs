@@ -373,7 +373,7 @@ public sealed class AccessReciboRepository
         using var cn = AppSession.CrearConexionEmpresa();
         cn.Open();
         var tabla = ResolverTabla(cn, Tabla(esCliente));
-        var sql = $@"UPDATE {C(tabla)} SET {C("FechaVencimiento")}={DbEngineHelper.Placeholder(1)}, {C("Emitido")}={DbEngineHelper.Placeholder(2)}, {C("Contabilizado")}={DbEngineHelper.Placeholder(3)}, {C("CodPago")}={DbEngineHelper.Placeholder(4)}, {C("NumFactura")}={DbEngineHelper.Placeholder(5)}, {C("Importe")}={DbEngineHelper.Placeholder(6)}
+        var sql = $@"UPDATE {C(tabla)} SET {C("FechaVencimiento")}={DbEngineHelper.Placeholder(1)}, {C("Emitido")}={DbEngineHelper.Placeholder(2)}, {C("Contabilizado")}={DbEngineHelper.Placeholder(3)}, {C("CodPago")}={DbEngineHelper.Placeholder(4)}, {C("NumFactura")}={DbEngineHelper.Placeholder(5)}, {C("Importe")}={DbEngineHelper.Placeholder(6)}, {C("Seccion")}={DbEngineHelper.Placeholder(11)}, {C("NumRecibo")}={DbEngineHelper.Placeholder(12)}, {C("FechaEmision")}={DbEngineHelper.Placeholder(13)}, {C("CodMoneda")}={DbEngineHelper.Placeholder(14)}, {C("Domicializacion")}={DbEngineHelper.Placeholder(15)}
                          WHERE {C("Seccion")}={DbEngineHelper.Placeholder(7)} AND {C("NumFactura")}={DbEngineHelper.Placeholder(8)} AND {C("NumRecibo")}={DbEngineHelper.Placeholder(9)} AND {C(CampoTercero(esCliente))}={DbEngineHelper.Placeholder(10)}";
         using var cmd = cn.CreateCommand();
         cmd.CommandText = sql;
@@ -387,6 +387,11 @@ public sealed class AccessReciboRepository
         DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(8), original.NumFactura);
         DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(9), original.NumRecibo);
         DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(10), original.CodTercero);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(11), nuevo.Seccion);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(12), nuevo.NumRecibo);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(13), (object?)nuevo.FechaEmision ?? DBNull.Value);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(14), (object?)nuevo.CodMoneda ?? DBNull.Value);
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(15), (object?)nuevo.Domicializacion ?? DBNull.Value);
         cmd.ExecuteNonQuery();
     }
 

@@ -234,6 +234,8 @@ public partial class RecibosManualesViewModel : ObservableObject
                     return;
                 }
 
+                recibo.Emitido = _original.Emitido;
+                recibo.Contabilizado = _original.Contabilizado;
                 _repository.GuardarModificacion(EsCliente, _original, recibo);
                 Mensaje = LanguageService.T("Cartera.Manuales.Guardado");
             }
