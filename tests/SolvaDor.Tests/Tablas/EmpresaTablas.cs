@@ -21,6 +21,7 @@ public static class EmpresaTablas
             "NumeroInstalacionSif" varchar(100), "CertificadoRuta" varchar(255), "CertificadoPassword" varchar(255));
         CREATE TABLE "Defecto" ("Seccion" varchar(10), "CodAlmacen" varchar(10), "ColorBarra" varchar(20), "UsarIRPF" boolean NOT NULL DEFAULT false);
         CREATE TABLE "Agencias" ("CodAgencia" varchar(10) PRIMARY KEY, "NombreAgencia" varchar(50));
+        CREATE TABLE "Ivas" ("CodIva" varchar(20), "Descripcion" varchar(50), "Iva" numeric(18,4), "Recargo" numeric(18,4));
         CREATE TABLE "Paises" ("CodPais" varchar(10) PRIMARY KEY, "Pais" varchar(50), "CodHacienda" varchar(3), "CodMoneda" varchar(3));
         CREATE TABLE "Clientes" ("CodCliente" varchar(10) PRIMARY KEY, "NombreFiscal" varchar(100), "NIF" varchar(20), "CodPais" varchar(10),
             "Comunitario" boolean NOT NULL DEFAULT false, "ExtraComunitario" boolean NOT NULL DEFAULT false, "SujetoPasivo" boolean NOT NULL DEFAULT false);

@@ -42,6 +42,36 @@ public class TablasPruebas : PruebaEnEmpresaTablas
         Assert.Single(vm.GridRows, f => f.GetString("CodAgencia") == "SEUR");
     }
 
+    /// <summary>TAB-05: la tabla de IVAs se abre (en la base es «Ivas») y se busca por el porcentaje, que es un número.</summary>
+    [Fact]
+    public async Task TablaDeIvasSeAbreYSeBuscaPorElPorcentaje()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Ivas\"; INSERT INTO \"Ivas\" VALUES ('1', 'General', 21, 5.2), ('2', 'Reducido', 10, 1.4)");
+        var vm = new GenericTableViewModel(GenericTablesRegistry.Get("IVAs"),
+            new GenericTableRepository(() => AppSession.CrearConexionEmpresa()), k => k);
+        await vm.InitializeAsync();
+        Assert.Equal(2, vm.GridRows.Count);
+
+        vm.SelectedSearchField = "Iva";
+        vm.SearchText = "21";
+        await vm.LoadAsync();
+
+        Assert.Equal("General", Assert.Single(vm.GridRows).GetString("Descripcion"));
+    }
+
+    /// <summary>VF-04: al listar los registros, los de una serie que se repite traen su XML para compararlos.</summary>
+    [Fact]
+    public void LosRegistrosDeUnaSerieRepetidaTraenSuXml()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"RegistrosOficiales\"; INSERT INTO \"RegistrosOficiales\" " +
+            "(\"Orden\", \"Entorno\", \"NifEmisor\", \"TipoRegistro\", \"NumSerieFactura\", \"FechaExpedicion\", \"Estado\", \"Xml\") VALUES " +
+            "(1, 'Pruebas', 'B87654324', 'Alta', 'F1', '01-12-2026', 'Aceptado', '<a1/>'), (2, 'Pruebas', 'B87654324', 'Alta', 'F1', '01-12-2026', 'Aceptado', '<a2/>')");
+
+        var registros = new BelvaLorsOficialesRepository().Leer("Pruebas", "B87654324");
+
+        Assert.Equal(new[] { "<a1/>", "<a2/>" }, registros.Select(r => r.Xml));
+    }
+
     /// <summary>TAB-02: el impreso de una sección se guarda y se lee; sin tipo de documento no se guarda.</summary>
     [Fact]
     public void ImpresoDeSeccionSeGuardaYSinTipoSeRechaza()

@@ -162,6 +162,7 @@ public sealed class BelvaLorsOficialesRepository
                 TipoRegistro = Texto(rd, Pos("TipoRegistro")),
             });
         }
+        rd.Close();
 
         // El XML del registro va en un campo aparte y sólo se carga el de los registros que se comparan.
         CargarXmlDeLosQueSeComparan(cn, lista);

@@ -66,7 +66,7 @@ public sealed class GenericTableRepository
         var where = new List<string>();
         if (!string.IsNullOrWhiteSpace(searchField) && !string.IsNullOrWhiteSpace(searchText) && visible.Any(x => string.Equals(x.FieldName, searchField, StringComparison.OrdinalIgnoreCase)))
         {
-            where.Add(Q(searchField) + " LIKE @search");
+            where.Add(SolvaDor.Shared.Data.DbEngineHelper.ExpresionTextoTolerante(searchField) + " LIKE @search");
             Add(cmd, "@search", "%" + searchText + "%");
         }
         if (!string.IsNullOrWhiteSpace(extraFilter)) where.Add("(" + extraFilter + ")");

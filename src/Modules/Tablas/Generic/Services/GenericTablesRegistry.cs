@@ -221,7 +221,7 @@ public static class GenericTablesRegistry
         RegisterSimple("Agencias", "Comerciales", "Agencias", "Agencias");
         RegisterSimple("ModoPago", "Comerciales", "Formas de Pago", "ModoPago");
         RegisterSimple("Descuentos", "Comerciales", "Descuentos", "Descuentos");
-        RegisterSimple("IVAs", "Comerciales", "IVAs", "IVAs");
+        RegisterSimple("IVAs", "Comerciales", "IVAs", "Ivas");
         RegisterSimple("TipoCliente", "Comerciales", "Grupos Clientes", "TipoCliente");
 
         RegisterSimple("Almacenes", "Articulos", "Almacenes", "Almacenes");
