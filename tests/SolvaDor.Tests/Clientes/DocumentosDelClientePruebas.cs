@@ -1,5 +1,8 @@
+using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.ViewModels;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -26,5 +29,37 @@ public sealed class DocumentosDelClientePruebas
         Assert.All(todos, d => Assert.Equal("4300000001", d.CodCliente.Trim()));
         Assert.All(sinFacturar, d => Assert.False(d.Facturado));
         Assert.Equal(todos.Count(d => !d.Facturado), sinFacturar.Count);
+    }
+
+    /// <summary>
+    /// CLI-05: el presupuesto hecho en la pantalla de documentos sale en la pestaña con la base y el IVA
+    /// de sus líneas (las líneas se juntan con su cabecera por el número del documento, «Numero»).
+    /// </summary>
+    [AvaloniaFact]
+    public void El_presupuesto_sale_con_la_base_y_el_iva_de_sus_lineas()
+    {
+        string codigo = "4396" + Random.Shared.Next(100000, 999999);
+        var documento = new DocumentoViewModel(DocumentoConfig.PresupuestoCliente);
+        try
+        {
+            documento.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = codigo, NombreTercero = "Cliente " + codigo, Seccion = "0" });
+            documento.NuevaLineaFinalCommand.Execute(null);
+            documento.LineaCodArticulo = "FER-0001";
+            documento.LineaDescripcion = "Cerradura";
+            documento.LineaCantidad = "3";
+            documento.LineaPrecio = "2";
+            documento.AceptarLineaActualCommand.Execute(null);
+            documento.AceptarEdicionCommand.Execute(null);
+
+            var presupuesto = Assert.Single(new AccessClienteDocumentoRepository().ObtenerDocumentos(codigo, ClienteDocumentoFiltro.Presupuestos, null, null, ""));
+
+            Assert.Equal(documento.NumeroDocumento, presupuesto.Numero);
+            Assert.Equal(6m, presupuesto.BaseImponible);
+            Assert.True(presupuesto.CuotaIva > 0);
+        }
+        finally
+        {
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"VenPrevLin\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"VenPrev\" WHERE \"CodCliente\" = '{codigo}'");
+        }
     }
 }

@@ -222,7 +222,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
 
         // Líneas de VenPrevLin leídas en LOTE: sirven para el servido de los pedidos
         // (el campo Servido del cabecero no es fiable) y para las bases e IVA.
-        string[] camposDeNumero = ["NumPedido", "NumPresupuesto", "Numero", "NumDoc", "NumPrev"];
+        string[] camposDeNumero = ["Numero", "NumPedido", "NumPresupuesto", "NumDoc", "NumPrev"];
         Dictionary<string, List<Dictionary<string, object?>>>? lineasPresupuestos = null;
         var camposLineas = ObtenerCampos(connection, "VenPrevLin");
         // One batch of lines feeds both the served check and the tax bases. This only holds while
@@ -341,7 +341,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         if (numeros.Count == 0) return resultado;
         var lineas = ObtenerCampos(connection, "VenPrevLin");
         if (lineas.Count == 0) return resultado;
-        var numField = ResolverCampoOpcional(lineas, "NumPedido", "NumPresupuesto", "Numero", "NumDoc", "NumPrev");
+        var numField = ResolverCampoOpcional(lineas, "Numero", "NumPedido", "NumPresupuesto", "NumDoc", "NumPrev");
         var secField = ResolverCampoOpcional(lineas, "Seccion", "Sección");
         var cantField = ResolverCampoOpcional(lineas, "Cantidad", "Unidades");
         var servField = ResolverCampoOpcional(lineas, "CantidadServida", "Servido", "CantidadAlbaranada");
