@@ -8,7 +8,9 @@ using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.Views;
+using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
+using SolvaDor.Modules.Documentos.ViewModels;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
 using SolvaDor.Modules.Proveedores.ViewModels;
@@ -62,7 +64,7 @@ public sealed class ProveedoresPruebas
         return cmd.ExecuteScalar();
     }
 
-    /// <summary>Quita lo que deja una prueba con su proveedor: asientos, facturas, fichas de inmovilizado, su 523, sus direcciones y el proveedor.</summary>
+    /// <summary>Quita lo que deja una prueba con su proveedor: asientos, facturas, fichas de inmovilizado, su 523, sus direcciones, sus pedidos y albaranes y el proveedor.</summary>
     private static void Limpiar(string codigo, string nombre)
     {
         var asientos = new AccessAsientoRepository();
@@ -73,7 +75,8 @@ public sealed class ProveedoresPruebas
         {
             cn.Open();
             foreach (var (tabla, campo, valor) in new[] { ("ComFacturas", "CodProveedor", codigo), ("ComRecibos", "CodProveedor", codigo),
-                         ("I_Amortizacion", "Proveedor", codigo), ("SubCuentas08", "Titulo", nombre), ("Direcciones", "CodCliente", codigo) })
+                         ("I_Amortizacion", "Proveedor", codigo), ("SubCuentas08", "Titulo", nombre), ("Direcciones", "CodCliente", codigo),
+                         ("ComPrevLin", "CodProveedor", codigo), ("ComPrev", "CodProveedor", codigo), ("ComAlbaLin", "CodProveedor", codigo), ("ComAlba", "CodProveedor", codigo) })
             {
                 using var borrar = cn.CreateCommand();
                 borrar.CommandText = $"DELETE FROM {DbEngineHelper.Comillas(tabla)} WHERE {DbEngineHelper.Comillas(campo)} = {DbEngineHelper.Placeholder(1)}";
@@ -236,6 +239,43 @@ public sealed class ProveedoresPruebas
             var apuntes = new AccessAsientoRepository().ObtenerApuntes(factura.FechaAsiento!.Value, factura.Asiento, factura.Seccion);
             Assert.DoesNotContain(apuntes, a => a.CodCuenta.Trim().StartsWith("472"));
             Assert.Equal(121m, apuntes.Where(a => a.CodCuenta.Trim().StartsWith('6')).Sum(a => a.CantidadD));
+        }
+        finally { Limpiar(codigo, nombre); }
+    }
+
+    /// <summary>
+    /// PRO-03: el pedido servido en un albarán desde la ficha vuelve a quedar pendiente al retroceder
+    /// ese albarán a pedido (se reabre el pedido de origen, como en los de cliente).
+    /// </summary>
+    [AvaloniaFact]
+    public void Al_retroceder_el_albaran_a_pedido_el_pedido_vuelve_a_quedar_pendiente()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        try
+        {
+            var documento = new DocumentoViewModel(DocumentoConfig.PedidoProveedor);
+            documento.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = codigo, NombreTercero = nombre, Seccion = "0" });
+            documento.NuevaLineaFinalCommand.Execute(null);
+            documento.LineaCodArticulo = "APRO1";
+            documento.LineaDescripcion = "Artículo de las pruebas de proveedores";
+            documento.LineaCantidad = "3";
+            documento.LineaPrecio = "2";
+            documento.AceptarLineaActualCommand.Execute(null);
+            documento.AceptarEdicionCommand.Execute(null);
+            var pedido = Assert.Single(new AccessDocumentoRepository().ObtenerCabecerasDeCliente(DocumentoConfig.PedidoProveedor, codigo));
+            vm.CrearAlbaranDesdePedidoUnico(pedido, vm.ObtenerLineasPedidoPendientes(pedido));
+            Assert.Empty(vm.ObtenerLineasPedidoPendientes(pedido));
+
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesTodos;
+            vm.ActualizarSeleccionMultipleDocumentosProveedor([Assert.Single(vm.DocumentosProveedor)]);
+            Assert.True(vm.MostrarBotonRetrocederPedido);
+            vm.RetrocederAlbaranAPedido();
+
+            Assert.Empty(vm.DocumentosProveedor);
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.PedidosPendientes;
+            Assert.Equal(pedido.Numero.ToString(), Assert.Single(vm.DocumentosProveedor).Numero);
+            Assert.Single(vm.ObtenerLineasPedidoPendientes(pedido));
         }
         finally { Limpiar(codigo, nombre); }
     }

@@ -544,11 +544,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 cabecera.Seccion,
                 nombreTipo);
 
-            // Only customer notes reopen their source order. For supplier notes the forecast
-            // branch below never runs.
-            var pedidoReabierto = documentoProveedor
-                ? string.Empty
-                : ReabrirPedidoOrigenDesdeAlbaran(connection, transaction, documentoProveedor, cabecera, lineas);
+            // Customer and supplier notes both reopen their source order.
+            var pedidoReabierto = ReabrirPedidoOrigenDesdeAlbaran(connection, transaction, documentoProveedor, cabecera, lineas);
 
             if (!string.IsNullOrWhiteSpace(pedidoReabierto))
             {
