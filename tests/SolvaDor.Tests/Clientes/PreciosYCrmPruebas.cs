@@ -51,4 +51,20 @@ public sealed class PreciosYCrmPruebas
         Assert.Equal("Llamar para el pedido de enero", incidencia.Asunto);
         Assert.Equal(DateTime.Today, incidencia.Fecha);
     }
+
+    /// <summary>CLI-07: el estado de incidencia que se da de alta como cerrado («SI») en su lista queda guardado como cerrado.</summary>
+    [Fact]
+    public void El_estado_cerrado_de_las_incidencias_se_guarda_en_su_lista()
+    {
+        string codigo = "E" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessCrmRepository();
+        try
+        {
+            repositorio.GuardarEstado(new CrmLookupItem { Codigo = codigo, Descripcion = "Cerrado por las pruebas", Extra = "SI" });
+
+            var estado = Assert.Single(repositorio.ObtenerEstados(), e => e.Codigo == codigo);
+            Assert.Equal(("Cerrado por las pruebas", "True"), (estado.Descripcion, estado.Extra));
+        }
+        finally { repositorio.EliminarEstado(new CrmLookupItem { Codigo = codigo }); }
+    }
 }

@@ -198,6 +198,11 @@ ORDER BY {C("Fecha")} DESC, {C("Hora")} DESC";
         string campoDescripcion = ResolverCampo(fields, descField, "Descripcion", "Nombre");
         string campoExtra = string.IsNullOrWhiteSpace(extraField) ? string.Empty : ResolverCampo(fields, extraField);
         if (string.IsNullOrWhiteSpace(campoCodigo)) return;
+        // A yes/no extra column (Estados.Cerrado) takes the text as a flag, read like EstadoCerrado reads it.
+        object valorExtra = !string.IsNullOrWhiteSpace(campoExtra)
+            && DbEngineHelper.ObtenerColumnasConTipo(connection, tabla).TryGetValue(campoExtra, out DbEngineHelper.ColumnaInfo? infoExtra) && infoExtra.EsBooleano
+            ? EstadoCerrado(item.Codigo, new Dictionary<string, string> { [item.Codigo] = item.Extra ?? string.Empty })
+            : item.Extra;
 
         using DbCommand findCommand = connection.CreateCommand();
         findCommand.CommandText = $"SELECT COUNT(*) FROM {C(tabla)} WHERE {C(campoCodigo)} = {DbEngineHelper.Placeholder(1)}";
@@ -216,7 +221,7 @@ ORDER BY {C("Fecha")} DESC, {C("Hora")} DESC";
             if (!string.IsNullOrWhiteSpace(campoExtra))
             {
                 sets.Add($"{C(campoExtra)} = {DbEngineHelper.Placeholder(pars.Count + 1)}");
-                pars.Add(item.Extra);
+                pars.Add(valorExtra);
             }
             // The row exists but has no column to change, so no UPDATE is issued.
             if (sets.Count == 0) return;
@@ -242,7 +247,7 @@ ORDER BY {C("Fecha")} DESC, {C("Hora")} DESC";
         if (!string.IsNullOrWhiteSpace(campoExtra))
         {
             columnas.Add(C(campoExtra));
-            valores.Add(item.Extra);
+            valores.Add(valorExtra);
         }
         List<string> placeholders = Enumerable.Range(1, valores.Count)
             .Select(DbEngineHelper.Placeholder)
