@@ -176,6 +176,9 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
             // los de la factura que rectifica.
             if (EsGrupoDeAlbaranesDeUnaFactura(sql, condition))
             {
+                // El albarán guarda el número de su factura como texto.
+                currentValue = Convert.ToString(currentValue, CultureInfo.InvariantCulture);
+                clausula = $"{condition.Field} = {FormatearValorEnlazado(currentValue)}";
                 // With the substitutive-invoice column, delivery notes that a substitutive invoice
                 // took over are linked to it as well.
                 if (AlbaranTieneColumnaDeSustitutiva())

@@ -365,8 +365,8 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
     {
         var empresa = SolvaDor.Shared.Services.AppSession.CurrentCompany?.NombreEmpresa?.Trim() ?? string.Empty;
         var tipoDocumento = Val("TipoDocumento");
-        var numero = FirstNonEmpty(_numero, Val("Numero", "NumeroDocumento", "EtqNumero", "EtqNumeroConcatenado"));
-        var fechaBruta = Val("FechaAlbaran", "Fecha", "FechaDocumento", "EtqFecha");
+        var numero = FirstNonEmpty(_numero, Val(new[] { "Numero", "NumeroDocumento", "EtqNumero", "EtqNumeroConcatenado" }, string.Empty));
+        var fechaBruta = Val(new[] { "FechaAlbaran", "Fecha", "FechaDocumento", "EtqFecha" }, string.Empty);
         var fechaAmigable = string.IsNullOrWhiteSpace(fechaBruta) ? string.Empty : FechaCorta(fechaBruta);
 
         // Type and number are joined when both exist, else whichever is present; the subject falls
