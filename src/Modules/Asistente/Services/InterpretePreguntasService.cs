@@ -589,8 +589,10 @@ public class InterpretePreguntasService
             var clave = ClaveDocumento(cab);
             // A key of just "|" (no number and no section) is skipped, so lines without a document
             // number do not all share one date.
+            // The number repeats between third parties, so the key also carries the third party's
+            // code; the date is the delivery note's own.
             if (clave.Length > 1)
-                cabeceraPorClave[clave] = ObtenerFecha(cab, "FechaFact", "FechaFactura", "Fecha");
+                cabeceraPorClave[PrimerValor(cab, campoCodTercero, campoCodigoTercero) + "|" + clave] = ObtenerFecha(cab, "FechaAlbaran", "FechaFact", "FechaFactura", "Fecha");
         }
 
         var codigoArticuloBuscado = Normalizar(codArticulo);
@@ -609,7 +611,7 @@ public class InterpretePreguntasService
 
             var clave = ClaveDocumento(linea);
             // A line whose header is missing has no date.
-            var fecha = cabeceraPorClave.TryGetValue(clave, out var f) ? f : null;
+            var fecha = cabeceraPorClave.TryGetValue(codTercero + "|" + clave, out var f) ? f : null;
             var cantidad = ParsearDecimal(linea.GetString("Cantidad"));
             // "LineaNeta" is used as the total when "Total" is empty.
             var total = ParsearDecimal(PrimerValor(linea, "Total", "LineaNeta"));
