@@ -101,6 +101,25 @@ public sealed class AccessEscritorImportacion : IEscritorImportacion
             return real;
         }
 
+        // <summary>
+        // Lo que trae el fichero llega como texto ya normalizado (números con punto, Sí/No como 1/0,
+        // fechas yyyy-MM-dd); PostgreSQL no pasa un parámetro de texto a una columna numérica, lógica
+        // o de fecha, así que se le da el tipo de la columna.
+        // </summary>
+        private object? ValorDeLaColumna(string tabla, string columna, object? valor)
+        {
+            string real = Tabla(tabla);
+            if (!_tipos.TryGetValue(real, out var tipos))
+                _tipos[real] = tipos = DbEngineHelper.ObtenerColumnasConTipo(_cn, real);
+            if (valor is not string texto || !tipos.TryGetValue(columna, out var info)) return valor;
+            if (info.EsNumerico && decimal.TryParse(texto, NumberStyles.Number, CultureInfo.InvariantCulture, out var numero)) return numero;
+            if (info.EsBooleano && texto is "1" or "0") return texto == "1";
+            if (info.EsFechaHora && DateTime.TryParseExact(texto, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var fecha)) return fecha;
+            return valor;
+        }
+
+        private readonly Dictionary<string, Dictionary<string, DbEngineHelper.ColumnaInfo>> _tipos = new(StringComparer.OrdinalIgnoreCase);
+
         private Dictionary<string, int> Columnas(string tabla)
         {
             string real = Tabla(tabla);
@@ -153,7 +172,7 @@ public sealed class AccessEscritorImportacion : IEscritorImportacion
             {
                 columnas.Add(C(Columna(tabla, kv.Key)));
                 parametros.Add(DbEngineHelper.Placeholder(i++));
-                valoresSueltos.Add(kv);
+                valoresSueltos.Add(new(kv.Key, ValorDeLaColumna(tabla, kv.Key, kv.Value)));
             }
 
             using var command = _cn.CreateCommand();
@@ -180,7 +199,7 @@ public sealed class AccessEscritorImportacion : IEscritorImportacion
             foreach (var kv in valores)
             {
                 partes.Add(C(Columna(tabla, kv.Key)) + " = " + DbEngineHelper.Placeholder(i++));
-                valoresSueltos.Add(kv);
+                valoresSueltos.Add(new(kv.Key, ValorDeLaColumna(tabla, kv.Key, kv.Value)));
             }
 
             // The key placeholders continue the numbering after the SET values. With 2 values and

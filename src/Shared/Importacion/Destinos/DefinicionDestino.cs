@@ -68,9 +68,9 @@ public sealed class DefinicionDestino
     }
 
     /// <summary>
-    /// Customers and suppliers are imported by groups.
+    /// Journal entries and opening balances are imported by groups (one entry per group).
     /// </summary>
-    public bool PorGrupos => Modo is ModoDestino.Clientes or ModoDestino.Proveedores;
+    public bool PorGrupos => Modo is ModoDestino.Asientos or ModoDestino.Apertura;
 
     public ModoDestino Modo { get; }
 

@@ -410,8 +410,8 @@ public sealed class Importador
                 // The batch id is added to the movement's origin text so the movement can be
                 // traced to this import.
                 var nLote = _idLote.Length > 0 ? " · lote " + _idLote : string.Empty;
-                // El nombre del fichero, como mucho 90 caracteres.
-                var origen = fichero.Length > 90 ? fichero[..90] : fichero;
+                // El nombre del fichero, como mucho 46 caracteres: con el texto y el lote, el origen cabe en sus 100.
+                var origen = fichero.Length > 46 ? fichero[..46] : fichero;
                 Poner("Origen", "Importación desde Excel" + (origen.Length > 0 ? " (" + origen + ")" : string.Empty) + nLote);
                 Poner("TipoDocumento", "Regularización");
                 ops.Insertar(TablaMovimientos, movimiento);
