@@ -1,6 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Documentos.Services;
+using SolvaDor.Modules.Impresos.Data;
+using SolvaDor.Modules.Impresos.Engine;
+using SolvaDor.Modules.Impresos.Parser;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -34,5 +38,32 @@ public class DocumentoDeLaDemoPruebas
         Assert.Null(pdf.Problema);
         Assert.EndsWith("Factura Cliente 1", pdf.Asunto);
         Assert.DoesNotContain("Etq", pdf.Asunto);
+    }
+
+    /// <summary>IMP-02: la factura de proveedor sale con las líneas de sus albaranes, que apuntan a su número interno (NOrden).</summary>
+    [AvaloniaFact]
+    public void La_factura_de_proveedor_sale_con_las_lineas_de_sus_albaranes()
+    {
+        var (factura, proveedor, descripcion) = ("", "", "");
+        using (var cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT f.\"NumFactura\", f.\"CodProveedor\", l.\"Descripcion\" FROM \"ComFacturas\" f " +
+                "JOIN \"ComAlba\" a ON a.\"CodProveedor\" = f.\"CodProveedor\" AND a.\"NumFactura\" = f.\"NOrden\" " +
+                "JOIN \"ComAlbaLin\" l ON l.\"CodProveedor\" = a.\"CodProveedor\" AND l.\"NumAlbaran\" = a.\"NumAlbaran\" AND l.\"Seccion\" = a.\"Seccion\" " +
+                "ORDER BY f.\"NOrden\" LIMIT 1";
+            using var fila = cmd.ExecuteReader();
+            Assert.True(fila.Read());
+            (factura, proveedor, descripcion) = (fila.GetString(0), fila.GetString(1), fila.GetString(2));
+        }
+        var definicion = new LegacyImpresoParser().ParseFile(Path.Combine(AppContext.BaseDirectory, "Listados", "FacProModerno.txt"));
+        var parametros = new Dictionary<string, object?> { ["NumFactura"] = factura, [AccessImpresoDataProvider.ClaveTerceroDelDocumento] = proveedor };
+
+        var textos = new LegacyImpresoExecutionService(new AccessImpresoDataProvider()).ExecutePages(definicion, parametros)
+            .SelectMany(p => p.Commands).Select(c => c.Text).ToList();
+
+        Assert.Contains(factura, textos);
+        Assert.Contains(descripcion, textos);
     }
 }
