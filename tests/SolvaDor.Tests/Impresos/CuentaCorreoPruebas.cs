@@ -37,4 +37,22 @@ public class CuentaCorreoPruebas
         Assert.Equal("2525", otra.PuertoSmtp);
         Assert.Equal("••••••••", otra.Contrasena);
     }
+
+    /// <summary>COR-01/COR-02: con el acuse de recibo marcado en la cuenta del usuario, la ventana de envío lo propone marcado.</summary>
+    [Fact]
+    public void El_acuse_de_recibo_de_la_cuenta_se_propone_al_enviar()
+    {
+        var cuenta = new CuentaCorreoUsuarioViewModel { SmtpServer = "127.0.0.1", PuertoSmtp = "2525", DeEmail = "administrador@empresa.example", AcuseDeRecibo = true };
+        cuenta.GuardarCommand.Execute(null);
+        try
+        {
+            Assert.True(new EnviarCorreoViewModel().SolicitarAcuseDeRecibo);
+        }
+        finally
+        {
+            cuenta.AcuseDeRecibo = false;
+            cuenta.GuardarCommand.Execute(null);
+        }
+        Assert.False(new EnviarCorreoViewModel().SolicitarAcuseDeRecibo);
+    }
 }

@@ -145,6 +145,8 @@ public partial class EnviarCorreoViewModel : ObservableObject
             ConfiguracionCorreoEmpresa cuentaEmpresa = _repositorioEmpresa.Cargar();
 
             _cuentaResuelta = ResolverCuentaCorreoService.Resolver(cuentaUsuario, cuentaEmpresa);
+            // El acuse de recibo de la cuenta del usuario es lo que se propone al enviar.
+            SolicitarAcuseDeRecibo = _cuentaResuelta.AcuseDeRecibo;
             // Any Origen other than "Usuario" is shown as the company account.
             string origen = _cuentaResuelta.Origen == "Usuario" ? "tu cuenta personal" : "la cuenta de la empresa";
             CuentaOrigenMostrada = $"Enviando como {_cuentaResuelta.DeEmail} ({origen})";
