@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.Correo.ViewModels;
 using SolvaDor.Modules.Dashboard.Models;
 using SolvaDor.Modules.Dashboard.Views;
+using SolvaDor.Tests.Comun;
 using Xunit;
 
 namespace SolvaDor.Tests.Impresos;
@@ -20,6 +21,25 @@ public class EmpresaPruebas
         Assert.NotNull(ventana.Datos);
         Assert.Equal("2", ventana.Datos!.Kpis.Single(k => k.Etiqueta == "Nº facturas").Valor);
         Assert.Contains(ventana.Datos.Rankings.SelectMany(r => r.Items), i => i.Nombre == "Ferretería Ruiz");
+    }
+
+    /// <summary>IMP-05: el año del dashboard se elige entre los que tienen facturas, también los pasados.</summary>
+    [Fact]
+    public void Los_anios_del_dashboard_son_los_de_las_facturas()
+    {
+        EmpresaImpresos.Activar();
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"ComFacturas\" (\"NumFactura\", \"Seccion\", \"FechaFactura\", \"CodProveedor\", \"Total\") VALUES ('F-DASH', 'A', '2019-05-10', '4000000001', 100)");
+        try
+        {
+            var anios = new SolvaDor.Modules.Dashboard.Repositories.AccessDashboardRepository().ObtenerAniosDisponibles();
+
+            Assert.Contains(2019, anios);
+            Assert.Equal(DateTime.Today.Year, anios[0]);
+        }
+        finally
+        {
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"ComFacturas\" WHERE \"NumFactura\" = 'F-DASH'");
+        }
     }
 
     [Fact]

@@ -191,7 +191,7 @@ public sealed class AccessDashboardRepository
                 if (tabla is null) continue;
                 // Only FechaFactura is read. A table without that column throws here, and the
                 // catch below then leaves whatever years were gathered up to that point.
-                foreach (var fila in LeerFilas(cn, "SELECT FechaFactura FROM " + C(tabla)))
+                foreach (var fila in LeerFilas(cn, "SELECT " + C("FechaFactura") + " FROM " + C(tabla)))
                 {
                     var f = FirstDate(fila, "FechaFactura");
                     if (f is not null) anios.Add(f.Value.Year);
