@@ -47,7 +47,7 @@ public class EmpresaNuevaPruebas : IDisposable
         GC.SuppressFinalize(this);
     }
 
-    /// <summary>TAB-01: los datos de gestión y de contabilidad de la empresa (Obs. automática, gastos, registro mercantil, existencias) se guardan y se leen.</summary>
+    /// <summary>TAB-01: los datos de gestión y de contabilidad de la empresa (Obs. automática, gastos, registro mercantil, existencias) y el lector de facturas con IA (COM-08) se guardan y se leen.</summary>
     [Fact]
     public void ConfiguracionGuardaLosDatosDeGestion()
     {
@@ -55,8 +55,10 @@ public class EmpresaNuevaPruebas : IDisposable
         repo.Save(new Dictionary<string, object?>
         {
             ["NIF"] = "B87654324", ["NombreComercial"] = "Ferretería Nueva", ["LineaObsAutomatica"] = "Gracias por su compra",
-            ["GastosEstructurales"] = "15", ["RegistroMercantil"] = "RM Valencia T.1 F.2", ["ExisI"] = "3000000000"
+            ["GastosEstructurales"] = "15", ["RegistroMercantil"] = "RM Valencia T.1 F.2", ["ExisI"] = "3000000000",
+            ["AzureDiEndpoint"] = "https://lector-de-facturas.example/", ["AzureDiKey"] = "clave-del-lector"
         });
+        Assert.Equal(("https://lector-de-facturas.example/", "clave-del-lector"), repo.ObtenerCredencialesAzureDocInt());
 
         var leidos = repo.Load();
         Assert.Equal(("Ferretería Nueva", "Gracias por su compra", 15.0, "RM Valencia T.1 F.2", "3000000000"),
