@@ -93,6 +93,7 @@ public partial class MainMenuWindow : Window
         AlAbrirCopias();
         AlAbrirCrm();
         AlAbrirLicencia();
+        AlAbrirAsistente();
     }
 
     /// <summary>El nodo del árbol de permisos con ese id, o null.</summary>
@@ -224,4 +225,5 @@ public partial class MainMenuWindow : Window
     partial void AlAbrirCopias();
     partial void AlAbrirCrm();
     partial void AlAbrirLicencia();
+    partial void AlAbrirAsistente();
 }
