@@ -487,9 +487,9 @@ public class RepartosPeriodicosWindow : Window
         _esNuevo = false;
         _nombre!.Text = r.Nombre;
         _orden!.Text = r.Orden.ToString(CultureInfo.CurrentCulture);
-        // The cast works only while the enum values match the combo order: ConUnaPlantilla at 0,
-        // APesoDeLoQueTienen at 1. LoQueHayEnLaFicha maps back by the same rule.
-        _como!.SelectedIndex = (int)r.Como;
+        // The combo order is ConUnaPlantilla at 0, APesoDeLoQueTienen at 1. LoQueHayEnLaFicha maps
+        // back by the same rule.
+        _como!.SelectedIndex = r.Como == ComoRepartePeriodico.APesoDeLoQueTienen ? 1 : 0;
         _activo!.IsChecked = r.Activo;
         _cuentas!.Text = r.Cuentas;
         // The frequency combo has exactly three entries. An enum value outside 0..2 is clamped so
