@@ -2,10 +2,16 @@
 // EfectosViewModel, GeneracionRecibosAlFacturarService, ArticulosViewModel, AccessMateriasPrimasRepository), que a su vez
 // esperan a AccessAsientoRepository, AccessInmovilizadoRepository y AccessAnaliticaRepository (Contabilidad) y a
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.Repositories;
 using SolvaDor.Modules.Articulos.ViewModels;
+using SolvaDor.Modules.Articulos.Views;
+using SolvaDor.Shared.Controls;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -59,6 +65,43 @@ public class ArticulosPruebas
         Assert.False(vm.IsEnEdicion);
         var guardado = new AccessArticuloRepository().ObtenerTodos().Single(a => a.Codigo.Trim() == codigo);
         Assert.Equal("Descripción cambiada", guardado.Nombre);
+    }
+
+    /// <summary>ART-01: en la ventana, desde la pestaña de datos, «Eliminar» y «Borrar definitivamente» borran el artículo y sus equivalencias.</summary>
+    [AvaloniaFact]
+    public async Task Borra_un_articulo_desde_su_ficha_con_sus_equivalencias()
+    {
+        var abiertas = new List<Window>();
+        using var vigia = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => abiertas.Add((Window)s!));
+        var vm = new ArticulosViewModel();
+        var ventana = new ArticulosWindow { DataContext = vm };
+        ventana.Show();
+        await Esperar();
+        string codigo = "PRB" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        string equivalente = new AccessArticuloRepository().ObtenerTodos().First().Codigo.Trim();
+        vm.NuevoRegistroCommand.Execute(null);
+        vm.CodigoArticulo = codigo;
+        vm.NombreArticulo = "Artículo para borrar";
+        vm.AceptarEdicionCommand.Execute(null);
+        vm.EquivalenciaInput = equivalente;
+        vm.AnadirEquivalenciaCommand.Execute(null);
+
+        ventana.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        ventana.GetLogicalDescendants().OfType<RegistroBar>().Single().EliminarButton.Command!.Execute(null);
+        await Esperar();
+        var pregunta = abiertas.Last();
+        Assert.Contains(pregunta.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Se va a borrar el artículo " + codigo + ", y con él 1 equivalencias.") == true);
+        pregunta.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Borrar definitivamente")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Esperar();
+
+        Assert.DoesNotContain(new AccessArticuloRepository().ObtenerTodos(), a => a.Codigo.Trim() == codigo);
+        Assert.DoesNotContain(new AccessEquivalenciasRepository().ObtenerEquivalencias(equivalente), e => e.CodEquivalente == codigo);
+        ventana.Close();
+    }
+
+    private static async Task Esperar()
+    {
+        for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
     }
 
     [Fact]

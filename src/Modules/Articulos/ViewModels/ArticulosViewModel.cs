@@ -1628,7 +1628,7 @@ public partial class ArticulosViewModel
 
     private void HacerConElArticulo(string cod, QueSeHaceConLaFicha que)
     {
-        if (que == QueSeHaceConLaFicha.Eliminar)
+        if (que == QueSeHaceConLaFicha.Borrar)
         {
             // The neighbour is looked up before deleting, because the article is no longer in
             // Registros after the refresh.

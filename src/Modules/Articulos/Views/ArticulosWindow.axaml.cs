@@ -38,6 +38,12 @@ public partial class ArticulosWindow : Window
         TabuladorDeFicha.Enganchar(this, EnUnaPestanaDeFicha, CabeceraFicha, TabsPrincipal);
         ElegirRegistroConTeclado.Enganchar(this, BarraRegistro, TabsPrincipal, TabSeleccion, ArticulosGrid,
             () => DataContext is ArticulosViewModel vm && vm.IsEnEdicion);
+        // La pestaña elegida pasa al VM, según su Tag: borrar solo se deja desde las de datos.
+        TabsPrincipal.SelectionChanged += (_, _) =>
+        {
+            if (DataContext is ArticulosViewModel vm)
+                vm.PestanaActual = SolvaDor.Shared.Clientes.ReglasPestanasDeFicha.LoQueEs((TabsPrincipal.SelectedItem as TabItem)?.Tag as string);
+        };
         ArticulosGrid.KeyDown += ArticulosGrid_KeyDown;
         ArticulosGrid.SelectionChanged += ArticulosGrid_SelectionChanged;
         ArticulosGrid.PointerReleased += ArticulosGrid_PointerReleased;
