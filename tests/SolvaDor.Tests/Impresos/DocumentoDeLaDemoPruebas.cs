@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using SolvaDor.Modules.Cartera.Models;
+using SolvaDor.Modules.Cartera.ViewModels;
 using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Modules.Impresos.Data;
 using SolvaDor.Modules.Impresos.Engine;
@@ -65,5 +67,28 @@ public class DocumentoDeLaDemoPruebas
 
         Assert.Contains(factura, textos);
         Assert.Contains(descripcion, textos);
+    }
+
+    /// <summary>DOC-09 desde Efectos: «Emitir» imprime el recibo marcado y solo ese (el impreso lo busca por sección, factura y número de recibo).</summary>
+    [AvaloniaFact]
+    public async Task Emitir_un_recibo_imprime_ese_recibo()
+    {
+        var efectos = new EfectosViewModel(true) { FechaDesde = new DateTime(2000, 1, 1), FechaHasta = DateTime.Today.AddYears(5), EstadoImpresionTodos = true };
+        efectos.BuscarCommand.Execute(null);
+        // Un recibo cuyo vencimiento no repite ningún otro: en el papel se reconoce por él.
+        var recibo = efectos.Recibos.GroupBy(r => r.FechaVencimiento).First(g => g.Count() == 1).Single();
+        recibo.Seleccionado = true;
+        ReciboDocumento? pedido = null;
+        efectos.SolicitarImprimir += (_, r) => pedido = r;
+
+        efectos.EmitirCommand.Execute(null);
+        // Lo que hace EfectosWindow con la petición, con el modelo de la ventana como dueño del visor.
+        var visor = await DocumentoImpresionLegacyService.PrepararVisorAsync(new Window { DataContext = efectos }, "Recibo Cliente",
+            pedido!.NumFactura, pedido.Seccion, pedido.CodTercero);
+        string pdf = "";
+        visor!.ImprimirDirecta((ruta, impresora) => { pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(ruta)); return new(true, impresora, ""); });
+
+        Assert.Contains($"({recibo.CodTercero}) Tj", pdf);
+        Assert.Contains($"({recibo.FechaVencimiento:dd/MM/yyyy}) Tj", pdf);
     }
 }

@@ -290,7 +290,7 @@ public partial class EfectosViewModel : ObservableObject
             _repository.MarcarEmitido(EsCliente, recibo);
             recibo.Emitido = true;
         }
-        SolicitarImprimir?.Invoke(this, objetivo[0]);
+        AbrirImpresion(objetivo[0]);
         // Reloading replaces the rows, so the Emitido flag set above only lasts until then.
         Recargar();
     }
