@@ -1,5 +1,6 @@
 using SolvaDor.Modules.Correo.Repositories;
 using SolvaDor.Modules.Correo.ViewModels;
+using SolvaDor.Modules.Correo.Views;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -54,5 +55,28 @@ public class CuentaCorreoPruebas
             cuenta.GuardarCommand.Execute(null);
         }
         Assert.False(new EnviarCorreoViewModel().SolicitarAcuseDeRecibo);
+    }
+
+    /// <summary>COR-03: el editor de plantillas guarda y borra una plantilla y lo dice (el aviso no se pierde al recargar la lista).</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void El_editor_guarda_y_borra_una_plantilla_y_lo_avisa()
+    {
+        var ventana = new PlantillasCorreoEditorWindow();
+        ventana.Show();
+        var editor = (PlantillasCorreoEditorViewModel)ventana.DataContext!;
+        editor.NuevoCommand.Execute(null);
+        editor.Nombre = "COR03 prueba";
+        editor.Mensaje = "Estimado cliente:<br/>le adjuntamos el documento.";
+
+        editor.GuardarCommand.Execute(null);
+
+        Assert.Equal("Plantilla guardada.", editor.Estado);
+        var guardada = new AccessPlantillasCorreoRepository().ObtenerPlantillas().Single(p => p.Nombre == "COR03 prueba");
+        Assert.Equal(editor.Mensaje, guardada.Mensaje);
+
+        editor.EliminarCommand.Execute(null);
+
+        Assert.Equal("Plantilla eliminada.", editor.Estado);
+        Assert.DoesNotContain(new AccessPlantillasCorreoRepository().ObtenerPlantillas(), p => p.Nombre == "COR03 prueba");
     }
 }

@@ -108,13 +108,13 @@ public partial class PlantillasCorreoEditorViewModel : ObservableObject
             // Keeping the returned id means the next save updates this template instead of
             // inserting another one.
             _idActual = nuevoId;
-            Estado = "Plantilla guardada.";
             // Cargar rebuilds the list with new objects, so the saved template has to be looked up
             // again by id rather than reused.
             Cargar();
             // Deja seleccionada la plantilla recién guardada para que, si siguen editando,
             // una nueva pulsación del botón actualice esa y no cree un duplicado.
             PlantillaSeleccionada = Plantillas.FirstOrDefault(x => x.Id == nuevoId);
+            Estado = "Plantilla guardada.";
         }
         catch (Exception ex)
         {
@@ -134,11 +134,11 @@ public partial class PlantillasCorreoEditorViewModel : ObservableObject
         try
         {
             _repositorio.EliminarPlantilla(_idActual.Value);
-            Estado = "Plantilla eliminada.";
             // Nuevo runs before Cargar so the id is already null while the list reloads. A later
             // save then creates a new template rather than reusing the deleted id.
             Nuevo();
             Cargar();
+            Estado = "Plantilla eliminada.";
         }
         catch (Exception ex)
         {
