@@ -64,19 +64,20 @@ public class CuentaCorreoPruebas
         var ventana = new PlantillasCorreoEditorWindow();
         ventana.Show();
         var editor = (PlantillasCorreoEditorViewModel)ventana.DataContext!;
+        string nombre = "COR03 " + Guid.NewGuid().ToString("N")[..8];
         editor.NuevoCommand.Execute(null);
-        editor.Nombre = "COR03 prueba";
+        editor.Nombre = nombre;
         editor.Mensaje = "Estimado cliente:<br/>le adjuntamos el documento.";
 
         editor.GuardarCommand.Execute(null);
 
         Assert.Equal("Plantilla guardada.", editor.Estado);
-        var guardada = new AccessPlantillasCorreoRepository().ObtenerPlantillas().Single(p => p.Nombre == "COR03 prueba");
+        var guardada = new AccessPlantillasCorreoRepository().ObtenerPlantillas().Single(p => p.Nombre == nombre);
         Assert.Equal(editor.Mensaje, guardada.Mensaje);
 
         editor.EliminarCommand.Execute(null);
 
         Assert.Equal("Plantilla eliminada.", editor.Estado);
-        Assert.DoesNotContain(new AccessPlantillasCorreoRepository().ObtenerPlantillas(), p => p.Nombre == "COR03 prueba");
+        Assert.DoesNotContain(new AccessPlantillasCorreoRepository().ObtenerPlantillas(), p => p.Nombre == nombre);
     }
 }
