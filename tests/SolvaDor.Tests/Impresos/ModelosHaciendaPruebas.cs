@@ -56,6 +56,21 @@ public class ModelosHaciendaPruebas
         Assert.All(r.LineasRegistro, l => Assert.Equal(500, l.Length));
     }
 
+    /// <summary>HAC-04: en el 347 los importes de los trimestres suman el anual también cuando la factura lleva retención de IRPF.</summary>
+    [Fact]
+    public void Modelo347_los_trimestres_suman_el_importe_anual_con_retencion()
+    {
+        var compras = new[] { Factura("P1", "B33333333", 5000m, 21m, irpf: 750m), Factura("P1", "B33333333", 1000m, 21m, irpf: 150m, fecha: "2026-05-10") };
+        var sinEfectivo = new Dictionary<string, decimal>();
+
+        ResultadoCalculoModelo347 r = Modelo347CalculoService.Calcular(Array.Empty<FacturaFiscal>(), compras, sinEfectivo, sinEfectivo,
+            "2026", "B99999999", "Empresa de prueba", "Ana", "600000000", "", "Principal", "3472026000001", "");
+
+        var proveedor = Assert.Single(r.Proveedores);
+        Assert.Equal(6360m, proveedor.ImporteAnual);                 // 5300 + 1060
+        Assert.Equal(new[] { 5300m, 1060m, 0m, 0m }, proveedor.Trimestres);
+    }
+
     [Fact]
     public void Modelo390_los_trimestres_suman_el_anyo_y_una_factura_fuera_de_ellos_se_avisa()
     {

@@ -97,9 +97,8 @@ public static class Modelo347CalculoService
         IReadOnlyList<FacturaFiscal> facturas,
         IReadOnlyDictionary<string, decimal> efectivoPorTercero)
     {
-        // The annual amount and the quarters use different figures: the year sums Total, while
-        // each quarter sums Total minus withheld income tax, so the four quarters need not add up
-        // to the year.
+        // The annual amount and the quarters both sum Total, so the four quarters add up to the
+        // year.
         return facturas
             .Where(f => !f.Comunitario && !f.ExtraComunitario) // operaciones con el extranjero: fuera de este modelo
             .GroupBy(f => f.CodTercero, StringComparer.OrdinalIgnoreCase)
@@ -120,10 +119,9 @@ public static class Modelo347CalculoService
                     // Month 1-3 gives 0, 4-6 gives 1, 7-9 gives 2, 10-12 gives 3; Trimestres must
                     // hold at least four slots.
                     int indiceTrimestre = (factura.Fecha.Month - 1) / 3;
-                    decimal baseSinImpuestos = factura.Total - factura.TotalIrpf;
-                    linea.Trimestres[indiceTrimestre] += baseSinImpuestos;
+                    linea.Trimestres[indiceTrimestre] += factura.Total;
                     if (EsInmueble(factura))
-                        linea.TrimestresInmuebles[indiceTrimestre] += baseSinImpuestos;
+                        linea.TrimestresInmuebles[indiceTrimestre] += factura.Total;
                 }
 
                 // El efectivo solo se declara si supera 6.000 €.
