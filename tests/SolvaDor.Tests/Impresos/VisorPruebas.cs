@@ -45,4 +45,22 @@ public class VisorPruebas
         Assert.StartsWith("%PDF", pdf);
         Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 2, "80 clientes no caben en una página");
     }
+
+    /// <summary>IMP-03: un impreso con el papel en mm en su [DOCUM] (el ticket, "80,297,0") sale en un PDF de ese ancho, no en A4.</summary>
+    [AvaloniaFact]
+    public void El_ticket_sale_en_papel_de_80_mm()
+    {
+        string ruta = Path.Combine(AppContext.BaseDirectory, "Listados", "ticket.txt");
+        var filas = new InMemoryImpresoDataProvider().AddGroup("DOC", new[]
+        {
+            (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["NumFactura"] = "17", ["NombreFiscal"] = "Ferretería Ruiz", ["Total"] = 121m }
+        });
+        var visor = new LegacyImpresoPreviewWindow(new LegacyImpresoParser().ParseFile(ruta), ruta, "", "", "", new Dictionary<string, object>(), filas);
+        string pdf = "";
+
+        visor.ImprimirDirecta((temporal, impresora) => { pdf = Encoding.Latin1.GetString(File.ReadAllBytes(temporal)); return new(true, impresora, ""); });
+
+        Assert.Contains("/MediaBox [0 0 226.772 841.89]", pdf);   // 80 x 297 mm en puntos
+        Assert.Contains("(Ferretería Ruiz) Tj", pdf);
+    }
 }

@@ -34,6 +34,13 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
         {
             var parts = raw.Split(',', StringSplitOptions.None);
 
+            // Como en LegacyImpresoDefinition: sin "H" ni "V" delante, la línea da el ancho y el alto en mm (el ticket: "80,297,0").
+            if (parts.Length > 1 && double.TryParse(parts[0].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var anchoMm)
+                && double.TryParse(parts[1].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var altoMm))
+            {
+                return new PaperInfo { DocumRaw = raw, DisplayName = "Papel propio", WidthMm = anchoMm > 0 ? anchoMm : 210d, HeightMm = altoMm > 0 ? altoMm : 297d };
+            }
+
             // Quotes and spaces are stripped so values like " \"h\" " still read as "H".
             var orientation = parts.Length != 0
                 ? parts[0].Trim().Trim('"').Trim().ToUpperInvariant()
