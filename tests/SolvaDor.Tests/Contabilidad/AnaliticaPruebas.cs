@@ -49,6 +49,26 @@ public sealed class AnaliticaPruebas
         Assert.Equal("El eje principal no se puede borrar.", ex.Message);
     }
 
+    // ANA-03: «Traer los centros de los apuntes de antes» pasa el centro de la columna vieja una sola vez; otra pasada no lo repite.
+    [Fact]
+    public void TraerLosCentrosDeAntesNoLosRepite()
+    {
+        var repo = Empresa();
+        repo.GuardarElInterruptor(true);
+        Centro(repo, "CVIEJO", TipoDeCentro.Principal);
+        var fecha = new DateTime(2021, 5, 5);
+        new AccessAsientoRepository().GuardarAsiento(new AsientoCabecera { FechaAsiento = fecha, Asiento = 2105, Seccion = "0", Tipo = "" },
+        [
+            new ApunteLinea { CodCuenta = "6290001", Descripcion = "Gasto de antes", CantidadD = 10m },
+            new ApunteLinea { CodCuenta = "5720001", Descripcion = "Banco", CantidadH = 10m },
+        ], esNuevo: true);
+        EmpresaContabilidad.Ejecutar("UPDATE \"Apuntes\" SET \"CentroCoste\" = 'CVIEJO' WHERE \"Asiento\" = 2105 AND \"CodCuenta\" = '6290001'");
+
+        Assert.True(repo.MigrarLaColumnaVieja() >= 1);
+        Assert.Equal(0, repo.MigrarLaColumnaVieja());
+        Assert.Single(repo.ImputacionesDelPeriodo(fecha, fecha, "1"), i => i.Asiento == 2105 && i.CodCentro == "CVIEJO");
+    }
+
     // ANA-07: un reparto periódico lleva lo del centro común a los principales, a peso de lo que tienen.
     [Fact]
     public void ElRepartoLlevaElComunALosPrincipales()

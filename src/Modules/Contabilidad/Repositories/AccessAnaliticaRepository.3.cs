@@ -243,8 +243,8 @@ public sealed partial class AccessAnaliticaRepository
                          $"WHERE {C("CodEje")} = ? OR {C("CodEje")} IS NULL OR {C("CodEje")} = ''",
                          new List<object> { "1" }))
             {
-                // Rows whose date is not a DateTime cannot be matched, so they are not added.
-                if (i.TryGetValue("FechaAsiento", out var f) && f is DateTime fecha)
+                // Rows whose date cannot be read cannot be matched, so they are not added.
+                if (AFecha(i, "FechaAsiento") is DateTime fecha)
                     yaPasados.Add((fecha.Date, AEntero(i, "Asiento"), AEntero(i, "Apunte"), LaSeccionDe(i)));
             }
         }
