@@ -279,4 +279,50 @@ public sealed class ProveedoresPruebas
         }
         finally { Limpiar(codigo, nombre); }
     }
+
+    /// <summary>
+    /// CON-11: con «por defecto, el IVA soportado no es deducible» en la empresa, la factura que
+    /// funde dos albaranes desde la ficha del proveedor también queda no deducible, como las demás.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task La_factura_de_dos_albaranes_queda_no_deducible_si_la_empresa_lo_pide()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        void Opcion(bool valor)
+        {
+            using var cn = AppSession.CrearConexionEmpresa();
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $"UPDATE {DbEngineHelper.Comillas("Defecto")} SET {DbEngineHelper.Comillas("IvaSoportadoNoDeducible")} = {DbEngineHelper.Placeholder(1)}";
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), valor);
+            cmd.ExecuteNonQuery();
+            SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync().Wait();
+        }
+        try
+        {
+            Opcion(true);
+            for (int i = 0; i < 2; i++)
+            {
+                var albaran = new DocumentoViewModel(DocumentoConfig.AlbaranProveedor);
+                albaran.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = codigo, NombreTercero = nombre, Seccion = "0" });
+                albaran.NuevaLineaFinalCommand.Execute(null);
+                albaran.LineaCodArticulo = "APRO1";
+                albaran.LineaDescripcion = "Artículo de las pruebas de proveedores";
+                albaran.LineaCantidad = "1";
+                albaran.LineaPrecio = "50";
+                albaran.AceptarLineaActualCommand.Execute(null);
+                albaran.AceptarEdicionCommand.Execute(null);
+            }
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.AlbaranesTodos;
+            vm.ActualizarSeleccionMultipleDocumentosProveedor(vm.DocumentosProveedor.ToList());
+
+            Assert.Contains("fusionando 2 albaranes", await vm.FacturarAlbaranesSeleccionadosAsync());
+
+            var factura = Assert.Single(new AccessProveedorDocumentoRepository().ObtenerDocumentos(codigo, ProveedorDocumentoFiltro.FacturasTodas, null, null, ""));
+            var leida = new AccessInmovilizadoRepository().LeerFacturaDeProveedor(codigo, factura.Numero, factura.Seccion)!;
+            Assert.True(ReglasIvaNoDeducible.NoDeduce(leida.IvaNoDeducible));
+        }
+        finally { Opcion(false); Limpiar(codigo, nombre); }
+    }
 }

@@ -266,6 +266,9 @@ public partial class AccessDocumentoRepository
 
             var numerosAlbaranes = string.Join(", ", albaranes.Select(a => a.Numero.ToString(CultureInfo.InvariantCulture)));
             _vitacora.Registrar(VitacoraAccion.Alta, configFactura, $"Traspasa Albaranes Nº {numerosAlbaranes} a Factura Nº {numeroFactura} (Cliente {albaranes[0].CodCliente})");
+
+            if (esProveedor)
+                SolvaDor.Modules.Contabilidad.Repositories.AccessIvaNoDeducibleRepository.AplicarSiLaEmpresaLoPide(codCliente ?? string.Empty, numeroFactura.ToString(CultureInfo.InvariantCulture), seccionFacturaFinal);
             return numeroFactura;
         }
         catch
