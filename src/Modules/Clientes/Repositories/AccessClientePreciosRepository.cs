@@ -376,8 +376,8 @@ public class AccessClientePreciosRepository
 
         if (esFamilia)
         {
-            // Para familia/subfamilia cogemos el mismo código primario que se está mostrando en la ficha.
-            AddWhereText(where, pars, fields, "CodArticulo", CodigoArticuloParaFamilia(p));
+            // Para familia/subfamilia la clave es la familia y la subfamilia: CodArticulo puede venir
+            // vacío en las tarifas que no se grabaron desde aquí, y el UPDATE ya lo rellena.
             AddWhereText(where, pars, fields, "CodFamilia", Opcional(p.CodFamilia));
             AddWhereText(where, pars, fields, "CodSubFamilia", Opcional(p.CodSubFamilia));
         }
@@ -394,7 +394,7 @@ public class AccessClientePreciosRepository
 
     /// <summary>
     /// This runs before the lookup and the write, so CodArticulo already holds the subfamily or
-    /// family code when the key is built. Article prices are left untouched.
+    /// family code when the row is written. Article prices are left untouched.
     /// </summary>
     private static void NormalizarClaveTarifa(ClientePrecioEspecial p)
     {

@@ -394,7 +394,7 @@ public partial class TarifasGeneralWindow : Window
             where.Add($"{C(col)} = {DbEngineHelper.Placeholder(values.Count + 1)}");
             values.Add(p.ArtOFamilia);
         }
-        AddWhereText(where, values, fields, "CodArticulo", p.CodArticulo);
+        AddWhereNullableText(where, values, fields, "CodArticulo", p.CodArticulo);
         AddWhereNullableText(where, values, fields, "CodFamilia", p.CodFamilia);
         AddWhereNullableText(where, values, fields, "CodSubFamilia", p.CodSubFamilia);
 
@@ -500,7 +500,7 @@ public partial class TarifasGeneralWindow : Window
         var column = fields.FirstOrDefault(f => f.Equals(field, StringComparison.OrdinalIgnoreCase));
         if (string.IsNullOrWhiteSpace(column)) return;
 
-        // An empty family or subfamily is compared through a tolerant expression against ''
+        // An empty article, family or subfamily is compared through a tolerant expression against ''
         // instead of a parameter, so stored blanks and stored NULLs are handled alike by that
         // helper; no value is added, which keeps later placeholder numbers aligned with the values
         // list.
