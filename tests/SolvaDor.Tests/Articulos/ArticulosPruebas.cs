@@ -4,6 +4,7 @@
 // AccessClienteRepository y AccessProveedorRepository (Clientes). Cuando entren, se quita este #if.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -11,6 +12,7 @@ using SolvaDor.Modules.Articulos.Models;
 using SolvaDor.Modules.Articulos.Repositories;
 using SolvaDor.Modules.Articulos.ViewModels;
 using SolvaDor.Modules.Articulos.Views;
+using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Shared.Controls;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -96,6 +98,46 @@ public class ArticulosPruebas
 
         Assert.DoesNotContain(new AccessArticuloRepository().ObtenerTodos(), a => a.Codigo.Trim() == codigo);
         Assert.DoesNotContain(new AccessEquivalenciasRepository().ObtenerEquivalencias(equivalente), e => e.CodEquivalente == codigo);
+        ventana.Close();
+    }
+
+    /// <summary>ART-05: en la ventana de materias primas, el artículo elegido en la lista (con «-» en el código, como los de la demostración) recibe el componente buscado con «…».</summary>
+    [AvaloniaFact]
+    public async Task El_articulo_elegido_en_la_lista_de_materias_primas_recibe_su_componente()
+    {
+        var repositorio = new AccessMateriasPrimasRepository();
+        var (compuesto, descripcion) = repositorio.ObtenerArticulos().Where(a => a.CodArticulo.Contains('-')).Last();
+        var (componente, descripcionComponente) = repositorio.ObtenerArticulos().Where(a => a.CodArticulo.Contains('-')).First();
+        if (repositorio.ObtenerPorArticulo(compuesto).Any(m => m.CodMP == componente))
+            repositorio.Eliminar(compuesto, componente);
+        var abiertas = new List<Window>();
+        using var vigia = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => abiertas.Add((Window)s!));
+        var ventana = new MateriasPrimasWindow();
+        ventana.Show();
+        await Esperar();
+        var lista = ventana.GetLogicalDescendants().OfType<ComboBox>().Single(c => c.Width == 260);
+        lista.SelectedItem = $"{compuesto} - {descripcion}";
+        await Esperar();
+        Assert.Equal(compuesto, ventana.GetLogicalDescendants().OfType<TextBox>().First(t => t.Width == 120).Text);
+
+        var barra = ventana.GetLogicalDescendants().OfType<ErpActionToolbar>().Single();
+        barra.NuevoButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Esperar();
+        ventana.GetLogicalDescendants().OfType<Button>().Distinct().Last(b => Equals(b.Content, "…")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Esperar();
+        var buscador = abiertas.OfType<TarifaLookupWindow>().Single();
+        var filtro = buscador.GetLogicalDescendants().OfType<TextBox>().First();
+        filtro.Text = componente;
+        filtro.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.Enter });
+        buscador.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Aceptar")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Esperar();
+        barra.AceptarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Esperar();
+
+        Assert.Contains(repositorio.ObtenerPorArticulo(compuesto), m => (m.CodMP, m.DescripcionMP, m.Cantidad) == (componente, descripcionComponente, 1m));
+        // Y se quita con «Eliminar», para no dejarlo en la demostración.
+        barra.EliminarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.DoesNotContain(repositorio.ObtenerPorArticulo(compuesto), m => m.CodMP == componente);
         ventana.Close();
     }
 

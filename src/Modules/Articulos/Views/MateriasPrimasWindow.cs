@@ -242,10 +242,10 @@ public sealed class MateriasPrimasWindow : Window
             return;
         }
 
-        // Only the text before the first '-' is taken as the code, so an entry like "A1 -
-        // Tornillo" yields "A1". A code that itself contains '-' would be cut short, and the
-        // description is then read back from the repository rather than from the combo text.
-        var code = text.Split('-', 2)[0].Trim();
+        // Only the text before the first " - " is taken as the code, so an entry like "A1 -
+        // Tornillo" yields "A1" and "ELE-0027 - Foco" yields "ELE-0027". The description is then
+        // read back from the repository rather than from the combo text.
+        var code = text.Split(" - ", 2)[0].Trim();
 
         if (string.IsNullOrWhiteSpace(code))
         {
