@@ -392,6 +392,28 @@ public class DocumentosPruebas
         Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
     }
 
+    /// <summary>DOC-08: la Facturae de una factura de la demostración sale con el total que tiene grabado (en PostgreSQL se leía como 10.000 veces mayor y no se generaba).</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task LaFacturaeDeLaFacturaSaleConSuTotalGrabado()
+    {
+        Ejecutar("UPDATE \"Configuracion\" SET \"NIF\" = ?", "B12345674");
+        await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
+        try
+        {
+            var vm = new DocumentoViewModel(DocumentoConfig.FacturaCliente);
+            vm.CargarDocumentoDeCliente("", "0", "1", "4300000011");
+
+            string xml = vm.GenerarFacturae().Xml;
+
+            Assert.Contains("<InvoiceTotal>512.22</InvoiceTotal>", xml);
+        }
+        finally
+        {
+            Ejecutar("UPDATE \"Configuracion\" SET \"NIF\" = NULL");
+            await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
+        }
+    }
+
     /// <summary>DOC-07: rectificar una factura lee sus tramos y se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task RectificarUnaFacturaDeLaDemostracion_SeParaEnElAvisoDeLaLicencia()

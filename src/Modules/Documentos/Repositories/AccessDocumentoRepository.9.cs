@@ -309,7 +309,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 TotalIrpf = ToDecimalNullable(FirstValue(row2, "TIRPF", "TotalIRPF")) ?? 0m,
                 PorcentajeRetencionGarantia = ToDecimalNullable(FirstValue(row2, "PorCientoRetenGarantia")) ?? 0m,
                 TotalRetencionGarantia = ToBool(FirstValue(row2, "RetencionGarantia")) ? (ToDecimalNullable(FirstValue(row2, "TotalRetenGarantia")) ?? 0m) : 0m,
-                Total = Convert.ToDecimal(FirstValue(row2, "Total"), CultureInfo.InvariantCulture)
+                Total = ToDecimalNullable(FirstValue(row2, "Total")) ?? 0m
             };
         }
 
