@@ -453,6 +453,19 @@ public class DocumentosPruebas
         Assert.Equal(antes - 2m, StockDe(Articulo));
     }
 
+    /// <summary>VEN-08: «Actualizar» (Actualiza.dbq) le pone a una empresa que no la tiene la tabla donde se anotan los tickets sustituidos, sin la que no se puede facturar ninguno.</summary>
+    [Fact]
+    public void ActualizarCreaLaTablaDeLosTicketsSustituidos()
+    {
+        Ejecutar("DROP TABLE IF EXISTS \"FacturasSustituidas\"");
+        var estructura = new DbEstructuraUpdateService();
+        estructura.ActualizarEmpresa(AppSession.CurrentCompany!, estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, "Actualiza.dbq")));
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        Assert.True(SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessSustitucionesRepository.Existe(cn));
+    }
+
     /// <summary>VEN-08: la ventana de facturar tickets no deja emitir sin cliente.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaVentanaDeFacturarTicketsNoDejaEmitirSinCliente()
