@@ -36,21 +36,25 @@ public class UsuariosYPermisosPruebas(EmpresaDemo demo)
         Assert.Null(_repo.ValidarUsuario("seguridad_prueba", "clave"));
     }
 
-    [Fact]
+    /// <summary>SEG-10: una pestaña oculta al usuario no sale en la ficha de clientes; al administrador no le afecta.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void UnaPestanaOcultaDejaDeVerseAlVolverAEntrar()
     {
         var usuario = _repo.ObtenerUsuarios().Single(u => u.Usuario == "Usuario 1");
-        var precios = CatalogoPermisos.FormularioClientes.Hijos.Single(h => h.ClaveI18n == "Clientes.Tab.Precios");
-        var (f, s, i) = CatalogoPermisos.ClaveDe(precios);
+        var comerciales = CatalogoPermisos.FormularioClientes.Hijos.Single(h => h.ClaveI18n == "Clientes.Tab.Comerciales");
+        var (f, s, i) = CatalogoPermisos.ClaveDe(comerciales);
         _repo.BorrarTodosLosPermisos(demo.Empresa.Codigo, usuario.IdUsuario);
         _repo.GuardarPermiso(new PermisoRegistro { CodEmpresa = demo.Empresa.Codigo, CodUsuario = usuario.IdUsuario, CodFormulario = f, CodSubFormulario = s, CodItemSubFormulario = i, CodPermiso = "0" });
         try
         {
             PermisosContexto.Inicializar(demo.Empresa.Codigo, usuario.IdUsuario, esAdministrador: false);
-            Assert.False(PermisosContexto.EsVisible(precios));
+            Assert.False(PermisosContexto.EsVisible(comerciales));
+            var ficha = new SolvaDor.Modules.Clientes.Views.ClientesWindow();
+            Assert.False(Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(ficha).OfType<Avalonia.Controls.TabItem>()
+                .Single(t => t.Name == "Clientes_Tab_Comerciales").IsVisible);
             // Al administrador no le afectan las excepciones.
             PermisosContexto.Inicializar(demo.Empresa.Codigo, usuario.IdUsuario, esAdministrador: true);
-            Assert.True(PermisosContexto.EsVisible(precios));
+            Assert.True(PermisosContexto.EsVisible(comerciales));
         }
         finally
         {

@@ -34,7 +34,7 @@ public partial class ClientesWindow : Window
         var tab = BuscarTabCrmPorCabecera(tabs, header, "CRM", "Correspondencia");
         if (tab is null)
         {
-            tab = new TabItem { Header = header, Tag = "PestanaSoloConsulta" };
+            tab = new TabItem { Header = header, Tag = "PestanaSoloConsulta", Name = SolvaDor.Modules.Seguridad.Services.ReglasPermisosDeLaFicha.NombreDelControl("Clientes.Tab.CRM") };
             if (tabs.ItemsSource is not null)
                 return;
             tabs.Items.Add(tab);
