@@ -7,5 +7,4 @@ public enum QuePasaConElPresupuesto
     SeCambia,
     Igual,
     NoSePuede,
-    Creado,
 }

@@ -158,6 +158,16 @@ public sealed class AnaliticaPruebas
         Assert.Equal(160m, unidades.Single(u => u.Mes == 1).Cantidad);
     }
 
+    // ANA-08: el presupuesto que se trae de golpe cuenta como nuevas las líneas que no estaban (SeCrea), no como cambiadas.
+    [Fact]
+    public void ElPresupuestoTraidoCuentaLasNuevas()
+    {
+        var repo = Empresa();
+        Centro(repo, "CA", TipoDeCentro.Principal);
+        var hecho = repo.GrabarPresupuestos(2031, 1, "1", [new LoQueSeQuiereGrabar { CodCentro = "CA", Cuenta = "6290001", Meses = Enumerable.Repeat(-10m, 12).ToList() }]);
+        Assert.Equal((1, 0), (hecho.Creados, hecho.Actualizados));
+    }
+
     // ANA-02: un apunte de una cuenta con analítica y sin centro sale entre los pendientes del periodo.
     [Fact]
     public void ElApunteSinCentroQuedaPendiente()

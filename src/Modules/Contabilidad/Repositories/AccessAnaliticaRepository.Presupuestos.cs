@@ -540,7 +540,7 @@ public sealed partial class AccessAnaliticaRepository
                     }
 
                     // Any written line that is not marked as created counts as updated.
-                    if (línea.Que == QuePasaConElPresupuesto.Creado)
+                    if (línea.Que == QuePasaConElPresupuesto.SeCrea)
                         creados++;
                     else
                         actualizados++;
