@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.Views;
 using SolvaDor.Shared.Contabilidad;
@@ -38,6 +39,38 @@ public sealed class VentanasAnaliticaPruebas
         ventana.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Guardar el reparto").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(ComoRepartePeriodico.APesoDeLoQueTienen, repo.ObtenerRepartos().Single(r => r.IdDefinicion == id).Como);
+        ventana.Close();
+    }
+
+    /// <summary>ANA-11: Analítica › Importar lee un fichero de centros y otro con el reparto de un apunte, enseña lo que va a pasar y lo graba.</summary>
+    [AvaloniaFact]
+    public void ImportarCentrosYLaAnaliticaDeUnApunte()
+    {
+        EmpresaContabilidad.Activar(EmpresaContabilidad.BaseDatosAnalitica);
+        var repo = new AccessAnaliticaRepository();
+        repo.GuardarElInterruptor(true);
+        var fecha = new DateTime(2024, 3, 12);
+        new AccessAsientoRepository().GuardarAsiento(new AsientoCabecera { FechaAsiento = fecha, Asiento = 2403, Seccion = "0", Tipo = "" },
+        [
+            new ApunteLinea { CodCuenta = "6290001", Descripcion = "Para importar", CantidadD = 200m },
+            new ApunteLinea { CodCuenta = "5720001", Descripcion = "Banco", CantidadH = 200m },
+        ], esNuevo: true);
+        static string Csv(string texto) { var ruta = Path.GetTempFileName() + ".csv"; File.WriteAllText(ruta, texto); return ruta; }
+
+        var ventana = new ImportarAnaliticaWindow();
+        ventana.Show();
+        var importar = ventana.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Importar lo que vale");
+        ventana.LeerElFichero(Csv("Código;Nombre;Tipo\nIMPA;Importado A;principal\nIMPB;Importado B;principal\n"));
+        Assert.Equal(2, ventana.GetLogicalDescendants().OfType<DataGrid>().Single().ItemsSource!.Cast<ImportarAnaliticaWindow.FilaPrevia>().Count(f => f.Que == "se crea"));
+        importar.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(repo.ObtenerCentros(), c => c.CodCentro == "IMPB" && c.Nombre == "Importado B");
+
+        ventana.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 2;
+        ventana.LeerElFichero(Csv("Fecha;Asiento;Apunte;Centro;Porcentaje\n12/03/2024;2403;1;IMPA;75\n12/03/2024;2403;1;IMPB;25\n"));
+        importar.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var imputado = repo.ImputacionesDelPeriodo(fecha, fecha, "1").Where(i => i.Asiento == 2403).ToList();
+        Assert.Equal(150m, imputado.Single(i => i.CodCentro == "IMPA").Importe);
+        Assert.Equal(50m, imputado.Single(i => i.CodCentro == "IMPB").Importe);
         ventana.Close();
     }
 }

@@ -14,6 +14,7 @@ public partial class MainMenuWindow
             1135 => new PlantillasRepartoWindow(),
             1136 => new ReglasAnaliticaWindow(),
             1137 => new RepartosPeriodicosWindow(),
+            1138 => new ImportarAnaliticaWindow(),
             1139 => new PresupuestosWindow(),
             1142 => new UnidadesAnaliticaWindow(),
             1140 => new PanelResumenAnaliticaWindow(),
