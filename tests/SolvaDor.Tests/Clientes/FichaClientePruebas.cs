@@ -72,6 +72,41 @@ public sealed class FichaClientePruebas
         }
     }
 
+    /// <summary>CLI-01: buscado por nombre y luego por código, el cliente enseña y guarda sus datos; la dirección comercial de «Generales» (la de «Direcciones», CLI-02) no se escribe allí.</summary>
+    [AvaloniaFact]
+    public void El_cliente_buscado_por_nombre_y_luego_por_codigo_conserva_sus_datos()
+    {
+        string codigo = "4397" + Random.Shared.Next(100000, 999999);
+        EmpresaDePrueba.Ejecutar($"INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\", \"NIF\", \"Telefono\", \"Mail\") VALUES ('{codigo}', 'Buscado {codigo}', '12345678Z', '911223344', 'buscado@prueba.es')");
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.CampoBusquedaSeleccionado = "Nombre";
+            vm.TextoBusqueda1 = "Buscado " + codigo;
+            vm.BuscarRegistrosCommand.Execute(null);
+            vm.CampoBusquedaSeleccionado = "Código";
+            vm.TextoBusqueda1 = codigo;
+            vm.BuscarRegistrosCommand.Execute(null);
+            Assert.Equal((codigo, "12345678Z", "911223344", "buscado@prueba.es"), (vm.CodigoCliente, vm.Nif, vm.Telefono, vm.Email));
+
+            vm.ModificarRegistroCommand.Execute(null);
+            (vm.Fax, vm.Direccion, vm.Poblacion) = ("917000000", "Calle de la prueba", "Villa de la prueba");
+            Dispatcher.UIThread.RunJobs();
+            var cajas = ficha.FindControl<TabItem>("Clientes_Tab_Generales")!.GetLogicalDescendants().OfType<TextBox>()
+                .Where(t => t.Text is "Calle de la prueba" or "Villa de la prueba").ToList();
+            Assert.Equal((2, true), (cajas.Count, cajas.All(t => t.IsReadOnly)));
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal(("12345678Z", "917000000"), (Leer(codigo, "NIF"), Leer(codigo, "FAX")));
+        }
+        finally
+        {
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'");
+        }
+    }
+
     /// <summary>CLI-08: «Nueva oportunidad» en la pestaña CRM de ClientesWindow da de alta la oportunidad del cliente y, al cerrar el CRM, sale en la lista de la pestaña.</summary>
     [AvaloniaFact]
     public void La_oportunidad_nueva_del_cliente_sale_en_su_pestana_crm()

@@ -295,8 +295,9 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
         SincronizarIndiceRegistroBasePorCodigo(CodigoCliente);
 
         // Only the CodCliente column is matched here, unlike the three-column lookup used
-        // elsewhere.
-        var filaGrid = ClienteGridRows.FirstOrDefault(fila =>
+        // elsewhere. It is looked up in the master list: while filtering, the grid still holds the
+        // previous filter's rows.
+        var filaGrid = _clienteGridRowsCompletas.FirstOrDefault(fila =>
             string.Equals(fila.GetString("CodCliente"), cliente.Codigo, StringComparison.OrdinalIgnoreCase));
 
         if (filaGrid != null)
