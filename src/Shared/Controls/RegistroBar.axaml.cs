@@ -93,6 +93,18 @@ namespace SolvaDor.Shared.Controls
             }
         }
 
+        // La pestaña elegida pasa al formulario según su Tag, como en Clientes: borrar solo se deja
+        // desde la de datos. Una ventana sin pestañas, o una pestaña sin marca, es «Otra».
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            var bandeja = TopLevel.GetTopLevel(this)?.GetVisualDescendants().OfType<TabControl>().FirstOrDefault();
+            void PasarLaPestana() => DataContext?.GetType().GetProperty("PestanaActual")?.SetValue(DataContext,
+                SolvaDor.Shared.Clientes.ReglasPestanasDeFicha.LoQueEs((bandeja?.SelectedItem as TabItem)?.Tag as string));
+            PasarLaPestana();
+            if (bandeja is not null) bandeja.SelectionChanged += (_, _) => PasarLaPestana();
+        }
+
         // La marca de la pestaña de datos va en su Tag; así no dependemos del nombre ni del idioma
         // de la pestaña, y una ficha que no la marca no se toca.
         public const string MarcaPestanaDeDatos = "PestanaDeDatos";

@@ -4,7 +4,11 @@
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.ViewModels;
+using SolvaDor.Modules.Contabilidad.Views;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Xunit;
 
@@ -141,5 +145,43 @@ public sealed class AsientosPruebas
         Assert.NotNull(aviso);
         Assert.Contains("no cuadra", aviso);
         Assert.Equal(70m, new AccessAsientoRepository().ObtenerApuntes(new DateTime(2025, 11, 10), numero, "0").Sum(a => a.CantidadD));
+    }
+
+    // CON-03: «Eliminar» en el Libro Diario, confirmado en su diálogo, borra el asiento (la pestaña llega a su view model).
+    [AvaloniaFact]
+    public void ElAsientoSeBorraDesdeElDiario()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        var fecha = new DateTime(2025, 9, 9);
+        Asiento(repo, fecha, 701, Linea("6290001", 30m, 0m), Linea("5720001", 0m, 30m));
+        var ventana = new AsientosWindow(fecha, 701, "0");
+        ventana.Show();
+        ((AsientosViewModel)ventana.DataContext!).EliminarRegistroCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(ventana.OwnedWindows).GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Eliminar")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(repo.ObtenerApuntes(fecha, 701, "0"));
+        ventana.Close();
+    }
+
+    // CON-04: «Eliminar» en la pestaña de datos de Conceptos borra el concepto.
+    [AvaloniaFact]
+    public void ElConceptoSeBorraDesdeSuVentana()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessAsientoRepository();
+        repo.GuardarConcepto(new ConceptoContable { CodConcepto = "B01", Descripcion = "Concepto para borrar" }, esNuevo: true);
+        var ventana = new ConceptosWindow();
+        ventana.Show();
+        var vm = (ConceptosViewModel)ventana.DataContext!;
+        vm.TextoBusqueda1 = "Concepto para borrar";
+        vm.BuscarRegistrosCommand.Execute(null);
+        ventana.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        vm.EliminarRegistroCommand.Execute(null);
+        Assert.DoesNotContain(repo.ObtenerConceptosCompletos(), c => c.CodConcepto == "B01");
+        ventana.Close();
     }
 }
