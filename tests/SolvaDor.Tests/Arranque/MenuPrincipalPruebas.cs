@@ -1,10 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using SolvaDor.Modules.Dashboard.Views;
 using SolvaDor.Modules.Seguridad.Models;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Modules.Shell.Views;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -63,5 +65,21 @@ public class MenuPrincipalPruebas(EmpresaDemo demo)
         var ventana = new MainMenuWindow();
         await ventana.AbrirNodoAsync(1006);
         Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Esta opción todavía no está disponible.");
+    }
+
+    /// <summary>IMP-05: Ventas › CRM › Panel abre el Dashboard del CRM con las cifras de la empresa.</summary>
+    [AvaloniaFact]
+    public async Task ElPanelDelCrmAbreElDashboard()
+    {
+        AppSession.SetCompany(demo.Empresa);
+        PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        var abiertas = new List<Window>();
+        using var _ = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => abiertas.Add(w));
+
+        await new MainMenuWindow().AbrirNodoAsync(1066);
+
+        var panel = Assert.Single(abiertas.OfType<DashboardWindow>());
+        Assert.NotEmpty(panel.Datos!.Kpis);
+        panel.Close();
     }
 }

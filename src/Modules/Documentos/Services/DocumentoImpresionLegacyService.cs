@@ -1084,7 +1084,8 @@ public static class DocumentoImpresionLegacyService
             var parser = new ZNodeListParser();
             var root = parser.ParseFile(nodeListPath);
             // A category shows only the first top-level node whose title contains it; no match
-            // keeps the whole menu, and in that case the Dashboard node is not added.
+            // keeps the whole menu. The Dashboard node goes first either way, with the category as
+            // its departamento (a name that is not one opens the general Dashboard).
             if (!string.IsNullOrWhiteSpace(categoria))
             {
                 var match = root.Children.FirstOrDefault(n => n.Title.Contains(categoria, StringComparison.OrdinalIgnoreCase));
@@ -1093,10 +1094,9 @@ public static class DocumentoImpresionLegacyService
                     root = match;
                 }
             }
-            else
             {
                 // Se añade el nodo de Dashboard al principio del menu.
-                var dashboardNode = new ListadoTreeNode { Title = "Dashboard", FileName = DashboardSentinel };
+                var dashboardNode = new ListadoTreeNode { Title = "Dashboard", FileName = string.IsNullOrWhiteSpace(categoria) ? DashboardSentinel : DashboardSentinel + ":" + categoria };
                 var wrapped = new ListadoTreeNode { Title = root.Title };
                 wrapped.Children.Add(dashboardNode);
                 foreach (var child in root.Children)

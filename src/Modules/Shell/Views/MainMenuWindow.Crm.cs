@@ -1,4 +1,6 @@
 using SolvaDor.Modules.Crm.Services;
+using SolvaDor.Modules.Dashboard.Models;
+using SolvaDor.Modules.Dashboard.Views;
 using SolvaDor.Modules.Crm.Views;
 using SolvaDor.Shared.Services;
 
@@ -16,6 +18,7 @@ public partial class MainMenuWindow
         {
             1064 => new CrmOportunidadesWindow(usuario),
             1065 => new TableroKanbanWindow(usuario),
+            1066 => new DashboardWindow(DashboardDepartamento.Crm),
             1131 => new InformesDelCrmWindow(),
             1068 => new EstadosDelCrmWindow(),
             NodoAvisoDelCrm => new AvisoDelCrmWindow(AvisoDelCrmAlArrancar.Calcular(usuario, "", DateTime.Now)),
