@@ -1,11 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Dashboard.Views;
 using SolvaDor.Modules.Seguridad.Models;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Modules.Shell.Views;
+using SolvaDor.Modules.Tablas.Generic.ViewModels;
+using SolvaDor.Modules.Tablas.Generic.Views;
 using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -81,5 +84,36 @@ public class MenuPrincipalPruebas(EmpresaDemo demo)
         var panel = Assert.Single(abiertas.OfType<DashboardWindow>());
         Assert.NotEmpty(panel.Datos!.Kpis);
         panel.Close();
+    }
+
+    /// <summary>TAB-06: Tablas › Artículos › Tallas abre la tabla general de tallas, y la talla que se da de alta queda en la base.</summary>
+    [AvaloniaFact]
+    public async Task TallasDelMenuAbreSuTablaYDaDeAlta()
+    {
+        AppSession.SetCompany(demo.Empresa);
+        PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        EmpresaDePrueba.Ejecutar("DELETE FROM \"Tallas\" WHERE \"CodTalla\" = 'XXL'");
+        GenericTableWindow? tabla = null;
+        using var _ = Window.WindowOpenedEvent.AddClassHandler<GenericTableWindow>((w, _) => tabla = w);
+        var menu = new MainMenuWindow();
+        menu.Show();
+
+        var abierta = menu.AbrirNodoAsync(1145);
+        Dispatcher.UIThread.RunJobs();
+        var vm = Assert.IsType<GenericTableViewModel>(tabla!.DataContext);
+        for (int i = 0; i < 40 && vm.Columns.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        await vm.NewAsync();
+        vm.SelectedGridRow!["CodTalla"] = "XXL";
+        vm.SelectedGridRow!["Descripcion"] = "Muy grande";
+        await vm.AcceptAsync();
+        tabla.Close();
+        await abierta;
+        menu.Close();
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT \"Descripcion\" FROM \"Tallas\" WHERE \"CodTalla\" = 'XXL'";
+        Assert.Equal("Muy grande", cmd.ExecuteScalar());
     }
 }

@@ -1,4 +1,5 @@
 using Avalonia.Threading;
+using SolvaDor.Modules.Asistente.Services;
 using SolvaDor.Modules.Tablas.Configuracion.Services;
 using SolvaDor.Modules.Tablas.Configuracion.Views;
 
@@ -6,9 +7,10 @@ namespace SolvaDor.Modules.Shell.Views;
 
 public partial class MainMenuWindow
 {
-    /// <summary>Menú Utilidades › Revisar NIF y tipo de IVA.</summary>
+    /// <summary>Menú Tablas › Artículos › Tallas y Colores (tablas generales) y Menú Utilidades › Revisar NIF y tipo de IVA.</summary>
     partial void AbrirDeTablas(int id, ref Task? tarea)
     {
+        if (id is 1145 or 1146) tarea = CatalogoVentanasPrograma.AbrirTablaGenericaAsync(this, id == 1145 ? "Tallas" : "Colores");
         if (id != 1103) return;
         new RevisionNifWindow().Show();
         tarea = Task.CompletedTask;
