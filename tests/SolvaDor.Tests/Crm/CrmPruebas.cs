@@ -1,8 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Crm.Models;
 using SolvaDor.Modules.Crm.Repositories;
 using SolvaDor.Modules.Crm.Services;
+using SolvaDor.Modules.Crm.Views;
 using SolvaDor.Shared.Crm;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -210,5 +215,28 @@ public class CrmPruebas : PruebaConEmpresaCrm
         Assert.Equal(DateTime.Today, EmpresaCrm.Valor("SELECT \"FechaCompletada\" " + donde));
         Assert.False(ReglasActividades.EstaPendiente(Assert.Single(repo.ActividadesDeLaOportunidad(o.IdOportunidad))));
         Assert.Equal(EmpresaCrm.Valor("SELECT \"IdActividad\" " + donde), incidencias.AsegurarIdActividad(hecha));
+    }
+
+    /// <summary>CRM-08: en la ventana de los motivos de pérdida un motivo se da de alta con su nombre, orden y activo, y se borra eligiéndolo en la lista.</summary>
+    [AvaloniaFact]
+    public void MotivoDePerdidaSeDaDeAltaYSeBorraEnSuVentana()
+    {
+        var repo = new AccessCrmPipelineRepository();
+        repo.BorrarMotivo("CARO");
+        var ventana = new ListaDelCrmWindow(motivos: true);
+        ventana.Show();
+        void Pulsar(string boton) => ventana.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, boton)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var cajas = ventana.GetLogicalDescendants().OfType<TextBox>().ToList();
+
+        (cajas[0].Text, cajas[1].Text, cajas[2].Text) = ("CARO", "Precio alto", "50");
+        Pulsar("Guardar");
+        Assert.Contains(repo.ObtenerMotivosDePerdida(), m => m is { Id: "CARO", Nombre: "Precio alto", Orden: 50, Activo: true });
+
+        var rejilla = ventana.GetLogicalDescendants().OfType<DataGrid>().Single();
+        rejilla.SelectedItem = ((IEnumerable<CrmListaItem>)rejilla.ItemsSource!).Single(m => m.Id == "CARO");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Pulsar("Borrar");
+        Assert.DoesNotContain(repo.ObtenerMotivosDePerdida(), m => m.Id == "CARO");
+        ventana.Close();
     }
 }

@@ -21,6 +21,8 @@ public partial class MainMenuWindow
             1066 => new DashboardWindow(DashboardDepartamento.Crm),
             1131 => new InformesDelCrmWindow(),
             1068 => new EstadosDelCrmWindow(),
+            1069 => new ListaDelCrmWindow(motivos: false),
+            1070 => new ListaDelCrmWindow(motivos: true),
             NodoAvisoDelCrm => new AvisoDelCrmWindow(AvisoDelCrmAlArrancar.Calcular(usuario, "", DateTime.Now)),
             _ => null,
         };
