@@ -31,6 +31,18 @@ public class DocumentoDeLaDemoPruebas
         Assert.Equal(string.Empty, visor!.AvisoDeDatos);
     }
 
+    /// <summary>IMP-02: la factura de la demostración sale con su QR tributario (VenFacturas.UrlQrVerifactu) y el «VERI*FACTU» que lo acompaña.</summary>
+    [AvaloniaFact]
+    public async Task La_factura_sale_con_su_QR()
+    {
+        var visor = await DocumentoImpresionLegacyService.PrepararVisorAsync(new Window(), "Factura Cliente", "1", "0", Cliente);
+        string pdf = "";
+
+        visor!.ImprimirDirecta((ruta, impresora) => { pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(ruta)); return new(true, impresora, ""); });
+
+        Assert.Contains("(VERI*FACTU) Tj", pdf);
+    }
+
     /// <summary>IMP-04: el asunto automático del correo lleva la empresa, el tipo y el número, no el nombre de una etiqueta.</summary>
     [AvaloniaFact]
     public async Task El_asunto_del_correo_no_lleva_etiquetas()

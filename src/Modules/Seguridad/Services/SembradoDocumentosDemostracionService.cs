@@ -7,6 +7,7 @@ using SolvaDor.Modules.Tablas.Configuracion.Repositories;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Datos;
 using SolvaDor.Shared.Fiscal.Oficial;
+using SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
 
@@ -192,7 +193,7 @@ public sealed class SembradoDocumentosDemostracionService
         progreso.Detalle(r.Resumen());
 
         progreso.Empieza("Facturas de cliente");
-        EscribirFacturasVenta(cn, tablas, r, datos, conta);
+        EscribirFacturasVenta(cn, tablas, r, datos, conta, nif);
         progreso.Detalle(r.Resumen());
 
         progreso.Empieza("Presupuestos y pedidos a proveedor");
@@ -381,7 +382,7 @@ public sealed class SembradoDocumentosDemostracionService
     // ----- FACTURAS -----
 
     private static void EscribirFacturasVenta(DbConnection cn, HashSet<string> tablas, Resultado r,
-        DocumentosDemostracionEmpresa.Resultado datos, ContabilidadDemostracionEmpresa.Resultado conta)
+        DocumentosDemostracionEmpresa.Resultado datos, ContabilidadDemostracionEmpresa.Resultado conta, string nif)
     {
         if (!tablas.Contains("VenFacturas"))
         {
@@ -419,6 +420,8 @@ public sealed class SembradoDocumentosDemostracionService
                     ("Total", f.Total),
                     ("TipoFactura", "N"),
                     ("NumSerieFactura", f.NumSerieFactura),
+                    // El QR de su registro (de pruebas, como los registros de demostración).
+                    ("UrlQrVerifactu", VerifactuQr.ConstruirUrl(nif, f.NumSerieFactura, f.Fecha, f.Total, true, EntornoVerifactu.Pruebas)),
                     // CONTABILIZADA: solo las que traen asiento.
                     ("Contabilizada", conta.AsientoDeLaFacturaDeVenta.ContainsKey(f.Numero)),
                     ("Asiento", conta.AsientoDeLaFacturaDeVenta.TryGetValue(f.Numero, out var ae) ? ae.Item1 : 0),
