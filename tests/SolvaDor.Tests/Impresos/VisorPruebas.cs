@@ -63,4 +63,24 @@ public class VisorPruebas
         Assert.Contains("/MediaBox [0 0 226.772 841.89]", pdf);   // 80 x 297 mm en puntos
         Assert.Contains("(Ferretería Ruiz) Tj", pdf);
     }
+
+    /// <summary>IMP-03: el CSV del visor de un listado lleva sus filas (un listado no trae __Lineas: salen de su grupo de líneas).</summary>
+    [AvaloniaFact]
+    public async Task El_CSV_del_listado_lleva_sus_filas()
+    {
+        string ruta = Path.Combine(AppContext.BaseDirectory, "Listados", "ListadoClientes.txt");
+        var definicion = new LegacyImpresoParser().ParseFile(ruta);
+        var filas = new InMemoryImpresoDataProvider().AddGroup("CLIENTES", new[]
+        {
+            (IReadOnlyDictionary<string, object?>)new Dictionary<string, object?> { ["CodCliente"] = "4300000001", ["NombreFiscal"] = "Ferretería Ruiz", ["Nif"] = "B12345678" },
+            new Dictionary<string, object?> { ["CodCliente"] = "4300000002", ["NombreFiscal"] = "Panadería Sol", ["Nif"] = "B87654321" },
+        });
+        var visor = new LegacyImpresoPreviewWindow(definicion, ruta, "", "", "", new ConfiguracionListadoWindow(definicion, ruta).BuildParameters(), filas);
+        var csv = new MemoryStream();
+
+        await visor.EscribirCsvAsync(csv);
+
+        Assert.Equal(new[] { "CodCliente;NombreFiscal;Nif", "4300000001;Ferretería Ruiz;B12345678", "4300000002;Panadería Sol;B87654321" },
+            Encoding.UTF8.GetString(csv.ToArray()).TrimStart('\uFEFF').Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+    }
 }

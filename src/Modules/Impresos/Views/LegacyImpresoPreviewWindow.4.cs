@@ -235,39 +235,53 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
             }
 
             await using var stream = await file.OpenWriteAsync();
-            // UTF-8 with BOM so spreadsheet programs detect the encoding of accented text.
-            using var writer = new StreamWriter(stream, new UTF8Encoding(true));
-            var lines = GetLineas();
-            if (lines.Count > 0)
-            {
-                // Columns are the union of keys of all lines, compared case-insensitively, in
-                // order of first appearance; a line lacking a column gets an empty cell.
-                var headers = lines.SelectMany(d => d.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                await writer.WriteLineAsync(string.Join(";", headers.Select(CsvEscape)));
-                foreach (var line in lines)
-                {
-                    // Values use the current culture so decimals match what a local spreadsheet
-                    // expects with the ';' separator.
-                    var row = headers.Select(h => line.TryGetValue(h, out var v) ? Convert.ToString(v, CultureInfo.CurrentCulture) ?? string.Empty : string.Empty);
-                    await writer.WriteLineAsync(string.Join(";", row.Select(CsvEscape)));
-                }
-            }
-            else
-            {
-                // Without line data the document's single values are exported as field/value
-                // pairs; collections are skipped because they have no single-cell form.
-                await writer.WriteLineAsync("Campo;Valor");
-                foreach (var x in _values.OrderBy(k => k.Key))
-                {
-                    if (x.Value is IEnumerable && x.Value is not string) continue;
-                    await writer.WriteLineAsync(CsvEscape(x.Key) + ";" + CsvEscape(Convert.ToString(x.Value, CultureInfo.CurrentCulture) ?? string.Empty));
-                }
-            }
+            await EscribirCsvAsync(stream);
         }
         catch (Exception ex)
         {
             // Errors are prepended to the info text so the newest message is shown first.
             _infoText.Text = "Error exportando CSV: " + ex.Message + Environment.NewLine + Environment.NewLine + _infoText.Text;
+        }
+    }
+
+    /// <summary>
+    /// El CSV de lo que enseña el visor. Un listado no trae __Lineas: sus filas son las de su grupo
+    /// de líneas (Cos), leídas como las lee el motor al pintarlo.
+    /// </summary>
+    public async Task EscribirCsvAsync(Stream stream)
+    {
+        // UTF-8 with BOM so spreadsheet programs detect the encoding of accented text.
+        using var writer = new StreamWriter(stream, new UTF8Encoding(true));
+        var lines = GetLineas();
+        if (!_values.ContainsKey("__Lineas") && _definition is LegacyImpresoDefinition impreso
+            && impreso.Groups.FirstOrDefault(g => g.Type == LegacyGroupType.Cos) is { } cos)
+            lines = (_proveedorDeDatos ?? new SolvaDor.Modules.Impresos.Data.AccessImpresoDataProvider())
+                .GetRows(impreso, cos, _values, new Dictionary<string, IReadOnlyDictionary<string, object?>>(StringComparer.OrdinalIgnoreCase))
+                .Select(f => f.ToDictionary(c => c.Key, c => c.Value!, StringComparer.OrdinalIgnoreCase)).ToList();
+        if (lines.Count > 0)
+        {
+            // Columns are the union of keys of all lines, compared case-insensitively, in
+            // order of first appearance; a line lacking a column gets an empty cell.
+            var headers = lines.SelectMany(d => d.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            await writer.WriteLineAsync(string.Join(";", headers.Select(CsvEscape)));
+            foreach (var line in lines)
+            {
+                // Values use the current culture so decimals match what a local spreadsheet
+                // expects with the ';' separator.
+                var row = headers.Select(h => line.TryGetValue(h, out var v) ? Convert.ToString(v, CultureInfo.CurrentCulture) ?? string.Empty : string.Empty);
+                await writer.WriteLineAsync(string.Join(";", row.Select(CsvEscape)));
+            }
+        }
+        else
+        {
+            // Without line data the document's single values are exported as field/value
+            // pairs; collections are skipped because they have no single-cell form.
+            await writer.WriteLineAsync("Campo;Valor");
+            foreach (var x in _values.OrderBy(k => k.Key))
+            {
+                if (x.Value is IEnumerable && x.Value is not string) continue;
+                await writer.WriteLineAsync(CsvEscape(x.Key) + ";" + CsvEscape(Convert.ToString(x.Value, CultureInfo.CurrentCulture) ?? string.Empty));
+            }
         }
     }
 
