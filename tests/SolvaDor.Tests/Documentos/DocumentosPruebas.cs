@@ -2,6 +2,8 @@
 // compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
@@ -410,6 +412,36 @@ public class DocumentosPruebas
         finally
         {
             Ejecutar("UPDATE \"Configuracion\" SET \"NIF\" = NULL");
+            await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
+        }
+    }
+
+    /// <summary>DOC-08: el NIF guardado en Tablas › Empresas (ConfiguracionEmpresaWindow) sale en la Facturae siguiente sin reiniciar el programa.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task ElNifGuardadoEnLaEmpresaSaleEnLaFacturaeSinReiniciar()
+    {
+        await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
+        var ventana = new SolvaDor.Modules.Tablas.Configuracion.Views.ConfiguracionEmpresaWindow();
+        try
+        {
+            ventana.Show();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var barra = ventana.GetLogicalDescendants().OfType<SolvaDor.Shared.Controls.ErpActionToolbar>().Single();
+            barra.EditarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            ventana.GetLogicalDescendants().OfType<StackPanel>()
+                .First(f => f.Children.OfType<TextBlock>().Any(t => t.Text == "NIF:")).Children.OfType<TextBox>().Single().Text = "B12345674";
+            barra.AceptarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+            var vm = new DocumentoViewModel(DocumentoConfig.FacturaCliente);
+            vm.CargarDocumentoDeCliente("", "0", "1", "4300000011");
+            Assert.Contains("B12345674", vm.GenerarFacturae().Xml);
+        }
+        finally
+        {
+            ventana.Close();
+            // Lo que guardó la ventana con lo que enseña por defecto también vuelve a como estaba.
+            Ejecutar("UPDATE \"Configuracion\" SET \"NIF\" = NULL, \"ClaveOperacionPorDefecto\" = NULL, \"TopeFacturaSimplificada\" = NULL");
             await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
         }
     }

@@ -1058,6 +1058,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
                 return;
 
             _repository.Save(values);
+            await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
             SetEditing(false);
             Status("Configuración guardada.");
         }
