@@ -1,10 +1,14 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using SolvaDor.Modules.Seguridad.Models;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Modules.Seguridad.Views;
 using SolvaDor.Modules.Shell.Views;
+using SolvaDor.Shared.Context;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -63,5 +67,40 @@ public class MenuPrincipalPruebas(EmpresaDemo demo)
         var ventana = new MainMenuWindow();
         await ventana.AbrirNodoAsync(1006);
         Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Esta opción todavía no está disponible.");
+    }
+
+    /// <summary>SEG-03: tras Utilidades › Cambiar empresa, los datos de la empresa que leen los documentos son los de la elegida.</summary>
+    [AvaloniaFact]
+    public async Task TrasCambiarDeEmpresaLosDatosDeLaEmpresaSonLosDeLaElegida()
+    {
+        EmpresaDePrueba.Activar("SEGCAMBIO", "Otra empresa", "seguridad_cambio",
+            "CREATE TABLE \"Configuracion\" (\"NIF\" varchar(20)); INSERT INTO \"Configuracion\" VALUES ('B87654324')");
+        var otra = AppSession.CurrentCompany!;
+        AppSession.SetCompany(demo.Empresa);
+        var permisos = new PermisosRepository();
+        permisos.BorrarEmpresa(otra.Codigo);
+        permisos.CrearEmpresa(otra);
+        PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        await SolvaDorRuntimeContext.Current.RecargarAsync();
+        var ventana = new MainMenuWindow();
+        try
+        {
+            ventana.Show();
+            var cambio = ventana.AbrirNodoAsync(1105);
+            var eleccion = Assert.Single(ventana.OwnedWindows.OfType<EmpresaSelectionWindow>());
+            eleccion.FindControl<DataGrid>("EmpresasGrid")!.SelectedItem = eleccion.Empresas.Single(e => e.Codigo == otra.Codigo);
+            eleccion.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Elegir").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await cambio;
+
+            Assert.Equal("B87654324", SolvaDorRuntimeContext.Empresa.Nif);
+        }
+        finally
+        {
+            ventana.Close();
+            AppSession.SetCompany(demo.Empresa);
+            await SolvaDorRuntimeContext.Current.RecargarAsync();
+            permisos.BorrarEmpresa(otra.Codigo);
+            PermisosContexto.Inicializar(demo.Empresa.Codigo, demo.Usuario.IdUsuario, esAdministrador: true);
+        }
     }
 }

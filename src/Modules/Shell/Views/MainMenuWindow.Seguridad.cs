@@ -43,6 +43,7 @@ public partial class MainMenuWindow
 
         if (anterior is not null) new AccessVitacoraRepository().RegistrarDesconexionEnEmpresa(anterior);
         AppSession.SetCompany(elegida);
+        await SolvaDor.Shared.Context.SolvaDorRuntimeContext.Current.RecargarAsync();
         try { new AccessVitacoraRepository().RegistrarConexion(elegida.NombreEmpresa); } catch { }
         var usuario = AppSession.CurrentUser;
         try { PermisosContexto.Inicializar(elegida.Codigo, usuario?.IdUsuario ?? 0, usuario?.Administrador == true); } catch { }
