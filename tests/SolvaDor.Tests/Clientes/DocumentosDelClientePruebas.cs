@@ -1,8 +1,16 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Modules.Documentos.ViewModels;
+using SolvaDor.Modules.Documentos.Views;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -61,5 +69,33 @@ public sealed class DocumentosDelClientePruebas
         {
             EmpresaDePrueba.Ejecutar($"DELETE FROM \"VenPrevLin\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"VenPrev\" WHERE \"CodCliente\" = '{codigo}'");
         }
+    }
+
+    /// <summary>
+    /// CLI-05: las casillas «Desde»/«Hasta» de la pestaña Documentos de ClientesWindow enseñan las fechas
+    /// del view model y, al cambiarlas, filtran la lista (sin el error de tipo de la fecha).
+    /// </summary>
+    [AvaloniaFact]
+    public void Las_fechas_de_la_pestana_documentos_filtran_la_lista()
+    {
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.MostrarAlbaranesTodosCommand.Execute(null);
+            vm.CargarDocumentosCliente("4300000001");
+            var fila = ficha.GetLogicalDescendants().OfType<StackPanel>().Single(p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Desde"));
+            Assert.DoesNotContain(fila.Children, DataValidationErrors.GetHasErrors);
+            var (desde, hasta) = ((DatePicker)fila.Children[1], (DatePicker)fila.Children[3]);
+            Assert.Equal((vm.DocumentosFechaDesde, vm.DocumentosFechaHasta), (desde.SelectedDate, hasta.SelectedDate));
+
+            desde.SelectedDate = hasta.SelectedDate = new DateTimeOffset(new DateTime(2000, 1, 1));
+            Assert.Empty(vm.DocumentosCliente);
+            desde.SelectedDate = hasta.SelectedDate = null;
+            Assert.True(vm.EsFiltroHistorico);
+            Assert.NotEmpty(vm.DocumentosCliente);
+        }
+        finally { ficha.Close(); }
     }
 }

@@ -1,5 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using SolvaDor.Modules.Proveedores.Models;
 using SolvaDor.Modules.Proveedores.Repositories;
+using SolvaDor.Modules.Proveedores.ViewModels;
+using SolvaDor.Modules.Proveedores.Views;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -26,5 +31,31 @@ public sealed class DocumentosDelProveedorPruebas
         Assert.NotEmpty(todas);
         Assert.All(todas, d => Assert.Equal("4000000003", d.CodProveedor.Trim()));
         Assert.Equal(todas.Count, contabilizadas.Count + sinContabilizar.Count);
+    }
+
+    /// <summary>
+    /// PRO-03: las casillas «Desde»/«Hasta» de la pestaña de documentos de ProveedoresWindow enseñan las
+    /// fechas del view model y, al cambiarlas, filtran la lista (sin el error de tipo de la fecha).
+    /// </summary>
+    [AvaloniaFact]
+    public void Las_fechas_de_la_pestana_documentos_filtran_la_lista()
+    {
+        var vm = new ProveedoresViewModel { CodigoProveedor = "4000000003" };
+        var ficha = new ProveedoresWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasTodas;
+            var fila = ficha.GetLogicalDescendants().OfType<StackPanel>().Single(p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Desde"));
+            Assert.DoesNotContain(fila.Children, DataValidationErrors.GetHasErrors);
+            var (desde, hasta) = ((DatePicker)fila.Children[1], (DatePicker)fila.Children[3]);
+            Assert.Equal((vm.DocumentosFechaDesde, vm.DocumentosFechaHasta), (desde.SelectedDate, hasta.SelectedDate));
+
+            desde.SelectedDate = hasta.SelectedDate = new DateTimeOffset(new DateTime(2000, 1, 1));
+            Assert.Empty(vm.DocumentosProveedor);
+            desde.SelectedDate = hasta.SelectedDate = null;
+            Assert.NotEmpty(vm.DocumentosProveedor);
+        }
+        finally { ficha.Close(); }
     }
 }
