@@ -72,6 +72,24 @@ public sealed class DocumentosDelClientePruebas
     }
 
     /// <summary>
+    /// CLI-05: cada albarán sale con la base y el IVA de sus propias líneas; los números de albarán se
+    /// repiten de un cliente a otro y antes se sumaban las del mismo número de todos los clientes.
+    /// </summary>
+    [Fact]
+    public void Los_albaranes_salen_con_la_base_y_el_iva_de_sus_propias_lineas()
+    {
+        var albaranes = new AccessClienteDocumentoRepository().ObtenerDocumentos("4300000001", ClienteDocumentoFiltro.AlbaranesTodos, null, null, "");
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT SUM(COALESCE(\"BaseImponible\", 0)), SUM(COALESCE(\"CuotaIva\", 0) + COALESCE(\"CuotaRecargo\", 0)) FROM \"VenAlbaLin\" WHERE \"CodCliente\" = '4300000001'";
+        using var lineas = cmd.ExecuteReader();
+        lineas.Read();
+        Assert.Equal((lineas.GetDecimal(0), lineas.GetDecimal(1)), (albaranes.Sum(a => a.BaseImponible), albaranes.Sum(a => a.CuotaIva)));
+    }
+
+    /// <summary>
     /// CLI-05: las casillas «Desde»/«Hasta» de la pestaña Documentos de ClientesWindow enseñan las fechas
     /// del view model y, al cambiarlas, filtran la lista (sin el error de tipo de la fecha).
     /// </summary>

@@ -232,14 +232,14 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         {
             var numerosUnicos = pares.Select(ns => ns.Item1).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
             if (numerosUnicos.Count > 0)
-                lineasPresupuestos = LeerLineasPorNumero(connection, "VenPrevLin", numFieldLineas, numerosUnicos);
+                lineasPresupuestos = LeerLineasPorNumero(connection, "VenPrevLin", numFieldLineas, numerosUnicos, codCliente);
         }
 
         // The lines read above are grouped by number only, and the section is matched later inside
         // each resolver. For quotes, the served map stays empty because MapVenPrev ignores it when
         // pedido is false.
-        var servidoPorNumero = pedido ? ResolverServidoEnLote(connection, pares, lineasPresupuestos) : new Dictionary<(string N, string S), bool>();
-        var baseIvaPorNumero = ResolverBaseIvaEnLote(connection, "VenPrevLin", camposDeNumero, pares, lineasPresupuestos);
+        var servidoPorNumero = pedido ? ResolverServidoEnLote(connection, codCliente, pares, lineasPresupuestos) : new Dictionary<(string N, string S), bool>();
+        var baseIvaPorNumero = ResolverBaseIvaEnLote(connection, codCliente, "VenPrevLin", camposDeNumero, pares, lineasPresupuestos);
 
         // Zip pairs each row with its number and section by position. This relies on pares being
         // projected from visibles in the same order and with the same count, so neither list may
@@ -315,8 +315,9 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         };
     }
 
-    // Lee en UNA sola query las líneas de todos los números indicados, agrupadas por número.
-    private static Dictionary<string, List<Dictionary<string, object?>>> LeerLineasPorNumero(DbConnection connection, string tablaLineas, string numField, List<string> numeros)
+    // Lee en UNA sola query las líneas de todos los números indicados DEL CLIENTE (los números se
+    // repiten de un cliente a otro), agrupadas por número.
+    private static Dictionary<string, List<Dictionary<string, object?>>> LeerLineasPorNumero(DbConnection connection, string tablaLineas, string numField, List<string> numeros, string codCliente)
     {
         var parametros = new List<object?>();
         var placeholders = new List<string>();
@@ -324,7 +325,8 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         // index i.
         for (var i = 1; i <= numeros.Count; i++) placeholders.Add(DbEngineHelper.Placeholder(i));
         var condicion = DbEngineHelper.ComparacionEnListaPorTipo(connection, tablaLineas, numField, numeros, placeholders, parametros);
-        var sql = $"SELECT * FROM {C(tablaLineas)} WHERE {condicion}";
+        parametros.Add(codCliente);
+        var sql = $"SELECT * FROM {C(tablaLineas)} WHERE {condicion} AND {C(ResolverCampo(ObtenerCampos(connection, tablaLineas), "CodCliente", "Cliente", "CodigoCliente"))} = {DbEngineHelper.Placeholder(parametros.Count)}";
         // The grouping key is the text form of the number column, without case sensitivity, so
         // lookups use strings like the ones FirstNonZero returns.
         return Ejecutar(connection, sql, parametros)
@@ -334,7 +336,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
 
     // Resuelve si cada pedido está servido completamente consultando las LÍNEAS, no el cabecero.
     // Con UNA sola query a VenPrevLin para todos los pedidos.
-    private static Dictionary<(string N, string S), bool> ResolverServidoEnLote(DbConnection connection, List<(string Numero, string Seccion)> pedidos, Dictionary<string, List<Dictionary<string, object?>>>? lineasYaLeidas = null)
+    private static Dictionary<(string N, string S), bool> ResolverServidoEnLote(DbConnection connection, string codCliente, List<(string Numero, string Seccion)> pedidos, Dictionary<string, List<Dictionary<string, object?>>>? lineasYaLeidas = null)
     {
         var resultado = new Dictionary<(string N, string S), bool>();
         var numeros = pedidos.Select(p => p.Numero).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
@@ -348,7 +350,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         if (numField is null || cantField is null || servField is null) return resultado;
 
         // Si el llamador ya ha leído las líneas en lote, no las releemos (evita doble viaje a BD).
-        var porNumero = lineasYaLeidas ?? LeerLineasPorNumero(connection, "VenPrevLin", numField, numeros);
+        var porNumero = lineasYaLeidas ?? LeerLineasPorNumero(connection, "VenPrevLin", numField, numeros, codCliente);
 
         foreach (var (pedido, seccion) in pedidos.Distinct())
         {
@@ -374,7 +376,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
     }
 
     // Suma base e IVA de TODAS las líneas de cada documento.
-    private static Dictionary<(string N, string S), (decimal Base, decimal Iva)> ResolverBaseIvaEnLote(DbConnection connection, string tablaLineas, string[] camposNumeroCandidatos, List<(string Numero, string Seccion)> documentos, Dictionary<string, List<Dictionary<string, object?>>>? lineasYaLeidas = null)
+    private static Dictionary<(string N, string S), (decimal Base, decimal Iva)> ResolverBaseIvaEnLote(DbConnection connection, string codCliente, string tablaLineas, string[] camposNumeroCandidatos, List<(string Numero, string Seccion)> documentos, Dictionary<string, List<Dictionary<string, object?>>>? lineasYaLeidas = null)
     {
         var resultado = new Dictionary<(string N, string S), (decimal Base, decimal Iva)>();
         var numerosUnicos = documentos.Select(d => d.Numero).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
@@ -392,7 +394,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
 
         // Reusar las líneas ya leídas si las hay (siempre que se hayan leído sobre los mismos
         // números y la misma columna de número de línea).
-        var porNumero = lineasYaLeidas ?? LeerLineasPorNumero(connection, tablaLineas, campoNum, numerosUnicos);
+        var porNumero = lineasYaLeidas ?? LeerLineasPorNumero(connection, tablaLineas, campoNum, numerosUnicos, codCliente);
 
         foreach (var (numero, seccion) in documentos.Distinct())
         {
@@ -433,7 +435,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
         var documentos = rows.Select(row => (First(row, "NumAlbaran", "NAlbaran", "Numero", "NumAlba"), First(row, "Seccion", "Sección"))).ToList();
         // The candidate list here repeats the header's number aliases, so the line number column
         // is chosen independently of the header column.
-        var baseIvaPorNumero = ResolverBaseIvaEnLote(connection, "VenAlbaLin", ["NumAlbaran", "NAlbaran", "Numero", "NumAlba"], documentos);
+        var baseIvaPorNumero = ResolverBaseIvaEnLote(connection, codCliente, "VenAlbaLin", ["NumAlbaran", "NAlbaran", "Numero", "NumAlba"], documentos);
 
         return rows
             .Select(row =>
