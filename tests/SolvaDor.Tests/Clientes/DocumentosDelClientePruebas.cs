@@ -116,4 +116,19 @@ public sealed class DocumentosDelClientePruebas
         }
         finally { ficha.Close(); }
     }
+
+    /// <summary>
+    /// CLI-05: «Rectificar factura» en la empresa puesta al día («Actualizar», Actualiza.dbq) puede ver lo
+    /// ya rectificado (VenFacturas tiene DocRelacionadoEC y CliProRelacionadoEC): la ventana no avisa.
+    /// </summary>
+    [AvaloniaFact]
+    public void Rectificar_una_factura_no_avisa_de_que_no_se_ve_lo_ya_rectificado()
+    {
+        var estructura = new DbEstructuraUpdateService();
+        estructura.ActualizarEmpresa(AppSession.CurrentCompany!, estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, "Actualiza.dbq")));
+
+        var ventana = new RectificativaWindow(new CreacionRectificativaService().Leer("4300000011", "1", "0", yaEsRectificativa: false));
+
+        Assert.DoesNotContain(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Aviso: esta base de datos") == true);
+    }
 }
