@@ -1,8 +1,16 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
+using SolvaDor.Modules.Clientes.ViewModels;
+using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.Services;
 using SolvaDor.Modules.Documentos.ViewModels;
+using SolvaDor.Modules.Documentos.Views;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -61,5 +69,66 @@ public sealed class DocumentosDelClientePruebas
         {
             EmpresaDePrueba.Ejecutar($"DELETE FROM \"VenPrevLin\" WHERE \"CodCliente\" = '{codigo}'; DELETE FROM \"VenPrev\" WHERE \"CodCliente\" = '{codigo}'");
         }
+    }
+
+    /// <summary>
+    /// CLI-05: cada albarán sale con la base y el IVA de sus propias líneas; los números de albarán se
+    /// repiten de un cliente a otro y antes se sumaban las del mismo número de todos los clientes.
+    /// </summary>
+    [Fact]
+    public void Los_albaranes_salen_con_la_base_y_el_iva_de_sus_propias_lineas()
+    {
+        var albaranes = new AccessClienteDocumentoRepository().ObtenerDocumentos("4300000001", ClienteDocumentoFiltro.AlbaranesTodos, null, null, "");
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT SUM(COALESCE(\"BaseImponible\", 0)), SUM(COALESCE(\"CuotaIva\", 0) + COALESCE(\"CuotaRecargo\", 0)) FROM \"VenAlbaLin\" WHERE \"CodCliente\" = '4300000001'";
+        using var lineas = cmd.ExecuteReader();
+        lineas.Read();
+        Assert.Equal((lineas.GetDecimal(0), lineas.GetDecimal(1)), (albaranes.Sum(a => a.BaseImponible), albaranes.Sum(a => a.CuotaIva)));
+    }
+
+    /// <summary>
+    /// CLI-05: las casillas «Desde»/«Hasta» de la pestaña Documentos de ClientesWindow enseñan las fechas
+    /// del view model y, al cambiarlas, filtran la lista (sin el error de tipo de la fecha).
+    /// </summary>
+    [AvaloniaFact]
+    public void Las_fechas_de_la_pestana_documentos_filtran_la_lista()
+    {
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.MostrarAlbaranesTodosCommand.Execute(null);
+            vm.CargarDocumentosCliente("4300000001");
+            var fila = ficha.GetLogicalDescendants().OfType<StackPanel>().Single(p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Desde"));
+            Assert.DoesNotContain(fila.Children, DataValidationErrors.GetHasErrors);
+            var (desde, hasta) = ((DatePicker)fila.Children[1], (DatePicker)fila.Children[3]);
+            Assert.Equal((vm.DocumentosFechaDesde, vm.DocumentosFechaHasta), (desde.SelectedDate, hasta.SelectedDate));
+
+            desde.SelectedDate = hasta.SelectedDate = new DateTimeOffset(new DateTime(2000, 1, 1));
+            Assert.Empty(vm.DocumentosCliente);
+            desde.SelectedDate = hasta.SelectedDate = null;
+            Assert.True(vm.EsFiltroHistorico);
+            Assert.NotEmpty(vm.DocumentosCliente);
+        }
+        finally { ficha.Close(); }
+    }
+
+    /// <summary>
+    /// CLI-05: «Rectificar factura» en la empresa puesta al día («Actualizar», Actualiza.dbq) puede ver lo
+    /// ya rectificado (VenFacturas tiene DocRelacionadoEC y CliProRelacionadoEC): la ventana no avisa.
+    /// </summary>
+    [AvaloniaFact]
+    public void Rectificar_una_factura_no_avisa_de_que_no_se_ve_lo_ya_rectificado()
+    {
+        var estructura = new DbEstructuraUpdateService();
+        estructura.ActualizarEmpresa(AppSession.CurrentCompany!, estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, "Actualiza.dbq")));
+
+        var ventana = new RectificativaWindow(new CreacionRectificativaService().Leer("4300000011", "1", "0", yaEsRectificativa: false));
+
+        Assert.DoesNotContain(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Aviso: esta base de datos") == true);
     }
 }
