@@ -34,6 +34,25 @@ public sealed class DocumentosDelProveedorPruebas
     }
 
     /// <summary>
+    /// PRO-03: cada albarán del proveedor sale con la base y el IVA de sus propias líneas; los números
+    /// se repiten de un proveedor a otro.
+    /// </summary>
+    [Fact]
+    public void Los_albaranes_salen_con_la_base_y_el_iva_de_sus_propias_lineas()
+    {
+        var albaranes = new AccessProveedorDocumentoRepository().ObtenerDocumentos("4000000003", ProveedorDocumentoFiltro.AlbaranesTodos, null, null, "");
+
+        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT SUM(COALESCE(\"BaseImponible\", 0)), SUM(COALESCE(\"CuotaIva\", 0) + COALESCE(\"CuotaRecargo\", 0)) FROM \"ComAlbaLin\" WHERE \"CodProveedor\" = '4000000003'";
+        using var lineas = cmd.ExecuteReader();
+        lineas.Read();
+        Assert.NotEmpty(albaranes);
+        Assert.Equal((lineas.GetDecimal(0), lineas.GetDecimal(1)), (albaranes.Sum(a => a.BaseImponible), albaranes.Sum(a => a.CuotaIva)));
+    }
+
+    /// <summary>
     /// PRO-03: las casillas «Desde»/«Hasta» de la pestaña de documentos de ProveedoresWindow enseñan las
     /// fechas del view model y, al cambiarlas, filtran la lista (sin el error de tipo de la fecha).
     /// </summary>

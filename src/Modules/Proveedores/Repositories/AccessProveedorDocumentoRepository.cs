@@ -122,6 +122,7 @@ public class AccessProveedorDocumentoRepository : IProveedorDocumentoRepository
         var servidoPorLineas = new Dictionary<(string Numero, string Seccion), bool>();
         var baseIvaPorNumero = ResolverBaseIvaEnLote(
             connection,
+            codProveedor,
             "ComPrevLin",
             ["Numero", "NumPresupuesto", "NumPedido", "NumDoc"],
             documentos,
@@ -174,6 +175,7 @@ public class AccessProveedorDocumentoRepository : IProveedorDocumentoRepository
     /// </summary>
     private static Dictionary<(string Numero, string Seccion), (decimal Base, decimal Cuota)> ResolverBaseIvaEnLote(
         DbConnection connection,
+        string codProveedor,
         string tablaLineas,
         string[] camposNumeroCandidatos,
         IReadOnlyList<(string Numero, string Seccion)> documentos,
@@ -220,7 +222,9 @@ public class AccessProveedorDocumentoRepository : IProveedorDocumentoRepository
             numeros,
             placeholdersLote,
             parsLote);
-        var sql = $"SELECT * FROM {C(tablaLineas)} WHERE {predicadoLote}";
+        // Los números se repiten de un proveedor a otro: solo las líneas del proveedor de la cabecera.
+        parsLote.Add(codProveedor);
+        var sql = $"SELECT * FROM {C(tablaLineas)} WHERE {predicadoLote} AND {C(ResolverCampo(fields, "CodProveedor", "Proveedor", "CodigoProveedor"))} = {DbEngineHelper.Placeholder(parsLote.Count)}";
 
         var todasLasLineas = Ejecutar(connection, sql, parsLote);
         // Lines are grouped by number only; the section is matched per document below, because the
@@ -313,6 +317,7 @@ public class AccessProveedorDocumentoRepository : IProveedorDocumentoRepository
             .ToList();
         var baseIvaPorNumero = ResolverBaseIvaEnLote(
             connection,
+            codProveedor,
             "ComAlbaLin",
             ["NumAlbaran", "NAlbaran", "Numero", "NumAlba"],
             documentos);
