@@ -17,7 +17,7 @@ public class SimuladorWhatsAppPruebas : PruebaConEmpresaCrm
 {
     public SimuladorWhatsAppPruebas(EmpresaDemo demo) : base(demo) { }
 
-    private static async Task<string> Escribir(Window ventana, string telefono, string mensaje)
+    internal static async Task<string> Escribir(Window ventana, string telefono, string mensaje)
     {
         var cajas = ventana.GetLogicalDescendants().OfType<TextBox>().ToList();
         cajas[0].Text = telefono;

@@ -17,7 +17,7 @@ public class WhatsAppPruebas : PruebaConEmpresaCrm
 {
     public WhatsAppPruebas(EmpresaDemo demo) : base(demo) { }
 
-    private static string Aviso(string id, string de, string texto) => JsonSerializer.Serialize(new
+    internal static string Aviso(string id, string de, string texto) => JsonSerializer.Serialize(new
     {
         @object = "whatsapp_business_account",
         entry = new[] { new { id = "1", changes = new[] { new { field = "messages", value = new

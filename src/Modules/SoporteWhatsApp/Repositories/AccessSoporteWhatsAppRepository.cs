@@ -216,10 +216,11 @@ public sealed class AccessSoporteWhatsAppRepository : IDatosServicioWhatsApp, ID
     {
         ExigirCliente(codCliente);
         // LEFT JOIN porque un recibo sin factura asociada no debe quedarse
-        // fuera de la lista.
+        // fuera de la lista. El NumFactura del recibo es texto y el de la factura un número: se
+        // comparan los dos como texto.
         var sql = $"SELECT r.{C("NumFactura")}, f.{C("NumSerieFactura")}, r.{C("FechaVencimiento")}, r.{C("Importe")}, r.{C("CodMoneda")} " +
                   $"FROM {C("VenRecibos")} r LEFT JOIN {C("VenFacturas")} f " +
-                  $"ON r.{C("Seccion")} = f.{C("Seccion")} AND r.{C("NumFactura")} = f.{C("NumFactura")} " +
+                  $"ON r.{C("Seccion")} = f.{C("Seccion")} AND {DbEngineHelper.ExpresionTextoTolerante("r." + C("NumFactura"))} = {DbEngineHelper.ExpresionTextoTolerante("f." + C("NumFactura"))} " +
                   $"WHERE r.{C("CodCliente")} = ? AND r.{C("Contabilizado")} = ?";
         var recibos = new List<ReciboPendiente>();
         using var conexion = AppSession.CrearConexionEmpresa();

@@ -22,9 +22,9 @@ public sealed class EnvioDocumentoWhatsApp
         _traza = traza;
     }
 
-    /// <summary>El PDF del documento, o por qué no se ha podido hacer.</summary>
+    /// <summary>El PDF del documento, o por qué no se ha podido hacer (en el hilo de la interfaz: el visor es una ventana).</summary>
     public Task<PdfDocumentoSinVentana> GenerarPdfAsync(ReenvioDocumento reenvio) =>
-        DocumentoImpresionLegacyService.GenerarPdfSinVentanaAsync(NombreDelTipo(reenvio.Tipo), reenvio.Numero, reenvio.Seccion, reenvio.CodCliente);
+        Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => DocumentoImpresionLegacyService.GenerarPdfSinVentanaAsync(NombreDelTipo(reenvio.Tipo), reenvio.Numero, reenvio.Seccion, reenvio.CodCliente));
 
     public async Task<ResultadoEnvioDocumento> EnviarAsync(ReenvioDocumento reenvio)
     {
