@@ -1,8 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using SolvaDor.Modules.Asistente.Services;
 using SolvaDor.Modules.Asistente.Views;
+using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Shared.Welbevio;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -15,19 +17,28 @@ public class AsistentePruebas : PruebaConEmpresaCrm
 {
     public AsistentePruebas(EmpresaDemo demo) : base(demo) { }
 
-    /// <summary>ASI-01: «abre …» propone y abre la ventana del catálogo: la que se llama igual, si no la que empieza así, si no la que lo contiene; un código abre su ficha.</summary>
+    /// <summary>ASI-01: «abre …» propone y abre la ventana del catálogo: la que se llama igual, si no la que empieza así, si no la que lo contiene; un código abre su ficha.
+    /// «abre clientes» con Intro abre Clientes (no busca un cliente que se llame «clientes»).</summary>
     [AvaloniaFact]
     public void AbreLaVentanaOLaFichaPorSuNombre()
     {
+        var abiertas = new List<Window>();
+        using var vigia = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => abiertas.Add((Window)s!));
         var ventana = new AsistenteWindow();
         ventana.Show();
-        ventana.FindControl<TextBox>("InputBox")!.Text = "abre clientes";
+        var caja = ventana.FindControl<TextBox>("InputBox")!;
+        caja.Text = "abre clientes";
         Dispatcher.UIThread.RunJobs();
         var sugerida = ventana.FindControl<ListBox>("SugerenciasBox")!.ItemsSource!.Cast<CatalogoVentanasPrograma.EntradaVentanaPrograma>().First();
         Assert.Equal("Clientes", sugerida.Clave);
+        caja.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(abiertas.OfType<ClientesWindow>()).Close();
         ventana.Close();
 
         var asistente = new InterpretePreguntasService();
+        Assert.Equal("Proveedores", asistente.Interpretar("abre proveedores").Accion?.ClaveVentana);
+        Assert.Equal("Articulos", asistente.Interpretar("abre articulos").Accion?.ClaveVentana);
         // «amortiz» está dentro de «grupos de amortizacion», pero «amortizaciones» empieza así y gana.
         Assert.Equal("EjecutarAmortizaciones", asistente.Interpretar("abre amortiz").Accion?.ClaveVentana);
         Assert.Equal("CentrosCoste", asistente.Interpretar("busca coste").Accion?.ClaveVentana);

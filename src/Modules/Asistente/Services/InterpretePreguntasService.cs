@@ -885,6 +885,14 @@ public class InterpretePreguntasService
         var esArticulo = palabrasArticulo.Any(p => capturaCompleta.Contains(p, StringComparison.Ordinal));
         var esCliente = palabrasCliente.Any(p => capturaCompleta.Contains(p, StringComparison.Ordinal));
 
+        // «abre clientes», «abre grupos de clientes»: la palabra de la tabla está en el propio texto,
+        // que nombra una ventana del programa; se prueba antes que buscar la ficha.
+        if (palabrasProveedor.Concat(palabrasArticulo).Concat(palabrasCliente).Any(p => textoEntidad.Contains(p, StringComparison.Ordinal))
+            && AbrirVentanaDelPrograma(textoEntidad) is { } ventanaDelPrograma)
+        {
+            return ventanaDelPrograma;
+        }
+
         // When a table word was said, the order is supplier, then article, then client. "abre la
         // ficha del articulo del proveedor x" therefore opens suppliers.
         if (esProveedor)
