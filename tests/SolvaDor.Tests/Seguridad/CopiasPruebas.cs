@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using Avalonia.Headless.XUnit;
 using SolvaDor.Modules.BaseDatos.Models;
 using SolvaDor.Modules.BaseDatos.Services;
 using SolvaDor.Tests.Comun;
@@ -24,5 +26,24 @@ public class CopiasPruebas(EmpresaDemo demo)
         var copia = CopiasAutomaticasService.Copiar(contenido, "prueba");
         Assert.True(copia.Correcto, copia.Mensaje);
         Assert.Equal(demo.Empresa.Codigo, new CopiaSeguridadService().LeerManifiesto(copia.RutaZip)!.CodigoEmpresa);
+    }
+
+    /// <summary>BD-03: la copia al cerrar, en el hilo de la interfaz como la hace App al salir, termina, deja el volcado en el ZIP y suelta el turno.</summary>
+    [AvaloniaFact]
+    public void LaCopiaAlCerrarTerminaConElVolcado()
+    {
+        var config = ConfiguracionCopiasService.Leer();
+        config.CopiarAlCerrar = true;
+        config.CarpetaDestino = Directory.CreateTempSubdirectory("seguridad_copias_cierre").FullName;
+        ConfiguracionCopiasService.Guardar(config);
+
+        // Si se queda esperando al hilo de la interfaz (el suyo), al minuto se le despierta y la copia falla en vez de colgar.
+        var hilo = Thread.CurrentThread;
+        using (new Timer(_ => hilo.Interrupt(), null, TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan))
+            CopiasAutomaticasService.CopiarAlCerrarSiProcede();
+
+        using var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(config.CarpetaDestino, "*.zip")));
+        Assert.True(zip.Entries.Single(e => e.Name == demo.Empresa.BaseDatosPostgres + ".dump").Length > 0);
+        Assert.False(File.Exists(Path.Combine(config.CarpetaDestino, CopiaSeguridadService.FicheroTurno)));
     }
 }

@@ -68,14 +68,15 @@ public static class CopiasAutomaticasService
         if(!origen.EsPostgres || AppConfig.Postgres==null)return null;
         var pg=AppConfig.Postgres;
         // The function returns "" on success or the error message, and never throws; it waits
-        // synchronously on the async backup.
+        // synchronously on the async backup, run off the UI thread (the close-time copy runs on
+        // it, and the backup's awaits would wait for it).
         return destino =>
         {
             try
             {
                 var options=new PostgreSqlBackupOptions(
                     pg.Host,pg.Puerto,origen.BaseDatosPostgres,pg.Usuario,pg.ObtenerContrasenaEnClaro());
-                new PostgreSqlBackupService().CreateBackupAsync(options,destino).GetAwaiter().GetResult();
+                Task.Run(()=>new PostgreSqlBackupService().CreateBackupAsync(options,destino)).GetAwaiter().GetResult();
                 return "";
             }
             catch(Exception x){return x.Message;}
@@ -95,8 +96,8 @@ public static class CopiasAutomaticasService
             {
                 var options=new PostgreSqlBackupOptions(
                     pg.Host,pg.Puerto,baseDatos,pg.Usuario,pg.ObtenerContrasenaEnClaro());
-                new PostgreSqlBackupService().RestoreBackupAsync(options,volcado,
-                    true,limpiarAntes).GetAwaiter().GetResult();
+                Task.Run(()=>new PostgreSqlBackupService().RestoreBackupAsync(options,volcado,
+                    true,limpiarAntes)).GetAwaiter().GetResult();
                 return "";
             }
             catch(Exception x){return x.Message;}
