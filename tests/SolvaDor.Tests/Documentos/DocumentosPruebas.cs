@@ -259,6 +259,21 @@ public class DocumentosPruebas
         Assert.Contains("contabiliz", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>COM-04 / DOC-04: la factura de proveedor con el número del proveedor se deshace por su NOrden y su albarán vuelve a pendiente.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void DeshacerUnaFacturaDeProveedorConSuNumero_LaBorraPorSuNumeroInterno()
+    {
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        int numero = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [albaran]);
+        Ejecutar("UPDATE \"ComFacturas\" SET \"NumFactura\" = 'PEM-2026/117', \"Contabilizada\" = FALSE, \"Asiento\" = NULL WHERE \"CodProveedor\" = ? AND \"NOrden\" = ?",
+            Proveedor, numero.ToString());
+        var factura = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor).Single(c => c.Numero == numero);
+
+        _repo.DeshacerFacturaDeProveedor(DocumentoConfig.FacturaProveedor, factura);
+
+        Assert.Empty(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor));
+    }
+
     /// <summary>VEN-05: facturar varios albaranes de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturarVariosAlbaranesDeCliente_SeParaEnElAvisoDeLaLicencia()

@@ -201,7 +201,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     {
         var columnasFac = ObtenerCamposTabla(connection, tablaFacturas);
         var campoTerceroFac = ResolverCampoTercero(columnasFac);
-        var campoNumFac     = ResolverCampoOpcional(columnasFac, "NumFactura", "NFactura", "Factura", "Numero");
+        // In ComFacturas the internal number is NOrden; its NumFactura holds the supplier's own number.
+        var campoNumFac     = ResolverCampoOpcional(columnasFac, "NOrden", "NumFactura", "NFactura", "Factura", "Numero");
         var campoSeccionFac = ResolverCampoOpcional(columnasFac, "Seccion", "Sección");
         // This returns null when there is no number column, where the delete method below throws
         // instead.
@@ -243,7 +244,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     {
         var columnasFac = ObtenerCamposTabla(connection, tablaFacturas);
         var campoTerceroFac = ResolverCampoTercero(columnasFac);
-        var campoNumFac     = ResolverCampoOpcional(columnasFac, "NumFactura", "NFactura", "Factura", "Numero");
+        var campoNumFac     = ResolverCampoOpcional(columnasFac, "NOrden", "NumFactura", "NFactura", "Factura", "Numero");
         var campoSeccionFac = ResolverCampoOpcional(columnasFac, "Seccion", "Sección");
         // This throws rather than returning zero, so the caller does not mistake a missing column
         // for a missing invoice.
