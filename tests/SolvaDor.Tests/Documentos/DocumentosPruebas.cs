@@ -147,6 +147,24 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == factura);
     }
 
+    /// <summary>COM-05: la factura recién hecha al facturar albaranes se imprime ella, no la primera de la tabla.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task LaFacturaDeAlbaranesDeProveedor_SeImprimeElla()
+    {
+        var (_, uno) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        var (_, dos) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 2);
+        int primera = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [uno]);
+        int segunda = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [dos]);
+
+        // Como FacturarAlbaranesWindow: el número, la sección y el proveedor, sin el modelo del documento.
+        var pdf = await SolvaDor.Modules.Documentos.Services.DocumentoImpresionLegacyService.GenerarPdfSinVentanaAsync(
+            "Factura Proveedor", segunda.ToString(), "0", Proveedor);
+
+        string texto = System.Text.Encoding.Latin1.GetString(pdf.Bytes ?? []);
+        Assert.Contains($"({segunda}) Tj", texto);
+        Assert.DoesNotContain($"({primera}) Tj", texto);
+    }
+
     /// <summary>VEN-03: el albarán de cliente saca el género del stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlbaranDeCliente_SacaElGeneroDelStock()

@@ -523,6 +523,11 @@ public static class DocumentoImpresionLegacyService
         {
             valores["NumFactura"] = value;
         }
+        else if (tipoDocLegacy == 15)
+        {
+            // Sin la pantalla del documento (facturación masiva), la factura de proveedor se busca por su número.
+            AddAlias(valores, "NumFactura", "Numero");
+        }
     }
 
     /// <summary>
