@@ -2,6 +2,7 @@
 // compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using SolvaDor.Modules.Documentos.Models;
 using SolvaDor.Modules.Documentos.Repositories;
@@ -409,6 +410,33 @@ public class DocumentosPruebas
             .Preparar(FacturaeDe("B99999997", "Desconocida S.L."));
         Assert.True(preparacion.ProveedorNoEncontrado);
         Assert.False(preparacion.PuedeConfirmar);
+    }
+
+    /// <summary>COM-08: sin endpoint ni clave, la entrada del menú «Importar Factura Proveedor (IA)» deja dicho en el aviso lo que falta.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task ImportarFacturaConIaSinConfigurar_LoDiceElAvisoDelMenu()
+    {
+        SolvaDor.Modules.Seguridad.Services.PermisosContexto.Inicializar(AppSession.CurrentCompany!.Codigo, AppSession.CurrentUser!.IdUsuario, esAdministrador: true);
+        var menu = new SolvaDor.Modules.Shell.Views.MainMenuWindow();
+        // Como tras entrar en el programa: el menú principal es la ventana principal (el arranque de las pruebas no
+        // lleva ciclo de vida de escritorio, y ya no se le puede poner por su propiedad).
+        var ciclo = typeof(Avalonia.Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var antes = ciclo.GetValue(Avalonia.Application.Current);
+        using var escritorio = new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime
+        {
+            MainWindow = menu, ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown,
+        };
+        ciclo.SetValue(Avalonia.Application.Current, escritorio);
+        try
+        {
+            await menu.AbrirNodoAsync(1049);
+        }
+        finally
+        {
+            ciclo.SetValue(Avalonia.Application.Current, antes);
+        }
+
+        Assert.Contains(menu.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Falta el endpoint o la clave") == true);
     }
 
     /// <summary>DOC-05: el pago a cuenta del pedido pide su importe y se contabiliza con su asiento.</summary>

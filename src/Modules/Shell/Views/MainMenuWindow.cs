@@ -171,6 +171,8 @@ public partial class MainMenuWindow : Window
                 return;
             }
 
+            // El banner se limpia antes de abrir: lo que escriba la opción al abrirse (p. ej. lo que le falta) se queda.
+            _aviso.Text = "";
             Task? tarea = null;
             if (ClavesDelCatalogo.TryGetValue(id, out var clave)) AbrirDelCatalogo(clave, ref tarea);
             if (tarea is null) AbrirDeSeguridad(id, ref tarea);
@@ -189,7 +191,6 @@ public partial class MainMenuWindow : Window
                 _aviso.Text = LanguageService.T("MainMenu.NoDisponible", "Esta opción todavía no está disponible.");
                 return;
             }
-            _aviso.Text = "";
             await tarea;
         }
         catch (Exception ex)
