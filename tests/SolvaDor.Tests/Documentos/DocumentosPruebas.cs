@@ -340,6 +340,27 @@ public class DocumentosPruebas
         _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
     }
 
+    /// <summary>COM-10: desde el menú, «Aceptar» en las condiciones abre la revisión con las propuestas de pedido.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task PedidosBajoMinimosDelMenu_AceptarAbreLaRevisionConLasPropuestas()
+    {
+        SolvaDor.Modules.Seguridad.Services.PermisosContexto.Inicializar(AppSession.CurrentCompany!.Codigo, AppSession.CurrentUser!.IdUsuario, esAdministrador: true);
+        var menu = new SolvaDor.Modules.Shell.Views.MainMenuWindow();
+        menu.Show();
+        var tarea = menu.AbrirNodoAsync(1054);
+        var condiciones = Assert.IsType<SolvaDor.Modules.Compras.Views.PedidosBajoMinimosCondicionesWindow>(Assert.Single(menu.OwnedWindows));
+
+        condiciones.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Aceptar"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        var revision = Assert.IsType<SolvaDor.Modules.Compras.Views.PedidosBajoMinimosRevisionWindow>(Assert.Single(menu.OwnedWindows));
+        Assert.NotEmpty(revision.GetLogicalDescendants().OfType<DataGrid>().Single().ItemsSource!.Cast<object>());
+        revision.Close();
+        await tarea;
+        menu.Close();
+    }
+
     /// <summary>COM-02 / DOC-01: la ventana del pedido de proveedor se abre con su documento y sus líneas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaVentanaDelPedidoDeProveedorSeAbreConSuDocumentoYSusLineas()
