@@ -574,13 +574,14 @@ public class DocumentosPruebas
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
 
-    /// <summary>COM-11: numerar las facturas de proveedor de unas fechas les pone el número de orden desde el inicial.</summary>
+    /// <summary>COM-11: numerar las facturas de proveedor de unas fechas les pone el número de orden desde el inicial, uno a cada una aunque dos proveedores repitan su número.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void NumerarFacturasDeProveedor_LesPoneElNumeroDeOrdenDesdeElInicial()
     {
         var fecha = new DateTime(2019, 2, 3);
-        _repo.CrearFacturaDirecta(true, Proveedor, "0", fecha,
-            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "NUM-PRUEBA-1", null, null, null);
+        foreach (var proveedor in new[] { Proveedor, Cliente })
+            _repo.CrearFacturaDirecta(true, proveedor, "0", fecha,
+                [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "NUM-PRUEBA-1", null, null, null);
         var vm = new NumerarFacturasProveedorViewModel { FechaDesde = fecha, FechaHasta = fecha, SoloSinNumero = false, NumeroOrdenInicial = "880001" };
 
         vm.AceptarCommand.Execute(null);
@@ -589,9 +590,8 @@ public class DocumentosPruebas
         using var cn = AppSession.CrearConexionEmpresa();
         cn.Open();
         using var cmd = cn.CreateCommand();
-        cmd.CommandText = DbEngineHelper.NumerarPlaceholders("SELECT \"NOrden\" FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NumFactura\" = 'NUM-PRUEBA-1'");
-        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), Proveedor);
-        Assert.Equal("880001", cmd.ExecuteScalar());
+        cmd.CommandText = "SELECT string_agg(\"NOrden\", ',' ORDER BY \"NOrden\") FROM \"ComFacturas\" WHERE \"NumFactura\" = 'NUM-PRUEBA-1'";
+        Assert.Equal("880001,880002", cmd.ExecuteScalar());
     }
 
     /// <summary>VEN-06: la factura directa de cliente se para en el aviso de la edición gratuita y no deja factura.</summary>

@@ -302,6 +302,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             var numProv = ResolverCampoOpcional(columns, "NFactura", "NumFactura");
             var numCliente = ResolverCampoOpcional(columns, "NumFactura");
             var seccionCol = ResolverCampoOpcional(columns, "Seccion", "Sección");
+            var proveedorCol = ResolverCampoOpcional(columns, "CodProveedor");
             // The supplier's number (NFactura, or NumFactura where there is none) is required because the
             // updates are keyed on it. NumCliente and the section are optional.
             if (fecha == null || norden == null || numProv == null)
@@ -318,6 +319,10 @@ namespace SolvaDor.Modules.Documentos.Repositories
             {
                 leer.Add(Bracket(seccionCol));
             }
+            if (proveedorCol != null)
+            {
+                leer.Add(Bracket(proveedorCol));
+            }
 
             var where = new List<string> { $"{Bracket(fecha)} >= ?", $"{Bracket(fecha)} <= ?" };
             // Only the date part of both limits is used. Both comparisons are inclusive.
@@ -329,7 +334,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             var sqlSelect = $"SELECT {string.Join(", ", leer)} FROM {Bracket(table)} WHERE {string.Join(" AND ", where)}";
 
-            var filas = new List<(DateTime Fecha, string NumProv, string NumCliente, string Seccion)>();
+            var filas = new List<(DateTime Fecha, string NumProv, string NumCliente, string Seccion, string Proveedor)>();
             using (var cmd = dbConn.CreateCommand())
             {
                 cmd.CommandText = DbEngineHelper.NumerarPlaceholders(sqlSelect);
@@ -348,6 +353,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                     var np = LeerTextoOpcional(reader, numProv);
                     var nc = numCliente == null ? string.Empty : LeerTextoOpcional(reader, numCliente);
                     var sec = seccionCol == null ? string.Empty : LeerTextoOpcional(reader, seccionCol);
+                    var prov = proveedorCol == null ? string.Empty : LeerTextoOpcional(reader, proveedorCol);
                     // Rows without NFactura cannot be targeted by the keyed update, so they are
                     // left out and do not consume a number.
                     if (string.IsNullOrWhiteSpace(np))
@@ -355,7 +361,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                         continue;
                     }
 
-                    filas.Add((f, np, nc, sec));
+                    filas.Add((f, np, nc, sec, prov));
                 }
             }
 
@@ -375,15 +381,19 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 int actualizadas = 0;
                 foreach (var f in orden)
                 {
-                    // The update matches on NFactura (plus section when there is one), not on a
-                    // row key. Every row sharing that NFactura and section gets the same NOrden.
-                    // So the affected count can exceed orden.Count, which is the value returned.
+                    // The update matches on NFactura, the supplier and the section (when there are
+                    // such columns): two suppliers' invoices with the same number get their own NOrden.
                     var where2 = new List<string> { $"{DbEngineHelper.ExpresionTextoTolerante(numProv)} = ?" };
                     var p2 = new List<object?> { f.NumProv };
                     if (seccionCol != null && !string.IsNullOrWhiteSpace(f.Seccion))
                     {
                         where2.Add($"{Bracket(seccionCol)} = ?");
                         p2.Add(f.Seccion);
+                    }
+                    if (proveedorCol != null)
+                    {
+                        where2.Add($"{Bracket(proveedorCol)} = ?");
+                        p2.Add(f.Proveedor);
                     }
 
                     using var upd = dbConn.CreateCommand();
