@@ -187,6 +187,25 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero == pedido);
     }
 
+    /// <summary>CLI-05 / PRO-03: pasar a pedido un presupuesto que ya es origen de otro pedido no toca ese pedido, y el nuevo apunta al presupuesto.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PresupuestoOrigenDeOtroPedido_PasaAPedidoSinTocarlo()
+    {
+        var (_, presupuesto) = Crear(DocumentoConfig.PresupuestoCliente, Cliente, 1);
+        var (_, otro) = Crear(DocumentoConfig.PedidoCliente, Cliente, 1);
+        int numeroPresupuesto = presupuesto.Numero;
+        // Como en la demostración: el otro pedido salió de ese presupuesto.
+        Ejecutar("UPDATE \"VenPrev\" SET \"NumPresupuesto\" = CAST(? AS integer) WHERE \"CodCliente\" = ? AND \"Numero\" = CAST(? AS integer)",
+            presupuesto.Numero.ToString(), Cliente, otro.Numero.ToString());
+
+        // Lo que hace «Pasar a pedido» en la pestaña Documentos del cliente.
+        _repo.ConvertirPresupuestoAPedido(DocumentoConfig.PresupuestoCliente, presupuesto,
+            _repo.ObtenerLineas(DocumentoConfig.PresupuestoCliente, presupuesto));
+
+        Assert.Equal([(otro.Numero, numeroPresupuesto), (presupuesto.Numero, numeroPresupuesto)],
+            _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente).Select(c => (c.Numero, c.NumPresupuesto)).OrderBy(c => c.Numero));
+    }
+
     /// <summary>VEN-04 / VEN-03: facturar el albarán de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDeCliente_SeParaEnElAvisoDeLaLicencia()

@@ -247,8 +247,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
             // Every number-like column present in the header is rewritten, matched
             // case-insensitively and each only once. This keeps all of them equal to the new order
-            // number.
-            var camposNumeroCabDestino = (new[] { numeroCabecera, "Numero", "NumPresupuesto", "NumPrev", "Presupuesto", "NumPedido", "NumDoc" })
+            // number. NumPresupuesto is not one of them: in the order it points back to its quote.
+            var camposNumeroCabDestino = (new[] { numeroCabecera, "Numero", "NumPrev", "Presupuesto", "NumPedido", "NumDoc" })
                 .Where(c => !string.IsNullOrWhiteSpace(c) && camposCab.Contains(c))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
@@ -259,7 +259,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // The quote is located if any of those columns holds the original number, compared as
             // text through the tolerant expression.
             var whereNumeroCab = "(" + string.Join(" OR ", camposNumeroCabDestino.Select(c => $"{DbEngineHelper.ExpresionTextoTolerante(c)} = ?")) + ")";
-            var setNumeroCab = string.Join(", ", camposNumeroCabDestino.Select(c => $"{C(c)} = ?"));
+            var enlacePresupuesto = camposCab.Contains("NumPresupuesto");
+            var setNumeroCab = string.Join(", ", camposNumeroCabDestino.Select(c => $"{C(c)} = ?")) + (enlacePresupuesto ? $", {C("NumPresupuesto")} = ?" : "");
 
             using (var updateCab = connection.CreateCommand())
             {
@@ -269,10 +270,13 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 updateCab.Transaction = transaction;
 
                 // Parameters must follow placeholder order: the order flag, one new number per SET
-                // column, the customer, then one original number per WHERE column.
+                // column, the quote's number for NumPresupuesto, the customer, then one original
+                // number per WHERE column.
                 DbEngineHelper.AgregarParametro(updateCab, DbEngineHelper.NombreParametro(index++), true);
                 foreach (var campoNumero in camposNumeroCabDestino)
                     DbEngineHelper.AgregarParametro(updateCab, DbEngineHelper.NombreParametro(index++), numeroNuevoPedido);
+                if (enlacePresupuesto)
+                    DbEngineHelper.AgregarParametro(updateCab, DbEngineHelper.NombreParametro(index++), numeroOriginal);
                 DbEngineHelper.AgregarParametro(updateCab, DbEngineHelper.NombreParametro(index++), cabecera.CodCliente);
                 foreach (var campoNumero in camposNumeroCabDestino)
                     DbEngineHelper.AgregarParametro(updateCab, DbEngineHelper.NombreParametro(index++), numeroOriginal.ToString(System.Globalization.CultureInfo.InvariantCulture));
