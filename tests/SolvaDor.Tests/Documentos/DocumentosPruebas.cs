@@ -232,6 +232,30 @@ public class DocumentosPruebas
         Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoCliente, duplicado));
     }
 
+    /// <summary>DOC-01: elegir una tarifa en la lista de precios de la línea pone su precio.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void ElegirUnaTarifaEnLaLineaPoneSuPrecio()
+    {
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoCliente, Cliente);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            vm.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = Cliente, NombreTercero = "Cliente", Seccion = "0" });
+            vm.NuevaLineaFinalCommand.Execute(null);
+            vm.LineaCodArticulo = "FER-0003";
+            var tarifa = vm.LineaPreciosTarifaDisponibles.First(p => p.StartsWith("Tarifa 3 - "));
+
+            ventana.FindControl<ComboBox>("LineaPrecioComboBox")!.SelectedItem = tarifa;
+
+            Assert.Equal(tarifa["Tarifa 3 - ".Length..], vm.LineaPrecio);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+    }
+
     /// <summary>DOC-01: borrar un albarán de proveedor lo quita y devuelve el stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void BorrarUnAlbaranDeProveedor_DevuelveElStock()
