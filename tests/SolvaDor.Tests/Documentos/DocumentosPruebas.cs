@@ -218,7 +218,7 @@ public class DocumentosPruebas
         Assert.Contains("no emite facturas de venta", error.Message);
     }
 
-    /// <summary>DOC-02: duplicar un pedido da otro con sus líneas.</summary>
+    /// <summary>DOC-02: duplicar un pedido da otro con sus líneas y, en su cabecera, las bases y el total que salen de ellas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DuplicarUnPedido_DaOtroConSusLineas()
     {
@@ -230,6 +230,8 @@ public class DocumentosPruebas
 
         var duplicado = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente).Single(c => c.Numero == copia && c.Seccion == "0");
         Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoCliente, duplicado));
+        Assert.NotEqual(0m, duplicado.BaseImponible1);
+        Assert.Equal((pedido.BaseImponible1, pedido.Total), (duplicado.BaseImponible1, duplicado.Total));
     }
 
     /// <summary>DOC-01: elegir una tarifa en la lista de precios de la línea pone su precio.</summary>

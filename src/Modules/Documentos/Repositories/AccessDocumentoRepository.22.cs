@@ -616,6 +616,10 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
             transaction.Commit();
 
+            // Lo calculado nace a cero: el total y el desglose de la cabecera salen de las líneas del duplicado.
+            cabeceraNueva.Total = CalcularTotalLineasComoTexto(lineasNuevas);
+            GrabarDesgloseCabeceraDesdeLineas(config, cabeceraNueva, lineasNuevas);
+
             // The log is written after the commit, so it records only duplicates that were saved.
             _vitacora.Registrar(VitacoraAccion.Alta, config,
                 "Duplicado de " + AccessVitacoraRepository.ObtenerNombreTipoDocumento(config) +
