@@ -505,18 +505,27 @@ public class DocumentosPruebas
         Assert.Contains(menu.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Falta el endpoint o la clave") == true);
     }
 
-    /// <summary>DOC-05: el pago a cuenta del pedido pide su importe y se contabiliza con su asiento.</summary>
+    /// <summary>DOC-05: el pago a cuenta del pedido pide su importe, que se escribe en su recuadro de la ventana, y se contabiliza con su asiento.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task UnPagoACuentaDelPedidoSeContabilizaConSuAsiento()
     {
-        var (vm, _) = Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+        Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoCliente, Cliente);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            Assert.False(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today));
+            Assert.Equal("Indica primero el importe del pago a cuenta (mayor que 0).", vm.ArticuloAviso);
 
-        Assert.False(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today));
-        Assert.Equal("Indica primero el importe del pago a cuenta (mayor que 0).", vm.ArticuloAviso);
-
-        vm.ACuenta = "4";
-        Assert.True(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today), vm.ArticuloAviso);
-        Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
+            ventana.FindControl<TextBox>("ACuentaTextBox")!.Text = "4";
+            Assert.True(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today), vm.ArticuloAviso);
+            Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
+        }
+        finally
+        {
+            ventana.Close();
+        }
     }
 
     /// <summary>DOC-08: la Facturae de una factura de la demostración sale con el total que tiene grabado (en PostgreSQL se leía como 10.000 veces mayor y no se generaba).</summary>
