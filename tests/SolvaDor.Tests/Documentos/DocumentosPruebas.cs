@@ -149,6 +149,24 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor), c => c.Numero == factura);
     }
 
+    /// <summary>COM-05: la factura recién hecha al facturar albaranes se imprime ella, no la primera de la tabla.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task LaFacturaDeAlbaranesDeProveedor_SeImprimeElla()
+    {
+        var (_, uno) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        var (_, dos) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 2);
+        int primera = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [uno]);
+        int segunda = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [dos]);
+
+        // Como FacturarAlbaranesWindow: el número, la sección y el proveedor, sin el modelo del documento.
+        var pdf = await SolvaDor.Modules.Documentos.Services.DocumentoImpresionLegacyService.GenerarPdfSinVentanaAsync(
+            "Factura Proveedor", segunda.ToString(), "0", Proveedor);
+
+        string texto = System.Text.Encoding.Latin1.GetString(pdf.Bytes ?? []);
+        Assert.Contains($"({segunda}) Tj", texto);
+        Assert.DoesNotContain($"({primera}) Tj", texto);
+    }
+
     /// <summary>VEN-03: el albarán de cliente saca el género del stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlbaranDeCliente_SacaElGeneroDelStock()
@@ -170,6 +188,25 @@ public class DocumentosPruebas
         Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero == pedido);
     }
 
+    /// <summary>CLI-05 / PRO-03: pasar a pedido un presupuesto que ya es origen de otro pedido no toca ese pedido, y el nuevo apunta al presupuesto.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void PresupuestoOrigenDeOtroPedido_PasaAPedidoSinTocarlo()
+    {
+        var (_, presupuesto) = Crear(DocumentoConfig.PresupuestoCliente, Cliente, 1);
+        var (_, otro) = Crear(DocumentoConfig.PedidoCliente, Cliente, 1);
+        int numeroPresupuesto = presupuesto.Numero;
+        // Como en la demostración: el otro pedido salió de ese presupuesto.
+        Ejecutar("UPDATE \"VenPrev\" SET \"NumPresupuesto\" = CAST(? AS integer) WHERE \"CodCliente\" = ? AND \"Numero\" = CAST(? AS integer)",
+            presupuesto.Numero.ToString(), Cliente, otro.Numero.ToString());
+
+        // Lo que hace «Pasar a pedido» en la pestaña Documentos del cliente.
+        _repo.ConvertirPresupuestoAPedido(DocumentoConfig.PresupuestoCliente, presupuesto,
+            _repo.ObtenerLineas(DocumentoConfig.PresupuestoCliente, presupuesto));
+
+        Assert.Equal([(otro.Numero, numeroPresupuesto), (presupuesto.Numero, numeroPresupuesto)],
+            _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente).Select(c => (c.Numero, c.NumPresupuesto)).OrderBy(c => c.Numero));
+    }
+
     /// <summary>VEN-04 / VEN-03: facturar el albarán de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDeCliente_SeParaEnElAvisoDeLaLicencia()
@@ -182,7 +219,7 @@ public class DocumentosPruebas
         Assert.Contains("no emite facturas de venta", error.Message);
     }
 
-    /// <summary>DOC-02: duplicar un pedido da otro con sus líneas.</summary>
+    /// <summary>DOC-02: duplicar un pedido da otro con sus líneas y, en su cabecera, las bases y el total que salen de ellas.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DuplicarUnPedido_DaOtroConSusLineas()
     {
@@ -194,6 +231,32 @@ public class DocumentosPruebas
 
         var duplicado = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente).Single(c => c.Numero == copia && c.Seccion == "0");
         Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoCliente, duplicado));
+        Assert.NotEqual(0m, duplicado.BaseImponible1);
+        Assert.Equal((pedido.BaseImponible1, pedido.Total), (duplicado.BaseImponible1, duplicado.Total));
+    }
+
+    /// <summary>DOC-01: elegir una tarifa en la lista de precios de la línea pone su precio.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void ElegirUnaTarifaEnLaLineaPoneSuPrecio()
+    {
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoCliente, Cliente);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            vm.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = Cliente, NombreTercero = "Cliente", Seccion = "0" });
+            vm.NuevaLineaFinalCommand.Execute(null);
+            vm.LineaCodArticulo = "FER-0003";
+            var tarifa = vm.LineaPreciosTarifaDisponibles.First(p => p.StartsWith("Tarifa 3 - "));
+
+            ventana.FindControl<ComboBox>("LineaPrecioComboBox")!.SelectedItem = tarifa;
+
+            Assert.Equal(tarifa["Tarifa 3 - ".Length..], vm.LineaPrecio);
+        }
+        finally
+        {
+            ventana.Close();
+        }
     }
 
     /// <summary>DOC-01: borrar un albarán de proveedor lo quita y devuelve el stock.</summary>
@@ -261,6 +324,21 @@ public class DocumentosPruebas
         Assert.Contains("contabiliz", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>COM-04 / DOC-04: la factura de proveedor con el número del proveedor se deshace por su NOrden y su albarán vuelve a pendiente.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void DeshacerUnaFacturaDeProveedorConSuNumero_LaBorraPorSuNumeroInterno()
+    {
+        var (_, albaran) = Crear(DocumentoConfig.AlbaranProveedor, Proveedor, 1);
+        int numero = _repo.CrearFacturaClienteDesdeVariosAlbaranes(DocumentoConfig.AlbaranProveedor, [albaran]);
+        Ejecutar("UPDATE \"ComFacturas\" SET \"NumFactura\" = 'PEM-2026/117', \"Contabilizada\" = FALSE, \"Asiento\" = NULL WHERE \"CodProveedor\" = ? AND \"NOrden\" = ?",
+            Proveedor, numero.ToString());
+        var factura = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor).Single(c => c.Numero == numero);
+
+        _repo.DeshacerFacturaDeProveedor(DocumentoConfig.FacturaProveedor, factura);
+
+        Assert.Empty(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.FacturaProveedor, Proveedor));
+    }
+
     /// <summary>VEN-05: facturar varios albaranes de cliente se para en el aviso de la edición gratuita.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturarVariosAlbaranesDeCliente_SeParaEnElAvisoDeLaLicencia()
@@ -306,6 +384,27 @@ public class DocumentosPruebas
         Assert.Equal(propuesta.Lineas.Count(l => l.Incluir), lineas.Count);
         // El pedido es de un proveedor de la demostración: no se queda en ella.
         _repo.EliminarDocumento(DocumentoConfig.PedidoProveedor, pedido, lineas);
+    }
+
+    /// <summary>COM-10: desde el menú, «Aceptar» en las condiciones abre la revisión con las propuestas de pedido.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task PedidosBajoMinimosDelMenu_AceptarAbreLaRevisionConLasPropuestas()
+    {
+        SolvaDor.Modules.Seguridad.Services.PermisosContexto.Inicializar(AppSession.CurrentCompany!.Codigo, AppSession.CurrentUser!.IdUsuario, esAdministrador: true);
+        var menu = new SolvaDor.Modules.Shell.Views.MainMenuWindow();
+        menu.Show();
+        var tarea = menu.AbrirNodoAsync(1054);
+        var condiciones = Assert.IsType<SolvaDor.Modules.Compras.Views.PedidosBajoMinimosCondicionesWindow>(Assert.Single(menu.OwnedWindows));
+
+        condiciones.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Aceptar"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        var revision = Assert.IsType<SolvaDor.Modules.Compras.Views.PedidosBajoMinimosRevisionWindow>(Assert.Single(menu.OwnedWindows));
+        Assert.NotEmpty(revision.GetLogicalDescendants().OfType<DataGrid>().Single().ItemsSource!.Cast<object>());
+        revision.Close();
+        await tarea;
+        menu.Close();
     }
 
     /// <summary>COM-02 / DOC-01: la ventana del pedido de proveedor se abre con su documento y sus líneas.</summary>
@@ -380,18 +479,54 @@ public class DocumentosPruebas
         Assert.False(preparacion.PuedeConfirmar);
     }
 
-    /// <summary>DOC-05: el pago a cuenta del pedido pide su importe y se contabiliza con su asiento.</summary>
+    /// <summary>COM-08: sin endpoint ni clave, la entrada del menú «Importar Factura Proveedor (IA)» deja dicho en el aviso lo que falta.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task ImportarFacturaConIaSinConfigurar_LoDiceElAvisoDelMenu()
+    {
+        SolvaDor.Modules.Seguridad.Services.PermisosContexto.Inicializar(AppSession.CurrentCompany!.Codigo, AppSession.CurrentUser!.IdUsuario, esAdministrador: true);
+        var menu = new SolvaDor.Modules.Shell.Views.MainMenuWindow();
+        // Como tras entrar en el programa: el menú principal es la ventana principal (el arranque de las pruebas no
+        // lleva ciclo de vida de escritorio, y ya no se le puede poner por su propiedad).
+        var ciclo = typeof(Avalonia.Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var antes = ciclo.GetValue(Avalonia.Application.Current);
+        using var escritorio = new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime
+        {
+            MainWindow = menu, ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown,
+        };
+        ciclo.SetValue(Avalonia.Application.Current, escritorio);
+        try
+        {
+            await menu.AbrirNodoAsync(1049);
+        }
+        finally
+        {
+            ciclo.SetValue(Avalonia.Application.Current, antes);
+        }
+
+        Assert.Contains(menu.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Falta el endpoint o la clave") == true);
+    }
+
+    /// <summary>DOC-05: el pago a cuenta del pedido pide su importe, que se escribe en su recuadro de la ventana, y se contabiliza con su asiento.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task UnPagoACuentaDelPedidoSeContabilizaConSuAsiento()
     {
-        var (vm, _) = Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+        Crear(DocumentoConfig.PedidoCliente, Cliente, 5);
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PedidoCliente, Cliente);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            Assert.False(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today));
+            Assert.Equal("Indica primero el importe del pago a cuenta (mayor que 0).", vm.ArticuloAviso);
 
-        Assert.False(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today));
-        Assert.Equal("Indica primero el importe del pago a cuenta (mayor que 0).", vm.ArticuloAviso);
-
-        vm.ACuenta = "4";
-        Assert.True(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today), vm.ArticuloAviso);
-        Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
+            ventana.FindControl<TextBox>("ACuentaTextBox")!.Text = "4";
+            Assert.True(await vm.ConfirmarPagoACuentaAsync("57000001", DateTime.Today), vm.ArticuloAviso);
+            Assert.False(string.IsNullOrWhiteSpace(vm.AsientoAC));
+        }
+        finally
+        {
+            ventana.Close();
+        }
     }
 
     /// <summary>DOC-08: la Facturae de una factura de la demostración sale con el total que tiene grabado (en PostgreSQL se leía como 10.000 veces mayor y no se generaba).</summary>
@@ -524,13 +659,14 @@ public class DocumentosPruebas
         Assert.Equal("Aviso: indica el número de orden inicial.", vm.Mensaje);
     }
 
-    /// <summary>COM-11: numerar las facturas de proveedor de unas fechas les pone el número de orden desde el inicial.</summary>
+    /// <summary>COM-11: numerar las facturas de proveedor de unas fechas les pone el número de orden desde el inicial, uno a cada una aunque dos proveedores repitan su número.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void NumerarFacturasDeProveedor_LesPoneElNumeroDeOrdenDesdeElInicial()
     {
         var fecha = new DateTime(2019, 2, 3);
-        _repo.CrearFacturaDirecta(true, Proveedor, "0", fecha,
-            [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "NUM-PRUEBA-1", null, null, null);
+        foreach (var proveedor in new[] { Proveedor, Cliente })
+            _repo.CrearFacturaDirecta(true, proveedor, "0", fecha,
+                [new AccessDocumentoRepository.FacturaDirectaDesglose { TipoIva = 21m, Base = 100m, Cuota = 21m }], "NUM-PRUEBA-1", null, null, null);
         var vm = new NumerarFacturasProveedorViewModel { FechaDesde = fecha, FechaHasta = fecha, SoloSinNumero = false, NumeroOrdenInicial = "880001" };
 
         vm.AceptarCommand.Execute(null);
@@ -539,9 +675,8 @@ public class DocumentosPruebas
         using var cn = AppSession.CrearConexionEmpresa();
         cn.Open();
         using var cmd = cn.CreateCommand();
-        cmd.CommandText = DbEngineHelper.NumerarPlaceholders("SELECT \"NOrden\" FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NumFactura\" = 'NUM-PRUEBA-1'");
-        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), Proveedor);
-        Assert.Equal("880001", cmd.ExecuteScalar());
+        cmd.CommandText = "SELECT string_agg(\"NOrden\", ',' ORDER BY \"NOrden\") FROM \"ComFacturas\" WHERE \"NumFactura\" = 'NUM-PRUEBA-1'";
+        Assert.Equal("880001,880002", cmd.ExecuteScalar());
     }
 
     /// <summary>VEN-06: la factura directa de cliente se para en el aviso de la edición gratuita y no deja factura.</summary>
