@@ -5,6 +5,8 @@ using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.ViewModels;
 using SolvaDor.Modules.Contabilidad.Views;
+using SolvaDor.Shared.Controls;
+using SolvaDor.Shared.Views;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -166,7 +168,26 @@ public sealed class AsientosPruebas
         ventana.Close();
     }
 
-    // CON-04: «Eliminar» en la pestaña de datos de Conceptos borra el concepto.
+    // «Nuevo» en la lista del Libro Diario salta a «Detalle» con el cursor en la cuenta; «Eliminar» en la lista avisa, como Clientes.
+    [AvaloniaFact]
+    public void ElNuevoDelDiarioVaAlDetalleYLaListaNoBorra()
+    {
+        EmpresaContabilidad.Activar();
+        var avisos = new List<Window>();
+        using var _ = Window.WindowOpenedEvent.AddClassHandler(typeof(AvisoBloqueanteWindow), (s, _) => avisos.Add((Window)s!));
+        var ventana = new AsientosWindow();
+        ventana.Show();
+        var vm = (AsientosViewModel)ventana.DataContext!;
+        vm.EliminarRegistroCommand.Execute(null);
+        Assert.Single(avisos).Close();
+        vm.NuevoRegistroCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, ventana.FindControl<TabControl>("TabsPrincipal")!.SelectedIndex);
+        Assert.True(ventana.FindControl<LookupBox>("CuentaLineaLookup")!.IsKeyboardFocusWithin);
+        ventana.Close();
+    }
+
+    // CON-04: «Editar» en la lista de Conceptos lleva a sus datos y allí «Eliminar» borra el concepto; desde la lista no.
     [AvaloniaFact]
     public void ElConceptoSeBorraDesdeSuVentana()
     {
@@ -178,8 +199,12 @@ public sealed class AsientosPruebas
         var vm = (ConceptosViewModel)ventana.DataContext!;
         vm.TextoBusqueda1 = "Concepto para borrar";
         vm.BuscarRegistrosCommand.Execute(null);
-        ventana.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        vm.EliminarRegistroCommand.Execute(null);
+        Assert.Contains(repo.ObtenerConceptosCompletos(), c => c.CodConcepto == "B01");
+        vm.ModificarRegistroCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
+        Assert.Equal(1, ventana.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex);
+        vm.CancelarEdicionCommand.Execute(null);
         vm.EliminarRegistroCommand.Execute(null);
         Assert.DoesNotContain(repo.ObtenerConceptosCompletos(), c => c.CodConcepto == "B01");
         ventana.Close();
