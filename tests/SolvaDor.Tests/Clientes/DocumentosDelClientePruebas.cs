@@ -1,6 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using SolvaDor.Modules.Clientes.Models;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Clientes.ViewModels;
@@ -115,6 +120,46 @@ public sealed class DocumentosDelClientePruebas
             Assert.NotEmpty(vm.DocumentosCliente);
         }
         finally { ficha.Close(); }
+    }
+
+    /// <summary>
+    /// CLI-05 / DOC: el doble clic en la tercera fila de la cuadrícula Documentos de la ficha abre el
+    /// documento de esa fila, no el de la primera.
+    /// </summary>
+    [AvaloniaFact]
+    public void El_doble_clic_en_una_fila_de_documentos_abre_el_de_esa_fila()
+    {
+        var abiertas = new List<Window>();
+        using var vigia = Window.WindowOpenedEvent.AddClassHandler(typeof(DocumentoWindow), (s, _) => abiertas.Add((Window)s!));
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            ficha.FindControl<TabItem>("Clientes_Tab_Documentos")!.IsSelected = true;
+            vm.MostrarAlbaranesTodosCommand.Execute(null);
+            vm.FiltroTodoHistoricoDocumentosCommand.Execute(null);
+            vm.CargarDocumentosCliente("4300000001");
+            Dispatcher.UIThread.RunJobs();
+            var tercera = vm.DocumentosCliente[2];
+            var fila = ficha.FindControl<DataGrid>("DocumentosClienteGrid")!.GetVisualDescendants().OfType<DataGridRow>().Single(f => f.DataContext == tercera);
+            var punto = fila.TranslatePoint(new Point(20, fila.Bounds.Height / 2), ficha)!.Value;
+
+            for (int i = 0; i < 2; i++)
+            {
+                ficha.MouseDown(punto, MouseButton.Left);
+                ficha.MouseUp(punto, MouseButton.Left);
+            }
+            Dispatcher.UIThread.RunJobs();
+
+            var documento = Assert.IsType<DocumentoViewModel>(Assert.Single(abiertas).DataContext);
+            Assert.Equal(tercera.Numero, documento.NumeroDocumento);
+        }
+        finally
+        {
+            abiertas.ForEach(v => v.Close());
+            ficha.Close();
+        }
     }
 
     /// <summary>
