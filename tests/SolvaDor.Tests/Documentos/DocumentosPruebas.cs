@@ -176,16 +176,30 @@ public class DocumentosPruebas
         Assert.Equal(antes - 2m, StockDe(Articulo));
     }
 
-    /// <summary>VEN-01: «Pasar a pedido» hace del presupuesto de cliente un pedido.</summary>
+    /// <summary>VEN-01 / CLI-05: «Pasar a pedido» en la ventana de presupuestos hace del presupuesto de cliente un
+    /// pedido y abre ese pedido, aunque el presupuesto no sea el primero de la lista.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PresupuestoDeCliente_PasaAPedido()
     {
-        var (vm, _) = Crear(DocumentoConfig.PresupuestoCliente, Cliente, 1);
+        var (_, presupuesto) = Crear(DocumentoConfig.PresupuestoCliente, Cliente, 1);
+        // Como desde el menú: la ventana con los presupuestos de todos los clientes.
+        var ventana = new SolvaDor.Modules.Documentos.Views.DocumentoWindow(DocumentoConfig.PresupuestoCliente);
+        ventana.Show();
+        var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+        vm.CargarDocumentoDeCliente("Presupuesto", "0", presupuesto.Numero.ToString(), Cliente);
 
-        int pedido = vm.ConvertirPresupuestoActualAPedido();
+        ventana.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Pasar a pedido"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Single(ventana.OwnedWindows).GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Aceptar"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 
-        Assert.True(pedido > 0, vm.ArticuloAviso);
-        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero == pedido);
+        var pedido = Assert.IsType<SolvaDor.Modules.Documentos.Views.DocumentoWindow>(ventana.VentanaDelTraspaso);
+        pedido.Close();
+        var nuevo = Assert.IsType<DocumentoViewModel>(pedido.DataContext);
+        Assert.Contains(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.PedidoCliente, Cliente), c => c.Numero.ToString() == nuevo.NumeroDocumento);
+        Assert.Equal(Cliente, nuevo.CodCliente);
     }
 
     /// <summary>CLI-05 / PRO-03: pasar a pedido un presupuesto que ya es origen de otro pedido no toca ese pedido, y el nuevo apunta al presupuesto.</summary>

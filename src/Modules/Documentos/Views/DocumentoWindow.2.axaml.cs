@@ -294,13 +294,16 @@ public partial class DocumentoWindow
             return;
         }
 
+        // La conversión refresca la lista y deja la ventana en otro presupuesto: el pedido nuevo
+        // es del cliente y la sección del presupuesto convertido.
+        string seccion = vm.Seccion, tercero = vm.CodCliente;
         int numeroPedido = vm.ConvertirPresupuestoActualAPedido();
 
         // If the conversion returns 0 or less, the quote window stays open and the ViewModel's
         // notice explains why.
         if (numeroPedido > 0)
         {
-            AbrirElNuevoYCerrarEste(configPedido, numeroPedido.ToString(CultureInfo.InvariantCulture), vm.Seccion, vm.CodCliente, vm.ArticuloAviso, vm.ArticuloAvisoColor, numeroPedido);
+            AbrirElNuevoYCerrarEste(configPedido, numeroPedido.ToString(CultureInfo.InvariantCulture), seccion, tercero, vm.ArticuloAviso, vm.ArticuloAvisoColor, numeroPedido);
             return;
         }
 
