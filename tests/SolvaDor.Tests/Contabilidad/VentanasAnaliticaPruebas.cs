@@ -73,4 +73,36 @@ public sealed class VentanasAnaliticaPruebas
         Assert.Equal(50m, imputado.Single(i => i.CodCentro == "IMPB").Importe);
         ventana.Close();
     }
+
+    /// <summary>ANA-11: la plantilla que guarda Analítica › Importar (centros, grupos y apuntes con los pendientes) la lee la propia importación sin la queja de columnas.</summary>
+    [AvaloniaFact]
+    public void LaPlantillaDeImportarSeLeeConSusTitulos()
+    {
+        EmpresaContabilidad.Activar(EmpresaContabilidad.BaseDatosAnalitica);
+        new AccessAnaliticaRepository().GuardarElInterruptor(true);
+        new AccessAsientoRepository().GuardarAsiento(new AsientoCabecera { FechaAsiento = DateTime.Today, Asiento = 3511, Seccion = "0", Tipo = "" },
+        [
+            new ApunteLinea { CodCuenta = "6290001", Descripcion = "Pendiente de la plantilla", CantidadD = 80m },
+            new ApunteLinea { CodCuenta = "5720001", Descripcion = "Banco", CantidadH = 80m },
+        ], esNuevo: true);
+
+        var ventana = new ImportarAnaliticaWindow();
+        ventana.Show();
+        var que = ventana.GetLogicalDescendants().OfType<ComboBox>().First();
+        var previa = ventana.GetLogicalDescendants().OfType<DataGrid>().Single();
+        foreach (var cual in new[] { 0, 1 })
+        {
+            que.SelectedIndex = cual;
+            var ruta = Path.GetTempFileName() + ".xlsx";
+            ventana.GuardarLaPlantilla(ruta);
+            ventana.LeerElFichero(ruta);
+            Assert.Equal(2, previa.ItemsSource!.Cast<ImportarAnaliticaWindow.FilaPrevia>().Count());
+        }
+        que.SelectedIndex = 2;
+        var apuntes = Path.GetTempFileName() + ".xlsx";
+        ventana.GuardarLaPlantilla(apuntes);
+        ventana.LeerElFichero(apuntes);
+        Assert.Contains(previa.ItemsSource!.Cast<ImportarAnaliticaWindow.FilaPrevia>(), f => f.Codigo.EndsWith(" 3511/1") && f.Detalle.Contains("6290001"));
+        ventana.Close();
+    }
 }

@@ -7,6 +7,7 @@ using Avalonia.Platform.Storage;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Shared.Contabilidad;
 using SolvaDor.Shared.I18n;
+using SolvaDor.Shared.Importacion.Informe;
 using SolvaDor.Shared.Importacion.Lectura;
 
 namespace SolvaDor.Modules.Contabilidad.Views;
@@ -59,6 +60,8 @@ public sealed class ImportarAnaliticaWindow : Window
         };
         _que.SelectionChanged += (_, _) => Ver();
         _eje.CambioElEje += (_, _) => Ver();
+        Button plantilla = new Button { Content = LanguageService.T("Analitica.Traer.Plantilla", "Bajar la plantilla...") };
+        plantilla.Click += async (_, _) => await BajarLaPlantilla();
         Button elegir = new Button { Content = LanguageService.T("Analitica.Traer.Elegir", "Elegir el fichero...") };
         elegir.Click += async (_, _) => await ElegirElFichero();
         _importar = new Button { Content = LanguageService.T("Analitica.Importar.Grabar", "Importar lo que vale"), IsEnabled = false };
@@ -67,6 +70,7 @@ public sealed class ImportarAnaliticaWindow : Window
         StackPanel cabecera = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Avalonia.Thickness(0, 0, 0, 8) };
         cabecera.Children.Add(_que);
         cabecera.Children.Add(_eje);
+        cabecera.Children.Add(plantilla);
         cabecera.Children.Add(elegir);
 
         DataGrid tabla = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, GridLinesVisibility = DataGridGridLinesVisibility.All, ItemsSource = _previa };
@@ -93,6 +97,46 @@ public sealed class ImportarAnaliticaWindow : Window
 
     private static DataGridTextColumn Columna(string clave, string reserva, string propiedad, int ancho) =>
         new() { Header = LanguageService.T(clave, reserva), Binding = new Avalonia.Data.Binding(propiedad), Width = new DataGridLength(ancho) };
+
+    private async Task BajarLaPlantilla()
+    {
+        try
+        {
+            IStorageProvider? storage = TopLevel.GetTopLevel(this)?.StorageProvider;
+            if (storage == null) return;
+            IStorageFile? donde = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+            {
+                Title = LanguageService.T("Analitica.Traer.GuardarPlantilla", "Guardar la plantilla"),
+                SuggestedFileName = (_que.SelectedIndex switch { 0 => "plantilla_centros", 1 => "plantilla_grupos", _ => "plantilla_analitica_apuntes" }) + ".xlsx",
+                DefaultExtension = "xlsx",
+                FileTypeChoices = new[] { new FilePickerFileType("Excel") { Patterns = new[] { "*.xlsx" } } }
+            });
+            string? donde2 = donde?.TryGetLocalPath();
+            if (!string.IsNullOrWhiteSpace(donde2)) GuardarLaPlantilla(donde2);
+        }
+        catch (Exception e)
+        {
+            Decir(e.Message, error: true);
+        }
+    }
+
+    /// <summary>
+    /// La plantilla de lo que se está importando. La de los apuntes lleva los pendientes del año hasta hoy
+    /// en el eje elegido, para ponerles el centro; sin pendientes, los ejemplos.
+    /// </summary>
+    public void GuardarLaPlantilla(string ruta)
+    {
+        (string[] titulos, List<string[]> filas) = _que.SelectedIndex switch
+        {
+            0 => (ReglasImportarCentros.TitulosDeLaPlantillaDeCentros, ReglasImportarCentros.EjemplosDeLaPlantillaDeCentros()),
+            1 => (ReglasImportarCentros.TitulosDeLaPlantillaDeGrupos, ReglasImportarCentros.EjemplosDeLaPlantillaDeGrupos()),
+            _ => (ReglasImportarAnaliticaDeApuntes.TitulosDeLaPlantilla, ReglasImportarAnaliticaDeApuntes.LosPendientesParaLaPlantilla(
+                _repo.LosPendientesDelPeriodo(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today, _eje.CodEje)))
+        };
+        if (_que.SelectedIndex == 2 && filas.Count == 0) filas = ReglasImportarAnaliticaDeApuntes.EjemplosDeLaPlantilla();
+        EscritorXlsx.Escribir(ruta, "Plantilla", titulos, filas.Select(f => (IReadOnlyList<string>)f), null);
+        Decir(LanguageService.T("Analitica.Traer.PlantillaHecha", "Plantilla guardada en") + " " + ruta);
+    }
 
     private async Task ElegirElFichero()
     {
