@@ -1,10 +1,16 @@
 using System.Net.Http.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using MimeKit;
 using SolvaDor.Modules.Seguridad.Services;
 using SolvaDor.Modules.SoporteWhatsApp.Repositories;
 using SolvaDor.Modules.SoporteWhatsApp.Services;
 using SolvaDor.Modules.SoporteWhatsApp.Views;
+using SolvaDor.Modules.Tablas.Configuracion.Views;
+using SolvaDor.Shared.Controls;
 using SolvaDor.Shared.Seguridad;
 using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
@@ -50,7 +56,8 @@ public class ContactosWhatsAppPruebas
         finally
         {
             EmpresaDePrueba.Ejecutar("DELETE FROM \"ContactosClientes\" WHERE \"CodContacto\" = 'WA02'; " +
-                "UPDATE \"Configuracion\" SET \"WhatsAppActivo\" = false, \"WhatsAppPagosPendientes\" = false, \"SMTPServer\" = NULL");
+                "UPDATE \"Configuracion\" SET \"WhatsAppActivo\" = false, \"WhatsAppPagosPendientes\" = false, \"SMTPServer\" = NULL, " +
+                "\"ClaveOperacionPorDefecto\" = NULL, \"TopeFacturaSimplificada\" = NULL");
         }
     }
 
@@ -64,16 +71,32 @@ public class ContactosWhatsAppPruebas
         ventana.Close();
     });
 
-    /// <summary>WA-02: «reenvíame la última factura» al servicio, que atiende en su propio hilo, llega con el PDF al servidor SMTP local.</summary>
+    /// <summary>WA-02 / COR-01: con la cuenta de correo de la empresa escrita en Tablas › Empresas, «reenvíame la última factura» al servicio, que atiende en su propio hilo, llega con el PDF al servidor SMTP local.</summary>
     [AvaloniaFact]
     public async Task El_servicio_reenvia_la_ultima_factura_por_correo()
     {
         using var stub = new Sustituto(Path.Combine("whatsapp", "rele_y_meta.cs"), "clave-rele", "secreto-app", "token-meta");
         Environment.SetEnvironmentVariable(ClienteMetaWhatsApp.VariableDireccion, stub.Url + "meta");
         await ConElContacto($"\"WhatsAppActivo\" = true, \"WhatsAppReleUrl\" = '{stub.Url}rele', \"WhatsAppReleClave\" = '{CredencialConfiguracionProtector.Proteger("clave-rele")}', " +
-            $"\"WhatsAppPhoneNumberId\" = '123456', \"WhatsAppToken\" = '{CredencialConfiguracionProtector.Proteger("token-meta")}', \"WhatsAppSecreto\" = '{CredencialConfiguracionProtector.Proteger("secreto-app")}', " +
-            $"\"SMTPServer\" = '127.0.0.1', \"PuertoSMTP\" = {Environment.GetEnvironmentVariable("SOLVADOR_SMTP_PORT") ?? "2525"}, \"SSLSmtp\" = false, \"DeMail\" = 'demo@empresa.example'", async () =>
+            $"\"WhatsAppPhoneNumberId\" = '123456', \"WhatsAppToken\" = '{CredencialConfiguracionProtector.Proteger("token-meta")}', \"WhatsAppSecreto\" = '{CredencialConfiguracionProtector.Proteger("secreto-app")}'", async () =>
         {
+            // COR-01: la cuenta de correo de la empresa se escribe en Tablas › Empresas y se vuelve a leer.
+            var empresa = new ConfiguracionEmpresaWindow();
+            empresa.Show();
+            Dispatcher.UIThread.RunJobs();
+            var barra = empresa.GetLogicalDescendants().OfType<ErpActionToolbar>().Single();
+            TextBox Caja(string etiqueta) => empresa.GetLogicalDescendants().OfType<StackPanel>()
+                .Single(f => f.Children.OfType<TextBlock>().Any(t => t.Text == etiqueta)).Children.OfType<TextBox>().Single();
+            barra.EditarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Caja("Servidor SMTP:").Text = "127.0.0.1";
+            Caja("Puerto SMTP:").Text = Environment.GetEnvironmentVariable("SOLVADOR_SMTP_PORT") ?? "2525";
+            Caja("Correo del remitente:").Text = "demo@empresa.example";
+            barra.AceptarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            barra.RefrescarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("127.0.0.1", Caja("Servidor SMTP:").Text);
+            empresa.Close();
+
             var desde = DateTime.UtcNow.AddSeconds(-1);
             using var http = new HttpClient();
             await http.PostAsync(stub.Url + "rele/webhook", new StringContent(WhatsAppPruebas.Aviso("wamid." + Guid.NewGuid().ToString("N"), "34600222333", "reenvíame la última factura")));

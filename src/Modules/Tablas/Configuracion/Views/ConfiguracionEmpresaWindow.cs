@@ -86,6 +86,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
         tabs.Items.Add(Tab("Gestión", GestionTab()));
         tabs.Items.Add(Tab("Contabilidad", ContabilidadTab()));
         tabs.Items.Add(Tab("Opciones", OpcionesTab()));
+        tabs.Items.Add(Tab("Correo", CorreoTab()));
         var verifactuTab = Tab("VERI*FACTU", RegistroOficialTab());
         // The VERI*FACTU tab is built in every case but is hidden unless at least one official
         // record exists. If counting fails, HayRegistros returns false and the tab stays hidden.
@@ -317,6 +318,27 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
             "Hasta la release728 esta casilla se llamaba «NO Redondear a 2 decimales» y decía lo contrario de lo que hace: lo guardado no ha cambiado, solo el rótulo, que estaba mal.");
 
         return Group("Formatos de visualización según moneda base", form);
+    }
+
+    /// <summary>
+    /// La cuenta de correo de la empresa (AccessConfiguracionCorreoRepository): la que se usa
+    /// cuando el usuario no tiene la suya y la del servicio de WhatsApp.
+    /// </summary>
+    private Control CorreoTab()
+    {
+        var form = FormPanel();
+        AddText(form, "Servidor SMTP:", "SMTPServer", 260);
+        AddText(form, "Puerto SMTP:", "PuertoSMTP", 80);
+        AddCheck(form, "Conexión segura (SSL/TLS)", "SSLSmtp");
+        AddText(form, "Nombre del remitente:", "De", 380);
+        AddText(form, "Correo del remitente:", "DeMail", 380);
+        AddText(form, "Usuario:", "UsuarioMail", 380);
+        AddText(form, "Contraseña:", "PassUsuario", 260, true);
+        AddText(form, "Con copia a:", "ConCopia", 380);
+        AddText(form, "Con copia oculta a:", "ConCopiaOculta", 380);
+        AddText(form, "Asunto:", "Asunto", 380);
+        AddText(form, "Carpeta de los PDF:", "RutaGenPDF", 380);
+        return Group("Cuenta de correo de la empresa", form);
     }
 
     private Control RgpdTab()
