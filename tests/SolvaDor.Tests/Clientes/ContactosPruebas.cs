@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Shared.Controls;
 using SolvaDor.Tests.Comun;
@@ -16,7 +17,7 @@ public sealed class ContactosPruebas
     public ContactosPruebas(EmpresaDemo empresa) { _ = empresa; EstructuraAlDia.Aplicar(); }
 
     [AvaloniaFact]
-    public void Un_contacto_nuevo_se_guarda_y_vuelve_a_salir_al_abrir()
+    public void Un_contacto_nuevo_se_guarda_vuelve_a_salir_al_abrir_y_su_cliente_no_se_edita()
     {
         string cliente = "CT" + Random.Shared.Next(100000, 999999);
         var ventana = new ContactosClienteWindow(cliente, "Cliente de pruebas");
@@ -36,6 +37,14 @@ public sealed class ContactosPruebas
         var guardado = Assert.Single(filas);
         Assert.Equal("Ana Pérez", guardado.Nombre);
         Assert.Equal("1", guardado.CodContacto);
+
+        // Con la pestaña «Generales» a la vista, al editarlo la caja del código del cliente sigue sin dejar escribir.
+        otra.GetLogicalDescendants().OfType<TabControl>().Single().SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        var etiqueta = otra.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "CodCliente:");
+        var caja = ((Grid)etiqueta.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiqueta));
+        otra.GetLogicalDescendants().OfType<ErpActionToolbar>().Single().EditarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(caja.IsReadOnly);
         otra.Close();
     }
 }

@@ -52,6 +52,27 @@ public sealed class PreciosYCrmPruebas
         Assert.Equal(DateTime.Today, incidencia.Fecha);
     }
 
+    /// <summary>CLI-07: una incidencia sin hora, como las de la demostración, se cambia en su sitio y se borra.</summary>
+    [Fact]
+    public void La_incidencia_sin_hora_se_cierra_en_su_sitio_y_se_borra()
+    {
+        string cliente = "CH" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessCrmRepository();
+        repositorio.Guardar(new CrmIncidencia
+        {
+            CodCliente = cliente, Tipo = "L", Crea = "Administrador", Fecha = DateTime.Today, Asunto = "Sin hora", Estado = "A"
+        });
+
+        var incidencia = Assert.Single(repositorio.ObtenerIncidenciasCliente(cliente));
+        incidencia.Estado = "C";
+        incidencia.Duracion = "15";
+        repositorio.Guardar(incidencia);
+        Assert.Equal("C", Assert.Single(repositorio.ObtenerIncidenciasCliente(cliente)).Estado);
+
+        repositorio.Eliminar(incidencia);
+        Assert.Empty(repositorio.ObtenerIncidenciasCliente(cliente));
+    }
+
     /// <summary>CLI-07: el estado de incidencia que se da de alta como cerrado («SI») en su lista queda guardado como cerrado.</summary>
     [Fact]
     public void El_estado_cerrado_de_las_incidencias_se_guarda_en_su_lista()

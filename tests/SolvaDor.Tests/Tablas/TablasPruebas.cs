@@ -16,7 +16,7 @@ namespace SolvaDor.Tests.Tablas;
 public class TablasPruebas : PruebaEnEmpresaTablas
 {
 
-    /// <summary>TAB-03, TAB-05, TAB-06, TAB-07 y TAB-08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa.</summary>
+    /// <summary>TAB-03, TAB-05, TAB-06, TAB-07 y TAB-08: una fila de una tabla general se da de alta y se lee; repetirla da el aviso del programa; se cambia y se borra.</summary>
     [Fact]
     public async Task TablaGeneralAltaLecturaYClaveRepetida()
     {
@@ -40,6 +40,17 @@ public class TablasPruebas : PruebaEnEmpresaTablas
         await Alta();
         Assert.Contains(mensajes, m => m.StartsWith("No se puede dar de alta. Ya existe un registro en Agencias"));
         Assert.Single(vm.GridRows, f => f.GetString("CodAgencia") == "SEUR");
+
+        vm.SelectedGridRow = vm.GridRows.Single(f => f.GetString("CodAgencia") == "SEUR");
+        await vm.EditAsync();
+        vm.SelectedGridRow!["NombreAgencia"] = "Seur Urgente";
+        await vm.AcceptAsync();
+        // AcceptAsync vuelve a leer la tabla de la base.
+        Assert.Equal("Seur Urgente", vm.GridRows.Single(f => f.GetString("CodAgencia") == "SEUR").GetString("NombreAgencia"));
+
+        vm.SelectedGridRow = vm.GridRows.Single(f => f.GetString("CodAgencia") == "SEUR");
+        await vm.DeleteAsync();
+        Assert.DoesNotContain(vm.GridRows, f => f.GetString("CodAgencia") == "SEUR");
     }
 
     /// <summary>TAB-05: la tabla de IVAs se abre (en la base es «Ivas») y se busca por el porcentaje, que es un número.</summary>

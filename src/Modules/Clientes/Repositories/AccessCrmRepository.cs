@@ -666,11 +666,11 @@ ORDER BY {C("Fecha")} DESC, {C("Hora")} DESC";
             ? $"TO_CHAR({C(campo)}, 'HH24:MI:SS')"
             : DbEngineHelper.ExpresionTextoTolerante(campo);
 
-        // A blank hora is matched against an empty text expression with no parameter, so pars and
-        // the placeholder numbering do not advance.
+        // A blank hora is matched against NULL or an empty text expression with no parameter, so pars
+        // and the placeholder numbering do not advance.
         if (string.IsNullOrWhiteSpace(value))
         {
-            where.Add($"({expresion} = '')");
+            where.Add($"({C(campo)} IS NULL OR {expresion} = '')");
             return;
         }
 

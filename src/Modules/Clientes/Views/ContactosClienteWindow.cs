@@ -160,7 +160,7 @@ public class ContactosClienteWindow : Window
     private static void AddField(Grid grid, int row, string label, string binding, bool readOnly = false)
     {
         var labelControl = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
-        var box = new TextBox { MinWidth = 420, IsReadOnly = readOnly, Background = readOnly ? new SolidColorBrush(Avalonia.Media.Color.Parse("#F0F0F0")) : new SolidColorBrush(Avalonia.Media.Color.Parse("#FFFFE8")) };
+        var box = new TextBox { Name = binding, MinWidth = 420, IsReadOnly = readOnly, Background = readOnly ? new SolidColorBrush(Avalonia.Media.Color.Parse("#F0F0F0")) : new SolidColorBrush(Avalonia.Media.Color.Parse("#FFFFE8")) };
         box.Bind(TextBox.TextProperty, new Avalonia.Data.Binding(binding) { Mode = Avalonia.Data.BindingMode.TwoWay });
         Grid.SetRow(labelControl, row);
         Grid.SetColumn(labelControl, 0);

@@ -78,6 +78,8 @@ public sealed class GenericTableRepository
         var dt = new DataTable(definition.TableName);
         await using var reader = await cmd.ExecuteReaderAsync();
         dt.Load(reader);
+        // PostgreSQL's reader marks the columns of a SELECT DISTINCT read-only; the rows are edited.
+        foreach (DataColumn column in dt.Columns) column.ReadOnly = false;
         return RemoveDuplicatedRows(dt, definition, columns);
     }
 
