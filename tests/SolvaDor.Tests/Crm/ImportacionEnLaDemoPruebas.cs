@@ -1,3 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
+using SolvaDor.Modules.Importacion.Views;
 using SolvaDor.Modules.Shell.Views;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -50,5 +56,37 @@ public class ImportacionEnLaDemoPruebas
             "Código;Descripción;PVP;Stock;Stock mínimo\nIMPX-PVP;Artículo con precio;12,5;7;2\n");
 
         Assert.StartsWith("1 artículos nuevos", resultado);
+    }
+
+    /// <summary>IMPX-01: la ventana del asistente enseña el fichero elegido, marca cada paso hecho y, tras importar, la tarjeta del resultado con lo creado.</summary>
+    [AvaloniaFact]
+    public async Task LaVentanaEnsenaElFicheroLosPasosYElResultado()
+    {
+        var ruta = Path.Combine(Directory.CreateTempSubdirectory("demo_importar_").FullName, "clientes.csv");
+        File.WriteAllText(ruta, "Nombre;NIF\nVentana Uno;22222222J\n", new System.Text.UTF8Encoding(true));
+        var vm = MainMenuWindow.AsistenteDeImportacion();
+        var ventana = new AsistenteImportacionWindow(vm);
+        ventana.Show();
+        List<string?> Visibles() { Dispatcher.UIThread.RunJobs(); return ventana.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible)
+            .Select(t => t.Inlines is { Count: > 0 } runs ? string.Concat(runs.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)) : t.Text).ToList(); }
+        // El botón de seguir de la ventana, por su orden (lanzar el clic a mano no la ejecuta).
+        Task Siguiente() => ((IAsyncRelayCommand)ventana.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Command == vm.SiguienteCommand && b.IsEffectivelyEnabled).Command!).ExecuteAsync(null);
+
+        vm.AbrirFichero(ruta);
+        Assert.Contains(ruta, Visibles());
+        Assert.DoesNotContain("✓", Visibles());
+        await Siguiente();                              // a las columnas
+        Assert.Single(Visibles(), "✓");
+        await Siguiente();                              // a la vista previa
+        Assert.Equal(2, Visibles().Count(t => t == "✓"));
+        Assert.Contains("A importar: 1 fichas", Visibles());
+        await Siguiente();                              // importar
+
+        Assert.Equal(3, Visibles().Count(t => t == "✓"));
+        var tarjetas = ventana.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("tarjeta") && b.IsEffectivelyVisible)
+            .Select(b => string.Join(" ", b.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+        Assert.Contains("1 creadas", tarjetas);
+        ventana.Close();
     }
 }

@@ -1,5 +1,8 @@
 // Entra cuando ModelosHaciendaViewModel esté en la compilación (espera a AccessInmovilizadoRepository de Contabilidad): quitar el #if.
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Impresos.ModelosHacienda.ViewModels;
 using SolvaDor.Modules.Impresos.ModelosHacienda.Views;
 using Xunit;
@@ -50,5 +53,33 @@ public class ModelosHaciendaVentanaPruebas
         vm.DeclaracionSeleccionada = declaracion;
         vm.EliminarDeclaracionHistorialCommand.Execute(null);
         Assert.DoesNotContain(vm.Historial, d => d.Modelo == "347");
+    }
+
+    /// <summary>HAC-03: el periodo del 347 elegido en la ventana acota el cálculo y queda en su entrada del historial.</summary>
+    [AvaloniaFact]
+    public void Modelo347_del_periodo_elegido_en_la_ventana()
+    {
+        EmpresaImpresos.Activar();
+        var ventana = new ModelosHaciendaWindow();
+        ventana.Show();
+        var vm = (ModelosHaciendaViewModel)ventana.DataContext!;
+        vm.RutaExportacion = Path.GetTempPath();
+        vm.Ejercicio347 = (DateTime.Today.Year - 1).ToString();
+        ventana.GetLogicalDescendants().OfType<TabItem>().Single(t => Equals(t.Header, "347")).IsSelected = true;
+        Dispatcher.UIThread.RunJobs();
+
+        // El trimestre que no es el de la factura del año pasado (la única de ese año, de más del umbral).
+        string otro = $"{((DateTime.Today.Month - 1) / 3 + 1) % 4 + 1}T";
+        var periodo = ventana.GetLogicalDescendants().OfType<ComboBox>().Distinct().Single(c => c.ItemsSource == vm.PeriodosConAnyoCompleto);
+        periodo.SelectedItem = vm.PeriodosConAnyoCompleto.Single(p => p.Codigo == otro);
+        vm.Calcular347Command.Execute(null);
+        Assert.Empty(vm.Resultado347!.Clientes);
+        vm.Generar347Command.Execute(null);
+
+        var declaracion = Assert.Single(vm.Historial, d => d.Modelo == "347");
+        Assert.Equal(otro, declaracion.Periodo);
+        vm.DeclaracionSeleccionada = declaracion;
+        vm.EliminarDeclaracionHistorialCommand.Execute(null);
+        ventana.Close();
     }
 }
