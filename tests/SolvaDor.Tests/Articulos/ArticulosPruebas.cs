@@ -141,6 +141,73 @@ public class ArticulosPruebas
         ventana.Close();
     }
 
+    /// <summary>ART-01: en la ficha de un artículo de la demostración, el campo libre 1, el centro de coste (sale su descripción)
+    /// y la referencia propia se guardan en la tabla de artículos y vuelven a salir al abrir la ventana otra vez.</summary>
+    [AvaloniaFact]
+    public async Task El_campo_libre_del_articulo_se_guarda_y_se_relee_en_la_ficha()
+    {
+        var leer = new SolvaDor.Shared.Repositories.GenericAccessLookupRepository();
+        string codigo = new AccessArticuloRepository().ObtenerTodos().Last(a => a.Codigo.Contains('-')).Codigo.Trim();
+        var antes = new[] { "CodLibre1", "CodCentroCoste", "Entrada" }.ToDictionary(c => c, c => leer.ObtenerDescripcion("Articulos", "CodArticulo", codigo, c));
+        try
+        {
+            var ventana = await AbrirFicha(codigo);
+            ventana.GetLogicalDescendants().OfType<RegistroBar>().Single().EditarButton.Command!.Execute(null);
+            Caja(ventana, "CampoLibre1").Code = "LIB1";
+            Caja(ventana, "CentrosCoste").Code = "DEL01";
+            TextoTras(ventana, "Ref. propia").Text = "REF-PROPIA";
+            await Esperar();
+            Assert.Equal("Delegación Bilbao", Caja(ventana, "CentrosCoste").Description);
+            ventana.GetLogicalDescendants().OfType<RegistroBar>().Single().AceptarButton.Command!.Execute(null);
+            await Esperar();
+            ventana.Close();
+
+            Assert.Equal("LIB1", leer.ObtenerDescripcion("Articulos", "CodArticulo", codigo, "CodLibre1"));
+            Assert.Equal("DEL01", leer.ObtenerDescripcion("Articulos", "CodArticulo", codigo, "CodCentroCoste"));
+            Assert.Equal("REF-PROPIA", leer.ObtenerDescripcion("Articulos", "CodArticulo", codigo, "Entrada"));
+            var otra = await AbrirFicha(codigo);
+            Assert.Equal("LIB1", Caja(otra, "CampoLibre1").Code);
+            Assert.Equal("Delegación Bilbao", Caja(otra, "CentrosCoste").Description);
+            Assert.Equal("REF-PROPIA", TextoTras(otra, "Ref. propia").Text);
+            otra.Close();
+        }
+        finally
+        {
+            // Se deja el artículo de la demostración como estaba.
+            using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            Func<int, string> H = SolvaDor.Shared.Data.DbEngineHelper.Placeholder;
+            cmd.CommandText = $"UPDATE \"Articulos\" SET \"CodLibre1\" = {H(1)}, \"CodCentroCoste\" = {H(2)}, \"Entrada\" = {H(3)} WHERE \"CodArticulo\" = {H(4)}";
+            object?[] valores = [.. antes.Values.Select(v => v.Length == 0 ? DBNull.Value : (object)v), codigo];
+            for (int i = 0; i < valores.Length; i++)
+                SolvaDor.Shared.Data.DbEngineHelper.AgregarParametro(cmd, SolvaDor.Shared.Data.DbEngineHelper.NombreParametro(i + 1), valores[i]);
+            cmd.ExecuteNonQuery();
+        }
+    }
+
+    private static async Task<ArticulosWindow> AbrirFicha(string codigo)
+    {
+        var vm = new ArticulosViewModel();
+        var ventana = new ArticulosWindow { DataContext = vm };
+        ventana.Show();
+        await Esperar();
+        ventana.FindControl<DataGrid>("ArticulosGrid")!.SelectedItem = vm.ArticuloGridRows.Single(f => f.GetString("CodArticulo").Trim() == codigo);
+        ventana.GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        await Esperar();
+        return ventana;
+    }
+
+    private static LookupBox Caja(Window ventana, string tabla) =>
+        ventana.GetLogicalDescendants().OfType<LookupBox>().Distinct().Single(l => l.TableName == tabla);
+
+    private static TextBox TextoTras(Window ventana, string etiqueta)
+    {
+        var rotulo = ventana.GetLogicalDescendants().OfType<TextBlock>().Distinct().Single(t => t.Text == etiqueta);
+        var fila = (Panel)rotulo.Parent!;
+        return (TextBox)fila.Children[fila.Children.IndexOf(rotulo) + 1];
+    }
+
     private static async Task Esperar()
     {
         for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
