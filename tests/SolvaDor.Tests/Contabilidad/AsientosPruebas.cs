@@ -187,6 +187,58 @@ public sealed class AsientosPruebas
         ventana.Close();
     }
 
+    // CON-03: la divisa de la línea (USD a cambio 1,1) se escribe en el Libro Diario, se guarda en el apunte y sale al reabrir el asiento.
+    [AvaloniaFact]
+    public void LaDivisaDeLaLineaSeGuardaYSeRelee()
+    {
+        EmpresaContabilidad.Activar();
+        EmpresaContabilidad.Ejecutar("DELETE FROM \"Monedas\" WHERE \"CodMoneda\" = 'USD'");
+        EmpresaContabilidad.Ejecutar("INSERT INTO \"Monedas\" (\"CodMoneda\", \"Moneda\") VALUES ('USD', 'Dólar USA')");
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        var fecha = new DateTime(2025, 10, 20);
+        var ventana = new AsientosWindow();
+        ventana.Show();
+        var vm = (AsientosViewModel)ventana.DataContext!;
+        vm.NuevoRegistroCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        vm.FechaAsiento = new DateTimeOffset(fecha);
+        int numero = vm.NumeroAsiento;
+        vm.NuevaLineaCommand.Execute(null);
+        vm.CodCuentaLinea = "6290001";
+        vm.ImporteDebeLinea = 110m;
+        var divisa = ventana.GetLogicalDescendants().OfType<LookupBox>().First(l => l.TableName == "Monedas");
+        divisa.Code = "USD";
+        Junto<TextBox>(ventana, "Cambio").Text = 1.1m.ToString(cultura);
+        Junto<TextBox>(ventana, "Importe divisa").Text = 121m.ToString(cultura);
+        Assert.Equal("Dólar USA", divisa.Description);
+        var aceptarLinea = ventana.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Aceptar línea");
+        Assert.True(aceptarLinea.IsVisible);
+        aceptarLinea.Command!.Execute(null);
+        vm.CodCuentaLinea = "5720001";
+        vm.ImporteHaberLinea = 110m;
+        vm.AceptarLineaActualCommand.Execute(null);
+        vm.AceptarEdicionCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        ventana.Close();
+
+        var apunte = new AccessAsientoRepository().ObtenerApuntes(fecha, numero, "0").Single(a => a.CodCuenta == "6290001");
+        Assert.Equal(("USD", 1.1m), (apunte.Divisa, apunte.Cambio));
+        var otra = new AsientosWindow(fecha, numero, "0");
+        otra.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("USD", otra.GetLogicalDescendants().OfType<LookupBox>().First(l => l.TableName == "Monedas").Code);
+        Assert.Equal(1.1m, decimal.Parse(Junto<TextBox>(otra, "Cambio").Text!, cultura));
+        otra.Close();
+    }
+
+    /// <summary>El control que sigue a una etiqueta en su misma fila.</summary>
+    private static T Junto<T>(Window ventana, string etiqueta) where T : Control
+    {
+        var rotulo = ventana.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == etiqueta && t.Parent is Panel);
+        var fila = ((Panel)rotulo.Parent!).Children;
+        return fila.Skip(fila.IndexOf(rotulo) + 1).OfType<T>().First();
+    }
+
     // CON-04: «Editar» en la lista de Conceptos lleva a sus datos y allí «Eliminar» borra el concepto; desde la lista no.
     [AvaloniaFact]
     public void ElConceptoSeBorraDesdeSuVentana()

@@ -874,7 +874,7 @@ public sealed class AccessAsientoRepository
             l.CantidadD,
             l.CantidadH,
             string.IsNullOrWhiteSpace(l.Divisa) ? "EUR" : l.Divisa,
-            Convert.ToSingle(l.Cambio == 0 ? 1M : l.Cambio),
+            Convert.ToDouble(l.Cambio == 0 ? 1M : l.Cambio),
         };
 
         // The cost centre is written only if the column exists and the value is not blank.
