@@ -162,7 +162,7 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     partial void OnTipoNifChanged(string value) => DescripcionTipoNif = ResolverDescripcion(value, "TipoNIF", "TipoNIF", "Descripcion");
     partial void OnCodCondEntregaChanged(string value) => DescripcionCondEntrega = ResolverDescripcion(value, "IntrastatCondEntrega", "CodCondEntrega", "Descripcion");
     partial void OnCodNaturalezaTransChanged(string value) => DescripcionNaturalezaTrans = ResolverDescripcion(value, "IntNaturalezaTrans", "Codigo", "Descripcion");
-    partial void OnCodModoTransporteChanged(string value) => DescripcionModoTransporte = ResolverDescripcion(value, "IntrastatModosTransportes", "CodModoTransporte", "Descripcion");
+    partial void OnCodModoTransporteChanged(string value) => DescripcionModoTransporte = ResolverDescripcion(value, "IntrastatModosTransporte", "CodModoTransporte", "Descripcion");
     partial void OnCodPuertoChanged(string value) => DescripcionPuerto = ResolverDescripcion(value, "IntrastatPuertos", "CodPuerto", "Descripcion");
 
     // Filtro por columna de los documentos del proveedor: cada cambio reaplica los filtros.
