@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using SolvaDor.Modules.Proveedores.Models;
@@ -74,6 +75,39 @@ public sealed class DocumentosDelProveedorPruebas
             Assert.Empty(vm.DocumentosProveedor);
             desde.SelectedDate = hasta.SelectedDate = null;
             Assert.NotEmpty(vm.DocumentosProveedor);
+        }
+        finally { ficha.Close(); }
+    }
+
+    /// <summary>
+    /// PRO-03: la caja de filtro que hay sobre la columna «Número» de la pestaña de documentos de
+    /// ProveedoresWindow estrecha la lista y el IVA de abajo pasa a ser el de lo que queda; «Filas
+    /// grandes» agranda las filas.
+    /// </summary>
+    [AvaloniaFact]
+    public void El_filtro_sobre_la_columna_numero_estrecha_la_lista_de_documentos()
+    {
+        var vm = new ProveedoresViewModel { CodigoProveedor = "4000000003" };
+        var ficha = new ProveedoresWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.FiltroTodoHistoricoDocumentosCommand.Execute(null);
+            vm.FiltroDocumentosProveedor = ProveedorDocumentoFiltro.FacturasTodas;
+            var todas = vm.DocumentosProveedor.ToList();
+            var grid = ficha.FindControl<DataGrid>("DocumentosProveedorGrid")!;
+            var filtros = ((DockPanel)grid.Parent!).Children.OfType<Grid>().Single();
+            int columna = grid.Columns.IndexOf(grid.Columns.Single(c => c.Header as string == "Número"));
+
+            string numero = todas[0].Numero;
+            filtros.Children.OfType<TextBox>().Single(c => Grid.GetColumn(c) == columna).Text = numero;
+
+            Assert.InRange(vm.DocumentosProveedor.Count, 1, todas.Count - 1);
+            Assert.All(vm.DocumentosProveedor, d => Assert.Contains(numero, d.Numero));
+            Assert.Contains(ficha.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == $"IVA: {vm.DocumentosProveedor.Sum(d => d.CuotaIva):N2}");
+
+            ficha.GetLogicalDescendants().OfType<ToggleButton>().Single(b => b.Content as string == "Filas grandes").Command!.Execute(null);
+            Assert.Equal(32, grid.RowHeight);
         }
         finally { ficha.Close(); }
     }

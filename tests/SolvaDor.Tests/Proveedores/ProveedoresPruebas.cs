@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.Repositories;
 using SolvaDor.Modules.Clientes.ViewModels;
 using SolvaDor.Modules.Clientes.Views;
@@ -131,6 +132,72 @@ public sealed class ProveedoresPruebas
             Assert.Equal("No hay ningún proveedor guardado que borrar.", aviso);
         }
         finally { Limpiar(codigo, nombre); }
+    }
+
+    /// <summary>La etiqueta de la ficha con ese texto.</summary>
+    private static TextBlock Rotulo(Window ficha, string etiqueta) =>
+        ficha.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == etiqueta);
+
+    /// <summary>La caja que va detrás de su etiqueta, en la misma fila de la rejilla.</summary>
+    private static TextBox Caja(Window ficha, string etiqueta)
+    {
+        var rotulo = Rotulo(ficha, etiqueta);
+        return ((Grid)rotulo.Parent!).Children.OfType<TextBox>().Single(c => Grid.GetRow(c) == Grid.GetRow(rotulo) && Grid.GetColumn(c) == Grid.GetColumn(rotulo) + 1);
+    }
+
+    /// <summary>La descripción que sale al lado de la caja del código de esa etiqueta.</summary>
+    private static string? Descripcion(Window ficha, string etiqueta)
+    {
+        var rotulo = Rotulo(ficha, etiqueta);
+        return ((Grid)rotulo.Parent!).Children.OfType<TextBlock>().Single(t => Grid.GetRow(t) == Grid.GetRow(rotulo) && Grid.GetColumn(t) == 2).Text;
+    }
+
+    /// <summary>
+    /// PRO-01: la condición de entrega y el modo de transporte Intrastat (con su descripción al
+    /// lado), la sección por defecto y el descuento de línea se escriben en la ficha, se guardan en
+    /// «Proveedores» y salen al volver a abrirla.
+    /// </summary>
+    [AvaloniaFact]
+    public void Intrastat_seccion_y_descuento_de_linea_se_guardan_y_salen_al_volver_a_abrir_la_ficha()
+    {
+        string codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"IntrastatCondEntrega\" (\"CodCondEntrega\", \"Descripcion\") VALUES ('PRX', 'En fábrica (pruebas)'); " +
+                                 "INSERT INTO \"IntrastatModosTransporte\" (\"CodModoTransporte\", \"Descripcion\") VALUES ('P9', 'Carretera (pruebas)')");
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        var ficha = new ProveedoresWindow { DataContext = vm };
+        ProveedoresWindow? otra = null;
+        try
+        {
+            ficha.Show();
+            vm.ModificarRegistroCommand.Execute(null);
+            Caja(ficha, "Intrastat: condición de entrega").Text = "PRX";
+            Caja(ficha, "Intrastat: modo de transporte").Text = "P9";
+            Caja(ficha, "Sección por defecto").Text = "0";
+            Caja(ficha, "Dto. línea artículos %").Text = "7,5";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(("En fábrica (pruebas)", "Carretera (pruebas)"),
+                (Descripcion(ficha, "Intrastat: condición de entrega"), Descripcion(ficha, "Intrastat: modo de transporte")));
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal("PRX | P9 | 0 | 7,5", string.Join(" | ", new[] { "IntrCodCondEntrega", "IntrCodModTrans", "SeccionDefecto", "DescuentoLineaArticulos" }
+                .Select(campo => Dato("Proveedores", campo, "CodProveedor", codigo))));
+
+            var releida = new ProveedoresViewModel { TextoBusqueda1 = nombre };
+            releida.BuscarRegistrosCommand.Execute(null);
+            otra = new ProveedoresWindow { DataContext = releida };
+            otra.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(("PRX", "En fábrica (pruebas)", "P9", "Carretera (pruebas)", "0", "7,5"),
+                (Caja(otra, "Intrastat: condición de entrega").Text, Descripcion(otra, "Intrastat: condición de entrega"),
+                 Caja(otra, "Intrastat: modo de transporte").Text, Descripcion(otra, "Intrastat: modo de transporte"),
+                 Caja(otra, "Sección por defecto").Text, Caja(otra, "Dto. línea artículos %").Text));
+        }
+        finally
+        {
+            otra?.Close();
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"IntrastatCondEntrega\" WHERE \"CodCondEntrega\" = 'PRX'; DELETE FROM \"IntrastatModosTransporte\" WHERE \"CodModoTransporte\" = 'P9'");
+            Limpiar(codigo, nombre);
+        }
     }
 
     /// <summary>
