@@ -92,13 +92,10 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Proveedor>
     partial void OnCuentaPagoChanged(string value) => DescripcionCuentaPago = ResolverDescripcion(value, "Cuentas08",      "CodCuenta",     "Titulo");
     partial void OnCodCuentaBancariaChanged(string value)
     {
-        DescripcionCuentaBancaria = ResolverDescripcion(value, "CuentasBanc", "CodCuenta", "IBAN");
-        // The first lookup goes by CodCuenta; when it finds nothing, the same code is tried
-        // against the Cuenta column.
-        if (string.IsNullOrEmpty(DescripcionCuentaBancaria))
-        {
-            DescripcionCuentaBancaria = ResolverDescripcion(value, "CuentasBanc", "Cuenta", "IBAN");
-        }
+        // Each supplier numbers its own accounts (1, 2…), so the code only means something
+        // together with the supplier: the IBAN is the one of this supplier's account.
+        try { DescripcionCuentaBancaria = _proveedorRepository.ObtenerDatosCuentaBancariaProveedor(CodigoProveedor, value).Iban; }
+        catch (Exception) { DescripcionCuentaBancaria = ""; }
     }
 
     // ModoIva, SujetoPasivo, Comunitario, ExtraComunitario y TerritorioSinIva son criterios
