@@ -201,6 +201,36 @@ public sealed class ProveedoresPruebas
     }
 
     /// <summary>
+    /// PRO-01: al lado del código de la cuenta bancaria sale el IBAN de esa cuenta del proveedor,
+    /// aunque otro proveedor tenga una cuenta con el mismo código.
+    /// </summary>
+    [AvaloniaFact]
+    public void Al_lado_de_la_cuenta_bancaria_sale_el_iban_de_la_cuenta_del_proveedor()
+    {
+        string otro = Codigo(), codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"CuentasBanc\" (\"Activa\", \"CodCliente\", \"CodCuenta\", \"IBAN\") VALUES " +
+                                 $"(true, '{otro}', '1', 'ES9121000418450200051332'), (true, '{codigo}', '1', 'ES7620770024003102575766')");
+        var vm = FichaConProveedorNuevo(codigo, nombre);
+        var ficha = new ProveedoresWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            vm.ModificarRegistroCommand.Execute(null);
+            var rotulo = Rotulo(ficha, "Cuenta bancaria");
+            var cuenta = ((Grid)rotulo.Parent!).Children.OfType<StackPanel>().Single(p => Grid.GetRow(p) == Grid.GetRow(rotulo) && Grid.GetColumn(p) == 1);
+            cuenta.Children.OfType<TextBox>().Single().Text = "1";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("ES7620770024003102575766", cuenta.Children.OfType<TextBlock>().Single().Text);
+        }
+        finally
+        {
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"CuentasBanc\" WHERE \"CodCliente\" IN ('{otro}', '{codigo}')");
+            Limpiar(codigo, nombre);
+        }
+    }
+
+    /// <summary>
     /// PRO-02: el botón «Direcciones» de la ficha del proveedor abre la ventana de direcciones de
     /// clientes con él; la dirección que se da de alta allí queda a nombre del proveedor.
     /// </summary>
