@@ -123,6 +123,37 @@ public sealed class DocumentosDelClientePruebas
     }
 
     /// <summary>
+    /// CLI-05: lo que se escribe en la caja de encima de la columna «Número» de la pestaña Documentos deja en la
+    /// lista solo los documentos cuyo número lo lleva.
+    /// </summary>
+    [AvaloniaFact]
+    public void El_filtro_de_una_columna_estrecha_la_lista_de_documentos()
+    {
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        try
+        {
+            ficha.Show();
+            ficha.FindControl<TabItem>("Clientes_Tab_Documentos")!.IsSelected = true;
+            vm.MostrarAlbaranesTodosCommand.Execute(null);
+            vm.FiltroTodoHistoricoDocumentosCommand.Execute(null);
+            vm.CargarDocumentosCliente("4300000001");
+            Dispatcher.UIThread.RunJobs();
+            int antes = vm.DocumentosCliente.Count;
+            string numero = vm.DocumentosCliente.OrderByDescending(d => d.Numero.Length).First().Numero;
+
+            var columna = ficha.FindControl<DataGrid>("DocumentosClienteGrid")!.Columns
+                .Single(c => c.Header is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == "Número"));
+            ((StackPanel)columna.Header!).Children.OfType<TextBox>().Single().Text = numero;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.InRange(vm.DocumentosCliente.Count, 1, antes - 1);
+            Assert.All(vm.DocumentosCliente, d => Assert.Contains(numero, d.Numero));
+        }
+        finally { ficha.Close(); }
+    }
+
+    /// <summary>
     /// CLI-05 / DOC: el doble clic en la tercera fila de la cuadrícula Documentos de la ficha abre el
     /// documento de esa fila, no el de la primera.
     /// </summary>

@@ -107,6 +107,63 @@ public sealed class FichaClientePruebas
         }
     }
 
+    /// <summary>
+    /// CLI-01: en «Otros datos» de ClientesWindow el horario, las copias de factura, la oficina contable (FACe) y
+    /// el centro de coste por defecto se guardan en Clientes y, al volver a abrir la ficha, se ven (el centro con
+    /// su descripción).
+    /// </summary>
+    [AvaloniaFact]
+    public void Los_otros_datos_se_guardan_y_se_ven_al_volver_a_abrir_la_ficha()
+    {
+        string codigo = "4394" + Random.Shared.Next(100000, 999999);
+        EmpresaDePrueba.Ejecutar($"INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\", \"NIF\") VALUES ('{codigo}', 'Otros datos {codigo}', '12345678Z')");
+        var ficha = AbrirFicha(codigo);
+        try
+        {
+            var vm = (ClientesViewModel)ficha.DataContext!;
+            vm.ModificarRegistroCommand.Execute(null);
+            var otros = ficha.FindControl<TabItem>("Clientes_Tab_OtrosDatos")!;
+            Caja(otros, "Horario").Text = "9-14";
+            Caja(otros, "Nº copias factura").Text = "2";
+            Caja(otros, "Oficina contable").Text = "L01234567";
+            Caja(otros, "Centro de coste por defecto").Text = "DEL01";
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.Equal(("9-14", 2m, "L01234567", "DEL01"), (Leer(codigo, "Horario"), Leer(codigo, "NumCopiasFra"), Leer(codigo, "OficinaContable"), Leer(codigo, "CentroCosteDefecto")));
+            ficha.Close();
+
+            ficha = AbrirFicha(codigo);
+            otros = ficha.FindControl<TabItem>("Clientes_Tab_OtrosDatos")!;
+            Assert.Equal(("9-14", 2m, "L01234567", "DEL01"), (Caja(otros, "Horario").Text, decimal.Parse(Caja(otros, "Nº copias factura").Text!), Caja(otros, "Oficina contable").Text, Caja(otros, "Centro de coste por defecto").Text));
+            Assert.Contains(otros.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Delegación Bilbao");
+        }
+        finally
+        {
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar($"DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'");
+        }
+    }
+
+    private static ClientesWindow AbrirFicha(string codigo)
+    {
+        var vm = new ClientesViewModel();
+        var ficha = new ClientesWindow { DataContext = vm };
+        ficha.Show();
+        vm.CampoBusquedaSeleccionado = "Código";
+        vm.TextoBusqueda1 = codigo;
+        vm.BuscarRegistrosCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(codigo, vm.CodigoCliente);
+        return ficha;
+    }
+
+    /// <summary>La caja de la fila de la etiqueta, en la columna de al lado (sola o con su descripción).</summary>
+    private static TextBox Caja(TabItem pestana, string etiqueta)
+    {
+        var rotulo = pestana.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == etiqueta);
+        var celda = ((Grid)rotulo.Parent!).Children.Single(c => Grid.GetRow(c) == Grid.GetRow(rotulo) && Grid.GetColumn(c) == Grid.GetColumn(rotulo) + 1);
+        return celda as TextBox ?? ((StackPanel)celda).Children.OfType<TextBox>().First();
+    }
+
     /// <summary>CLI-08: «Nueva oportunidad» en la pestaña CRM de ClientesWindow da de alta la oportunidad del cliente y, al cerrar el CRM, sale en la lista de la pestaña.</summary>
     [AvaloniaFact]
     public void La_oportunidad_nueva_del_cliente_sale_en_su_pestana_crm()

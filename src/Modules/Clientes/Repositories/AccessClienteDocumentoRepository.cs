@@ -509,6 +509,7 @@ public class AccessClienteDocumentoRepository : IClienteDocumentoRepository
                 {
                     Tipo = "Factura",
                     Numero = numero,
+                    Serie = numSerie,
                     Seccion = seccionActual,
                     CodCliente = First(row, "CodCliente", "Cliente", "CodigoCliente"),
                     Fecha = FirstDate(row, "FechaFactura", "Fecha", "F.Factura"),

@@ -207,6 +207,11 @@ public partial class ClientesViewModel
         }
     }
 
+    partial void OnCodGrupoChanged(string value)
+    {
+        DescripcionGrupo = ResolverDescripcion(value, "TipoCliente", "CodTipo", "Descripcion");
+    }
+
     partial void OnCodRepresentanteChanged(string value)
     {
         DescripcionRepresentante = ResolverDescripcion(value, "Representantes", "CodRepresentante", "Nombre");
