@@ -126,14 +126,14 @@ public sealed class FichaClientePruebas
             Caja(otros, "Horario").Text = "9-14";
             Caja(otros, "Nº copias factura").Text = "2";
             Caja(otros, "Oficina contable").Text = "L01234567";
-            Caja(otros, "Centro de coste por defecto").Text = "DEL01";
+            Caja(otros, "Centro de coste").Text = "DEL01";
             vm.AceptarEdicionCommand.Execute(null);
             Assert.Equal(("9-14", 2m, "L01234567", "DEL01"), (Leer(codigo, "Horario"), Leer(codigo, "NumCopiasFra"), Leer(codigo, "OficinaContable"), Leer(codigo, "CentroCosteDefecto")));
             ficha.Close();
 
             ficha = AbrirFicha(codigo);
             otros = ficha.FindControl<TabItem>("Clientes_Tab_OtrosDatos")!;
-            Assert.Equal(("9-14", 2m, "L01234567", "DEL01"), (Caja(otros, "Horario").Text, decimal.Parse(Caja(otros, "Nº copias factura").Text!), Caja(otros, "Oficina contable").Text, Caja(otros, "Centro de coste por defecto").Text));
+            Assert.Equal(("9-14", 2m, "L01234567", "DEL01"), (Caja(otros, "Horario").Text, decimal.Parse(Caja(otros, "Nº copias factura").Text!), Caja(otros, "Oficina contable").Text, Caja(otros, "Centro de coste").Text));
             Assert.Contains(otros.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Delegación Bilbao");
         }
         finally
