@@ -256,7 +256,7 @@ return null;
 return new AgenciaDocumento
 {
 CodAgencia = FirstValue(row, "CodAgencia"),
-Descripcion = FirstValue(row, "Descripcion", "Nombre", "NombreCompania", "NombreCompañia"),
+Descripcion = FirstValue(row, "NombreAgencia", "Descripcion", "Nombre", "NombreCompania", "NombreCompañia"),
 Telefono = FirstValue(row, "Telefono", "Teléfono"),
 PersonaContacto = FirstValue(row, "PersonaContacto", "Contacto")
 };

@@ -138,16 +138,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // v24: descripciones de campos auxiliares en la pestaña Auxiliares
             CargarDescripcionesAuxiliaresLinea();
 
-            // v7.6b: si la línea tiene CodDescuento, los porcentajes se resuelven desde el código.
-            // Si no tiene código, usar los valores guardados en la propia línea.
-            if (string.IsNullOrWhiteSpace(value.CodDescuento))
-            {
-                // With a discount code present, the percentages come from the code and the stored
-                // values are left as they are.
-                LineaDescuento1 = value.Descuento1;
-                LineaDescuento2 = value.Descuento2;
-                LineaDescuento3 = value.Descuento3;
-            }
+            // Los porcentajes son los guardados en la propia línea, tenga o no CodDescuento: el
+            // código solo da su descripción (ver CargarDescripcionesAuxiliaresLinea).
+            LineaDescuento1 = value.Descuento1;
+            LineaDescuento2 = value.Descuento2;
+            LineaDescuento3 = value.Descuento3;
 
             // Stock is per article and warehouse, so it is read only after both have been loaded.
             LineaStock = ObtenerStockArticuloDesdeAccess(value.CodArticulo, value.CodAlmacen);

@@ -619,6 +619,8 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
 
         IsEnEdicion = false;
+        OnPropertyChanged(nameof(DetalleSoloLectura));
+        AvisarDeLosRecuadrosSinSitio();
         // After cancelling, the current record is shown again, which reloads its values. For a new
         // document this runs after the delete above.
         MostrarRegistroActual();

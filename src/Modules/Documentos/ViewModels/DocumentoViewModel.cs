@@ -605,10 +605,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // Si no se puede leer, la situación queda sin saber y no se deshace nada.
         }
 
-        // Both properties depend on the field just reread, so they are refreshed even when the
+        // These properties depend on the field just reread, so they are refreshed even when the
         // read failed.
         OnPropertyChanged(nameof(MostrarBotonDeshacerFacturaProveedor));
         OnPropertyChanged(nameof(FacturaDeProveedorVieneDeAlbaran));
+        OnPropertyChanged(nameof(MotivoParaNoEditarLaFacturaDeProveedor));
     }
 
     /// <summary>

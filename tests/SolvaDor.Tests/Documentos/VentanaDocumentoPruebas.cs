@@ -1,0 +1,218 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using SolvaDor.Modules.Documentos.Models;
+using SolvaDor.Modules.Documentos.ViewModels;
+using SolvaDor.Modules.Documentos.Views;
+using SolvaDor.Modules.Seguridad.Services;
+using SolvaDor.Shared.Controls;
+using SolvaDor.Shared.Data;
+using SolvaDor.Shared.Services;
+using SolvaDor.Tests.Comun;
+using Xunit;
+
+namespace SolvaDor.Tests.Documentos;
+
+/// <summary>
+/// La ventana del documento (DocumentoWindow) con lo que su DocumentoViewModel da a la pantalla: las
+/// líneas de los albaranes de una factura, los recuadros de la cabecera y los campos de la línea,
+/// guardados y releídos. El cliente, la agencia, el descuento y el estado son los de estas pruebas
+/// (CDOC2, AGDOC, DDOC, EDOC), para no tocar los de nadie.
+/// </summary>
+[Collection(EmpresaDemo.Coleccion)]
+public class VentanaDocumentoPruebas
+{
+    private const string Cliente = "CDOC2";
+
+    public VentanaDocumentoPruebas(EmpresaDemo demo)
+    {
+        SolvaDor.Shared.I18n.LanguageService.Load("es-ES");
+        var estructura = new DbEstructuraUpdateService();
+        estructura.ActualizarEmpresa(demo.Empresa,
+            estructura.LeerInstrucciones(Path.Combine(AppContext.BaseDirectory, "EstructuraInicial.dbq")));
+
+        Ejecutar("DELETE FROM \"VenAlba\" WHERE \"CodCliente\" = ?", Cliente);
+        Ejecutar("DELETE FROM \"VenAlbaLin\" WHERE \"CodCliente\" = ?", Cliente);
+        Ejecutar("DELETE FROM \"Agencias\" WHERE \"CodAgencia\" = ?", "AGDOC");
+        Ejecutar("INSERT INTO \"Agencias\" (\"CodAgencia\", \"NombreAgencia\") VALUES (?, ?)", "AGDOC", "Agencia de las pruebas");
+        Ejecutar("DELETE FROM \"Descuentos\" WHERE \"CodDescuento\" = ?", "DDOC");
+        Ejecutar("INSERT INTO \"Descuentos\" (\"CodDescuento\", \"Descripcion\", \"Descuento\") VALUES (?, ?, CAST(? AS double precision))", "DDOC", "Descuento de las pruebas", "5");
+        Ejecutar("DELETE FROM \"Estados\" WHERE \"Estado\" = ?", "EDOC");
+        Ejecutar("INSERT INTO \"Estados\" (\"Estado\", \"Descripcion\") VALUES (?, ?)", "EDOC", "Estado de las pruebas");
+    }
+
+    private static void Ejecutar(string sql, params string[] valores)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(sql);
+        for (int i = 0; i < valores.Length; i++)
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i + 1), valores[i]);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Una fila de la tabla, con las columnas pedidas como texto.</summary>
+    private static string[] Leer(string sql, params string[] valores)
+    {
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(sql);
+        for (int i = 0; i < valores.Length; i++)
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i + 1), valores[i]);
+        using var lector = cmd.ExecuteReader();
+        Assert.True(lector.Read());
+        return Enumerable.Range(0, lector.FieldCount).Select(i => Convert.ToString(lector.GetValue(i), System.Globalization.CultureInfo.InvariantCulture) ?? "").ToArray();
+    }
+
+    private static decimal Guardado(string texto) => decimal.Parse(texto, System.Globalization.CultureInfo.InvariantCulture);
+
+    private static decimal Numero(string texto) => decimal.Parse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture);
+
+    private static T Control<T>(Window ventana, string nombre) where T : Control => Assert.IsAssignableFrom<T>(ventana.FindControl<T>(nombre));
+
+    /// <summary>Un albarán nuevo en la ventana, como con «Nuevo».</summary>
+    private static (DocumentoWindow Ventana, DocumentoViewModel Vm) AlbaranNuevo()
+    {
+        var ventana = new DocumentoWindow(DocumentoConfig.AlbaranCliente, Cliente);
+        ventana.Show();
+        var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+        vm.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest
+        {
+            CodTercero = Cliente, NombreTercero = "Cliente de las pruebas de la ventana", Seccion = "0",
+        });
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return (ventana, vm);
+    }
+
+    /// <summary>VEN-04 / DOC-04: una factura de la demostración enseña bajo sus líneas las de su albarán, con el número del albarán.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaFacturaEnsenaLasLineasDeSuAlbaran()
+    {
+        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            vm.CargarDocumentoDeCliente("", "0", "1", "4300000011");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+            var rejilla = Control<DataGrid>(ventana, "LineasOrigenFacturaGrid");
+            Assert.True(rejilla.IsEffectivelyVisible);
+            var filas = rejilla.GetVisualDescendants().OfType<DataGridRow>().ToList();
+            Assert.Equal(4, filas.Count);
+            var primera = filas.Single(f => f.Index == 0).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Equal("4", primera[0]);
+            Assert.False(Control<TextBlock>(ventana, "AvisoOrigenFacturaTexto").IsEffectivelyVisible);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+    }
+
+    /// <summary>DOC-01 / VEN-03: la agencia, los bultos, el peso, el volumen, los portes, el técnico, la moneda y el descuento comercial de un albarán se guardan en su cabecera y se ven al volver a abrirlo.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaCabeceraDelAlbaranSeGuardaYSeRelee()
+    {
+        var (ventana, vm) = AlbaranNuevo();
+        try
+        {
+            Control<LookupBox>(ventana, "AgenciaLookup").Code = "AGDOC";
+            Control<TextBox>(ventana, "BultosTextBox").Text = "3";
+            Control<TextBox>(ventana, "PesoTextBox").Text = "12";
+            Control<TextBox>(ventana, "VolumenTextBox").Text = "2";
+            Control<TextBox>(ventana, "TipoPortesTextBox").Text = "D";
+            Control<TextBox>(ventana, "ImportePorteTextBox").Text = "7";
+            Control<TextBox>(ventana, "TecnicoTextBox").Text = "TDOC";
+            Control<LookupBox>(ventana, "MonedaLookup").Code = "EUR";
+            Control<TextBox>(ventana, "DescuentoComercialTextBox").Text = "DC1";
+            Assert.Equal("Agencia de las pruebas", vm.DescripcionAgenciaTransporte);
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.False(vm.IsEnEdicion, vm.ArticuloAviso);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+
+        var fila = Leer("SELECT \"CodAgenciaTransporte\", \"Bultos\", \"Peso\", \"Volumen\", \"TipoPortes\", \"ImportePorte\", \"CodTecnico\", \"CodMoneda\", \"DescuentoComercial\" FROM \"VenAlba\" WHERE \"CodCliente\" = ?", Cliente);
+        Assert.Equal(("AGDOC", 3m, 12m, 2m, "D", 7m, "TDOC", "EUR", "DC1"),
+            (fila[0], Guardado(fila[1]), Guardado(fila[2]), Guardado(fila[3]), fila[4], Guardado(fila[5]), fila[6], fila[7], fila[8]));
+
+        var otra = new DocumentoWindow(DocumentoConfig.AlbaranCliente, Cliente);
+        otra.Show();
+        try
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var agencia = Control<LookupBox>(otra, "AgenciaLookup");
+            Assert.Equal(("AGDOC", "Agencia de las pruebas"), (agencia.Code, agencia.Description));
+            Assert.Equal(3m, Numero(Control<TextBox>(otra, "BultosTextBox").Text!));
+            Assert.Equal(12m, Numero(Control<TextBox>(otra, "PesoTextBox").Text!));
+            Assert.Equal(2m, Numero(Control<TextBox>(otra, "VolumenTextBox").Text!));
+            Assert.Equal(7m, Numero(Control<TextBox>(otra, "ImportePorteTextBox").Text!));
+            Assert.Equal("D", Control<TextBox>(otra, "TipoPortesTextBox").Text);
+            Assert.Equal("TDOC", Control<TextBox>(otra, "TecnicoTextBox").Text);
+            Assert.Equal(("EUR", "Euro"), (Control<LookupBox>(otra, "MonedaLookup").Code, Control<LookupBox>(otra, "MonedaLookup").Description));
+            Assert.Equal("DC1", Control<TextBox>(otra, "DescuentoComercialTextBox").Text);
+            // Fuera de la edición, los recuadros no se tocan.
+            Assert.True(Control<TextBox>(otra, "BultosTextBox").IsReadOnly);
+        }
+        finally
+        {
+            otra.Close();
+        }
+    }
+
+    /// <summary>DOC-01 / ANA: el código de IVA, el de descuento, los descuentos 2 y 3, el estado, la fecha de entrega y el centro de coste de una línea se guardan en la tabla de líneas y se ven al volver a abrir el albarán.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LosCamposDeLaLineaSeGuardanYSeReleen()
+    {
+        var (ventana, vm) = AlbaranNuevo();
+        try
+        {
+            vm.NuevaLineaFinalCommand.Execute(null);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Control<TextBox>(ventana, "LineaArticuloTextBox").Text = "ADOC1";
+            Control<TextBox>(ventana, "LineaCantidadTextBox").Text = "1";
+            vm.LineaPrecio = "10";
+            Control<LookupBox>(ventana, "LineaIvaLookup").Code = "10";
+            Control<LookupBox>(ventana, "LineaDescuentoLookup").Code = "DDOC";
+            Control<TextBox>(ventana, "LineaDescuento2TextBox").Text = "2";
+            Control<TextBox>(ventana, "LineaDescuento3TextBox").Text = "1";
+            Control<TextBox>(ventana, "LineaEstadoTextBox").Text = "EDOC";
+            Control<TextBox>(ventana, "LineaFechaEntregaTextBox").Text = "31/12/2030";
+            Control<LookupBox>(ventana, "LineaCentroCosteLookup").Code = "DEL01";
+            vm.AceptarLineaActualCommand.Execute(null);
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.False(vm.IsEnEdicion, vm.ArticuloAviso);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+
+        var fila = Leer("SELECT \"CodIVA\", \"CodDescuento\", \"Descuento1\", \"Descuento2\", \"Descuento3\", \"CodEstado\", \"FechaEntrega\", \"CodCentroCoste\" FROM \"VenAlbaLin\" WHERE \"CodCliente\" = ?", Cliente);
+        Assert.Equal(("10", "DDOC", 5m, 2m, 1m, "EDOC", new DateTime(2030, 12, 31), "DEL01"),
+            (fila[0], fila[1], Guardado(fila[2]), Guardado(fila[3]), Guardado(fila[4]), fila[5],
+             DateTime.Parse(fila[6], System.Globalization.CultureInfo.InvariantCulture).Date, fila[7]));
+
+        var otra = new DocumentoWindow(DocumentoConfig.AlbaranCliente, Cliente);
+        otra.Show();
+        try
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.Equal(("10", "Reducido 10%"), (Control<LookupBox>(otra, "LineaIvaLookup").Code, Control<LookupBox>(otra, "LineaIvaLookup").Description));
+            Assert.Equal(("DDOC", "Descuento de las pruebas"), (Control<LookupBox>(otra, "LineaDescuentoLookup").Code, Control<LookupBox>(otra, "LineaDescuentoLookup").Description));
+            Assert.Equal(2m, Numero(Control<TextBox>(otra, "LineaDescuento2TextBox").Text!));
+            Assert.Equal(1m, Numero(Control<TextBox>(otra, "LineaDescuento3TextBox").Text!));
+            Assert.Equal("EDOC", Control<TextBox>(otra, "LineaEstadoTextBox").Text);
+            Assert.StartsWith("31/12/2030", Control<TextBox>(otra, "LineaFechaEntregaTextBox").Text);
+            Assert.Equal("DEL01", Control<LookupBox>(otra, "LineaCentroCosteLookup").Code);
+        }
+        finally
+        {
+            otra.Close();
+        }
+    }
+}
