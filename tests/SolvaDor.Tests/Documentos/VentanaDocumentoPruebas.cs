@@ -155,8 +155,14 @@ public class VentanaDocumentoPruebas
             Assert.Equal("TDOC", Control<TextBox>(otra, "TecnicoTextBox").Text);
             Assert.Equal(("EUR", "Euro"), (Control<LookupBox>(otra, "MonedaLookup").Code, Control<LookupBox>(otra, "MonedaLookup").Description));
             Assert.Equal("DC1", Control<TextBox>(otra, "DescuentoComercialTextBox").Text);
-            // Fuera de la edición, los recuadros no se tocan.
-            Assert.True(Control<TextBox>(otra, "BultosTextBox").IsReadOnly);
+            // Fuera de la edición los recuadros no se tocan, tampoco después de cancelarla.
+            var bultos = Control<TextBox>(otra, "BultosTextBox");
+            var vm2 = Assert.IsType<DocumentoViewModel>(otra.DataContext);
+            Assert.True(bultos.IsReadOnly);
+            vm2.ModificarRegistroCommand.Execute(null);
+            Assert.False(bultos.IsReadOnly);
+            vm2.CancelarEdicionCommand.Execute(null);
+            Assert.True(bultos.IsReadOnly);
         }
         finally
         {
