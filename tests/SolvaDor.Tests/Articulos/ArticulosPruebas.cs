@@ -149,8 +149,8 @@ public class ArticulosPruebas
         var leer = new SolvaDor.Shared.Repositories.GenericAccessLookupRepository();
         string codigo = new AccessArticuloRepository().ObtenerTodos().Last(a => a.Codigo.Contains('-')).Codigo.Trim();
         var antes = new[] { "CodLibre1", "CodCentroCoste", "Entrada" }.ToDictionary(c => c, c => leer.ObtenerDescripcion("Articulos", "CodArticulo", codigo, c));
-        Sql("DELETE FROM \"CampoLibre1\" WHERE \"Codigo\" = {0}", "LIB1");
-        Sql("INSERT INTO \"CampoLibre1\" (\"Codigo\", \"Descripcion\") VALUES ({0}, {1})", "LIB1", "Libre uno");
+        EmpresaDePrueba.Ejecutar("DELETE FROM \"CampoLibre1\" WHERE \"Codigo\" = {0}", "LIB1");
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"CampoLibre1\" (\"Codigo\", \"Descripcion\") VALUES ({0}, {1})", "LIB1", "Libre uno");
         try
         {
             var ventana = await AbrirFicha(codigo);
@@ -177,22 +177,10 @@ public class ArticulosPruebas
         finally
         {
             // Se deja el artículo de la demostración como estaba.
-            Sql("UPDATE \"Articulos\" SET \"CodLibre1\" = {0}, \"CodCentroCoste\" = {1}, \"Entrada\" = {2} WHERE \"CodArticulo\" = {3}",
+            EmpresaDePrueba.Ejecutar("UPDATE \"Articulos\" SET \"CodLibre1\" = {0}, \"CodCentroCoste\" = {1}, \"Entrada\" = {2} WHERE \"CodArticulo\" = {3}",
                 [.. antes.Values.Select(v => v.Length == 0 ? DBNull.Value : (object)v), codigo]);
-            Sql("DELETE FROM \"CampoLibre1\" WHERE \"Codigo\" = {0}", "LIB1");
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"CampoLibre1\" WHERE \"Codigo\" = {0}", "LIB1");
         }
-    }
-
-    /// <summary>Una orden SQL sobre la empresa, con sus valores como parámetros ({0}, {1}… en el texto).</summary>
-    private static void Sql(string texto, params object?[] valores)
-    {
-        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = string.Format(texto, [.. Enumerable.Range(1, valores.Length).Select(i => (object)SolvaDor.Shared.Data.DbEngineHelper.Placeholder(i))]);
-        for (int i = 0; i < valores.Length; i++)
-            SolvaDor.Shared.Data.DbEngineHelper.AgregarParametro(cmd, SolvaDor.Shared.Data.DbEngineHelper.NombreParametro(i + 1), valores[i]);
-        cmd.ExecuteNonQuery();
     }
 
     private static async Task<ArticulosWindow> AbrirFicha(string codigo)

@@ -116,7 +116,7 @@ public sealed class FichaClientePruebas
     public void Los_otros_datos_se_guardan_y_se_ven_al_volver_a_abrir_la_ficha()
     {
         string codigo = "4394" + Random.Shared.Next(100000, 999999);
-        EmpresaDePrueba.Ejecutar($"INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\", \"NIF\") VALUES ('{codigo}', 'Otros datos {codigo}', '12345678Z')");
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\", \"NIF\") VALUES ({0}, {1}, {2})", codigo, "Otros datos " + codigo, "12345678Z");
         var ficha = AbrirFicha(codigo);
         try
         {
@@ -139,7 +139,29 @@ public sealed class FichaClientePruebas
         finally
         {
             ficha.Close();
-            EmpresaDePrueba.Ejecutar($"DELETE FROM \"Clientes\" WHERE \"CodCliente\" = '{codigo}'");
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"Clientes\" WHERE \"CodCliente\" = {0}", codigo);
+        }
+    }
+
+    /// <summary>CLI-01: al lado de la cuenta bancaria sale el IBAN de esa cuenta del cliente, no el de la cuenta con el mismo número de otro.</summary>
+    [AvaloniaFact]
+    public void Al_lado_de_la_cuenta_bancaria_sale_el_iban_de_la_cuenta_del_cliente()
+    {
+        string otro = "4393" + Random.Shared.Next(100000, 999999), codigo = "4393" + Random.Shared.Next(100000, 999999);
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\", \"NIF\", \"CodCuentaBancaria\") VALUES ({0}, {1}, {2}, '1')", codigo, "Cuenta " + codigo, "12345678Z");
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"CuentasBanc\" (\"Activa\", \"CodCliente\", \"CodCuenta\", \"IBAN\") VALUES " +
+                                 "(true, {0}, '1', 'ES9121000418450200051332'), (true, {1}, '1', 'ES7620770024003102575766')", otro, codigo);
+        var ficha = AbrirFicha(codigo);
+        try
+        {
+            var celda = (StackPanel)Caja(ficha.FindControl<TabItem>("Clientes_Tab_OtrosDatos")!, "Cuenta bancaria").Parent!;
+            Assert.Equal("ES7620770024003102575766", celda.Children.OfType<TextBlock>().Single().Text);
+        }
+        finally
+        {
+            ficha.Close();
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"CuentasBanc\" WHERE \"CodCliente\" IN ({0}, {1})", otro, codigo);
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"Clientes\" WHERE \"CodCliente\" = {0}", codigo);
         }
     }
 

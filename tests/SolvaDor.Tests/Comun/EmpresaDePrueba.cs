@@ -1,5 +1,6 @@
 using Npgsql;
 using SolvaDor.Shared.Config;
+using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Models;
 using SolvaDor.Shared.Services;
 
@@ -35,13 +36,16 @@ public static class EmpresaDePrueba
         }
     }
 
-    /// <summary>Ejecuta el SQL en la empresa activa.</summary>
-    public static void Ejecutar(string sql)
+    /// <summary>Ejecuta el SQL en la empresa activa, con sus valores como parámetros ({0}, {1}… en el texto).</summary>
+    public static void Ejecutar(string sql, params object?[] valores)
     {
         using var cn = AppSession.CrearConexionEmpresa();
         cn.Open();
         using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
+        cmd.CommandText = valores.Length == 0 ? sql
+            : string.Format(sql, [.. Enumerable.Range(1, valores.Length).Select(i => (object)DbEngineHelper.Placeholder(i))]);
+        for (int i = 0; i < valores.Length; i++)
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i + 1), valores[i]);
         cmd.ExecuteNonQuery();
     }
 }

@@ -209,7 +209,7 @@ public sealed class ProveedoresPruebas
     {
         string otro = Codigo(), codigo = Codigo(), nombre = "Proveedor de pruebas " + codigo;
         EmpresaDePrueba.Ejecutar("INSERT INTO \"CuentasBanc\" (\"Activa\", \"CodCliente\", \"CodCuenta\", \"IBAN\") VALUES " +
-                                 $"(true, '{otro}', '1', 'ES9121000418450200051332'), (true, '{codigo}', '1', 'ES7620770024003102575766')");
+                                 "(true, {0}, '1', 'ES9121000418450200051332'), (true, {1}, '1', 'ES7620770024003102575766')", otro, codigo);
         var vm = FichaConProveedorNuevo(codigo, nombre);
         var ficha = new ProveedoresWindow { DataContext = vm };
         try
@@ -225,7 +225,7 @@ public sealed class ProveedoresPruebas
         finally
         {
             ficha.Close();
-            EmpresaDePrueba.Ejecutar($"DELETE FROM \"CuentasBanc\" WHERE \"CodCliente\" IN ('{otro}', '{codigo}')");
+            EmpresaDePrueba.Ejecutar("DELETE FROM \"CuentasBanc\" WHERE \"CodCliente\" IN ({0}, {1})", otro, codigo);
             Limpiar(codigo, nombre);
         }
     }

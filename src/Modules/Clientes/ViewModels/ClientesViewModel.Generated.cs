@@ -254,12 +254,9 @@ public partial class ClientesViewModel
 
     partial void OnCodCuentaBancariaChanged(string value)
     {
-        DescripcionCuentaBancaria = ResolverDescripcion(value, "CuentasBanc", "CodCuenta", "IBAN");
-        // If no bank account matches on CodCuenta, the lookup is tried again on the Cuenta column.
-        if (string.IsNullOrEmpty(DescripcionCuentaBancaria))
-        {
-            DescripcionCuentaBancaria = ResolverDescripcion(value, "CuentasBanc", "Cuenta", "IBAN");
-        }
+        // Each customer numbers its own accounts (1, 2…): the IBAN is the one of this customer's account.
+        try { DescripcionCuentaBancaria = _clienteRepository.ObtenerDatosCuentaBancariaCliente(CodigoCliente, value).Iban; }
+        catch (Exception) { DescripcionCuentaBancaria = ""; }
     }
 
     partial void OnModolvaChanged(bool value)
