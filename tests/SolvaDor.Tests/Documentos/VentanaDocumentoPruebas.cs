@@ -111,6 +111,47 @@ public class VentanaDocumentoPruebas
         }
     }
 
+    /// <summary>
+    /// DOC-07: una factura sin albarán enseña el aviso en lugar de las líneas; una rectificativa, su banda y las
+    /// líneas de la factura que rectifica; y la rectificada, la banda de aviso con el número de su rectificativa.
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void SinAlbaranSaleElAvisoYLaRectificativaSuBanda()
+    {
+        const string copia = "INSERT INTO \"VenFacturas\" (\"CodCliente\", \"NumFactura\", \"Seccion\", \"FechaFactura\", \"Rectificativa\", " +
+                             "\"DocRelacionadoEC\", \"CliProRelacionadoEC\") SELECT \"CodCliente\", CAST(? AS integer), \"Seccion\", \"FechaFactura\", " +
+                             "CAST(? AS boolean), ?, ? FROM \"VenFacturas\" WHERE \"CodCliente\" = ? AND \"NumFactura\" = 1";
+        Ejecutar("DELETE FROM \"VenFacturas\" WHERE \"CodCliente\" = ? AND \"NumFactura\" IN (9901, 9902)", "4300000011");
+        Ejecutar(copia, "9901", "false", "", "", "4300000011");
+        Ejecutar(copia, "9902", "true", "1", "4300000011", "4300000011");
+        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            vm.CargarDocumentoDeCliente("", "0", "9901", "4300000011");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(Control<TextBlock>(ventana, "AvisoOrigenFacturaTexto").IsEffectivelyVisible);
+            Assert.False(vm.MostrarBandaRectificativa);
+
+            vm.CargarDocumentoDeCliente("", "0", "9902", "4300000011");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(vm.MostrarBandaEsUnaRectificativa);
+            Assert.Contains(ventana.GetVisualDescendants().OfType<TextBlock>(), b => b.IsEffectivelyVisible && b.Text == vm.BandaRectificativa);
+            Assert.Equal(4, Control<DataGrid>(ventana, "LineasOrigenFacturaGrid").GetVisualDescendants().OfType<DataGridRow>().Count());
+
+            vm.CargarDocumentoDeCliente("", "0", "1", "4300000011");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(vm.BandaRectificativaEsAviso);
+            Assert.Contains("9902", vm.BandaRectificativa);
+        }
+        finally
+        {
+            ventana.Close();
+            Ejecutar("DELETE FROM \"VenFacturas\" WHERE \"CodCliente\" = ? AND \"NumFactura\" IN (9901, 9902)", "4300000011");
+        }
+    }
+
     /// <summary>DOC-01 / VEN-03: la agencia, los bultos, el peso, el volumen, los portes, el técnico, la moneda y el descuento comercial de un albarán se guardan en su cabecera y se ven al volver a abrirlo.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaCabeceraDelAlbaranSeGuardaYSeRelee()
