@@ -32,8 +32,9 @@ public class VentanaDocumentoPruebas
 
         Ejecutar("DELETE FROM \"VenAlba\" WHERE \"CodCliente\" = ?", Cliente);
         Ejecutar("DELETE FROM \"VenAlbaLin\" WHERE \"CodCliente\" = ?", Cliente);
+        Ejecutar("DELETE FROM \"VenFacturas\" WHERE \"CodCliente\" = ?", Cliente);
         Ejecutar("DELETE FROM \"Agencias\" WHERE \"CodAgencia\" = ?", "AGDOC");
-        Ejecutar("INSERT INTO \"Agencias\" (\"CodAgencia\", \"NombreAgencia\") VALUES (?, ?)", "AGDOC", "Agencia de las pruebas");
+        Ejecutar("INSERT INTO \"Agencias\" (\"CodAgencia\", \"NombreAgencia\", \"Telefono\", \"PersonaContacto\") VALUES (?, ?, ?, ?)", "AGDOC", "Agencia de las pruebas", "911222333", "Marta");
         Ejecutar("DELETE FROM \"Descuentos\" WHERE \"CodDescuento\" = ?", "DDOC");
         Ejecutar("INSERT INTO \"Descuentos\" (\"CodDescuento\", \"Descripcion\", \"Descuento\") VALUES (?, ?, CAST(? AS double precision))", "DDOC", "Descuento de las pruebas", "5");
         Ejecutar("DELETE FROM \"Estados\" WHERE \"Estado\" = ?", "EDOC");
@@ -169,6 +170,10 @@ public class VentanaDocumentoPruebas
             Control<LookupBox>(ventana, "MonedaLookup").Code = "EUR";
             Control<TextBox>(ventana, "DescuentoComercialTextBox").Text = "DC1";
             Assert.Equal("Agencia de las pruebas", vm.DescripcionAgenciaTransporte);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var textos = ventana.GetVisualDescendants().OfType<TextBox>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+            Assert.Contains("911222333", textos);
+            Assert.Contains("Marta", textos);
             vm.AceptarEdicionCommand.Execute(null);
             Assert.False(vm.IsEnEdicion, vm.ArticuloAviso);
         }
@@ -254,8 +259,73 @@ public class VentanaDocumentoPruebas
             Assert.Equal(2m, Numero(Control<TextBox>(otra, "LineaDescuento2TextBox").Text!));
             Assert.Equal(1m, Numero(Control<TextBox>(otra, "LineaDescuento3TextBox").Text!));
             Assert.Equal("EDOC", Control<TextBox>(otra, "LineaEstadoTextBox").Text);
-            Assert.StartsWith("31/12/2030", Control<TextBox>(otra, "LineaFechaEntregaTextBox").Text);
+            Assert.Equal("31/12/2030", Control<TextBox>(otra, "LineaFechaEntregaTextBox").Text);
             Assert.Equal("DEL01", Control<LookupBox>(otra, "LineaCentroCosteLookup").Code);
+        }
+        finally
+        {
+            otra.Close();
+        }
+    }
+
+    private static Button Boton(Window ventana, string texto)
+        => ventana.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, texto));
+
+    /// <summary>
+    /// DOC-07 / VEN-03: un albarán marcado «Rectificativa» guarda la marca, la factura origen y su fecha, y se ven al
+    /// volver a abrirlo; «Verificar factura origen» da sus avisos y «Facturar albarán» lo lleva por el camino de la
+    /// rectificativa (sin fecha origen, su aviso; con ella, el aviso de la edición gratuita).
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void LaRectificativaDelAlbaranSeGuardaYSeFacturaComoRectificativa()
+    {
+        Ejecutar("INSERT INTO \"VenFacturas\" (\"CodCliente\", \"NumFactura\", \"Seccion\", \"FechaFactura\", \"Rectificativa\") " +
+                 "VALUES (?, 9903, '0', CAST(? AS timestamp), false)", Cliente, "2023-03-15");
+        var (ventana, vm) = AlbaranNuevo();
+        try
+        {
+            vm.NuevaLineaFinalCommand.Execute(null);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Control<TextBox>(ventana, "LineaArticuloTextBox").Text = "ADOC1";
+            Control<TextBox>(ventana, "LineaCantidadTextBox").Text = "1";
+            vm.LineaPrecio = "10";
+            vm.AceptarLineaActualCommand.Execute(null);
+            vm.AceptarEdicionCommand.Execute(null);
+            vm.ModificarRegistroCommand.Execute(null);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            ventana.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Rectificativa")).IsChecked = true;
+            vm.DocRelacionadoEC = "9999";
+            Assert.Equal("No existe la factura origen 9999 para el cliente CDOC2.", vm.ArticuloAviso);
+            vm.DocRelacionadoEC = "9903";
+            Assert.StartsWith("Factura origen 9903 encontrada", vm.ArticuloAviso);
+            vm.AceptarEdicionCommand.Execute(null);
+            Assert.False(vm.IsEnEdicion, vm.ArticuloAviso);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+
+        var fila = Leer("SELECT \"Rectificativa\", \"DocRelacionadoEC\", \"FechaFacturaRelacionadoEC\" FROM \"VenAlba\" WHERE \"CodCliente\" = ?", Cliente);
+        Assert.Equal(new[] { "True", "9903", "15/03/2023" }, fila);
+
+        var otra = new DocumentoWindow(DocumentoConfig.AlbaranCliente, Cliente);
+        otra.Show();
+        try
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var vm2 = Assert.IsType<DocumentoViewModel>(otra.DataContext);
+            Assert.Equal((true, "9903", "15/03/2023"), (vm2.Rectificativa, vm2.DocRelacionadoEC, vm2.FechaFacturaRelacionadoEC));
+            Boton(otra, "Verificar factura origen").Command!.Execute(null);
+            Assert.Equal("Factura origen 9903 validada correctamente con fecha 15/03/2023.", vm2.ArticuloAviso);
+
+            var facturar = Boton(otra, "Facturar albarán");
+            vm2.FechaFacturaRelacionadoEC = "";
+            facturar.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("Para una rectificativa hay que informar factura origen y fecha origen.", vm2.ArticuloAviso);
+            vm2.FechaFacturaRelacionadoEC = "15/03/2023";
+            facturar.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Assert.Contains("no emite facturas de venta", vm2.ArticuloAviso);
         }
         finally
         {

@@ -472,8 +472,8 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 ImporteComision = FirstValue(row,
                     "ImporteComision"),
 
-                FechaEntrega = FirstValue(row,
-                    "FechaEntrega"),
+                FechaEntrega = SoloFecha(FirstValue(row,
+                    "FechaEntrega")),
 
                 CodCentroCoste = FirstValue(row,
                     "CodCentroCoste")

@@ -24,6 +24,11 @@ public partial class DocumentoWindow : Window
     {
         e.Handled = true;
         if (DataContext is not DocumentoViewModel vm) return;
+        if (vm.Rectificativa && vm.EsAlbaranCliente)
+        {
+            vm.FacturarAlbaranV74Command.Execute(null);
+            return;
+        }
 
         string _ = vm.NumeroDocumento;
         string __ = vm.CodCliente;
