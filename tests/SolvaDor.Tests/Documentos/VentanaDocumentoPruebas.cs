@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using SolvaDor.Modules.Documentos.Models;
@@ -85,7 +86,7 @@ public class VentanaDocumentoPruebas
         return (ventana, vm);
     }
 
-    /// <summary>VEN-04 / DOC-04: una factura de la demostración enseña bajo sus líneas las de su albarán, con el número del albarán.</summary>
+    /// <summary>VEN-04 / DOC-04: una factura de la demostración enseña, a la derecha de su cabecera, las líneas de su albarán, con el número del albarán.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaFacturaEnsenaLasLineasDeSuAlbaran()
     {
@@ -104,6 +105,37 @@ public class VentanaDocumentoPruebas
             var primera = filas.Single(f => f.Index == 0).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
             Assert.Equal("4", primera[0]);
             Assert.False(Control<TextBlock>(ventana, "AvisoOrigenFacturaTexto").IsEffectivelyVisible);
+        }
+        finally
+        {
+            ventana.Close();
+        }
+    }
+
+    /// <summary>
+    /// Maqueta: a su tamaño de partida (1180×820), en una factura las líneas de su albarán no pisan ni las líneas ni
+    /// el detalle de la línea, y el final de la cabecera (el volumen) se alcanza desplazándola.
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void AlTamanoDePartidaNadaSePisaYLaCabeceraSeAlcanza()
+    {
+        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
+        ventana.Show();
+        try
+        {
+            Assert.IsType<DocumentoViewModel>(ventana.DataContext).CargarDocumentoDeCliente("", "0", "1", "4300000011");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Rect Caja(string nombre)
+            {
+                var control = Control<Control>(ventana, nombre);
+                return new Rect(control.TranslatePoint(default, ventana)!.Value, control.Bounds.Size);
+            }
+            var origen = Caja("LineasOrigenFacturaGrid");
+            Assert.False(origen.Intersects(Caja("DetalleLineaGrid")) || origen.Intersects(Caja("LineasGrid")));
+
+            Control<TextBox>(ventana, "VolumenTextBox").BringIntoView();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(Caja("VolumenTextBox").Right <= ventana.Bounds.Width);
         }
         finally
         {
