@@ -87,6 +87,16 @@ public class VentanaDocumentoPruebas
         return (ventana, vm);
     }
 
+    /// <summary>Una línea nueva en la ventana: un artículo de las pruebas, cantidad 1 a 10.</summary>
+    private static void LineaDeUnArticulo(DocumentoWindow ventana, DocumentoViewModel vm)
+    {
+        vm.NuevaLineaFinalCommand.Execute(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Control<TextBox>(ventana, "LineaArticuloTextBox").Text = "ADOC1";
+        Control<TextBox>(ventana, "LineaCantidadTextBox").Text = "1";
+        vm.LineaPrecio = "10";
+    }
+
     /// <summary>VEN-04 / DOC-04: una factura de la demostración enseña, a la derecha de su cabecera, las líneas de su albarán, con el número del albarán.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaFacturaEnsenaLasLineasDeSuAlbaran()
@@ -255,11 +265,7 @@ public class VentanaDocumentoPruebas
         var (ventana, vm) = AlbaranNuevo();
         try
         {
-            vm.NuevaLineaFinalCommand.Execute(null);
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            Control<TextBox>(ventana, "LineaArticuloTextBox").Text = "ADOC1";
-            Control<TextBox>(ventana, "LineaCantidadTextBox").Text = "1";
-            vm.LineaPrecio = "10";
+            LineaDeUnArticulo(ventana, vm);
             Control<LookupBox>(ventana, "LineaIvaLookup").Code = "10";
             Control<LookupBox>(ventana, "LineaDescuentoLookup").Code = "DDOC";
             Control<TextBox>(ventana, "LineaDescuento2TextBox").Text = "2";
@@ -316,11 +322,7 @@ public class VentanaDocumentoPruebas
         var (ventana, vm) = AlbaranNuevo();
         try
         {
-            vm.NuevaLineaFinalCommand.Execute(null);
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            Control<TextBox>(ventana, "LineaArticuloTextBox").Text = "ADOC1";
-            Control<TextBox>(ventana, "LineaCantidadTextBox").Text = "1";
-            vm.LineaPrecio = "10";
+            LineaDeUnArticulo(ventana, vm);
             vm.AceptarLineaActualCommand.Execute(null);
             vm.AceptarEdicionCommand.Execute(null);
             vm.ModificarRegistroCommand.Execute(null);
