@@ -366,4 +366,138 @@ public class VentanaDocumentoPruebas
             otra.Close();
         }
     }
+
+    /// <summary>
+    /// DOC-07: recorrer con la barra dos albaranes rectificativos con el mismo número y distinto cliente (y uno sin
+    /// marcar) no escribe en ninguna fila de VenAlba, y cada uno enseña su marca, su factura origen y su fecha.
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void RecorrerLosAlbaranesNoEscribeYCadaUnoEnsenaSuOrigen()
+    {
+        const string otro = "CDOC3";
+        const string alta = "INSERT INTO \"VenAlba\" (\"CodCliente\", \"NumAlbaran\", \"Seccion\", \"FechaAlbaran\", \"Rectificativa\", " +
+                            "\"DocRelacionadoEC\", \"CliProRelacionadoEC\", \"FechaFacturaRelacionadoEC\") " +
+                            "VALUES (?, CAST(? AS integer), '0', CURRENT_DATE, CAST(? AS boolean), ?, ?, ?)";
+        const string filas = "SELECT string_agg(concat_ws('|', \"CodCliente\", \"NumAlbaran\", \"Rectificativa\", \"DocRelacionadoEC\", " +
+                             "\"CliProRelacionadoEC\", \"FechaFacturaRelacionadoEC\"), ';' ORDER BY \"CodCliente\", \"NumAlbaran\") " +
+                             "FROM \"VenAlba\" WHERE \"CodCliente\" IN (?, ?)";
+        Ejecutar("DELETE FROM \"VenAlba\" WHERE \"CodCliente\" = ?", otro);
+        Ejecutar(alta, Cliente, "1", "true", "9903", Cliente, "15/03/2023");
+        Ejecutar(alta, otro, "1", "true", "9904", otro, "20/04/2023");
+        Ejecutar(alta, Cliente, "2", "false", "", "", "");
+        var antes = Leer(filas, Cliente, otro);
+        var ventana = new DocumentoWindow(DocumentoConfig.AlbaranCliente);
+        ventana.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            int Indice(string cliente, int numero)
+            {
+                vm.CargarDocumento("", "0", numero.ToString(), cliente);
+                return vm.RegistroActualNumero;
+            }
+            var esperado = new Dictionary<int, (bool, string, string, string)>
+            {
+                [Indice(Cliente, 1)] = (true, "9903", Cliente, "15/03/2023"),
+                [Indice(otro, 1)] = (true, "9904", otro, "20/04/2023"),
+                [Indice(Cliente, 2)] = (false, "", "", ""),
+            };
+            vm.CargarDocumento("", "0", "1", Cliente);
+            foreach (var destino in new[] { Indice(otro, 1), Indice(Cliente, 2), Indice(Cliente, 1), Indice(otro, 1) })
+            {
+                while (vm.RegistroActualNumero != destino)
+                    (destino > vm.RegistroActualNumero ? vm.RegistroSiguienteCommand : vm.RegistroAnteriorCommand).Execute(null);
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                Assert.Equal(esperado[destino], (vm.Rectificativa, vm.DocRelacionadoEC, vm.CliProRelacionadoEC, vm.FechaFacturaRelacionadoEC));
+            }
+        }
+        finally
+        {
+            ventana.Close();
+        }
+        Assert.Equal(antes, Leer(filas, Cliente, otro));
+        Ejecutar("DELETE FROM \"VenAlba\" WHERE \"CodCliente\" = ?", otro);
+    }
+
+    /// <summary>
+    /// COM-03: un albarán de proveedor marcado «Rectificativa» se factura como los demás («Facturar albarán» abre la
+    /// facturación del proveedor) y no enseña «Verificar factura origen», que es de los albaranes de cliente.
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void ElAlbaranDeProveedorRectificativoSeFacturaComoLosDemas()
+    {
+        const string proveedor = "PDOC2";
+        Ejecutar("DELETE FROM \"ComAlba\" WHERE \"CodProveedor\" = ?", proveedor);
+        Ejecutar("INSERT INTO \"ComAlba\" (\"CodProveedor\", \"NumAlbaran\", \"Seccion\", \"FechaAlbaran\", \"Rectificativa\") " +
+                 "VALUES (?, 1, '0', CURRENT_DATE, true)", proveedor);
+        var ventana = new DocumentoWindow(DocumentoConfig.AlbaranProveedor, proveedor);
+        ventana.Show();
+        try
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(Assert.IsType<DocumentoViewModel>(ventana.DataContext).Rectificativa);
+            Assert.False(Boton(ventana, "Verificar factura origen").IsVisible);
+            Boton(ventana, "Facturar albarán").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var facturar = Assert.IsType<NuevaFacturaWindow>(Assert.Single(ventana.OwnedWindows));
+            facturar.Close();
+        }
+        finally
+        {
+            ventana.Close();
+            Ejecutar("DELETE FROM \"ComAlba\" WHERE \"CodProveedor\" = ?", proveedor);
+        }
+    }
+
+    /// <summary>
+    /// Maqueta: a 1180×820 la marca de agua de una factura de la demostración y el motivo por el que no se edita una
+    /// factura de proveedor que sale de un albarán se leen enteros (nada que los contenga los recorta).
+    /// </summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void AlTamanoDePartidaLaMarcaDeAguaYElMotivoSeLeenEnteros()
+    {
+        static void Entero(Window ventana, Control control)
+        {
+            var caja = new Rect(control.Bounds.Size).TransformToAABB(control.TransformToVisual(ventana)!.Value);
+            foreach (var contenedor in control.GetVisualAncestors().OfType<Visual>().Where(v => v.ClipToBounds))
+                Assert.True(new Rect(contenedor.TranslatePoint(default, ventana)!.Value, contenedor.Bounds.Size).Contains(caja),
+                    $"{contenedor.GetType().Name} recorta {caja}");
+        }
+
+        var factura = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
+        factura.Show();
+        try
+        {
+            Assert.IsType<DocumentoViewModel>(factura.DataContext).CargarDocumentoDeCliente("", "0", "1", "4300000011");
+            var marca = Control<TextBlock>(factura, "MarcaDeAguaPantalla");
+            for (int i = 0; i < 100 && !marca.IsVisible; i++)
+            {
+                Thread.Sleep(50);
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            }
+            Assert.True(marca.IsVisible);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Entero(factura, marca);
+        }
+        finally
+        {
+            factura.Close();
+        }
+
+        var deProveedor = new DocumentoWindow(DocumentoConfig.FacturaProveedor, "4000000003");
+        deProveedor.Show();
+        try
+        {
+            var vm = Assert.IsType<DocumentoViewModel>(deProveedor.DataContext);
+            vm.CargarDocumentoDeCliente("", "", "1", "4000000003");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var motivo = deProveedor.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == vm.MotivoParaNoEditarLaFacturaDeProveedor && t.Text.Length > 0);
+            Entero(deProveedor, motivo);
+        }
+        finally
+        {
+            deProveedor.Close();
+        }
+    }
 }

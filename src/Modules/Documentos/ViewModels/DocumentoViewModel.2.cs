@@ -274,12 +274,24 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         TotalDocumento = registro.Total;
         Observaciones = registro.Observacions;
         NumFactura = registro.NumFactura;
-        Rectificativa = registro.Rectificativa;
         ACuenta = registro.ACuenta;
         AsientoAC = registro.AsientoAC;
         FechaAC = registro.FechaAC;
-        CliProRelacionadoEC = registro.CliProRelacionadoEC;
-        DocRelacionadoEC = registro.DocRelacionadoEC;
+        // Showing a record writes nothing back: the corrective fields are assigned under the guard
+        // of their own load, which then reads this note's stored values.
+        _cargandoRectificativaV77 = true;
+        try
+        {
+            Rectificativa = registro.Rectificativa;
+            CliProRelacionadoEC = registro.CliProRelacionadoEC;
+            DocRelacionadoEC = registro.DocRelacionadoEC;
+            FechaFacturaRelacionadoEC = registro.FechaFacturaRelacionadoEC;
+        }
+        finally
+        {
+            _cargandoRectificativaV77 = false;
+        }
+        CargarRectificativaAlbaranDesdeAccessV77();
         DescripcionOperacion = registro.DescripcionOperacion;
         // The invoice date is shown only when the invoice number is really filled in. A leftover
         // date without a number would otherwise make FechaFactura look informed.

@@ -24,7 +24,7 @@ public partial class DocumentoWindow : Window
     {
         e.Handled = true;
         if (DataContext is not DocumentoViewModel vm) return;
-        if (vm.Rectificativa && vm.EsAlbaranCliente)
+        if (vm.Rectificativa && vm.EsAlbaranCliente && !vm.ContextoEsProveedor)
         {
             vm.FacturarAlbaranV74Command.Execute(null);
             return;
