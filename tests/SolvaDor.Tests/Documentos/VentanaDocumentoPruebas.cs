@@ -478,6 +478,7 @@ public class VentanaDocumentoPruebas
             }
             Assert.True(marca.IsVisible);
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.Equal(marca.Text!.Split('\n').Length, marca.TextLayout.TextLines.Count);
             Entero(factura, marca);
         }
         finally
