@@ -87,6 +87,17 @@ public class VentanaDocumentoPruebas
         return (ventana, vm);
     }
 
+    /// <summary>Un documento guardado abierto en su ventana, como desde la ficha del cliente o del proveedor.</summary>
+    private static (DocumentoWindow Ventana, DocumentoViewModel Vm) DocumentoAbierto(DocumentoConfig config, string tercero, string seccion, string numero)
+    {
+        var ventana = new DocumentoWindow(config, tercero);
+        ventana.Show();
+        var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
+        vm.CargarDocumentoDeCliente("", seccion, numero, tercero);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return (ventana, vm);
+    }
+
     /// <summary>Una línea nueva en la ventana: un artículo de las pruebas, cantidad 1 a 10.</summary>
     private static void LineaDeUnArticulo(DocumentoWindow ventana, DocumentoViewModel vm)
     {
@@ -101,14 +112,9 @@ public class VentanaDocumentoPruebas
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void LaFacturaEnsenaLasLineasDeSuAlbaran()
     {
-        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
-        ventana.Show();
+        var (ventana, _) = DocumentoAbierto(DocumentoConfig.FacturaCliente, "4300000011", "0", "1");
         try
         {
-            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
-            vm.CargarDocumentoDeCliente("", "0", "1", "4300000011");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-
             var rejilla = Control<DataGrid>(ventana, "LineasOrigenFacturaGrid");
             Assert.True(rejilla.IsEffectivelyVisible);
             var filas = rejilla.GetVisualDescendants().OfType<DataGridRow>().ToList();
@@ -130,12 +136,9 @@ public class VentanaDocumentoPruebas
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlTamanoDePartidaNadaSePisaYLaCabeceraSeAlcanza()
     {
-        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
-        ventana.Show();
+        var (ventana, _) = DocumentoAbierto(DocumentoConfig.FacturaCliente, "4300000011", "0", "1");
         try
         {
-            Assert.IsType<DocumentoViewModel>(ventana.DataContext).CargarDocumentoDeCliente("", "0", "1", "4300000011");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             Rect Caja(string nombre)
             {
                 var control = Control<Control>(ventana, nombre);
@@ -167,13 +170,9 @@ public class VentanaDocumentoPruebas
         Ejecutar("DELETE FROM \"VenFacturas\" WHERE \"CodCliente\" = ? AND \"NumFactura\" IN (9901, 9902)", "4300000011");
         Ejecutar(copia, "9901", "false", "", "", "4300000011");
         Ejecutar(copia, "9902", "true", "1", "4300000011", "4300000011");
-        var ventana = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
-        ventana.Show();
+        var (ventana, vm) = DocumentoAbierto(DocumentoConfig.FacturaCliente, "4300000011", "0", "9901");
         try
         {
-            var vm = Assert.IsType<DocumentoViewModel>(ventana.DataContext);
-            vm.CargarDocumentoDeCliente("", "0", "9901", "4300000011");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             Assert.True(Control<TextBlock>(ventana, "AvisoOrigenFacturaTexto").IsEffectivelyVisible);
             Assert.False(vm.MostrarBandaRectificativa);
 
@@ -465,11 +464,9 @@ public class VentanaDocumentoPruebas
                     $"{contenedor.GetType().Name} recorta {caja}");
         }
 
-        var factura = new DocumentoWindow(DocumentoConfig.FacturaCliente, "4300000011");
-        factura.Show();
+        var (factura, _) = DocumentoAbierto(DocumentoConfig.FacturaCliente, "4300000011", "0", "1");
         try
         {
-            Assert.IsType<DocumentoViewModel>(factura.DataContext).CargarDocumentoDeCliente("", "0", "1", "4300000011");
             var marca = Control<TextBlock>(factura, "MarcaDeAguaPantalla");
             for (int i = 0; i < 100 && !marca.IsVisible; i++)
             {
@@ -486,13 +483,9 @@ public class VentanaDocumentoPruebas
             factura.Close();
         }
 
-        var deProveedor = new DocumentoWindow(DocumentoConfig.FacturaProveedor, "4000000003");
-        deProveedor.Show();
+        var (deProveedor, vm) = DocumentoAbierto(DocumentoConfig.FacturaProveedor, "4000000003", "", "1");
         try
         {
-            var vm = Assert.IsType<DocumentoViewModel>(deProveedor.DataContext);
-            vm.CargarDocumentoDeCliente("", "", "1", "4000000003");
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             var motivo = deProveedor.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == vm.MotivoParaNoEditarLaFacturaDeProveedor && t.Text.Length > 0);
             Entero(deProveedor, motivo);
         }
