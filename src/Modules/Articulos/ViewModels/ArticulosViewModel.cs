@@ -1000,13 +1000,13 @@ public partial class ArticulosViewModel
 
     /// <summary>
     /// Copia lo que hay en pantalla a la fila de la tabla del artículo actual (la
-    /// elegida o, si no hay, la de su código original).
+    /// de su código original o, si no lo tiene, la elegida).
     /// </summary>
     private void ActualizarFilaGridActualDesdePantalla()
     {
-        LookupRow? row = ArticuloGridSeleccionado;
-        if (row is null && !string.IsNullOrWhiteSpace(_codArticuloOriginal))
-            row = ArticuloGridRows.FirstOrDefault(fila =>
+        LookupRow? row = string.IsNullOrWhiteSpace(_codArticuloOriginal)
+            ? ArticuloGridSeleccionado
+            : ArticuloGridRows.FirstOrDefault(fila =>
                 string.Equals(fila.GetString("CodArticulo"), _codArticuloOriginal, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(fila.GetString("CodigoArticulo"), _codArticuloOriginal, StringComparison.OrdinalIgnoreCase));
         if (row is null) return;
