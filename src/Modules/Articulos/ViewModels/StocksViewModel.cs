@@ -234,10 +234,11 @@ public class StocksViewModel : INotifyPropertyChanged
         SearchText = text ?? string.Empty;
         ExtraFilter = extra ?? string.Empty;
         AplicarFiltroLocal();
-        SelectedStock = Rows.Count > 0 ? Rows[0] : null;
-        // IsEditing is cleared only after the selection changes, so while editing the fields keep
-        // the edited values even though the selected row moves.
+        // IsEditing is cleared before the selection changes, and the form is reloaded even when the
+        // selected row stays the same, so edited values never remain on another row.
         IsEditing = false;
+        SelectedStock = Rows.Count > 0 ? Rows[0] : null;
+        CargarDesdeSeleccion(SelectedStock);
     }
 
     public void New()
@@ -319,12 +320,11 @@ public class StocksViewModel : INotifyPropertyChanged
         IsEditing = false;
         IsNew = false;
 
-        // After Edit, the original row is selected again by key; after New, the form reloads the
+        // After Edit, the original row is selected again by key; in both cases the form reloads the
         // current selection, which New set to null, giving blank fields.
         if (_originalStock is not null)
             SelectByKey(_originalStock.CodAlmacen, _originalStock.CodArticulo);
-        else
-            CargarDesdeSeleccion(SelectedStock);
+        CargarDesdeSeleccion(SelectedStock);
 
         StatusMessage = SolvaDor.Shared.I18n.LanguageService.T("Stocks.Status.CambiosCancelados", "Cambios cancelados");
     }
