@@ -243,6 +243,9 @@ namespace SolvaDor.Modules.Asistente.Services
             [DllImport("libasound.so.2", EntryPoint = "snd_pcm_close", CallingConvention = CallingConvention.Cdecl)]
             private static extern int snd_pcm_close(IntPtr pcm);
 
+            [DllImport("libasound.so.2", EntryPoint = "snd_pcm_recover", CallingConvention = CallingConvention.Cdecl)]
+            private static extern int snd_pcm_recover(IntPtr pcm, int err, int silent);
+
             private readonly int _frecuencia;
             private IntPtr _pcm = IntPtr.Zero;
 
@@ -278,7 +281,12 @@ namespace SolvaDor.Modules.Asistente.Services
                     // Blocking read; the token is only checked between reads, so a stop takes
                     // effect within about one read.
                     long leidos = snd_pcm_readi(_pcm, buffer, (ulong)muestrasPorLectura);
-                    if (leidos < 0) continue;
+                    if (leidos < 0) {
+                        int recuperado = snd_pcm_recover(_pcm, (int)leidos, 1);
+                        if (recuperado < 0)
+                            throw new InvalidOperationException($"Se ha perdido el micrófono en Linux (ALSA, código {recuperado}).");
+                        continue;
+                    }
                     if (leidos == 0) continue;
 
                     // Frames to bytes: one channel times 2 bytes, e.g. 1600 frames become 3200
