@@ -105,7 +105,7 @@ public sealed partial class AsistenteWindow : Window
         _inputBox.TextChanged += (_, _) => ActualizarSugerencias();
 
         // F1 alterna la escucha, igual que el botón del micrófono.
-        _botonMicrofono.AddHandler(InputElement.KeyDownEvent, async (_, e) =>
+        this.AddHandler(InputElement.KeyDownEvent, async (_, e) =>
         {
             if (e.Key == Key.F1)
             {
