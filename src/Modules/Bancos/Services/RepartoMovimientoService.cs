@@ -56,8 +56,9 @@ public static class RepartoMovimientoService
         if (string.IsNullOrWhiteSpace(codCuentaBanco))
             throw new InvalidOperationException("Falta la subcuenta contable del banco (572...).");
 
-        // Part signs are ignored, so parts of -30 and 70 produce a bank line of 100.
-        decimal suma = conSubcuenta.Sum(p => Math.Abs(p.Importe));
+        // The bank line carries the net of the parts, so parts of -30 and 70 produce a bank line of 40.
+        decimal neto = conSubcuenta.Sum(p => p.Importe);
+        decimal suma = Math.Abs(neto);
         if (suma <= 0)
             throw new InvalidOperationException("Los pagos con subcuenta suman cero -- no hay nada que contabilizar.");
 
@@ -81,12 +82,14 @@ public static class RepartoMovimientoService
         foreach (var p in conSubcuenta)
         {
             decimal imp = Math.Abs(p.Importe);
+            bool contraria = Math.Sign(p.Importe) == -Math.Sign(neto);
+            bool alDebe = salidaDeDinero != contraria;
             apuntes.Add(new ApunteLinea
             {
                 CodCuenta = p.CodSubcuenta.Trim(),
                 Descripcion = string.IsNullOrWhiteSpace(p.Asunto) ? conceptoPorDefecto : p.Asunto.Trim(),
-                CantidadD = salidaDeDinero ? imp : 0,
-                CantidadH = salidaDeDinero ? 0 : imp,
+                CantidadD = alDebe ? imp : 0,
+                CantidadH = alDebe ? 0 : imp,
                 CentroCoste = centroCosteDe(p.CodSubcuenta.Trim()),
             });
         }
