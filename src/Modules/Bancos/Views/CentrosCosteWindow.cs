@@ -390,9 +390,18 @@ public sealed partial class CentrosCosteWindow : Window
         _grid.SelectedItem = c;
         _txtCodigo.Text = c.CodCentro;
         _txtDescripcion.Text = c.Nombre;
-        // The trimmed code must be one of the combo's items to show. A code with no matching group
-        // leaves the combo as it was.
-        _cmbGrupo.SelectedItem = (c.CodGrupo ?? "").Trim();
+        // The trimmed code is matched to the combo's items ignoring case. A code with no matching
+        // group is added to the items so the centre keeps it.
+        string codGrupo = (c.CodGrupo ?? "").Trim();
+        List<string> opcionesGrupo = (_cmbGrupo.ItemsSource as IEnumerable<string> ?? Enumerable.Empty<string>()).ToList();
+        string? enLista = opcionesGrupo.FirstOrDefault(o => string.Equals(o, codGrupo, StringComparison.OrdinalIgnoreCase));
+        if (enLista == null)
+        {
+            opcionesGrupo.Add(codGrupo);
+            _cmbGrupo.ItemsSource = opcionesGrupo;
+            enLista = codGrupo;
+        }
+        _cmbGrupo.SelectedItem = enLista;
         // The combo index matches TipoDeCentro: 0 is Principal and 1 is Común. The same mapping is
         // used in DeLaFicha, so the order of the combo's items must not change.
         _cmbTipo.SelectedIndex = c.Tipo == TipoDeCentro.Comun ? 1 : 0;
