@@ -480,12 +480,15 @@ public sealed partial class ConciliacionBancariaWindow : Window
         // Prueba primero la convención de la cultura actual y, si no,
         // la invariante -- así funciona con "." y con "," dentro de este
         // mismo diálogo.
-        if (decimal.TryParse(limpio, System.Globalization.NumberStyles.Any,
+        if (decimal.TryParse(limpio, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                                        System.Globalization.CultureInfo.CurrentCulture, out var actual))
             return actual;
         if (decimal.TryParse(limpio, System.Globalization.NumberStyles.Any,
                                        System.Globalization.CultureInfo.InvariantCulture, out var invariante))
             return invariante;
+        if (decimal.TryParse(limpio, System.Globalization.NumberStyles.Any,
+                                       System.Globalization.CultureInfo.CurrentCulture, out var conMiles))
+            return conMiles;
         // Último intento: la coma se cambia por punto y se reintenta con la
         // cultura invariante.
         return decimal.TryParse(limpio.Replace(',', '.'), System.Globalization.NumberStyles.Any,
