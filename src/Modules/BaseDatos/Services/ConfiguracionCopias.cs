@@ -90,10 +90,9 @@ public static class ConfiguracionCopiasService
     public static void Guardar(ConfiguracionCopias configuracion)
     {
         // The cache is updated before writing, so the in-memory settings apply even when the write
-        // fails silently.
+        // fails; the write error is passed on to the caller.
         _cache=configuracion;
-        try{File.WriteAllText(RutaArchivo,JsonSerializer.Serialize(configuracion,Opciones));}
-        catch(Exception){}
+        File.WriteAllText(RutaArchivo,JsonSerializer.Serialize(configuracion,Opciones));
     }
 
     // Para que el siguiente Leer() vuelva a mirar el fichero.

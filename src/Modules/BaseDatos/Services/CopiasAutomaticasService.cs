@@ -153,7 +153,8 @@ public static class CopiasAutomaticasService
             // El último resultado, que la pantalla enseña.
             config.UltimaCopiaUtc=DateTime.UtcNow;
             config.UltimaCopiaResultado=(resultado.Correcto?"OK ":"ERROR ")+resultado.Mensaje;
-            ConfiguracionCopiasService.Guardar(config);
+            // Si no se puede escribir el fichero de ajustes, la copia sigue siendo buena.
+            try{ConfiguracionCopiasService.Guardar(config);}catch(Exception){}
 
             // El registro de actividad: lo que queda para cuando alguien pregunte
             // "¿y la copia de ayer?".

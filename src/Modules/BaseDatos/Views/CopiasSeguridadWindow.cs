@@ -123,8 +123,15 @@ public sealed partial class CopiasSeguridadWindow : Window
         var guardar = new Button { Content = "Guardar ajustes" };
         guardar.Click += (_, _) =>
         {
-            GuardarAjustes();
-            Estado("Ajustes guardados.", false);
+            try
+            {
+                GuardarAjustes();
+                Estado("Ajustes guardados.", false);
+            }
+            catch (Exception ex)
+            {
+                Estado("No se han podido guardar los ajustes: " + ex.Message, true);
+            }
             // The timer is reset after saving so a new value for "every N hours" takes effect
             // without restarting the program.
             CopiasAutomaticasService.ReajustarTemporizador();
@@ -526,8 +533,8 @@ public sealed partial class CopiasSeguridadWindow : Window
         }
         // Saving first means a copy made straight after editing the boxes uses what is on screen,
         // not what was last saved. The folder check below reads the trimmed value that was just
-        // stored.
-        GuardarAjustes();
+        // stored. If the file cannot be written, the copy still uses the values on screen.
+        try { GuardarAjustes(); } catch (Exception) { }
         if (_config.CarpetaDestino.Length == 0)
         {
             await DialogService.MostrarErrorAsync(this, "Copias de seguridad", "Elige antes la carpeta donde guardar las copias.");
