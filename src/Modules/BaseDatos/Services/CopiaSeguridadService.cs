@@ -118,8 +118,8 @@ namespace SolvaDor.Modules.BaseDatos.Services
                     {
                         if (origen.EsPostgres)
                         {
-                            // The zip file already exists when this returns. Fallo is passed its
-                            // path so the empty zip is deleted.
+                            // The zip file already exists when this returns. It is deleted in
+                            // finally, once the zip has been closed.
                             if (volcarPostgres is null)
                                 return Fallo(r, "Esta empresa es de PostgreSQL y no se ha podido preparar el volcado (falta pg_dump).", reloj, rutaTemporal);
                             rutaDump = Path.Combine(Path.GetTempPath(), "solvaDor_dump_" + Guid.NewGuid().ToString("N") + ".dump");
@@ -208,6 +208,10 @@ namespace SolvaDor.Modules.BaseDatos.Services
             {
                 // The temporary pg_dump file is removed on every exit, including early returns and
                 // exceptions.
+                if (!r.Correcto && rutaTemporal.Length > 0)
+                {
+                    try { if (File.Exists(rutaTemporal)) File.Delete(rutaTemporal); } catch (Exception) { /* ya está a medias */ }
+                }
                 if (rutaDump is not null)
                 {
                     try { if (File.Exists(rutaDump)) File.Delete(rutaDump); } catch (Exception) { /* no es grave */ }
@@ -247,10 +251,10 @@ namespace SolvaDor.Modules.BaseDatos.Services
         /// <summary>Mete un fichero en el .zip y lo apunta en el manifiesto con su huella.</summary>
         private static void AnadirFichero(ZipArchive zip, string rutaFisica, string rutaEnZip, ManifiestoCopia manifiesto)
         {
-            var entrada = zip.CreateEntry(rutaEnZip, CompressionLevel.Optimal);
             // The source is read while other processes may still have it open for writing. The
             // stored hash matches the bytes actually zipped, even if the file changes afterwards.
             using var origen = new FileStream(rutaFisica, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var entrada = zip.CreateEntry(rutaEnZip, CompressionLevel.Optimal);
             // FileShare.ReadWrite|Delete: leemos el instante en que está, aunque nadie lo haya cerrado.
             long bytes;
             byte[] hash;
