@@ -58,6 +58,11 @@ public sealed class MigrationService
             await CreateTable(pg,o,schema.Tables[i],log,ct);
         }
 
+        // Foreign keys left by an earlier run are removed before loading, so tables can load in any
+        // order. They are recreated later from the relation list.
+        foreach(var r in schema.Relations)
+            await Sql(pg,$"ALTER TABLE IF EXISTS {Q(o.Schema)}.{Q(r.ChildTable)} DROP CONSTRAINT IF EXISTS {Q(Safe(r.Name))}",ct);
+
         var validation=new List<ValidationRow>();
         if(o.IncludeData)
         {
