@@ -155,8 +155,8 @@ public sealed class GeneracionRecibosAlFacturarService
             // The base and VAT amounts are divided per installment with no cent adjustment, so
             // their sum over all installments can differ from the invoice figures.
             var baseUnitario1 = Redondear2((base1 - aCuenta) / numVenc);
-            var baseUnitario2 = Redondear2((base2 - aCuenta) / numVenc);
-            var baseUnitario3 = Redondear2((base3 - aCuenta) / numVenc);
+            var baseUnitario2 = Redondear2(base2 / numVenc);
+            var baseUnitario3 = Redondear2(base3 / numVenc);
             var ivaUnitario1 = Redondear2(iva1 / numVenc);
             var ivaUnitario2 = Redondear2(iva2 / numVenc);
             var ivaUnitario3 = Redondear2(iva3 / numVenc);
@@ -436,9 +436,10 @@ public sealed class GeneracionRecibosAlFacturarService
             // último día natural del propio mes.
             if (diaFinal > 0)
             {
-                var ultimoDiaMes = DateTime.DaysInMonth(fechaCalculada.Year, fechaCalculada.Month);
-                // The cap uses the month of the calculated date. If the walk then crosses into the
-                // next month, it stops at the capped day of that month.
+                var mesDestino = diaFinal < diaCalculado ? fechaCalculada.AddMonths(1) : fechaCalculada;
+                var ultimoDiaMes = DateTime.DaysInMonth(mesDestino.Year, mesDestino.Month);
+                // The cap uses the month the walk ends in: the calculated month, or the next one
+                // when the pay day has already passed.
                 if (diaFinal > ultimoDiaMes)
                 {
                     diaFinal = ultimoDiaMes;
