@@ -126,7 +126,7 @@ public sealed class Norma3414Service
         EscribirLote(recibosOtr, "OTR");
         EscribirLote(recibosChq, "CHQ");
 
-        sb.AppendLine(EscribirTotalGeneral(totalGeneralImportes, totalGeneralRegistros));
+        sb.AppendLine(EscribirTotalGeneral(totalGeneralImportes, totalGeneralRegistros, totalRegistros));
         totalRegistros++;
 
         resultado.Contenido = sb.ToString();
@@ -288,15 +288,16 @@ public sealed class Norma3414Service
         return b.Completar(600);
     }
 
-    private static string EscribirTotalGeneral(decimal totalImportes, int numRegistros)
+    private static string EscribirTotalGeneral(decimal totalImportes, int numRegistros, int numRegistrosFichero)
     {
         CampoBuilder b = new CampoBuilder();
         b.Texto(2, "99");
         b.Texto(3, "ORD");
         b.Numerico(17, totalImportes, conDecimales: true);
         b.Numerico(8, numRegistros);
-        // This adds three to the number of detail receipts across all batches.
-        b.Numerico(10, numRegistros + 3);
+        // This counts every record written before it: the ordering header and each batch's
+        // header, details and total.
+        b.Numerico(10, numRegistrosFichero);
         b.Relleno(560);
         return b.Completar(600);
     }
