@@ -36,7 +36,7 @@ public sealed class SepaDirectDebitService
 
     /// <summary>
     /// Builds both files in one pass, so the XML transactions and the TXT 03 records come out in
-    /// the same order. Receipts with a zero amount are dropped first; every count and total uses
+    /// the same order. Receipts with a zero or negative amount are dropped first; every count and total uses
     /// only what remains. On early exit the result keeps empty contents and only the warning.
     /// </summary>
     public Resultado Generar(SepaFormatoAdeudo formato, bool esCliente, IReadOnlyList<ReciboDocumento> recibos,
@@ -63,12 +63,12 @@ public sealed class SepaDirectDebitService
         var paisAcreedor = cuentaPropia?.Iban is { Length: >= 2 } ibanPropio ? ibanPropio[..2] : "ES";
         var identificadorAcreedor = SepaCreditorIdService.CalcularIdentificadorAcreedor(paisAcreedor, empresa.Nif, cuentaPropia?.Sufijo ?? "");
 
-        // Only zero amounts are removed, so the filter keeps negative amounts. If nothing remains,
+        // Zero and negative amounts are removed, so only positive amounts remain. If nothing remains,
         // no file content is produced.
-        var validos = recibos.Where(r => r.Importe != 0).ToList();
+        var validos = recibos.Where(r => r.Importe > 0).ToList();
         if (validos.Count == 0)
         {
-            resultado.Avisos.Add("No hay recibos con importe distinto de cero para incluir en la remesa.");
+            resultado.Avisos.Add("No hay recibos con importe mayor que cero para incluir en la remesa.");
             return resultado;
         }
 
@@ -174,7 +174,11 @@ public sealed class SepaDirectDebitService
                 numeroRegistro++;
 
                 if (!juntos)
+                {
+                    var inicioPmtInf = xml.Length;
                     AbrirPmtInf(xml, fechaCobro, numeroRemesa, tipoLocal, empresa, identificadorAcreedor, cuentaPropia);
+                    xml.Replace($"Rem{numeroRemesa}</PmtInfId>", $"Rem{numeroRemesa}-{numeroRegistro}</PmtInfId>", inicioPmtInf, xml.Length - inicioPmtInf);
+                }
 
                 // A missing mandate only adds a warning. The receipt is still written, with an
                 // empty MndtId and mandate field.
@@ -334,8 +338,8 @@ public sealed class SepaDirectDebitService
     /// <summary>
     /// Writes the opening of a PmtInf up to CdtrSchmeId and leaves it open; the caller appends the
     /// transactions and the closing tag. The codLclInstrm parameter receives the tipoLocal value.
-    /// PmtInfId depends only on the date and the remittance number, so without juntos the receipts
-    /// of one date repeat the same PmtInfId.
+    /// PmtInfId depends only on the date and the remittance number, so without juntos the caller
+    /// appends the receipt number to keep each PmtInfId unique.
     /// </summary>
     private static void AbrirPmtInf(StringBuilder xml, DateTime fechaCobro, int numeroRemesa, string codLclInstrm,
         DatosEmpresaRemesa empresa, string identificadorAcreedor, CuentaBancariaTercero? cuentaPropia)
