@@ -136,9 +136,11 @@ public class AccessClientePreciosRepository
         command.CommandText = $"SELECT * FROM {C(TablaTarifas)} WHERE {C(campoClave)} = {DbEngineHelper.Placeholder(1)}";
         AgregarParametro(command, 1, codArticulo.Trim());
 
-        using var reader = command.ExecuteReader();
-        while (reader.Read())
-            resultado.Add(MapTarifa(reader, campos, string.Empty, string.Empty));
+        using (var reader = command.ExecuteReader())
+        {
+            while (reader.Read())
+                resultado.Add(MapTarifa(reader, campos, string.Empty, string.Empty));
+        }
 
         // Names are resolved after the reader is disposed because each lookup runs its own command
         // on the same connection.
@@ -444,7 +446,7 @@ public class AccessClientePreciosRepository
 
     private static void AddInsertSet(List<string> cols, List<object?> pars, HashSet<string> fields, string field, object? value)
     {
-        var realField = ResolverCampo(fields, field);
+        var realField = ResolverCampo(fields, Alternativas(field));
         if (string.IsNullOrWhiteSpace(realField))
             return;
 
@@ -454,7 +456,7 @@ public class AccessClientePreciosRepository
 
     private static void AddUpdateSet(List<string> sets, List<object?> pars, HashSet<string> fields, string field, object? value)
     {
-        var realField = ResolverCampo(fields, field);
+        var realField = ResolverCampo(fields, Alternativas(field));
         if (string.IsNullOrWhiteSpace(realField))
             return;
 
@@ -464,7 +466,7 @@ public class AccessClientePreciosRepository
 
     private static void AddWhereText(List<string> where, List<object?> pars, HashSet<string> fields, string field, string? value)
     {
-        var realField = ResolverCampo(fields, field);
+        var realField = ResolverCampo(fields, Alternativas(field));
         if (string.IsNullOrWhiteSpace(realField))
             return;
 
@@ -480,7 +482,7 @@ public class AccessClientePreciosRepository
 
     private static void AddWhereEmpty(List<string> where, HashSet<string> fields, string field)
     {
-        var realField = ResolverCampo(fields, field);
+        var realField = ResolverCampo(fields, Alternativas(field));
         if (string.IsNullOrWhiteSpace(realField))
             return;
 
@@ -520,6 +522,20 @@ public class AccessClientePreciosRepository
     }
 
     private static bool ContainsField(HashSet<string> fields, string field) => fields.Contains(field);
+
+    private static string[] Alternativas(string field) => field switch
+    {
+        "CodCliGru" => new[] { "CodCliGru", "CodCliente", "CodGrupo", "ClienteGrupo" },
+        "CodArticulo" => new[] { "CodArticulo", "CodigoArticulo", "Articulo" },
+        "CodMoneda" => new[] { "CodMoneda", "Moneda" },
+        "FormulaCalculo" => new[] { "FormulaCalculo", "Formula" },
+        "CodFamilia" => new[] { "CodFamilia", "Familia" },
+        "CodSubFamilia" => new[] { "CodSubFamilia", "CodSubFamil", "SubFamilia" },
+        "DtoLinea" => new[] { "DtoLinea", "DtoEnLinea", "Dto" },
+        "FechaUltModif" => new[] { "FechaUltModif", "FechaModif", "FechaModificacion" },
+        "ArtOFamilia" => new[] { "ArtOFamilia", "ArticuloOFamilia" },
+        _ => new[] { field }
+    };
 
     private static string ResolverCampo(HashSet<string> fields, params string[] candidates)
     {
