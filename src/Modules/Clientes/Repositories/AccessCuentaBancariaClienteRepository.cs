@@ -25,6 +25,7 @@ public class AccessCuentaBancariaClienteRepository
     private static readonly string[] FormatosFechaAceptados =
     {
         "dd/MM/yyyy",
+        "d/M/yyyy",
         "yyyyMMdd",
         "yyyy-MM-dd"
     };
@@ -117,6 +118,8 @@ public class AccessCuentaBancariaClienteRepository
 
             rows.Add(row);
         }
+
+        reader.Close();
 
         // Descriptions are looked up only after every row has been read. Each row costs up to four
         // extra queries, and each of those also re-reads the schema.
