@@ -193,8 +193,8 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
         var tableName = ResolverTabla(connection, "Direcciones");
         var campos = ObtenerCamposTabla(connection, tableName);
         var maxLengths = ObtenerLongitudesCampos(connection, tableName);
-        // Both key codes are validated, but they are never SET. The row keeps its original keys
-        // and a changed code is only checked, not saved.
+        // Both key codes are validated and SET, so a changed code is saved. The row is found by
+        // its original keys.
         ValidarDireccionParaGuardar(direccion, campos, maxLengths, esAlta: false);
         var campoCliente = ResolverCampo(campos, "CodCliente");
         var campoDireccion = ResolverCampo(campos, "CodDireccion");
@@ -202,6 +202,8 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
         var sets = new List<string>();
         var values = new List<object?>();
 
+        AddSetText(campos, sets, values, "CodCliente", direccion.CodCliente);
+        AddSetText(campos, sets, values, "CodDireccion", direccion.CodDireccion);
         AddSetText(campos, sets, values, "Destinatario", direccion.Destinatario);
         AddSetText(campos, sets, values, "Direccion", direccion.Direccion);
         AddSetText(campos, sets, values, "CodPais", direccion.CodPais);
