@@ -585,7 +585,10 @@ public partial class ClientesViewModel : RegistroViewModelBase<Cliente>
         AlbaranInverso = false;
         SujetoPasivo = false;
         Comunitario = false;
+        ExtraComunitario = false;
         TerritorioSinIva = false;
+        CriterioCaja = false;
+        ImpresoRiesgo = false;
 
         RetencionGarantia = false;
         PorcentajeRetenGarantia = "";
