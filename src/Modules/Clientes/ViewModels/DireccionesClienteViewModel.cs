@@ -57,6 +57,7 @@ public partial class DireccionesClienteViewModel
         return nombre;
     }
     private string _codDireccionOriginal = "";
+    private string _codClienteOriginal = "";
 
     /// <summary>Pide a la vista que muestre un aviso (la libreria no depende de la vista).</summary>
     public event EventHandler<string>? RequestMessage;
@@ -225,6 +226,7 @@ public partial class DireccionesClienteViewModel
         // Editing is refused when no address is loaded; the current code is remembered to locate
         // the row on save.
         _codDireccionOriginal = CodDireccion;
+        _codClienteOriginal = EsMantenimientoGeneral ? CodCliente : CodClientePadre;
         IsEnEdicion = true;
     }
 
@@ -348,7 +350,7 @@ public partial class DireccionesClienteViewModel
             if (string.IsNullOrWhiteSpace(_codDireccionOriginal))
                 _repository.InsertarDireccion(modelo);
             else
-                _repository.ActualizarDireccion(modelo.CodCliente, _codDireccionOriginal, modelo);
+                _repository.ActualizarDireccion(_codClienteOriginal, _codDireccionOriginal, modelo);
 
             IsEnEdicion = false;
             RefrescarRegistros();
@@ -431,8 +433,8 @@ public partial class DireccionesClienteViewModel
 
     private void CargarDireccionDesdeFila(SolvaDor.Shared.Models.LookupRow row)
     {
-        // Town and province are left empty here on purpose; they are filled in afterwards from the
-        // postal code inside CargarDireccion.
+        // Town and province are taken from the row; CargarDireccion then completes them from the
+        // postal code when it is known.
         var dir = new DireccionCliente
         {
             CodCliente = FirstValue(row, "CodCliente"),
@@ -441,7 +443,9 @@ public partial class DireccionesClienteViewModel
             Direccion = FirstValue(row, "Direccion", "Dirección"),
             CodPais = FirstValue(row, "CodPais"),
             CodPostal = FirstValue(row, "CodPostal"),
+            Poblacion = FirstValue(row, "Poblacion", "Población", "Ciudad"),
             CodProvincia = FirstValue(row, "CodProvincia"),
+            Provincia = FirstValue(row, "Provincia"),
             Telefono = FirstValue(row, "Telefono"),
             Email = FirstValue(row, "E-Mail", "Email", "Mail"),
             Observaciones = FirstValue(row, "Observaciones"),
