@@ -128,10 +128,17 @@ public partial class ClientesWindow : Window
     private void CargarCrmRuntime()
     {
         var code = GetStringFromDataContextCrm("CodigoCliente", "CodCliente", "Cliente", "Codigo");
-        // With no customer code the method returns early. The previous incidents, opportunities
-        // and stored code stay exactly as they were.
+        // With no customer code the previous incidents, opportunities and summary are cleared,
+        // the empty code is stored and the method returns early.
         if (string.IsNullOrWhiteSpace(code))
+        {
+            _crmItems.Clear();
+            _crmOportunidades.Clear();
+            if (_crmResumen != null) _crmResumen.Text = string.Empty;
+            if (_crmBtnAbrirOportunidad != null) _crmBtnAbrirOportunidad.IsEnabled = false;
+            _ultimoCodigoClienteCrm = code;
             return;
+        }
 
         _crmItems.Clear();
         foreach (var incidencia in _crmRepository.ObtenerIncidenciasCliente(code))
