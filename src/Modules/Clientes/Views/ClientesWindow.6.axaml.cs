@@ -203,6 +203,7 @@ public partial class ClientesWindow
         // El comando del ViewModel se ejecuta después del click.
         // Por eso ponemos la marca y el foco varias veces hasta que el DataContext ya sea el cliente nuevo.
         _nuevoClienteAutoNombreFiscal = true;
+        _nombreFiscalUltimoSincronizado = null;
 
         // Runs now and at 80, 180 and 350 ms, because the new customer may appear only after the
         // click has been handled.
@@ -309,6 +310,8 @@ public partial class ClientesWindow
         return null;
     }
 
+    private string? _nombreFiscalUltimoSincronizado;
+
     private void SincronizarNombreFiscalDesdeNombreSiToca()
     {
         if (!_nuevoClienteAutoNombreFiscal || DataContext == null)
@@ -321,7 +324,8 @@ public partial class ClientesWindow
             return;
 
         // Si ya está escrito el nombre fiscal, no lo tocamos.
-        if (!string.IsNullOrWhiteSpace(nombreFiscal) && !string.Equals(nombreFiscal, nombre, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(nombreFiscal) && !string.Equals(nombreFiscal, nombre, StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(nombreFiscal, _nombreFiscalUltimoSincronizado, StringComparison.Ordinal))
             return;
 
         // Marks the write as ours so the PropertyChanged handler does not treat it as a manual
@@ -330,6 +334,7 @@ public partial class ClientesWindow
         try
         {
             SetValorString(DataContext, nombre, "NombreFiscal", "RazonSocial", "RazSoc", "RazonSocialFiscal");
+            _nombreFiscalUltimoSincronizado = nombre;
         }
         finally
         {
