@@ -195,7 +195,7 @@ public partial class CrmIncidenciasWindow : Window
         {
             // Only a real CrmIncidencia selection replaces _actual. A null selection, for example
             // while _items is being cleared, leaves the form showing the previous record.
-            if (_grid.SelectedItem is CrmIncidencia i) { _actual = i; CargarPantalla(); }
+            if (!_editando && _grid.SelectedItem is CrmIncidencia i) { _actual = i; CargarPantalla(); }
         };
         _grid.DoubleTapped += (_, _) => _tabs.SelectedIndex = 1;
         root.Children.Add(_grid);
@@ -243,6 +243,8 @@ public partial class CrmIncidenciasWindow : Window
         _txtEstado.TextChanged += (_, _) => ResolverDescripcionEstadoManual();
         _txtPass = Txt(150);
         _txtRepetir = Txt(150);
+        _txtPass.PasswordChar = '*';
+        _txtRepetir.PasswordChar = '*';
         Add(g, Label($"{T("CRM.Password", "Proteger por contraseña")} :"), 5, 0); Add(g, _txtPass, 5, 1);
         Add(g, Label($"{T("CRM.Repetir", "Repetir")} :"), 5, 2); Add(g, _txtRepetir, 5, 3);
         _txtObservaciones = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120, Background = Brushes.LightYellow };
@@ -305,6 +307,20 @@ public partial class CrmIncidenciasWindow : Window
     {
         // Guards against an Aceptar click that arrives while the form is read-only.
         if (!_editando) return;
+        if (!string.Equals(_txtPass.Text?.Trim() ?? string.Empty, _txtRepetir.Text?.Trim() ?? string.Empty, StringComparison.Ordinal))
+        {
+            _tabs.SelectedIndex = 1;
+            _ = new Window
+            {
+                Title = T("CRM.Window.Title", "Mantenimiento CRM Clientes"),
+                Width = 320,
+                Height = 120,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new TextBlock { Text = T("CRM.Password.Mismatch", "Las contraseñas no coinciden."), Margin = new Thickness(12), TextWrapping = TextWrapping.Wrap }
+            }.ShowDialog(this);
+            _txtRepetir.Focus();
+            return;
+        }
         // Form values are copied into _actual before saving, and GuardarPantalla resolves the type
         // and status descriptions first.
         GuardarPantalla();
@@ -364,8 +380,9 @@ public partial class CrmIncidenciasWindow : Window
         _txtTipoDescripcion.Text = _actual.TipoDescripcion;
         _txtEstado.Text = _actual.Estado;
         _txtEstadoDescripcion.Text = _actual.EstadoDescripcion;
-        // _txtRepetir is not filled here or read in GuardarPantalla.
+        // _txtRepetir is filled with the same value and compared in Aceptar, not read in GuardarPantalla.
         _txtPass.Text = _actual.Pass;
+        _txtRepetir.Text = _actual.Pass;
         _txtObservaciones.Text = _actual.Observaciones;
     }
     private void GuardarPantalla()
