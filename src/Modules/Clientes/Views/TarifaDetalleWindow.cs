@@ -87,7 +87,8 @@ namespace SolvaDor.Modules.Clientes.Views
             _abiertaComoNueva = nueva;
 
             foreach (var p in tarifas ?? Array.Empty<ClientePrecioEspecial>())
-                _tarifas.Add(p);
+                if (p != null)
+                    _tarifas.Add(p);
 
             // An empty or null list still gets one row, so the grid and the navigation always have
             // something to show.
@@ -526,7 +527,8 @@ namespace SolvaDor.Modules.Clientes.Views
             _txtFormulaCalculo.Text = GetString("FormulaCalculo");
             // A record with no readable date shows today, which Aceptar will then save as the
             // modification date.
-            _dpFechaModificacion.SelectedDate = new DateTimeOffset(GetDate("FechaUltModif", "FechaModificacion", "Fecha") ?? DateTime.Today);
+            var fecha = GetDate("FechaUltModif", "FechaModificacion", "Fecha");
+            _dpFechaModificacion.SelectedDate = new DateTimeOffset(fecha.HasValue && fecha.Value.Date > DateTime.MinValue ? fecha.Value : DateTime.Today);
 
             _txtCodFamilia.Text = GetString("CodFamilia");
             _txtCodSubFamilia.Text = GetString("CodSubFamilia");
