@@ -595,6 +595,9 @@ public partial class TarifaWindow : Window
     {
         // Nuevo clears the form, marks the record as new and switches to Generales before
         // unlocking the fields.
+        var nuevo = new ClientePrecioEspecial();
+        SetValue(nuevo, "Origen", _precio.Origen);
+        _precio = nuevo;
         LimpiarDatos(); _esNuevo = true; _tabs!.SelectedIndex = 1; SetModoEdicion(true);
     }
     private void Aceptar()
