@@ -167,7 +167,18 @@ namespace SolvaDor.Modules.Compras.Views
             };
             // The handler is async void. CrearPedidosAsync catches exceptions from order creation,
             // so those do not escape here.
-            createButton.Click += async (_, _) => await CrearPedidosAsync();
+            createButton.Click += async (_, _) =>
+            {
+                createButton.IsEnabled = false;
+                try
+                {
+                    await CrearPedidosAsync();
+                }
+                finally
+                {
+                    createButton.IsEnabled = true;
+                }
+            };
 
             var footerStack = new StackPanel
             {
