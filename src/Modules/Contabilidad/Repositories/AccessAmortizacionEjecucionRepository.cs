@@ -50,9 +50,9 @@ public sealed class ResultadoAplicarAmortizaciones
     public string Resumen(string seccion, DateTime fecha)
     {
         var sb = new System.Text.StringBuilder();
-        // With nothing applied and nothing left out, the short message is returned before any
+        // With nothing applied, nothing left out and no stop, the short message is returned before any
         // other text is added.
-        if (CuantosAplicados == 0 && CuantosDejados == 0)
+        if (CuantosAplicados == 0 && CuantosDejados == 0 && !SeHaParado)
             return "No había nada que amortizar.";
 
         sb.Append(CuantosAplicados == 0
