@@ -176,6 +176,7 @@ public sealed partial class AccessAnaliticaRepository
                 if (meses == 1 && aEscribir.Select(i => i.FechaAnalitica).Distinct().Count() <= 1)
                 {
                     // Todo en una sola fecha: basta con moverla en su sitio.
+                    ExigirQueNoEsteBloqueada(cn, tx, ahora);
                     EjecutarEn(cn, tx,
                         $"UPDATE {C(TablaImputaciones)} SET {C("FechaAnalitica")} = ? " +
                         $"WHERE {C(ColumnaFechaAsiento)} = ? AND {C("Asiento")} = ? AND {C("Seccion")} = ? AND {C("Apunte")} = ?",
@@ -205,14 +206,14 @@ public sealed partial class AccessAnaliticaRepository
             int seccionDeLaCabecera = LaSeccionComoNumero(cabecera.Seccion);
             DejarEnElHistorialLoQueHaCambiado(cn, tx,
                 lasQueHay.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)),
-                lasQueHay.Where(x => !seConservan.Contains(x.Apunte))
+                lasQueHay.Where(x => seConservan.Contains(x.Apunte))
                     .Concat(porApunte.SelectMany(x => x.Imputaciones.Select(i => (x.Linea!.Apunte, Imputacion: i))))
                     .Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)),
                 PorQueCambioLaAnalitica.Asiento);
             // Date changes are logged separately, comparing all old rows with the full final set.
             DejarEnElHistorialLoQueHaCambiadoDeFecha(cn, tx,
                 lasQueHay.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)),
-                lasQueVanAHaber.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)));
+                LasQueTieneUnAsiento(cn, tx, cabecera).Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccionDeLaCabecera, x.Apunte), x.Imputacion)));
         }
     }
 
