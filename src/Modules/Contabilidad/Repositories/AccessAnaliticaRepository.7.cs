@@ -380,8 +380,9 @@ public sealed partial class AccessAnaliticaRepository
             $"SELECT {C("FechaAsiento")}, {C("Asiento")}, {C("Apunte")}, {C("Seccion")}, " +
             $"{(laFecha == "FechaAsiento" ? "" : C(laFecha) + ", ")}" +
             $"{C("CodCentro")}, {C("Importe")} FROM {C(TablaImputaciones)} " +
-            $"WHERE {C("CodEje")} = ? AND {C(laFecha)} >= ? AND {C(laFecha)} <= ?",
-            new List<object?> { eje, desde.Date, hasta.Date }))
+            $"WHERE {C("CodEje")} = ? AND (({C(laFecha)} >= ? AND {C(laFecha)} <= ?) OR " +
+            $"({C(laFecha)} IS NULL AND {C("FechaAsiento")} >= ? AND {C("FechaAsiento")} <= ?))",
+            new List<object?> { eje, desde.Date, hasta.Date, desde.Date, hasta.Date }))
         {
             var importe = ADecimal(l, "Importe");
             // Zero amounts are left out, because they have nothing to share out.
