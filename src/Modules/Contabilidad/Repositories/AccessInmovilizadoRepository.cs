@@ -1401,7 +1401,10 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException("No se han podido leer las facturas pasadas a inmovilizado: " + ex.Message, ex);
+            }
             return res;
         }
 
