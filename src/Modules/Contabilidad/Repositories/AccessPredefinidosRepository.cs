@@ -77,6 +77,17 @@ public sealed class AccessPredefinidosRepository
             // Trimmed to match the trimmed codes written by inserts and updates.
             DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(3), (codigoOriginal ?? p.CodPredef).Trim());
             cmd.ExecuteNonQuery();
+            string nuevo = p.CodPredef.Trim(), viejo = (codigoOriginal ?? p.CodPredef).Trim();
+            string lineaT = ResolverTabla(cn, "PredefApu");
+            if (nuevo != viejo && !string.IsNullOrWhiteSpace(lineaT))
+            {
+                string cogL = ResolverCampo(ObtenerCampos(cn, lineaT), "CodPredef");
+                using var ul = cn.CreateCommand();
+                ul.CommandText = $"UPDATE {C(lineaT)} SET {C(cogL)}={DbEngineHelper.Placeholder(1)} WHERE {C(cogL)} = {DbEngineHelper.Placeholder(2)}";
+                DbEngineHelper.AgregarParametro(ul, DbEngineHelper.NombreParametro(1), nuevo);
+                DbEngineHelper.AgregarParametro(ul, DbEngineHelper.NombreParametro(2), viejo);
+                ul.ExecuteNonQuery();
+            }
         }
     }
 
