@@ -87,6 +87,7 @@ public partial class BalancesOficialesViewModel : ObservableObject
             NumSangriaForm = 0;
             OperacionesForm = "";
             DebeHaberForm = false;
+            _lineaEsNueva = true;
             return;
         }
 
@@ -132,8 +133,8 @@ public partial class BalancesOficialesViewModel : ObservableObject
     {
         _lineaEsNueva = true;
         // Clearing the selection resets every form field through OnLineaSeleccionadaChanged, so
-        // the defaults below must be set after it. The null path leaves the new-line flag
-        // untouched, so the flag set above still holds.
+        // the defaults below must be set after it. The null path also marks the line as new,
+        // so the flag set above still holds.
         LineaSeleccionada = null;
         CodLineaForm = "";
         // The order leaves gaps of ten so lines can be inserted between others; with 3 lines the
