@@ -32,6 +32,8 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels {
         private List<(ActivoInmovilizado Activo, decimal Dotacion, decimal NuevoAcumulado)>
             _ultimoCalculo = new();
 
+        private DateTime _fechaUltimoCalculo = DateTime.Today;
+
         /// <summary>
         /// Section range defaults to 0 through 9.
         /// </summary>
@@ -52,6 +54,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels {
 
             // An empty date picker falls back to today in Calcular, Aplicar and Deshacer alike.
             var fecha = FechaHasta ?? DateTime.Today;
+            _fechaUltimoCalculo = fecha;
             _ultimoCalculo = _repository.CalcularAmortizaciones(
                 fecha, SeccionDesde, SeccionHasta);
 
@@ -104,17 +107,17 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels {
         private void Aplicar() {
             // Nothing is posted without a previous calculation or when it found no assets.
             if (_ultimoCalculo.Count == 0) return;
-            var fecha = FechaHasta ?? DateTime.Today;
+            var fecha = _fechaUltimoCalculo;
             try {
-                // Posts the stored calculation with the date and section now on screen.
+                // Posts the stored calculation with the date it was calculated for and the section now on screen.
                 var resultado = _repository.AplicarAmortizaciones(
                     _ultimoCalculo, fecha, SeccionAsiento);
                 MensajeAsiento = resultado.Resumen(SeccionAsiento, fecha);
                 Aplicado = true;
             } catch (Exception ex) {
                 MensajeAsiento = "No se ha podido aplicar la amortización: " + ex.Message;
-                // On failure Aplicado stays false.
-                Aplicado = false;
+                // Aplicado is set on failure too so the error is shown.
+                Aplicado = true;
             }
         }
     }
