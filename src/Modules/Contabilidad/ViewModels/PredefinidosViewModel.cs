@@ -59,9 +59,8 @@ public partial class PredefinidosViewModel : ObservableObject
     private void GuardarPlantilla()
     {
         if (string.IsNullOrWhiteSpace(CodPredefForm)) return;
-        // Si el código ya existía se guarda encima; si no, se inserta nuevo.
-        bool esNueva = PlantillaSeleccionada == null ||
-                       !string.Equals(PlantillaSeleccionada.CodPredef, CodPredefForm, StringComparison.OrdinalIgnoreCase);
+        // Si hay una plantilla seleccionada se guarda encima; si no, se inserta nueva.
+        bool esNueva = PlantillaSeleccionada == null;
         var p = new PlantillaPredefinida
         {
             CodPredef = CodPredefForm.Trim(),
@@ -118,8 +117,8 @@ public partial class PredefinidosViewModel : ObservableObject
     [RelayCommand]
     private void NuevaLinea()
     {
-        // Set before clearing the selection, because the null branch of OnLineaSeleccionadaChanged
-        // returns without touching this flag.
+        // Set here as well, because clearing an already empty selection does not fire
+        // OnLineaSeleccionadaChanged.
         _lineaEsNueva = true;
         LineaSeleccionada = null;
         // Arrancar en 10, contando de 10 en 10.
@@ -143,6 +142,7 @@ public partial class PredefinidosViewModel : ObservableObject
             TituloCuentaForm = "";
             EsDebeForm = true;
             CantidadForm = 0m;
+            _lineaEsNueva = true;
             return;
         }
 
