@@ -557,6 +557,14 @@ public class PlantillasRepartoWindow : Window
         // Version 0 is the default set and has no name of its own, so the box is cleared instead
         // of showing the row name.
         _verNombre.Text = fv.Id == 0 ? "" : fv.Nombre;
+        // A dated version loads its validity range into the pickers, so saving it keeps its dates.
+        if (fv.Id != 0)
+        {
+            _versionesPorPlantilla.TryGetValue(_idActual, out var mias);
+            var v = mias?.FirstOrDefault(x => x.IdVersion == fv.Id);
+            _verDesde.SelectedDate = v?.Desde is DateTime d ? new DateTimeOffset(d) : (DateTimeOffset?)null;
+            _verHasta.SelectedDate = v?.Hasta is DateTime h ? new DateTimeOffset(h) : (DateTimeOffset?)null;
+        }
         PintarLasLineasDeLaVersion();
         Estado(LanguageService.T("Analitica.Plantillas.VersionElegida", "Editando la versión") + ": " + fv.Vigencia);
     }
