@@ -766,10 +766,9 @@ public sealed class PresupuestosWindow : Window
         // filled. Both are ignored.
         if (_montando || _rejilla is null) return;
 
-        // Con una línea de la lista elegida se repinta esa línea; si no, solo
-        // el cuadre.
-        if (_rejilla.SelectedItem is FilaPresupuesto) Elegido();
-        else PintarElCuadre();
+        // Se repinta el cuadre; el modo elegido se queda como lo ha dejado
+        // quien lo ha cambiado.
+        PintarElCuadre();
     }
 
     /// <summary>
