@@ -647,6 +647,11 @@ public class RepartosPeriodicosWindow : Window
             var r = _losRepartos.FirstOrDefault(x => x.IdDefinicion == fila.Id);
             if (r is null) return;
 
+            var enOrden = _losRepartos.OrderBy(x => x.Orden).ToList();
+            var j = enOrden.IndexOf(r) + cuanto;
+            if (j < 0 || j >= enOrden.Count) return;
+            var vecino = enOrden[j];
+
             // A copy with only Orden changed is saved, so the other fields keep the values last
             // loaded from the repository, not the edits still sitting in the form.
             var cambiado = new RepartoPeriodico
@@ -655,7 +660,7 @@ public class RepartosPeriodicosWindow : Window
                 CodEje = r.CodEje,
                 Nombre = r.Nombre,
                 CodCentroOrigen = r.CodCentroOrigen,
-                Orden = Math.Max(0, r.Orden + cuanto * 10),
+                Orden = vecino.Orden,
                 Como = r.Como,
                 IdPlantilla = r.IdPlantilla,
                 Activo = r.Activo,
@@ -664,6 +669,19 @@ public class RepartosPeriodicosWindow : Window
             };
 
             _repo.GuardarReparto(cambiado, esNuevo: false);
+            _repo.GuardarReparto(new RepartoPeriodico
+            {
+                IdDefinicion = vecino.IdDefinicion,
+                CodEje = vecino.CodEje,
+                Nombre = vecino.Nombre,
+                CodCentroOrigen = vecino.CodCentroOrigen,
+                Orden = r.Orden,
+                Como = vecino.Como,
+                IdPlantilla = vecino.IdPlantilla,
+                Activo = vecino.Activo,
+                Cuentas = vecino.Cuentas,
+                Frecuencia = vecino.Frecuencia,
+            }, esNuevo: false);
             PintarLaLista();
             // The list is rebuilt from the repository, so the old row objects are gone. The moved
             // reparto is selected again by Id.
