@@ -336,7 +336,7 @@ public sealed class TraerPresupuestoWindow : Window
     {
         string texto = (_porCiento.Text ?? "").Trim();
         if (texto.Length == 0) return 0m;
-        if (decimal.TryParse(texto, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal n)) return n;
+        if (decimal.TryParse(texto, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out decimal n)) return n;
         if (decimal.TryParse(texto, NumberStyles.Number, CultureInfo.InvariantCulture, out n)) return n;
         return 0m;
     }
