@@ -51,7 +51,9 @@ public static class ResolverCuentaCorreoService
             PuertoSmtp        = configuracionEmpresa.PuertoSmtp ?? PuertoPorDefecto,
             Ssl               = configuracionEmpresa.Ssl,
             DeNombre          = (configuracionEmpresa.DeNombre ?? "").Trim(),
-            DeEmail           = (configuracionEmpresa.DeEmail ?? configuracionEmpresa.Usuario ?? "").Trim(),
+            DeEmail           = (string.IsNullOrWhiteSpace(configuracionEmpresa.DeEmail)
+                                    ? configuracionEmpresa.Usuario ?? ""
+                                    : configuracionEmpresa.DeEmail).Trim(),
             Usuario           = (configuracionEmpresa.Usuario ?? "").Trim(),
             Contrasena        = configuracionEmpresa.ContrasenaTextoPlano ?? "",
             CcEmail           = configuracionEmpresa.CcEmail,
