@@ -269,13 +269,29 @@ public class AltaRapidaOportunidadWindow : Window
         var t = (texto ?? "").Trim();
         if (t.Length == 0) return 0m;
         // NumberStyles.Any accepts group separators and currency symbols. Under a Spanish culture,
-        // "1,5" reads as 1.5, but "1.5" reads as 15 because the dot is taken as a group separator.
-        // The invariant fallback only runs when the current culture fails outright.
-        if (decimal.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var aqui)) return aqui;
+        // "1,5" reads as 1.5. A group separator not followed by a full group, as in "1.5", makes
+        // the current culture give way to the invariant fallback, which reads it as 1.5.
+        if (GruposBienPuestos(t, System.Globalization.CultureInfo.CurrentCulture.NumberFormat)
+            && decimal.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var aqui)) return aqui;
         if (decimal.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var invariable)) return invariable;
         // Unreadable text becomes 0, the same as an empty field. The two cases cannot be told
         // apart afterwards.
         return 0m;
+    }
+
+    private static bool GruposBienPuestos(string t, System.Globalization.NumberFormatInfo nf)
+    {
+        var g = nf.NumberGroupSeparator;
+        if (string.IsNullOrEmpty(g)) return true;
+        int fin = t.IndexOf(nf.NumberDecimalSeparator, StringComparison.Ordinal);
+        var entera = fin >= 0 ? t[..fin] : t;
+        var trozos = entera.Split(g);
+        for (int k = 1; k < trozos.Length; k++)
+        {
+            int digitos = trozos[k].TakeWhile(char.IsDigit).Count();
+            if (!nf.NumberGroupSizes.Contains(digitos)) return false;
+        }
+        return true;
     }
 
     // ──────────────────────────── el cliente ────────────────────────────
