@@ -87,9 +87,9 @@ namespace SolvaDor.Modules.Crm.Views
 
             Content = Montar();
             // Loading waits for Opened so that any read error shows up in a visible window.
-            // Recargar runs before LimpiarLaFicha, so the form starts empty with the grid already
-            // filled.
-            Opened += (_, _) => { Recargar(); LimpiarLaFicha(); };
+            // LimpiarLaFicha runs before Recargar, so the form starts empty and any warning from
+            // the load stays visible.
+            Opened += (_, _) => { LimpiarLaFicha(); Recargar(); };
         }
 
         private static string T(string clave, string porDefecto) => RuntimeI18n.T(clave, porDefecto);
@@ -440,7 +440,7 @@ namespace SolvaDor.Modules.Crm.Views
             bool estaba = false;
             foreach (CrmListaItem pos in _estados)
             {
-                if (string.Equals(pos.Id, editado.Id, StringComparison.OrdinalIgnoreCase))
+                if (_idEnEdicion.Length > 0 && string.Equals(pos.Id, editado.Id, StringComparison.OrdinalIgnoreCase))
                 {
                     // The form replaces the stored version at the same position, so the order of
                     // the list is kept.
@@ -506,10 +506,10 @@ namespace SolvaDor.Modules.Crm.Views
                 await DialogService.MostrarErrorAsync(this, T("Crm.Estados.Titulo", "Estados del embudo"), ex.Message);
                 return;
             }
-            // The reload comes before clearing the form so the grid shows what was actually
-            // stored.
-            Recargar();
+            // The form is cleared before the reload so any warning from the reload stays
+            // visible and the grid shows what was actually stored.
             LimpiarLaFicha();
+            Recargar();
         }
 
         private async Task BorrarAsync()
@@ -555,8 +555,8 @@ namespace SolvaDor.Modules.Crm.Views
                         await DialogService.MostrarErrorAsync(this, T("Crm.Estados.Titulo", "Estados del embudo"), bajaEx.Message);
                         return;
                     }
-                    Recargar();
                     LimpiarLaFicha();
+                    Recargar();
                     return;
                 }
                 Avisar(ExplicarMotivo(veredicto.Motivo));
@@ -576,8 +576,8 @@ namespace SolvaDor.Modules.Crm.Views
                 await DialogService.MostrarErrorAsync(this, T("Crm.Estados.Titulo", "Estados del embudo"), borrarEx.Message);
                 return;
             }
-            Recargar();
             LimpiarLaFicha();
+            Recargar();
         }
 
         /// <summary>
