@@ -176,6 +176,10 @@ public static class FacturaeImportParser
         var baseImponible = ParseDecimalFacturae(Texto(Hijo(totals, "TotalGrossAmountBeforeTaxes")));
         var totalImpuestos = ParseDecimalFacturae(Texto(Hijo(totals, "TotalTaxOutputs")));
         var total = ParseDecimalFacturae(Texto(Hijo(totals, "InvoiceTotal")));
+        var totalIrpf = Math.Abs(ParseDecimalFacturae(Texto(Hijo(totals, "TotalTaxesWithheld"))));
+        var retenciones = Hijo(invoice, "TaxesWithheld");
+        var impuestoRetenido = retenciones?.Elements().FirstOrDefault(e => NombreEs(e, "Tax"));
+        var porcentajeIrpf = impuestoRetenido is not null ? Math.Abs(ParseDecimalFacturae(Texto(Hijo(impuestoRetenido, "TaxRate")))) : 0m;
 
         // Rejects a zero total, a negative one and an unreadable one alike, so a file with a
         // negative total cannot be imported.
@@ -257,7 +261,7 @@ public static class FacturaeImportParser
             }
         }
 
-        // Currency defaults to EUR when absent. IRPF, IBAN, BIC and payment terms keep their
+        // Currency defaults to EUR when absent. IBAN, BIC and payment terms keep their
         // defaults, FechaAnalitica stays null and MesesAnalitica stays 1.
         return new FacturaeImportadaData
         {
@@ -276,6 +280,9 @@ public static class FacturaeImportParser
             PorcentajeRecargo = tipoRecargo,
             ImporteRecargo = Redondear2(totalRecargo),
             Total = total,
+            ProveedorUsaIrpf = totalIrpf != 0m,
+            PorcentajeIrpf = porcentajeIrpf,
+            TotalIrpf = Redondear2(totalIrpf),
             Lineas = lineas,
             Avisos = avisos
         };
