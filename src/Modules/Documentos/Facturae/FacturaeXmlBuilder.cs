@@ -435,14 +435,14 @@ public static class FacturaeXmlBuilder
         else
         {
             // Without stored totals, lines are grouped by (VAT, surcharge) pair. Each base is
-            // rounded after summing, and each cuota is computed from that rounded base. Three
-            // lines of 33.333 at 21 % give a base of 100.00 and a cuota of 21.00. General
-            // discounts, charges and withholdings stay at zero here.
+            // the sum of the line nets, each already rounded, and each cuota is computed from
+            // that base. Three lines of 33.333 at 21 % give a base of 99.99 and a cuota of 21.00.
+            // General discounts, charges and withholdings stay at zero here.
             tramos = datos.Lineas
                 .GroupBy(l => (l.TipoIva, l.TipoRecargo))
                 .Select(grupo =>
                 {
-                    decimal baseTramo = Redondear2(grupo.Sum(l => l.BaseImponibleLinea));
+                    decimal baseTramo = Redondear2(grupo.Sum(l => Redondear2(l.BaseImponibleLinea)));
                     return new FacturaeTramoCuadrado(
                         grupo.Key.TipoIva,
                         grupo.Key.TipoRecargo,
