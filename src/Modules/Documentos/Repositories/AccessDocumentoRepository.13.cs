@@ -203,10 +203,11 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
         private static decimal ObtenerIvaPortes(DbConnection connection, string codIva, DbTransaction? transaction = null)
         {
-            var resuelto = ParseDecimalEliminar(ObtenerIvaParaLineaDesdeConexion(connection, codIva, transaction)?.Porcentaje ?? string.Empty);
-            // A zero or unreadable rate falls back to 21 %. So a VAT code with a real 0 % rate
-            // still charges 21 % on shipping.
-            return resuelto == 0m ? 21m : resuelto;
+            var porcentaje = ObtenerIvaParaLineaDesdeConexion(connection, codIva, transaction)?.Porcentaje;
+            // A missing or blank rate falls back to 21 %. A VAT code with a real 0 % rate keeps
+            // its 0 % on shipping.
+            if (string.IsNullOrWhiteSpace(porcentaje)) return 21m;
+            return ParseDecimalEliminar(porcentaje);
         }
 
         /// <summary>
