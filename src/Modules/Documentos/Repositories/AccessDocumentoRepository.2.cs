@@ -26,14 +26,14 @@ command.CommandText = SolvaDor.Shared.Data.DbEngineHelper.NumerarPlaceholders(
 
 var value = command.ExecuteScalar();
 // Empty table or NULL MAX yields 0, so the next number starts at 1; a value too large for Int32
-// falls into the catch and also yields 0.
+// falls into the catch and is rethrown.
 return value == null || value == DBNull.Value
 ? 0
 : Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
 }
 catch
 {
-return 0;
+throw;
 }
 }
 
