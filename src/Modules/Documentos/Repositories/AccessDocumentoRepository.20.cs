@@ -556,7 +556,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             "fechacobro", "pagada", "impresa", "enviada", "enviadaemail",
             "observaciones", "observacions", "observaciones1", "acuenta", "asientoac", "fechaac",
             "claverectificativa", "motivorectificacion", "facturarectificada", "fechafacturarectificada",
-            CampoNumSerieFactura, CampoNumSerieFacturaRectificada, "urlqrverifactu"
+            CampoNumSerieFactura, CampoNumSerieFacturaRectificada, "urlqrverifactu", CampoFechaOperacion
         };
 
         List<string> columnas = new();
