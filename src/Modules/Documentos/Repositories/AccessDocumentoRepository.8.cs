@@ -444,6 +444,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             var columnasLinPedido = ObtenerCamposTabla(connection, tablaLinPedido);
             var campoTerceroLin = ResolverCampoTercero(columnasLinPedido);
             var campoCantidadServida = ResolverCampoOpcional(columnasLinPedido, ["CantidadServida", "Servida", "CantidadAlbaranada"]);
+            var campoArticuloLin = ResolverCampoOpcional(columnasLinPedido, ["CodArticulo", "CodigoArticulo", "Articulo"]);
             var campoNumeroLinFiable = CampoNumeroLinea(proveedor ? DocumentoConfig.PedidoProveedor : DocumentoConfig.PedidoCliente);
             // The configured line number field is preferred. The whole list of header number
             // fields is used only when that field is missing.
@@ -452,30 +453,37 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 : allNumCabCampos.Where(columnasLinPedido.Contains).ToArray();
             EscribirLogRetroceder($"    campoTerceroLin={campoTerceroLin}, campoCantidadServida={campoCantidadServida ?? "<null>"}, campoNumeroLinFiable={campoNumeroLinFiable}, camposNumeroLin=[{string.Join(",", camposNumeroLin)}]");
 
-            if (campoCantidadServida is not null && camposNumeroLin.Length != 0)
+            if (campoCantidadServida is not null && campoArticuloLin is not null && camposNumeroLin.Length != 0)
             {
                 foreach (var numeroPedido in pedidosReabiertos)
                 {
                     var whereNumsLin = $"({string.Join(" OR ", camposNumeroLin.Select(f => DbEngineHelper.ExpresionTextoTolerante(f) + " = ?"))})";
-                    using var updateLineas = connection.CreateCommand();
-                    // Every line of a reopened order gets its served quantity reset to 0, whatever
-                    // the delivery note actually served.
-                    updateLineas.CommandText = DbEngineHelper.NumerarPlaceholders($"UPDATE {C(tablaLinPedido)} SET {C(campoCantidadServida)} = ? WHERE {C(campoTerceroLin)} = ? AND {whereNumsLin}");
-                    int j = 1;
-                    updateLineas.Transaction = transaction;
-                    DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), 0d);
-                    DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), cabecera.CodCliente);
-                    foreach (var _ in camposNumeroLin)
+                    foreach (var linea in lineas.Where(l => string.Equals(l.NumPedido?.Trim(), numeroPedido, StringComparison.OrdinalIgnoreCase)))
                     {
-                        DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), numeroPedido);
+                        var cantidadLinea = ParseDecimalEliminar(linea.Cantidad);
+                        var codArticuloLinea = linea.CodArticulo?.Trim() ?? string.Empty;
+                        if (cantidadLinea == 0 || string.IsNullOrWhiteSpace(codArticuloLinea)) continue;
+                        using var updateLineas = connection.CreateCommand();
+                        // The served quantity of the order lines for this article is reduced by
+                        // what this delivery note line served.
+                        updateLineas.CommandText = DbEngineHelper.NumerarPlaceholders($"UPDATE {C(tablaLinPedido)} SET {C(campoCantidadServida)} = {DbEngineHelper.ExpresionCeroSiNulo(campoCantidadServida)} - ? WHERE {C(campoTerceroLin)} = ? AND {whereNumsLin} AND {C(campoArticuloLin)} = ?");
+                        int j = 1;
+                        updateLineas.Transaction = transaction;
+                        DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), Convert.ToDouble(cantidadLinea, CultureInfo.InvariantCulture));
+                        DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), cabecera.CodCliente);
+                        foreach (var _ in camposNumeroLin)
+                        {
+                            DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), numeroPedido);
+                        }
+                        DbEngineHelper.AgregarParametro(updateLineas, DbEngineHelper.NombreParametro(j++), codArticuloLinea);
+                        var filasLineas = updateLineas.ExecuteNonQuery();
+                        EscribirLogRetroceder($"    UPDATE lineas pedido={numeroPedido} articulo={codArticuloLinea}: {filasLineas} fila(s) afectada(s) (CantidadServida reducida en {cantidadLinea}).");
                     }
-                    var filasLineas = updateLineas.ExecuteNonQuery();
-                    EscribirLogRetroceder($"    UPDATE lineas pedido={numeroPedido}: {filasLineas} fila(s) afectada(s) (puestas a CantidadServida=0).");
                 }
             }
             else
             {
-                EscribirLogRetroceder("    ADVERTENCIA: no se ha encontrado campoCantidadServida o camposNumeroLin en la tabla de líneas. Las líneas NO se han reseteado.");
+                EscribirLogRetroceder("    ADVERTENCIA: no se ha encontrado campoCantidadServida, campo de artículo o camposNumeroLin en la tabla de líneas. Las líneas NO se han actualizado.");
             }
         }
 
