@@ -438,9 +438,10 @@ private static void EscribirLogDiagnostico(string texto)
             }
             catch (Exception ex)
             {
-                // Un fallo del INSERT se traga también dentro de la transacción de importación; el
-                // llamador no se entera.
+                // Dentro de la transacción de importación en PostgreSQL el fallo se propaga al
+                // llamador, porque la transacción ha quedado inservible; en los demás casos se traga.
                 EscribirLogDiagnostico($"ERROR al escribir la fila (se ignora): {ex}");
+                if (transaction?.Connection is Npgsql.NpgsqlConnection) throw;
             }
             finally
             {
