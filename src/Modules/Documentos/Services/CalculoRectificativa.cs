@@ -228,18 +228,17 @@ namespace SolvaDor.Modules.Documentos.Services
                 if (casaCliente && Es(b, cuentaCliente))
                 {
                     // The amount stays on the side the original entry used, taking the signed
-                    // total; Haber takes the negated total so the entry stays balanced against the
-                    // other side.
-                    if (b.Debe != 0) a.Debe = r.Total; else a.Haber = -r.Total;
+                    // total on either side, just as a full reversal negates each entry in place.
+                    if (b.Debe != 0) a.Debe = r.Total; else a.Haber = r.Total;
                 }
                 else if (casaIva && Es(b, cuentaIva))
                 {
                     decimal cuotas = r.CuotaTotal + r.ReTotal;
-                    if (b.Haber != 0) a.Haber = cuotas; else a.Debe = -cuotas;
+                    if (b.Haber != 0) a.Haber = cuotas; else a.Debe = cuotas;
                 }
                 else if (casaIrpf && Es(b, cuentaIrpf))
                 {
-                    if (b.Debe != 0) a.Debe = r.Irpf; else a.Haber = -r.Irpf;
+                    if (b.Debe != 0) a.Debe = r.Irpf; else a.Haber = r.Irpf;
                 }
                 else
                 {
