@@ -38,9 +38,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         {
             if (value is decimal dec) return dec;
             // Current culture is tried before invariant. Under a comma-decimal culture "1,5" gives
-            // 1.5 here. NumberStyles.Any also accepts thousands separators and currency symbols.
-            if (decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var dec2)) return dec2;
+            // 1.5 here. The first attempt accepts currency symbols but no thousands separators; the
+            // last one also accepts thousands separators of the current culture.
+            if (decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var dec2)) return dec2;
             if (decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var dec3)) return dec3;
+            if (decimal.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var dec4)) return dec4;
             return 0m;
         }
 
