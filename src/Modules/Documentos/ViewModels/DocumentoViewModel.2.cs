@@ -262,6 +262,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         Destinatario = registro.Destinatario;
         Direccion = registro.Direccion;
         CodPostal = registro.CodPostal;
+        Poblacion = string.Empty;
         Provincia = registro.Provincia;
         CodPais = registro.CodPais;
         CodAgenciaTransporte = registro.CodAgenciaTransporte;
@@ -566,13 +567,13 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 }
 
                 // The header is saved before the lines, so the lines are written against the
-                // final, possibly reserved, number. The two flags flip right after the header
-                // write. If GuardarLineas then throws, the header counts as saved: a later cancel
-                // deletes it, and a later accept does not reserve again.
+                // final, possibly reserved, number. The saved flag flips right after the header
+                // write and the new flag after the lines. If GuardarLineas then throws, the header
+                // counts as saved: a later cancel deletes it, and a later accept does not reserve again.
                 _repository.GuardarCabecera(Config, _cabeceraActual, true, _documentoEraNuevoAlAbrir);
                 _cabeceraGuardadaFisicamente = true;
-                _documentoEraNuevoAlAbrir = false;
                 _repository.GuardarLineas(Config, _cabeceraActual, lineas);
+                _documentoEraNuevoAlAbrir = false;
                 PersistirTotalDocumentoBruto();
             }
 
