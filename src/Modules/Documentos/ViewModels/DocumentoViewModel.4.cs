@@ -245,10 +245,12 @@ namespace SolvaDor.Modules.Documentos.ViewModels
                     portes += ParseDecimalLinea(albaran.ImportePorte);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Sin albaranes localizables: la lista queda como esté y quien llama
-                // rechaza la factura si no tiene líneas.
+                // Si falla la lectura de los albaranes no se devuelven líneas a medias.
+                throw new InvalidOperationException(
+                    "No se han podido leer las líneas de los albaranes de origen de esta factura -- no se puede generar su Facturae.",
+                    ex);
             }
 
             return lineas;
