@@ -46,10 +46,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
         catch (Exception)
         {
-            // A failed read is cached as a customer with no withholding and no exemption, so later
-            // calls for the same code return that neutral result without retrying.
-            pct = 0;
-            comunitario = false; extra = false; obligatorio = false; sinIva = false;
+            // A failed read is not cached, so later calls for the same code read the record again.
+            _irpfClienteRecordado = null;
+            return (0, false, false);
         }
         _irpfClienteRecordado = (cod, pct, comunitario, extra, obligatorio, sinIva);
         return ResumirCasillasFiscales(_irpfClienteRecordado.Value);
@@ -74,8 +73,8 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         if ((CodCliente ?? string.Empty).Trim().Length == 0)
             return new ResumenCondicionFiscal("", "#166534", "Elige primero el cliente.", true);
         CondicionesFiscalesDelTercero();
-        // This guard only applies if the previous call left no cache entry; because a failed read
-        // is stored too, a non-empty code normally reaches Resolver.
+        // This guard applies when the previous call left no cache entry, which happens when the
+        // customer record could not be read.
         if (_irpfClienteRecordado is null)
             return new ResumenCondicionFiscal("", "#166534", "No se ha podido leer la ficha del cliente.", true);
         var f = _irpfClienteRecordado.Value;
@@ -488,7 +487,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // ponderado y el valor del stock. El camino de ScriptDeLasCompras anota cada movimiento a
             // medida que lo hace; este, que es el de siempre, no lo hacía.
             if (string.Equals(Config.TablaLineas, "ComAlbaLin", StringComparison.OrdinalIgnoreCase))
-                AccessDocumentoRepository.ApuntarCompras(CodCliente, new[] { lineaSeleccionadaOriginal });
+                AccessDocumentoRepository.ApuntarCompras(CodCliente, new[] { lineaSeleccionadaOriginal }.Concat(lineasNuevas).ToArray());
 
             var numeroLineaAceptada = lineaSeleccionadaOriginal.NumLinea;
             var codArticuloAceptado = lineaSeleccionadaOriginal.CodArticulo;
