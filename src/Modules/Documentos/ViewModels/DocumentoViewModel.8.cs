@@ -247,9 +247,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     {
         string t = (valor ?? "").Trim();
         if (t.Length == 0) return t;
-        // The current culture is tried first, then the invariant culture. So "12,5" reads as 12.5
-        // under a Spanish locale, and "12.5" still parses there through the invariant fallback.
-        if (!decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out var n)
+        // A plain dot-decimal number without group separators is tried first, then the current
+        // culture, then the invariant culture. So "12.5" reads as 12.5 under a Spanish locale, and
+        // "12,5" still reads as 12.5 there through the current culture.
+        if (!decimal.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var n)
+            && !decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out n)
             && !decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out n))
             return t;
         // Zero and unreadable text come back exactly as they entered, so a blank or "0" cell is
@@ -265,10 +267,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     {
         string t = (valor ?? "").Trim();
         if (t.Length == 0) return 0m;
-        // Same order as EnNegativo: current culture first, then invariant. Empty or unreadable
-        // text counts as 0, so a corrective with an unreadable total is treated as a zero-amount
-        // rectification.
-        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out var n)) return n;
+        // Same order as EnNegativo: plain dot-decimal first, then current culture, then invariant.
+        // Empty or unreadable text counts as 0, so a corrective with an unreadable total is
+        // treated as a zero-amount rectification.
+        if (decimal.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var n)) return n;
+        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out n)) return n;
         if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out n)) return n;
         return 0m;
     }
