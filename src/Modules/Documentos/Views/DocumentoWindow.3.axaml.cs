@@ -638,7 +638,16 @@ public partial class DocumentoWindow : Window
                 if (file is null)
                     return;
 
-                await GuardarFacturaeAsync(file, fichero.Xml);
+                try
+                {
+                    await GuardarFacturaeAsync(file, fichero.Xml);
+                }
+                catch (Exception ex)
+                {
+                    await MostrarMensajeDocumentoAsync(titulo,
+                        "No se ha podido escribir el fichero: " + ex.Message);
+                    return;
+                }
 
                 string mensajeFinal = MensajeFinalFacturae(fichero, resultado.Avisos);
 
