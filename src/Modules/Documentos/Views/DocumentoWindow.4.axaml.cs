@@ -398,7 +398,7 @@ public partial class DocumentoWindow : Window
     private void DocumentoWindow_Opened(object? sender, EventArgs e)
     {
         if (EmpezarConUnoNuevo)
-            Dispatcher.UIThread.Post(() => NuevoDocumento_Click(this, new RoutedEventArgs()), default(DispatcherPriority));
+            Dispatcher.UIThread.Post(() => NuevoDocumento_Click(this, new RoutedEventArgs()), DispatcherPriority.Background);
         // Tunnel routing lets Ctrl+Up/Down be caught before the DataGrid uses those keys to move
         // the selection.
         LineasGrid.AddHandler(KeyDownEvent, LineasGrid_KeyDown, RoutingStrategies.Tunnel);
