@@ -369,7 +369,7 @@ public sealed class DuplicarDocumentoWindow : Window
         // fires LostFocus. Without this, the request could carry the previous customer or supplier
         // while the box shows another code.
         ResolverTerceroPorCodigo();
-        if (_codTercero.Length == 0)
+        if (_codTercero.Length == 0 || _avisoTextBlock.Text.Length > 0)
         {
             // ResolverTerceroPorCodigo may already have written a more precise warning, such as a
             // read failure or "no such code". This keeps that warning instead of replacing it with
