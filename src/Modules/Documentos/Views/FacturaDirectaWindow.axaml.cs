@@ -596,19 +596,20 @@ public sealed class FacturaDirectaWindow : Window
             decimal cuotaIva;
             // Only bands filled from a VAT-inclusive total carry a fixed total. Every other band
             // recomputes its quota from base × %.
-            if (tramo.TotalConIvaFijado is { } totalConIvaFijado)
+            if (tramo.TotalConIvaFijado is { } totalConIvaFijado
+                && Math.Round(totalConIvaFijado / (1m + tramo.Porcentaje / 100m), 2, MidpointRounding.AwayFromZero) == baseImponible)
             {
                 // The band's "Totales" button fixed this total exactly, so the IVA quota is the
                 // fixed total minus the base rather than base × %. Example: 100,00 at 21 % gives
                 // base 82,64 and quota 100,00 − 82,64 = 17,36, where 82,64 × 21 % would give
                 // 17,35.
                 cuotaIva = Math.Round(totalConIvaFijado - baseImponible, 2, MidpointRounding.AwayFromZero);
-                // The fixed total is used by one recalculation only. After this, a typed base
-                // falls back to base × %.
-                tramo.TotalConIvaFijado = null;
             }
             else
             {
+                // The fixed total holds only while the band's base and % still derive from it. A
+                // typed base or a new IVA type falls back to base × %.
+                tramo.TotalConIvaFijado = null;
                 cuotaIva = Math.Round(baseImponible * tramo.Porcentaje / 100m, 2, MidpointRounding.AwayFromZero);
             }
             tramo.CuotaBlock.Text = FormatoImporte(cuotaIva);
@@ -793,8 +794,7 @@ public sealed class FacturaDirectaWindow : Window
         if (usarTotalExacto)
         {
             // This must be set before BaseBox.Text changes. That change fires TextChanged →
-            // RecalcularTotales, which reads the fixed total to work out the quota and then clears
-            // it.
+            // RecalcularTotales, which reads the fixed total to work out the quota.
             tramo.TotalConIvaFijado = totalConIva;
             tramo.BaseBox.Text = FormatoImporte(baseCalculada);
             tramo.CuotaBlock.Text = FormatoImporte(cuotaExacta);
@@ -1135,7 +1135,7 @@ public sealed class FacturaDirectaWindow : Window
         /// se calcula desde el total con boton de totales) y que se ha fijado exacto:
         /// la proxima vez que se recalcula se usa este valor en vez de re-derivarlo de
         /// la base redondeada, para que la cuota no acabe una centesima por debajo.
-        /// Se borra nada mas ser usado (no es un valor permanente).
+        /// Se borra en cuanto la base o el tipo del tramo dejan de corresponder a ese total.
         /// </summary>
         public decimal? TotalConIvaFijado { get; set; }
     }
