@@ -99,6 +99,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
     private readonly RadioButton _actuarTodosRadio;
     private readonly RadioButton _actuarSeleccionadosRadio;
     private List<FacturarGrupoCliente> _grupos = new();
+    private bool _facturando;
 
     /** Última búsqueda lanzada, para poder esperar a que los albaranes estén ya en pantalla. */
     public Task UltimaBusqueda { get; private set; }
@@ -498,7 +499,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
         }
         finally
         {
-            _facturarButton.IsEnabled = true;
+            _facturarButton.IsEnabled = !_facturando;
         }
     }
 
@@ -681,6 +682,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
                 return;
         }
 
+        _facturando = true;
         _facturarButton.IsEnabled = false;
         try
         {
@@ -753,6 +755,7 @@ public sealed partial class FacturarAlbaranesWindow : Window
         }
         finally
         {
+            _facturando = false;
             _facturarButton.IsEnabled = true;
         }
     }
