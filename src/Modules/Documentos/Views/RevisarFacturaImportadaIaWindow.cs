@@ -943,12 +943,12 @@ public sealed class RevisarFacturaImportadaIaWindow : Window
     {
         if (string.IsNullOrWhiteSpace(texto)) return null;
         var limpio = texto.Trim();
-        // The exact formats are tried first; the general invariant parse is only a fallback for
-        // other spellings. A result of null makes Continuar use today's date.
+        // The exact formats are tried first; a general day-first (Spanish) parse is only a fallback
+        // for other spellings. A result of null makes Continuar use today's date.
         string[] formatos = { "dd/MM/yyyy", "d/M/yyyy", "yyyy-MM-dd" };
         if (DateTime.TryParseExact(limpio, formatos, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        if (DateTime.TryParse(limpio, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+        if (DateTime.TryParse(limpio, CultureInfo.GetCultureInfo("es-ES"), DateTimeStyles.None, out d))
             return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         return null;
     }
