@@ -82,8 +82,8 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
             }
             catch (Exception queryEx) when (EsErrorDeTiposDeDatosEnCriterios(queryEx))
             {
-                // The retry rebuilds from the template and repeats every step except leaving out
-                // substituted tickets, so the retried query can count those tickets.
+                // The retry rebuilds from the template and repeats every step, including leaving
+                // out substituted tickets.
                 var sinComillas = BuildSql(group);
                 sinComillas = AplicarCondicionesDeEnlace(sinComillas, group, currentRows);
                 sinComillas = AplicarValoresConocidosDeDocumentoActual(sinComillas, group, parameters, forzarNumericoSiEsPosible: true);
@@ -91,6 +91,7 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
                 sinComillas = AplicarPedidoOPresupuesto(sinComillas, connection, definition, group, parameters);
                 sinComillas = AplicarOrdenDelGrupo(sinComillas, group);
                 sinComillas = ApplyRuntimeListOptions(sinComillas, group, parameters, forzarNumericoSiEsPosible: true);
+                sinComillas = DejarFueraLosTicketsSustituidos(sinComillas, connection, group);
                 sinComillas = DbEngineHelper.PrepararSqlDeImpreso(sinComillas, connection, out _);
                 sinComillas = DbEngineHelper.AdaptarSqlDeImpreso(sinComillas);
                 // Rebuilding gives the same text when no value parses as an integer or every
