@@ -53,8 +53,8 @@ public static class CondicionDeRangoFijo
         bool hayHasta = hasta.Length > 0;
         // An empty bound counts as parsed, but at least one bound must be present; a single text
         // bound makes the whole range text.
-        bool okDesde = !hayDesde || double.TryParse(desde, NumberStyles.Any, CultureInfo.InvariantCulture, out nDesde);
-        bool okHasta = !hayHasta || double.TryParse(hasta, NumberStyles.Any, CultureInfo.InvariantCulture, out nHasta);
+        bool okDesde = !hayDesde || double.TryParse(desde.Replace(',', '.'), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out nDesde);
+        bool okHasta = !hayHasta || double.TryParse(hasta.Replace(',', '.'), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out nHasta);
         return okDesde && okHasta && (hayDesde || hayHasta);
     }
 
