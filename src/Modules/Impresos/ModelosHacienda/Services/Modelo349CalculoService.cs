@@ -41,9 +41,9 @@ public static class Modelo349CalculoService
         // This counts grouped lines, not distinct partners: a partner that is both customer and
         // supplier is counted twice, once under E and once under A.
         resultado.NumDeclarantes = entregas.Count + adquisiciones.Count;
-        // The total uses the signed amounts, while each type 2 line writes the absolute value, so
-        // with a negative line the type 1 total does not equal the sum of the lines.
-        resultado.ImporteTotal = entregas.Sum(v => v.Importe) + adquisiciones.Sum(c => c.Importe);
+        // The total uses the absolute amounts, as each type 2 line writes the absolute value, so
+        // the type 1 total equals the sum of the lines.
+        resultado.ImporteTotal = entregas.Sum(v => Math.Abs(v.Importe)) + adquisiciones.Sum(c => Math.Abs(c.Importe));
 
         // Líneas del registro de tipo 2 (clientes + proveedores)
         foreach (var linea in resultado.Operaciones)
