@@ -278,9 +278,10 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             var ventas = _repository.ObtenerFacturasVenta(desde, hasta, SeccionDesde, SeccionHasta);
             var compras = _repository.ObtenerFacturasCompra(desde, hasta, SeccionDesde, SeccionHasta);
 
-            // A number is generated only when the field is blank. A number the user typed is kept,
-            // and it becomes the output file name.
-            if (string.IsNullOrWhiteSpace(NumeroDeclaracion340))
+            // A number is generated when the field is blank or holds one already in the history.
+            // Any other number the user typed is kept, and it becomes the output file name.
+            if (string.IsNullOrWhiteSpace(NumeroDeclaracion340)
+                || Historial.Any(d => d.Modelo == "340" && d.NumeroDeclaracion == NumeroDeclaracion340))
                 NumeroDeclaracion340 = GenerarNumeroDeclaracion("340", Ejercicio340);
 
             Resultado340 = Modelo340CalculoService.Calcular(ventas, compras, Ejercicio340, Periodo340,
@@ -317,12 +318,19 @@ public partial class ModelosHaciendaViewModel : ObservableObject
         }
         // The file is named after the return number. WriteAllLines replaces any existing file with
         // the same name.
-        string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion340 + ".340");
-        File.WriteAllLines(ruta, Resultado340.LineasRegistro);
-        // The history entry is written only after the file, so a failed write adds no row.
-        GuardarEnHistorial("340", Ejercicio340, Periodo340, TipoPresentacion340, NumeroDeclaracion340,
-                           NumeroComplementaSustituye340, Resultado340.NumRegistros, Resultado340.TotalFacturas, ruta);
-        Mensaje340 = "Fichero generado: " + ruta;
+        try
+        {
+            string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion340 + ".340");
+            File.WriteAllLines(ruta, Resultado340.LineasRegistro);
+            // The history entry is written only after the file, so a failed write adds no row.
+            GuardarEnHistorial("340", Ejercicio340, Periodo340, TipoPresentacion340, NumeroDeclaracion340,
+                               NumeroComplementaSustituye340, Resultado340.NumRegistros, Resultado340.TotalFacturas, ruta);
+            Mensaje340 = "Fichero generado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje340 = "No se pudo generar: " + ex.Message;
+        }
     }
 
     [RelayCommand]
