@@ -50,7 +50,7 @@ public sealed class ZNodeListParser
                 continue;
             }
 
-            if (code.StartsWith("N", StringComparison.OrdinalIgnoreCase))
+            if (code.StartsWith("N", StringComparison.OrdinalIgnoreCase) && code.Length > 1 && code.Substring(1).All(char.IsDigit))
             {
                 var node = new ListadoTreeNode { Title = string.IsNullOrWhiteSpace(text) ? code : text };
                 // A leading N00 becomes the root itself instead of a child of the default root.
