@@ -327,9 +327,20 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
 
         // If the select already has a WHERE, the link predicates are joined to it with AND.
         // Otherwise a WHERE is started.
-        var hasWhere = sql.IndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase) >= 0;
-        sql += hasWhere ? " AND " + predicates : " WHERE " + predicates;
-        sql += orderClause;
+        var groupClause = string.Empty;
+        var groupIndex = sql.IndexOf(" GROUP BY ", StringComparison.OrdinalIgnoreCase);
+        if (groupIndex >= 0)
+        {
+            groupClause = sql.Substring(groupIndex);
+            sql = sql.Substring(0, groupIndex);
+        }
+
+        var whereIndex = sql.IndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase);
+        var hasWhere = whereIndex >= 0;
+        sql = hasWhere
+            ? sql.Substring(0, whereIndex) + " WHERE (" + sql.Substring(whereIndex + " WHERE ".Length) + ") AND " + predicates
+            : sql + " WHERE " + predicates;
+        sql += groupClause + orderClause;
 
         return sql;
     }
