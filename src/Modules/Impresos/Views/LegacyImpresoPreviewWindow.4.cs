@@ -88,6 +88,12 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
 
     private void WheelZoomHandler(object? sender, PointerWheelEventArgs e)
     {
+        // A purely horizontal wheel or touchpad move is left to the scroll viewer.
+        if (e.Delta.Y == 0)
+        {
+            return;
+        }
+
         // Holding Control switches to the alternative wheel step.
         var step = e.KeyModifiers.HasFlag(KeyModifiers.Control) ? WheelZoomStepWithControl : WheelZoomStep;
         var anchor = e.GetPosition(_pageScrollViewer);
