@@ -109,9 +109,8 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
 
     /// <summary>
     /// Reads a numeric property of unknown type. Invariant parsing is tried before current-culture
-    /// parsing, so "1.5" parses as 1.5 even under a comma-decimal culture. Under NumberStyles.Any a
-    /// string like "1,5" may parse invariantly as 15, with the comma taken as a thousands
-    /// separator.
+    /// parsing, so "1.5" parses as 1.5 even under a comma-decimal culture. Invariant parsing allows
+    /// no thousands separator, so a string like "1,5" falls through to current-culture parsing.
     /// </summary>
     private static double TryGetDouble(object obj, double fallback, params string[] names)
     {
@@ -137,7 +136,7 @@ public sealed partial class LegacyImpresoPreviewWindow : Window
 
         string txt = Convert.ToString(raw, CultureInfo.InvariantCulture);
 
-        if (double.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out double parsed))
+        if (double.TryParse(txt, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
             return parsed;
 
         if (double.TryParse(txt, NumberStyles.Any, CultureInfo.CurrentCulture, out parsed))
