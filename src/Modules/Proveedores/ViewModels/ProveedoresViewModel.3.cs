@@ -230,11 +230,11 @@ public partial class ProveedoresViewModel : RegistroViewModelBase<Models.Proveed
     public void CargarDocumentosProveedor(
         string? codigoProveedorEsperado = null)
     {
-        // With no expected code the current supplier code is used; a null current code would make
-        // Trim throw here.
+        // With no expected code the current supplier code is used; a null current code is treated
+        // as empty.
         var codigoSolicitado =
             (string.IsNullOrWhiteSpace(codigoProveedorEsperado)
-                ? CodigoProveedor
+                ? CodigoProveedor ?? string.Empty
                 : codigoProveedorEsperado)
             .Trim();
 
