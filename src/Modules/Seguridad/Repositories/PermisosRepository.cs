@@ -773,15 +773,29 @@ public class PermisosRepository
         var (cEmpresa, cUsuario, cFormulario, cSubForm, cItemSub, cPermiso) = ResolverColumnasPermisos(connection, tabla);
 
         using DbCommand command = connection.CreateCommand();
-        command.CommandText = $"INSERT INTO {DbEngineHelper.Comillas(tabla, AppConfig.Motor)} " +
-                              $"({DbEngineHelper.Comillas(cEmpresa, AppConfig.Motor)}, {DbEngineHelper.Comillas(cUsuario, AppConfig.Motor)}, {DbEngineHelper.Comillas(cFormulario, AppConfig.Motor)}, {DbEngineHelper.Comillas(cSubForm, AppConfig.Motor)}, {DbEngineHelper.Comillas(cItemSub, AppConfig.Motor)}, {DbEngineHelper.Comillas(cPermiso, AppConfig.Motor)}) " +
-                              $"VALUES ({DbEngineHelper.Placeholder(1, AppConfig.Motor)}, {DbEngineHelper.Placeholder(2, AppConfig.Motor)}, {DbEngineHelper.Placeholder(3, AppConfig.Motor)}, {DbEngineHelper.Placeholder(4, AppConfig.Motor)}, {DbEngineHelper.Placeholder(5, AppConfig.Motor)}, {DbEngineHelper.Placeholder(6, AppConfig.Motor)})";
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(1), permiso.CodEmpresa);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(2), permiso.CodUsuario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(3), permiso.CodFormulario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(4), permiso.CodSubFormulario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(5), permiso.CodItemSubFormulario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(6), permiso.CodPermiso);
+        var columnas = new List<(string Campo, object Valor)>
+        {
+            (cEmpresa, permiso.CodEmpresa),
+            (cUsuario, permiso.CodUsuario),
+            (cFormulario, permiso.CodFormulario)
+        };
+        // Sub-form and item columns join the insert only when the table has them.
+        if (cSubForm != "")
+        {
+            columnas.Add((cSubForm, permiso.CodSubFormulario));
+        }
+        if (cItemSub != "")
+        {
+            columnas.Add((cItemSub, permiso.CodItemSubFormulario));
+        }
+        columnas.Add((cPermiso, permiso.CodPermiso));
+        string listaColumnas = string.Join(", ", columnas.Select(c => DbEngineHelper.Comillas(c.Campo, AppConfig.Motor)));
+        string listaValores = string.Join(", ", Enumerable.Range(1, columnas.Count).Select(i => DbEngineHelper.Placeholder(i, AppConfig.Motor)));
+        command.CommandText = $"INSERT INTO {DbEngineHelper.Comillas(tabla, AppConfig.Motor)} ({listaColumnas}) VALUES ({listaValores})";
+        for (int i = 0; i < columnas.Count; i++)
+        {
+            DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(i + 1), columnas[i].Valor);
+        }
         command.ExecuteNonQuery();
     }
 
@@ -819,17 +833,28 @@ public class PermisosRepository
         var (cEmpresa, cUsuario, cFormulario, cSubForm, cItemSub, _) = ResolverColumnasPermisos(connection, tabla);
 
         using DbCommand command = connection.CreateCommand();
-        command.CommandText = $"DELETE FROM {DbEngineHelper.Comillas(tabla, AppConfig.Motor)} " +
-                              $"WHERE {DbEngineHelper.Comillas(cEmpresa, AppConfig.Motor)} = {DbEngineHelper.Placeholder(1, AppConfig.Motor)} " +
-                              $"AND {DbEngineHelper.Comillas(cUsuario, AppConfig.Motor)} = {DbEngineHelper.Placeholder(2, AppConfig.Motor)} " +
-                              $"AND {DbEngineHelper.Comillas(cFormulario, AppConfig.Motor)} = {DbEngineHelper.Placeholder(3, AppConfig.Motor)} " +
-                              $"AND {DbEngineHelper.Comillas(cSubForm, AppConfig.Motor)} = {DbEngineHelper.Placeholder(4, AppConfig.Motor)} " +
-                              $"AND {DbEngineHelper.Comillas(cItemSub, AppConfig.Motor)} = {DbEngineHelper.Placeholder(5, AppConfig.Motor)}";
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(1), codEmpresa);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(2), codUsuario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(3), codFormulario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(4), codSubFormulario);
-        DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(5), codItemSubFormulario);
+        var filtros = new List<(string Campo, object Valor)>
+        {
+            (cEmpresa, codEmpresa),
+            (cUsuario, codUsuario),
+            (cFormulario, codFormulario)
+        };
+        // Sub-form and item columns filter only when the table has them.
+        if (cSubForm != "")
+        {
+            filtros.Add((cSubForm, codSubFormulario));
+        }
+        if (cItemSub != "")
+        {
+            filtros.Add((cItemSub, codItemSubFormulario));
+        }
+        string condiciones = string.Join(" AND ", filtros.Select((f, i) =>
+            $"{DbEngineHelper.Comillas(f.Campo, AppConfig.Motor)} = {DbEngineHelper.Placeholder(i + 1, AppConfig.Motor)}"));
+        command.CommandText = $"DELETE FROM {DbEngineHelper.Comillas(tabla, AppConfig.Motor)} WHERE {condiciones}";
+        for (int i = 0; i < filtros.Count; i++)
+        {
+            DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(i + 1), filtros[i].Valor);
+        }
         command.ExecuteNonQuery();
     }
 
