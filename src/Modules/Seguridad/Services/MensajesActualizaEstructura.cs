@@ -24,14 +24,21 @@ public static class MensajesActualizaEstructura
         "already has an index",
     ];
 
+    // Detalles que dicen que algo falta; son errores aunque contengan "exist".
+    private static readonly string[] SenalesDeNoExiste =
+    [
+        "not exist", "no exist", "n't exist", "inexistent",
+    ];
+
     /// <summary>Indica si un detalle del motor habla de algo que ya existía.</summary>
     public static bool EsAlgoQueYaExiste(string? detalle)
     {
         // A null or blank detail is never taken as "already exists", so it counts as an error.
         var d = (detalle ?? "").Trim();
         if (d.Length == 0) return false;
-        // Any signal anywhere in the text counts; "exist" alone also matches "existe", "exists"
-        // and "does not exist".
+        // Any signal anywhere in the text counts; "exist" alone also matches "existe" and "exists",
+        // but a detail saying that something does not exist is an error.
+        if (SenalesDeNoExiste.Any(s => d.Contains(s, StringComparison.OrdinalIgnoreCase))) return false;
         return SenalesDeYaExiste.Any(s => d.Contains(s, StringComparison.OrdinalIgnoreCase));
     }
 }
