@@ -59,9 +59,24 @@ public static class PermisosDeLaFicha
         try { visibles = LasQueSeVen(formulario, out catalogadas); }
         catch (System.Exception) { return; }
 
-        // When everything is visible, no state is stored, so SeVe keeps answering true for this
+        // When everything is visible, any earlier state is cleared, so SeVe answers true for this
         // window.
-        if (catalogadas.All(visibles.Contains)) return;   // nada que esconder
+        if (catalogadas.All(visibles.Contains))   // nada que esconder
+        {
+            if (EstadoDeCadaVentana.TryGetValue(ventana, out var anterior))
+            {
+                var escondidos = ventana.GetLogicalDescendants().OfType<Control>()
+                    .Where(x => !SeVe(anterior, x)).ToList();
+                anterior.Visibles.UnionWith(anterior.Catalogadas);
+                foreach (var c in escondidos)
+                {
+                    c.IsVisible = true;
+                    if (c is TabItem t) t.IsEnabled = true;
+                }
+                EstadoDeCadaVentana.Remove(ventana);
+            }
+            return;
+        }
 
         var estado = new Estado { Catalogadas = catalogadas, Visibles = visibles };
         // Replaces any state from an earlier call for the same window.
