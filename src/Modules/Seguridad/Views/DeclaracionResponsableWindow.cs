@@ -117,10 +117,24 @@ public sealed class DeclaracionResponsableWindow : Window
             await using var escritor = new StreamWriter(salida, new UTF8Encoding(false));
             await escritor.WriteAsync(_declaracion.Texto);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Sin permiso de escritura o carpeta bloqueada: la ventana sigue abierta y el
+            // Sin permiso de escritura o carpeta bloqueada: se le avisa, la ventana sigue abierta y el
             // usuario lo intenta en otro sitio, sin que la aplicación se caiga.
+            var error = new Window
+            {
+                Title = "No se pudo guardar",
+                Width = 420,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new TextBlock
+                {
+                    Text = $"La declaración no se ha guardado: {ex.Message}",
+                    TextWrapping = TextWrapping.Wrap,
+                    Margin = new Thickness(16),
+                },
+            };
+            await error.ShowDialog(this);
         }
     }
 }
