@@ -28,6 +28,7 @@ namespace SolvaDor.Modules.Seguridad.Views
         private List<EmpresaInfo> _empresas = new();
         private List<EstadoNodo> _raiz = new();
         private bool _cargando; // evita guardados en cascada mientras se rellena el árbol
+        private bool _recargaPendiente; // contexto cambiado durante una recarga en curso
 
         /// <summary>Estado editable local de un nodo (visibilidad/nivel), independiente de la BD hasta que se guarda.</summary>
         private sealed class EstadoNodo
@@ -95,8 +96,12 @@ namespace SolvaDor.Modules.Seguridad.Views
 
         private async void ContextoCombo_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
-            // Selection changes fired while the tree is loading are ignored.
-            if (_cargando) return;
+            // Selection changes fired while the tree is loading are deferred until it finishes.
+            if (_cargando)
+            {
+                _recargaPendiente = true;
+                return;
+            }
             await RecargarArbolAsync();
         }
 
@@ -130,8 +135,8 @@ namespace SolvaDor.Modules.Seguridad.Views
                 return;
             }
 
-            // While this is set, the change handlers and the context combos do nothing, so
-            // rebuilding the tree never writes back to the database.
+            // While this is set, the change handlers do nothing and the context combos only defer
+            // a reload, so rebuilding the tree never writes back to the database.
             _cargando = true;
             try
             {
@@ -176,6 +181,11 @@ namespace SolvaDor.Modules.Seguridad.Views
                 // Cleared in finally so an exception while building cannot leave every later edit
                 // ignored.
                 _cargando = false;
+                if (_recargaPendiente)
+                {
+                    _recargaPendiente = false;
+                    await RecargarArbolAsync();
+                }
             }
         }
 
