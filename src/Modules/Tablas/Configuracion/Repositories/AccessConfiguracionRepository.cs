@@ -248,7 +248,7 @@ public sealed class AccessConfiguracionRepository
             // Numeric text is parsed first with the user's culture. If that fails, it is retried
             // in invariant culture with commas turned into dots, so "12,5" can still become 12.5.
             // Unparseable text is passed through unchanged.
-            if (decimal.TryParse(numericText, NumberStyles.Any, CultureInfo.CurrentCulture, out var decimalValue))
+            if (decimal.TryParse(numericText, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var decimalValue))
                 return decimalValue;
 
             if (decimal.TryParse(numericText.Replace(',', '.'), NumberStyles.Any,
