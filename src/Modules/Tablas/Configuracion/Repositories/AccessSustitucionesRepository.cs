@@ -79,7 +79,7 @@ public sealed class AccessSustitucionesRepository
         if (!HayAlgunaSustitucion(cn)) return "";
         // Rows whose number is NULL are kept explicitly, since NOT IN alone would not return them.
         return $"({C(campoNumSerieFactura)} IS NULL OR {C(campoNumSerieFactura)} NOT IN " +
-               $"(SELECT {C(CampoSustituida)} FROM {C(Tabla)}))";
+               $"(SELECT {C(CampoSustituida)} FROM {C(Tabla)} WHERE {C(CampoSustituida)} IS NOT NULL))";
     }
 
     /// <summary>
