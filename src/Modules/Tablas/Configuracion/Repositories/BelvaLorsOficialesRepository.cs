@@ -256,7 +256,7 @@ public sealed class BelvaLorsOficialesRepository
     /// <summary>
     /// El siguiente número de la cadena y la huella del último registro guardado, para encadenar uno nuevo.
     ///
-    /// <para>Si la tabla no existe o no se puede leer, la cadena arranca de cero sin error.</para>
+    /// <para>Si la tabla no existe, la cadena arranca de cero sin error; si no se puede leer, el error llega a quien llama.</para>
     /// </summary>
     public (int Siguiente, string HuellaAnterior) UltimoDeLaCadena(string entorno, string nif)
     {
@@ -280,9 +280,9 @@ public sealed class BelvaLorsOficialesRepository
         }
         catch (System.Exception)
         {
-            // Any error restarts the chain at 0 with no fingerprint, the same as a missing table,
-            // so the caller cannot tell the two cases apart.
-            return (0, "");
+            // A read error is passed on to the caller, so the chain never restarts at 0 unless
+            // the table is really missing.
+            throw;
         }
     }
 
