@@ -62,11 +62,11 @@ public static class CertificadoAeatService
                 ? new Dictionary<string, CertificadoGuardado>(StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, CertificadoGuardado>(datos, StringComparer.OrdinalIgnoreCase);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // A missing or unreadable file is treated as having no entries; a later save then
-            // replaces it with only what is in memory.
-            return new Dictionary<string, CertificadoGuardado>(StringComparer.OrdinalIgnoreCase);
+            // An unreadable file is reported so that a later save does not replace it with only
+            // what is in memory.
+            throw new InvalidOperationException("No se ha podido leer " + RutaArchivo + ": " + ex.Message, ex);
         }
     }
 
@@ -79,9 +79,20 @@ public static class CertificadoAeatService
             return ("", "");
         }
 
+        Dictionary<string, CertificadoGuardado> todo;
+        try
+        {
+            todo = LeerTodo();
+        }
+        catch (InvalidOperationException)
+        {
+            // When only reading, an unreadable file is treated as having no entries.
+            return ("", "");
+        }
+
         CertificadoGuardado? guardado;
         // A null entry in the file is treated the same as having no entry.
-        if (!LeerTodo().TryGetValue(codigo, out guardado) || guardado == null)
+        if (!todo.TryGetValue(codigo, out guardado) || guardado == null)
         {
             return ("", "");
         }
