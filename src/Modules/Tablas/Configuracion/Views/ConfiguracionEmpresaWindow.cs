@@ -88,9 +88,9 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
         tabs.Items.Add(Tab("Opciones", OpcionesTab()));
         tabs.Items.Add(Tab("Correo", CorreoTab()));
         var verifactuTab = Tab("VERI*FACTU", RegistroOficialTab());
-        // The VERI*FACTU tab is built in every case but is hidden unless at least one official
-        // record exists. If counting fails, HayRegistros returns false and the tab stays hidden.
-        verifactuTab.IsVisible = HayRegistros();
+        // The VERI*FACTU tab is built and shown in every case, so a new company can set up the
+        // certificate and the environment before its first invoice.
+        verifactuTab.IsVisible = true;
         tabs.Items.Add(verifactuTab);
         tabs.Items.Add(Tab("Importar Facturas (IA)", ImportarFacturasIaTab()));
         // The same translation key and fallback are used for the tab header and for the group
@@ -1592,10 +1592,16 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
     {
         try
         {
-            // File.Create truncates any existing anagram before the save is tried. If no Save
-            // overload fits, the method returns false and leaves an empty file behind.
-            using var stream = File.Create(targetPngPath);
-            return TryInvokeSave(bitmap, stream);
+            // The bitmap is saved to a temp file first and only replaces the existing anagram
+            // when the save succeeds. If no Save overload fits, the method returns false and the
+            // current anagram stays as it was.
+            var tempTarget = targetPngPath + ".tmp";
+            bool ok;
+            using (var stream = File.Create(tempTarget))
+                ok = TryInvokeSave(bitmap, stream);
+            if (!ok) return false;
+            File.Move(tempTarget, targetPngPath, true);
+            return true;
         }
         catch { return false; }
     }
