@@ -71,7 +71,7 @@ public sealed class GenericTableRepository
         }
         if (!string.IsNullOrWhiteSpace(extraFilter)) where.Add("(" + extraFilter + ")");
         if (where.Count > 0) sql += " WHERE " + string.Join(" AND ", where);
-        var keys = columns.Where(x => x.IsKey).ToList();
+        var keys = visible.Where(x => x.IsKey).ToList();
         if (keys.Count == 0) keys = visible.Take(1).ToList();
         if (keys.Count > 0) sql += " ORDER BY " + string.Join(", ", keys.Select(x => Q(x.FieldName)));
         cmd.CommandText = sql;
