@@ -319,7 +319,7 @@ public partial class GenericTableViewModel : ObservableObject
     [RelayCommand]
     public Task EditAsync()
     {
-        if (!Definition.AllowEdit || SelectedGridRow is null) return Task.CompletedTask;
+        if (!Definition.AllowEdit || SelectedGridRow is null || _isNewRow) return Task.CompletedTask;
         _editingRow = SelectedGridRow;
         _isNewRow = false;
         // Keys are captured before editing starts so UpdateAsync can locate the row even if the
