@@ -216,6 +216,8 @@ namespace SolvaDor.Modules.Tablas.Secciones.Repositories
             string sql = $"UPDATE {C(tabla)} SET {string.Join(", ", sets)} WHERE {C(campoPkSeccion)} = {DbEngineHelper.Placeholder(vals.Count + 1)}";
 
             using var cmd = cn.CreateCommand();
+            using var tx = cn.BeginTransaction();
+            cmd.Transaction = tx;
             cmd.CommandText = sql;
             AgregarParametros(cmd, vals, 1);
             // The row is found by codigoOriginal, not by seccion.Codigo, which is what lets the
@@ -228,6 +230,12 @@ namespace SolvaDor.Modules.Tablas.Secciones.Repositories
 
             if (afectadas > 1)
                 throw new InvalidOperationException($"Protección activada: el guardado habría afectado {afectadas} secciones.");
+
+            // Los impresos de la sección siguen a su nuevo código.
+            if (!codigoOriginal.Trim().Equals(seccion.Codigo, StringComparison.Ordinal))
+                RenombrarDocumentosSeccion(cn, tx, codigoOriginal, seccion.Codigo);
+
+            tx.Commit();
         }
 
         public void EliminarSeccion(string seccion)
@@ -409,6 +417,22 @@ namespace SolvaDor.Modules.Tablas.Secciones.Repositories
             DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), ValorTexto(seccion));
             // No row-count check is made here, because a section can have any number of documents,
             // including none.
+            cmd.ExecuteNonQuery();
+        }
+
+        private static void RenombrarDocumentosSeccion(DbConnection cn, DbTransaction tx, string seccionOriginal, string seccionNueva)
+        {
+            string tabla = ResolverTabla(cn, "Documentos");
+            var campos = ObtenerCampos(cn, tabla);
+            string campoSeccion = ResolverCampo(campos, "Seccion");
+
+            string sql = $"UPDATE {C(tabla)} SET {C(campoSeccion)} = {DbEngineHelper.Placeholder(1)} WHERE {C(campoSeccion)} = {DbEngineHelper.Placeholder(2)}";
+
+            using var cmd = cn.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = sql;
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), ValorTexto(seccionNueva));
+            DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(2), ValorTexto(seccionOriginal));
             cmd.ExecuteNonQuery();
         }
 
