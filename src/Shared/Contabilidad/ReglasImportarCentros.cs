@@ -313,7 +313,29 @@ namespace SolvaDor.Shared.Contabilidad
                 if (enBd != null) queva = (string.Equals((enBd.Nombre ?? "").Trim(), nom, StringComparison.Ordinal) && string.Equals((enBd.GrupoPadre ?? "").Trim(), padre, StringComparison.OrdinalIgnoreCase) && enBd.Orden == orden) ? QuePasaConLaFila.IgualQueEstaba : QuePasaConLaFila.SeActualiza;
                 devolver.Add(new FilaDeGrupoLeida { NumeroDeFila = fl, CodGrupo = cod, Nombre = nom, GrupoPadre = padre, Orden = orden, Que = queva });
             }
+            // Parents as they would stand after saving: the existing ones, replaced by the valid rows.
+            Dictionary<string, string> padres = enBase.ToDictionary(k => k.Key, k => (k.Value.GrupoPadre ?? "").Trim(), StringComparer.OrdinalIgnoreCase);
+            foreach (FilaDeGrupoLeida f in devolver) if (f.Que != QuePasaConLaFila.NoSePuede) padres[f.CodGrupo] = f.GrupoPadre;
+            for (int i = 0; i < devolver.Count; i++)
+            {
+                FilaDeGrupoLeida f = devolver[i];
+                if (f.Que == QuePasaConLaFila.NoSePuede || !ColgariaDeSiMismo(f.CodGrupo, padres)) continue;
+                devolver[i] = new FilaDeGrupoLeida { NumeroDeFila = f.NumeroDeFila, CodGrupo = f.CodGrupo, Nombre = f.Nombre, GrupoPadre = f.GrupoPadre, Orden = f.Orden, Que = QuePasaConLaFila.NoSePuede,
+                    PorQueNo = string.Format(CultureInfo.CurrentCulture, LanguageService.T("Analitica.Regla.ImportarCentros.31", "El grupo «{0}» acaba colgando de sí mismo a través de otros grupos. Así el árbol da vueltas y la pantalla de centros se queda colgada al pintarlo."), f.CodGrupo) };
+            }
             return devolver;
+        }
+
+        private static bool ColgariaDeSiMismo(string cod, Dictionary<string, string> padres)
+        {
+            HashSet<string> vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            string p = padres.TryGetValue(cod, out string x) ? x : "";
+            while (p.Length > 0 && vistos.Add(p))
+            {
+                if (string.Equals(p, cod, StringComparison.OrdinalIgnoreCase)) return true;
+                p = padres.TryGetValue(p, out string y) ? y : "";
+            }
+            return false;
         }
 
         public static string LoQueSeVaAHacer(int seCrean, int seActualizan, int igual, int malas)
