@@ -219,6 +219,7 @@ public static class ReglasInformesDeAnalitica
         // checking for null.
         var todas = (lineas ?? Enumerable.Empty<LineaDeResultado>()).Where(l => l != null).ToList();
         var arbol = (grupos ?? Enumerable.Empty<GrupoDeCentros>()).Where(g => g != null && (g.CodGrupo ?? "").Trim().Length > 0).ToList();
+        var codigos = new HashSet<string>(arbol.Select(g => g.CodGrupo.Trim()), StringComparer.OrdinalIgnoreCase);
         var fuera = new List<LineaDeResultado>();
         var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -228,7 +229,9 @@ public static class ReglasInformesDeAnalitica
             // Hard stop at depth 20: deeper groups return nothing, so their centers appear in no
             // subtotal and no other branch of the report.
             if (nivel > 20) return aqui;
-            foreach (GrupoDeCentros g in arbol.Where(x => string.Equals((x.GrupoPadre ?? "").Trim(), padre, StringComparison.OrdinalIgnoreCase))
+            // At the top level, a group whose parent is not in the list is taken as a root.
+            foreach (GrupoDeCentros g in arbol.Where(x => string.Equals((x.GrupoPadre ?? "").Trim(), padre, StringComparison.OrdinalIgnoreCase)
+                                                          || (padre.Length == 0 && !codigos.Contains((x.GrupoPadre ?? "").Trim())))
                                               .OrderBy(x => x.Orden).ThenBy(x => x.Nombre, StringComparer.OrdinalIgnoreCase))
             {
                 string cod = g.CodGrupo.Trim();
