@@ -21,7 +21,7 @@ public static class ReglasPresupuestoEnExcel {
         // Clamped rather than rejected: 0 or a negative becomes month 1, and 13 or more becomes
         // month 12, so callers always get one of the twelve month keys.
         int m = mes < 1 ? 1 : (mes > 12 ? 12 : mes);
-        return LanguageService.T("Analitica.Regla.PresupuestoEnExcel.1", "Mes") + m.ToString(CultureInfo.InvariantCulture);
+        return "Mes" + m.ToString(CultureInfo.InvariantCulture);
     }
 
     /* Por qué no se puede leer el fichero: solo se dice qué cabecera le falta. Vacío si se puede. */
