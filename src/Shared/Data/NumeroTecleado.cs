@@ -99,8 +99,8 @@ public static class NumeroTecleado
         {
             case decimal d: return Escribir(d, decimales);
             // Casting a double or float outside the decimal range throws OverflowException.
-            case double dd: return Escribir((decimal)dd, decimales);
-            case float f: return Escribir((decimal)f, decimales);
+            case double dd: return EscribirDoble(dd, decimales);
+            case float f: return EscribirDoble(f, decimales);
             case int i: return Escribir(i, decimales);
             case long l: return Escribir(l, decimales);
             case short s: return Escribir(s, decimales);
@@ -119,6 +119,15 @@ public static class NumeroTecleado
 
     public static string Escribir(decimal valor, int decimales = 2)
         => valor.ToString("N" + decimales.ToString(CultureInfo.InvariantCulture), CultureInfo.CurrentCulture);
+
+    private static string EscribirDoble(double valor, int decimales)
+    {
+        if (double.IsNaN(valor) || double.IsInfinity(valor) || Math.Abs(valor) >= (double)decimal.MaxValue)
+        {
+            return "";
+        }
+        return Escribir((decimal)valor, decimales);
+    }
 
     private static bool Invariante(string texto, out decimal valor)
         => decimal.TryParse(texto, NumberStyles.Number, CultureInfo.InvariantCulture, out valor);
