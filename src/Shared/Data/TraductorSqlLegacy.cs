@@ -640,6 +640,12 @@ internal static class TraductorSqlLegacy
                 FlushOperando();
                 i += 2;
             }
+            else if (c == '=' || c == '<' || c == '>')
+            {
+                FlushCadena();
+                resultado.Append(c);
+                i++;
+            }
             else
             {
                 if (char.IsLetter(c) && (i == 0 || !EsCaracterDeIdentificador(sql[i - 1])))
