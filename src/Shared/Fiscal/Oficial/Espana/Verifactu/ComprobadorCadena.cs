@@ -215,9 +215,9 @@ namespace SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu
             for (int i = 0; i < lista.Count; i++)
             {
                 var reg = lista[i];
-                // Comparing by number alone ignores series and section, so two sections of the
-                // same invoice count as a repeated number.
-                var numero = reg.NumSerieFactura.Trim();
+                // The key joins number and section, so two sections of the same invoice are
+                // different records and each correction is compared within its own section.
+                var numero = reg.NumSerieFactura.Trim() + "|" + (reg.Seccion ?? "").Trim();
 
                 if (!reg.EsSubsanacion)
                 {
