@@ -49,10 +49,10 @@ public sealed class RegistroAeatBuilder {
 		int capacidad = negativo || conSigno ? ancho - 1 : ancho;
 		if (capacidad < 0) capacidad = 0;
 
-		// If there are too many digits, the most significant ones are dropped without any error,
-		// so a field that is too narrow corrupts the amount without warning.
+		// If there are too many digits, the amount does not fit in the field and an error is raised.
 		if (digitos.Length > capacidad)
-			digitos = digitos.Substring(digitos.Length - capacidad);
+			throw new ArgumentOutOfRangeException(nameof(valor),
+				$"El importe {valor.ToString(CultureInfo.InvariantCulture)} no cabe en un campo de {ancho} posiciones.");
 
 		digitos = digitos.PadLeft(capacidad, '0');
 
