@@ -700,7 +700,7 @@ public sealed class Importador
                 // The first time a column is seen in this import, its description map and its list
                 // of used codes are built. Codes created later in the same import are added to
                 // both.
-                mapa = codigoPropio.CodigoPorDescripcion.ToDictionary(kv => Normalizar.ParaComparar(kv.Key), kv => kv.Value);
+                mapa = codigoPropio.CodigoPorDescripcion.GroupBy(kv => Normalizar.ParaComparar(kv.Key)).ToDictionary(g => g.Key, g => g.First().Value);
                 propios[campo.Columna] = mapa;
                 usados[campo.Columna] = new List<string>(codigoPropio.CodigoPorDescripcion.Values);
             }
