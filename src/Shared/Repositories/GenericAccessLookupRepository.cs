@@ -201,8 +201,8 @@ namespace SolvaDor.Shared.Repositories
                     // The candidates are tried in the order given, and the first one the table
                     // really has becomes the key column. If none exists, no key filter is added
                     // and the query can still return all rows, subject to the second filter.
-                    string? campoClaveReal = posiblesCamposClave.FirstOrDefault((string @alias) =>
-                        camposReales.Any((string real) => real.Equals(@alias, StringComparison.OrdinalIgnoreCase)));
+                    string? campoClaveReal = posiblesCamposClave.Select((string @alias) =>
+                        camposReales.FirstOrDefault((string real) => real.Equals(@alias, StringComparison.OrdinalIgnoreCase))).FirstOrDefault((string? real) => real is not null);
 
                     string fieldsClause = camposReales.Count == 0
                         ? "*"
