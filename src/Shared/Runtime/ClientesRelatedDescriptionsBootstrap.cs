@@ -246,8 +246,9 @@ public static class ClientesRelatedDescriptionsBootstrap
         var a = Normalize(actual).TrimEnd(':');
         var b = Normalize(expected).TrimEnd(':');
         // The match runs both ways, so "Zona" also matches "Zona Comercial" and a one-letter label
-        // would match any label that contains it. An empty normalised text is contained in every
-        // label, which means label order in LookupBindings matters.
+        // would match any label that contains it. An empty normalised text never matches.
+        if (a.Length == 0 || b.Length == 0)
+            return false;
         return a.Equals(b, StringComparison.OrdinalIgnoreCase)
                || a.Contains(b, StringComparison.OrdinalIgnoreCase)
                || b.Contains(a, StringComparison.OrdinalIgnoreCase);
