@@ -169,12 +169,12 @@ namespace SolvaDor.Shared.Runtime
         }
 
         /// <summary>
-        /// Without force, the saved rows are set only while none are saved yet; with force they are
+        /// Without force, the saved rows are set only while no source is saved yet; with force they are
         /// always replaced, even by a shorter list.
         /// </summary>
         private static void RefreshOriginalItemsIfNeeded(DataGrid grid, LookupState state, bool force = false)
         {
-            if (!force && state.OriginalItems.Count > 0)
+            if (!force && state.OriginalSource != null)
                 return;
 
             var current = grid.ItemsSource;
@@ -187,7 +187,10 @@ namespace SolvaDor.Shared.Runtime
             // Without force, a smaller list, such as a filtered one, never overwrites a larger
             // saved snapshot.
             if (list.Count >= state.OriginalItems.Count || force)
+            {
                 state.OriginalItems = list;
+                state.OriginalSource = current;
+            }
         }
 
         private static void RefreshFieldCombo(DataGrid grid, ComboBox combo, LookupState state)
@@ -296,8 +299,10 @@ namespace SolvaDor.Shared.Runtime
             else
                 state.FiltroUsadoAlgunaVez = false;
 
-            if (state.OriginalItems.Count == 0)
+            if (state.OriginalSource == null)
                 RefreshOriginalItemsIfNeeded(grid, state, force: true);
+            else
+                state.OriginalItems = state.OriginalSource.Cast<object>().ToList();
 
             if (state.HeaderToField.Count == 0)
                 state.HeaderToField = GetHeaderToFieldMap(grid);
@@ -327,7 +332,7 @@ namespace SolvaDor.Shared.Runtime
             // Filtering is raised around the assignment so the ItemsSource handler does not treat
             // our own result as a new load.
             state.Filtering = true;
-            grid.ItemsSource = materialized;
+            grid.ItemsSource = hayFiltro || state.OriginalSource == null ? materialized : state.OriginalSource;
             state.Filtering = false;
 
             if (materialized.Count > 0)
@@ -398,6 +403,7 @@ namespace SolvaDor.Shared.Runtime
         private sealed class LookupState
         {
             public List<object> OriginalItems { get; set; } = new();
+            public IEnumerable? OriginalSource { get; set; }
             public Dictionary<string, string> HeaderToField { get; set; } = new(StringComparer.OrdinalIgnoreCase);
             public bool Filtering { get; set; }
             public bool EventsAttached { get; set; }
