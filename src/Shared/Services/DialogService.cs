@@ -110,9 +110,9 @@ public static class DialogService
         btnConfirmar.Click += (_, _) => { confirmado = true; dialog.Close(); };
         btnCancelar.Click += (_, _) => { dialog.Close(); };
 
-        // ShowDialog needs an owner window; passing null is left to Avalonia's handling of the
-        // call.
-        await dialog.ShowDialog(owner);
+        // ShowDialog needs an owner window; without one the dialog is shown unowned and awaited
+        // until it closes.
+        await MostrarModalAsync(dialog, owner);
         return confirmado;
     }
 
@@ -190,6 +190,16 @@ public static class DialogService
             catch { /* si el portapapeles no esta disponible, no bloqueamos el cierre */ }
         };
 
-        await dialog.ShowDialog(owner);
+        await MostrarModalAsync(dialog, owner);
+    }
+
+    // Shows the dialog modally over owner, or unowned when owner is null, and completes when it closes.
+    private static Task MostrarModalAsync(Window dialog, Window? owner)
+    {
+        if (owner is not null) return dialog.ShowDialog(owner);
+        var tcs = new TaskCompletionSource<bool>();
+        dialog.Closed += (_, _) => tcs.TrySetResult(true);
+        dialog.Show();
+        return tcs.Task;
     }
 }
