@@ -742,7 +742,8 @@ public static class InterpreteWhatsApp
         // Typos are tolerated only against entries of six or more letters. Short ones such as
         // "pasa", "manda" or "vale" must match exactly, so nearby common words are not taken for
         // them.
-        return lista.Any(l => palabra == l || (l.Length >= 6 && Distancia(palabra, l) <= 1));
+        return lista.Any(l => palabra == l
+                              || (l.Length >= 6 && palabra is not ("cuando" or "cuenta") && Distancia(palabra, l) <= 1));
     }
 
     /// <summary>
