@@ -173,7 +173,7 @@ namespace SolvaDor.Shared.Styles
                 Height = ContinuousBottomLineHeight,
                 Background = ContinuousBottomLineBrush,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Bottom,
+                VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, ContinuousBottomLineTop, 0, 0),
                 IsHitTestVisible = false
             };
