@@ -52,10 +52,10 @@ public sealed class AvisoBloqueanteWindow : Window
         // Closing only shuts this window. What happens after it closes is up to whoever opened it.
         cerrar.Click += (_, _) => Close();
 
-        var panel = new StackPanel();
+        var panel = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
         panel.Children.Add(titulo_);
-        // The message scrolls vertically once past 420 pixels, and horizontal scrolling is off so
-        // the text wraps.
+        // The message scrolls vertically once past 420 pixels or the space left in the window, and
+        // horizontal scrolling is off so the text wraps.
         panel.Children.Add(new ScrollViewer
         {
             Content = mensaje_,
@@ -64,6 +64,8 @@ public sealed class AvisoBloqueanteWindow : Window
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
         });
         panel.Children.Add(cerrar);
+        Grid.SetRow(panel.Children[1], 1);
+        Grid.SetRow(cerrar, 2);
 
         Content = new Border
         {
