@@ -58,12 +58,14 @@ public sealed class FichaDeGrupoWindow : Window
 		}
 
 		// The list must be filled before the constructor selects the current parent. A trimmed
-		// parent code is selected only if it exactly equals one of the list entries. A blank
-		// parent selects the root entry.
+		// parent code is matched to the list entries ignoring case. A blank parent selects the
+		// root entry.
 		RellenarPadres();
 
 		// El selector arranca en el grupo del que cuelga ahora (en blanco si es raíz).
-		_cmbPadre.SelectedItem = (grupo?.GrupoPadre ?? "").Trim();
+		string padre = (grupo?.GrupoPadre ?? "").Trim();
+		_cmbPadre.SelectedItem = _cmbPadre.ItemsSource!.Cast<string>()
+			.FirstOrDefault(o => string.Equals(o, padre, StringComparison.OrdinalIgnoreCase)) ?? padre;
 	}
 
 	private Control Construir()
