@@ -42,6 +42,42 @@ public class CarteraPruebas
         Assert.Equal(recibos.Count, lineas.Count(l => l.StartsWith("03", StringComparison.Ordinal)));
     }
 
+    /// <summary>CAR-04: sin agrupar, dos recibos que vencen el mismo día van en bloques con identificador distinto.</summary>
+    [Fact]
+    public void Remesa_sepa_sin_agrupar_no_repite_el_identificador_de_bloque()
+    {
+        var recibos = new AccessReciboRepository()
+            .Buscar(true, new EfectosFiltro { EstadoCobroPago = 0, EstadoImpresion = 2 })
+            .Where(r => r.Importe > 0).Take(2).ToList();
+        Assert.Equal(2, recibos.Count);
+        foreach (var r in recibos) r.FechaVencimiento = DateTime.Today.AddDays(10);
+
+        var resultado = new SepaDirectDebitService(new AccessRemesaDatosRepository())
+            .Generar(SepaFormatoAdeudo.Core, true, recibos, "", "", juntos: false, numeroRemesa: 1);
+
+        var xml = XDocument.Parse(resultado.ContenidoXml);
+        XNamespace ns = "urn:iso:std:iso:20022:tech:xsd:pain.008.001.02";
+        var identificadores = xml.Descendants(ns + "PmtInfId").Select(e => e.Value).ToList();
+        Assert.Equal(2, identificadores.Count);
+        Assert.Equal(identificadores.Count, identificadores.Distinct().Count());
+    }
+
+    /// <summary>CAR-04: con transferencias y cheques, el total general de la Norma 34.14 cuenta todos los registros anteriores.</summary>
+    [Fact]
+    public void Norma_3414_con_transferencia_y_cheque_cuenta_todos_los_registros()
+    {
+        string proveedor = Valor($"SELECT {Q("CodProveedor")} FROM {Q("Proveedores")} ORDER BY 1");
+        var transferencia = new ReciboDocumento { CodTercero = proveedor, Seccion = "0", NumFactura = "N34", NumRecibo = 1, Importe = 12.34m, CodPago = "TR", NombreF = "Proveedor" };
+        var cheque = new ReciboDocumento { CodTercero = proveedor, Seccion = "0", NumFactura = "N34", NumRecibo = 2, Importe = 5m, CodPago = "T", NombreF = "Proveedor" };
+
+        var resultado = new Norma3414Service(new AccessRemesaDatosRepository()).Generar(false, [transferencia, cheque], DateTime.Today);
+
+        var lineas = resultado.Contenido.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList();
+        string total = lineas.Single(l => l.StartsWith("99ORD", StringComparison.Ordinal));
+        // Tras el código (2), la operación (3), el importe (17) y los detalles (8) va el número de registros (10).
+        Assert.Equal(lineas.Count - 1, int.Parse(total.Substring(30, 10), System.Globalization.CultureInfo.InvariantCulture));
+    }
+
     [AvaloniaFact]
     public void Recibo_manual_de_cliente_se_guarda_y_sin_tercero_lo_dice()
     {

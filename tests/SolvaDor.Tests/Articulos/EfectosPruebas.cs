@@ -6,6 +6,7 @@ using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
 using SolvaDor.Modules.Cartera.Services;
 using SolvaDor.Modules.Cartera.ViewModels;
+using SolvaDor.Shared.Data;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -108,5 +109,53 @@ public class RecibosAlFacturarPruebas
         // A 30, 60 y 90 días (movidos a los días de pago del cliente, si los tiene): cada uno después del anterior.
         var vencimientos = recibos.Select(r => r.FechaVencimiento!.Value.Date).ToList();
         Assert.True(vencimientos[0] > new DateTime(2026, 3, 1) && vencimientos[0] < vencimientos[1] && vencimientos[1] < vencimientos[2]);
+    }
+
+    /// <summary>Un día de pago 29 que ya ha pasado en enero vence a final de febrero, no en marzo.</summary>
+    [Fact]
+    public async Task El_dia_de_pago_29_pasado_en_enero_vence_el_ultimo_dia_de_febrero()
+    {
+        string numFactura = "9" + Random.Shared.Next(10000000, 99999999).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT \"CodCliente\", \"Dia1Pago\", \"Dia2Pago\" FROM \"Clientes\" ORDER BY 1";
+        string codCliente;
+        object dia1, dia2;
+        using (var rd = cmd.ExecuteReader())
+        {
+            rd.Read();
+            codCliente = Convert.ToString(rd[0])!.Trim();
+            dia1 = rd[1];
+            dia2 = rd[2];
+        }
+        void DiasDePago(object d1, object d2)
+        {
+            using var upd = cn.CreateCommand();
+            upd.CommandText = $"UPDATE \"Clientes\" SET \"Dia1Pago\" = {DbEngineHelper.Placeholder(1)}, \"Dia2Pago\" = {DbEngineHelper.Placeholder(2)} WHERE \"CodCliente\" = {DbEngineHelper.Placeholder(3)}";
+            DbEngineHelper.AgregarParametro(upd, DbEngineHelper.NombreParametro(1), d1);
+            DbEngineHelper.AgregarParametro(upd, DbEngineHelper.NombreParametro(2), d2);
+            DbEngineHelper.AgregarParametro(upd, DbEngineHelper.NombreParametro(3), codCliente);
+            upd.ExecuteNonQuery();
+        }
+        DiasDePago(29, 0);
+        try
+        {
+            cmd.CommandText = "INSERT INTO \"VenFacturas\" (\"Seccion\", \"NumFactura\", \"CodCliente\", \"FechaFactura\", \"Total\", \"CodTipoPago\", \"CodMoneda\", \"Cambio\") " +
+                              $"VALUES ('0', {numFactura}, '{codCliente}', DATE '2027-01-30', 100, '01', 'EUR', 1)";
+            cmd.ExecuteNonQuery();
+
+            string? aviso = await new GeneracionRecibosAlFacturarService().GenerarRecibosFacturaClienteAsync(codCliente, "0", numFactura);
+
+            Assert.True(aviso is null, aviso);
+            var recibo = new AccessReciboRepository()
+                .Buscar(true, new EfectosFiltro { CodTercero = codCliente, EstadoCobroPago = 2, EstadoImpresion = 2 })
+                .Single(r => r.NumFactura == numFactura);
+            Assert.Equal(new DateTime(2027, 2, 28), recibo.FechaVencimiento!.Value.Date);
+        }
+        finally
+        {
+            DiasDePago(dia1, dia2);
+        }
     }
 }

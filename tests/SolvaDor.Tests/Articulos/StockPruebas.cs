@@ -84,6 +84,22 @@ public class StockPruebas
         Assert.Equal(filas, vm.Rows.Count);
     }
 
+    /// <summary>ART-04: al cancelar la modificación de un stock, la ficha vuelve a enseñar lo guardado.</summary>
+    [Fact]
+    public async Task Cancelar_la_modificacion_devuelve_los_valores_guardados()
+    {
+        var vm = new StocksViewModel();
+        await vm.InitializeAsync();
+        var fila = vm.Rows.First();
+        vm.SelectedStock = fila;
+        vm.Edit();
+        vm.StockMinimo = (Decimal(fila.StockMinimo) + 10m).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        vm.Cancel();
+
+        Assert.False(vm.IsEditing);
+        Assert.Equal(fila.StockMinimo, vm.StockMinimo);
+    }
+
     /// <summary>ART-02: la regularización deja el recuento en el almacén y el seguimiento de stock suma ese mismo stock.</summary>
     [Fact]
     public void Regulariza_el_stock_y_el_seguimiento_suma_lo_mismo()
