@@ -25,7 +25,9 @@ public static class ResolverCuentaCorreoService
                 PuertoSmtp        = cuentaUsuario.PuertoSmtp ?? PuertoPorDefecto,
                 Ssl               = cuentaUsuario.Ssl,
                 DeNombre          = (cuentaUsuario.DeNombre ?? "").Trim(),
-                DeEmail           = (cuentaUsuario.DeEmail ?? cuentaUsuario.Usuario ?? "").Trim(),
+                DeEmail           = (string.IsNullOrWhiteSpace(cuentaUsuario.DeEmail)
+                                        ? cuentaUsuario.Usuario ?? ""
+                                        : cuentaUsuario.DeEmail).Trim(),
                 Usuario           = (cuentaUsuario.Usuario ?? "").Trim(),
                 Contrasena        = CredencialCorreoProtector.Desproteger(cuentaUsuario.ContrasenaAlmacenada),
                 CcEmail           = cuentaUsuario.CcEmail,
