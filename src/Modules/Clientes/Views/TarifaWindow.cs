@@ -387,7 +387,8 @@ public partial class TarifaWindow : Window
         _txtComisionArt!.Text = F(GetDecimal(_precio, "Comision"));
         _txtFormulaCalculo!.Text = GetString(_precio, "FormulaCalculo");
         // A missing or unparseable modification date shows as today.
-        _dpFechaModificacion!.SelectedDate = new DateTimeOffset(GetDate(_precio, "FechaUltModif", DateTime.Today));
+        var fecha = GetDate(_precio, "FechaUltModif", DateTime.Today);
+        _dpFechaModificacion!.SelectedDate = new DateTimeOffset(fecha.Date > DateTime.MinValue ? fecha : DateTime.Today);
         _txtCodFamilia!.Text = GetString(_precio, "CodFamilia");
         _txtDescripcionFamilia!.Text = FirstString(_precio, "DescripcionFamilia", "FamiliaDescripcion");
         _txtCodSubFamilia!.Text = GetString(_precio, "CodSubFamilia");
