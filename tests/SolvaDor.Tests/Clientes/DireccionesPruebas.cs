@@ -35,6 +35,28 @@ public sealed class DireccionesPruebas
     }
 
     [AvaloniaFact]
+    public void El_codigo_cambiado_al_modificar_una_direccion_se_guarda()
+    {
+        string cliente = "CF" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessDireccionClienteRepository();
+        repositorio.InsertarDireccion(new DireccionCliente
+        {
+            CodCliente = cliente, CodDireccion = "1", Destinatario = "Tienda del centro", Direccion = "Calle Mayor 1"
+        });
+        var vm = new DireccionesClienteViewModel(cliente, "Cliente de pruebas", "1", false);
+        string? aviso = null;
+        vm.RequestMessage += (_, m) => aviso = m;
+
+        vm.ModificarRegistroCommand.Execute(null);
+        vm.CodDireccion = "5";
+        vm.AceptarEdicionCommand.Execute(null);
+
+        Assert.Null(aviso);
+        var guardada = Assert.Single(repositorio.ObtenerPorCliente(cliente));
+        Assert.Equal(("5", "Calle Mayor 1"), (guardada.CodDireccion, guardada.Direccion));
+    }
+
+    [AvaloniaFact]
     public void Una_direccion_sin_codigo_no_se_guarda_y_lo_dice()
     {
         string cliente = "CD" + Random.Shared.Next(100000, 999999);

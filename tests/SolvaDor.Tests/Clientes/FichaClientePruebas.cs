@@ -72,6 +72,20 @@ public sealed class FichaClientePruebas
         }
     }
 
+    /// <summary>CLI-01: la ficha que se limpia para un cliente nuevo no se queda con las marcas fiscales del cliente que se estaba viendo.</summary>
+    [AvaloniaFact]
+    public void Un_cliente_nuevo_no_hereda_las_marcas_del_que_se_estaba_viendo()
+    {
+        var vm = new ClientesViewModel();
+        vm.ExtraComunitario = true;
+        vm.CriterioCaja = true;
+        vm.ImpresoRiesgo = true;
+
+        vm.NuevoRegistroCommand.Execute(null);
+
+        Assert.Equal((false, false, false), (vm.ExtraComunitario, vm.CriterioCaja, vm.ImpresoRiesgo));
+    }
+
     /// <summary>CLI-01: buscado por nombre y luego por código, el cliente enseña y guarda sus datos; la dirección comercial de «Generales» (la de «Direcciones», CLI-02) no se escribe allí.</summary>
     [AvaloniaFact]
     public void El_cliente_buscado_por_nombre_y_luego_por_codigo_conserva_sus_datos()

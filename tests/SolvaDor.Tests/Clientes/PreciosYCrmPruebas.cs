@@ -27,6 +27,26 @@ public sealed class PreciosYCrmPruebas
         Assert.Equal(12.5m, precio.Precio);
     }
 
+    /// <summary>CLI-06: al buscar los precios de un artículo, cada tarifa trae el nombre de su cliente.</summary>
+    [Fact]
+    public void Los_precios_de_un_articulo_traen_el_nombre_del_cliente()
+    {
+        string cliente = "CN" + Random.Shared.Next(100000, 999999);
+        var repositorio = new AccessClientePreciosRepository();
+        EmpresaDePrueba.Ejecutar("INSERT INTO \"Clientes\" (\"CodCliente\", \"Nombre\") VALUES ({0}, {1})", cliente, "Cliente " + cliente);
+        try
+        {
+            repositorio.GuardarTarifa(new ClientePrecioEspecial
+            {
+                CodCliGru = cliente, CodArticulo = "ART-" + cliente, Precio = 3m, CodMoneda = "EUR", FechaUltModif = DateTime.Today
+            });
+
+            var precio = Assert.Single(repositorio.ObtenerPreciosPorArticulo("ART-" + cliente));
+            Assert.Equal("Cliente " + cliente, precio.NombreCliGru);
+        }
+        finally { EmpresaDePrueba.Ejecutar("DELETE FROM \"Clientes\" WHERE \"CodCliente\" = {0}", cliente); }
+    }
+
     [Fact]
     public void Una_tarifa_sin_articulo_no_se_guarda()
     {

@@ -69,6 +69,25 @@ public class EmpresasPruebas(EmpresaDemo demo)
     }
 
     [Fact]
+    public void UnIndiceSobreUnCampoQueNoEstaSaleComoErrorYNoComoYaExistia()
+    {
+        var e = EmpresaVacia("seguridad_indice");
+        using (var cn = DbEngineHelper.CrearConexionEmpresa(e))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "CREATE TABLE \"VenFacturas\" (\"CodCliente\" varchar(10))";
+            cmd.ExecuteNonQuery();
+        }
+
+        var r = new DbEstructuraUpdateService().ActualizarEmpresa(e,
+            [new DbEstructuraUpdateService.Instruccion("AddKEY", "VenFacturas", "NumFactura", 0, 0, "NumFactura")]);
+
+        Assert.Contains("NumFactura", Assert.Single(r.Errores));
+        Assert.Empty(r.NoAplicaron);
+    }
+
+    [Fact]
     public void ElAcuseDeLasLimitacionesSeGuardaPorUsuarioYNoSeVuelveAPreguntar()
     {
         var e = EmpresaVacia("seguridad_acuse");
