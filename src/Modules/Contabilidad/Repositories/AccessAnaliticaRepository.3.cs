@@ -498,8 +498,9 @@ public sealed partial class AccessAnaliticaRepository
                      (conPlantilla ? $", {C("IdPlantilla")}" : "") +
                      (conOrigenReparto ? $", {C("CentroOrigenReparto")}" : "") +
                      $" FROM {C(TablaImputaciones)} " +
-                     $"WHERE {C(columnaFecha)} >= ? AND {C(columnaFecha)} <= ?",
-                     new List<object>(periodo)))
+                     $"WHERE ({C(columnaFecha)} >= ? AND {C(columnaFecha)} <= ?) OR " +
+                     $"({C(columnaFecha)} IS NULL AND {C("FechaAsiento")} >= ? AND {C("FechaAsiento")} <= ?)",
+                     new List<object>(periodo) { desde.Date, hasta.Date }))
         {
             // The axis is compared without regard to case, and the requested axis is what gets
             // written to CodEje.

@@ -51,12 +51,13 @@ public sealed partial class AccessAnaliticaRepository
         var sql =
             $"SELECT {C("CodCentro")} AS {C("Centro")}, SUM({C("Importe")}) AS {C("Suma")} " +
             $"FROM {C(TablaImputaciones)} " +
-            $"WHERE {C("CodEje")} = ? AND {C(LaFechaDeLasImputaciones(cn))} >= ? AND {C(LaFechaDeLasImputaciones(cn))} <= ? " +
+            $"WHERE {C("CodEje")} = ? AND (({C(LaFechaDeLasImputaciones(cn))} >= ? AND {C(LaFechaDeLasImputaciones(cn))} <= ?) OR " +
+            $"({C(LaFechaDeLasImputaciones(cn))} IS NULL AND {C("FechaAsiento")} >= ? AND {C("FechaAsiento")} <= ?)) " +
             $"GROUP BY {C("CodCentro")}";
 
         // Both ends are truncated to the day and included. If the date column stores a time,
         // entries after midnight on the last day do not match.
-        foreach (var f in LeerEn(cn, tx, sql, new List<object?> { eje, desde.Date, hasta.Date }))
+        foreach (var f in LeerEn(cn, tx, sql, new List<object?> { eje, desde.Date, hasta.Date, desde.Date, hasta.Date }))
         {
             var codCentro = ATexto(f, "Centro");
             // Postings with an empty centre code are left out of the result.

@@ -161,8 +161,9 @@ public sealed partial class AccessAnaliticaRepository
         // El eje y el centro se comparan aquí, sin distinguir mayúsculas de minúsculas.
         foreach (var fila in Leer(cn,
             $"SELECT {C("IdImputacion")}, {C("FechaAsiento")}, {C("Asiento")}, {C("Apunte")}, {C("Seccion")}, {C("Importe")}, {C("CodEje")}, {C("CodCentro")} " +
-            $"FROM {C(TablaImputaciones)} WHERE {C(LaFechaDeLasImputaciones(cn))} >= ? AND {C(LaFechaDeLasImputaciones(cn))} <= ?",
-            new List<object?> { desde.Date, hasta.Date }))
+            $"FROM {C(TablaImputaciones)} WHERE ({C(LaFechaDeLasImputaciones(cn))} >= ? AND {C(LaFechaDeLasImputaciones(cn))} <= ?) OR " +
+            $"({C(LaFechaDeLasImputaciones(cn))} IS NULL AND {C("FechaAsiento")} >= ? AND {C("FechaAsiento")} <= ?)",
+            new List<object?> { desde.Date, hasta.Date, desde.Date, hasta.Date }))
         {
             // The filter runs in memory, so every row in the date range is read, whatever its axis
             // or centre. It is ordinal and ignores case, whatever collation the database uses.
