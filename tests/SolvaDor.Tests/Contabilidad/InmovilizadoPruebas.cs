@@ -3,6 +3,7 @@
 // AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
+using SolvaDor.Modules.Contabilidad.ViewModels;
 using Xunit;
 
 namespace SolvaDor.Tests.Contabilidad;
@@ -72,5 +73,26 @@ public sealed class InmovilizadoPruebas
         // Deshacer la de esa fecha deja el bien como estaba.
         repo.DeshacerAmortizaciones(fecha);
         Assert.Equal(0m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A1").ImpAmortizado);
+    }
+
+    // CON-09: lo calculado se aplica con la fecha del cálculo, aunque luego se cambie la fecha en pantalla.
+    [Fact]
+    public void LaAmortizacionSeAplicaConLaFechaDelCalculo()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessInmovilizadoRepository();
+        repo.GuardarActivo(Activo("INV-A2"), esNuevo: true);
+
+        var fecha = new DateTime(2025, 3, 31);
+        var vm = new EjecutarAmortizacionesViewModel { FechaHasta = fecha };
+        vm.CalcularCommand.Execute(null);
+        Assert.Contains(vm.Resultado, r => r.CodInventario == "INV-A2" && r.DotacionPeriodo == 300m);
+        vm.FechaHasta = new DateTime(2025, 6, 30);
+        vm.AplicarCommand.Execute(null);
+        Assert.Equal(300m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A2").ImpAmortizado);
+
+        // Deshacer la fecha del cálculo encuentra su asiento y deja el bien como estaba.
+        repo.DeshacerAmortizaciones(fecha);
+        Assert.Equal(0m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A2").ImpAmortizado);
     }
 }

@@ -43,4 +43,24 @@ public sealed class PredefinidosYBalancesPruebas
         Assert.Null(vm.CalcularYGuardar());
         Assert.Equal("La fecha final es anterior a la inicial.", vm.MensajeCalculo);
     }
+
+    // CON-05: cambiar el código de la plantilla elegida la renombra, y sus líneas se van con ella.
+    [Fact]
+    public void CambiarElCodigoDeUnaPlantillaSeLlevaSusLineas()
+    {
+        EmpresaContabilidad.Activar();
+        var repo = new AccessPredefinidosRepository();
+        repo.GuardarPlantilla(new PlantillaPredefinida { CodPredef = "NOM", Descripcion = "Nóminas" }, esNueva: true);
+        repo.GuardarLinea(new LineaPredefinida { CodPredef = "NOM", Num = "10", CodCuenta = "6400001", EsDebe = true, Cantidad = 900m }, esNueva: true);
+        repo.GuardarLinea(new LineaPredefinida { CodPredef = "NOM", Num = "20", CodCuenta = "5720001", EsDebe = false, Cantidad = 900m }, esNueva: true);
+
+        var vm = new PredefinidosViewModel();
+        vm.PlantillaSeleccionada = vm.Plantillas.Single(p => p.CodPredef == "NOM");
+        vm.CodPredefForm = "NOM2";
+        vm.GuardarPlantillaCommand.Execute(null);
+
+        Assert.DoesNotContain(vm.Plantillas, p => p.CodPredef == "NOM");
+        Assert.Equal("NOM2", vm.PlantillaSeleccionada?.CodPredef);
+        Assert.Equal(2, vm.Lineas.Count);
+    }
 }

@@ -87,4 +87,20 @@ public sealed class ReglasContabilidadPruebas
         Assert.Equal(100.01m, trozos.Sum(t => t.Importe));
         Assert.All(trozos, t => Assert.Equal(OrigenDeLaImputacion.Plantilla, t.Origen));
     }
+
+    // ANA-04: un grupo cuyo grupo padre ya no está sigue saliendo en el informe por grupos, con sus centros.
+    [Fact]
+    public void UnGrupoSinSuPadreNoPierdeSusCentrosEnElInforme()
+    {
+        var lineas = new List<LineaDeResultado>
+        {
+            new() { CodCentro = "TIENDA1", Nombre = "Tienda 1", CodGrupo = "TIENDAS", Ingresos = 1000m, Gastos = 400m },
+            new() { CodCentro = "LIMPIEZA", Nombre = "Limpieza", Gastos = 100m },
+        };
+        var grupos = new List<GrupoDeCentros> { new() { CodGrupo = "TIENDAS", Nombre = "Tiendas", GrupoPadre = "ZONAS" } };
+
+        var informe = ReglasInformesDeAnalitica.ConSubtotalesPorGrupo(lineas, grupos);
+        Assert.Contains(informe, l => !l.EsSubtotal && l.CodCentro == "TIENDA1");
+        Assert.Equal(500m, ReglasInformesDeAnalitica.ElTotal(informe).Resultado);
+    }
 }
