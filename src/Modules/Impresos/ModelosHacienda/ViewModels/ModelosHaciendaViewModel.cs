@@ -346,7 +346,8 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             var efectivoClientes = _repository.ObtenerEfectivoPorTercero(true, desde, hasta);
             var efectivoProveedores = _repository.ObtenerEfectivoPorTercero(false, desde, hasta);
 
-            if (string.IsNullOrWhiteSpace(NumeroDeclaracion347))
+            if (string.IsNullOrWhiteSpace(NumeroDeclaracion347)
+                || Historial.Any(d => d.Modelo == "347" && d.NumeroDeclaracion == NumeroDeclaracion347))
                 NumeroDeclaracion347 = GenerarNumeroDeclaracion("347", Ejercicio347);
 
             Resultado347 = Modelo347CalculoService.Calcular(ventas, compras, efectivoClientes, efectivoProveedores,
@@ -379,11 +380,18 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             Mensaje347 = error;
             return;
         }
-        string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion347 + ".347");
-        File.WriteAllLines(ruta, Resultado347.LineasRegistro);
-        GuardarEnHistorial("347", Ejercicio347, Periodo347, TipoPresentacion347, NumeroDeclaracion347,
-                           NumeroComplementaSustituye347, Resultado347.NumRegistros, Resultado347.ImporteTotalAnual, ruta);
-        Mensaje347 = "Fichero generado: " + ruta;
+        try
+        {
+            string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion347 + ".347");
+            File.WriteAllLines(ruta, Resultado347.LineasRegistro);
+            GuardarEnHistorial("347", Ejercicio347, Periodo347, TipoPresentacion347, NumeroDeclaracion347,
+                               NumeroComplementaSustituye347, Resultado347.NumRegistros, Resultado347.ImporteTotalAnual, ruta);
+            Mensaje347 = "Fichero generado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje347 = "No se pudo generar: " + ex.Message;
+        }
     }
 
     [RelayCommand]
@@ -395,7 +403,8 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             var ventas = _repository.ObtenerFacturasVenta(desde, hasta, SeccionDesde, SeccionHasta);
             var compras = _repository.ObtenerFacturasCompra(desde, hasta, SeccionDesde, SeccionHasta);
 
-            if (string.IsNullOrWhiteSpace(NumeroDeclaracion349))
+            if (string.IsNullOrWhiteSpace(NumeroDeclaracion349)
+                || Historial.Any(d => d.Modelo == "349" && d.NumeroDeclaracion == NumeroDeclaracion349))
                 NumeroDeclaracion349 = GenerarNumeroDeclaracion("349", Ejercicio349);
 
             Resultado349 = Modelo349CalculoService.Calcular(ventas, compras, Ejercicio349, Periodo349,
@@ -425,12 +434,19 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             Mensaje349 = error;
             return;
         }
-        string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion349 + ".349");
-        File.WriteAllLines(ruta, Resultado349.LineasRegistro);
-        // Model 349 is always stored as "Principal", with no complementary or substitute number.
-        GuardarEnHistorial("349", Ejercicio349, Periodo349, "Principal", NumeroDeclaracion349,
-                           "", Resultado349.NumDeclarantes, Resultado349.ImporteTotal, ruta);
-        Mensaje349 = "Fichero generado: " + ruta;
+        try
+        {
+            string ruta = Path.Combine(RutaExportacion, NumeroDeclaracion349 + ".349");
+            File.WriteAllLines(ruta, Resultado349.LineasRegistro);
+            // Model 349 is always stored as "Principal", with no complementary or substitute number.
+            GuardarEnHistorial("349", Ejercicio349, Periodo349, "Principal", NumeroDeclaracion349,
+                               "", Resultado349.NumDeclarantes, Resultado349.ImporteTotal, ruta);
+            Mensaje349 = "Fichero generado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje349 = "No se pudo generar: " + ex.Message;
+        }
     }
 
     [RelayCommand]
@@ -481,8 +497,15 @@ public partial class ModelosHaciendaViewModel : ObservableObject
         };
         lineas.AddRange(resultado.Perceptores.Select(p =>
             $"  {p.CodProveedor}\t{p.NombreFiscal}\t{p.Nif}\tBase: {p.BaseRetenciones:0.00} €\tRetenido: {p.TotalRetenido:0.00} €"));
-        File.WriteAllLines(ruta, lineas);
-        Mensaje111 = "Resumen exportado: " + ruta;
+        try
+        {
+            File.WriteAllLines(ruta, lineas);
+            Mensaje111 = "Resumen exportado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje111 = "No se pudo exportar: " + ex.Message;
+        }
     }
 
     [RelayCommand]
@@ -551,8 +574,15 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             lineas.Add("A REVISAR ANTES DE PRESENTAR:");
             lineas.AddRange(Resultado303.Incidencias.Select(i => "  - " + i.Mensaje));
         }
-        File.WriteAllLines(ruta, lineas);
-        Mensaje303 = "Resumen exportado: " + ruta;
+        try
+        {
+            File.WriteAllLines(ruta, lineas);
+            Mensaje303 = "Resumen exportado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje303 = "No se pudo exportar: " + ex.Message;
+        }
     }
 
     private static string FilaExportada(Casilla303 c)
@@ -637,8 +667,15 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             lineas.Add("A REVISAR ANTES DE PRESENTAR:");
             lineas.AddRange(Resultado390.Incidencias.Select(i => "  - " + i.Mensaje));
         }
-        File.WriteAllLines(ruta, lineas);
-        Mensaje390 = "Resumen exportado: " + ruta;
+        try
+        {
+            File.WriteAllLines(ruta, lineas);
+            Mensaje390 = "Resumen exportado: " + ruta;
+        }
+        catch (Exception ex)
+        {
+            Mensaje390 = "No se pudo exportar: " + ex.Message;
+        }
     }
 
     /// <summary>
