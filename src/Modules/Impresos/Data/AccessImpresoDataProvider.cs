@@ -691,9 +691,12 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
         }
 
         // A WHERE inside a subquery is not counted, so the outer query gets its own WHERE instead
-        // of an AND joined to the subquery.
-        bool hasWhere = TieneWhereFueraDeParentesis(sql);
-        sql += hasWhere ? " AND " + whereText : " WHERE " + whereText;
+        // of an AND joined to the subquery. The criteria already there go in parentheses, so an OR
+        // among them does not take the new condition into its last term.
+        int whereIndex = IndiceDelWhereFueraDeParentesis(sql);
+        sql = whereIndex >= 0
+            ? sql[..(whereIndex + "WHERE".Length)] + " (" + sql[(whereIndex + "WHERE".Length)..].Trim() + ") AND " + whereText
+            : sql + " WHERE " + whereText;
 
         if (!string.IsNullOrWhiteSpace(groupTail))
             sql = sql + " " + groupTail;
@@ -704,10 +707,12 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
         return sql;
     }
 
-    private static bool TieneWhereFueraDeParentesis(string sql)
+    private static int IndiceDelWhereFueraDeParentesis(string sql)
     {
         // A WHERE counts only when everything before it has balanced parentheses and quotes; a
-        // doubled '' toggles twice and leaves the state unchanged.
+        // doubled '' toggles twice and leaves the state unchanged. After a UNION the last one
+        // counts, the one an appended condition has always joined.
+        int indice = -1;
         foreach (Match match in Regex.Matches(sql, @"\bWHERE\b", RegexOptions.IgnoreCase))
         {
             int depth = 0;
@@ -724,10 +729,10 @@ public sealed class AccessImpresoDataProvider : IImpresoDataProvider
             }
 
             if (depth == 0 && !enComilla)
-                return true;
+                indice = match.Index;
         }
 
-        return false;
+        return indice;
     }
 
     private static string AddOrderBy(string sql, string orderBy)
