@@ -88,4 +88,18 @@ public class ModelosHaciendaPruebas
         Assert.False(mal.Cuadra);
         Assert.Contains(mal.Incidencias, i => i.Mensaje.Contains("fuera de los cuatro trimestres"));
     }
+
+    /// <summary>HAC-05: el total del registro de tipo 1 del 349 es la suma de sus líneas, también con un operador cuyos abonos superan sus facturas.</summary>
+    [Fact]
+    public void Modelo349_el_total_es_la_suma_de_las_lineas_con_un_operador_en_negativo()
+    {
+        var ventas = new[] { Factura("C1", "FR11111111111", 1000m, 0m), Factura("C2", "DE222222222", -300m, 0m) };
+        foreach (var f in ventas) f.Comunitario = true;
+
+        var r = Modelo349CalculoService.Calcular(ventas, Array.Empty<FacturaFiscal>(), "2026", "01",
+            "B99999999", "Empresa de prueba", "Ana", "600000000", "", "3492026000001");
+
+        Assert.Equal(2, r.NumDeclarantes);
+        Assert.Equal(1300m, r.ImporteTotal);                         // 1000 + 300, como se escriben las líneas
+    }
 }

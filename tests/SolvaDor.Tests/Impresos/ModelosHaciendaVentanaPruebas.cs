@@ -82,4 +82,26 @@ public class ModelosHaciendaVentanaPruebas
         vm.EliminarDeclaracionHistorialCommand.Execute(null);
         ventana.Close();
     }
+
+    /// <summary>HAC-05: el 340 de otro periodo, calculado después de generar uno, lleva un número nuevo y no pisa el fichero anterior.</summary>
+    [AvaloniaFact]
+    public void Modelo340_de_otro_periodo_lleva_otro_numero()
+    {
+        EmpresaImpresos.Activar();
+        var vm = new ModelosHaciendaViewModel { RutaExportacion = Path.GetTempPath(), Periodo340 = "01" };
+        vm.Calcular340Command.Execute(null);
+        vm.Generar340Command.Execute(null);
+        vm.Periodo340 = "02";
+        vm.Calcular340Command.Execute(null);
+        vm.Generar340Command.Execute(null);
+
+        var generadas = vm.Historial.Where(d => d.Modelo == "340").ToList();
+        foreach (var declaracion in generadas)
+        {
+            vm.DeclaracionSeleccionada = declaracion;
+            vm.EliminarDeclaracionHistorialCommand.Execute(null);
+        }
+        Assert.Equal(2, generadas.Count);
+        Assert.NotEqual(generadas[0].NumeroDeclaracion, generadas[1].NumeroDeclaracion);
+    }
 }

@@ -146,4 +146,62 @@ public class TablasPruebas : PruebaEnEmpresaTablas
             n => SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.VerifactuQr.EsNifValido(n));
         Assert.Contains(hallazgos, h => h.Gravedad == GravedadRevision.Error);
     }
+
+    /// <summary>TAB-03..TAB-08: pulsar Modificar con un alta a medias no la pierde; al aceptar, la fila se da de alta.</summary>
+    [Fact]
+    public async Task TablaGeneralModificarDuranteUnAltaNoLaPierde()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Agencias\" WHERE \"CodAgencia\" = 'MRW'");
+        var vm = new GenericTableViewModel(GenericTablesRegistry.Get("Agencias"),
+            new GenericTableRepository(() => AppSession.CrearConexionEmpresa()), k => k);
+        await vm.InitializeAsync();
+
+        await vm.NewAsync();
+        vm.SelectedGridRow!["CodAgencia"] = "MRW";
+        vm.SelectedGridRow!["NombreAgencia"] = "Mensajería";
+        await vm.EditAsync();
+        await vm.AcceptAsync();
+
+        Assert.Contains(vm.GridRows, f => f.GetString("CodAgencia") == "MRW" && f.GetString("NombreAgencia") == "Mensajería");
+        EmpresaTablas.Ejecutar("DELETE FROM \"Agencias\" WHERE \"CodAgencia\" = 'MRW'");
+    }
+
+    /// <summary>TAB-02: al cambiar el código de una sección, sus impresos pasan al código nuevo.</summary>
+    [Fact]
+    public void SeccionQueCambiaDeCodigoSeLlevaSusImpresos()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Documentos\" WHERE \"Seccion\" IN ('7', '8'); DELETE FROM \"Secciones\" WHERE \"Seccion\" IN ('7', '8');" +
+            "INSERT INTO \"Secciones\" (\"Seccion\", \"NombreSeccion\") VALUES ('7', 'Tienda');" +
+            "INSERT INTO \"Documentos\" (\"Seccion\", \"TipoDoc\", \"Documento\") VALUES ('7', 5, 'Factura.txt')");
+        var repo = new AccessSeccionesRepository();
+
+        repo.ActualizarSeccion("7", new Seccion { Codigo = "8", NombreSeccion = "Tienda" });
+
+        Assert.Equal("Factura.txt", Assert.Single(repo.ObtenerDocumentos("8")).Documento);
+        Assert.Empty(repo.ObtenerDocumentos("7"));
+        EmpresaTablas.Ejecutar("DELETE FROM \"Documentos\" WHERE \"Seccion\" = '8'; DELETE FROM \"Secciones\" WHERE \"Seccion\" = '8'");
+    }
+
+    /// <summary>VEN-08: una fila de sustituciones sin número sustituido no deja fuera las demás facturas.</summary>
+    [Fact]
+    public void UnaSustitucionSinNumeroNoDejaFueraLasDemasFacturas()
+    {
+        EmpresaTablas.Ejecutar("CREATE TABLE IF NOT EXISTS \"FacturasSustituidas\" (\"NumSerieSustituida\" varchar(60), \"NumSerieSustituta\" varchar(60), " +
+            "\"FechaSustituida\" timestamp, \"FechaSustitucion\" timestamp); DELETE FROM \"FacturasSustituidas\";" +
+            "INSERT INTO \"FacturasSustituidas\" (\"NumSerieSustituida\", \"NumSerieSustituta\") VALUES ('T-1', 'F-9'), (NULL, 'F-8')");
+        try
+        {
+            using var cn = AppSession.CrearConexionEmpresa();
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT \"NumSerieFactura\" FROM (VALUES ('T-1'), ('T-2')) AS f(\"NumSerieFactura\") WHERE " +
+                AccessSustitucionesRepository.CondicionQueDejaFueraLosSustituidos(cn, "NumSerieFactura");
+
+            Assert.Equal("T-2", cmd.ExecuteScalar());
+        }
+        finally
+        {
+            EmpresaTablas.Ejecutar("DROP TABLE \"FacturasSustituidas\"");
+        }
+    }
 }
