@@ -42,6 +42,24 @@ public class EmpresaPruebas
         }
     }
 
+    /// <summary>IMP-01: la consulta de un impreso que compara un campo con una concatenación con &amp; se ejecuta en PostgreSQL.</summary>
+    [Fact]
+    public void Consulta_de_impreso_que_compara_con_una_concatenacion()
+    {
+        EmpresaImpresos.Activar();
+        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
+        cn.Open();
+        string sql = SolvaDor.Shared.Data.DbEngineHelper.PrepararSqlDeImpreso(
+            "SELECT NumFactura FROM VenFacturas WHERE NumSerieFactura = Seccion & '-' & NumFactura ORDER BY NumFactura", cn, out _);
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = SolvaDor.Shared.Data.DbEngineHelper.AdaptarSqlDeImpreso(sql);
+        var numeros = new List<string>();
+        using (var rd = cmd.ExecuteReader())
+            while (rd.Read()) numeros.Add(rd.GetString(0));
+
+        Assert.Equal(new[] { "1", "2", "3" }, numeros);
+    }
+
     [Fact]
     public void Plantilla_de_correo_se_guarda_y_sin_nombre_no()
     {
