@@ -29,9 +29,10 @@ public class VerifactuCadenaPruebas
         return MapeoFacturaVerifactu.DesdeFila(fila, "B87654324", "Empresa de prueba SL", new DateTime(2026, 12, 1), numero, "F1", null);
     }
 
-    private static RegistroGuardado Guardado(int orden, RegistroFacturacionAltaType alta, RegistroAnterior? anterior) => new()
+    private static RegistroGuardado Guardado(int orden, RegistroFacturacionAltaType alta, RegistroAnterior? anterior, string seccion = "") => new()
     {
         Orden = orden,
+        Seccion = seccion,
         NifEmisor = alta.IDFactura.IDEmisorFactura,
         Entorno = "Pruebas",
         TipoRegistro = "Alta",
@@ -79,6 +80,25 @@ public class VerifactuCadenaPruebas
             FechaAnterior = tocada.FechaAnterior, PrimerRegistro = tocada.PrimerRegistro,
         };
         Assert.False(ComprobadorCadena.Comprobar(cadena).Correcta);
+    }
+
+    /// <summary>VF-04: una factura declarada en dos registros, uno por sección, no es un número repetido.</summary>
+    [Fact]
+    public void DosSeccionesDeLaMismaFacturaNoRompenLaCadena()
+    {
+        var momento = new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1));
+        var f = Factura("F2026-5", 100m);
+        var alta1 = GeneradorRegistroAlta.Generar(f, Sif, null, momento);
+        var anterior = new RegistroAnterior
+        {
+            IdEmisorFactura = f.NifEmisor, NumSerieFactura = f.NumSerieFactura,
+            FechaExpedicionFactura = alta1.IDFactura.FechaExpedicionFactura, Huella = alta1.Huella,
+        };
+        var alta2 = GeneradorRegistroAlta.Generar(Factura("F2026-5", 50m), Sif, anterior, momento.AddMinutes(1));
+
+        var cadena = new List<RegistroGuardado> { Guardado(1, alta1, null, "A"), Guardado(2, alta2, anterior, "B") };
+        var r = ComprobadorCadena.Comprobar(cadena);
+        Assert.True(r.Correcta, r.Resumen());
     }
 
     [Fact]
