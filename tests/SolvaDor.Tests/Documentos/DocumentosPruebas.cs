@@ -286,6 +286,24 @@ public class DocumentosPruebas
         Assert.DoesNotContain(_repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor), c => c.Numero == albaran.Numero);
     }
 
+    /// <summary>DOC-01: un pedido servido con dos albaranes; borrar uno le quita al pedido solo lo que sirvió ese.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void BorrarUnoDeLosDosAlbaranesDeUnPedido_DejaServidoLoDelOtro()
+    {
+        var (_, pedido) = Crear(DocumentoConfig.PedidoProveedor, Proveedor, 5);
+        var linea = Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoProveedor, pedido));
+        linea.Cantidad = "2";
+        int primero = _repo.CrearAlbaranClienteDesdePedido(pedido, [linea], esProveedor: true);
+        linea.Cantidad = "3";
+        _repo.CrearAlbaranClienteDesdePedido(pedido, [linea], esProveedor: true);
+        var albaran = _repo.ObtenerCabecerasDeCliente(DocumentoConfig.AlbaranProveedor, Proveedor).Single(c => c.Numero == primero);
+
+        _repo.EliminarDocumento(DocumentoConfig.AlbaranProveedor, albaran, _repo.ObtenerLineas(DocumentoConfig.AlbaranProveedor, albaran));
+
+        var servida = Assert.Single(_repo.ObtenerLineas(DocumentoConfig.PedidoProveedor, pedido)).CantidadServida;
+        Assert.Equal(3m, decimal.Parse(servida, System.Globalization.CultureInfo.CurrentCulture));
+    }
+
     /// <summary>COM-06: la factura directa de proveedor se guarda por tramos de IVA.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void FacturaDirectaDeProveedor_SeGuardaPorTramosDeIva()
