@@ -215,7 +215,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         _panelAccion.Children.Add(sugerenciasTexto);
         _panelAccion.Children.Add(sugerenciasPanel);
         // Las sugerencias de tercero por importe (y su búsqueda de recibos al elegir una).
-        var sugerencias = new bnk { radioCliente = radioCliente, lookupTercero = lookupTercero, sugerenciasPanel = sugerenciasPanel, sugerenciasTexto = sugerenciasTexto, ventana = this, importeMovimiento = importeMovimiento, fila = fila };
+        var sugerencias = new BuscarFacturaContexto { radioCliente = radioCliente, lookupTercero = lookupTercero, sugerenciasPanel = sugerenciasPanel, sugerenciasTexto = sugerenciasTexto, ventana = this, importeMovimiento = importeMovimiento, fila = fila };
 
         // Changing the third-party type clears the chosen code and reloads the suggestions. It
         // also empties the receipt grid, so a receipt belonging to the other kind of party can't

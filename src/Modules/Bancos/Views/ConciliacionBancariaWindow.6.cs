@@ -460,12 +460,12 @@ public sealed partial class ConciliacionBancariaWindow : Window
 
     private void DividirEnPartes(MovimientoFila fila, List<(TextBox Importe, TextBox Asunto, LookupBox SubCuenta)> partes, decimal importeTotal)
     {
-        var reparto = new bmx
+        var reparto = new DividirContexto
         {
             partes = partes,
             boton = _panelAccion.Children.OfType<Button>().Last(),
             importeTotal = importeTotal,
-            qnw = this,
+            ventana = this,
             esClientePorDefecto = fila.Mov.Importe >= 0,
             fila = fila
         };

@@ -12,12 +12,12 @@ namespace SolvaDor.Modules.Bancos.Views;
 
 public sealed partial class ConciliacionBancariaWindow : Window
 {
-    private sealed partial class bmx
+    private sealed partial class DividirContexto
     {
         public List<(TextBox Importe, TextBox Asunto, LookupBox SubCuenta)> partes = null!;
         public Button boton = null!;
         public decimal importeTotal;
-        public ConciliacionBancariaWindow qnw = null!;
+        public ConciliacionBancariaWindow ventana = null!;
         public bool esClientePorDefecto;
         public MovimientoFila fila = null!;
         internal void DividirClick(object a, global::Avalonia.Interactivity.RoutedEventArgs b)
@@ -33,7 +33,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 if (importeParte <= 0m)
                 {
                     TrazaConciliacion($"Dividir: SALE -- importe parseado no es válido (texto='{importeBox.Text}' -> importe={importeParte}).");
-                    qnw.Status(LanguageService.T("Bancos.Conciliacion.DividirImporteInvalido", "Cada pago necesita un importe mayor que cero."), true);
+                    ventana.Status(LanguageService.T("Bancos.Conciliacion.DividirImporteInvalido", "Cada pago necesita un importe mayor que cero."), true);
                     return;
                 }
                 partesDialogo.Add(new ParteDivisionMovimiento
@@ -51,7 +51,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             if (Math.Abs(sumaPartes - importeTotal) > 0.01m)
             {
                 TrazaConciliacion($"Dividir: SALE -- la suma de las partes no coincide con el importe total.");
-                qnw.Status(string.Format(LanguageService.T("Bancos.Conciliacion.DividirNoCuadra", "La suma de los pagos ({0:N2}) no coincide con el importe del movimiento ({1:N2}) -- ajusta los importes antes de dividir."), sumaPartes, importeTotal), true);
+                ventana.Status(string.Format(LanguageService.T("Bancos.Conciliacion.DividirNoCuadra", "La suma de los pagos ({0:N2}) no coincide con el importe del movimiento ({1:N2}) -- ajusta los importes antes de dividir."), sumaPartes, importeTotal), true);
                 return;
             }
             boton.IsEnabled = false;
@@ -61,36 +61,36 @@ public sealed partial class ConciliacionBancariaWindow : Window
                 // obligatoria -- sin ella no se sabe a qué cuenta corresponde la línea del banco.
                 var pagosConCuenta = partesDialogo.Count(x => x.TieneSubcuenta);
                 TrazaConciliacion($"Dividir: llamando a DividirMovimiento. CodMovimiento={fila.Mov.CodMovimiento}, Estado actual={fila.Mov.Estado}, MovimientoOrigen={fila.Mov.MovimientoOrigen}, pagosConSubcuenta={pagosConCuenta}.");
-                var cuentaBancoDividir = qnw.ObtenerCuentaTrabajo();
+                var cuentaBancoDividir = ventana.ObtenerCuentaTrabajo();
                 // The button was disabled just before this check, so this early return has to
                 // re-enable it itself; the finally-less try only re-enables it on an exception.
                 if (pagosConCuenta > 0 && cuentaBancoDividir is null)
                 {
                     TrazaConciliacion("Dividir: SALE -- hay pagos con subcuenta pero no hay cuenta bancaria seleccionada.");
                     boton.IsEnabled = true;
-                    qnw.Status(LanguageService.T("Bancos.Conciliacion.SeleccionaCuentaBanco", "Selecciona primero la cuenta bancaria, arriba."), true);
+                    ventana.Status(LanguageService.T("Bancos.Conciliacion.SeleccionaCuentaBanco", "Selecciona primero la cuenta bancaria, arriba."), true);
                     return;
                 }
                 // The quick cost-centre lookup is passed only when it holds a code; blank or
                 // whitespace becomes null so no empty code reaches the repository.
-                var codAsiento = qnw._repository.DividirMovimiento(fila.Mov, partesDialogo, cuentaBancoDividir?.CodCuentaBanco,
-                    string.IsNullOrWhiteSpace(qnw._lookupCentroCosteRapido.Code) ? null : qnw._lookupCentroCosteRapido.Code);
+                var codAsiento = ventana._repository.DividirMovimiento(fila.Mov, partesDialogo, cuentaBancoDividir?.CodCuentaBanco,
+                    string.IsNullOrWhiteSpace(ventana._lookupCentroCosteRapido.Code) ? null : ventana._lookupCentroCosteRapido.Code);
                 TrazaConciliacion($"Dividir: DividirMovimiento OK (asiento={codAsiento}). Llamando a CargarMovimientos().");
                 // Reloading after the split replaces the current rows, so the button is left
                 // disabled on success and the old row is not reused.
-                qnw.CargarMovimientos();
+                ventana.CargarMovimientos();
                 TrazaConciliacion("Dividir: CargarMovimientos() OK. FIN sin errores.");
                 // Parts without a subaccount are not posted; e.g. 3 parts with 1 subaccount
                 // reports 1 posted in the entry and 2 still to identify.
                 var pagosPendientesIdentificar = partesDialogo.Count - pagosConCuenta;
-                qnw.Status(pagosConCuenta == 0
+                ventana.Status(pagosConCuenta == 0
                     ? string.Format(LanguageService.T("Bancos.Conciliacion.DividirOk", "Movimiento dividido en {0} pagos."), partesDialogo.Count)
                     : string.Format(LanguageService.T("Bancos.Conciliacion.DividirOkConSubcuenta", "{0} pagos contabilizados en el asiento {1}; {2} quedan pendientes de identificar."), pagosConCuenta, codAsiento, pagosPendientesIdentificar), false);
             }
             catch (Exception exDividir)
             {
                 TrazaConciliacion($"Dividir: EXCEPCIÓN al dividir: {exDividir.GetType().Name}: {exDividir.Message}"); boton.IsEnabled = true;
-                qnw.Status(exDividir.Message, true);
+                ventana.Status(exDividir.Message, true);
             }
         }
     }
@@ -186,7 +186,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             ventana.EjecutarConciliarConPropuesta(fila);
         }
     }
-    private sealed partial class bnk
+    private sealed partial class BuscarFacturaContexto
     {
         public RadioButton radioCliente;
         public LookupBox lookupTercero;
