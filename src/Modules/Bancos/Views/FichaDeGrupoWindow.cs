@@ -111,37 +111,37 @@ public sealed class FichaDeGrupoWindow : Window
 	{
 		// The blank first entry stands for the root. Blank codes are dropped so that there is no
 		// second blank entry. Duplicate codes are kept.
-		var postura = new List<string> { "" };
-		postura.AddRange(
+		var padres = new List<string> { "" };
+		padres.AddRange(
 			_grupos
 				.Select(g => (g.CodGrupo ?? "").Trim())
 				.Where(c => c.Length > 0)
 				.OrderBy(c => c, StringComparer.OrdinalIgnoreCase));
 
-		_cmbPadre.ItemsSource = postura;
+		_cmbPadre.ItemsSource = padres;
 	}
 
 	private void Avisar()
 	{
 		// Unlike Aceptar, this passes the untrimmed code and a selection that may be null.
-		var agotado = ReglasMaestroDeCentros.SePuedeColgarDe(
+		var comprobacion = ReglasMaestroDeCentros.SePuedeColgarDe(
 			_txtCodigo.Text, _cmbPadre.SelectedItem as string, _grupos);
 
-		_aviso.Text = agotado.SePuede ? string.Empty : agotado.Motivo;
+		_aviso.Text = comprobacion.SePuede ? string.Empty : comprobacion.Motivo;
 	}
 
 	private void Aceptar()
 	{
-		var postura = _txtCodigo.Text?.Trim() ?? string.Empty;
-		var anterior = (_cmbPadre.SelectedItem as string ?? string.Empty).Trim();
+		var codigo = _txtCodigo.Text?.Trim() ?? string.Empty;
+		var padre = (_cmbPadre.SelectedItem as string ?? string.Empty).Trim();
 
 		// The parent is checked again here because Avisar only runs when the parent changes, so a
 		// code edited afterwards has not been checked yet. Both values are trimmed first, so " A "
 		// and "A" count as the same code.
-		var agotado = ReglasMaestroDeCentros.SePuedeColgarDe(postura, anterior, _grupos);
-		if (!agotado.SePuede)
+		var comprobacion = ReglasMaestroDeCentros.SePuedeColgarDe(codigo, padre, _grupos);
+		if (!comprobacion.SePuede)
 		{
-			_aviso.Text = agotado.Motivo;
+			_aviso.Text = comprobacion.Motivo;
 			return;
 		}
 
@@ -156,9 +156,9 @@ public sealed class FichaDeGrupoWindow : Window
 				CodEje = (_original?.CodEje ?? "").Trim().Length > 0
 					? _original.CodEje
 					: _eje,
-				CodGrupo = postura,
+				CodGrupo = codigo,
 				Nombre = _txtNombre.Text?.Trim() ?? string.Empty,
-				GrupoPadre = anterior,
+				GrupoPadre = padre,
 				Orden = (int)_numOrden.Value.GetValueOrDefault()
 			});
 
