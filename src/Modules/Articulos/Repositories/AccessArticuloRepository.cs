@@ -50,7 +50,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
         }
 
         // ============================================================
-        //  V485: COSTES Y VENTAS CALCULADOS DESDE LAS COMPRAS Y LAS VENTAS REALES.
+        //  COSTES Y VENTAS CALCULADOS DESDE LAS COMPRAS Y LAS VENTAS REALES.
         //  Dos consultas que cuelgan las líneas de su albarán; las reglas están
         //  en ReglasValorDeStock.
         // ============================================================
@@ -511,7 +511,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
             log.AppendLine($"CodArticuloOriginal: {codArticuloOriginal}");
             log.AppendLine($"CodArticuloProveedor recibido: '{codArticuloProveedor}'");
 
-            // V442: acumula los campos cuyo valor cambió realmente en este Guardar, para
+            // Acumula los campos cuyo valor cambió realmente en este Guardar, para
             // registrarlos en vitácora una sola vez al final. El registro es informativo:
             // un fallo no deshace el guardado del artículo.
             string cambiosDetectados = "";
@@ -561,14 +561,14 @@ namespace SolvaDor.Modules.Articulos.Repositories
                         log.AppendLine("Campos Access: " + string.Join(", ", campos.OrderBy(c => c)));
                         log.AppendLine($"Campo SuReferencia resuelto: {campoSuReferencia ?? "NO ENCONTRADO"}");
 
-                        // [V148] Diagnóstico del campo Imagen en el log
+                        // Diagnóstico del campo Imagen en el log
                         bool tieneCampoImagen = campos.Any(c =>
                             c.Equals("Imagen", StringComparison.OrdinalIgnoreCase) ||
                             c.Equals("ImagenArchivo", StringComparison.OrdinalIgnoreCase));
                         log.AppendLine($"[IMAGEN V148] ¿La tabla tiene un campo 'Imagen' o 'ImagenArchivo'?: {tieneCampoImagen}");
                         log.AppendLine($"[IMAGEN V148] Valor recibido para imagenArchivo: '{imagenArchivo}'");
 
-                        // V390: foto del registro ANTES de tocarlo, para comparar después y
+                        // Foto del registro ANTES de tocarlo, para comparar después y
                         // grabar la vitácora solo si algún valor cambia de verdad.
                         Dictionary<string, string?> valoresAntes =
                             new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
@@ -690,7 +690,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "DescripcionAmpliada" }, descripcionAmpliada, campoSuReferencia);
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "Imagen", "ImagenArchivo" }, imagenArchivo, campoSuReferencia);
 
-                        // [V148] Diagnóstico de si se ha añadido Imagen al SET
+                        // Diagnóstico de si se ha añadido Imagen al SET
                         log.AppendLine($"[IMAGEN V148] ¿Se ha añadido 'Imagen'/'ImagenArchivo' a la lista de campos a actualizar?: {camposActualizados.Any(c => c.Equals("Imagen", StringComparison.OrdinalIgnoreCase) || c.Equals("ImagenArchivo", StringComparison.OrdinalIgnoreCase))}");
 
                         AddSetTextIfExists(campos, sets, values, camposActualizados, new[] { "Entrada" }, entrada, campoSuReferencia);
@@ -728,7 +728,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                             }
                         }
 
-                        // V390: relectura de Su referencia en LA MISMA transacción, para dejar en el
+                        // Relectura de Su referencia en LA MISMA transacción, para dejar en el
                         // log el valor que ha quedado grabado.
                         string? valorSuRefAccessActual = null;
 
@@ -748,7 +748,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
                             }
                         }
 
-                        // V390/V442: se decide si guardar UNA vitácora unificada comparando el valor
+                        // Se decide si guardar UNA vitácora unificada comparando el valor
                         // anterior con el nuevo.
                         List<string> cambiosAccion = new List<string>();
 
@@ -831,7 +831,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
             if (string.IsNullOrWhiteSpace(valor)) return "";
             string normalizado = valor.Trim();
 
-            // V390: los valores numéricos se comparan como número, sin ceros finales
+            // Los valores numéricos se comparan como número, sin ceros finales
             // (p. ej. "3" y "3.0000").
             if (decimal.TryParse(normalizado,
                 System.Globalization.NumberStyles.Any,
