@@ -13,22 +13,22 @@ namespace SolvaDor.Modules.Clientes.Views
 {
     public partial class ClientesWindow : Window
     {
-        private void nmk(object? sender, KeyEventArgs e)
+        private void AtajoComaCodigoCliente_KeyDown(object? sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
                 AplicarAtajoComaCodigoCliente();
         }
 
-        private bool nml() => DataContext is ClientesViewModel vm && vm.IsEnEdicion;
+        private bool EstaEnEdicion() => DataContext is ClientesViewModel vm && vm.IsEnEdicion;
 
-        private void nmm(object? sender, FocusChangedEventArgs e)
+        private void ResolverDireccionEnvio_FocusChanged(object? sender, FocusChangedEventArgs e)
         {
             if (DataContext is ClientesViewModel vm && vm.IsEnEdicion)
                 vm.ResolverDireccionEnvio();
         }
         // ── Retroceder documentos ──────────────────────
 
-        private async void nmn(object? sender, RoutedEventArgs e)
+        private async void RetrocederPedidoAPresupuesto_Click(object? sender, RoutedEventArgs e)
         {
             // The confirmation text warns that the rollback adjusts the sales forecast and cannot
             // be undone; the view model call is made through the shared helper.
@@ -38,7 +38,7 @@ namespace SolvaDor.Modules.Clientes.Views
                 () => ((ClientesViewModel)DataContext!).RetrocederPedidoAPresupuesto());
         }
 
-        private async void nmp(object? sender, RoutedEventArgs e)
+        private async void RetrocederAlbaranAPedido_Click(object? sender, RoutedEventArgs e)
         {
             // Rolling a delivery note back adjusts stock and leaves the source order pending
             // again, so it goes through the same confirmation helper.
@@ -48,15 +48,15 @@ namespace SolvaDor.Modules.Clientes.Views
                 () => ((ClientesViewModel)DataContext!).RetrocederAlbaranAPedido());
         }
 
-        private void nmr(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.PresupuestoCliente);
-        private void nms(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.PedidoCliente);
-        private void nmt(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.AlbaranCliente);
+        private void NuevoPresupuesto_Click(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.PresupuestoCliente);
+        private void NuevoPedido_Click(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.PedidoCliente);
+        private void NuevoAlbaran_Click(object? sender, RoutedEventArgs e) => AbrirNuevoDocumentoDeCliente(DocumentoConfig.AlbaranCliente);
         /// <summary>
         /// Posted at background priority so the reload runs after the pointer press has been fully
         /// processed, reusing whichever price filter was last chosen.
         /// </summary>
-        private void nmw(object? sender, PointerPressedEventArgs e) => Dispatcher.UIThread.Post(() => CargarPreciosRuntime(_preciosFiltroActual), DispatcherPriority.Background);
-        private void nmy(object? sender, RoutedEventArgs e)
+        private void TabPrecios_PointerPressed(object? sender, PointerPressedEventArgs e) => Dispatcher.UIThread.Post(() => CargarPreciosRuntime(_preciosFiltroActual), DispatcherPriority.Background);
+        private void PreciosDelCliente_Click(object? sender, RoutedEventArgs e)
         {
             // The filter is stored before loading so later refreshes (tab press, refresh button,
             // client change) reapply the same choice; null means no filter.
@@ -64,24 +64,24 @@ namespace SolvaDor.Modules.Clientes.Views
             CargarPreciosRuntime(false);
         }
 
-        private void nmz(object? sender, RoutedEventArgs e)
+        private void PreciosDelGrupo_Click(object? sender, RoutedEventArgs e)
         {
             _preciosFiltroActual = true;
             CargarPreciosRuntime(true);
         }
 
-        private void nna(object? sender, RoutedEventArgs e)
+        private void PreciosTodos_Click(object? sender, RoutedEventArgs e)
         {
             _preciosFiltroActual = null;
             CargarPreciosRuntime(null);
         }
 
-        private void nnb(object? sender, RoutedEventArgs e) => AbrirTarifaRuntime(false);
-        private void nnc(object? sender, RoutedEventArgs e) => AbrirTarifaRuntime(true);
-        private void nnd(object? sender, RoutedEventArgs e) => CargarPreciosRuntime(_preciosFiltroActual);
-        private void nne(object? sender, Avalonia.Input.TappedEventArgs e) => AbrirTarifaRuntime(false);
+        private void AbrirTarifa_Click(object? sender, RoutedEventArgs e) => AbrirTarifaRuntime(false);
+        private void NuevaTarifa_Click(object? sender, RoutedEventArgs e) => AbrirTarifaRuntime(true);
+        private void RefrescarPrecios_Click(object? sender, RoutedEventArgs e) => CargarPreciosRuntime(_preciosFiltroActual);
+        private void PreciosGrid_DoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e) => AbrirTarifaRuntime(false);
 
-        private void nng()
+        private void RefrescarPreciosSiCambiaCliente()
         {
             // The first call only initializes the price grid; the client comparison and reload
             // happen on later calls.
@@ -106,28 +106,28 @@ namespace SolvaDor.Modules.Clientes.Views
                 CargarPreciosRuntime(_preciosFiltroActual);
         }
 
-        private void nnh()
+        private void InicializarPrecios()
         {
             InicializarPreciosRuntime();
         }
 
         // ── CRM ────────────────────────────────────────────────────────────────
 
-        private void nnj(object? sender, RoutedEventArgs e) => AbrirCrmWindow(true);
+        private void NuevaIncidenciaCrm_Click(object? sender, RoutedEventArgs e) => AbrirCrmWindow(true);
 
-        private void nnk(object? sender, RoutedEventArgs e) => AbrirCrmWindow(false);
-        private void nnl(object? sender, TappedEventArgs e) => AbrirCrmWindow(false);
+        private void AbrirCrm_Click(object? sender, RoutedEventArgs e) => AbrirCrmWindow(false);
+        private void CrmGrid_DoubleTapped(object? sender, TappedEventArgs e) => AbrirCrmWindow(false);
         /// <summary>
         /// Posted at background priority so the CRM data loads after the input event completes.
         /// </summary>
-        private void nnm(object? sender, PointerPressedEventArgs e) => Dispatcher.UIThread.Post(CargarCrmRuntime, DispatcherPriority.Background);
-        private void nnn(object? sender, FocusChangedEventArgs e) => Dispatcher.UIThread.Post(CargarCrmRuntime, DispatcherPriority.Background);
+        private void TabCrm_PointerPressed(object? sender, PointerPressedEventArgs e) => Dispatcher.UIThread.Post(CargarCrmRuntime, DispatcherPriority.Background);
+        private void TabCrm_GotFocus(object? sender, FocusChangedEventArgs e) => Dispatcher.UIThread.Post(CargarCrmRuntime, DispatcherPriority.Background);
 
-        private async void nno(object? sender, RoutedEventArgs e) => await NuevaOportunidadDelCliente();
-        private async void nnp(object? sender, RoutedEventArgs e) => await AbrirOportunidadEnElCrm();
-        private async void nnq(object? sender, Avalonia.Input.TappedEventArgs e) => await AbrirOportunidadEnElCrm();
+        private async void NuevaOportunidad_Click(object? sender, RoutedEventArgs e) => await NuevaOportunidadDelCliente();
+        private async void AbrirOportunidad_Click(object? sender, RoutedEventArgs e) => await AbrirOportunidadEnElCrm();
+        private async void OportunidadesGrid_DoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e) => await AbrirOportunidadEnElCrm();
 
-        private void nnr(object? sender, SelectionChangedEventArgs e)
+        private void OportunidadesGrid_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             // The open button is enabled only while the selected row is an opportunity from the
             // listing; an empty selection disables it.
@@ -135,9 +135,9 @@ namespace SolvaDor.Modules.Clientes.Views
                 _crmBtnAbrirOportunidad.IsEnabled = _crmRejillaOportunidades?.SelectedItem is OportunidadDelListado;
         }
 
-        private void nnv(object? sender, RoutedEventArgs e) => ProgramarEntradaNuevoCliente();
+        private void NuevoCliente_Click(object? sender, RoutedEventArgs e) => ProgramarEntradaNuevoCliente();
 
-        private void nnu(object? sender, PropertyChangedEventArgs args)
+        private void ClientesViewModel_DocumentosPropertyChanged(object? sender, PropertyChangedEventArgs args)
         {
             var propiedad = args.PropertyName ?? string.Empty;
 

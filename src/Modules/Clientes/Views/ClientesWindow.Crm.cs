@@ -40,14 +40,14 @@ public partial class ClientesWindow : Window
             tabs.Items.Add(tab);
         }
         EliminarTabsCrmDuplicadas(tabs, tab);
-        tab.PointerPressed += nnm;
-        tab.GotFocus += nnn;
+        tab.PointerPressed += TabCrm_PointerPressed;
+        tab.GotFocus += TabCrm_GotFocus;
 
         var barra = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 8, 0, 6) };
         var nueva = new Button { Content = TCrm("Crm.Ficha.NuevaIncidencia", "Nueva incidencia") };
-        nueva.Click += nnj;
+        nueva.Click += NuevaIncidenciaCrm_Click;
         var abrir = new Button { Content = TCrm("Crm.Ficha.Incidencias", "Incidencias") };
-        abrir.Click += nnk;
+        abrir.Click += AbrirCrm_Click;
         barra.Children.Add(nueva);
         barra.Children.Add(abrir);
 
@@ -65,7 +65,7 @@ public partial class ClientesWindow : Window
         _crmGrid.Columns.Add(CrmCol(TCrm("Crm.Campo.Asunto", "Asunto"), "Asunto", 260));
         _crmGrid.Columns.Add(CrmCol(TCrm("Crm.Campo.Realiza", "Realiza"), "Realiza", 110));
         _crmGrid.Columns.Add(CrmCol(TCrm("Crm.Campo.Estado", "Estado"), "EstadoDescripcion", 110));
-        _crmGrid.DoubleTapped += nnl;
+        _crmGrid.DoubleTapped += CrmGrid_DoubleTapped;
 
         var incidencias = new DockPanel();
         DockPanel.SetDock(barra, Dock.Top);

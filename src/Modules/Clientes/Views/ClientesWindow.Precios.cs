@@ -47,7 +47,7 @@ namespace SolvaDor.Modules.Clientes.Views
         private void PreciosVm_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName is "CodigoCliente" or "CodGrupo")
-                Avalonia.Threading.Dispatcher.UIThread.Post(nng, Avalonia.Threading.DispatcherPriority.Background);
+                Avalonia.Threading.Dispatcher.UIThread.Post(RefrescarPreciosSiCambiaCliente, Avalonia.Threading.DispatcherPriority.Background);
         }
 
         // false: los del cliente; true: los de su grupo; null: todos.
