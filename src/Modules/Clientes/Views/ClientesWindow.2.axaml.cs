@@ -44,7 +44,7 @@ public partial class ClientesWindow : Window
             {
                 var doc = seleccionados[0];
 
-                EscribirLogRetrocederV118($"TraspasarPedidosSeleccionadosAAlbaranAsync: doc.CodCliente={doc.CodCliente}, doc.Tipo={doc.Tipo}, doc.Numero='{doc.Numero}', doc.Seccion='{doc.Seccion}'");
+                EscribirLogRetroceder($"TraspasarPedidosSeleccionadosAAlbaranAsync: doc.CodCliente={doc.CodCliente}, doc.Tipo={doc.Tipo}, doc.Numero='{doc.Numero}', doc.Seccion='{doc.Seccion}'");
 
                 var pedido = new DocumentoCabecera
                 {
@@ -55,7 +55,7 @@ public partial class ClientesWindow : Window
                     Fecha = doc.Fecha?.ToString("dd/MM/yyyy") ?? ""
                 };
 
-                EscribirLogRetrocederV118($"    pedido construido: Numero={pedido.Numero}, CodCliente={pedido.CodCliente}, Seccion={pedido.Seccion}");
+                EscribirLogRetroceder($"    pedido construido: Numero={pedido.Numero}, CodCliente={pedido.CodCliente}, Seccion={pedido.Seccion}");
 
                 // El cliente del documento se toma del pedido de origen.
                 var motivo = AccessDocumentoRepository.PorQueNoSePuedeCrear(DocumentoConfig.AlbaranCliente, pedido.CodCliente);
@@ -94,7 +94,7 @@ public partial class ClientesWindow : Window
                     pedido,
                     aceptadoSrv.Select(ConvertirLineaConCantidad).ToList());
 
-                EscribirLogRetrocederV118($"    Tras crear albarán: numeroAlbaran={nuevoAlbaranSrv}, pedido.Numero (después de la llamada)={pedido.Numero}");
+                EscribirLogRetroceder($"    Tras crear albarán: numeroAlbaran={nuevoAlbaranSrv}, pedido.Numero (después de la llamada)={pedido.Numero}");
 
                 await MostrarAvisoAsync("Albarán generado", $"Se ha generado el albarán: {nuevoAlbaranSrv}");
                 return;
@@ -193,7 +193,7 @@ public partial class ClientesWindow : Window
     }
 
     /// <summary>Traza de diagnóstico en un fichero junto al ejecutable.</summary>
-    private static void EscribirLogRetrocederV118(string texto)
+    private static void EscribirLogRetroceder(string texto)
     {
         // Logging must never break the caller, so any I/O error is swallowed.
         try

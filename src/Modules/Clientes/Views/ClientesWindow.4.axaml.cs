@@ -45,7 +45,7 @@ namespace SolvaDor.Modules.Clientes.Views
         static ClientesWindow()
         {
             DataGrid.DoubleTappedEvent.AddClassHandler<DataGrid>(
-                OnAnyClientesDocumentosDataGridDoubleTappedV6,
+                OnAnyClientesDocumentosDataGridDoubleTapped,
                 Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble,
                 handledEventsToo: false);
         }
@@ -54,21 +54,21 @@ namespace SolvaDor.Modules.Clientes.Views
         /// Only the customer documents grid of a ClientesViewModel opens a document here. Any
         /// exception is swallowed, so a document that cannot be opened leaves the grid usable.
         /// </summary>
-        private static void OnAnyClientesDocumentosDataGridDoubleTappedV6(DataGrid grid, TappedEventArgs e)
+        private static void OnAnyClientesDocumentosDataGridDoubleTapped(DataGrid grid, TappedEventArgs e)
         {
             try
             {
                 if (grid.DataContext is not ClientesViewModel vm)
                     return;
 
-                if (!ItemsSourceEsDocumentosClienteV6(grid.ItemsSource, vm.DocumentosCliente))
+                if (!ItemsSourceEsDocumentosCliente(grid.ItemsSource, vm.DocumentosCliente))
                     return;
 
                 var documento = vm.DocumentoClienteSeleccionado;
                 if (documento is null)
                     return;
 
-                AbrirDocumentoClienteDesdeGridV6(documento, vm);
+                AbrirDocumentoClienteDesdeGrid(documento, vm);
                 // Marking the event handled stops it bubbling to outer grids, which would
                 // otherwise run this same class handler a second time.
                 e.Handled = true;
@@ -83,7 +83,7 @@ namespace SolvaDor.Modules.Clientes.Views
         /// The match is by reference only. A copied, filtered or wrapped collection with the same
         /// items does not count, so the grid must be bound directly to DocumentosCliente.
         /// </summary>
-        private static bool ItemsSourceEsDocumentosClienteV6(object? gridItemsSource, object? documentosCliente)
+        private static bool ItemsSourceEsDocumentosCliente(object? gridItemsSource, object? documentosCliente)
         {
             if (ReferenceEquals(gridItemsSource, documentosCliente))
                 return true;
@@ -94,10 +94,10 @@ namespace SolvaDor.Modules.Clientes.Views
             return false;
         }
 
-        private static void AbrirDocumentoClienteDesdeGridV6(ClienteDocumentoResumen documento, ClientesViewModel vmOrigen)
+        private static void AbrirDocumentoClienteDesdeGrid(ClienteDocumentoResumen documento, ClientesViewModel vmOrigen)
         {
             // Example: " Albarán " becomes "Albaran", which is the form the switch below expects.
-            var tipoNormalizado = NormalizarTipoDocumentoClienteV6(documento.Tipo ?? string.Empty);
+            var tipoNormalizado = NormalizarTipoDocumentoCliente(documento.Tipo ?? string.Empty);
             var seccion = documento.Seccion ?? string.Empty;
             var numero = documento.Numero ?? string.Empty;
             var codCliente = documento.CodCliente ?? string.Empty;
@@ -138,7 +138,7 @@ namespace SolvaDor.Modules.Clientes.Views
         /// Only á/Á are folded and surrounding spaces trimmed. Other accents and letter case are
         /// left as they are, so "factura" maps to no configuration.
         /// </summary>
-        private static string NormalizarTipoDocumentoClienteV6(string tipo)
+        private static string NormalizarTipoDocumentoCliente(string tipo)
         {
             var t = (tipo ?? string.Empty).Trim();
             return t
