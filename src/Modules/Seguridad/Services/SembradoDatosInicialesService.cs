@@ -197,14 +197,13 @@ namespace SolvaDor.Modules.Seguridad.Services
                 // Configuracion and Defecto are each seeded as a single row whose columns are the
                 // dictionary keys.
                 DatosInicialesEmpresa.ValoresDeConfiguracion()
-                    .Select(v => new { v.Key, v.Value })
-                    .Select(v => ((string)v.Key, v.Value))
+                    .Select(v => (v.Key, v.Value))
                     .ToList()
             });
 
             SembrarTabla(cn, tablas, resultado, "Defecto", () => new List<List<(string Columna, object? Valor)>>
             {
-                DatosInicialesEmpresa.ValoresPorDefecto(anoDelEjercicio).Select(v => ((string)v.Key, v.Value)).ToList()
+                DatosInicialesEmpresa.ValoresPorDefecto(anoDelEjercicio).Select(v => (v.Key, v.Value)).ToList()
             });
 
             SembrarCodigosPostales(cn, tablas, resultado);
