@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SolvaDor.Modules.Correo.Models;
 using SolvaDor.Modules.Correo.Repositories;
+using SolvaDor.Modules.Correo.Services;
 using SolvaDor.Shared.Services;
 
 namespace SolvaDor.Modules.Correo.ViewModels;
@@ -49,7 +50,7 @@ public partial class CuentaCorreoUsuarioViewModel : ObservableObject
 
             SmtpServer = s.SmtpServer ?? "";
             // A missing port shows as 587, the same default used when saving.
-            PuertoSmtp = (s.PuertoSmtp ?? 587).ToString();
+            PuertoSmtp = (s.PuertoSmtp ?? ResolverCuentaCorreoService.PuertoPorDefecto).ToString();
             Ssl = s.Ssl;
             DeNombre = s.DeNombre ?? "";
             DeEmail = s.DeEmail ?? "";
@@ -89,7 +90,7 @@ public partial class CuentaCorreoUsuarioViewModel : ObservableObject
             {
                 CodUsuario = _codUsuario,
                 SmtpServer = SmtpServer.Trim(),
-                PuertoSmtp = int.TryParse(PuertoSmtp, out var p) ? p : 587,
+                PuertoSmtp = int.TryParse(PuertoSmtp, out var p) ? p : ResolverCuentaCorreoService.PuertoPorDefecto,
                 Ssl = Ssl,
                 DeNombre = DeNombre.Trim(),
                 DeEmail = DeEmail.Trim(),
