@@ -1,6 +1,3 @@
-// Estas pruebas esperan a que entren en la compilación AccessDocumentoRepository (.cs, .16,
-// .ContabilizacionArticulos) y DocumentoImpresionLegacyService (parte Documentos): sin ellos no compila
-// AccessAnaliticaRepository.6 ni, tras él, los repositorios y ventanas de Contabilidad. Entonces se quita el #if.
 using SolvaDor.Modules.Contabilidad.Models;
 using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Modules.Contabilidad.ViewModels;

@@ -134,7 +134,7 @@ public sealed partial class AccessAnaliticaRepository
     }
 
     // ------------------------------------------------------------------
-    // Consulta por eje y centro (HU-185)
+    // Consulta por eje y centro
     // ------------------------------------------------------------------
 
     /// <summary>
@@ -430,7 +430,7 @@ public sealed partial class AccessAnaliticaRepository
     }
 
     // ------------------------------------------------------------------
-    // Maestro de centros de coste (HU-286)
+    // Maestro de centros de coste
     // ------------------------------------------------------------------
 
     /// <summary>
