@@ -230,7 +230,7 @@ public sealed partial class AccessAnaliticaRepository
     }
 
     // Las columnas que se añadieron después a los repartos periódicos, para las bases que ya tenían la tabla.
-    private static void AsegurarLasColumnasDelP5(DbConnection connection)
+    private static void AsegurarLasColumnasNuevasDeLosRepartos(DbConnection connection)
     {
         if (!ExisteTabla(connection, TablaRepartos)) return;
 

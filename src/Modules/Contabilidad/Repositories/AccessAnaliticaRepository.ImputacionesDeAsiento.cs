@@ -326,18 +326,18 @@ public sealed partial class AccessAnaliticaRepository
 
         // Old rows are read before the delete only when history is wanted; without it the delete
         // runs without reading them first.
-        List<(int Apunte, ImputacionAnalitica Imputacion)> loQueTeniaUnaParseVez = conHistorial ? LasQueTieneUnAsiento(cn, tx, cabecera) : new();
+        List<(int Apunte, ImputacionAnalitica Imputacion)> loQueTenia = conHistorial ? LasQueTieneUnAsiento(cn, tx, cabecera) : new();
 
         EjecutarEn(cn, tx,
             $"DELETE FROM {C(TablaImputaciones)} WHERE {C(ColumnaFechaAsiento)} = ? " +
             $"AND {C("Asiento")} = ? AND {C("Seccion")} = ?",
             new List<object?> { cabecera.FechaAsiento.Date, cabecera.Asiento, LaSeccionComoNumero(cabecera.Seccion) });
 
-        if (loQueTeniaUnaParseVez.Count > 0)
+        if (loQueTenia.Count > 0)
         {
             int seccion = LaSeccionComoNumero(cabecera.Seccion);
             DejarEnElHistorialLoQueHaCambiado(cn, tx,
-                loQueTeniaUnaParseVez.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccion, x.Apunte), x.Imputacion)),
+                loQueTenia.Select(x => (ClaveDeUnApunte.De(cabecera.FechaAsiento, cabecera.Asiento, seccion, x.Apunte), x.Imputacion)),
                 Array.Empty<(ClaveDeUnApunte Clave, ImputacionAnalitica Imputacion)>(),
                 PorQueCambioLaAnalitica.AsientoBorrado);
         }

@@ -87,7 +87,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
             AsegurarTablaDeReglas(connection);
             AsegurarTablaDeDestinosDeReglas(connection);
             AsegurarTablasDeRepartos(connection);
-            AsegurarLasColumnasDelP5(connection);
+            AsegurarLasColumnasNuevasDeLosRepartos(connection);
             AsegurarLaColumnaDelComunDelReparto(connection);
             AsegurarTablaDeConfig(connection);
             AsegurarTablaDePresupuestos(connection);

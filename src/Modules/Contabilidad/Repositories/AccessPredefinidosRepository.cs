@@ -81,9 +81,9 @@ public sealed class AccessPredefinidosRepository
             string lineaT = ResolverTabla(cn, "PredefApu");
             if (nuevo != viejo && !string.IsNullOrWhiteSpace(lineaT))
             {
-                string cogL = ResolverCampo(ObtenerCampos(cn, lineaT), "CodPredef");
+                string codL = ResolverCampo(ObtenerCampos(cn, lineaT), "CodPredef");
                 using var ul = cn.CreateCommand();
-                ul.CommandText = $"UPDATE {C(lineaT)} SET {C(cogL)}={DbEngineHelper.Placeholder(1)} WHERE {C(cogL)} = {DbEngineHelper.Placeholder(2)}";
+                ul.CommandText = $"UPDATE {C(lineaT)} SET {C(codL)}={DbEngineHelper.Placeholder(1)} WHERE {C(codL)} = {DbEngineHelper.Placeholder(2)}";
                 DbEngineHelper.AgregarParametro(ul, DbEngineHelper.NombreParametro(1), nuevo);
                 DbEngineHelper.AgregarParametro(ul, DbEngineHelper.NombreParametro(2), viejo);
                 ul.ExecuteNonQuery();
@@ -104,9 +104,9 @@ public sealed class AccessPredefinidosRepository
         if (!string.IsNullOrWhiteSpace(lineaT))
         {
             var fl = ObtenerCampos(cn, lineaT);
-            string cogL = ResolverCampo(fl, "CodPredef");
+            string codL = ResolverCampo(fl, "CodPredef");
             using var dl = cn.CreateCommand();
-            dl.CommandText = $"DELETE FROM {C(lineaT)} WHERE {C(cogL)} = {DbEngineHelper.Placeholder(1)}";
+            dl.CommandText = $"DELETE FROM {C(lineaT)} WHERE {C(codL)} = {DbEngineHelper.Placeholder(1)}";
             DbEngineHelper.AgregarParametro(dl, DbEngineHelper.NombreParametro(1), codPredef.Trim());
             dl.ExecuteNonQuery();
         }

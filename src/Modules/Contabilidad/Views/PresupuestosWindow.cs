@@ -830,8 +830,8 @@ public sealed class PresupuestosWindow : Window
 
         var mensajes = new List<string>();
 
-        var timezone = ReglasPresupuestos.ElAvisoDelPresupuesto(CentroElegido(), _centros);
-        if (timezone.Length > 0) mensajes.Add(timezone);
+        var delCentro = ReglasPresupuestos.ElAvisoDelPresupuesto(CentroElegido(), _centros);
+        if (delCentro.Length > 0) mensajes.Add(delCentro);
 
         // Looks at what is stored for this centre and account, not at what is typed. The warning
         // follows the saved line.
