@@ -1,1 +1,0 @@
-namespace SolvaDor.Modules.Documentos.Models;
