@@ -114,7 +114,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         // The VAT and withholding accounts come from the configured sales accounts, not from the
         // original lines. The other accounts and cost centres keep the values read above.
-        CuentaContableVentasV62i cuentas = LeerCuentasContablesVentasV62i(connection, transaction);
+        CuentaContableVentas cuentas = LeerCuentasContablesVentas(connection, transaction);
         List<CalculoRectificativa.Apunte> apuntesRectificativa =
             CalculoRectificativa.ApuntesRectificativa(
                 apuntesBase, original.CodCliente,
@@ -132,12 +132,12 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         if (cambio == 0m) cambio = 1m;
 
         string concepto = $"Fra. rectificativa Nº {numero} (rectifica Nº {original.NumFactura}) {original.NombreFiscal}".Trim();
-        int asiento = CrearAsientoContableV62i(connection, transaction, tablaAsientos, fecha, seccion, divisa, cambio);
+        int asiento = CrearAsientoContable(connection, transaction, tablaAsientos, fecha, seccion, divisa, cambio);
         // orden is incremented before each call and then replaced by the value the call returns,
         // so that returned value sets the next line's number.
         int orden = 0;
         foreach (CalculoRectificativa.Apunte ap in apuntesRectificativa)
-            orden = CrearApunteContableV62i(connection, transaction, tablaApuntes, fecha, asiento,
+            orden = CrearApunteContable(connection, transaction, tablaApuntes, fecha, asiento,
                 ++orden, seccion, ap.Cuenta, concepto, ap.Debe, ap.Haber, divisa, cambio, ap.CentroCoste);
 
         // Marca de contabilización en la propia factura.
@@ -203,7 +203,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
     /// <summary>V82-A: borra el asiento contable (Asientos + sus Apuntes) de un
     /// documento concreto. Devuelve el número de apuntes borrados.</summary>
-    private static int BorrarAsientoContableFacturaV82(DbConnection connection, DbTransaction transaction, int asiento, string? seccion)
+    private static int BorrarAsientoContableFactura(DbConnection connection, DbTransaction transaction, int asiento, string? seccion)
     {
         string tablaAsientos = ResolverTablaExistente(connection, new[] { "Asientos" });
         string tablaApuntes = ResolverTablaExistente(connection, new[] { "Apuntes" });
@@ -269,7 +269,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     /// la tabla de albaranes. Se lee de la tabla real porque a veces las líneas
     /// del documento no traen albarán informado.
     /// </summary>
-    private static List<(string Cliente, int Numero, string Seccion)> ObtenerAlbaranesPorFacturaV82(
+    private static List<(string Cliente, int Numero, string Seccion)> ObtenerAlbaranesPorFactura(
         DbConnection connection, DbTransaction? transaction, string tablaAlbaranes,
         string codCliente, string numFacturaTexto, string? seccion)
     {
@@ -326,7 +326,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     /// ese cliente, y si coinciden con el buscado en texto.
     /// Si el diagnóstico no ha podido hacerse, devuelve el motivo.
     /// </summary>
-    private static string DiagnosticarAlbaranesClienteV83(
+    private static string DiagnosticarAlbaranesCliente(
         DbConnection connection, DbTransaction? transaction, string tablaAlbaranes,
         string codCliente, string numFacturaBuscado)
     {

@@ -15,17 +15,17 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
     // Asiento de la factura directa por tramos: total (e IRPF) al debe del cliente, la venta de cada tramo al haber y los apuntes de IVA.
-    private static string? CrearAsientoFacturaClienteDirectaV1(DbConnection connection, DbTransaction transaction, string tablaFacturas, string codCliente, Dictionary<string, object?> cliente, int numeroFactura, DateTime fechaFactura, string seccion, IReadOnlyList<FacturaDirectaDesglose> tramos, decimal importeIva, decimal total, string codMoneda, decimal totalIrpf = 0m)
+    private static string? CrearAsientoFacturaClienteDirecta(DbConnection connection, DbTransaction transaction, string tablaFacturas, string codCliente, Dictionary<string, object?> cliente, int numeroFactura, DateTime fechaFactura, string seccion, IReadOnlyList<FacturaDirectaDesglose> tramos, decimal importeIva, decimal total, string codMoneda, decimal totalIrpf = 0m)
     {
         var tablaAsientos = ResolverTablaExistente(connection, new[] { "Asientos" });
         var tablaApuntes = ResolverTablaExistente(connection, new[] { "Apuntes" });
         if (string.IsNullOrWhiteSpace(tablaAsientos) || string.IsNullOrWhiteSpace(tablaApuntes))
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
             return "Factura pendiente de contabilizar: no se han encontrado las tablas de contabilidad (Asientos/Apuntes).";
         }
 
-        var cuentasVentas = LeerCuentasContablesVentasV62i(connection, transaction);
+        var cuentasVentas = LeerCuentasContablesVentas(connection, transaction);
         var codigoDelTercero = (codCliente ?? string.Empty).Trim();
         var cuentaIva = cuentasVentas.IvaVentas;
         var cuentaIrpf = cuentasVentas.IrpfVentas;
@@ -65,8 +65,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         {
             var aviso = apuntesDeVentaDirecta.Count == 0
                 ? "Factura pendiente de contabilizar: no se ha informado ningún importe (\"Base\") con el que generar el asiento de Ventas."
-                : AvisoSiLaCuentaNoSirveV774(cuentasDeLaFactura, numeroFactura, esCompra: false);
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
+                : AvisoSiLaCuentaNoSirve(cuentasDeLaFactura, numeroFactura, esCompra: false);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
             return aviso;
         }
         // Here the warning text is discarded, because the account is usable and posting goes
@@ -74,12 +74,12 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         if (cuentasDeLaFactura.SePuedeContabilizar)
         {
             // Avisa si la cuenta usada no es la esperada; la factura se contabiliza igual.
-            AvisoSiLaCuentaNoSirveV774(cuentasDeLaFactura, numeroFactura, esCompra: false);
+            AvisoSiLaCuentaNoSirve(cuentasDeLaFactura, numeroFactura, esCompra: false);
         }
 
         if (string.IsNullOrWhiteSpace(cuentaIva))
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
             return "Factura pendiente de contabilizar: falta la cuenta de IVA de Ventas en \"Tablas > Configuración de empresa > Contabilidad > Ventas\". Rellénala y contabiliza esta factura a mano; las siguientes ya se contabilizarán solas.";
         }
 
@@ -87,8 +87,8 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // unbalanced entry.
         if (ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpf))
         {
-            var avisoIrpf = AvisoSinCuentaDeIrpfV0311(numeroFactura, Redondear2(totalIrpf), esCompra: false);
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
+            var avisoIrpf = AvisoSinCuentaDeIrpf(numeroFactura, Redondear2(totalIrpf), esCompra: false);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
             return avisoIrpf;
         }
 
@@ -99,7 +99,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // entry and without a warning.
         if (Redondear2(apuntesDeVentaDirecta.Sum(x => x.tramo.Base)) == 0m && iva == 0m && total2 == 0m && irpf == 0m)
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion);
             return null;
         }
 
@@ -107,7 +107,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // A blank currency falls back to EUR, and the rate is always 1 for these entries.
         var moneda = string.IsNullOrWhiteSpace(codMoneda) ? "EUR" : codMoneda;
         var nombreCliente = FirstValue(cliente, "NombreFiscal", "Nombre", "RazonSocial");
-        var concepto = ObtenerDescripcionConceptoV62i(connection, transaction, "FC");
+        var concepto = ObtenerDescripcionConcepto(connection, transaction, "FC");
         // When the FC concept is missing or has no text, this built-in template is used.
         if (string.IsNullOrWhiteSpace(concepto))
         {
@@ -121,7 +121,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             .Replace("@", fechaFactura.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture))
             .Replace("%", nombreCliente ?? string.Empty)
             .Replace("¬", codigoDelTercero);
-        var asiento = CrearAsientoContableV62i(connection, transaction, tablaAsientos, fechaFactura, seccion, moneda, cambio);
+        var asiento = CrearAsientoContable(connection, transaction, tablaAsientos, fechaFactura, seccion, moneda, cambio);
         var apunte = 0;
 
         if (total2 != 0m)
@@ -129,12 +129,12 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // Line numbers are pre-incremented and handed back unchanged, so only lines actually
             // written use a number. The sequence stays 1, 2, 3… with no gaps when the total or
             // IRPF line is skipped.
-            apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, codigoDelTercero, concepto, total2, 0m, moneda, cambio);
+            apunte = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, codigoDelTercero, concepto, total2, 0m, moneda, cambio);
         }
 
         if (irpf != 0m)
         {
-            apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, cuentaIrpf, concepto + " IRPF", irpf, 0m, moneda, cambio);
+            apunte = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, cuentaIrpf, concepto + " IRPF", irpf, 0m, moneda, cambio);
         }
 
         foreach (var (tramo, cuenta) in apuntesDeVentaDirecta)
@@ -147,12 +147,12 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 continue;
             }
 
-            var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirectoV796(
+            var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirecto(
                 cuenta, baseTramo, null, codCliente, centroDelCliente, concepto, centroCosteDeLaSubcuenta, reglasAnalitica);
-            apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, cuenta, concepto, 0m, baseTramo, moneda, cambio, centroDelApunte);
+            apunte = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asiento, ++apunte, seccion, cuenta, concepto, 0m, baseTramo, moneda, cambio, centroDelApunte);
             // The analytic split uses the negated base because the sale is a credit line. A 100.00
             // credit is written to the analytic as -100.00.
-            EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, asiento, seccion, apunte, cuenta, -baseTramo, trozos);
+            EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, asiento, seccion, apunte, cuenta, -baseTramo, trozos);
         }
 
         // IVA is grouped per rate from each line's rounded base and its rounded quota plus
@@ -166,11 +166,11 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         // The invoice is marked as posted only after all lines have been written, with the entry
         // number and date.
-        ActualizarFacturaContabilizadaV62i(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion, asiento, fechaFactura);
+        ActualizarFacturaContabilizada(connection, transaction, tablaFacturas, codCliente, numeroFactura, seccion, asiento, fechaFactura);
         return null;
     }
 
-    private static string ObtenerDescripcionConceptoV62i(DbConnection connection, DbTransaction transaction, string codConcepto)
+    private static string ObtenerDescripcionConcepto(DbConnection connection, DbTransaction transaction, string codConcepto)
     {
         var tabla = ResolverTablaExistente(connection, new[] { "Conceptos" });
         if (string.IsNullOrWhiteSpace(tabla))
@@ -199,7 +199,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         return valor == null || valor == DBNull.Value ? string.Empty : Convert.ToString(valor, CultureInfo.CurrentCulture) ?? string.Empty;
     }
 
-    private static int CrearAsientoContableV62i(DbConnection connection, DbTransaction transaction, string tablaAsientos, DateTime fechaAsiento, string seccion, string codMoneda, decimal cambio)
+    private static int CrearAsientoContable(DbConnection connection, DbTransaction transaction, string tablaAsientos, DateTime fechaAsiento, string seccion, string codMoneda, decimal cambio)
     {
         var numeroAsiento = ObtenerSiguienteNumeroAsientoV62i(connection, transaction, tablaAsientos, fechaAsiento, seccion);
         var campos = ObtenerCamposTabla(connection, tablaAsientos);
@@ -235,7 +235,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     {
         // The per-series counter in Secciones takes priority. Any result of 0 or less means the
         // counter is unusable, and the number is then taken from MAX+1 over Asientos.
-        var numeroDeLaSeccion = ObtenerYAvanzarNumeroAsientoSeccionV1(connection, transaction, seccion);
+        var numeroDeLaSeccion = ObtenerYAvanzarNumeroAsientoSeccion(connection, transaction, seccion);
         if (numeroDeLaSeccion > 0)
         {
             return numeroDeLaSeccion;
@@ -279,7 +279,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
 	// Número de asiento por serie: lee el contador Secciones.Asiento de la sección y lo avanza. Devuelve 0 si no hay tabla,
 	// campo o fila de la sección, y entonces el llamante calcula MAX+1 sobre Asientos.
-	private static int ObtenerYAvanzarNumeroAsientoSeccionV1(DbConnection connection, DbTransaction transaction, string seccion)
+	private static int ObtenerYAvanzarNumeroAsientoSeccion(DbConnection connection, DbTransaction transaction, string seccion)
 	{
 		var tablaSecciones = ResolverTablaExistente(connection, new[] { "Secciones" });
 		if (string.IsNullOrWhiteSpace(tablaSecciones))
@@ -352,7 +352,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 	}
 
 
-    private static int CrearApunteContableV62i(DbConnection connection, DbTransaction transaction, string tablaApuntes, DateTime fechaAsiento, int asiento, int apunte, string seccion, string cuenta, string descripcion, decimal cantidadDebe, decimal cantidadHaber, string codMoneda, decimal cambio, string centroCoste = "")
+    private static int CrearApunteContable(DbConnection connection, DbTransaction transaction, string tablaApuntes, DateTime fechaAsiento, int asiento, int apunte, string seccion, string cuenta, string descripcion, decimal cantidadDebe, decimal cantidadHaber, string codMoneda, decimal cambio, string centroCoste = "")
     {
         // A negative amount on either side moves the line to the other side as a positive amount,
         // so the stored debit and credit are never negative. For example, debit -50 and credit 0

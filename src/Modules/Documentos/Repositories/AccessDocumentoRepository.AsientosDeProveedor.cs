@@ -15,7 +15,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         /// Asiento de una factura de Compras de varios albaranes, desglosada por tipo de IVA,
         /// con descuento comercial, descuento por pronto pago e IRPF (V1).
         /// </summary>
-        private static void CrearAsientoFacturaProveedorConDescuentosV1(DbConnection connection, DbTransaction transaction, string tablaFacturas, DocumentoCabecera albaran, Dictionary<string, object?> albRow, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, DesgloseIvaDocumento resumen, decimal totalFactura, decimal porcentajeIrpf, decimal totalIrpf, IReadOnlyList<DocumentoLinea>? lineas = null)
+        private static void CrearAsientoFacturaProveedorConDescuentos(DbConnection connection, DbTransaction transaction, string tablaFacturas, DocumentoCabecera albaran, Dictionary<string, object?> albRow, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, DesgloseIvaDocumento resumen, decimal totalFactura, decimal porcentajeIrpf, decimal totalIrpf, IReadOnlyList<DocumentoLinea>? lineas = null)
         {
             var lineasCompletas = lineas ?? Array.Empty<DocumentoLinea>();
 
@@ -25,22 +25,22 @@ namespace SolvaDor.Modules.Documentos.Repositories
             {
                 // Without the entry tables no entry can be built. The invoice is left pending
                 // instead of failing the whole save.
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
                 return;
             }
 
-            var config = LeerCuentasContablesComprasV1(connection, transaction);
+            var config = LeerCuentasContablesCompras(connection, transaction);
             var codProveedor = albaran.CodCliente?.Trim() ?? string.Empty;
             // La cuenta de la ficha del tercero
             var cuentasFactura = SolvaDor.Shared.Contabilidad.ReglasCuentasDeLaFactura.DeLaFactura(
                 FirstValue(proveedor, "Contrapartida"), config.ContrapartidaCompras, config.SubCuentaCompras,
                 SolvaDor.Shared.Datos.DatosInicialesEmpresa.ValorDeFabrica("SubCuentaCompras"), codProveedor);
             // Si la cuenta no sirve, el asiento queda pendiente en vez de errar
-            if (AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true).Length > 0)
+            if (AvisoSiLaCuentaNoSirve(cuentasFactura, numeroFactura, true).Length > 0)
             {
                 // The account problem is reported by the warning itself. Here the invoice is only
                 // left pending to be posted by hand.
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
                 return;
             }
             var cuentaProveedor = cuentasFactura.Cuenta;
@@ -52,15 +52,15 @@ namespace SolvaDor.Modules.Documentos.Repositories
             {
                 // Sin cuenta de IVA no se asienta: la factura queda pendiente de
                 // contabilizar a mano.
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
                 return;
             }
             if (SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfCompras))
             {
                 // The warning is built and logged before the invoice is marked pending, with the
                 // amount rounded to two decimals for the message.
-                AvisoSinCuentaDeIrpfV0311(numeroFactura, Redondear2(totalIrpf), esCompra: true);
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+                AvisoSinCuentaDeIrpf(numeroFactura, Redondear2(totalIrpf), esCompra: true);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
                 return;
             }
 
@@ -100,7 +100,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // consumed.
             if (lineasCompras == 0 && ivaContable == 0 && totalLiquidoContable == 0)
             {
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
                 return;
             }
 
@@ -124,7 +124,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // supplier's name fields has a value.
             var nombreProveedor = FirstValue(proveedor, "NombreFiscal", "Nombre", "RazonSocial", "RazónSocial");
             if (string.IsNullOrWhiteSpace(nombreProveedor)) nombreProveedor = albaran.NombreCliente;
-            var textoFactura = ObtenerDescripcionConceptoV62i(connection, transaction, "FP");
+            var textoFactura = ObtenerDescripcionConcepto(connection, transaction, "FP");
             if (string.IsNullOrWhiteSpace(textoFactura)) textoFactura = "N.Fra.Prov Nº # Fecha @ De %";
             // Concept placeholders: # is the invoice number, @ the date in dd/MM/yyyy, % the
             // supplier's name and ¬ the supplier's code.
@@ -136,7 +136,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             // The entry header is created only after every check that can leave the invoice
             // pending. A return before this point therefore never leaves an empty entry behind.
-            var numeroAsiento = CrearAsientoContableV62i(connection, transaction, tablaAsientos, fechaFactura, seccion, codMoneda, cambioMoneda);
+            var numeroAsiento = CrearAsientoContable(connection, transaction, tablaAsientos, fechaFactura, seccion, codMoneda, cambioMoneda);
             var numeroLinea = 0;
             // The analytic pieces of the whole invoice are computed once. The discount lines reuse
             // them further down, so discounts are spread over the same cost centres as the lines
@@ -146,13 +146,13 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // =============== Artículos ===============
             if (lineasCompras != 0)
             {
-                var cuentas = SoloLasCuentasDeArticuloQueSirvenV774(
+                var cuentas = SoloLasCuentasDeArticuloQueSirven(
                     ResolverContrapartidasArticulos(connection, transaction, lineasCompletas.Select(l => l.CodArticulo), true),
                     codProveedor, true);
                 var centros = CentrosPorDefectoDeLosArticulos(connection, transaction,
                     lineasCompletas.Select(l => l.CodArticulo));
                 var centroTercero = CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente, true);
-                numeroLinea = CrearApuntesPorArticuloV1(
+                numeroLinea = CrearApuntesPorArticulo(
                     connection,
                     transaction,
                     tablaApuntes,
@@ -182,7 +182,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // =============== Descuentos comercial y por pronto pago (HABER) ===============
             if (descComercial != 0m && tieneCuentaDescComercial)
             {
-                numeroLinea = CrearApunteContableV62i(
+                numeroLinea = CrearApunteContable(
                     connection,
                     transaction,
                     tablaApuntes,
@@ -199,12 +199,12 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 // The amount is negative because the discount is a credit that reduces the
                 // expense, so its analytic pieces must subtract from the centres charged by the
                 // article lines.
-                EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea,
+                EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea,
                     cuentaDescuentosComercCompras, -descComercial, tramosContables);
             }
             if (descPP != 0m && tieneCuentaDtosPP)
             {
-                numeroLinea = CrearApunteContableV62i(
+                numeroLinea = CrearApunteContable(
                     connection,
                     transaction,
                     tablaApuntes,
@@ -218,14 +218,14 @@ namespace SolvaDor.Modules.Documentos.Repositories
                     descPP,
                     codMoneda,
                     cambioMoneda);
-                EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea,
+                EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea,
                     cuentaDescuentosCompras, -descPP, tramosContables);
             }
 
             // =============== IRPF ===============
             if (Redondear2(totalIrpf) != 0m)
             {
-                numeroLinea = CrearApunteContableV62i(
+                numeroLinea = CrearApunteContable(
                     connection,
                     transaction,
                     tablaApuntes,
@@ -244,7 +244,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // =============== Proveedor (HABER) -- total líquido a pagar ===============
             if (totalLiquidoContable != 0m)
             {
-                numeroLinea = CrearApunteContableV62i(
+                numeroLinea = CrearApunteContable(
                     connection,
                     transaction,
                     tablaApuntes,
@@ -262,15 +262,15 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
             // The invoice is marked as posted only after every line has been written inside the
             // same transaction.
-            ActualizarFacturaContabilizadaV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion, numeroAsiento, fechaFactura);
+            ActualizarFacturaContabilizada(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion, numeroAsiento, fechaFactura);
         }
 
-        private static CuentaContableComprasV1 LeerCuentasContablesComprasV1(DbConnection connection, DbTransaction? transaction)
+        private static CuentaContableCompras LeerCuentasContablesCompras(DbConnection connection, DbTransaction? transaction)
         {
             var tabla = ResolverTablaExistente(connection, "Configuracion");
             if (string.IsNullOrWhiteSpace(tabla))
             {
-                return new CuentaContableComprasV1();
+                return new CuentaContableCompras();
             }
 
             using var command = connection.CreateCommand();
@@ -282,10 +282,10 @@ namespace SolvaDor.Modules.Documentos.Repositories
             using var reader = command.ExecuteReader();
             if (reader == null || !reader.Read())
             {
-                return new CuentaContableComprasV1();
+                return new CuentaContableCompras();
             }
             var row = ReaderToDictionary(reader);
-            return new CuentaContableComprasV1
+            return new CuentaContableCompras
             {
                 SubCuentaCompras = FirstValue(row, "SubCuentaCompras"),
                 IvaCompras = FirstValue(row, "IvaCompras"),
@@ -302,7 +302,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         /// directa, según las reglas de imputación. Un centro manual en blanco deja el
         /// tramo sin analítica.
         /// </summary>
-        private static (string CentroDelApunte, List<SolvaDor.Shared.Contabilidad.TrozoDeLaFactura> Trozos) LaAnaliticaDeUnTramoDirectoV796(
+        private static (string CentroDelApunte, List<SolvaDor.Shared.Contabilidad.TrozoDeLaFactura> Trozos) LaAnaliticaDeUnTramoDirecto(
             string cuenta, decimal importe, string? centroManual, string? codTercero, string? centroDelTercero, string descripcion,
             IReadOnlyDictionary<string, string> centroPorSubcuenta,
             SolvaDor.Modules.Contabilidad.Repositories.AccessAnaliticaRepository.LoQueHaceFaltaParaLasReglas loDeLasReglas)
@@ -339,17 +339,17 @@ namespace SolvaDor.Modules.Documentos.Repositories
             return (SolvaDor.Shared.Contabilidad.ReglasAnaliticaDeLaFactura.CentroDeLaColumnaVieja(trozos), trozos.ToList());
         }
 
-        private static string? CrearAsientoFacturaProveedorDirectaV1(DbConnection connection, DbTransaction transaction, string tablaFacturas, string codProveedor, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, IReadOnlyList<FacturaDirectaDesglose> tramos, decimal importeIva, decimal total, string codMoneda, decimal totalIrpf = 0m, decimal aranceles = 0m)
+        private static string? CrearAsientoFacturaProveedorDirecta(DbConnection connection, DbTransaction transaction, string tablaFacturas, string codProveedor, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, IReadOnlyList<FacturaDirectaDesglose> tramos, decimal importeIva, decimal total, string codMoneda, decimal totalIrpf = 0m, decimal aranceles = 0m)
         {
             var tablaAsientos = ResolverTablaExistente(connection, "Asientos");
             var tablaApuntes = ResolverTablaExistente(connection, "Apuntes");
             if (string.IsNullOrWhiteSpace(tablaAsientos) || string.IsNullOrWhiteSpace(tablaApuntes))
             {
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return "Factura pendiente de contabilizar: no se han encontrado las tablas de contabilidad (Asientos/Apuntes).";
             }
 
-            var config = LeerCuentasContablesComprasV1(connection, transaction);
+            var config = LeerCuentasContablesCompras(connection, transaction);
             var codProv = codProveedor?.Trim() ?? string.Empty;
             var cuentaIvaCompras = config.IvaCompras;
             var cuentaIrpfCompras = config.IrpfCompras;
@@ -383,30 +383,30 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 var motivo = tramos != null && tramos.Count > 0
                     ? "Factura pendiente de contabilizar: el importe \"Base\" de esta factura es 0 (o no se ha podido leer bien al importarla) -- revisa el desglose de IVA de la factura original y corrige la Base a mano si hace falta."
                     : "Factura pendiente de contabilizar: no se ha informado ningún importe (\"Base\") con el que generar el asiento de Compras.";
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return motivo;
             }
             // A single line without an account stops the whole entry, so no partial entry is
             // written.
             if (tramosConCuenta.Any(x => string.IsNullOrWhiteSpace(x.Cuenta)))
             {
-                var avisoCeroV1 = AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true);
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
-                return avisoCeroV1;
+                var avisoCero = AvisoSiLaCuentaNoSirve(cuentasFactura, numeroFactura, true);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                return avisoCero;
             }
             if (cuentasFactura.SePuedeContabilizar)
             {
-                AvisoSiLaCuentaNoSirveV774(cuentasFactura, numeroFactura, true);
+                AvisoSiLaCuentaNoSirve(cuentasFactura, numeroFactura, true);
             }
             if (string.IsNullOrWhiteSpace(cuentaIvaCompras))
             {
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return "Factura pendiente de contabilizar: falta la cuenta de IVA de Compras en \"Tablas > Configuración de empresa > Contabilidad > Compras\". Rellénala y contabiliza esta factura a mano; las siguientes ya se contabilizarán solas.";
             }
             if (SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfCompras))
             {
-                var avisoIrpf = AvisoSinCuentaDeIrpfV0311(numeroFactura, Redondear2(totalIrpf), esCompra: true);
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                var avisoIrpf = AvisoSinCuentaDeIrpf(numeroFactura, Redondear2(totalIrpf), esCompra: true);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return avisoIrpf;
             }
 
@@ -417,7 +417,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // nothing to correct.
             if (Redondear2(tramosConCuenta.Sum(x => x.T.Base)) == 0 && ivaContable == 0 && totalContable == 0 && irpfContable == 0)
             {
-                PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
+                PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion);
                 return null;
             }
 
@@ -426,14 +426,14 @@ namespace SolvaDor.Modules.Documentos.Repositories
             var cambioMoneda = 1m;
             var monedaAsiento = string.IsNullOrWhiteSpace(codMoneda) ? "EUR" : codMoneda;
             var nombreProveedor = FirstValue(proveedor, "NombreFiscal", "Nombre");
-            var textoFactura = ObtenerDescripcionConceptoV62i(connection, transaction, "FP");
+            var textoFactura = ObtenerDescripcionConcepto(connection, transaction, "FP");
             if (string.IsNullOrWhiteSpace(textoFactura)) textoFactura = "N.Fra.Prov Nº # Fecha @ De %";
             textoFactura = textoFactura.Replace("#", numeroFactura.ToString(CultureInfo.InvariantCulture))
                 .Replace("@", fechaFactura.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture))
                 .Replace("%", nombreProveedor ?? string.Empty)
                 .Replace("¬", codProv);
 
-            var numeroAsiento = CrearAsientoContableV62i(connection, transaction, tablaAsientos, fechaFactura, seccion, monedaAsiento, cambioMoneda);
+            var numeroAsiento = CrearAsientoContable(connection, transaction, tablaAsientos, fechaFactura, seccion, monedaAsiento, cambioMoneda);
             var numeroLinea = 0;
 
             // Cada línea con su cuenta y con su propia analítica
@@ -446,11 +446,11 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 {
                     continue;
                 }
-                var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirectoV796(linea.Cuenta, @base, linea.T.CentroCosteManual,
+                var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirecto(linea.Cuenta, @base, linea.T.CentroCosteManual,
                     codProveedor, centroTercero, textoFactura, centrosPorSubcuenta, reglasJson);
-                numeroLinea = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion, linea.Cuenta, textoFactura,
+                numeroLinea = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion, linea.Cuenta, textoFactura,
                     @base, 0m, monedaAsiento, cambioMoneda, centroDelApunte);
-                EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea, linea.Cuenta, @base, trozos);
+                EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea, linea.Cuenta, @base, trozos);
             }
 
             var apIva = ResolverApuntesDeIva(connection, transaction,
@@ -465,17 +465,17 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 // Tariffs have no line of their own, so they are charged to the first line's
                 // account and manual centre, with the same analytic rules.
                 var cuentaGastoSimple = tramosConCuenta[0].Cuenta;
-                var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirectoV796(cuentaGastoSimple, arancelVal, tramosConCuenta[0].T.CentroCosteManual,
+                var (centroDelApunte, trozos) = LaAnaliticaDeUnTramoDirecto(cuentaGastoSimple, arancelVal, tramosConCuenta[0].T.CentroCosteManual,
                     codProveedor, centroTercero, textoFactura + " Aranceles", centrosPorSubcuenta, reglasJson);
-                numeroLinea = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
+                numeroLinea = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
                     cuentaGastoSimple, textoFactura + " Aranceles", arancelVal, 0m, monedaAsiento, cambioMoneda, centroDelApunte);
-                EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea, cuentaGastoSimple, arancelVal, trozos);
+                EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, numeroAsiento, seccion, numeroLinea, cuentaGastoSimple, arancelVal, trozos);
             }
 
             // =============== IRPF (HABER) -- única línea de IRPF de la factura ===============
             if (irpfContable != 0m)
             {
-                numeroLinea = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
+                numeroLinea = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
                     cuentaIrpfCompras, textoFactura + " IRPF", 0m, irpfContable, monedaAsiento, cambioMoneda);
             }
 
@@ -483,21 +483,21 @@ namespace SolvaDor.Modules.Documentos.Repositories
             // with balancing lines still gets its entry.
             if (totalContable != 0m)
             {
-                numeroLinea = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
+                numeroLinea = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, numeroAsiento, ++numeroLinea, seccion,
                     codProv, textoFactura, 0m, totalContable, monedaAsiento, cambioMoneda);
             }
             // Null means the invoice was posted. Any text returned instead is a message for the
             // screen and the invoice stays pending.
-            ActualizarFacturaContabilizadaV62i(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion, numeroAsiento, fechaFactura);
+            ActualizarFacturaContabilizada(connection, transaction, tablaFacturas, codProveedor, numeroFactura, seccion, numeroAsiento, fechaFactura);
             return null;
         }
 
-        private static CuentaContableVentasV62i LeerCuentasContablesVentasV62i(DbConnection connection, DbTransaction? transaction)
+        private static CuentaContableVentas LeerCuentasContablesVentas(DbConnection connection, DbTransaction? transaction)
         {
             var tabla = ResolverTablaExistente(connection, "Configuracion");
             if (string.IsNullOrWhiteSpace(tabla))
             {
-                return new CuentaContableVentasV62i();
+                return new CuentaContableVentas();
             }
 
             using var command = connection.CreateCommand();
@@ -506,10 +506,10 @@ namespace SolvaDor.Modules.Documentos.Repositories
             using var reader = command.ExecuteReader();
             if (reader == null || !reader.Read())
             {
-                return new CuentaContableVentasV62i();
+                return new CuentaContableVentas();
             }
             var row = ReaderToDictionary(reader);
-            return new CuentaContableVentasV62i
+            return new CuentaContableVentas
             {
                 SubCuentaVentas = FirstValue(row, "SubCuentaVentas"),
                 IvaVentas = FirstValue(row, "IvaVentas"),
@@ -579,7 +579,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         /// El aviso que se devuelve a la pantalla por dejar la factura sin contabilizar
         /// al faltar la cuenta de IRPF de Compras o de Ventas. Se registra como incidencia.
         /// </summary>
-        private static string AvisoSinCuentaDeIrpfV0311(int numeroFactura, decimal totalIrpf, bool esCompra)
+        private static string AvisoSinCuentaDeIrpf(int numeroFactura, decimal totalIrpf, bool esCompra)
         {
             // The text is formatted with the current culture, so the IRPF amount uses that
             // culture's decimal separator and always shows two decimals.

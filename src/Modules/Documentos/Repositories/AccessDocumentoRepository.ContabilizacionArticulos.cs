@@ -283,7 +283,7 @@ public partial class AccessDocumentoRepository
         {
             // Lines with zero weight are skipped entirely, so they create no group, no slice of
             // analytics, and never pick an account.
-            decimal peso = PesoContableDeLaLineaV774(linea);
+            decimal peso = PesoContableDeLaLinea(linea);
             if (peso == 0m) continue;
             string cuenta = cuentaPorDefecto;
             string linArticulo = linea.CodArticulo?.Trim() ?? string.Empty;
@@ -352,7 +352,7 @@ public partial class AccessDocumentoRepository
     /// lines in proportion to each line's weight, with analytics per entry. Returns the last entry
     /// number used.
     /// </summary>
-    private static int CrearApuntesPorArticuloV1(
+    private static int CrearApuntesPorArticulo(
         DbConnection connection,
         DbTransaction transaction,
         string tablaApuntes,
@@ -400,7 +400,7 @@ public partial class AccessDocumentoRepository
             string centroQuedaFijado = grupos.Count == 1 ? grupos[0].CentroCosteComun : "";
             // The entry number is pre-incremented here, and whatever the call returns becomes the
             // new current number, which is then passed on to the analytics for this entry.
-            apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, cuentaUnica, descripcion,
+            apunte = CrearApunteContable(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, cuentaUnica, descripcion,
                 esDebe ? importeTotal : 0m, esDebe ? 0m : importeTotal, codMoneda, cambio,
                 centroQuedaFijado);
 
@@ -408,7 +408,7 @@ public partial class AccessDocumentoRepository
             // del apunte es el importe íntegro.
             if (grupos.Count == 1)
             {
-                EscribirLaAnaliticaDeUnApunteDeFacturaV772(
+                EscribirLaAnaliticaDeUnApunteDeFactura(
                     connection, transaction, fechaAsiento, asiento, seccion, apunte, cuentaUnica,
                     esDebe ? importeTotal : -importeTotal, grupos[0].Trozos);
             }
@@ -423,7 +423,7 @@ public partial class AccessDocumentoRepository
         {
             // El desglose de la factura no lleva importe por línea: no se distribuye
             // a ciegas, el importe va íntegro a la contrapartida por defecto.
-            return CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, cuentaPorDefecto, descripcion,
+            return CrearApunteContable(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, cuentaPorDefecto, descripcion,
                 esDebe ? importeTotal : 0m, esDebe ? 0m : importeTotal, codMoneda, cambio, "");
         }
 
@@ -447,13 +447,13 @@ public partial class AccessDocumentoRepository
             // covered by the last group's remainder.
             if (importeSub == 0m) continue;
 
-            apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, grupo.Cuenta, descripcion,
+            apunte = CrearApunteContable(connection, transaction, tablaApuntes, fechaAsiento, asiento, ++apunte, seccion, grupo.Cuenta, descripcion,
                 esDebe ? importeSub : 0m, esDebe ? 0m : importeSub, codMoneda, cambio,
                 grupo.CentroCosteComun);
 
             // Cada subcuenta de la factura lleva su trozo de analítica. E importeSub ya
             // viene redondeado, así que sus trozos cuadran a céntimo con el apunte.
-            EscribirLaAnaliticaDeUnApunteDeFacturaV772(
+            EscribirLaAnaliticaDeUnApunteDeFactura(
                 connection, transaction, fechaAsiento, asiento, seccion, apunte, grupo.Cuenta,
                 esDebe ? importeSub : -importeSub, grupo.Trozos);
         }
@@ -475,7 +475,7 @@ public partial class AccessDocumentoRepository
     /// Escribe la analítica de UN apunte de una factura: solo si su cuenta la lleva, con su
     /// fecha analítica, sus meses de reparto y sus imputaciones en cada eje.
     /// </summary>
-    private static void EscribirLaAnaliticaDeUnApunteDeFacturaV772(
+    private static void EscribirLaAnaliticaDeUnApunteDeFactura(
         DbConnection connection, DbTransaction transaction,
         DateTime fechaAsiento, int asiento, string seccion, int apunte,
         string cuenta, decimal importeConSigno, List<SolvaDor.Shared.Contabilidad.TrozoDeLaFactura> trozos)
@@ -516,7 +516,7 @@ public partial class AccessDocumentoRepository
 
     }
 
-    private static string AvisoSiLaCuentaNoSirveV774(
+    private static string AvisoSiLaCuentaNoSirve(
         SolvaDor.Shared.Contabilidad.LaCuentaQueSeUsa cual, int numeroFactura, bool esCompra)
     {
         // An unusable account is logged as an incident and its warning returned; an empty string
@@ -543,7 +543,7 @@ public partial class AccessDocumentoRepository
 
     // Se quedan solo las cuentas de artículo que sirven; cada una descartada se registra
     // como incidencia.
-    private static System.Collections.Generic.Dictionary<string, string> SoloLasCuentasDeArticuloQueSirvenV774(
+    private static System.Collections.Generic.Dictionary<string, string> SoloLasCuentasDeArticuloQueSirven(
         System.Collections.Generic.Dictionary<string, string> contrapartidasPorArticulo,
         string cuentaDelTercero,
         bool esCompra)
@@ -567,7 +567,7 @@ public partial class AccessDocumentoRepository
     }
 
     // Lo que pesa una línea en el reparto: su total o, si es 0, cantidad x precio.
-    private static decimal PesoContableDeLaLineaV774(SolvaDor.Modules.Documentos.Models.DocumentoLinea linea)
+    private static decimal PesoContableDeLaLinea(SolvaDor.Modules.Documentos.Models.DocumentoLinea linea)
     {
         // Unparseable or zero totals fall back to quantity times price, so a line with neither
         // weighs zero and is ignored in the split.
@@ -587,7 +587,7 @@ public partial class AccessDocumentoRepository
         // Each line contributes its own cost centre, trimmed with null as empty, together with the
         // same weight the split uses.
         return SolvaDor.Shared.Contabilidad.ReglasAnaliticaDeLaFactura.TrozosDeTodaLaFactura(
-            lineas.Select(l => ((l.CodCentroCoste ?? string.Empty).Trim(), PesoContableDeLaLineaV774(l))),
+            lineas.Select(l => ((l.CodCentroCoste ?? string.Empty).Trim(), PesoContableDeLaLinea(l))),
             AccessAnaliticaRepository.LoDeLasReglas(connection, transaction).Ejes);
     }
 }

@@ -289,7 +289,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 esProveedor ? "CodProveedor" : "CodCliente",
                 codTercero) ?? new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
             var esComunitario = ToBool(FirstValue(clienteFactura, "Comunitario"));
-            var esExtraComunitario = ToBool(FirstValueTrueAwareV63c(clienteFactura, "ExtraComunitario", "Extra Comunitario", "Extracomunitario", "ExtraCom"));
+            var esExtraComunitario = ToBool(FirstValueTrueAware(clienteFactura, "ExtraComunitario", "Extra Comunitario", "Extracomunitario", "ExtraCom"));
             var esSujetoPasivo = ToBool(FirstValue(clienteFactura, "SujetoPasivo"));
             var aplicaRecargoEquivalencia = ToBool(FirstValue(clienteFactura, "ReEquivalencia"));
             // IRPF del tercero: el porcentaje que imponga cada tercero manda;

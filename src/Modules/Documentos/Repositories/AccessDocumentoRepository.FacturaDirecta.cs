@@ -261,7 +261,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
             // The VAT passed on is VAT plus surcharge. Duties are passed only for suppliers.
             string? idAsiento = esProveedor
-                ? CrearAsientoFacturaProveedorDirectaV1(
+                ? CrearAsientoFacturaProveedorDirecta(
                     conn,
                     tx,
                     tablaFacturas!,
@@ -276,7 +276,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                     codMoneda!,
                     totalIrpf,
                     aranceresAplicados)
-                : CrearAsientoFacturaClienteDirectaV1(
+                : CrearAsientoFacturaClienteDirecta(
                     conn,
                     tx,
                     tablaFacturas!,

@@ -303,7 +303,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // usuario, mismo criterio que en las ventas). Se crea con los mismos datos que ya
             // hemos escrito en ComFacturas (totales, IVA e IRPF si lo hubiera, estos no se
             // recalculan porque son los del proveedor, no nuestros).
-            var asientoGenerado = CrearAsientoFacturaProveedorDirectaV1(
+            var asientoGenerado = CrearAsientoFacturaProveedorDirecta(
                 connection,
                 transaction,
                 tablaCab,

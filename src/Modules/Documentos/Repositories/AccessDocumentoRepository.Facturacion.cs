@@ -110,7 +110,7 @@ public partial class AccessDocumentoRepository
 
             // The accounting entry, the marking of the note and the section counter all run in the
             // same transaction as the invoice insert. A failure in any of them undoes all of them.
-            CrearAsientoFacturaClienteConDescuentosV62i(conexion, transaccion, tablaFacturas, albaran, filaAlbaran, cliente, numeroFactura, fechaFactura, seccionFacturaFinal, resumenIva, totalFactura, porcentajeIrpf, totalIrpf, esProveedor, lineasAlbaran);
+            CrearAsientoFacturaClienteConDescuentos(conexion, transaccion, tablaFacturas, albaran, filaAlbaran, cliente, numeroFactura, fechaFactura, seccionFacturaFinal, resumenIva, totalFactura, porcentajeIrpf, totalIrpf, esProveedor, lineasAlbaran);
             MarcarAlbaranFacturado(conexion, transaccion, tablaAlbanes, albaran.CodCliente, albaran.Numero, seccionFacturaFinal, numeroFactura, fechaFactura);
             // The section counter moves only after a successful insert. A number that was skipped
             // over stays skipped.
@@ -252,7 +252,7 @@ public partial class AccessDocumentoRepository
                 resumenIva, dto1, dto2, dto3, descuentoPP, aCuenta, retencionGarantia, totalRetencionGarantia, porcentajeIrpf, totalIrpf, totalFactura, comunitario, extraComunitario, sujetoPasivo, baseServicios, contextoNumeracionOficial, lineasAlbaran,
                 FechaOperacionVerifactu.DeAlbaranes(filasAlbaran.Select(filaDelAlbaran => FechaDeFila(filaDelAlbaran, "FechaAlbaran", "Fecha")), fechaFactura));
 
-            CrearAsientoFacturaClienteConDescuentosV62i(conexion, transaccion, tablaFacturas, albaranReferencia, filaAlbaranReferencia, cliente, numeroFactura, fechaFactura, seccionFacturaFinal, resumenIva, totalFactura, porcentajeIrpf, totalIrpf, esProveedor, lineasAlbaran);
+            CrearAsientoFacturaClienteConDescuentos(conexion, transaccion, tablaFacturas, albaranReferencia, filaAlbaranReferencia, cliente, numeroFactura, fechaFactura, seccionFacturaFinal, resumenIva, totalFactura, porcentajeIrpf, totalIrpf, esProveedor, lineasAlbaran);
             foreach (var albaranOrigen in albaranes)
                 MarcarAlbaranFacturado(conexion, transaccion, tablaAlbanes, albaranOrigen.CodCliente, albaranOrigen.Numero, seccionFacturaFinal, numeroFactura, fechaFactura);
             ActualizarNumeradorSeccionSiProcedeTransaccion(conexion, transaccion, configFactura, numeroFactura, seccionFacturaFinal);

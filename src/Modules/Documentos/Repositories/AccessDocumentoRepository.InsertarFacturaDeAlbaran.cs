@@ -162,7 +162,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     /// tables, the customer account is unusable, the IRPF account is missing, or the entry would be
     /// all zero.
     /// </summary>
-    private static void CrearAsientoFacturaClienteConDescuentosV62i(
+    private static void CrearAsientoFacturaClienteConDescuentos(
         DbConnection connection,
         DbTransaction? transaction,
         string tablaFacturas,
@@ -188,7 +188,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // given table.
             var tablaOperacionFactura = ResolverTablaExistente(connection, "ComFacturas", "ComFactura", "ComFact");
             var tablaFacturaOperacion = string.IsNullOrWhiteSpace(tablaOperacionFactura) ? tablaFacturas : tablaOperacionFactura;
-            CrearAsientoFacturaProveedorConDescuentosV1(connection, transaction, tablaFacturaOperacion, albaran, albRow, cliente, numeroFactura, fechaFactura, seccion, resumen, totalFactura, porcentajeIrpf, totalIrpf, lineasFactura);
+            CrearAsientoFacturaProveedorConDescuentos(connection, transaction, tablaFacturaOperacion, albaran, albRow, cliente, numeroFactura, fechaFactura, seccion, resumen, totalFactura, porcentajeIrpf, totalIrpf, lineasFactura);
             return;
         }
 
@@ -196,13 +196,13 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         var tablaApuntes = ResolverTablaExistente(connection, "Apuntes");
         if (string.IsNullOrWhiteSpace(tablaAsientos) || string.IsNullOrWhiteSpace(tablaApuntes))
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
             return;
         }
 
         // An unusable account stops the entry before anything is written, so no half-built entry
         // is left.
-        var cuentasContables = LeerCuentasContablesVentasV62i(connection, transaction);
+        var cuentasContables = LeerCuentasContablesVentas(connection, transaction);
         var codigoClienteContable = albaran.CodCliente?.Trim() ?? string.Empty;
         var laCuentaDelCliente = SolvaDor.Shared.Contabilidad.ReglasCuentasDeLaFactura.DeLaFactura(
             FirstValue(cliente, "Contrapartida"),
@@ -212,9 +212,9 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             codigoClienteContable);
 
         // v77.4 — Si la cuenta va mal, ni se abre el asiento y se avisa a quien usa la aplicación.
-        if (AvisoSiLaCuentaNoSirveV774(laCuentaDelCliente, numeroFactura, false).Length > 0)
+        if (AvisoSiLaCuentaNoSirve(laCuentaDelCliente, numeroFactura, false).Length > 0)
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
             return;
         }
 
@@ -223,54 +223,54 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         var cuentaIvaV62i = cuentasContables.IvaVentas;
         var cuentaIrpfV62i = cuentasContables.IrpfVentas;
-        var cuentaDescuentoProntoPagoV62i = cuentasContables.DescuentosVentas;
-        var cuentaDescuentoComercialV62i = cuentasContables.DescuentosComercVentas;
+        var cuentaDescuentoProntoPago = cuentasContables.DescuentosVentas;
+        var cuentaDescuentoComercial = cuentasContables.DescuentosComercVentas;
 
         // v0.3.07: si la factura tiene IRPF, su cuenta de IRPF de ventas es obligatoria
         // para generar un asiento cuadrado.
         if (SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfV62i))
         {
-            AvisoSinCuentaDeIrpfV0311(numeroFactura, Redondear2(totalIrpf), false);
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+            AvisoSinCuentaDeIrpf(numeroFactura, Redondear2(totalIrpf), false);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
             return;
         }
 
-        var baseImponibleBrutaV62i = Redondear2(resumen.Bruto);
+        var baseImponibleBruta = Redondear2(resumen.Bruto);
         var descuentoComercialV62i = Redondear2(resumen.DescuentoComercialTotal);
         var descuentoProntoPagoV62i = Redondear2(resumen.DescuentoPPTotal);
         // The result is discarded and has no effect.
         Redondear2(descuentoComercialV62i + descuentoProntoPagoV62i); // total de descuentos.
 
         // IVA y RE calculados como prueba. Se elige la opción que cuadre con el total.
-        var totalIvaReV62i = Redondear2(resumen.IvaTotal + resumen.RecargoTotal);
-        var baseIvaReV62i = Redondear2(resumen.BaseTotal + resumen.IvaTotal + resumen.RecargoTotal); // prueba sin restar el IRPF.
-        var baseIvaReSinIrpfV62i = Redondear2(baseIvaReV62i - totalIrpf); // prueba restando el IRPF.
-        var totalFacturaRedondeadoV62i = Redondear2(totalFactura);
+        var totalIvaRe = Redondear2(resumen.IvaTotal + resumen.RecargoTotal);
+        var baseIvaRe = Redondear2(resumen.BaseTotal + resumen.IvaTotal + resumen.RecargoTotal); // prueba sin restar el IRPF.
+        var baseIvaReSinIrpf = Redondear2(baseIvaRe - totalIrpf); // prueba restando el IRPF.
+        var totalFacturaRedondeado = Redondear2(totalFactura);
 
         // v55.4g: si el total no cuadra con ninguna prueba, el IVA del asiento queda a cero.
-        var totalFacturaUsaIvaReV62i = Math.Abs(totalFacturaRedondeadoV62i - baseIvaReV62i) <= 0.02m
-            || Math.Abs(totalFacturaRedondeadoV62i - baseIvaReSinIrpfV62i) <= 0.02m;
+        var totalFacturaUsaIvaRe = Math.Abs(totalFacturaRedondeado - baseIvaRe) <= 0.02m
+            || Math.Abs(totalFacturaRedondeado - baseIvaReSinIrpf) <= 0.02m;
 
-        var ivaVisualV62i = totalFacturaUsaIvaReV62i ? totalIvaReV62i : 0m;
-        var usarCuentaDescuentoComercialV62i = !string.IsNullOrWhiteSpace(cuentaDescuentoComercialV62i) && descuentoComercialV62i != 0m;
-        var usarCuentaDescuentoProntoPagoV62i = !string.IsNullOrWhiteSpace(cuentaDescuentoProntoPagoV62i) && descuentoProntoPagoV62i != 0m;
+        var ivaVisual = totalFacturaUsaIvaRe ? totalIvaRe : 0m;
+        var usarCuentaDescuentoComercial = !string.IsNullOrWhiteSpace(cuentaDescuentoComercial) && descuentoComercialV62i != 0m;
+        var usarCuentaDescuentoProntoPago = !string.IsNullOrWhiteSpace(cuentaDescuentoProntoPago) && descuentoProntoPagoV62i != 0m;
         // A discount goes to its own debit account only when that account exists and the amount is
         // not zero. Otherwise the discount is subtracted from the item credit so the entry still
         // balances. Example: gross 200, trade discount 10 with no account gives an item credit of
         // 190.
-        var articulosV62i = usarCuentaDescuentoComercialV62i ? baseImponibleBrutaV62i : Redondear2(baseImponibleBrutaV62i - descuentoComercialV62i);
+        var articulosV62i = usarCuentaDescuentoComercial ? baseImponibleBruta : Redondear2(baseImponibleBruta - descuentoComercialV62i);
         // Without its own account, the early-payment discount is taken off the item credit as
         // well.
-        if (!usarCuentaDescuentoProntoPagoV62i && descuentoProntoPagoV62i != 0m) articulosV62i = Redondear2(articulosV62i - descuentoProntoPagoV62i);
+        if (!usarCuentaDescuentoProntoPago && descuentoProntoPagoV62i != 0m) articulosV62i = Redondear2(articulosV62i - descuentoProntoPagoV62i);
 
         // v3.1.7/v3.1.8 — Nunca se puede insertar en Apuntes una línea sin su cuenta contable.
         if (string.IsNullOrWhiteSpace(codigoClienteContable))
             throw new InvalidOperationException("No se puede crear el asiento: falta la cuenta del cliente.");
 
         // Si el asiento saldría a cero, solo se prepara el estado contable de la factura.
-        if (articulosV62i == 0m && ivaVisualV62i == 0m && totalFacturaRedondeadoV62i == 0m)
+        if (articulosV62i == 0m && ivaVisual == 0m && totalFacturaRedondeado == 0m)
         {
-            PrepararEstadoContableFacturaClienteV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
+            PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
             return;
         }
 
@@ -282,42 +282,42 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         if (cambioAsientoV62i == 0m) cambioAsientoV62i = 1m;
         var conceptoNombreV62i = FirstValue(cliente, "NombreFiscal", "Nombre", "RazonSocial", "RazónSocial");
         if (string.IsNullOrWhiteSpace(conceptoNombreV62i)) conceptoNombreV62i = albaran.NombreCliente;
-        var conceptoAsientoV62i = ObtenerDescripcionConceptoV62i(connection, transaction, "FC");
+        var conceptoAsiento = ObtenerDescripcionConcepto(connection, transaction, "FC");
         // In the concept template, # is replaced by the number, @ by the date, % by the name and ¬
         // by the customer code. Example: number 57 on 3 March gives "N.Fra. Nº 57 Fecha 03/03/… De
         // …". The date uses the current culture's separators.
-        if (string.IsNullOrWhiteSpace(conceptoAsientoV62i)) conceptoAsientoV62i = "N.Fra. Nº # Fecha @ De %";
-        conceptoAsientoV62i = conceptoAsientoV62i
+        if (string.IsNullOrWhiteSpace(conceptoAsiento)) conceptoAsiento = "N.Fra. Nº # Fecha @ De %";
+        conceptoAsiento = conceptoAsiento
             .Replace("#", numeroFactura.ToString(System.Globalization.CultureInfo.InvariantCulture))
             .Replace("@", fechaFactura.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.CurrentCulture))
             .Replace("%", conceptoNombreV62i ?? string.Empty)
             .Replace("¬", codigoClienteContable);
-        var asientoV62i = CrearAsientoContableV62i(connection, transaction, tablaAsientos, fechaFactura, seccion, monedaAsientoV62i, cambioAsientoV62i);
+        var asientoV62i = CrearAsientoContable(connection, transaction, tablaAsientos, fechaFactura, seccion, monedaAsientoV62i, cambioAsientoV62i);
         var ordenV62i = 0;
 
         // 1) Debe cliente.
-        ordenV62i = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, codigoClienteContable, conceptoAsientoV62i, totalFacturaRedondeadoV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
+        ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, codigoClienteContable, conceptoAsiento, totalFacturaRedondeado, 0m, monedaAsientoV62i, cambioAsientoV62i);
 
         // 2) Debe IRPF, si existe.
         if (Redondear2(totalIrpf) != 0m)
-            ordenV62i = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaIrpfV62i, conceptoAsientoV62i + " IRPF", totalIrpf, 0m, monedaAsientoV62i, cambioAsientoV62i);
+            ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaIrpfV62i, conceptoAsiento + " IRPF", totalIrpf, 0m, monedaAsientoV62i, cambioAsientoV62i);
 
         // v74.2 — Lo que lleva cada apunte a la analítica. Se lee del artículo y de la línea
         // una sola vez y sirve para los apuntes de arriba (final) y los de cada artículo.
-        var todaLaFacturaV774 = TrozosDeTodaLaFacturaV774(connection, transaction, lineasFactura);
+        var todaLaFactura = TrozosDeTodaLaFacturaV774(connection, transaction, lineasFactura);
 
         // 3/4) Descuentos en cuentas separadas, si existen y realmente se usan.
         // v0.9.21/v0.9.24: los apuntes de descuento deben registrarse en el Debe del asiento para cuadrar el Haber de artículos.
-        if (descuentoComercialV62i != 0m && usarCuentaDescuentoComercialV62i)
+        if (descuentoComercialV62i != 0m && usarCuentaDescuentoComercial)
         {
-            ordenV62i = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaDescuentoComercialV62i, conceptoAsientoV62i + " Dto. comercial", descuentoComercialV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
-            EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, asientoV62i, seccion, ordenV62i, cuentaDescuentoComercialV62i, descuentoComercialV62i, todaLaFacturaV774);
+            ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaDescuentoComercial, conceptoAsiento + " Dto. comercial", descuentoComercialV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
+            EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, asientoV62i, seccion, ordenV62i, cuentaDescuentoComercial, descuentoComercialV62i, todaLaFactura);
         }
 
-        if (descuentoProntoPagoV62i != 0m && usarCuentaDescuentoProntoPagoV62i)
+        if (descuentoProntoPagoV62i != 0m && usarCuentaDescuentoProntoPago)
         {
-            ordenV62i = CrearApunteContableV62i(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaDescuentoProntoPagoV62i, conceptoAsientoV62i + " Dto. pronto pago", descuentoProntoPagoV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
-            EscribirLaAnaliticaDeUnApunteDeFacturaV772(connection, transaction, fechaFactura, asientoV62i, seccion, ordenV62i, cuentaDescuentoProntoPagoV62i, descuentoProntoPagoV62i, todaLaFacturaV774);
+            ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaDescuentoProntoPago, conceptoAsiento + " Dto. pronto pago", descuentoProntoPagoV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
+            EscribirLaAnaliticaDeUnApunteDeFactura(connection, transaction, fechaFactura, asientoV62i, seccion, ordenV62i, cuentaDescuentoProntoPago, descuentoProntoPagoV62i, todaLaFactura);
         }
 
         // 5) Haber artículos.
@@ -333,14 +333,14 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 esProveedor);
 
             // v77.2 — De las cuentas de ventas del artículo solo se usan las que sirven.
-            contrapartidasArticulos = SoloLasCuentasDeArticuloQueSirvenV774(
+            contrapartidasArticulos = SoloLasCuentasDeArticuloQueSirven(
                 contrapartidasArticulos,
                 codigoClienteContable,
                 esProveedor);
 
-            ordenV62i = CrearApuntesPorArticuloV1(
+            ordenV62i = CrearApuntesPorArticulo(
                 connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion,
-                lineasFactura, contrapartidasArticulos, cuentaClienteContable, conceptoAsientoV62i, articulosV62i,
+                lineasFactura, contrapartidasArticulos, cuentaClienteContable, conceptoAsiento, articulosV62i,
                 esProveedor, monedaAsientoV62i, cambioAsientoV62i,
                 centroPorArticulo: CentrosPorDefectoDeLosArticulos(connection, transaction, lineasFactura.Select(l => l.CodArticulo)),
                 centroDelTercero: CentroPorDefectoDelTercero(connection, transaction, albaran.CodCliente, false),
@@ -348,11 +348,11 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         }
 
         // v62.2) IVA/RE en apuntes separados por cuenta.
-        var apuntesIvaV62i = ResolverApuntesDeIva(connection, transaction, TramosConSuCodigoDeIva(resumen, lineasFactura), cuentaIvaV62i, ivaVisualV62i, false);
-        ordenV62i = EscribirApuntesDeIva(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion, conceptoAsientoV62i, apuntesIvaV62i, false, monedaAsientoV62i, cambioAsientoV62i);
+        var apuntesIvaV62i = ResolverApuntesDeIva(connection, transaction, TramosConSuCodigoDeIva(resumen, lineasFactura), cuentaIvaV62i, ivaVisual, false);
+        ordenV62i = EscribirApuntesDeIva(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion, conceptoAsiento, apuntesIvaV62i, false, monedaAsientoV62i, cambioAsientoV62i);
 
         // Marks the invoice as posted and links it to the new entry only after all lines are
         // written.
-        ActualizarFacturaContabilizadaV62i(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion, asientoV62i, fechaFactura);
+        ActualizarFacturaContabilizada(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion, asientoV62i, fechaFactura);
     }
 }

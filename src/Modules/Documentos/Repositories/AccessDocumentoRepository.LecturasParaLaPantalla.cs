@@ -130,7 +130,7 @@ DescuentoEnLinea = FirstValue(row, "DescuentoEnLinea"),
 DescuentoComercial = FirstValue(row, "DescuentoComercial"),
 DescuentoPP = FirstValue(row, "DescuentoPP"),
 Comunitario = ToBool(FirstValue(row, "Comunitario")),
-ExtraComunitario = ToBool(FirstValueTrueAwareV63c(row, "ExtraComunitario", "Extra Comunitario", "Extracomunitario", "ExtraCom")),
+ExtraComunitario = ToBool(FirstValueTrueAware(row, "ExtraComunitario", "Extra Comunitario", "Extracomunitario", "ExtraCom")),
 SujetoPasivo = ToBool(FirstValue(row, "SujetoPasivo")),
 TerritorioSinIva = ToBool(FirstValue(row, "TerritorioSinIva")),
 UsaIrpf = ToBool(FirstValue(row, "IRPF", "Irpf", "AplicarIRPF")),
@@ -513,8 +513,8 @@ continue;
 // The counter is incremented before each write, so the first new entry is apunte + 1 and the
 // return value is the last number used.
 apunte = esCompra
-? CrearApunteContableV62i(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, normal.Cuenta, descripcion, normal.Importe, 0m, codMoneda, cambio, "")
-: CrearApunteContableV62i(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, normal.Cuenta, descripcion, 0m, normal.Importe, codMoneda, cambio, "");
+? CrearApunteContable(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, normal.Cuenta, descripcion, normal.Importe, 0m, codMoneda, cambio, "")
+: CrearApunteContable(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, normal.Cuenta, descripcion, 0m, normal.Importe, codMoneda, cambio, "");
 }
 
 // Self-charged VAT is always written as a balanced pair, debit on the input account and credit on
@@ -522,8 +522,8 @@ apunte = esCompra
 foreach (var autorrepercutida in apuntes.Autorrepercutidas)
 {
 var texto = descripcion + " IVA autorrepercutido (" + autorrepercutida.CodIva + ")";
-apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, autorrepercutida.CuentaSoportado, texto, autorrepercutida.Cuota, 0m, codMoneda, cambio, "");
-apunte = CrearApunteContableV62i(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, autorrepercutida.CuentaRepercutido, texto, 0m, autorrepercutida.Cuota, codMoneda, cambio, "");
+apunte = CrearApunteContable(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, autorrepercutida.CuentaSoportado, texto, autorrepercutida.Cuota, 0m, codMoneda, cambio, "");
+apunte = CrearApunteContable(connection, transaction, tablaApuntes, fecha, asiento, ++apunte, seccion, autorrepercutida.CuentaRepercutido, texto, 0m, autorrepercutida.Cuota, codMoneda, cambio, "");
 }
 
 return apunte;

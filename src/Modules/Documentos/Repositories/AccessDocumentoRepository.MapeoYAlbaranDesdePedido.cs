@@ -773,7 +773,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         /// requested name can therefore match unrelated columns. A value that is not truthy is
         /// still returned as found.
         /// </summary>
-        private static string FirstValueTrueAwareV63c(Dictionary<string, object> row, params string[] names)
+        private static string FirstValueTrueAware(Dictionary<string, object> row, params string[] names)
         {
             string valor = FirstValue(row, names);
             if (ToBool(valor))
@@ -817,7 +817,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         /// Writes only fiscal-looking fields to the debug output. Any exception is swallowed so
         /// that the dump can never interrupt loading a client.
         /// </summary>
-        private static void DebugDumpClienteFiscalV63c(Dictionary<string, object> row, string codCliente)
+        private static void DebugDumpClienteFiscal(Dictionary<string, object> row, string codCliente)
         {
             try
             {

@@ -10,7 +10,7 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
-    private static void ActualizarFacturaContabilizadaV62i(
+    private static void ActualizarFacturaContabilizada(
         DbConnection connection,
         DbTransaction transaction,
         string tablaFacturas,
@@ -109,7 +109,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         }
     }
 
-    private static void PrepararEstadoContableFacturaClienteV62i(
+    private static void PrepararEstadoContableFacturaCliente(
         DbConnection connection,
         DbTransaction transaction,
         string tablaFacturas,

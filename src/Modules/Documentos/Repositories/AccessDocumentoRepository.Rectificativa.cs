@@ -189,7 +189,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 
         // Puede haber más de un albarán enlazado a la factura.
         List<(string CodCliente, int NumAlbaran, string Seccion)> albaranes =
-            ObtenerAlbaranesPorFacturaV82(connection, transaction,
+            ObtenerAlbaranesPorFactura(connection, transaction,
                 tablaAlbaranes, original.CodCliente, original.NumFactura, seccion);
         if (albaranes.Count == 0)
             return " No hay nada que devolver al almacén: esta factura no viene de ningún albarán, " +

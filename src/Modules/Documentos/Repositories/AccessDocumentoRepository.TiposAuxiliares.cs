@@ -109,7 +109,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             bool SujetoPasivo,
             decimal BaseServicios);
 
-        private sealed class CuentaContableComprasV1
+        private sealed class CuentaContableCompras
         {
             public string SubCuentaCompras { get; init; } = string.Empty;
             public string IvaCompras { get; init; } = string.Empty;
@@ -120,7 +120,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             public string CodMoneda { get; init; } = string.Empty;
         }
 
-        private sealed class CuentaContableVentasV62i
+        private sealed class CuentaContableVentas
         {
             public string SubCuentaVentas { get; init; } = string.Empty;
             public string IvaVentas { get; init; } = string.Empty;

@@ -41,8 +41,8 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     {
         // Reloading corrective data itself changes the number, so re-entry during that load is
         // ignored.
-        if (_cargandoRectificativaV77) return;
-        CargarRectificativaAlbaranDesdeAccessV77();
+        if (_cargandoRectificativa) return;
+        CargarRectificativaAlbaranDesdeAccess();
     }
 
     partial void OnComunitarioChanged(bool value) => RefrescarCondicionFiscal();
@@ -345,7 +345,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     {
         // While corrective-invoice data is being loaded, header changes must not be written back
         // or checked, or loading would persist and validate half-filled data.
-        if (_cargandoRectificativaV77) return;
+        if (_cargandoRectificativa) return;
         if (_cabeceraActual != null)
         {
             _cabeceraActual.Rectificativa = value;
@@ -358,15 +358,15 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
             // Persisted on both checking and unchecking; the origin invoice is verified only when
             // marking as corrective.
-            PersistirRectificativaAlbaranV77(silencioso: true);
+            PersistirRectificativaAlbaran(silencioso: true);
             if (value)
-                VerificarFacturaOrigenRectificativaV77(silencioso: false);
+                VerificarFacturaOrigenRectificativa(silencioso: false);
         }
     }
 
     partial void OnDocRelacionadoECChanged(string? value)
     {
-        if (_cargandoRectificativaV77) return;
+        if (_cargandoRectificativa) return;
         if (_cabeceraActual != null)
         {
             // Null is stored as an empty string so the header never holds null here.
@@ -377,13 +377,13 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             if (Rectificativa && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
                 CliProRelacionadoEC = CodCliente;
 
-            PersistirRectificativaAlbaranV77(silencioso: true);
+            PersistirRectificativaAlbaran(silencioso: true);
             // The origin invoice is only verified once there is a related document number on a
             // corrective document.
             if (Rectificativa
                 && !string.IsNullOrWhiteSpace(value))
             {
-                VerificarFacturaOrigenRectificativaV77(silencioso: false);
+                VerificarFacturaOrigenRectificativa(silencioso: false);
             }
         }
     }
@@ -406,17 +406,17 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     {
         // Also skipped while the date is being autocompleted, so filling it in does not re-persist
         // and re-verify inside the verification that set it.
-        if (_cargandoRectificativaV77 || _autocompletandoRectificativaV77) return;
+        if (_cargandoRectificativa || _autocompletandoRectificativa) return;
         if (_cabeceraActual != null)
         {
             _cabeceraActual.FechaFacturaRelacionadoEC = value ?? "";
-            PersistirRectificativaAlbaranV77(silencioso: true);
+            PersistirRectificativaAlbaran(silencioso: true);
             if (Rectificativa
                 && !string.IsNullOrWhiteSpace(DocRelacionadoEC)
                 && !string.IsNullOrWhiteSpace(value)
                 && value.Trim().Length >= 8)
             {
-                VerificarFacturaOrigenRectificativaV77(silencioso: false);
+                VerificarFacturaOrigenRectificativa(silencioso: false);
             }
         }
     }

@@ -261,11 +261,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     [RelayCommand]
     private void VerificarFacturaOrigenRectificativaManualV77()
     {
-        VerificarFacturaOrigenRectificativaV77(silencioso: false);
+        VerificarFacturaOrigenRectificativa(silencioso: false);
     }
 
     [RelayCommand]
-    private void FacturarAlbaranV74()
+    private void FacturarAlbaran()
     {
         if (!Rectificativa)
         {
@@ -310,7 +310,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
 
         // The origin date is parsed with the current culture first, then the invariant one,
-        // matching how invoice dates are read in BuscarFacturasOrigenRectificativaV77.
+        // matching how invoice dates are read in BuscarFacturasOrigenRectificativa.
         if (!DateTime.TryParse(fechaOrigenTexto, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var fechaOrigen)
             && !DateTime.TryParse(fechaOrigenTexto, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out fechaOrigen))
         {
@@ -327,9 +327,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // The link fields are stored on the delivery note before validation. They are kept
             // even when validation fails and the method returns. A failure to save throws here,
             // because silencioso is false, and the catch below reports it.
-            PersistirRectificativaAlbaranV77(silencioso: false);
+            PersistirRectificativaAlbaran(silencioso: false);
 
-            var validacion = ValidarFacturaOrigenRectificativaV77(CodCliente, facturaOrigen, fechaOrigen, seccion);
+            var validacion = ValidarFacturaOrigenRectificativa(CodCliente, facturaOrigen, fechaOrigen, seccion);
             if (!string.IsNullOrWhiteSpace(validacion))
             {
                 ArticuloAviso = validacion;
@@ -352,7 +352,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
             // Runs only after the credit note number exists. If it throws, the credit note has
             // already been created while the note stays unmarked in memory.
-            MarcarAlbaranComoFacturadoV77(
+            MarcarAlbaranComoFacturado(
                 CodCliente,
                 numeroAlbaranOrigen,
                 seccion,
@@ -394,7 +394,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     /// With silencioso set, only date-parse errors and exceptions are hidden. Other results, such
     /// as a missing invoice or a date mismatch, always set a message.
     /// </summary>
-    private void VerificarFacturaOrigenRectificativaV77(bool silencioso)
+    private void VerificarFacturaOrigenRectificativa(bool silencioso)
     {
         if (!Rectificativa || _cabeceraActual is null || !EsAlbaranCliente)
         {
@@ -412,7 +412,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // Same blank-to-"0" rule for the section as when invoicing, so the check and the
             // invoicing look at the same invoices.
             var seccion = string.IsNullOrWhiteSpace(Seccion) ? "0" : Seccion.Trim();
-            var facturas = BuscarFacturasOrigenRectificativaV77(CodCliente, facturaOrigen, seccion);
+            var facturas = BuscarFacturasOrigenRectificativa(CodCliente, facturaOrigen, seccion);
 
             if (facturas.Count == 0)
             {
@@ -431,7 +431,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 {
                     // The flag is true only while the date is being assigned, and the finally
                     // block clears it even if a setter throws.
-                    _autocompletandoRectificativaV77 = true;
+                    _autocompletandoRectificativa = true;
                     try
                     {
                         FechaFacturaRelacionadoEC = facturas[0].Fecha.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.CurrentCulture);
@@ -442,11 +442,11 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                     }
                     finally
                     {
-                        _autocompletandoRectificativaV77 = false;
+                        _autocompletandoRectificativa = false;
                     }
                     // The filled-in date is stored at once, silently. A failure to save does not
                     // hide the success message.
-                    PersistirRectificativaAlbaranV77(silencioso: true);
+                    PersistirRectificativaAlbaran(silencioso: true);
                     ArticuloAviso = $"Factura origen {facturaOrigen} encontrada. Fecha origen autocompletada: {FechaFacturaRelacionadoEC}.";
                     ArticuloAvisoColor = "#008000";
                 }
@@ -506,7 +506,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     /// Loads the corrective-invoice link from the VenAlba row that matches this delivery note. Any
     /// failure is swallowed, so the delivery note still loads, just without these fields.
     /// </summary>
-    private void CargarRectificativaAlbaranDesdeAccessV77()
+    private void CargarRectificativaAlbaranDesdeAccess()
     {
         if (_cabeceraActual is null || !EsAlbaranCliente)
         {
@@ -521,24 +521,24 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
         try
         {
-            using var connection = CrearConexionRectificativaV77();
+            using var connection = CrearConexionRectificativa();
             connection.Open();
 
-            var tabla = ResolverTablaRectificativaV77(connection, "VenAlba");
+            var tabla = ResolverTablaRectificativa(connection, "VenAlba");
             if (string.IsNullOrWhiteSpace(tabla))
             {
                 return;
             }
 
             // The text column is ensured before the column list is read, so the list includes it.
-            AsegurarCampoTextoRectificativaV77(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
+            AsegurarCampoTextoRectificativa(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
 
-            var campos = ObtenerCamposTablaRectificativaV77(connection, tabla);
+            var campos = ObtenerCamposTablaRectificativa(connection, tabla);
             // When no alias is found, the default column names are used anyway. A query against a
             // missing column then fails and is ignored by the catch.
-            var campoCodCliente = ResolverCampoRectificativaV77(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
-            var campoNumero = ResolverCampoRectificativaV77(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
-            var campoSeccion = ResolverCampoRectificativaV77(campos, "Seccion", "Sección");
+            var campoCodCliente = ResolverCampoRectificativa(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
+            var campoNumero = ResolverCampoRectificativa(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
+            var campoSeccion = ResolverCampoRectificativa(campos, "Seccion", "Sección");
 
             var where = new List<string>
             {
@@ -573,15 +573,15 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
             // The flag is true only while loaded values are assigned and is always cleared in
             // finally.
-            var row = ReaderToDictionaryRectificativaV77(reader);
-            _cargandoRectificativaV77 = true;
+            var row = ReaderToDictionaryRectificativa(reader);
+            _cargandoRectificativa = true;
             try
             {
-                Rectificativa = ToBoolRectificativaV77(FirstValueRectificativaV77(row, "Rectificativa"));
-                CliProRelacionadoEC = FirstValueRectificativaV77(row, "CliProRelacionadoEC");
-                DocRelacionadoEC = FirstValueRectificativaV77(row, "DocRelacionadoEC");
+                Rectificativa = ToBoolRectificativa(FirstValueRectificativa(row, "Rectificativa"));
+                CliProRelacionadoEC = FirstValueRectificativa(row, "CliProRelacionadoEC");
+                DocRelacionadoEC = FirstValueRectificativa(row, "DocRelacionadoEC");
                 // Several aliases for the origin date column are tried, first match wins.
-                FechaFacturaRelacionadoEC = FirstValueRectificativaV77(row, "FechaFacturaRelacionadoEC", "FechaRelacionadoEC", "FechaFacturaRectificada");
+                FechaFacturaRelacionadoEC = FirstValueRectificativa(row, "FechaFacturaRelacionadoEC", "FechaRelacionadoEC", "FechaFacturaRectificada");
 
                 _cabeceraActual.Rectificativa = Rectificativa;
                 _cabeceraActual.CliProRelacionadoEC = CliProRelacionadoEC;
@@ -590,7 +590,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             }
             finally
             {
-                _cargandoRectificativaV77 = false;
+                _cargandoRectificativa = false;
             }
         }
         catch
@@ -603,7 +603,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     /// Writes the link fields back to the matching VenAlba row. With silencioso, errors are
     /// dropped. Otherwise they are rethrown as InvalidOperationException with the cause attached.
     /// </summary>
-    private void PersistirRectificativaAlbaranV77(bool silencioso)
+    private void PersistirRectificativaAlbaran(bool silencioso)
     {
         if (_cabeceraActual is null || !EsAlbaranCliente)
         {
@@ -617,30 +617,30 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
         try
         {
-            using var connection = CrearConexionRectificativaV77();
+            using var connection = CrearConexionRectificativa();
             connection.Open();
 
-            var tabla = ResolverTablaRectificativaV77(connection, "VenAlba");
+            var tabla = ResolverTablaRectificativa(connection, "VenAlba");
             if (string.IsNullOrWhiteSpace(tabla))
             {
                 return;
             }
 
-            AsegurarCampoTextoRectificativaV77(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
+            AsegurarCampoTextoRectificativa(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
 
-            var campos = ObtenerCamposTablaRectificativaV77(connection, tabla);
-            var campoCodCliente = ResolverCampoRectificativaV77(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
-            var campoNumero = ResolverCampoRectificativaV77(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
-            var campoSeccion = ResolverCampoRectificativaV77(campos, "Seccion", "Sección");
+            var campos = ObtenerCamposTablaRectificativa(connection, tabla);
+            var campoCodCliente = ResolverCampoRectificativa(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
+            var campoNumero = ResolverCampoRectificativa(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
+            var campoSeccion = ResolverCampoRectificativa(campos, "Seccion", "Sección");
 
             var sets = new List<string>();
             var parametros = new List<object>();
 
-            AddSetRectificativaV77(campos, sets, parametros, "Rectificativa", Rectificativa);
+            AddSetRectificativa(campos, sets, parametros, "Rectificativa", Rectificativa);
             // A corrective note without a related customer stores its own customer code.
-            AddSetRectificativaV77(campos, sets, parametros, "CliProRelacionadoEC", string.IsNullOrWhiteSpace(CliProRelacionadoEC) && Rectificativa ? CodCliente : CliProRelacionadoEC);
-            AddSetRectificativaV77(campos, sets, parametros, "DocRelacionadoEC", DocRelacionadoEC);
-            AddSetRectificativaV77(campos, sets, parametros, "FechaFacturaRelacionadoEC", FechaFacturaRelacionadoEC);
+            AddSetRectificativa(campos, sets, parametros, "CliProRelacionadoEC", string.IsNullOrWhiteSpace(CliProRelacionadoEC) && Rectificativa ? CodCliente : CliProRelacionadoEC);
+            AddSetRectificativa(campos, sets, parametros, "DocRelacionadoEC", DocRelacionadoEC);
+            AddSetRectificativa(campos, sets, parametros, "FechaFacturaRelacionadoEC", FechaFacturaRelacionadoEC);
 
             // When none of the four columns exists, nothing is updated.
             if (sets.Count == 0)
@@ -690,12 +690,12 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
     /// <summary>
     /// Returns an empty string when the origin invoice is valid. Otherwise it returns the message
-    /// to show. It follows the same rules as VerificarFacturaOrigenRectificativaV77 but needs the
+    /// to show. It follows the same rules as VerificarFacturaOrigenRectificativa but needs the
     /// date.
     /// </summary>
-    private static string ValidarFacturaOrigenRectificativaV77(string codCliente, string facturaOrigen, DateTime fechaOrigen, string seccion)
+    private static string ValidarFacturaOrigenRectificativa(string codCliente, string facturaOrigen, DateTime fechaOrigen, string seccion)
     {
-        var facturas = BuscarFacturasOrigenRectificativaV77(codCliente, facturaOrigen, seccion);
+        var facturas = BuscarFacturasOrigenRectificativa(codCliente, facturaOrigen, seccion);
         if (facturas.Count == 0)
         {
             return $"No existe la factura origen {facturaOrigen} para el cliente {codCliente}.";
@@ -720,24 +720,24 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     /// Returns every invoice with this number for the customer, and for the section when the column
     /// exists, as date and corrective-flag pairs. A missing table gives an empty list.
     /// </summary>
-    private static List<FacturaOrigenRectificativaV77> BuscarFacturasOrigenRectificativaV77(string codCliente, string facturaOrigen, string seccion)
+    private static List<FacturaOrigenRectificativa> BuscarFacturasOrigenRectificativa(string codCliente, string facturaOrigen, string seccion)
     {
-        using var connection = CrearConexionRectificativaV77();
+        using var connection = CrearConexionRectificativa();
         connection.Open();
 
-        var tabla = ResolverTablaRectificativaV77(connection, "VenFacturas", "VenFactura", "VenFact");
+        var tabla = ResolverTablaRectificativa(connection, "VenFacturas", "VenFactura", "VenFact");
         if (string.IsNullOrWhiteSpace(tabla))
         {
-            return new List<FacturaOrigenRectificativaV77>();
+            return new List<FacturaOrigenRectificativa>();
         }
 
-        var campos = ObtenerCamposTablaRectificativaV77(connection, tabla);
-        var campoCodCliente = ResolverCampoRectificativaV77(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
-        var campoNumero = ResolverCampoRectificativaV77(campos, "NumFactura", "NFactura", "Factura", "Numero") ?? "NumFactura";
+        var campos = ObtenerCamposTablaRectificativa(connection, tabla);
+        var campoCodCliente = ResolverCampoRectificativa(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
+        var campoNumero = ResolverCampoRectificativa(campos, "NumFactura", "NFactura", "Factura", "Numero") ?? "NumFactura";
         // There is no default for the date column. Without it every row is skipped below, and the
         // invoice is reported as not existing.
-        var campoFecha = ResolverCampoRectificativaV77(campos, "FechaFactura", "FechaFact", "Fecha");
-        var campoSeccion = ResolverCampoRectificativaV77(campos, "Seccion", "Sección");
+        var campoFecha = ResolverCampoRectificativa(campos, "FechaFactura", "FechaFact", "Fecha");
+        var campoSeccion = ResolverCampoRectificativa(campos, "Seccion", "Sección");
 
         var where = new List<string>
         {
@@ -764,7 +764,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
 
         using var reader = command.ExecuteReader();
-        var facturas = new List<FacturaOrigenRectificativaV77>();
+        var facturas = new List<FacturaOrigenRectificativa>();
 
         if (reader is null)
         {
@@ -773,8 +773,8 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
         while (reader.Read())
         {
-            var row = ReaderToDictionaryRectificativaV77(reader);
-            var fechaTexto = campoFecha is null ? string.Empty : FirstValueRectificativaV77(row, campoFecha, "FechaFactura", "FechaFact", "Fecha");
+            var row = ReaderToDictionaryRectificativa(reader);
+            var fechaTexto = campoFecha is null ? string.Empty : FirstValueRectificativa(row, campoFecha, "FechaFactura", "FechaFact", "Fecha");
             // Rows whose date is missing or cannot be parsed are left out. They count neither for
             // existence nor for the date match.
             if (!DateTime.TryParse(fechaTexto, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var fecha)
@@ -783,9 +783,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
                 continue;
             }
 
-            var rectificativa = ToBoolRectificativaV77(FirstValueRectificativaV77(row, "Rectificativa"));
+            var rectificativa = ToBoolRectificativa(FirstValueRectificativa(row, "Rectificativa"));
             // The time part is dropped, so only the date is compared.
-            facturas.Add(new FacturaOrigenRectificativaV77(fecha.Date, rectificativa));
+            facturas.Add(new FacturaOrigenRectificativa(fecha.Date, rectificativa));
         }
 
         return facturas;

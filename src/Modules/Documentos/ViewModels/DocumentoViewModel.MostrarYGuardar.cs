@@ -280,7 +280,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         FechaAC = registro.FechaAC;
         // Showing a record writes nothing back: the corrective fields are assigned under the guard
         // of their own load, which then reads this note's stored values.
-        _cargandoRectificativaV77 = true;
+        _cargandoRectificativa = true;
         try
         {
             Rectificativa = registro.Rectificativa;
@@ -290,9 +290,9 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
         finally
         {
-            _cargandoRectificativaV77 = false;
+            _cargandoRectificativa = false;
         }
-        CargarRectificativaAlbaranDesdeAccessV77();
+        CargarRectificativaAlbaranDesdeAccess();
         DescripcionOperacion = registro.DescripcionOperacion;
         // The invoice date is shown only when the invoice number is really filled in. A leftover
         // date without a number would otherwise make FechaFactura look informed.

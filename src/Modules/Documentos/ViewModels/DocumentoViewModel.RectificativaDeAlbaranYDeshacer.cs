@@ -10,7 +10,7 @@ namespace SolvaDor.Modules.Documentos.ViewModels;
 
 public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecera>
 {
-    private static void MarcarAlbaranComoFacturadoV77(
+    private static void MarcarAlbaranComoFacturado(
         string codCliente,
         int numAlbaran,
         string seccion,
@@ -19,12 +19,12 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         string facturaOrigen,
         DateTime fechaOrigen)
     {
-        using var connection = CrearConexionRectificativaV77();
+        using var connection = CrearConexionRectificativa();
         connection.Open();
 
         // An empty name means none of the candidate tables exists; the update cannot run without
         // it.
-        string tabla = ResolverTablaRectificativaV77(connection, "VenAlba");
+        string tabla = ResolverTablaRectificativa(connection, "VenAlba");
         if (string.IsNullOrWhiteSpace(tabla))
         {
             throw new InvalidOperationException("No se ha encontrado la tabla VenAlba.");
@@ -33,33 +33,33 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         // The column is created before the field list is read, so the read at the next step
         // already includes it and the related-invoice date gets written. The type is given as
         // TEXT(20), but on PostgreSQL plain TEXT is used.
-        AsegurarCampoTextoRectificativaV77(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
+        AsegurarCampoTextoRectificativa(connection, tabla, "FechaFacturaRelacionadoEC", "TEXT(20)");
 
-        var campos = ObtenerCamposTablaRectificativaV77(connection, tabla);
+        var campos = ObtenerCamposTablaRectificativa(connection, tabla);
         // If no alias is found, the default name is still used in the WHERE clause, so a table
         // without that column makes the command fail when it runs.
-        string campoCliente = ResolverCampoRectificativaV77(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
-        string campoAlbaran = ResolverCampoRectificativaV77(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
+        string campoCliente = ResolverCampoRectificativa(campos, "CodCliente", "Cliente", "CodCli") ?? "CodCliente";
+        string campoAlbaran = ResolverCampoRectificativa(campos, "NumAlbaran", "NAlbaran", "Numero") ?? "NumAlbaran";
         // The section is optional. If the table has no section column, the match is made on client
         // and number alone.
-        string? campoSeccion = ResolverCampoRectificativaV77(campos, "Seccion", "Sección");
+        string? campoSeccion = ResolverCampoRectificativa(campos, "Seccion", "Sección");
 
         List<string> sets = [];
         List<object?> values = [];
 
         // Both spellings of each billing field are tried. Only the columns that exist are set, so
         // one schema may fill NumFactura while another fills NFactura.
-        AddSetRectificativaV77(campos, sets, values, "Facturado", true);
-        AddSetRectificativaV77(campos, sets, values, "NumFactura", numeroAbono.ToString(CultureInfo.InvariantCulture));
-        AddSetRectificativaV77(campos, sets, values, "NFactura", numeroAbono.ToString(CultureInfo.InvariantCulture));
-        AddSetRectificativaV77(campos, sets, values, "FechaFactura", fechaFactura);
-        AddSetRectificativaV77(campos, sets, values, "FechaFact", fechaFactura);
-        AddSetRectificativaV77(campos, sets, values, "Rectificativa", true);
-        AddSetRectificativaV77(campos, sets, values, "CliProRelacionadoEC", codCliente);
-        AddSetRectificativaV77(campos, sets, values, "DocRelacionadoEC", facturaOrigen);
+        AddSetRectificativa(campos, sets, values, "Facturado", true);
+        AddSetRectificativa(campos, sets, values, "NumFactura", numeroAbono.ToString(CultureInfo.InvariantCulture));
+        AddSetRectificativa(campos, sets, values, "NFactura", numeroAbono.ToString(CultureInfo.InvariantCulture));
+        AddSetRectificativa(campos, sets, values, "FechaFactura", fechaFactura);
+        AddSetRectificativa(campos, sets, values, "FechaFact", fechaFactura);
+        AddSetRectificativa(campos, sets, values, "Rectificativa", true);
+        AddSetRectificativa(campos, sets, values, "CliProRelacionadoEC", codCliente);
+        AddSetRectificativa(campos, sets, values, "DocRelacionadoEC", facturaOrigen);
         // The origin date is stored as dd/MM/yyyy text, for example 05/03/2024, because the column
         // is textual.
-        AddSetRectificativaV77(campos, sets, values, "FechaFacturaRelacionadoEC", fechaOrigen.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture));
+        AddSetRectificativa(campos, sets, values, "FechaFacturaRelacionadoEC", fechaOrigen.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture));
 
         // An update with no SET clause would be invalid SQL, so the method refuses to run one.
         if (sets.Count == 0)
@@ -106,18 +106,18 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
     }
 
-    private static DbConnection CrearConexionRectificativaV77()
+    private static DbConnection CrearConexionRectificativa()
     {
         return AppSession.CrearConexionEmpresa();
     }
 
-    private static void AsegurarCampoTextoRectificativaV77(
+    private static void AsegurarCampoTextoRectificativa(
         DbConnection connection,
         string tabla,
         string campo,
         string tipo)
     {
-        var campos = ObtenerCamposTablaRectificativaV77(connection, tabla);
+        var campos = ObtenerCamposTablaRectificativa(connection, tabla);
         if (campos.Contains(campo))
         {
             return;
@@ -133,7 +133,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         CatalogoDeLaBaseDatos.Olvidar(connection.ConnectionString, tabla);
     }
 
-    private static void AddSetRectificativaV77(
+    private static void AddSetRectificativa(
         HashSet<string> campos,
         List<string> sets,
         List<object?> values,
@@ -160,7 +160,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         values.Add(value);
     }
 
-    private static string ResolverTablaRectificativaV77(DbConnection connection, params string[] candidates)
+    private static string ResolverTablaRectificativa(DbConnection connection, params string[] candidates)
     {
         var tablas = new HashSet<string>(DbEngineHelper.ObtenerNombresTablas(connection), StringComparer.OrdinalIgnoreCase);
         // The first candidate that exists wins. It returns an empty string, not null, when none
@@ -168,13 +168,13 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         return candidates.FirstOrDefault(tablas.Contains) ?? string.Empty;
     }
 
-    private static HashSet<string> ObtenerCamposTablaRectificativaV77(DbConnection connection, string table)
+    private static HashSet<string> ObtenerCamposTablaRectificativa(DbConnection connection, string table)
         => new(DbEngineHelper.ObtenerColumnasTabla(connection, table).Keys, StringComparer.OrdinalIgnoreCase);
 
-    private static string? ResolverCampoRectificativaV77(HashSet<string> campos, params string[] aliases)
+    private static string? ResolverCampoRectificativa(HashSet<string> campos, params string[] aliases)
         => aliases.FirstOrDefault(campos.Contains);
 
-    private static Dictionary<string, object?> ReaderToDictionaryRectificativaV77(DbDataReader reader)
+    private static Dictionary<string, object?> ReaderToDictionaryRectificativa(DbDataReader reader)
     {
         Dictionary<string, object?> row = new(StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < reader.FieldCount; i++)
@@ -186,7 +186,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         return row;
     }
 
-    private static string FirstValueRectificativaV77(Dictionary<string, object?> row, params string[] fields)
+    private static string FirstValueRectificativa(Dictionary<string, object?> row, params string[] fields)
     {
         foreach (string field in fields)
         {
@@ -205,7 +205,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         return string.Empty;
     }
 
-    private static bool ToBoolRectificativaV77(string? value)
+    private static bool ToBoolRectificativa(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

@@ -83,5 +83,5 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
     }
 
-    private sealed record FacturaOrigenRectificativaV77(DateTime Fecha, bool Rectificativa);
+    private sealed record FacturaOrigenRectificativa(DateTime Fecha, bool Rectificativa);
 }

@@ -73,8 +73,8 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
     private (string Cod, decimal Pct, bool Comunitario, bool Extra, bool Obligatorio, bool Sini)? _irpfClienteRecordado;
     private DateTime? _caducidadDeLaLinea;
     private bool _bandaEsAviso;
-    private bool _cargandoRectificativaV77;
-    private bool _autocompletandoRectificativaV77;
+    private bool _cargandoRectificativa;
+    private bool _autocompletandoRectificativa;
 
     public SolvaDor.Modules.Cartera.Services.GeneracionRecibosAlFacturarService GeneracionRecibosService => _generacionRecibosService;
 

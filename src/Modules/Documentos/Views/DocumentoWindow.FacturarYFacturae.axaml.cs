@@ -26,7 +26,7 @@ public partial class DocumentoWindow : Window
         if (DataContext is not DocumentoViewModel vm) return;
         if (vm.Rectificativa && vm.EsAlbaranCliente && !vm.ContextoEsProveedor)
         {
-            vm.FacturarAlbaranV74Command.Execute(null);
+            vm.FacturarAlbaranCommand.Execute(null);
             return;
         }
 
