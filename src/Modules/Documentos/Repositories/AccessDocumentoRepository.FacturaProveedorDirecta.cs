@@ -151,14 +151,14 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             var porcentajeIrpfFicha = aplicaIrpf
                 ? ParseDecimalEliminar(FirstValue(proveedor, "PorcentajeIRPF", "PorcentajeIrpf", "IRPFPct", "PctIRPF"))
                 : decimal.Zero;
-            // Compatibilidad V0.31.1: si la ficha tiene indicado el IRPF pero no trae porcentaje,
+            // Compatibilidad: si la ficha tiene indicado el IRPF pero no trae porcentaje,
             // se pasa también el porcentaje por defecto de la empresa.
             var porcentajeIrpfCalculado = SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.ElPorcentaje(
                 aplicaIrpf,
                 porcentajeIrpfFicha,
                 aplicaIrpf && porcentajeIrpfFicha <= decimal.Zero ? PorcentajeIrpfDeLaEmpresaV0311(connection, transaction) : decimal.Zero);
 
-            // V0.86.1 — el contabilizador manda: si lo ha tocado, valen sus cifras; si no, el
+            // el contabilizador manda: si lo ha tocado, valen sus cifras; si no, el
             // cálculo de siempre. Cuando se aparta del cálculo estándar, la retención casa con
             // TotalIRPF y lo que está de más se anota como ROUNDING.
             var irpfActivo = usaIrpfManual ?? aplicaIrpf;
@@ -232,7 +232,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             AddInsertIfExists(columnasCab, columnas, valores, "BaseImponible1", Convert.ToDouble(baseImponible, CultureInfo.InvariantCulture));
             AddInsertIfExists(columnasCab, columnas, valores, "Iva1", Convert.ToDouble(tipoIvaPedido, CultureInfo.InvariantCulture));
             AddInsertIfExists(columnasCab, columnas, valores, "TIva1", Convert.ToDouble(importeIva, CultureInfo.InvariantCulture));
-            // V0.85.9 — IVA Rec.: si viene en el Facturae, se vuelca en los campos RE/TRE.
+            // IVA Rec.: si viene en el Facturae, se vuelca en los campos RE/TRE.
             AddInsertIfExists(columnasCab, columnas, valores, "RE1",
                 importeRecargo == 0m ? (object?)DBNull.Value : Convert.ToDouble(porcentajeRecargo, CultureInfo.InvariantCulture));
             // Both RE1 and TRE1 are NULL whenever the surcharge amount is zero, even if a
@@ -270,7 +270,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             command.CommandText = SolvaDor.Shared.Data.DbEngineHelper.NumerarPlaceholders(insertSql);
             command.Transaction = transaction;
 
-            // V0.86.0 — en otros motores los parámetros se nombran (@ParamN); en Jet siguen siendo
+            // en otros motores los parámetros se nombran (@ParamN); en Jet siguen siendo
             // posicionales. NumerarPlaceholders ya habrá sustituido cada '?' por @Param<i+1>, en
             // el mismo orden en que aparecen; por eso los nombres aquí recorren [1..valores.Count].
             int indiceParametro = 1;
@@ -299,7 +299,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // Tramos de la factura por subcuenta y centro de coste: cada uno va a su sitio en el asiento.
             var tramos = ConstruirTramosPorSubcuentaYCentroCosteDeLineas(lineas, baseImponible);
 
-            // V0.31.1 — Asiento contable automático de la factura de proveedor (pedido del
+            // Asiento contable automático de la factura de proveedor (pedido del
             // usuario, mismo criterio que en las ventas). Se crea con los mismos datos que ya
             // hemos escrito en ComFacturas (totales, IVA e IRPF si lo hubiera, estos no se
             // recalculan porque son los del proveedor, no nuestros).
@@ -329,7 +329,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 config,
                 $"Alta directa de Factura de Proveedor Nº {numFacturaInterno} (Proveedor {codProveedor}) desde importador de Facturae. Factura del proveedor: {numFacturaProveedorExterno}.");
 
-            // V0.57.1 — según el interruptor de esta empresa y grupo: si en origen viene marcado
+            // según el interruptor de esta empresa y grupo: si en origen viene marcado
             // como no deducible, el gasto SUBE a la 629 y el IVA BAJA a la 4732, en el mismo
             // asiento. Se aplica aquí, en el alta directa, porque es el único circuito que puede
             // marcarlo en origen; el de cadena de documentos anterior sigue gestionándose aparte

@@ -211,14 +211,14 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             SolvaDor.Shared.Datos.DatosInicialesEmpresa.ValorDeFabrica("SubCuentaVentas"), // el valor de fábrica que se usa si faltan los datos.
             codigoClienteContable);
 
-        // v77.4 — Si la cuenta va mal, ni se abre el asiento y se avisa a quien usa la aplicación.
+        // Si la cuenta va mal, ni se abre el asiento y se avisa a quien usa la aplicación.
         if (AvisoSiLaCuentaNoSirve(laCuentaDelCliente, numeroFactura, false).Length > 0)
         {
             PrepararEstadoContableFacturaCliente(connection, transaction, tablaFacturas, albaran.CodCliente, numeroFactura, seccion);
             return;
         }
 
-        // v33.0: elige la cuenta de cliente y los apuntes de artículos, IVA e IRPF con sus reglas puras.
+        // elige la cuenta de cliente y los apuntes de artículos, IVA e IRPF con sus reglas puras.
         var cuentaClienteContable = laCuentaDelCliente.Cuenta;
 
         var cuentaIvaV62i = cuentasContables.IvaVentas;
@@ -226,7 +226,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         var cuentaDescuentoProntoPago = cuentasContables.DescuentosVentas;
         var cuentaDescuentoComercial = cuentasContables.DescuentosComercVentas;
 
-        // v0.3.07: si la factura tiene IRPF, su cuenta de IRPF de ventas es obligatoria
+        // si la factura tiene IRPF, su cuenta de IRPF de ventas es obligatoria
         // para generar un asiento cuadrado.
         if (SolvaDor.Shared.Fiscal.ReglasIrpfPorDefecto.FaltaLaCuenta(totalIrpf, cuentaIrpfV62i))
         {
@@ -247,7 +247,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         var baseIvaReSinIrpf = Redondear2(baseIvaRe - totalIrpf); // prueba restando el IRPF.
         var totalFacturaRedondeado = Redondear2(totalFactura);
 
-        // v55.4g: si el total no cuadra con ninguna prueba, el IVA del asiento queda a cero.
+        // si el total no cuadra con ninguna prueba, el IVA del asiento queda a cero.
         var totalFacturaUsaIvaRe = Math.Abs(totalFacturaRedondeado - baseIvaRe) <= 0.02m
             || Math.Abs(totalFacturaRedondeado - baseIvaReSinIrpf) <= 0.02m;
 
@@ -263,7 +263,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         // well.
         if (!usarCuentaDescuentoProntoPago && descuentoProntoPagoV62i != 0m) articulosV62i = Redondear2(articulosV62i - descuentoProntoPagoV62i);
 
-        // v3.1.7/v3.1.8 — Nunca se puede insertar en Apuntes una línea sin su cuenta contable.
+        // Nunca se puede insertar en Apuntes una línea sin su cuenta contable.
         if (string.IsNullOrWhiteSpace(codigoClienteContable))
             throw new InvalidOperationException("No se puede crear el asiento: falta la cuenta del cliente.");
 
@@ -302,12 +302,12 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         if (Redondear2(totalIrpf) != 0m)
             ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaIrpfV62i, conceptoAsiento + " IRPF", totalIrpf, 0m, monedaAsientoV62i, cambioAsientoV62i);
 
-        // v74.2 — Lo que lleva cada apunte a la analítica. Se lee del artículo y de la línea
+        // Lo que lleva cada apunte a la analítica. Se lee del artículo y de la línea
         // una sola vez y sirve para los apuntes de arriba (final) y los de cada artículo.
         var todaLaFactura = TrozosDeTodaLaFacturaV774(connection, transaction, lineasFactura);
 
         // 3/4) Descuentos en cuentas separadas, si existen y realmente se usan.
-        // v0.9.21/v0.9.24: los apuntes de descuento deben registrarse en el Debe del asiento para cuadrar el Haber de artículos.
+        // los apuntes de descuento deben registrarse en el Debe del asiento para cuadrar el Haber de artículos.
         if (descuentoComercialV62i != 0m && usarCuentaDescuentoComercial)
         {
             ordenV62i = CrearApunteContable(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ++ordenV62i, seccion, cuentaDescuentoComercial, conceptoAsiento + " Dto. comercial", descuentoComercialV62i, 0m, monedaAsientoV62i, cambioAsientoV62i);
@@ -321,7 +321,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         }
 
         // 5) Haber artículos.
-        // v39.0: si algún artículo tiene su cuenta de ventas propia, cada línea suya entra en el apunte
+        // si algún artículo tiene su cuenta de ventas propia, cada línea suya entra en el apunte
         // de su cuenta y va con su departamento y su centro. El resto de líneas siguen en el apunte
         // de artículos de siempre.
         if (articulosV62i != 0m)
@@ -332,7 +332,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 lineasFactura.Select(l => l.CodArticulo),
                 esProveedor);
 
-            // v77.2 — De las cuentas de ventas del artículo solo se usan las que sirven.
+            // De las cuentas de ventas del artículo solo se usan las que sirven.
             contrapartidasArticulos = SoloLasCuentasDeArticuloQueSirven(
                 contrapartidasArticulos,
                 codigoClienteContable,
@@ -347,7 +347,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
                 codTercero: albaran.CodCliente ?? string.Empty);
         }
 
-        // v62.2) IVA/RE en apuntes separados por cuenta.
+        // IVA/RE en apuntes separados por cuenta.
         var apuntesIvaV62i = ResolverApuntesDeIva(connection, transaction, TramosConSuCodigoDeIva(resumen, lineasFactura), cuentaIvaV62i, ivaVisual, false);
         ordenV62i = EscribirApuntesDeIva(connection, transaction, tablaApuntes, fechaFactura, asientoV62i, ordenV62i, seccion, conceptoAsiento, apuntesIvaV62i, false, monedaAsientoV62i, cambioAsientoV62i);
 

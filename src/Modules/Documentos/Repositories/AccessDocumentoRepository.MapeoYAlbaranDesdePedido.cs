@@ -33,7 +33,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
 
                 Numero = ToInt(numeroDocumentoCabecera),
 
-                // v5.6.3a: la tabla de cabecera guarda las fechas con hora (DATETIME); se muestran y se
+                // la tabla de cabecera guarda las fechas con hora (DATETIME); se muestran y se
                 // usan solo con la fecha.
                 Fecha = SoloFecha(FirstValue(row,
                     "FechaAlbaran",
@@ -155,7 +155,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                     "Bruto",
                     "ImporteBruto"),
 
-                // v6.2a: desglose IVA y retenciones de la cabecera.
+                // desglose IVA y retenciones de la cabecera.
                 BaseImponible1 = ParseDecimalTolerante(FirstValue(row, "BaseImponible1")),
                 BaseImponible2 = ParseDecimalTolerante(FirstValue(row, "BaseImponible2")),
                 BaseImponible3 = ParseDecimalTolerante(FirstValue(row, "BaseImponible3")),
@@ -171,7 +171,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 TotalIrpf = ParseDecimalTolerante(FirstValue(row, "TIRPF", "TotalIRPF")),
                 PorcentajeIrpf = ParseDecimalTolerante(FirstValue(row, "PorcentajeIRPF", "IRPF")),
 
-                // v6.3: pestaña Observaciones y campos extra.
+                // pestaña Observaciones y campos extra.
                 Observacions = FirstValue(row, "Observacions", "Observaciones", "Observaciones1"),
                 NumEtiquetas = FirstValue(row, "NumEtiquetas"),
                 NumDoc = FirstValue(row, "NumDoc"),
@@ -187,7 +187,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 DescripcionOperacion = FirstValue(row, CampoDescripcionOperacionFactura),
                 CodContacto = FirstValue(row, "CodContacto"),
 
-                // v6.5: pestaña "Otros" (factura) lee el nº y serie de factura de los campos de la
+                // pestaña "Otros" (factura) lee el nº y serie de factura de los campos de la
                 // cabecera.
                 FechaFactura = SoloFecha(FirstValue(row, "FechaFact", "FechaFactura")),
                 NumFactura = FirstValue(row, "NumFactura", "NFactura"),
@@ -592,7 +592,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
         }
 
         /// <summary>
-        /// v5.6.3a: reduce un valor de fecha (posiblemente con hora, "dd/MM/yyyy HH:mm:ss") a solo la
+        /// reduce un valor de fecha (posiblemente con hora, "dd/MM/yyyy HH:mm:ss") a solo la
         /// fecha "dd/MM/yyyy".
         /// </summary>
         internal static string SoloFecha(string valor)
@@ -1031,7 +1031,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 ComprobarQueSePuedeCrear(DocumentoConfig.AlbaranCliente, pedido.CodCliente);
             }
 
-            // v5.6.8h-17: el modo de comisión se calcula una vez, fuera del bucle de líneas,
+            // el modo de comisión se calcula una vez, fuera del bucle de líneas,
             // a partir del representante de la cabecera del documento.
             bool comisionSobreTotal = !esProveedor &&
                 ComisionDelRepresentante(pedido.CodRepresentante).baseComision;
@@ -1069,7 +1069,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
                     CodEstado = linea.CodEstado,
                     FechaEntrega = linea.FechaEntrega,
                     CodCentroCoste = linea.CodCentroCoste,
-                    // v5.6.8h-17: la línea del albarán conserva el lote asignado.
+                    // la línea del albarán conserva el lote asignado.
                     Lote = linea.Lote,
                     CodTalla = linea.CodTalla,
                     CodColor = linea.CodColor,
@@ -1087,7 +1087,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
             GuardarCabecera(configDestino, cabeceraAlbaran, registrarVitacora: false);
             GuardarLineas(configDestino, cabeceraAlbaran, lineasAlbaran);
 
-            // v5.6.3b: al servir un albarán de PROVEEDOR también hay que actualizar las compras de la
+            // al servir un albarán de PROVEEDOR también hay que actualizar las compras de la
             // ficha.
             if (esProveedor)
             {
@@ -1117,26 +1117,26 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 esProveedor ? 1 : -1,
                 lineasConLote,
                 $"Servido Pedido Nº {pedido.Numero} como Albarán Nº {numeroAlbaran}",
-                // v5.6.3b: deja constancia del número de documento y su origen en el movimiento de stock.
+                // deja constancia del número de documento y su origen en el movimiento de stock.
                 numeroAlbaran,
                 cabeceraAlbaran.Seccion,
                 AccessVitacoraRepository.ObtenerNombreTipoDocumento(configDestino));
 
-            // v5.6.3b/5.6.7d: al servir el albarán se cancela la reserva que el pedido había dejado en
+            // al servir el albarán se cancela la reserva que el pedido había dejado en
             // la previsión de ventas o de compras.
             RegularizarStockOPrevisionDocumentoSinTransaccion(
                 esProveedor ? "PrevisionCompras" : "PrevisionVentas",
                 -1,
                 lineasAServir,
                 $"Cancelada reserva de Pedido Nº {pedido.Numero} al servir Albarán Nº {numeroAlbaran}",
-                // v5.6.3b: deja constancia del número de documento del pedido que se cancela.
+                // deja constancia del número de documento del pedido que se cancela.
                 pedido.Numero,
                 pedido.Seccion,
                 AccessVitacoraRepository.ObtenerNombreTipoDocumento(esProveedor
                     ? DocumentoConfig.PedidoProveedor
                     : DocumentoConfig.PedidoCliente));
 
-            // v5.6.3b: registra en la vitácora que el pedido se ha convertido en albarán.
+            // registra en la vitácora que el pedido se ha convertido en albarán.
             _vitacora.Registrar(
                 VitacoraAccion.Alta,
                 configDestino,

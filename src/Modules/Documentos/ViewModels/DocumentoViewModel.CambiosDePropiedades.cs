@@ -23,7 +23,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
 
     partial void OnCodClienteChanged(string? value)
     {
-        // v7.6b: refrescar descuento comercial y datos contables al cambiar cliente
+        // refrescar descuento comercial y datos contables al cambiar cliente
         _descuentoComercialRecordado = null;
         // Clearing both remembered values forces them to be reloaded for the new customer before
         // totals are recalculated.
@@ -147,7 +147,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // Stock is per article and warehouse, so it is read only after both have been loaded.
             LineaStock = ObtenerStockArticuloDesdeAccess(value.CodArticulo, value.CodAlmacen);
 
-            // v7.4: apuntar lo que ya tenía la línea al pasar a editarla.
+            // apuntar lo que ya tenía la línea al pasar a editarla.
             ApuntarLoQueHabiaEnLaLinea(value);
 
             // NormalizarTotalVisible() reinterpreta el Total con los datos recién cargados.
@@ -173,7 +173,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         }
         ActualizarLineaSeleccionada();
 
-        // v15.1.5: el stock es por almacén, el lote también.
+        // el stock es por almacén, el lote también.
         // Al cambiar el almacén hay que volver a mirar si el lote existe en ese almacén.
         TraerLaCaducidadSiElLoteExiste();
     }
@@ -184,7 +184,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         MarcarLineaPendientePorCambio();
         ActualizarLineaSeleccionada();
 
-        // v15.1.5: cada vez que se rellena el lote hay que buscarlo y, si existe,
+        // cada vez que se rellena el lote hay que buscarlo y, si existe,
         // traerse su caducidad.
         TraerLaCaducidadSiElLoteExiste();
     }
@@ -297,7 +297,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         MarcarLineaPendientePorCambio();
         ActualizarLineaSeleccionada();
 
-        // v8.5.2 error 3.7: avisar si la fecha de entrega es anterior a hoy
+        // avisar si la fecha de entrega es anterior a hoy
         if (TryConvertirFechaIso(value, out var fechaIso) &&
             DateTime.TryParse(fechaIso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fechaEntrega) &&
             fechaEntrega.Date < DateTime.Today)
