@@ -184,7 +184,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         CargarDocumento(tipo, seccion, numero, codCliente);
     }
 
-    private static System.Data.Common.DbConnection LineasFixCrearConexion()
+    private static System.Data.Common.DbConnection CrearConexionLineas()
 {
     return SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
 }
@@ -386,7 +386,7 @@ private void ForzarCabeceraExactaDesdeAccess(string tipo, string? codCliente, st
 
         try
         {
-            using var connection = LineasFixCrearConexion();
+            using var connection = CrearConexionLineas();
             connection.Open();
 
             // Invoices try several table names, and the first one that exists is used. An unknown
@@ -628,7 +628,7 @@ private void CargarLineasCorrectasPorClave(string tipo, string? codCliente, obje
 
     try
     {
-        using var connection = LineasFixCrearConexion();
+        using var connection = CrearConexionLineas();
         connection.Open();
 
         var tabla = ResolverTablaExistente(connection, config.TablasCandidatas);
