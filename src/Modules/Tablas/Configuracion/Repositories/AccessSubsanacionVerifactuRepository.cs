@@ -157,9 +157,9 @@ public sealed class AccessSubsanacionVerifactuRepository
     private static DatosFiscalesDeLaEmpresa LeerDatosFiscalesSinTransaccion(
         System.Data.Common.DbConnection cn, string numSerieFactura)
     {
-        var (nifEmp, nombreEmp, causaExencion) = BelvaLorOficialRepository.LeerEmisorEnConexion(cn);
-        var (nifProductor, nombreProductor, numeroInstalacion) = BelvaLorOficialRepository.LeerProductorEnConexion(cn);
-        var (claveOperacion, descripcionOperacion) = BelvaLorOficialRepository.LeerOperacionPorDefectoEnConexion(cn);
+        var (nifEmp, nombreEmp, causaExencion) = RegistroOficialRepository.LeerEmisorEnConexion(cn);
+        var (nifProductor, nombreProductor, numeroInstalacion) = RegistroOficialRepository.LeerProductorEnConexion(cn);
+        var (claveOperacion, descripcionOperacion) = RegistroOficialRepository.LeerOperacionPorDefectoEnConexion(cn);
         return new DatosFiscalesDeLaEmpresa
         {
             NifEmpresa = nifEmp,
@@ -170,7 +170,7 @@ public sealed class AccessSubsanacionVerifactuRepository
             NumeroInstalacion = numeroInstalacion,
             ClaveOperacion = claveOperacion,
             DescripcionOperacion = descripcionOperacion,
-            TopeSimplificada = BelvaLorOficialRepository.LeerTopeSimplificadaEnConexion(cn),
+            TopeSimplificada = RegistroOficialRepository.LeerTopeSimplificadaEnConexion(cn),
             Sustituidas = AccessSustitucionesRepository.SustituidasPor(cn, numSerieFactura),
         };
     }
@@ -641,9 +641,9 @@ public sealed class AccessSubsanacionVerifactuRepository
         Valor(fila, campo) switch
         {
             DateTime fecha => fecha.Date,
-            null => (DateTime?)null,
+            null => null,
             object otro when DateTime.TryParse(Convert.ToString(otro, CultureInfo.CurrentCulture), CultureInfo.CurrentCulture, DateTimeStyles.None, out var convertida) => convertida.Date,
-            _ => (DateTime?)null,
+            _ => null,
         };
     private static int Entero(System.Data.Common.DbDataReader rd, int i) => rd.IsDBNull(i) ? 0 : Convert.ToInt32(rd.GetValue(i), CultureInfo.InvariantCulture);
     private static decimal Decimal(System.Data.Common.DbDataReader rd, int i) => rd.IsDBNull(i) ? 0m : Convert.ToDecimal(rd.GetValue(i), CultureInfo.InvariantCulture);

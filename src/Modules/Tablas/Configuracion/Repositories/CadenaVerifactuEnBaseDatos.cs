@@ -200,7 +200,7 @@ public static class CadenaVerifactuEnBaseDatos
         DateTimeOffset? fechaParseada = DateTimeOffset.TryParse(
                 fechaHoraAnterior, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dto)
             ? dto
-            : (DateTimeOffset?)null;
+            : null;
 
         var ra = new RegistroAnterior
         {
