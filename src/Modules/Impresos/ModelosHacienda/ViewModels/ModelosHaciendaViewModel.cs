@@ -358,7 +358,7 @@ public partial class ModelosHaciendaViewModel : ObservableObject
             // threshold only when neither list has entries.
             int terceros = Resultado347.Clientes.Count + Resultado347.Proveedores.Count;
             Mensaje347 = terceros == 0
-                ? $"Ningún cliente ni proveedor supera el umbral de {3005.06m:0.00} € en este periodo."
+                ? $"Ningún cliente ni proveedor supera el umbral de {Modelo347CalculoService.UmbralDeclaracion:0.00} € en este periodo."
                 : $"{terceros} tercero(s) a declarar. {Resultado347.Incidencias.Count} incidencia(s).";
         }
         catch (Exception ex)
