@@ -1,5 +1,5 @@
 // Estas pruebas usan AccessDocumentoRepository y DocumentoViewModel, que aún se quedan fuera de la
-// compilación (dependen de AccessAnaliticaRepository, BelvaLorOficialRepository, GeneracionRecibosAlFacturarService…
+// compilación (dependen de AccessAnaliticaRepository, RegistroOficialRepository, GeneracionRecibosAlFacturarService…
 // y esos, a su vez, de ellos). Pasan en la unión de todas las partes; se quita el #if cuando entren.
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -750,7 +750,7 @@ public class DocumentosPruebas
         try
         {
             var vm = new DocumentoViewModel(DocumentoConfig.FacturaCliente, Cliente);
-            var (xml, motivo) = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorsOficialesRepository().XmlDelAlta(vm.NumeroOficialCrudo);
+            var (xml, motivo) = new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistrosOficialesRepository().XmlDelAlta(vm.NumeroOficialCrudo);
 
             Assert.Equal(numeroOficial, vm.NumeroOficialCrudo);
             Assert.True(vm.MostrarBotonVerRegistro && vm.MostrarBotonGuardarXmlRegistro);

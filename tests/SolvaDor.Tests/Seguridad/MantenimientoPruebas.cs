@@ -1,4 +1,4 @@
-// Se compila cuando entra en la compilación BaseDatosMantenimientoService (espera a BelvaLorOficialRepository, AccessAnaliticaRepository y AccessConciliacionBancariaRepository): entonces se quita este #if.
+// Se compila cuando entra en la compilación BaseDatosMantenimientoService (espera a RegistroOficialRepository, AccessAnaliticaRepository y AccessConciliacionBancariaRepository): entonces se quita este #if.
 using Npgsql;
 using SolvaDor.Modules.Seguridad.Repositories;
 using SolvaDor.Modules.Seguridad.Services;

@@ -78,7 +78,7 @@ public class TablasPruebas : PruebaEnEmpresaTablas
             "(\"Orden\", \"Entorno\", \"NifEmisor\", \"TipoRegistro\", \"NumSerieFactura\", \"FechaExpedicion\", \"Estado\", \"Xml\") VALUES " +
             "(1, 'Pruebas', 'B87654324', 'Alta', 'F1', '01-12-2026', 'Aceptado', '<a1/>'), (2, 'Pruebas', 'B87654324', 'Alta', 'F1', '01-12-2026', 'Aceptado', '<a2/>')");
 
-        var registros = new BelvaLorsOficialesRepository().Leer("Pruebas", "B87654324");
+        var registros = new RegistrosOficialesRepository().Leer("Pruebas", "B87654324");
 
         Assert.Equal(new[] { "<a1/>", "<a2/>" }, registros.Select(r => r.Xml));
     }

@@ -75,7 +75,7 @@ public static class FacturaeFirmaService
         // Reads the path and password of the certificate configured for VERI*FACTU. The overload
         // below takes them, plus the clock, as parameters, so it can run without the repository or
         // the real time.
-        var (ruta, contrasena) = new BelvaLorOficialRepository().LeerCertificado();
+        var (ruta, contrasena) = new RegistroOficialRepository().LeerCertificado();
         return FirmarSiHayCertificado(xml, ruta, contrasena, DateTimeOffset.Now);
     }
 

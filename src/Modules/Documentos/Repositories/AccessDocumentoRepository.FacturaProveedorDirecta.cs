@@ -397,7 +397,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // Both lookups are keyed by the official number string, so matching depends on it
             // being stored identically in every table.
             var yaSustituidos = new SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessSustitucionesRepository().SustituidosPorNumero();
-            var anulados = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorsOficialesRepository().NumerosConAnulacionRegistrada();
+            var anulados = new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistrosOficialesRepository().NumerosConAnulacionRegistrada();
 
             foreach (var fila in LeerFilasFacturasConNumeroOficial(connection, tabla, campos))
             {

@@ -373,7 +373,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     /// </summary>
     public static string PorQueNoFacturaLaLicencia()
     {
-        var config = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorOficialRepository().Leer();
+        var config = new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistroOficialRepository().Leer();
         return SolvaDor.Modules.Licencias.Services.LicenciaDelPrograma.PorQueNoSePuedeFacturar(
             SolvaDor.Shared.Fiscal.Oficial.ReglasRegistroOficial.GeneraRegistros(config),
             config.Entorno == SolvaDor.Shared.Fiscal.Oficial.EntornoAeat.Pruebas);

@@ -24,7 +24,7 @@ public partial class AccessDocumentoRepository
 
             // When the registration setting says no records are generated, the reason is shown
             // instead of a summary.
-            var registroOficial = BelvaLorOficialRepository.LeerEnConexion(connection);
+            var registroOficial = RegistroOficialRepository.LeerEnConexion(connection);
             if (!ReglasRegistroOficial.GeneraRegistros(registroOficial))
             {
                 return ReglasRegistroOficial.PorQueNoGeneraRegistros(registroOficial);
@@ -47,9 +47,9 @@ public partial class AccessDocumentoRepository
                 return "No se ha encontrado esa factura.";
             }
 
-            var datosEmisor = BelvaLorOficialRepository.LeerEmisorEnConexion(connection);
+            var datosEmisor = RegistroOficialRepository.LeerEmisorEnConexion(connection);
             var (nifEmisor, nombreEmisor, terminalId) = datosEmisor;
-            var (claveOperacion, descripcionOperacionPorDefecto) = BelvaLorOficialRepository.LeerOperacionPorDefectoEnConexion(connection);
+            var (claveOperacion, descripcionOperacionPorDefecto) = RegistroOficialRepository.LeerOperacionPorDefectoEnConexion(connection);
 
             var numeroFactura = FirstValue(fila, CampoNumSerieFactura);
             // FechaFactura is preferred over FechaFact; if neither holds a DateTime, today's date
@@ -72,7 +72,7 @@ public partial class AccessDocumentoRepository
 
             var factura = MapeoFacturaVerifactu.DesdeFila(fila, nifEmisor, nombreEmisor, fechaFactura, numeroFactura, tipoFactura, terminalId, claveOperacion, sustitucion);
 
-            var tope = BelvaLorOficialRepository.LeerTopeSimplificadaEnConexion(connection);
+            var tope = RegistroOficialRepository.LeerTopeSimplificadaEnConexion(connection);
             // Validation is measured against today, not against the invoice date.
             var validacion = VerifactuValidador.Validar(factura, DateTime.Today, n => VerifactuQr.EsNifValido(n), tope);
 
@@ -151,7 +151,7 @@ public partial class AccessDocumentoRepository
         using var connection = CrearConexion();
         connection.Open();
 
-        var registroOficial = BelvaLorOficialRepository.LeerEnConexion(connection);
+        var registroOficial = RegistroOficialRepository.LeerEnConexion(connection);
         if (!ReglasRegistroOficial.GeneraRegistros(registroOficial))
         {
             return No(ReglasRegistroOficial.PorQueNoGeneraRegistros(registroOficial));
@@ -206,7 +206,7 @@ public partial class AccessDocumentoRepository
         // add only their lines and totals.
         var cuadro = CalcularCuadroFiscalDeAlbaranes(connection, null, false, codCliente, primero, albaranes, lineas, $"vista previa de {albaranes.Count} albaran(es)");
 
-        var (nifEmisor, nombreEmisor, terminalId) = BelvaLorOficialRepository.LeerEmisorEnConexion(connection);
+        var (nifEmisor, nombreEmisor, terminalId) = RegistroOficialRepository.LeerEmisorEnConexion(connection);
         // The emitter NIF is trimmed and upper-cased before the check, so stray spaces or lower
         // case in the stored NIF do not make it look like a different emitter.
         var porQueNo = CadenaVerifactuEnBaseDatos.PorQueNoSePuedeEscribir(connection, null, (nifEmisor ?? "").Trim().ToUpperInvariant(), ReglasRegistroOficial.Texto(registroOficial.Entorno));
@@ -215,7 +215,7 @@ public partial class AccessDocumentoRepository
             return No(porQueNo);
         }
 
-        var (claveOperacion, descripcionOperacion) = BelvaLorOficialRepository.LeerOperacionPorDefectoEnConexion(connection);
+        var (claveOperacion, descripcionOperacion) = RegistroOficialRepository.LeerOperacionPorDefectoEnConexion(connection);
         var fila = FilaDeFacturaSimulada(primero, cuadro);
 
         var fecha = (fechaElegida ?? DateTime.Today).Date;

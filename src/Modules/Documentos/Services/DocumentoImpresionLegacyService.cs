@@ -271,12 +271,12 @@ public static class DocumentoImpresionLegacyService
             {
                 return marcaDePruebas;
             }
-            var situacion = new BelvaLorsOficialesRepository().SituacionDeLaFactura(numeroOficial);
+            var situacion = new RegistrosOficialesRepository().SituacionDeLaFactura(numeroOficial);
             bool sustituida = new AccessSustitucionesRepository().SustitutaDeTicket(numeroOficial).Length > 0;
             // A known QR address takes precedence over the register environment; the register is
             // read only when facturaDePruebas is null.
             bool esDePruebas = facturaDePruebas
-                               ?? new BelvaLorOficialRepository().Leer().Entorno == EntornoAeat.Pruebas;
+                               ?? new RegistroOficialRepository().Leer().Entorno == EntornoAeat.Pruebas;
             string marca = MarcaDeAguaDocumento.TextoDeLaMarca(situacion, sustituida, esDePruebas);
             if (marca.Length > 0)
             {

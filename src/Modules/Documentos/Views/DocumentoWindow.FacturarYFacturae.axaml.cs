@@ -152,7 +152,7 @@ public partial class DocumentoWindow : Window
 
         string numero = vm.NumeroOficialCrudo;
         (string xml, string nombre) = await Task.Run(() =>
-            new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorsOficialesRepository().XmlDelAlta(numero));
+            new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistrosOficialesRepository().XmlDelAlta(numero));
 
         // When no XML comes back, the second value carries the explanation, and that is what the
         // user sees.

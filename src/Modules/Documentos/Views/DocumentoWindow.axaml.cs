@@ -303,11 +303,11 @@ public partial class DocumentoWindow : Window
         {
             string texto = await System.Threading.Tasks.Task.Run(() =>
             {
-                var registrosTodos = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorsOficialesRepository();
+                var registrosTodos = new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistrosOficialesRepository();
                 var situacion = registrosTodos.SituacionDeLaFactura(numero);
                 var sustituciones = new SolvaDor.Modules.Tablas.Configuracion.Repositories.AccessSustitucionesRepository();
                 bool sustituido = sustituciones.SustitutaDeTicket(numero).Length > 0;
-                var repoOficial = new SolvaDor.Modules.Tablas.Configuracion.Repositories.BelvaLorOficialRepository();
+                var repoOficial = new SolvaDor.Modules.Tablas.Configuracion.Repositories.RegistroOficialRepository();
                 var oficial = repoOficial.Leer();
                 bool pruebas = oficial.Entorno == SolvaDor.Shared.Fiscal.Oficial.EntornoAeat.Pruebas;
 

@@ -512,7 +512,7 @@ public class BaseDatosMantenimientoService
             // when the try block ends.
             using var conexionVerifactu = DbEngineHelper.CrearConexionEmpresa(empresaNueva);
             conexionVerifactu.Open();
-            BelvaLorOficialRepository.MarcarVerifactuEnConexion(conexionVerifactu);
+            RegistroOficialRepository.MarcarVerifactuEnConexion(conexionVerifactu);
         }
         catch (Exception exV)
         {

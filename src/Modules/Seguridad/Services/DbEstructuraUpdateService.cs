@@ -399,7 +399,7 @@ public class DbEstructuraUpdateService
         try
         {
             // A warning is added only when the call returns more than zero.
-            if (BelvaLorOficialRepository.MarcarVerifactuEnConexion(connection) > 0)
+            if (RegistroOficialRepository.MarcarVerifactuEnConexion(connection) > 0)
                 resultado.Avisos.Add("VERI*FACTU: la empresa queda marcada para facturar siempre con registro (también desde un puesto con una versión anterior del programa).");
         }
         catch (Exception ex)

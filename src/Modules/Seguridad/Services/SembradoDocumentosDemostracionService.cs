@@ -137,7 +137,7 @@ public sealed class SembradoDocumentosDemostracionService
             // Reading the tax-authority settings can throw; that case also returns without
             // writing, so a company whose environment cannot be confirmed is treated as if it
             // might be in production.
-            if (BelvaLorOficialRepository.LeerEnConexion(cn).Entorno == EntornoAeat.Produccion)
+            if (RegistroOficialRepository.LeerEnConexion(cn).Entorno == EntornoAeat.Produccion)
             {
                 r.Errores.Add("Esta empresa factura en PRODUCCIÓN (de verdad, contra la AEAT), así que no se le meten documentos de demostración: serían facturas inventadas en sus libros, con números de su serie. La demostración es para una empresa de prueba, en el entorno de Pruebas.");
                 return r;

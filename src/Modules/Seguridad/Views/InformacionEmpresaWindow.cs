@@ -199,7 +199,7 @@ public sealed class InformacionEmpresaWindow : Window
 
         try
         {
-            var config = new BelvaLorOficialRepository().Leer();
+            var config = new RegistroOficialRepository().Leer();
 
             // GeneraRegistros(config) is evaluated again for each AvisoEntornoVerifactu call; all
             // five calls must get the same flag and Entorno so the headline, explanation,

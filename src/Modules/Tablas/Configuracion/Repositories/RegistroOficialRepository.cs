@@ -16,7 +16,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Repositories;
 /// comprobaciones. Usa las columnas de Configuracion (ModoFacturacion, EntornoAeat y sus fechas)
 /// y lee además los datos del emisor, del Productor del SIF y del certificado.
 /// </summary>
-public sealed class BelvaLorOficialRepository
+public sealed class RegistroOficialRepository
 {
     private const string TablaConfiguracion = "Configuracion";
 
@@ -396,7 +396,7 @@ public sealed class BelvaLorOficialRepository
     /// </summary>
     public static bool EmpresaActivaGeneraRegistros()
         => ReglasRegistroOficial.GeneraRegistros(
-            new BelvaLorOficialRepository().Leer());
+            new RegistroOficialRepository().Leer());
 
     public int ContarRegistros(EntornoAeat? entorno = null)
     {

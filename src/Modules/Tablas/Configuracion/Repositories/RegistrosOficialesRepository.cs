@@ -13,7 +13,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Repositories;
 /// Lee la tabla <c>RegistrosOficiales</c>, donde quedan guardados los registros VERI*FACTU que genera la aplicación, junto
 /// con lo que la AEAT ha respondido a cada envío (justificante CSV o error).
 /// </summary>
-public sealed class BelvaLorsOficialesRepository
+public sealed class RegistrosOficialesRepository
 {
     public const string Tabla = "RegistrosOficiales";
 
@@ -405,7 +405,7 @@ public sealed class BelvaLorsOficialesRepository
 
         try
         {
-            var configuracion = new BelvaLorOficialRepository().Leer();
+            var configuracion = new RegistroOficialRepository().Leer();
             if (!ReglasRegistroOficial.GeneraRegistros(configuracion))
             {
                 return ("", ReglasRegistroOficial.PorQueNoGeneraRegistros(configuracion));
@@ -505,7 +505,7 @@ public sealed class BelvaLorsOficialesRepository
             var hayEntorno = columnas.ContainsKey("Entorno");
             // The environment is read on this same connection, and both the current value and the
             // stored text go through ReglasRegistroOficial.Texto to be compared.
-            var entornoActual = ReglasRegistroOficial.Texto(BelvaLorOficialRepository.LeerEnConexion(cn).Entorno);
+            var entornoActual = ReglasRegistroOficial.Texto(RegistroOficialRepository.LeerEnConexion(cn).Entorno);
             var sql = $"SELECT {C("NumSerieFactura")}, {C("TipoRegistro")}, {C("Estado")} FROM {C(Tabla)}";
             if (hayEntorno)
             {
@@ -575,7 +575,7 @@ public sealed class BelvaLorsOficialesRepository
             var tieneTipo = columnas.ContainsKey("TipoRegistro");
 
             var hayEntorno = columnas.ContainsKey("Entorno");
-            var entornoActual = ReglasRegistroOficial.Texto(BelvaLorOficialRepository.LeerEnConexion(cn).Entorno);
+            var entornoActual = ReglasRegistroOficial.Texto(RegistroOficialRepository.LeerEnConexion(cn).Entorno);
             // The literal empty column keeps the type at position 0 and the state at position 1
             // whether or not TipoRegistro exists, so every row is read as an alta in older tables.
             var selectTipo = tieneTipo ? $"{C("TipoRegistro")}, {C("Estado")}" : $"'' , {C("Estado")}";

@@ -25,7 +25,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
     public sealed class ServicioEnvioVerifactu
     {
         private readonly AccessEnvioVerifactuRepository _cola = new AccessEnvioVerifactuRepository();
-        private readonly BelvaLorOficialRepository _config = new BelvaLorOficialRepository();
+        private readonly RegistroOficialRepository _config = new RegistroOficialRepository();
 
         /// <summary>Cuántos lotes se mandan como mucho en una tanda.</summary>
         public const int MaximoLotesPorTanda = 20;
@@ -67,9 +67,9 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
             using (var con = AppSession.CrearConexionEmpresa())
             {
                 con.Open();
-                (nif, nombreFiscal, _) = BelvaLorOficialRepository.LeerEmisorEnConexion(con);
-                (nifProductor, nombreProductor, _) = BelvaLorOficialRepository.LeerProductorEnConexion(con);
-                (ruta, contrasena) = BelvaLorOficialRepository.LeerCertificadoEnConexion(con);
+                (nif, nombreFiscal, _) = RegistroOficialRepository.LeerEmisorEnConexion(con);
+                (nifProductor, nombreProductor, _) = RegistroOficialRepository.LeerProductorEnConexion(con);
+                (ruta, contrasena) = RegistroOficialRepository.LeerCertificadoEnConexion(con);
             }
             // The length is read directly, so LeerEmisorEnConexion is expected to return a
             // non-null NIF.
@@ -96,7 +96,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
                     return ("", "");
                 using var con = AppSession.CrearConexionEmpresa();
                 con.Open();
-                var (nif, _, _) = BelvaLorOficialRepository.LeerEmisorEnConexion(con);
+                var (nif, _, _) = RegistroOficialRepository.LeerEmisorEnConexion(con);
                 return (ReglasRegistroOficial.Texto(config.Entorno), nif);
             }
             catch (Exception)
@@ -119,8 +119,8 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
 
                 using var con = AppSession.CrearConexionEmpresa();
                 con.Open();
-                var (nif, nombre, _) = BelvaLorOficialRepository.LeerEmisorEnConexion(con);
-                var (nifProductor, nombreProductor, idSistema) = BelvaLorOficialRepository.LeerProductorEnConexion(con);
+                var (nif, nombre, _) = RegistroOficialRepository.LeerEmisorEnConexion(con);
+                var (nifProductor, nombreProductor, idSistema) = RegistroOficialRepository.LeerProductorEnConexion(con);
                 return ComprobadorDatosFiscales.Revisar(nif, nombre, nifProductor, nombreProductor,
                     idSistema, VerifactuQr.EsNifValido);
             }
@@ -142,7 +142,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
                 // Null covers every case of nothing to compare: no environment, no saved records,
                 // no invoices, or an error.
                 if (entorno.Length == 0) return null;
-                var registros = new BelvaLorsOficialesRepository();
+                var registros = new RegistrosOficialesRepository();
                 var guardados = registros.Leer("", "");
                 if (guardados.Count == 0) return null;
                 var facturas = registros.LeerFacturasParaCotejar();
@@ -245,7 +245,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
             {
                 using var con = AppSession.CrearConexionEmpresa();
                 con.Open();
-                (nif, _, _) = BelvaLorOficialRepository.LeerEmisorEnConexion(con);
+                (nif, _, _) = RegistroOficialRepository.LeerEmisorEnConexion(con);
             }
             catch (Exception)
             {
@@ -344,7 +344,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
 
                     // Lo guardado aquí se lee después de las consultas y se queda solo lo del ejercicio.
                     // (VERIFACTU-COTEJO-AEAT)
-                    var guardados = new BelvaLorsOficialesRepository().Leer(entorno, nif);
+                    var guardados = new RegistrosOficialesRepository().Leer(entorno, nif);
                     var delEjercicio = CotejoConLaAeat.DelEjercicio(guardados, ejercicio);
                     progreso?.Report($"Aquí hay {delEjercicio.Count} registro(s) del ejercicio {ejercicio}. Comparando…");
 
@@ -366,7 +366,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Services
             {
                 using var con = AppSession.CrearConexionEmpresa();
                 con.Open();
-                var (_, _, idSistema) = BelvaLorOficialRepository.LeerProductorEnConexion(con);
+                var (_, _, idSistema) = RegistroOficialRepository.LeerProductorEnConexion(con);
                 // A blank installation id gives null, and the comparison gets no local system
                 // data. Any read failure also gives null.
                 if (idSistema.Trim().Length == 0)

@@ -43,7 +43,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
     private bool _editing;
 
     // VERI*FACTU: configuracion oficial de la empresa y entorno de la AEAT.
-    private readonly BelvaLorOficialRepository _registroOficial = new();
+    private readonly RegistroOficialRepository _registroOficial = new();
     private readonly AccessVitacoraRepository _vitacora = new();
     private TextBlock _vfEstado = null!;
     private TextBlock _vfAviso = null!;
@@ -693,7 +693,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
             conexion.Open();
             // The installation number is the third element of the producer tuple. Any failure
             // leaves the box empty and does not stop the refresh.
-            var productor = BelvaLorOficialRepository.LeerProductorEnConexion(conexion);
+            var productor = RegistroOficialRepository.LeerProductorEnConexion(conexion);
             _vfNumeroInstalacion.Text = productor.Item3;
         }
         catch (Exception) { _vfNumeroInstalacion.Text = ""; }
@@ -1116,7 +1116,7 @@ public sealed partial class ConfiguracionEmpresaWindow : Window
                 conexion.Open();
                 // The previous NIF is read from the issuer data on the company connection, not
                 // from the configuration values loaded into the editors.
-                anterior = BelvaLorOficialRepository.LeerEmisorEnConexion(conexion).Item1;
+                anterior = RegistroOficialRepository.LeerEmisorEnConexion(conexion).Item1;
             }
 
             // Empresa nueva sin NIF todavia, o mismo NIF de antes: nada que avisar.

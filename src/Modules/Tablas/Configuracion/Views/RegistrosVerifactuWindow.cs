@@ -23,7 +23,7 @@ namespace SolvaDor.Modules.Tablas.Configuracion.Views;
 /// </summary>
 public sealed partial class RegistrosVerifactuWindow : Window
 {
-    private readonly BelvaLorsOficialesRepository _repository = new();
+    private readonly RegistrosOficialesRepository _repository = new();
     private readonly ObservableCollection<FilaRegistro> _filas = new();
     private readonly ServicioEnvioVerifactu _envio = new();
     private readonly AccessEnvioVerifactuRepository _colaEnvio = new();
@@ -320,7 +320,7 @@ public sealed partial class RegistrosVerifactuWindow : Window
             if (entornos.Count == 0) entornos.Add("Pruebas");
             _comboEntorno.ItemsSource = entornos;
 
-            var config = new BelvaLorOficialRepository().Leer();
+            var config = new RegistroOficialRepository().Leer();
             var actual = ReglasRegistroOficial.Texto(config.Entorno);
             // The match with the environment in use ignores case. If that environment has no
             // records yet, the first one in the list is selected.
@@ -427,7 +427,7 @@ public sealed partial class RegistrosVerifactuWindow : Window
                 // The send data are keyed by record type plus invoice number, so an alta and its
                 // cancellation keep separate answers. A record that was never sent gets the
                 // default tuple, whose nulls become empty strings below.
-                envios.TryGetValue(BelvaLorsOficialesRepository.ClaveRegistro(r.TipoRegistro, r.NumSerieFactura), out var datosEnvio);
+                envios.TryGetValue(RegistrosOficialesRepository.ClaveRegistro(r.TipoRegistro, r.NumSerieFactura), out var datosEnvio);
                 // A cancellation row is never flagged as "has a cancellation". Only the alta it
                 // cancels is.
                 var tieneAnulacion = !r.EsAnulacion && anuladas.Contains(r.NumSerieFactura);
