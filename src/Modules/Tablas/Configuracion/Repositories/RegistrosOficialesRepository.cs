@@ -222,7 +222,7 @@ public sealed class RegistrosOficialesRepository
                 int i = 1;
                 foreach (var orden in ordenes)
                 {
-                    DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i++), (object)orden);
+                    DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(i++), orden);
                 }
 
                 using var rd = cmd.ExecuteReader();
