@@ -90,7 +90,7 @@ public class App : Application
         // Las impresoras del sistema se leen en segundo plano para que el diálogo de imprimir salga al momento
         Shared.Services.ImpresorasDelSistema.Precalentar();
 
-        Shared.Fiscal.Oficial.LimitacionesArchivo.Escribir("1.1.000", DateTime.Today);
+        Shared.Fiscal.Oficial.LimitacionesArchivo.Escribir(Shared.Fiscal.Oficial.Espana.Verifactu.VersionSistemaInformatico.Actual, DateTime.Today);
 
         // La base en uso se cierra al cerrar la aplicación, para que la copia automática se haga entonces
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime clasico)

@@ -131,8 +131,8 @@ public static class GeneradorDeclaracionResponsable
 
     /// <summary>La declaración de este programa, con los datos del productor vigentes.</summary>
     public static DeclaracionResponsable Actual(DateTime fecha) =>
-        Construir(DatosProductorSif.Actual, "DorneMex",
-                  "ME", "1.1.000", fecha, true, AdmiteVariosObligados);
+        Construir(DatosProductorSif.Actual, VersionSistemaInformatico.Nombre,
+                  VersionSistemaInformatico.Id, VersionSistemaInformatico.Actual, fecha, true, AdmiteVariosObligados);
 
     /// <summary>
     /// Aviso que se enseña cuando a la declaración le faltan datos para publicarla.
