@@ -501,7 +501,7 @@ namespace SolvaDor.Shared.Views
                 using (var connection = AppSession.CrearConexionEmpresa())
                 {
                     connection.Open();
-                    var tableReal = ResolverTablaRealV27(connection, _tableName);
+                    var tableReal = ResolverTablaReal(connection, _tableName);
                     siNo = CamposSiNo(connection, tableReal);
                 }
             }
@@ -1112,9 +1112,9 @@ namespace SolvaDor.Shared.Views
             using var connection = AppSession.CrearConexionEmpresa();
             connection.Open();
 
-            var tableReal = ResolverTablaRealV27(connection, tableName);
-            var tiposCampos = ObtenerCamposConTiposV27(connection, tableReal);
-            var keyFieldReal = ResolverCampoRealV27(tiposCampos, keyField);
+            var tableReal = ResolverTablaReal(connection, tableName);
+            var tiposCampos = ObtenerCamposConTipos(connection, tableReal);
+            var keyFieldReal = ResolverCampoReal(tiposCampos, keyField);
             var camposReales = values
                 .Where(x => !string.IsNullOrWhiteSpace(x.Key))
                 .Select(x =>
@@ -1138,10 +1138,10 @@ namespace SolvaDor.Shared.Views
                 camposReales[keyFieldReal] = keyValue.Trim();
 
             // Los Sí/No (se marcan o no) se guardan como bool: la columna no admite texto.
-            var siNoV27 = CamposSiNo(connection, tableReal);
+            var siNo = CamposSiNo(connection, tableReal);
             // Every Yes/No value is normalised to True or False before writing. Unrecognised text
             // stops the save with a message that names the field.
-            foreach (var campoSiNo in siNoV27.Where(camposReales.ContainsKey).ToList())
+            foreach (var campoSiNo in siNo.Where(camposReales.ContainsKey).ToList())
             {
                 var bool2 = ValoresDeAccess.SiONoTecleado(camposReales[campoSiNo]);
                 if (bool2 == null)
@@ -1152,21 +1152,21 @@ namespace SolvaDor.Shared.Views
 
             // Whether the row exists decides between insert and update. In new-record mode an
             // existing key is rejected instead of being overwritten.
-            var existe = ExisteRegistroV27(connection, tableReal, keyFieldReal, keyValue.Trim());
+            var existe = ExisteRegistro(connection, tableReal, keyFieldReal, keyValue.Trim());
             if (nuevo && existe)
                 throw new InvalidOperationException($"Ya existe un registro con {keyFieldReal} = {keyValue.Trim()}.");
 
             if (existe)
             {
-                ActualizarRegistroV27(connection, tableReal, keyFieldReal, keyValue.Trim(), camposReales, tiposCampos, siNoV27);
+                ActualizarRegistro(connection, tableReal, keyFieldReal, keyValue.Trim(), camposReales, tiposCampos, siNo);
             }
             else
             {
-                InsertarRegistroV27(connection, tableReal, keyFieldReal, camposReales, tiposCampos, siNoV27);
+                InsertarRegistro(connection, tableReal, keyFieldReal, camposReales, tiposCampos, siNo);
             }
         }
 
-        private static bool ExisteRegistroV27(DbConnection connection, string tableName, string keyField, string keyValue)
+        private static bool ExisteRegistro(DbConnection connection, string tableName, string keyField, string keyValue)
         {
             using var command = connection.CreateCommand();
             command.CommandText = DbEngineHelper.NumerarPlaceholders(
@@ -1177,7 +1177,7 @@ namespace SolvaDor.Shared.Views
             return result != null && result != DBNull.Value && Convert.ToInt32(result) > 0;
         }
 
-        private static void InsertarRegistroV27(
+        private static void InsertarRegistro(
             DbConnection connection,
             string tableName,
             string keyField,
@@ -1207,13 +1207,13 @@ namespace SolvaDor.Shared.Views
             foreach (var field in fields)
             {
                 var value = values.TryGetValue(field, out var v) ? v : string.Empty;
-                AddParameterV27(command, pos++, value, field.Equals(keyField, StringComparison.OrdinalIgnoreCase), siNo.Contains(field));
+                AddParameter(command, pos++, value, field.Equals(keyField, StringComparison.OrdinalIgnoreCase), siNo.Contains(field));
             }
 
             command.ExecuteNonQuery();
         }
 
-        private static void ActualizarRegistroV27(
+        private static void ActualizarRegistro(
             DbConnection connection,
             string tableName,
             string keyField,
@@ -1242,7 +1242,7 @@ namespace SolvaDor.Shared.Views
             foreach (var field in fields)
             {
                 var value = values.TryGetValue(field, out var v) ? v : string.Empty;
-                AddParameterV27(command, pos++, value, false, siNo.Contains(field));
+                AddParameter(command, pos++, value, false, siNo.Contains(field));
             }
             // The key parameter goes last because its placeholder is in the WHERE clause after all
             // the SET placeholders.
@@ -1250,7 +1250,7 @@ namespace SolvaDor.Shared.Views
             command.ExecuteNonQuery();
         }
 
-        private static void AddParameterV27(DbCommand command, int posicion, string value, bool requiredKey, bool esSiNo = false)
+        private static void AddParameter(DbCommand command, int posicion, string value, bool requiredKey, bool esSiNo = false)
         {
             object dbValue;
 
@@ -1266,7 +1266,7 @@ namespace SolvaDor.Shared.Views
 
             DbEngineHelper.AgregarParametro(command, DbEngineHelper.NombreParametro(posicion), dbValue);
         }
-        private static string ResolverTablaRealV27(DbConnection connection, string tableName)
+        private static string ResolverTablaReal(DbConnection connection, string tableName)
         {
             // The real table name is matched case-insensitively against the database's table list.
             // An unknown table throws before any SQL is built, so only listed names are ever
@@ -1280,7 +1280,7 @@ namespace SolvaDor.Shared.Views
             return tableReal;
         }
 
-        private static Dictionary<string, int> ObtenerCamposConTiposV27(DbConnection connection, string tableName)
+        private static Dictionary<string, int> ObtenerCamposConTipos(DbConnection connection, string tableName)
         {
             return DbEngineHelper.ObtenerColumnasTabla(connection, tableName);
         }
@@ -1297,7 +1297,7 @@ namespace SolvaDor.Shared.Views
         /// This returns the column name exactly as the table spells it, or throws when the field is
         /// missing.
         /// </summary>
-        private static string ResolverCampoRealV27(Dictionary<string, int> campos, string fieldName)
+        private static string ResolverCampoReal(Dictionary<string, int> campos, string fieldName)
         {
             var campoReal = campos.Keys
                 .FirstOrDefault(c => c.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
@@ -1320,9 +1320,9 @@ namespace SolvaDor.Shared.Views
             using var connection = AppSession.CrearConexionEmpresa();
             connection.Open();
 
-            var tableReal = ResolverTablaRealV27(connection, tableName);
-            var tiposCampos = ObtenerCamposConTiposV27(connection, tableReal);
-            var keyFieldReal = ResolverCampoRealV27(tiposCampos, keyField);
+            var tableReal = ResolverTablaReal(connection, tableName);
+            var tiposCampos = ObtenerCamposConTipos(connection, tableReal);
+            var keyFieldReal = ResolverCampoReal(tiposCampos, keyField);
 
             // El marcador posicional se numera según el motor de base de datos.
             var sql = $"DELETE FROM {DbEngineHelper.Comillas(tableReal)} WHERE {DbEngineHelper.ExpresionTextoTolerante(keyFieldReal)} = ?";
