@@ -143,11 +143,11 @@ public static class ReglasCompraDeInmovilizado
         // Supplier name and supplier account are not compared.
         return antes.Importe != ahora.Importe
             || antes.FechaCompra?.Date != ahora.FechaCompra?.Date
-            || !string.Equals(wem(antes.CuentaDelBien), wem(ahora.CuentaDelBien), StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(wem(antes.CodProveedor), wem(ahora.CodProveedor), StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(wem(antes.NumFactura), wem(ahora.NumFactura), StringComparison.Ordinal)
-            || !string.Equals(wem(antes.Descripcion), wem(ahora.Descripcion), StringComparison.Ordinal)
-            || !string.Equals(wem(antes.Seccion), wem(ahora.Seccion), StringComparison.Ordinal);
+            || !string.Equals(SinEspacios(antes.CuentaDelBien), SinEspacios(ahora.CuentaDelBien), StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(SinEspacios(antes.CodProveedor), SinEspacios(ahora.CodProveedor), StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(SinEspacios(antes.NumFactura), SinEspacios(ahora.NumFactura), StringComparison.Ordinal)
+            || !string.Equals(SinEspacios(antes.Descripcion), SinEspacios(ahora.Descripcion), StringComparison.Ordinal)
+            || !string.Equals(SinEspacios(antes.Seccion), SinEspacios(ahora.Seccion), StringComparison.Ordinal);
     }
 
     // El asiento del pago de una compra.
@@ -303,5 +303,5 @@ public static class ReglasCompraDeInmovilizado
         && codigo.StartsWith(Raiz523, StringComparison.Ordinal)
         && codigo.All(char.IsDigit);
 
-    internal static string wem(string s) => (s ?? "").Trim();
+    internal static string SinEspacios(string s) => (s ?? "").Trim();
 }

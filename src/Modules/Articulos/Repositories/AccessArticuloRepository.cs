@@ -152,16 +152,16 @@ namespace SolvaDor.Modules.Articulos.Repositories
                 {
                     resultado[codigo] = lineas = new List<LineaDeAlbaran>();
                 }
-                // sdb turns NULL into 0, so a missing discount column counts as no discount.
+                // DecimalDeLaBase turns NULL into 0, so a missing discount column counts as no discount.
                 // BaseImponible alone stays null, which keeps "no base" distinct from a base of
                 // zero. A NULL deposit flag counts as not a deposit.
                 lineas.Add(new LineaDeAlbaran(
-                    Cantidad: sdb(reader[1]),
-                    Precio: sdb(reader[2]),
-                    BaseImponible: reader[3] is DBNull ? (decimal?)null : sdb(reader[3]),
-                    Descuento1: sdb(reader[4]),
-                    Descuento2: sdb(reader[5]),
-                    Descuento3: sdb(reader[6]),
+                    Cantidad: DecimalDeLaBase(reader[1]),
+                    Precio: DecimalDeLaBase(reader[2]),
+                    BaseImponible: reader[3] is DBNull ? (decimal?)null : DecimalDeLaBase(reader[3]),
+                    Descuento1: DecimalDeLaBase(reader[4]),
+                    Descuento2: DecimalDeLaBase(reader[5]),
+                    Descuento3: DecimalDeLaBase(reader[6]),
                     DeDeposito: !(reader[7] is DBNull) && System.Convert.ToBoolean(reader[7], System.Globalization.CultureInfo.InvariantCulture)));
             }
             return resultado;
@@ -1188,7 +1188,7 @@ namespace SolvaDor.Modules.Articulos.Repositories
         /// Database value to decimal. NULL and DBNull become 0, so callers cannot tell a missing
         /// amount from a zero one.
         /// </summary>
-        internal static decimal sdb(object v)
+        internal static decimal DecimalDeLaBase(object v)
         {
             if (v != null && !(v is DBNull))
             {
