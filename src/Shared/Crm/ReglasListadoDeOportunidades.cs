@@ -7,7 +7,7 @@ namespace SolvaDor.Shared.Crm;
 
 /// <summary>
 /// El listado de las oportunidades del CRM: lo que filtra, lo que ordena y las comprobaciones para darse de
-/// alta, lejos de la pantalla y de la base de datos (v10.13).
+/// alta, lejos de la pantalla y de la base de datos.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -21,7 +21,7 @@ public static class ReglasListadoDeOportunidades
     // ================================================================ FILTROS FIJOS
 
     /// <summary>
-    /// El filtro con el que se abre el CRM (v10.13-d): <b>las mías y abiertas</b>, sin archivadas.
+    /// El filtro con el que se abre el CRM: <b>las mías y abiertas</b>, sin archivadas.
     /// </summary>
     public static FiltroDeOportunidades FiltroDeEntrada(string usuario) =>
         new()
@@ -33,7 +33,7 @@ public static class ReglasListadoDeOportunidades
             Orden = OrdenDelListado.LoQueCorreMasPrisa,
         };
 
-    /// <summary>Misma base que <see cref="FiltroDeEntrada"/>, pero sólo las estancadas: la acción de avisos (v10.9).</summary>
+    /// <summary>Misma base que <see cref="FiltroDeEntrada"/>, pero sólo las estancadas: la acción de avisos.</summary>
     public static FiltroDeOportunidades FiltroDeLasOlvidadas(string usuario) =>
         FiltroDeEntrada(usuario) with { SoloOlvidadas = true };
 
@@ -61,7 +61,7 @@ public static class ReglasListadoDeOportunidades
 
     /// <summary>
     /// Si hay algo escondido y conviene decirlo: el filtro quita filas, sea por ser «las mías», por situación,
-    /// por olvidadas, por cualquiera de los campos, por texto o por fechas (v10.13-d).
+    /// por olvidadas, por cualquiera de los campos, por texto o por fechas.
     /// </summary>
     public static bool EstaEscondiendoAlgo(FiltroDeOportunidades f)
     {
@@ -194,7 +194,7 @@ public static class ReglasListadoDeOportunidades
 
     // ================================================================ ALTA
 
-    /// <summary>Si se puede dar de alta una oportunidad con esos datos y por qué campo no se puede (v10.13).</summary>
+    /// <summary>Si se puede dar de alta una oportunidad con esos datos y por qué campo no se puede.</summary>
     /// <remarks>
     /// <para>No consulta nada: los clientes existentes y los estados vigentes los miran quien llama.</para>
     /// <para>
@@ -278,7 +278,7 @@ public static class ReglasListadoDeOportunidades
         return true;
     }
 
-    /// <summary>Texto en minúsculas y sin acentos; así se compara al buscar (v10.13).</summary>
+    /// <summary>Texto en minúsculas y sin acentos; así se compara al buscar.</summary>
     public static string SinAdornos(string texto)
     {
         if (string.IsNullOrEmpty(texto)) return "";
@@ -429,6 +429,6 @@ public sealed class OportunidadDelListado
     public string[] CamposQueSeBuscan() =>
         new[] { Titulo, NombreCliente, CodCliente, Descripcion, Competidor, Observaciones, NombreEstado };
 
-    /// <summary>El valor ponderado: importe estimado por probabilidad, como en el embudo (v10.7).</summary>
+    /// <summary>El valor ponderado: importe estimado por probabilidad, como en el embudo.</summary>
     public decimal ValorPonderado => ReglasPipeline.ValorPonderado(ImporteEstimado, Probabilidad);
 }

@@ -25,7 +25,7 @@ namespace SolvaDor.Modules.Clientes.Views;
 public partial class ClientesWindow : Window
 {
     // ==========================================================
-    // v1.18 — Transformaciones de documentos
+    // Transformaciones de documentos
     // ==========================================================
 
     private async System.Threading.Tasks.Task TraspasarPedidosSeleccionadosAAlbaranAsync()
@@ -242,7 +242,7 @@ public partial class ClientesWindow : Window
     }
 
     // ==========================================================
-    // Retroceder en ciclo (v1.18)
+    // Retroceder en ciclo
     // ==========================================================
 
     private void ConectarBotonesRetrocederYNuevo()

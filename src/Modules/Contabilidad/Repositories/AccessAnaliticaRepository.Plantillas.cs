@@ -9,7 +9,7 @@ using SolvaDor.Shared.Data;
 namespace SolvaDor.Modules.Contabilidad.Repositories
 {
     /// <summary>
-    /// La fábrica de la analítica (V165). El maestro de los centros y el arranque
+    /// La fábrica de la analítica. El maestro de los centros y el arranque
     /// "lo de antes" crean centros y escriben imputaciones.
     /// </summary>
     public sealed partial class AccessAnaliticaRepository
@@ -29,7 +29,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
         }
 
         // ------------------------------------------------------------------
-        // V185 — LAS SECCIONES: EL HISTÓRICO QUE HAY QUE DEJAR ORDENADO.
+        // LAS SECCIONES: EL HISTÓRICO QUE HAY QUE DEJAR ORDENADO.
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
 
         /// <summary>
         /// Los centros que nacen de las secciones: el apunte que tenía sección
-        /// y no tenía centro sale analíticamente con el centro de su sección (V185).
+        /// y no tenía centro sale analíticamente con el centro de su sección.
         /// </summary>
         public (int Centros, int Imputaciones) ArrancarDesdeLasSecciones(DateTime desde, DateTime hasta, string codEje)
         {
@@ -280,7 +280,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
         }
 
         // ------------------------------------------------------------------
-        // LAS PLANTILLAS DE REPARTO (V182)
+        // LAS PLANTILLAS DE REPARTO
         // ------------------------------------------------------------------
 
         public List<PlantillaDeReparto> ObtenerPlantillas()
@@ -315,7 +315,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
         }
 
         /// <summary>
-        /// Las líneas de cada plantilla (V184/V188): una foto entera en UNA
+        /// Las líneas de cada plantilla: una foto entera en UNA
         /// conexión, y no una consulta a la base por cada apunte que pasa por
         /// una plantilla. Para cada plantilla y fecha devuelve las líneas de la
         /// versión vigente, o una lista vacía.
@@ -360,7 +360,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
         }
 
         /// <summary>
-        /// LAS LÍNEAS QUE MANDA CADA VERSIÓN (V188): todas las de todas las
+        /// LAS LÍNEAS QUE MANDA CADA VERSIÓN: todas las de todas las
         /// versiones de cada plantilla.
         /// </summary>
         public Dictionary<int, List<List<LineaDePlantilla>>> LasLineasDeCadaVersion()
@@ -503,7 +503,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
                 }
             }
 
-            // «De toda la vida» (V188): la versión 0 no está en la tabla de versiones.
+            // «De toda la vida»: la versión 0 no está en la tabla de versiones.
             // Cada plantilla que tiene líneas de la versión 0 la recibe aquí, sin fechas.
             if (ExisteTabla(cn, TablaPlantillasLin) == false)
             {
@@ -550,7 +550,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
                     return 0;
                 }
 
-                // Las imputaciones de antes del V184 no tienen la columna.
+                // Las imputaciones antiguas no tienen la columna.
                 if (TieneColumna(cn, TablaImputaciones, "IdPlantilla") == false)
                 {
                     return 0;
@@ -716,7 +716,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
                     try
                     {
                         // Las que hay de la plantilla: si la fecha pisa OTRA, dos
-                        // versiones mandarían el mismo día (V188).
+                        // versiones mandarían el mismo día.
                         List<VersionDePlantilla> deLaPlantilla = LasVersionesEn(cn, tran, version.IdPlantilla);
                         // The existing versions are read inside the same transaction, so the
                         // overlap check and the write see the same data.
@@ -792,7 +792,7 @@ namespace SolvaDor.Modules.Contabilidad.Repositories
             }
         }
 
-        /// <summary>Borra la versión y sus líneas (V188). La de toda la vida no se borra.</summary>
+        /// <summary>Borra la versión y sus líneas. La de toda la vida no se borra.</summary>
         public void BorrarVersion(int idVersion)
         {
             // This check also turns away negative numbers, with the message meant for version 0.

@@ -11,7 +11,7 @@ namespace SolvaDor.Modules.Documentos.Repositories;
 public partial class AccessDocumentoRepository : IDocumentoRepository
 {
     /// <summary>
-    /// V61-F: crea un asiento contable AUTÓNOMO para una factura rectificativa
+    /// Crea un asiento contable AUTÓNOMO para una factura rectificativa
     /// de cliente, con los apuntes opuestos a los de la factura original
     /// (lo que iba al debe va al haber en la rectificativa, y viceversa).
     /// Tanto la cuenta concreta que lleva cada línea en la original como el
@@ -159,7 +159,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
             // or text depending on the database.
             if (campoNumFactura != null) { condFactura.Add($"{DbEngineHelper.ExpresionTextoTolerante(campoNumFactura)} = ?"); paramsCondFactura.Add(numero.ToString(CultureInfo.InvariantCulture)); }
             if (campoSeccionFactura != null) { condFactura.Add($"{DbEngineHelper.ExpresionTextoTolerante(campoSeccionFactura)} = ?"); paramsCondFactura.Add(seccion); }
-            // V63: marca solo su propia entrada de serie rectificativa.
+            // Marca solo su propia entrada de serie rectificativa.
             AgregarCondicionRectificativa(camposFacturas, condFactura, paramsCondFactura, true);
             using var cmdFactura = connection.CreateCommand();
             cmdFactura.CommandText = DbEngineHelper.NumerarPlaceholders(
@@ -201,7 +201,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
         return CrearFacturaRectificativa(solicitud).Numero;
     }
 
-    /// <summary>V82-A: borra el asiento contable (Asientos + sus Apuntes) de un
+    /// <summary>Borra el asiento contable (Asientos + sus Apuntes) de un
     /// documento concreto. Devuelve el número de apuntes borrados.</summary>
     private static int BorrarAsientoContableFactura(DbConnection connection, DbTransaction transaction, int asiento, string? seccion)
     {
@@ -265,7 +265,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     }
 
     /// <summary>
-    /// V82-E1: albaranes (cliente, número, sección) que señalan una factura en
+    /// Albaranes (cliente, número, sección) que señalan una factura en
     /// la tabla de albaranes. Se lee de la tabla real porque a veces las líneas
     /// del documento no traen albarán informado.
     /// </summary>
@@ -321,7 +321,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     }
 
     /// <summary>
-    /// V83: diagnóstico de los albaranes de un cliente. Muestra (siempre con
+    /// Diagnóstico de los albaranes de un cliente. Muestra (siempre con
     /// TOP para no leer la tabla entera) qué números/facturas hay realmente para
     /// ese cliente, y si coinciden con el buscado en texto.
     /// Si el diagnóstico no ha podido hacerse, devuelve el motivo.
@@ -379,7 +379,7 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
     }
 
     // ============================================================
-    // V85-A: FACTURAS DE PROVEEDOR - LECTURA PURA
+    // FACTURAS DE PROVEEDOR - LECTURA PURA
     //   La regla del origen de una factura según los albaranes que la
     //   señalan está centralizada en
     //   SolvaDor.Shared.Documentos.ReglasFacturaDeProveedor.

@@ -13,7 +13,7 @@ namespace SolvaDor.Modules.Documentos.Repositories
     {
         /// <summary>
         /// Asiento de una factura de Compras de varios albaranes, desglosada por tipo de IVA,
-        /// con descuento comercial, descuento por pronto pago e IRPF (V1).
+        /// con descuento comercial, descuento por pronto pago e IRPF.
         /// </summary>
         private static void CrearAsientoFacturaProveedorConDescuentos(DbConnection connection, DbTransaction transaction, string tablaFacturas, DocumentoCabecera albaran, Dictionary<string, object?> albRow, Dictionary<string, object?> proveedor, int numeroFactura, DateTime fechaFactura, string seccion, DesgloseIvaDocumento resumen, decimal totalFactura, decimal porcentajeIrpf, decimal totalIrpf, IReadOnlyList<DocumentoLinea>? lineas = null)
         {

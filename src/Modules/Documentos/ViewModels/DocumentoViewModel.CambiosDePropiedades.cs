@@ -27,7 +27,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         _descuentoComercialRecordado = null;
         // Clearing both remembered values forces them to be reloaded for the new customer before
         // totals are recalculated.
-        _irpfClienteRecordado = null; // F10/v18: forzar recarga de datos contables del cliente
+        _irpfClienteRecordado = null; // Forzar recarga de datos contables del cliente
         RecalcularTotalesConIvaDocumento();
 
         // Refrescar condición fiscal por si cambia el origen del cliente
@@ -135,7 +135,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             LineaCodCentroCoste = value.CodCentroCoste;
             CargarDescripcionIvaLinea(value.CodIVA);
 
-            // v24: descripciones de campos auxiliares en la pestaña Auxiliares
+            // Descripciones de campos auxiliares en la pestaña Auxiliares
             CargarDescripcionesAuxiliaresLinea();
 
             // Los porcentajes son los guardados en la propia línea, tenga o no CodDescuento: el
@@ -350,7 +350,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
         {
             _cabeceraActual.Rectificativa = value;
 
-            // v18: igual que Access, si el campo CliProRelacionadoEC está vacío,
+            // Igual que Access, si el campo CliProRelacionadoEC está vacío,
             // al marcar como rectificativo se rellena automáticamente con el
             // código del cliente actual.
             if (value && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
@@ -372,7 +372,7 @@ public partial class DocumentoViewModel : RegistroViewModelBase<DocumentoCabecer
             // Null is stored as an empty string so the header never holds null here.
             _cabeceraActual.DocRelacionadoEC = value ?? "";
 
-            // v18: igual que Access:
+            // Igual que Access:
             // rellena CliProRelacionadoEC con el cliente de la cabecera si queda vacío
             if (Rectificativa && string.IsNullOrWhiteSpace(CliProRelacionadoEC))
                 CliProRelacionadoEC = CodCliente;
