@@ -281,7 +281,8 @@ namespace SolvaDor.Modules.Asistente.Services
                     // Blocking read; the token is only checked between reads, so a stop takes
                     // effect within about one read.
                     long leidos = snd_pcm_readi(_pcm, buffer, (ulong)muestrasPorLectura);
-                    if (leidos < 0) {
+                    if (leidos < 0)
+                    {
                         int recuperado = snd_pcm_recover(_pcm, (int)leidos, 1);
                         if (recuperado < 0)
                             throw new InvalidOperationException($"Se ha perdido el micrófono en Linux (ALSA, código {recuperado}).");
