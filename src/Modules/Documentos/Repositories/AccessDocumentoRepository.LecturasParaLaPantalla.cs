@@ -11,8 +11,6 @@ public partial class AccessDocumentoRepository : IDocumentoRepository
 {
     private static int ObtenerMaximoNumeroCabecera(System.Data.Common.DbConnection connection, DocumentoConfig config)
 {
-try
-{
 var campos = ObtenerCamposTabla(connection, config.TablaCabecera);
 var campoNumero = CampoNumeroCabecera(config);
 // If the header table has no number column there is nothing to count from; 0 keeps the caller's
@@ -26,15 +24,10 @@ command.CommandText = SolvaDor.Shared.Data.DbEngineHelper.NumerarPlaceholders(
 
 var value = command.ExecuteScalar();
 // Empty table or NULL MAX yields 0, so the next number starts at 1; a value too large for Int32
-// falls into the catch and is rethrown.
+// reaches the caller as an error.
 return value == null || value == DBNull.Value
 ? 0
 : Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
-}
-catch
-{
-throw;
-}
 }
 
 
