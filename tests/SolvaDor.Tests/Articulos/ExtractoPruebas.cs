@@ -37,4 +37,19 @@ public class ExtractoPruebas
             File.Delete(ruta);
         }
     }
+
+    /// <summary>La columna «Fecha valor», delante del importe como en los extractos españoles, no se toma por el importe.</summary>
+    [Fact]
+    public void La_fecha_valor_delante_del_importe_no_se_toma_por_el_importe()
+    {
+        var extracto = new ExtractoImportService.ExtractoLeido
+        {
+            Cabeceras = ["Fecha", "Fecha valor", "Concepto", "Importe", "Saldo"],
+            Filas = [["03/04/2026", "04/04/2026", "Transferencia recibida", "1.210,00", "5.210,00"]],
+        };
+
+        var movimientos = ExtractoImportService.ConvertirFilas(extracto, ExtractoImportService.AutoDetectarColumnas(extracto.Cabeceras), "1");
+
+        Assert.Equal(1210.00m, Assert.Single(movimientos).Importe);
+    }
 }

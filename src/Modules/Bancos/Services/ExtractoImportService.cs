@@ -348,14 +348,16 @@ public static class ExtractoImportService
 
         // Matching is by substring on normalized text, and the first header that matches any term
         // wins. Order matters: "fecha valor" is caught by "fecha".
-        int Buscar(string[] terminos) =>
-            normalizadas.FindIndex(h => terminos.Any(t => h.Contains(Normalizar(t), StringComparison.Ordinal)));
+        // Se salta la cabecera que contiene un término excluido: "fecha valor" no es el importe ("valor").
+        int Buscar(string[] terminos, string[]? excluir = null) =>
+            normalizadas.FindIndex(h => terminos.Any(t => h.Contains(Normalizar(t), StringComparison.Ordinal))
+                && !(excluir ?? []).Any(t => h.Contains(Normalizar(t), StringComparison.Ordinal)));
 
         var mapeo = new MapeoColumnas
         {
             ColFecha      = Buscar(TerminosFecha),
             ColConcepto   = Buscar(TerminosConcepto),
-            ColImporte    = Buscar(TerminosImporte),
+            ColImporte    = Buscar(TerminosImporte, TerminosFecha),
             ColSaldo      = Buscar(TerminosSaldo),
             ColReferencia = Buscar(TerminosReferencia),
         };
