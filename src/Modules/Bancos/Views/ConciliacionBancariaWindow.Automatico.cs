@@ -35,7 +35,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
         // The pending ids are taken before the run, so the summary only counts movements that were
         // already pending and ignores any others the reload brings in.
         var antesPendientes = _todas
-            .Where(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.Revisar)
+            .Where(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura || f.Mov.Estado == EstadoConciliacion.PendienteIdentificar || f.Mov.Estado == EstadoConciliacion.Revisar)
             .Select(f => f.Mov.CodMovimiento)
             .ToHashSet();
         // With nothing pending the confirmation dialog is skipped and the repository is never
@@ -68,7 +68,7 @@ public sealed partial class ConciliacionBancariaWindow : Window
             CargarMovimientos();
             var despues = _todas.Where(f => antesPendientes.Contains(f.Mov.CodMovimiento)).ToList();
             int pendienteFactura = despues.Count(f => f.Mov.Estado == EstadoConciliacion.PendienteFactura);
-            int necesitanRevision = despues.Count(f => f.Mov.Estado == EstadoConciliacion.Revisar);
+            int necesitanRevision = despues.Count(f => f.Mov.Estado == EstadoConciliacion.PendienteIdentificar || f.Mov.Estado == EstadoConciliacion.Revisar);
             Status(string.Format(LanguageService.T("Bancos.Conciliacion.ResumenAutomatico", "{0} movimientos conciliados automáticamente. {1} pendientes de factura. {2} necesitan revisión manual."), resueltos, pendienteFactura, necesitanRevision), isError: false);
         }
         catch (Exception ex)
