@@ -109,6 +109,16 @@ public class VerifactuCadenaPruebas
         Assert.NotEmpty(VerifactuXml.Validar(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL"))));
     }
 
+    /// <summary>VF-02: en el SistemaInformatico el nombre del productor va antes que su NIF, como pide la AEAT.</summary>
+    [Fact]
+    public void ElSistemaInformaticoLlevaElNombreAntesQueElNif()
+    {
+        var alta = GeneradorRegistroAlta.Generar(Factura("F2026-6", 10m), Sif, null, DateTimeOffset.Now);
+        var xml = System.Xml.Linq.XDocument.Parse(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL")));
+        var hijos = xml.Descendants().First(e => e.Name.LocalName == "SistemaInformatico").Elements().Select(e => e.Name.LocalName).ToList();
+        Assert.Equal(new[] { "NombreRazon", "NIF", "NombreSistemaInformatico" }, hijos.Take(3));
+    }
+
     /// <summary>VF-06: anular o subsanar un registro se queda en el mensaje de la edición gratuita.</summary>
     [Fact]
     public void AnularYSubsanarDanElMensajeDeLaEdicionGratuita()

@@ -9,12 +9,16 @@ namespace SolvaDor.Shared.Fiscal.Oficial.Espana.Verifactu.Modelos;
 [XmlType(Namespace = "https://www2.agenciatributaria.gob.es/static_files/common/internet/dep/aplicaciones/es/aeat/tike/cont/ws/SuministroInformacion.xsd")]
 public sealed class SistemaInformaticoType
 {
+    public string NombreRazon                 { get; set; } = "";
     /// <summary>
     /// No default here, unlike the other strings, so an unset NIF is null and XmlSerializer leaves
     /// the element out.
     /// </summary>
     public string NIF                         { get; set; }
-    public string NombreRazon                 { get; set; } = "";
+    /// <summary>
+    /// Null unless assigned; XmlSerializer then writes no IDOtro element.
+    /// </summary>
+    public IDOtroType IDOtro                  { get; set; }
     public string NombreSistemaInformatico    { get; set; } = "";
     public string IdSistemaInformatico        { get; set; } = "";
     public string Version                     { get; set; } = "";
@@ -22,10 +26,6 @@ public sealed class SistemaInformaticoType
     public string TipoUsoPosibleSoloVerifactu { get; set; } = "";
     public string TipoUsoPosibleMultiOT       { get; set; } = "";
     public string IndicadorMultiplesOT        { get; set; } = "";
-    /// <summary>
-    /// Null unless assigned; XmlSerializer then writes no IDOtro element.
-    /// </summary>
-    public IDOtroType IDOtro                  { get; set; }
 }
 
 [XmlType(Namespace = "https://www2.agenciatributaria.gob.es/static_files/common/internet/dep/aplicaciones/es/aeat/tike/cont/ws/SuministroInformacion.xsd")]
