@@ -119,6 +119,17 @@ public class VerifactuCadenaPruebas
         Assert.Equal(new[] { "NombreRazon", "NIF", "NombreSistemaInformatico" }, hijos.Take(3));
     }
 
+    /// <summary>VF-06: en un alta de subsanación, Subsanacion y RechazoPrevio van después de NombreRazonEmisor.</summary>
+    [Fact]
+    public void LaSubsanacionVaDespuesDelNombreDelEmisor()
+    {
+        var alta = GeneradorRegistroAlta.Generar(Factura("F2026-7", 10m), Sif, null, DateTimeOffset.Now, null,
+            esSubsanacion: true, rechazoPrevio: RechazoPrevioVerifactu.NoConstaEnAeat);
+        var xml = System.Xml.Linq.XDocument.Parse(VerifactuXml.Serializar(GeneradorRegistroAlta.Mensaje(alta, "B87654324", "Empresa de prueba SL")));
+        var hijos = xml.Descendants().First(e => e.Name.LocalName == "RegistroAlta").Elements().Select(e => e.Name.LocalName).ToList();
+        Assert.Equal(new[] { "IDVersion", "IDFactura", "NombreRazonEmisor", "Subsanacion", "RechazoPrevio", "TipoFactura" }, hijos.Take(6));
+    }
+
     /// <summary>VF-06: anular o subsanar un registro se queda en el mensaje de la edición gratuita.</summary>
     [Fact]
     public void AnularYSubsanarDanElMensajeDeLaEdicionGratuita()

@@ -44,9 +44,9 @@ public sealed class RegistroFacturacionAltaType
     /// required ones default to empty strings and are always written.
     /// </summary>
     public string                  RefExterna          { get; set; }
+    public string                  NombreRazonEmisor   { get; set; } = "";
     public string                  Subsanacion         { get; set; }
     public string                  RechazoPrevio       { get; set; }
-    public string                  NombreRazonEmisor   { get; set; } = "";
     public string                  TipoFactura         { get; set; } = "";
     public string                  TipoRectificativa   { get; set; }
     public FacturasRectificadasType FacturasRectificadas { get; set; }
