@@ -367,9 +367,10 @@ internal static class TraductorSqlLegacy
         var actual = sql;
         for (var i = 0; i < 200; i++)
         {
-            // Always takes the first Nz left in the string. It stops entirely at a call that does
-            // not have exactly two arguments, because skipping it would make the loop find the
-            // same call again. The loop is capped at 200.
+            // Always takes the first Nz left in the string. It stops entirely at a call with more
+            // than two arguments, because skipping it would make the loop find the same call
+            // again. The loop is capped at 200. Nz(x) without a second argument gives '' for a
+            // null, as in Access queries.
             var match = Regex.Match(actual, @"\bNz\s*\(", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
@@ -385,12 +386,14 @@ internal static class TraductorSqlLegacy
 
             var interior = actual.Substring(indiceApertura + 1, indiceCierre - indiceApertura - 1);
             var argumentos = SepararPorComasDeNivelSuperior(interior);
-            if (argumentos.Count != 2)
+            if (argumentos.Count > 2)
             {
                 break;
             }
 
-            var reemplazo = $"COALESCE({argumentos[0].Trim()}, {argumentos[1].Trim()})";
+            var reemplazo = argumentos.Count == 1
+                ? $"COALESCE(CAST(({argumentos[0].Trim()}) AS text), '')"
+                : $"COALESCE({argumentos[0].Trim()}, {argumentos[1].Trim()})";
             actual = actual[..match.Index] + reemplazo + actual[(indiceCierre + 1)..];
         }
 
@@ -398,7 +401,7 @@ internal static class TraductorSqlLegacy
     }
 
     /// <summary>
-    /// Para Access, Nz(x, y) se reescribe como IIf(IsNull(x), y, x).
+    /// Para Access, Nz(x, y) se reescribe como IIf(IsNull(x), y, x), y Nz(x) como IIf(IsNull(x), '', x).
     /// </summary>
     internal static string TraducirNzParaAccess(string sql)
     {
@@ -420,15 +423,15 @@ internal static class TraductorSqlLegacy
 
             var interior = actual.Substring(indiceApertura + 1, indiceCierre - indiceApertura - 1);
             var argumentos = SepararPorComasDeNivelSuperior(interior);
-            if (argumentos.Count != 2)
+            if (argumentos.Count > 2)
             {
                 break;
             }
 
             // The operand appears twice in the IIf, so an expression with side effects or a high
-            // cost is evaluated twice.
+            // cost is evaluated twice. Without a second argument a null gives ''.
             var operando = argumentos[0].Trim();
-            var reemplazo = $"IIf(IsNull({operando}), {argumentos[1].Trim()}, {operando})";
+            var reemplazo = $"IIf(IsNull({operando}), {(argumentos.Count == 2 ? argumentos[1].Trim() : "''")}, {operando})";
             actual = actual[..match.Index] + reemplazo + actual[(indiceCierre + 1)..];
         }
 

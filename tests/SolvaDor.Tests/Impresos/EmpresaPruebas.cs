@@ -60,6 +60,24 @@ public class EmpresaPruebas
         Assert.Equal(new[] { "1", "2", "3" }, numeros);
     }
 
+    /// <summary>IMP-01: la consulta de un impreso con Nz de un solo argumento (y otro Nz detrás) se ejecuta en PostgreSQL.</summary>
+    [Fact]
+    public void Consulta_de_impreso_con_Nz_de_un_argumento()
+    {
+        EmpresaImpresos.Activar();
+        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
+        cn.Open();
+        string sql = SolvaDor.Shared.Data.DbEngineHelper.PrepararSqlDeImpreso(
+            "SELECT NumFactura FROM VenFacturas WHERE Nz(Total) <> '' AND Nz(NumSerieFactura, '') <> '' ORDER BY NumFactura", cn, out _);
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = SolvaDor.Shared.Data.DbEngineHelper.AdaptarSqlDeImpreso(sql);
+        var numeros = new List<string>();
+        using (var rd = cmd.ExecuteReader())
+            while (rd.Read()) numeros.Add(rd.GetString(0));
+
+        Assert.Equal(new[] { "1", "2", "3" }, numeros);
+    }
+
     [Fact]
     public void Plantilla_de_correo_se_guarda_y_sin_nombre_no()
     {
