@@ -217,6 +217,10 @@ public sealed partial class HistorialImportacionesWindow : Window
             // UI thread, so it can touch controls directly.
             AccessConciliacionBancariaRepository.ResultadoEliminarLote r =
                 await Task.Run(() => _repository.EliminarLoteImportacion(lote.Lote, _cuenta.CodCuentaBanco, deshacerPrimero));
+            // Reloading always follows a delete, even a partial one, so the counts shown match
+            // what is left in the repository. Va antes del resultado: recargar escribe su propio
+            // estado, que taparía el resultado y el aviso de los que fallaron.
+            CargarHistorial();
 
             string detalle = string.Format(LanguageService.T("Bancos.Historial.Resultado", "{0} movimientos eliminados."), r.Eliminados);
             // A partial failure is shown as an error with each message joined by " | ", e.g. "8
@@ -230,9 +234,6 @@ public sealed partial class HistorialImportacionesWindow : Window
             {
                 Status(detalle);
             }
-            // Reloading always follows a delete, even a partial one, so the counts shown match
-            // what is left in the repository.
-            CargarHistorial();
         }
         catch (Exception ex)
         {
