@@ -49,6 +49,8 @@ namespace SolvaDor.Shared.Views
         private string _keyField = "";
         private string _descriptionField = "";
         private string _currentCode = "";
+        /// <summary>Clave del registro que se está modificando, tal como se abrió.</summary>
+        private string _claveOriginal = "";
         private bool _parentIsEditing;
         private bool _isEditingRecord;
         private bool _isNewRecord;
@@ -793,6 +795,7 @@ namespace SolvaDor.Shared.Views
                 return;
 
             _isNewRecord = false;
+            _claveOriginal = GetRowValueSafe(Vm.SelectedRow, _keyField).Trim();
             SetModoEdicion(true, false);
             LookupTabControl.SelectedIndex = 1;
 
@@ -997,7 +1000,7 @@ namespace SolvaDor.Shared.Views
 
             try
             {
-                GuardarRegistroDirecto(_tableName, _keyField, values, _isNewRecord);
+                GuardarRegistroDirecto(_tableName, _keyField, values, _isNewRecord, _isNewRecord ? "" : _claveOriginal);
             }
             catch (Exception ex)
             {
@@ -1102,7 +1105,8 @@ namespace SolvaDor.Shared.Views
             string tableName,
             string keyField,
             Dictionary<string, string> values,
-            bool nuevo)
+            bool nuevo,
+            string claveOriginal = "")
         {
             if (string.IsNullOrWhiteSpace(tableName)) throw new InvalidOperationException("No se ha indicado la tabla.");
             if (string.IsNullOrWhiteSpace(keyField)) throw new InvalidOperationException("No se ha indicado el campo clave.");
@@ -1151,14 +1155,20 @@ namespace SolvaDor.Shared.Views
             }
 
             // Whether the row exists decides between insert and update. In new-record mode an
-            // existing key is rejected instead of being overwritten.
-            var existe = ExisteRegistro(connection, tableReal, keyFieldReal, keyValue.Trim());
+            // existing key is rejected instead of being overwritten. Al modificar se busca el
+            // registro por la clave con la que se abrió, aunque en la ficha se haya cambiado.
+            var claveBuscada = string.IsNullOrWhiteSpace(claveOriginal) ? keyValue.Trim() : claveOriginal.Trim();
+            var existe = ExisteRegistro(connection, tableReal, keyFieldReal, claveBuscada);
             if (nuevo && existe)
+                throw new InvalidOperationException($"Ya existe un registro con {keyFieldReal} = {keyValue.Trim()}.");
+            // Una clave cambiada no puede pisar la de otro registro que ya existe.
+            if (existe && !claveBuscada.Equals(keyValue.Trim(), StringComparison.OrdinalIgnoreCase)
+                && ExisteRegistro(connection, tableReal, keyFieldReal, keyValue.Trim()))
                 throw new InvalidOperationException($"Ya existe un registro con {keyFieldReal} = {keyValue.Trim()}.");
 
             if (existe)
             {
-                ActualizarRegistro(connection, tableReal, keyFieldReal, keyValue.Trim(), camposReales, tiposCampos, siNo);
+                ActualizarRegistro(connection, tableReal, keyFieldReal, claveBuscada, camposReales, tiposCampos, siNo);
             }
             else
             {
@@ -1222,8 +1232,9 @@ namespace SolvaDor.Shared.Views
             Dictionary<string, int> fieldTypes,
             HashSet<string> siNo)
         {
+            // La clave solo entra en el SET cuando se ha cambiado: el WHERE lleva la de antes.
             var fields = values.Keys
-                .Where(k => fieldTypes.ContainsKey(k) && !k.Equals(keyField, StringComparison.OrdinalIgnoreCase))
+                .Where(k => fieldTypes.ContainsKey(k) && (!k.Equals(keyField, StringComparison.OrdinalIgnoreCase) || values[k] != keyValue.Trim()))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
 

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SolvaDor.Modules.Tablas.Configuracion.Views;
 using SolvaDor.Modules.Tablas.Generic.Services;
@@ -9,6 +10,7 @@ using SolvaDor.Modules.Tablas.Secciones.Models;
 using SolvaDor.Modules.Tablas.Secciones.Views;
 using SolvaDor.Modules.Tablas.ValoresPorDefecto.Views;
 using SolvaDor.Shared.Services;
+using SolvaDor.Shared.Views;
 using Xunit;
 
 namespace SolvaDor.Tests.Tablas;
@@ -41,5 +43,32 @@ public class VentanasTablasPruebas : PruebaEnEmpresaTablas
         Assert.All(ventanas, v => Assert.True(v.IsVisible));
         Assert.Contains(vm.Columns, c => c.FieldName == "Pais");
         foreach (var v in ventanas) v.Close();
+    }
+
+    /// <summary>Al modificar un registro y ponerle la clave de otro, el otro no se pisa.</summary>
+    [AvaloniaFact]
+    public async Task CambiarLaClaveAlModificarNoPisaOtroRegistro()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Agencias\"; INSERT INTO \"Agencias\" VALUES ('A1', 'Uno'), ('A2', 'Dos')");
+        var ventana = new GenericLookupWindow("Agencias", "CodAgencia", "NombreAgencia");
+        ventana.Show();
+        Dispatcher.UIThread.RunJobs();
+        Button Boton(string nombre) => ventana.GetLogicalDescendants().OfType<Button>().First(b => b.Name == nombre);
+        TextBox Caja(string campo) => ventana.GetLogicalDescendants().OfType<TextBox>().First(t => campo.Equals(t.Tag));
+        Assert.Equal("A1", Caja("CodAgencia").Text);
+
+        Boton("ModificarRegistroButton").Command!.Execute(null);
+        Caja("CodAgencia").Text = "A2";
+        Caja("NombreAgencia").Text = "Cambiado";
+        Boton("AceptarEdicionButton").Command!.Execute(null);
+        for (int i = 0; i < 5; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT string_agg(\"CodAgencia\" || '=' || \"NombreAgencia\", ',' ORDER BY \"CodAgencia\") FROM \"Agencias\"";
+        Assert.Equal("A1=Uno,A2=Dos", cmd.ExecuteScalar());
+        foreach (var w in ventana.OwnedWindows.ToList()) w.Close();
+        ventana.Close();
     }
 }
