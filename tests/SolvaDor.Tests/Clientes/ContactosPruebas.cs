@@ -45,6 +45,9 @@ public sealed class ContactosPruebas
         var caja = ((Grid)etiqueta.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiqueta));
         otra.GetLogicalDescendants().OfType<ErpActionToolbar>().Single().EditarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(caja.IsReadOnly);
+        // Ni la del nombre del cliente.
+        var etiquetaNombre = otra.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "Cliente:");
+        Assert.True(((Grid)etiquetaNombre.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiquetaNombre)).IsReadOnly);
         otra.Close();
     }
 }

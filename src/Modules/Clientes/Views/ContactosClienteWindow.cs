@@ -575,8 +575,8 @@ public class ContactosClienteWindow : Window
             {
                 continue;
             }
-            // Any box whose name contains CodCliente stays read-only even while editing.
-            if ((textBox.Name ?? string.Empty).Contains("CodCliente", StringComparison.OrdinalIgnoreCase))
+            // Any box whose name contains Cliente (CodCliente, NombreCliente) stays read-only even while editing.
+            if ((textBox.Name ?? string.Empty).Contains("Cliente", StringComparison.OrdinalIgnoreCase))
             {
                 textBox.IsReadOnly = true;
                 continue;
