@@ -50,4 +50,18 @@ public sealed class ContactosPruebas
         Assert.True(((Grid)etiquetaNombre.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiquetaNombre)).IsReadOnly);
         otra.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Al_pasar_a_Generales_sin_modificar_la_ficha_no_deja_escribir()
+    {
+        var ventana = new ContactosClienteWindow("CT" + Random.Shared.Next(100000, 999999), "Cliente de pruebas");
+        ventana.Show();
+        for (int i = 0; i < 12; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+
+        ventana.GetLogicalDescendants().OfType<TabControl>().Single().SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        var etiqueta = ventana.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "Nombre:");
+        Assert.True(((Grid)etiqueta.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiqueta)).IsReadOnly);
+        ventana.Close();
+    }
 }

@@ -568,7 +568,9 @@ public class ContactosClienteWindow : Window
     {
         _editando = editando;
         _toolbar.SetEditing(editando);
-        foreach (var textBox in this.GetVisualDescendants().OfType<TextBox>())
+        // Las cajas de la ficha se recorren también por referencia: si su pestaña aún no se ha
+        // mostrado no están en el árbol visual y quedarían sin bloquear.
+        foreach (var textBox in this.GetVisualDescendants().OfType<TextBox>().Union(_formGrid.Children.OfType<TextBox>()))
         {
             // The toolbar's search boxes must stay editable in both modes.
             if (ReferenceEquals(textBox, _toolbar.BuscarTextBox) || ReferenceEquals(textBox, _toolbar.FiltroAdicionalTextBox))
