@@ -1,6 +1,7 @@
 // Se compila cuando entra en la compilación LoginWindow (espera a MainMenuWindow) y EmpresaSelectionWindow (espera a BaseDatosMantenimientoService): entonces se quita este #if.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using SolvaDor.Modules.Seguridad.Repositories;
@@ -26,6 +27,21 @@ public class EntradaPruebas(EmpresaDemo demo)
 
         Assert.Equal("Usuario o contraseña incorrectos.", login.FindControl<TextBlock>("MensajeTextBlock")!.Text);
         Assert.True(login.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void IntroEnElBotonAceptarSoloAbreUnaEleccionDeEmpresa()
+    {
+        var login = new LoginWindow();
+        login.Show();
+        login.FindControl<TextBox>("UsuarioTextBox")!.Text = "Administrador";
+        var aceptar = login.GetLogicalDescendants().OfType<Button>().First(b => b is not CheckBox);
+
+        aceptar.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Return, Source = aceptar });
+
+        Assert.Single(login.OwnedWindows);
+        foreach (var w in login.OwnedWindows.ToList()) w.Close();
+        login.Close();
     }
 
     [AvaloniaFact]

@@ -38,15 +38,15 @@ public partial class LoginWindow : Window
     }
 
     /// <summary>
-    /// Return awaits the whole sign-in attempt before marking the key handled, so a second Return
-    /// during a dialog can start another attempt.
+    /// Return se marca como atendido antes de esperar el intento de entrada: así no llega también
+    /// al botón enfocado y no arranca un segundo intento a la vez.
     /// </summary>
     private async void LoginWindow_KeyDown(object? sender, KeyEventArgs e)
     {
         if (e.Key == Key.Return)
         {
-            await IntentarLoginAsync();
             e.Handled = true;
+            await IntentarLoginAsync();
             return;
         }
 
