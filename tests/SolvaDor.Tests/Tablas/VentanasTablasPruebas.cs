@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SolvaDor.Modules.Tablas.Configuracion.Views;
@@ -43,6 +44,24 @@ public class VentanasTablasPruebas : PruebaEnEmpresaTablas
         Assert.All(ventanas, v => Assert.True(v.IsVisible));
         Assert.Contains(vm.Columns, c => c.FieldName == "Pais");
         foreach (var v in ventanas) v.Close();
+    }
+
+    /// <summary>Tras pasar los países a código ISO, el resultado se queda a la vista.</summary>
+    [AvaloniaFact]
+    public async Task AlPasarLosPaisesAIsoSeVeElResultado()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Paises\"; INSERT INTO \"Paises\" (\"CodPais\", \"Pais\", \"CodHacienda\") VALUES ('18', 'Francia', 'FR')");
+        var ventana = new MigrarCodigosPaisWindow();
+        ventana.Show();
+        for (int i = 0; i < 5; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+
+        ventana.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Aplicar el cambio")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(ventana.OwnedWindows).GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Sí, cambiarlos")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+
+        Assert.Contains(ventana.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Hecho: 1 país(es) cambiados.");
+        ventana.Close();
     }
 
     /// <summary>Al modificar un registro y ponerle la clave de otro, el otro no se pisa.</summary>

@@ -291,6 +291,11 @@ public sealed partial class MigrarCodigosPaisWindow : Window
             // another run on the same plan.
             var r = await System.Threading.Tasks.Task.Run(() => _repository.Aplicar(_plan));
 
+            // Reloading rebuilds the plan from the table as it now stands, so countries that were
+            // just changed show as already ISO and the apply button turns off unless something is
+            // still pending. Se recarga antes de escribir el resultado, que si no lo taparía.
+            Cargar();
+
             var lineas = new System.Collections.Generic.List<string> { $"Cambiados {r.PaisesCambiados} país(es)." };
             lineas.AddRange(r.Detalle.Select(d => "  " + d));
             if (r.Avisos.Count > 0)
@@ -306,11 +311,6 @@ public sealed partial class MigrarCodigosPaisWindow : Window
             _resumen.Foreground = Brushes.DarkGreen;
             _resumen.Text = $"Hecho: {r.PaisesCambiados} país(es) cambiados.";
             _detalle.Text = string.Join(Environment.NewLine, lineas);
-
-            // Reloading rebuilds the plan from the table as it now stands, so countries that were
-            // just changed show as already ISO and the apply button turns off unless something is
-            // still pending. This call also rewrites the summary and the detail box.
-            Cargar();
         }
         catch (Exception ex)
         {
