@@ -395,11 +395,10 @@ public sealed partial class RegistrosVerifactuWindow : Window
             // Re-fixing runs off the UI thread. Afterwards `Cargar` repaints the band, which
             // should then be hidden.
             var resultado = await System.Threading.Tasks.Task.Run(() => _envio.RefijarTestigoDeLaCadena());
+            // Se recarga antes de poner el mensaje: `Cargar` siempre reescribe `_resumen`.
+            Cargar();
             _resumen.Foreground = Brushes.DarkGreen;
             _resumen.Text = resultado;
-            // The reload happens after the message is set but only touches `_detalle` and the
-            // grid. `_resumen` is overwritten by `Cargar` when there are records.
-            Cargar();
         }
         catch (Exception ex)
         {
