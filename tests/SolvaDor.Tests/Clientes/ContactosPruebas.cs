@@ -5,6 +5,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SolvaDor.Modules.Clientes.Views;
 using SolvaDor.Shared.Controls;
+using SolvaDor.Shared.Services;
 using SolvaDor.Tests.Comun;
 using Xunit;
 
@@ -63,5 +64,33 @@ public sealed class ContactosPruebas
         var etiqueta = ventana.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "Nombre:");
         Assert.True(((Grid)etiqueta.Parent!).Children.OfType<TextBox>().First(c => Grid.GetRow(c) == Grid.GetRow(etiqueta)).IsReadOnly);
         ventana.Close();
+    }
+
+    [AvaloniaFact]
+    public void Cambiar_el_codigo_de_un_contacto_al_de_otro_no_pisa_el_otro()
+    {
+        string cliente = "CT" + Random.Shared.Next(100000, 999999);
+        using (var cn = AppSession.CrearConexionEmpresa())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = $"INSERT INTO \"ContactosClientes\" (\"CodCliente\", \"CodContacto\", \"Nombre\") VALUES ('{cliente}', '1', 'Ana'), ('{cliente}', '2', 'Luis')";
+            cmd.ExecuteNonQuery();
+        }
+        var ventana = new ContactosClienteWindow(cliente, "Cliente de pruebas");
+        ventana.Show();
+        var barra = ventana.GetLogicalDescendants().OfType<ErpActionToolbar>().Single();
+        barra.EditarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var ana = (ContactoClienteItem)ventana.GetLogicalDescendants().OfType<DataGrid>().First().SelectedItem!;
+        Assert.Equal("Ana", ana.Nombre);
+        ana.CodContacto = "2";
+        barra.AceptarButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ventana.Close();
+
+        var otra = new ContactosClienteWindow(cliente, "Cliente de pruebas");
+        otra.Show();
+        var filas = otra.GetLogicalDescendants().OfType<DataGrid>().First().ItemsSource!.Cast<ContactoClienteItem>().ToList();
+        Assert.Equal("Luis", filas.Single(f => f.CodContacto == "2").Nombre);
+        otra.Close();
     }
 }

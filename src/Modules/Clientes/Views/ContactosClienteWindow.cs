@@ -306,6 +306,8 @@ public class ContactosClienteWindow : Window
         // The code is captured before the reload because the reload replaces every item. The saved
         // row is found again by this value.
         var codContacto = _actual.CodContacto;
+        // Al modificar, la fila que se actualiza es la que se abrió, aunque se haya cambiado el código.
+        var codOriginal = _nuevo || _backup is null ? codContacto : _backup.CodContacto;
         string? aviso;
         using (var connection = CrearConexion())
         {
@@ -314,15 +316,21 @@ public class ContactosClienteWindow : Window
             var fields = ObtenerCamposTabla(connection, tableName);
             var clienteField = ResolverCampo(fields, "CodCliente", "Cliente", "CodigoCliente");
             var contactoField = ResolverCampo(fields, "CodContacto", "CodigoContacto", "Contacto");
-            // A record goes to UPDATE only if a row with its client and code already exists. A new
-            // code typed during an edit therefore produces an INSERT.
-            if (_nuevo || !ExisteContacto(connection, tableName, clienteField, contactoField, _actual.CodCliente, _actual.CodContacto))
+            // A record goes to UPDATE only if the row it was opened from still exists. Un código
+            // nuevo o cambiado no puede pisar el de otro contacto del cliente.
+            if ((_nuevo || !string.Equals(codOriginal, codContacto, StringComparison.OrdinalIgnoreCase))
+                && ExisteContacto(connection, tableName, clienteField, contactoField, _actual.CodCliente, codContacto))
+            {
+                _ = SolvaDor.Shared.Views.DialogoDeAviso.MostrarAsync(this, "ContactosClientes", "Ya existe el contacto " + codContacto + " de este cliente.");
+                return;
+            }
+            if (_nuevo || !ExisteContacto(connection, tableName, clienteField, contactoField, _actual.CodCliente, codOriginal))
             {
                 InsertarContacto(connection, tableName, fields, _actual);
             }
             else
             {
-                ActualizarContacto(connection, tableName, fields, clienteField, contactoField, _actual);
+                ActualizarContacto(connection, tableName, fields, clienteField, contactoField, _actual, codOriginal);
             }
             // The warning is worked out from the same column set used for the write, so it matches
             // what was really stored.
@@ -488,10 +496,11 @@ public class ContactosClienteWindow : Window
         command.ExecuteNonQuery();
     }
 
-    private void ActualizarContacto(DbConnection connection, string tableName, HashSet<string> campos, string clienteField, string contactoField, ContactoClienteItem item)
+    private void ActualizarContacto(DbConnection connection, string tableName, HashSet<string> campos, string clienteField, string contactoField, ContactoClienteItem item, string codOriginal)
     {
         var sets = new List<string>();
         var values = new List<object?>();
+        AddSet(campos, sets, values, [contactoField], item.CodContacto);
         AddSet(campos, sets, values, ["Nombre"], item.Nombre);
         AddSet(campos, sets, values, ["Departamento"], item.Departamento);
         AddSet(campos, sets, values, ["Telefono", "Teléfono"], item.Telefono);
@@ -503,8 +512,8 @@ public class ContactosClienteWindow : Window
         var campoAcceso = ResolverCampoOpcional(campos, CampoAccesoWhatsApp);
         if (campoAcceso is not null)
         {
-            // The numbering continues after the fields already added. With 7 text fields this
-            // column uses placeholder 8.
+            // The numbering continues after the fields already added. With 8 text fields (the code
+            // included) this column uses placeholder 9.
             sets.Add(C(campoAcceso) + " = " + DbEngineHelper.Placeholder(values.Count + 1));
             values.Add(item.AccesoWhatsApp);
         }
@@ -513,8 +522,8 @@ public class ContactosClienteWindow : Window
         {
             return;
         }
-        // The key parameters follow the SET values. With 8 values, the client uses placeholder 9
-        // and the contact uses 10.
+        // The key parameters follow the SET values. With 9 values, the client uses placeholder 10
+        // and the contact (its code before the edit) uses 11.
         var sql = $"UPDATE {C(tableName)} SET {string.Join(", ", sets)} WHERE {C(clienteField)} = {DbEngineHelper.Placeholder(values.Count + 1)} AND {C(contactoField)} = {DbEngineHelper.Placeholder(values.Count + 2)}";
         using var command = connection.CreateCommand();
         command.CommandText = sql;
@@ -524,7 +533,7 @@ public class ContactosClienteWindow : Window
         }
         // The key values are bound in the same positions the WHERE clause numbered them.
         AgregarParametro(command, values.Count + 1, item.CodCliente);
-        AgregarParametro(command, values.Count + 2, item.CodContacto);
+        AgregarParametro(command, values.Count + 2, codOriginal);
         command.ExecuteNonQuery();
     }
 
