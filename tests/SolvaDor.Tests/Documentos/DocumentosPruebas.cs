@@ -343,6 +343,25 @@ public class DocumentosPruebas
         Assert.Equal("No se puede crear la factura: falta el código de proveedor.", error.Message);
     }
 
+    /// <summary>Renumerar un rango de fechas no toca la factura del mismo proveedor y número que queda fuera del rango.</summary>
+    [Fact]
+    public void RenumerarUnRango_NoTocaLaFacturaDelMismoNumeroDeFuera()
+    {
+        const string alta = "INSERT INTO \"ComFacturas\" (\"CodProveedor\", \"NumFactura\", \"Seccion\", \"FechaFactura\", \"NOrden\") VALUES (?, 'R-54', '0', CAST(? AS timestamp), ?)";
+        Ejecutar(alta, Proveedor, "1989-06-01", "7");
+        Ejecutar(alta, Proveedor, "1990-06-01", "0");
+
+        Assert.Equal(1, _repo.RenumerarFacturasProveedor(new DateTime(1990, 1, 1), new DateTime(1990, 12, 31), soloSinNumero: false, numeroInicial: 900));
+
+        using var cn = AppSession.CrearConexionEmpresa();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = DbEngineHelper.NumerarPlaceholders(
+            "SELECT string_agg(\"NOrden\", ',' ORDER BY \"FechaFactura\") FROM \"ComFacturas\" WHERE \"CodProveedor\" = ? AND \"NumFactura\" = 'R-54'");
+        DbEngineHelper.AgregarParametro(cmd, DbEngineHelper.NombreParametro(1), Proveedor);
+        Assert.Equal("7,900", cmd.ExecuteScalar());
+    }
+
     /// <summary>COM-04 / DOC-04: deshacer una factura de proveedor contabilizada se para y pide descontabilizarla antes.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void DeshacerUnaFacturaDeProveedorContabilizada_SeParaYDiceQueSeDescontabilicePrimero()

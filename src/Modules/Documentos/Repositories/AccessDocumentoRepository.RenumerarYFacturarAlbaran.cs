@@ -383,8 +383,10 @@ namespace SolvaDor.Modules.Documentos.Repositories
                 {
                     // The update matches on NFactura, the supplier and the section (when there are
                     // such columns): two suppliers' invoices with the same number get their own NOrden.
-                    var where2 = new List<string> { $"{DbEngineHelper.ExpresionTextoTolerante(numProv)} = ?" };
-                    var p2 = new List<object?> { f.NumProv };
+                    // También se limita al rango de fechas de la consulta, para no tocar una factura
+                    // con el mismo número de fuera del rango.
+                    var where2 = new List<string> { $"{DbEngineHelper.ExpresionTextoTolerante(numProv)} = ?", $"{Bracket(fecha)} >= ?", $"{Bracket(fecha)} <= ?" };
+                    var p2 = new List<object?> { f.NumProv, desde.Date, hasta.Date };
                     if (seccionCol != null && !string.IsNullOrWhiteSpace(f.Seccion))
                     {
                         where2.Add($"{Bracket(seccionCol)} = ?");
