@@ -167,6 +167,29 @@ public class DocumentosPruebas
         Assert.DoesNotContain($"({primera}) Tj", texto);
     }
 
+    /// <summary>Al imprimir desde la pantalla, un documento con líneas al 21 % y al 10 % lleva el IVA de cada tramo, no todo al último.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void ImprimirDesdeLaPantalla_LlevaElIvaDeCadaTramo()
+    {
+        var vm = new DocumentoViewModel(DocumentoConfig.AlbaranCliente);
+        vm.PrepararNuevoDocumentoDesdeSolicitud(new NuevoDocumentoRequest { CodTercero = Cliente, NombreTercero = "Tercero de las pruebas de documentos", Seccion = "0" });
+        foreach (var iva in new[] { "21", "10" })
+        {
+            vm.NuevaLineaFinalCommand.Execute(null);
+            vm.LineaCodArticulo = Articulo;
+            vm.LineaCantidad = "1";
+            vm.LineaPrecio = "100";
+            vm.LineaIva = iva;
+            vm.AceptarLineaActualCommand.Execute(null);
+        }
+
+        var extraer = typeof(SolvaDor.Modules.Documentos.Services.DocumentoImpresionLegacyService)
+            .GetMethod("ExtraerValoresDocumento", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+        var valores = (Dictionary<string, object?>)extraer.Invoke(null, [new Avalonia.Controls.Window { DataContext = vm }, "1", "0", Cliente])!;
+
+        Assert.Equal((200m, 31m, 231m), ((decimal)valores["BaseImponible"]!, (decimal)valores["IVA"]!, (decimal)valores["TOTAL"]!));
+    }
+
     /// <summary>VEN-03: el albarán de cliente saca el género del stock.</summary>
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void AlbaranDeCliente_SacaElGeneroDelStock()

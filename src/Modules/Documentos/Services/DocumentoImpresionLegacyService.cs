@@ -1448,6 +1448,8 @@ public static class DocumentoImpresionLegacyService
     /// Tax defaults to 21% and the rate of the last line with a non-zero rate is applied to the
     /// whole base. Example: one line 2 × 50 with 10% discount gives 90; a 5% header discount gives
     /// 4.50 off and base 85.50; at 21% the tax is 17.96 and the total 103.46.
+    /// Si la pantalla del documento trae sus totales (IVA por tramos, recargo y portes), la base,
+    /// el IVA, el recargo y el total son los suyos y no este cálculo.
     /// </summary>
     private static void CalcularTotales(Dictionary<string, object?> valores)
     {
@@ -1488,14 +1490,21 @@ public static class DocumentoImpresionLegacyService
         decimal baseImponible = bruto - descuentos;
         decimal iva = Math.Round(baseImponible * porIva / 100m, 2);
         decimal total2 = baseImponible + iva;
+        bool conLosDeLaPantalla = valores.ContainsKey("TotalConIvaDocumento");
+        if (conLosDeLaPantalla)
+        {
+            baseImponible = FirstDecimal(valores, "TotalBaseImponibleDocumento");
+            iva = FirstDecimal(valores, "TotalCuotaIvaDocumento");
+            total2 = FirstDecimal(valores, "TotalConIvaDocumento");
+        }
 
         valores["ImpBruto"] = bruto;
         valores["Descuentos"] = descuentos;
         valores["BASE"] = baseImponible;
         valores["BaseImponible"] = baseImponible;
         valores["IVA"] = iva;
-        // RE is always 0 and Portes is only copied, never added to TOTAL.
-        valores["RE"] = 0m;
+        // Sin los totales de la pantalla RE es 0; Portes solo se copia y aquí no se suma a TOTAL.
+        valores["RE"] = conLosDeLaPantalla ? FirstDecimal(valores, "TotalRecargoDocumento") : 0m;
         valores["Portes"] = FirstDecimal(valores, "ImportePorte", "Portes");
         valores["TOTAL"] = total2;
     }
