@@ -105,4 +105,18 @@ public sealed class VentanasAnaliticaPruebas
         Assert.Contains(previa.ItemsSource!.Cast<ImportarAnaliticaWindow.FilaPrevia>(), f => f.Codigo.EndsWith(" 3511/1") && f.Detalle.Contains("6290001"));
         ventana.Close();
     }
+
+    /// <summary>En los presupuestos, con una cultura de coma decimal, «1.5» es uno y medio y «1.234,56» sigue valiendo lo suyo.</summary>
+    [Fact]
+    public void ElImporteConPuntoDecimalSeLeeBienEnLosPresupuestos()
+    {
+        var antes = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+        try
+        {
+            var leer = typeof(PresupuestosWindow).GetMethod("LoTecleado", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+            Assert.Equal((1.5m, 1234.56m), ((decimal)leer.Invoke(null, ["1.5"])!, (decimal)leer.Invoke(null, ["1.234,56"])!));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = antes; }
+    }
 }

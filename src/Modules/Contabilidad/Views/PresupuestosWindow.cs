@@ -782,17 +782,18 @@ public sealed class PresupuestosWindow : Window
     }
 
     /// <summary>
-    /// Blank gives 0. The current culture is tried first and the invariant culture second, so a
-    /// dot-decimal figure still parses when the local format rejects it. Anything unreadable also
-    /// gives 0, never an error.
+    /// Blank gives 0. La cultura actual se prueba primero sin separador de miles, luego la
+    /// invariante y por último la actual con miles: así "1.5" es 1,5 y "1.234,56" sigue siendo
+    /// 1234,56 con una cultura de coma decimal. Anything unreadable also gives 0, never an error.
     /// </summary>
     private static decimal LoTecleado(string texto)
     {
         var t = (texto ?? "").Trim();
         if (t.Length == 0) return 0m;
 
-        if (decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out var como_toca)) return como_toca;
+        if (decimal.TryParse(t, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var como_toca)) return como_toca;
         if (decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out var con_punto)) return con_punto;
+        if (decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out var con_miles)) return con_miles;
         return 0m;
     }
 
