@@ -100,6 +100,18 @@ public class ImpresoDocumentoPruebas
     }
 
     [Fact]
+    public void La_rectificativa_niega_uno_y_medio_escrito_con_punto()
+    {
+        var antes = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+        try
+        {
+            Assert.Equal("-1,5", LineasDeLaRectificativa.Negar("1.5"));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = antes; }
+    }
+
+    [Fact]
     public void Un_impreso_sin_QR_no_vale_para_factura()
     {
         var listado = new LegacyImpresoParser().ParseFile(Path.Combine(Listados, "ListadoClientes.txt"));

@@ -100,6 +100,8 @@ public static class LineasDeLaRectificativa
     /// <summary>
     /// Text that reads as a number in the current or invariant culture is negated and rewritten in
     /// the current culture with up to four decimals; anything else is returned as it came.
+    /// La cultura actual se prueba primero sin separador de miles, luego la invariante y al final
+    /// la actual con miles, para que "1.5" sea 1,5 y no 15 con una cultura de coma decimal.
     /// </summary>
     private static object? NegarTexto(string texto)
     {
@@ -107,8 +109,9 @@ public static class LineasDeLaRectificativa
         if (limpio.Length == 0) return texto;
 
         decimal numero;
-        bool leido = decimal.TryParse(limpio, NumberStyles.Any, CultureInfo.CurrentCulture, out numero)
-                  || decimal.TryParse(limpio, NumberStyles.Any, CultureInfo.InvariantCulture, out numero);
+        bool leido = decimal.TryParse(limpio, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out numero)
+                  || decimal.TryParse(limpio, NumberStyles.Any, CultureInfo.InvariantCulture, out numero)
+                  || decimal.TryParse(limpio, NumberStyles.Any, CultureInfo.CurrentCulture, out numero);
         if (!leido) return texto;
 
         if (numero == 0m) return texto;
