@@ -92,4 +92,26 @@ public sealed class InmovilizadoPruebas
         repo.DeshacerAmortizaciones(fecha);
         Assert.Equal(0m, repo.ObtenerActivos().Single(a => a.CodInventario == "INV-A2").ImpAmortizado);
     }
+
+    // Al pasar de un grupo a otro, los títulos de sus subcuentas son los del grupo elegido.
+    [Fact]
+    public void AlCambiarDeGrupoSalenLosTitulosDeSusSubcuentas()
+    {
+        EmpresaContabilidad.Activar();
+        EmpresaContabilidad.Ejecutar("INSERT INTO \"SubCuentas08\" (\"CodCuenta\", \"Titulo\") VALUES ('2818091', 'Amort. uno'), ('6810091', 'Dotación uno'), " +
+                                     "('2818092', 'Amort. dos'), ('6810092', 'Dotación dos') ON CONFLICT (\"CodCuenta\") DO NOTHING");
+        var repo = new AccessInmovilizadoRepository();
+        foreach (var (g, n) in new[] { ("GT1", "1"), ("GT2", "2") })
+        {
+            repo.EliminarGrupo(g);
+            repo.GuardarGrupo(new GrupoAmortizacion { Grupo = g, Titulo = g, SubCuentaAmortizacion = "281809" + n, SubCuentaDotacion = "681009" + n }, esNuevo: true);
+        }
+
+        var vm = new GruposAmortizacionViewModel();
+        var registros = (IEnumerable<GrupoAmortizacion>)typeof(GruposAmortizacionViewModel).GetProperty("Registros",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(vm)!;
+        vm.RegistroSeleccionadoEnGrid = registros.Single(r => r.Grupo == "GT1");
+        vm.RegistroSeleccionadoEnGrid = registros.Single(r => r.Grupo == "GT2");
+        Assert.Equal(("Amort. dos", "Dotación dos"), (vm.TituloSubCuentaAmortizacion, vm.TituloSubCuentaDotacion));
+    }
 }

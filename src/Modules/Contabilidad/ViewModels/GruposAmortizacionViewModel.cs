@@ -9,6 +9,7 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
     public partial class GruposAmortizacionViewModel : RegistroViewModelBase<Models.GrupoAmortizacion>
     {
         private readonly AccessInmovilizadoRepository _repository = new();
+        private readonly SolvaDor.Shared.Repositories.GenericAccessLookupRepository _titulos = new();
         private string _codigoOriginal = "";
         private bool _esNuevo;
 
@@ -39,9 +40,10 @@ namespace SolvaDor.Modules.Contabilidad.ViewModels
             PorcentajeAmortizacion = registro.PorcentajeAmortizacion;
             Meses = registro.Meses;
             SubCuentaAmortizacion = registro.SubCuentaAmortizacion;
-            // The account titles are not set from the record, so they keep whatever was on screen
-            // before.
+            // Los títulos no vienen en el registro: se leen de SubCuentas08 para no dejar los del anterior.
+            TituloSubCuentaAmortizacion = _titulos.ObtenerDescripcion("SubCuentas08", "CodCuenta", registro.SubCuentaAmortizacion, "Titulo");
             SubCuentaDotacion = registro.SubCuentaDotacion;
+            TituloSubCuentaDotacion = _titulos.ObtenerDescripcion("SubCuentas08", "CodCuenta", registro.SubCuentaDotacion, "Titulo");
         }
 
         protected override void LimpiarPantalla()
