@@ -42,33 +42,17 @@ public class EmpresaPruebas
         }
     }
 
-    /// <summary>IMP-01: la consulta de un impreso que compara un campo con una concatenación con &amp; se ejecuta en PostgreSQL.</summary>
-    [Fact]
-    public void Consulta_de_impreso_que_compara_con_una_concatenacion()
+    /// <summary>IMP-01: la consulta de un impreso que compara un campo con una concatenación con &amp;, o que lleva
+    /// Nz de un solo argumento (y otro Nz detrás), se ejecuta en PostgreSQL.</summary>
+    [Theory]
+    [InlineData("SELECT NumFactura FROM VenFacturas WHERE NumSerieFactura = Seccion & '-' & NumFactura ORDER BY NumFactura")]
+    [InlineData("SELECT NumFactura FROM VenFacturas WHERE Nz(Total) <> '' AND Nz(NumSerieFactura, '') <> '' ORDER BY NumFactura")]
+    public void Consulta_de_impreso_traducida_se_ejecuta_en_PostgreSQL(string consulta)
     {
         EmpresaImpresos.Activar();
         using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
         cn.Open();
-        string sql = SolvaDor.Shared.Data.DbEngineHelper.PrepararSqlDeImpreso(
-            "SELECT NumFactura FROM VenFacturas WHERE NumSerieFactura = Seccion & '-' & NumFactura ORDER BY NumFactura", cn, out _);
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = SolvaDor.Shared.Data.DbEngineHelper.AdaptarSqlDeImpreso(sql);
-        var numeros = new List<string>();
-        using (var rd = cmd.ExecuteReader())
-            while (rd.Read()) numeros.Add(rd.GetString(0));
-
-        Assert.Equal(new[] { "1", "2", "3" }, numeros);
-    }
-
-    /// <summary>IMP-01: la consulta de un impreso con Nz de un solo argumento (y otro Nz detrás) se ejecuta en PostgreSQL.</summary>
-    [Fact]
-    public void Consulta_de_impreso_con_Nz_de_un_argumento()
-    {
-        EmpresaImpresos.Activar();
-        using var cn = SolvaDor.Shared.Services.AppSession.CrearConexionEmpresa();
-        cn.Open();
-        string sql = SolvaDor.Shared.Data.DbEngineHelper.PrepararSqlDeImpreso(
-            "SELECT NumFactura FROM VenFacturas WHERE Nz(Total) <> '' AND Nz(NumSerieFactura, '') <> '' ORDER BY NumFactura", cn, out _);
+        string sql = SolvaDor.Shared.Data.DbEngineHelper.PrepararSqlDeImpreso(consulta, cn, out _);
         using var cmd = cn.CreateCommand();
         cmd.CommandText = SolvaDor.Shared.Data.DbEngineHelper.AdaptarSqlDeImpreso(sql);
         var numeros = new List<string>();
