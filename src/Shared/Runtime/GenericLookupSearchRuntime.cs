@@ -87,23 +87,26 @@ namespace SolvaDor.Shared.Runtime
                 if (EsVentanaPrincipalDeModulo(window))
                     return;
 
-                // Only the first DataGrid and the first ComboBox in the visual tree are used, so
-                // windows with several grids are filtered on the first one only.
+                // Only the first DataGrid in the visual tree is used, so windows with several
+                // grids are filtered on the first one only.
                 var grid = window.GetVisualDescendants().OfType<DataGrid>().FirstOrDefault();
 
                 if (grid == null)
                     return;
 
                 var textBoxes = window.GetVisualDescendants().OfType<TextBox>().ToList();
-                var fieldCombo = window.GetVisualDescendants().OfType<ComboBox>().FirstOrDefault();
-
-                if (fieldCombo == null || textBoxes.Count == 0)
-                    return;
 
                 // The search box is found by placeholder "Buscar" first, then by name "Buscar" or
                 // "Search"; the extra filter box must be a different TextBox from it.
                 var searchBox = FindSearchBox(textBoxes);
                 var additionalFilterBox = FindAdditionalFilterBox(textBoxes, searchBox);
+
+                // El combo de campos es el de la fila de las cajas de búsqueda (el de la barra de
+                // registros), no el primero de la ventana, que puede ser un selector suyo para otra cosa.
+                var fieldCombo = ((searchBox ?? additionalFilterBox)?.Parent as Panel)?.Children.OfType<ComboBox>().FirstOrDefault();
+
+                if (fieldCombo == null || textBoxes.Count == 0)
+                    return;
 
                 // Si no hay cajas de filtro, no tocamos esta pantalla.
                 // La ventana puede ser cualquier otra ventana comun del ERP.

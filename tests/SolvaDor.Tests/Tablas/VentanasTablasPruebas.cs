@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using System.Reflection;
 using SolvaDor.Modules.Tablas.Configuracion.Views;
 using SolvaDor.Modules.Tablas.Generic.Services;
 using SolvaDor.Modules.Tablas.Generic.ViewModels;
@@ -10,6 +11,7 @@ using SolvaDor.Modules.Tablas.Generic.Views;
 using SolvaDor.Modules.Tablas.Secciones.Models;
 using SolvaDor.Modules.Tablas.Secciones.Views;
 using SolvaDor.Modules.Tablas.ValoresPorDefecto.Views;
+using SolvaDor.Shared.Controls;
 using SolvaDor.Shared.Services;
 using SolvaDor.Shared.Views;
 using Xunit;
@@ -88,6 +90,26 @@ public class VentanasTablasPruebas : PruebaEnEmpresaTablas
         cmd.CommandText = "SELECT string_agg(\"CodAgencia\" || '=' || \"NombreAgencia\", ',' ORDER BY \"CodAgencia\") FROM \"Agencias\"";
         Assert.Equal("A1=Uno,A2=Dos", cmd.ExecuteScalar());
         foreach (var w in ventana.OwnedWindows.ToList()) w.Close();
+        ventana.Close();
+    }
+
+    /// <summary>
+    /// El buscador de las ventanas lleva a su combo las columnas de la rejilla; el combo es el de
+    /// la barra, no un selector propio de la ventana que vaya antes.
+    /// </summary>
+    [AvaloniaFact]
+    public void ElBuscadorNoCambiaLosElementosDeOtroComboDeLaVentana()
+    {
+        var ejercicio = new ComboBox { ItemsSource = new[] { "2024", "2025" } };
+        var barra = new RegistroBar();
+        var rejilla = new DataGrid { Columns = { new DataGridTextColumn { Header = "Longitud", Binding = new Avalonia.Data.Binding("Length") } }, ItemsSource = new[] { "uno", "dos" } };
+        var ventana = new Window { Content = new StackPanel { Children = { ejercicio, barra, rejilla } } };
+        ventana.Show();
+
+        typeof(SolvaDor.Shared.Runtime.GenericLookupSearchRuntime).GetMethod("PatchWindow", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [ventana]);
+
+        Assert.Equal(["2024", "2025"], ejercicio.ItemsSource!.Cast<string>());
+        Assert.Equal(["Longitud"], barra.CampoBusqueda.ItemsSource!.Cast<string>());
         ventana.Close();
     }
 }
