@@ -190,7 +190,7 @@ namespace SolvaDor.Shared.Views
         }
 
         /// <summary>
-        /// El foco va a la rejilla, en la primera fila.
+        /// El foco va a la rejilla, en la fila ya elegida (la del código actual) o, si no hay ninguna, en la primera.
         /// </summary>
         private void PonerElFocoEnLaRejilla()
         {
@@ -202,7 +202,7 @@ namespace SolvaDor.Shared.Views
                 () => _isEditingRecord,
                 GeneralFieldsGrid);
 
-            if (Vm.Rows.Count > 0)
+            if (Vm.SelectedRow == null && Vm.Rows.Count > 0)
             {
                 Vm.SelectedRow = Vm.Rows[0];
                 LookupGrid.SelectedItem = Vm.SelectedRow;
@@ -720,10 +720,9 @@ namespace SolvaDor.Shared.Views
                     {
                         if (_editors.TryGetValue(campo, out var cajetClave))
                             cajetClave.Text = elegida.GetString(apertura.CampoClave);
-                        // Si había sitio para la descripción, se rellena con el mismo registro para
-                        // que el que teclea vea enseguida que el código existe y qué es.
-                        if (apertura.CampoTexto.Length > 0 && _editors.TryGetValue(apertura.CampoTexto, out var cajetTexto))
-                            cajetTexto.Text = elegida.GetString(apertura.CampoTexto);
+                        // La descripción va en su caja, junto al código, para que el que teclea vea
+                        // enseguida que el código existe y qué es. Un campo de este registro que se
+                        // llame como el texto enlazado es suyo y no se pisa.
                         if (_descripcionesEnlace.TryGetValue(campo, out var descripcion))
                             descripcion.Text = elegida.GetString(apertura.CampoTexto);
                     },

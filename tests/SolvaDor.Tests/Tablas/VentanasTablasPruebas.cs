@@ -94,6 +94,36 @@ public class VentanasTablasPruebas : PruebaEnEmpresaTablas
     }
 
     /// <summary>
+    /// La búsqueda hija de un campo enlazado se abre en el código que ya tiene el registro, y
+    /// elegirlo no pisa el campo propio que se llama como el texto de la tabla enlazada (un código
+    /// postal abarca varias localidades: la ciudad de la delegación es suya).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ElegirElCodigoPostalDesdeSuBuscadorNoCambiaNiElCodigoNiLaCiudadPropia()
+    {
+        EmpresaTablas.Ejecutar("""
+            CREATE TABLE IF NOT EXISTS "CodigosPostales" ("CodPostal" varchar(10), "Ciudad" varchar(50));
+            CREATE TABLE IF NOT EXISTS "Delegaciones" ("CodDelegacion" varchar(10) PRIMARY KEY, "Nombre" varchar(50), "CodPostal" varchar(10), "Ciudad" varchar(50));
+            DELETE FROM "CodigosPostales"; INSERT INTO "CodigosPostales" VALUES ('08173', 'Sant Cugat del Vallès'), ('08197', 'Sant Cugat del Vallès');
+            DELETE FROM "Delegaciones"; INSERT INTO "Delegaciones" VALUES ('D1', 'Norte', '08197', 'Valldoreix');
+            """);
+        var ventana = new GenericLookupWindow("Delegaciones", "CodDelegacion", "Nombre");
+        ventana.Show();
+        Dispatcher.UIThread.RunJobs();
+        TextBox Caja(string campo) => ventana.GetLogicalDescendants().OfType<TextBox>().First(t => campo.Equals(t.Tag));
+        ventana.GetLogicalDescendants().OfType<Button>().First(b => b.Name == "ModificarRegistroButton").Command!.Execute(null);
+
+        ventana.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "↗")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 5; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        Assert.IsType<GenericLookupWindow>(Assert.Single(ventana.OwnedWindows)).ElegirLoQueSeEstaViendo();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("08197", Caja("CodPostal").Text);
+        Assert.Equal("Valldoreix", Caja("Ciudad").Text);
+        ventana.Close();
+    }
+
+    /// <summary>
     /// El buscador de las ventanas lleva a su combo las columnas de la rejilla; el combo es el de
     /// la barra, no un selector propio de la ventana que vaya antes.
     /// </summary>
