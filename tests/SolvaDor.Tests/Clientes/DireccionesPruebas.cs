@@ -57,6 +57,18 @@ public sealed class DireccionesPruebas
     }
 
     [AvaloniaFact]
+    public void Una_direccion_de_Francia_no_toma_el_pais_ni_la_provincia_de_un_codigo_postal_espanol()
+    {
+        // 08001 solo está en la tabla como código postal de España (Barcelona).
+        var direccion = new AccessDireccionClienteRepository().CompletarDatosPostales(new DireccionCliente
+        {
+            CodPais = "FR", CodPostal = "08001", Poblacion = "Charleville-Mézières"
+        });
+
+        Assert.Equal(("FR", "", "Charleville-Mézières"), (direccion.CodPais, direccion.CodProvincia, direccion.Poblacion));
+    }
+
+    [AvaloniaFact]
     public void Una_direccion_sin_codigo_no_se_guarda_y_lo_dice()
     {
         string cliente = "CD" + Random.Shared.Next(100000, 999999);

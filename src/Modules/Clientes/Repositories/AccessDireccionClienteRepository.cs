@@ -374,9 +374,9 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
         int indexPais = campoPais != null ? seleccionadas.IndexOf(campoPais) : -1;
 
         string[]? fila = null;
-        // Candidates are tried in order: the given country, then its ES/ESP alternative, then
-        // null. Null takes the first row, so a country mismatch still fills in town and province
-        // from any row.
+        // Se prueba el país de la dirección, luego su alternativa ES/ESP y al final la vuelta
+        // atrás: con país en la dirección es "", que solo toma filas sin país (nunca las de otro
+        // país); sin país en la dirección es null, que toma la primera fila.
         foreach (var countryCandidate in GetCountryCandidates(direccion.CodPais))
         {
             // Without a CodPais column the country cannot be compared, so the first row is used.
@@ -460,7 +460,7 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
             }
         }
 
-        yield return null;
+        yield return trimmed.Length > 0 ? "" : null;
     }
 
     private static void ResolverDescripcionProvincia(DbConnection connection, DireccionCliente direccion)
