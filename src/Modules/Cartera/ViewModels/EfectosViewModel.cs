@@ -577,17 +577,19 @@ public partial class EfectosViewModel : ObservableObject
             List<ReciboDocumento> recibosDelAsiento;
             try
             {
-                // If the lookup fails, only the grid rows of that entry are undone and no extra
-                // receipts are added.
+                // If the lookup fails, nothing is offered for deletion: deleting the whole entry
+                // would leave its other receipts marked as posted with no entry behind them.
                 recibosDelAsiento = _repository.RecibosDelAsiento(
                     EsCliente,
                     grupo.FechaAsiento,
                     grupo.Asiento,
                     grupo.Seccion);
             }
-            catch
+            catch (Exception exception)
             {
-                recibosDelAsiento = [];
+                SolicitarMensaje?.Invoke(this,
+                    $"No se ha deshecho nada: no se han podido buscar los demás recibos del asiento {grupo.Asiento} de la sección {grupo.Seccion} ({exception.Message}).");
+                return;
             }
 
             var idsGrilla = new HashSet<string>(grupo.FilasGrilla.Select(IdDelRecibo), StringComparer.Ordinal);
