@@ -6,6 +6,8 @@ using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
 using SolvaDor.Modules.Cartera.Services;
 using SolvaDor.Modules.Cartera.ViewModels;
+using SolvaDor.Modules.Contabilidad.Models;
+using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Shared.Data;
 using SolvaDor.Tests.Comun;
 using Xunit;
@@ -58,6 +60,47 @@ public class EfectosPruebas
             .Buscar(true, new EfectosFiltro { CodTercero = recibo.CodTercero, EstadoCobroPago = 1, EstadoImpresion = 2 })
             .Single(r => r.Seccion == recibo.Seccion && r.NumFactura == recibo.NumFactura && r.NumRecibo == recibo.NumRecibo);
         Assert.NotNull(asentado.Asiento);
+    }
+
+    /// <summary>CAR-02: un asiento que no se puede borrar (su analítica cae en un mes bloqueado) deja sus
+    /// recibos contabilizados y se dice; desbloqueado el mes, se deshace.</summary>
+    [Fact]
+    public void Deshacer_un_asiento_que_no_se_puede_borrar_deja_sus_recibos_contabilizados()
+    {
+        var avisos = new List<string>();
+        var vm = Ventas(avisos);
+        var recibo = vm.Recibos[0];
+        recibo.Seleccionado = true;
+        vm.CodCuentaBanco = "5720000000";
+        vm.FechaAsientoORemesa = new DateTime(2022, 1, 10);
+        vm.AsentarCommand.Execute(null);
+        vm.EstadoCobroTodos = true;
+        vm.BuscarCommand.Execute(null);
+        ReciboDocumento ElRecibo() => vm.Recibos.Single(r => r.Seccion == recibo.Seccion && r.NumFactura == recibo.NumFactura && r.NumRecibo == recibo.NumRecibo && r.CodTercero == recibo.CodTercero);
+
+        // En Asientos se le añade la comisión del banco con su centro de coste, y luego se bloquea ese mes.
+        var asentado = ElRecibo();
+        var cabecera = new AsientoCabecera { FechaAsiento = asentado.FechaAsiento!.Value, Asiento = asentado.Asiento!.Value, Seccion = asentado.Seccion, Tipo = "" };
+        var asientos = new AccessAsientoRepository();
+        var apuntes = asientos.ObtenerApuntes(cabecera.FechaAsiento, cabecera.Asiento, cabecera.Seccion);
+        apuntes.Add(new ApunteLinea { CodCuenta = "6260000000", Descripcion = "Comisión", CantidadD = 1m, CentroCoste = "ALMACEN" });
+        apuntes.Add(new ApunteLinea { CodCuenta = "5720000000", Descripcion = "Comisión", CantidadH = 1m });
+        asientos.GuardarAsiento(cabecera, apuntes, false, cabecera.FechaAsiento, cabecera.Asiento, cabecera.Seccion);
+        var analitica = new AccessAnaliticaRepository();
+        analitica.BloquearHasta(new DateTime(2022, 1, 1));
+        vm.SolicitarConfirmacion += (_, c) => c.Confirmar();
+        try
+        {
+            ElRecibo().Seleccionado = true;
+            vm.DeshacerCommand.Execute(null);
+            Assert.True(ElRecibo().Contabilizado);
+            Assert.StartsWith("No se han podido eliminar", avisos.Last());
+        }
+        finally { analitica.BloquearHasta(null); }
+
+        ElRecibo().Seleccionado = true;
+        vm.DeshacerCommand.Execute(null);
+        Assert.False(ElRecibo().Contabilizado);
     }
 
     [Fact]

@@ -620,6 +620,7 @@ public partial class EfectosViewModel : ObservableObject
             {
                 // Nothing is deleted or unmarked until the user confirms. The closure works on the
                 // groups built above.
+                var noBorrados = new List<string>();
                 foreach (var clave in orden)
                 {
                     var grupo = grupos[clave];
@@ -633,18 +634,26 @@ public partial class EfectosViewModel : ObservableObject
                     {
                         _asientoRepository.EliminarAsiento(asientoCabecera);
                     }
-                    catch
+                    catch (Exception exception)
                     {
-                        // Un asiento que no se pueda borrar no impide desmarcar sus recibos.
+                        // Un asiento que no se pueda borrar deja sus recibos contabilizados:
+                        // desmarcarlos con el asiento aún ahí lo duplicaría al volver a asentar.
+                        noBorrados.Add($"{grupo.Asiento} de la sección {grupo.Seccion} ({exception.Message})");
+                        continue;
                     }
 
-                    // Receipts are unmarked even when deleting the entry threw.
+                    // Receipts are unmarked only once their entry has been deleted.
                     foreach (var recibo in grupo.FilasGrilla)
                     {
                         _repository.DesmarcarContabilizado(EsCliente, recibo);
                     }
                 }
 
+                if (noBorrados.Count > 0)
+                {
+                    SolicitarMensaje?.Invoke(this,
+                        $"No se han podido eliminar estos asientos y sus recibos siguen contabilizados: {string.Join("; ", noBorrados)}.");
+                }
                 Recargar();
             }));
     }
