@@ -15,6 +15,8 @@ using SolvaDor.Modules.Bancos.Services;
 using SolvaDor.Modules.Bancos.Views;
 using SolvaDor.Modules.Cartera.Models;
 using SolvaDor.Modules.Cartera.Repositories;
+using SolvaDor.Modules.Contabilidad.Models;
+using SolvaDor.Modules.Contabilidad.Repositories;
 using SolvaDor.Shared.Controls;
 using SolvaDor.Shared.Data;
 using SolvaDor.Shared.Services;
@@ -126,6 +128,40 @@ public class BancosPruebas
         // El recibo queda cobrado (contabilizado) con el mismo asiento que el movimiento.
         var cobrado = recibos.Buscar(true, new EfectosFiltro { CodTercero = cliente, EstadoCobroPago = 1, EstadoImpresion = 2 }).Single(r => r.NumFactura == "B4" + marca);
         Assert.Equal(movimiento.Asiento, cobrado.Asiento);
+    }
+
+    /// <summary>BAN-04: deshacer una conciliación cuyo asiento no se puede borrar (su analítica cae en un mes
+    /// bloqueado) da el error y deja el recibo contabilizado.</summary>
+    [Fact]
+    public void Deshacer_una_conciliacion_cuyo_asiento_no_se_puede_borrar_deja_el_recibo_contabilizado()
+    {
+        var recibos = new AccessReciboRepository();
+        var repositorio = new AccessConciliacionBancariaRepository();
+        string marca = Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+        DateTime dia = new(2022, 1, 12);
+        string cliente = recibos.Buscar(true, new EfectosFiltro { EstadoCobroPago = 0, EstadoImpresion = 2 }).First(r => r.Importe > 0).CodTercero;
+        recibos.InsertarRecibosFactura(true, [new ReciboDocumento { CodTercero = cliente, NumFactura = "D6" + marca, NumRecibo = 1, Importe = 0.26m, FechaEmision = dia, FechaVencimiento = dia, CodMoneda = "EUR" }], manual: true);
+        var filtro = new EfectosFiltro { CodTercero = cliente, EstadoCobroPago = 2, EstadoImpresion = 2 };
+        ReciboDocumento ElRecibo() => recibos.Buscar(true, filtro).Single(r => r.NumFactura == "D6" + marca);
+        repositorio.ImportarMovimientos(Cuenta, [Movimiento(dia, "INGRESO " + marca, 0.26m, marca)]);
+        repositorio.ConciliarConRecibo(repositorio.ObtenerMovimientos(Cuenta, dia, dia).Single(m => m.Referencia == marca), true, ElRecibo(), Cuenta, null, null);
+        var conciliado = repositorio.ObtenerMovimientos(Cuenta, dia, dia).Single(m => m.Referencia == marca);
+
+        // En Asientos se le añade la comisión del banco con su centro de coste, y luego se bloquea ese mes.
+        var cabecera = new AsientoCabecera { FechaAsiento = dia, Asiento = conciliado.Asiento!.Value, Seccion = conciliado.SeccionAsiento, Tipo = "" };
+        var asientos = new AccessAsientoRepository();
+        var apuntes = asientos.ObtenerApuntes(dia, cabecera.Asiento, cabecera.Seccion);
+        apuntes.Add(new ApunteLinea { CodCuenta = "6260000000", Descripcion = "Comisión", CantidadD = 1m, CentroCoste = "ALMACEN" });
+        apuntes.Add(new ApunteLinea { CodCuenta = Cuenta, Descripcion = "Comisión", CantidadH = 1m });
+        asientos.GuardarAsiento(cabecera, apuntes, false, dia, cabecera.Asiento, cabecera.Seccion);
+        var analitica = new AccessAnaliticaRepository();
+        analitica.BloquearHasta(new DateTime(2022, 1, 1));
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => repositorio.DeshacerConciliacion(conciliado));
+            Assert.True(ElRecibo().Contabilizado);
+        }
+        finally { analitica.BloquearHasta(null); }
     }
 
     [Fact]

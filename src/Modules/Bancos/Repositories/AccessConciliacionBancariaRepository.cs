@@ -1259,8 +1259,8 @@ public sealed class AccessConciliacionBancariaRepository
     }
 
     /// <summary>
-    /// Deshace un movimiento ya conciliado o clasificado -- marca el recibo asociado como
-    /// sin contabilizar y elimina el asiento. El movimiento vuelve a quedar pendiente.
+    /// Deshace un movimiento ya conciliado o clasificado -- elimina el asiento y marca el
+    /// recibo asociado como sin contabilizar. El movimiento vuelve a quedar pendiente.
     /// </summary>
     public void DeshacerConciliacion(MovimientoBancario movimiento)
     {
@@ -1277,6 +1277,20 @@ public sealed class AccessConciliacionBancariaRepository
     /// <summary>Lógica compartida de deshacer -- sin validación de estado, para reutilizarla al borrar un lote completo (<see cref="EliminarLoteImportacion"/>).</summary>
     private void DeshacerResolucionSinValidar(MovimientoBancario movimiento)
     {
+        // Primero se borra el asiento: si no se puede (p. ej. su analítica cae en un mes bloqueado),
+        // el recibo y el movimiento se quedan como estaban.
+        if (movimiento.Asiento.HasValue)
+        {
+            var asiento = new AsientoCabecera
+            {
+                FechaAsiento = movimiento.FechaAsiento ?? movimiento.FechaMov,
+                Asiento = movimiento.Asiento.Value,
+                Seccion = string.IsNullOrWhiteSpace(movimiento.SeccionAsiento) ? "0" : movimiento.SeccionAsiento,
+                Tipo = "",
+            };
+            new AccessAsientoRepository().EliminarAsiento(asiento);
+        }
+
         // A receipt is un-marked only when the movement still holds the type, party and invoice
         // that ConciliarConRecibo wrote. A classified movement has no receipt and skips this step.
         if ((movimiento.TipoDocumento == TipoDocumentoConciliado.ReciboCliente
@@ -1294,18 +1308,6 @@ public sealed class AccessConciliacionBancariaRepository
             // The receipt is rebuilt from the movement's stored fields only (section, invoice,
             // receipt number, party). DesmarcarContabilizado receives no amount or dates.
             new AccessReciboRepository().DesmarcarContabilizado(esCliente, recibo);
-        }
-
-        if (movimiento.Asiento.HasValue)
-        {
-            var asiento = new AsientoCabecera
-            {
-                FechaAsiento = movimiento.FechaAsiento ?? movimiento.FechaMov,
-                Asiento = movimiento.Asiento.Value,
-                Seccion = string.IsNullOrWhiteSpace(movimiento.SeccionAsiento) ? "0" : movimiento.SeccionAsiento,
-                Tipo = "",
-            };
-            new AccessAsientoRepository().EliminarAsiento(asiento);
         }
 
         ActualizarMovimiento(movimiento.CodMovimiento, m =>
