@@ -720,9 +720,11 @@ namespace SolvaDor.Shared.Views
                     {
                         if (_editors.TryGetValue(campo, out var cajetClave))
                             cajetClave.Text = elegida.GetString(apertura.CampoClave);
-                        // La descripción va en su caja, junto al código, para que el que teclea vea
-                        // enseguida que el código existe y qué es. Un campo de este registro que se
-                        // llame como el texto enlazado es suyo y no se pisa.
+                        // Si había sitio para la descripción (un campo vacío con su nombre), se
+                        // rellena con el mismo registro para que el que teclea vea enseguida que el
+                        // código existe y qué es; si ya tiene valor es de este registro y no se pisa.
+                        if (apertura.CampoTexto.Length > 0 && _editors.TryGetValue(apertura.CampoTexto, out var cajetTexto) && string.IsNullOrEmpty(cajetTexto.Text))
+                            cajetTexto.Text = elegida.GetString(apertura.CampoTexto);
                         if (_descripcionesEnlace.TryGetValue(campo, out var descripcion))
                             descripcion.Text = elegida.GetString(apertura.CampoTexto);
                     },

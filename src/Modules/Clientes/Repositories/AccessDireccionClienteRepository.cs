@@ -374,9 +374,10 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
         int indexPais = campoPais != null ? seleccionadas.IndexOf(campoPais) : -1;
 
         string[]? fila = null;
-        // Se prueba el país de la dirección, luego su alternativa ES/ESP y al final la vuelta
-        // atrás: con país en la dirección es "", que solo toma filas sin país (nunca las de otro
-        // país); sin país en la dirección es null, que toma la primera fila.
+        // Candidates are tried in order: the given country, then its ES/ESP alternative, then
+        // the fallback. With a country on the address the fallback is "", which only takes rows
+        // without a country, never another country's; without one it is null, which takes the
+        // first row.
         foreach (var countryCandidate in GetCountryCandidates(direccion.CodPais))
         {
             // Without a CodPais column the country cannot be compared, so the first row is used.
@@ -441,8 +442,8 @@ public class AccessDireccionClienteRepository : IDireccionClienteRepository
     }
 
     /// <summary>
-    /// Yields at most three values and always ends with null, so the caller's loop always finishes
-    /// with a fallback. Empty input yields only null.
+    /// Yields at most three values and always ends with a fallback: "" for a given country, so
+    /// rows of another country are never taken; empty input yields only null.
     /// </summary>
     private static IEnumerable<string?> GetCountryCandidates(string? codPais)
     {
