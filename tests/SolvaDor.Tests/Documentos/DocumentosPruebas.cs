@@ -502,6 +502,32 @@ public class DocumentosPruebas
         }
     }
 
+    /// <summary>Si al abrir otro documento no se llega a la base de la empresa, no quedan las líneas del que se veía y se avisa del error.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void AbrirOtroDocumentoSinBase_NoDejaLasLineasDelAnteriorYLoAvisa()
+    {
+        var (vm, _) = Crear(DocumentoConfig.AlbaranCliente, Cliente, 1);
+        var (_, otro) = Crear(DocumentoConfig.AlbaranCliente, Cliente, 2);
+        var empresa = AppSession.CurrentCompany!;
+        // Como si la base de la empresa no estuviera: su nombre apunta a una que no existe.
+        AppSession.SetCompany(new SolvaDor.Shared.Models.EmpresaInfo
+        {
+            Codigo = empresa.Codigo, NombreEmpresa = empresa.NombreEmpresa, PathFicheros = empresa.PathFicheros,
+            Motor = empresa.Motor, BaseDatosPostgres = "documentos_sin_base",
+        });
+        try
+        {
+            vm.CargarDocumentoExistente("Albaran", "0", otro.Numero.ToString(), Cliente);
+        }
+        finally
+        {
+            AppSession.SetCompany(empresa);
+        }
+
+        Assert.Empty(vm.Lineas);
+        Assert.StartsWith("Error cargando las líneas del documento", vm.ArticuloAviso);
+    }
+
     private static string FacturaeDe(string nif, string nombre) => SolvaDor.Modules.Documentos.Facturae.FacturaeXmlBuilder.Generar(new()
     {
         Emisor = new() { Nif = nif, NombreORazonSocial = nombre, Direccion = "Calle 1", CodigoPostal = "28001", Poblacion = "Madrid", Provincia = "Madrid" },

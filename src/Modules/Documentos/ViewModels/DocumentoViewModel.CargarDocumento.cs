@@ -679,11 +679,14 @@ private void CargarLineasCorrectasPorClave(string tipo, string? codCliente, obje
             DiagnosticarLineasPorNumero(connection, tabla, campoLinea, camposNumero, numeroValues);
 
         // The line collection is replaced even when no lines were found, which clears lines from a
-        // previous document. Exceptions leave the collection untouched.
+        // previous document. A failed connection or query also clears them and shows the error.
         ReemplazarColeccionLineas(lineas);
     }
-    catch (Exception)
+    catch (Exception ex)
     {
+        ReemplazarColeccionLineas(new List<Dictionary<string, object?>>());
+        ArticuloAviso = "Error cargando las líneas del documento: " + CrearMensajeErrorDocumento(ex);
+        ArticuloAvisoColor = "#C00000";
     }
 }
 
