@@ -248,6 +248,10 @@ namespace SolvaDor.Shared.Runtime
 
                 var field = GetColumnBindingPath(column);
 
+                // An indexer path such as "[CodPago]" names the field inside the brackets.
+                if (field.StartsWith('[') && field.EndsWith(']'))
+                    field = field[1..^1];
+
                 if (string.IsNullOrWhiteSpace(field))
                     field = header;
 

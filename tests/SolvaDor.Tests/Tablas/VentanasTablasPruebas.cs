@@ -142,4 +142,22 @@ public class VentanasTablasPruebas : PruebaEnEmpresaTablas
         Assert.Equal(["Longitud"], barra.CampoBusqueda.ItemsSource!.Cast<string>());
         ventana.Close();
     }
+
+    /// <summary>El filtro de una tabla mira sus columnas, que se enlazan por índice («[Pais]»).</summary>
+    [AvaloniaFact]
+    public async Task ElFiltroAdicionalDeUnaTablaEncuentraSusFilas()
+    {
+        EmpresaTablas.Ejecutar("DELETE FROM \"Paises\"; INSERT INTO \"Paises\" (\"CodPais\", \"Pais\", \"CodHacienda\") VALUES ('18', 'Francia', 'FR'), ('19', 'Italia', 'IT')");
+        var ventana = new GenericTableWindow(new GenericTableViewModel(GenericTablesRegistry.Get("Países"),
+            new GenericTableRepository(() => AppSession.CrearConexionEmpresa()), k => k), k => k);
+        ventana.Show();
+        for (int i = 0; i < 20; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+        typeof(SolvaDor.Shared.Runtime.GenericLookupSearchRuntime).GetMethod("PatchWindow", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [ventana]);
+
+        ventana.GetLogicalDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Filtro adicional").Text = "Fran";
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Single(ventana.GetLogicalDescendants().OfType<DataGrid>().First().ItemsSource!.Cast<object>());
+        ventana.Close();
+    }
 }
